@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using PrivoRix.ViewModels;
+
+namespace PrivoRix.Controls
+{
+    public partial class SmartMatchSiiModal : UserControl
+    {
+    }
+}

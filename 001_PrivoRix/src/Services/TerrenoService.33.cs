@@ -1,0 +1,6 @@
+namespace PrivoRix.Services
+{
+    public static partial class TerrenoService
+    {
+    }
+}

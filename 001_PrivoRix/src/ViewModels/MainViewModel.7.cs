@@ -1,0 +1,5 @@
+namespace PrivoRix.ViewModels;
+
+public partial class MainViewModel : ViewModelBase
+{
+}

@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+
+namespace PrivoRix.Views;
+
+public partial class ComunasView : UserControl
+{
+    private void Editar_Click(object? fila)
+    {
+        // Ignores anything but a ComunaFila row.
+        if (fila is ViewModels.ComunaFila fila2 && DataContext is ViewModels.ComunasViewModel vm)
+            vm.EditarCommand.Execute(fila2);
+    }
+
+    /// <summary>
+    /// Returns true only when it closed an open dialog, so Escape stays unhandled while no dialog
+    /// is shown.
+    /// </summary>
+    private bool OnEscape()
+    {
+        if (DataContext is not ViewModels.ComunasViewModel vm || !vm.ModalAbierto)
+            return false;
+        vm.CerrarModalCommand.Execute(null);
+        return true;
+    }
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace PrivoRix.Views
+{
+public partial class EgresosVariosView : UserControl
+{
+}
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace PrivoRix.Views
+{
+    public class FichaSensorView : UserControl
+    {
+        /// <summary>
+        /// Loads the paired markup; without it the card renders empty.
+        /// </summary>
+        public FichaSensorView() => AvaloniaXamlLoader.Load(this);
+    }
+}

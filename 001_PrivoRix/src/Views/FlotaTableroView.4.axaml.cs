@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Gescom.Controls;
+using PrivoRix.Models;
+
+namespace PrivoRix.Views;
+
+public partial class FlotaTableroView : UserControl
+{
+    /// <summary>
+    /// Builds a new WrapPanel per use; one panel cannot have two parents.
+    /// </summary>
+    private static readonly ITemplate<Panel?> WrapItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
+
+    public FlotaTableroView()
+    {
+        InitializeComponent();
+    }
+}

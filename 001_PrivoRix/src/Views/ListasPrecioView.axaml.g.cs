@@ -1,0 +1,17 @@
+#pragma warning disable 1591
+
+namespace PrivoRix.Views {
+    using Avalonia;
+    using Avalonia.Controls;
+
+    public partial class ListasPrecioView : UserControl
+    {
+        private void EditarAlDobleClic(object fila)
+        {
+            if (fila is PrivoRix.ViewModels.ListaPrecioFila lfila && DataContext is PrivoRix.ViewModels.ListasPrecioViewModel v)
+                v.EditarCommand.Execute(lfila);
+        }
+        private bool EscapeAlMarco()
+        { if (DataContext is PrivoRix.ViewModels.ListasPrecioViewModel vm && vm.ModalAbierto) { vm.CerrarModalCommand.Execute(null); return true; } return false; }
+    }
+}

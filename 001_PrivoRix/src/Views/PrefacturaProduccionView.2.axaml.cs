@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace PrivoRix.Views;
+
+public partial class PrefacturaProduccionView : UserControl
+{
+}

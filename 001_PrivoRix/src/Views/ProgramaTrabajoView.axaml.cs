@@ -1,0 +1,30 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using PrivoRix.ViewModels;
+
+namespace PrivoRix.Views;
+
+public partial class ProgramaTrabajoView : UserControl
+{
+    public ProgramaTrabajoView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Escape marks the event handled only when the view model reports it closed something, so
+    /// unused presses keep bubbling.
+    /// </summary>
+    private void onKeyUp(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            // Null DataContext or another view model type skips the close attempt.
+            var vm = DataContext as ProgramaTrabajoViewModel;
+            if (vm != null && vm.CerrarLoDeArriba())
+            {
+                e.Handled = true;
+            }
+        }
+    }
+}

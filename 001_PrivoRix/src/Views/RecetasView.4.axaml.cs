@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace PrivoRix.Views;
+
+public class RecetasView : UserControl
+{
+    /// <summary>
+    /// Loads the paired markup, whose x:Class must name this class.
+    /// </summary>
+    public RecetasView() => AvaloniaXamlLoader.Load(this);
+}

@@ -1,0 +1,34 @@
+using System;
+using Avalonia.Controls;
+using PrivoRix.ViewModels;
+
+namespace PrivoRix.Views;
+
+public partial class SucursalesView : UserControl
+{
+    private static Action<object>? accionFila;
+
+    private void EditarFila(object fila)
+    {
+        // Rows of any other type are ignored.
+        if (fila is SucursalFila sucursalFila)
+        {
+            (DataContext as SucursalesViewModel)?.EditarCommand.Execute(sucursalFila);
+        }
+    }
+
+    /// <summary>
+    /// Returns whether a modal was open and got closed, so a caller can treat the key or gesture as
+    /// handled; false without a view model.
+    /// </summary>
+    private bool CerrarModalSiAbierto()
+    {
+        if (DataContext is not SucursalesViewModel vm || !vm.ModalAbierto)
+        {
+            return false;
+        }
+
+        vm.CerrarModalCommand.Execute(null);
+        return true;
+    }
+}
