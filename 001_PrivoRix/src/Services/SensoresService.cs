@@ -551,6 +551,30 @@ public static partial class SensoresService
         return ContextoDe(cn, s);
     }
 
+    /// La orden en curso en la máquina del sensor (o en la etapa de su punto de control) y el rango con que se
+    /// juzga el valor: el propio del producto en ese punto si lo tiene; si no, el del sensor.
+    static Contexto ContextoDe(SqliteConnection cn, Sensor s)
+    {
+        var etapaPunto = s.PuntoId is { } punto
+            ? Db.Scalar<long?>(cn, "SELECT etapa_id FROM fabrica_calidad_puntos WHERE id = $p", ("$p", punto)) : null;
+        var o = s.CentroId is null && etapaPunto is null ? null : Db.Query(cn, """
+            SELECT a.orden_id, o.numero, IFNULL(e.nombre,'') AS etapa FROM fabrica_avance a
+                                 JOIN produccion_ordenes o ON o.id = a.orden_id JOIN fabrica_etapas e ON e.id = a.etapa_id
+                                WHERE a.estado = 'EN_CURSO' AND o.estado = 'PENDIENTE' AND IFNULL(o.borrado,0) = 0
+                                  AND (e.centro_id = $c OR e.id = $e)
+                                ORDER BY a.inicio DESC, a.id DESC LIMIT 1
+            """, ("$c", s.CentroId), ("$e", etapaPunto)).FirstOrDefault();
+        if (o is null) return new Contexto(null, null, "", "", s.Minimo, s.Maximo, false);
+        var ordenId = Convert.ToInt64(o["orden_id"]);
+        var productoId = CalidadService.ProductoDeOrden(cn, ordenId);
+        var producto = productoId is { } pid
+            ? Db.Scalar<string>(cn, "SELECT nombre FROM productos WHERE id = $p", ("$p", pid)) ?? "" : "";
+        var (min, max, delProducto) = s.PuntoId is { } pto ? CalidadService.RangoPara(cn, pto, productoId) : (null, null, false);
+        return delProducto
+            ? new Contexto(ordenId, Convert.ToInt64(o["numero"]), producto, Convert.ToString(o["etapa"]) ?? "", min, max, true)
+            : new Contexto(ordenId, Convert.ToInt64(o["numero"]), producto, Convert.ToString(o["etapa"]) ?? "", s.Minimo, s.Maximo, false);
+    }
+
     /// Las últimas lecturas con su orden y su rango, de la más vieja a la más nueva.
     public static List<(DateTime, double, long?, double?, double?)> LecturasConContexto(long sensorId, int max = 60)
     {

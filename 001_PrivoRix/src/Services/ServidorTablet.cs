@@ -186,6 +186,25 @@ public sealed partial class ServidorTablet : IDisposable
         return q;
     }
 
+    /// <summary>La foto de un operario (GET /api/foto?o=ID&amp;k=CLAVE), solo para un dispositivo enlazado.
+    /// null si el pedido no es de una foto, no trae la clave buena o el operario no tiene foto: entonces
+    /// responde lo de siempre (403 o 404).</summary>
+    private (string estado, string tipo, byte[] resp)? Foto(string ruta, IReadOnlyDictionary<string, string> cabeceras)
+    {
+        if (ruta.Split('?')[0] != "/api/foto") return null;
+        var q = Consulta(ruta);
+        string clave = cabeceras.TryGetValue("X-Gescom-Clave", out var ch) ? ch
+            : q.TryGetValue("k", out var cq) ? cq : "";
+        if (clave.Length == 0 || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                System.Text.Encoding.UTF8.GetBytes(clave), System.Text.Encoding.UTF8.GetBytes(_clave())))
+            return null;
+        if (!q.TryGetValue("o", out var o) || !long.TryParse(o, out var operarioId)) return null;
+        byte[]? foto;
+        using (var cn = Db.Open()) foto = PersonalPlanta.FotoDeOperario(cn, operarioId);
+        if (foto is null) return null;
+        return ("200 OK", FacturaAdjunta.MimeDe(foto) ?? "image/jpeg", foto);
+    }
+
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly System.Text.Json.JsonSerializerOptions Json =
         new() { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase };

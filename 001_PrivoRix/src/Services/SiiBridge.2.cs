@@ -118,7 +118,7 @@ public static partial class SiiBridge
             throw new InvalidOperationException("La venta no tiene productos.");
         // An empty or whitespace branch falls back to the SII branch linked to the current
         // session's SucursalId.
-        var sucursal = solicitud.Sucursal.Trim().Length > 0 ? solicitud.Sucursal.Trim() : BoletaSii.SucursalSii(Gescom.App.Session.SucursalId);
+        var sucursal = solicitud.Sucursal.Trim().Length > 0 ? solicitud.Sucursal.Trim() : BoletaSii.SucursalSii(Session.SucursalId);
         var jsonBody = JsonSerializer.Serialize(new
         {
             emisor = solicitud.Empresa,

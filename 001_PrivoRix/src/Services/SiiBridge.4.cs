@@ -276,7 +276,4 @@ public static partial class SiiBridge
     /// hay que verificar antes.
     /// </summary>
     public sealed class BoletaInciertaException(string mensaje) : InvalidOperationException(mensaje);
-
-    /// <summary>Progreso del arranque del puente.</summary>
-    public sealed partial record ProgresoPuente(string Texto, int Hecho, string Total, bool Queja);
 }

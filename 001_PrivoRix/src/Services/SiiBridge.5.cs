@@ -19,7 +19,7 @@ public static partial class SiiBridge
     /// Snapshot of the bridge. Version defaults to an empty string, so a caller that builds a
     /// status without it still compiles; SesionActiva and RutSesion describe the logged-in session.
     /// </summary>
-    public sealed record Estado(bool Disponible, bool SesionActiva, string RutSesion, string Mensaje, string Version = "");
+    public sealed partial record Estado(bool Disponible, bool SesionActiva, string RutSesion, string Mensaje, string Version = "");
 
     /// <summary>Resultado de encender el pilot (o de atacharse al que ya corre).</summary>
     public sealed record Inicio(bool Disponible, bool IniciadoPorGescom, string Mensaje);
@@ -34,7 +34,4 @@ public static partial class SiiBridge
     /// Habilitada says whether this company may invoice; Mensaje holds the reason to show the user.
     /// </summary>
     public sealed record EmpresaFacturable(bool Habilitada, string Rut, string Nombre, string Mensaje);
-
-    /// <summary>Una linea que el pilot carga en el borrador del SII.</summary>
-    public sealed record LineaFactura(string Codigo, string Nombre, string Descripcion, double Cantidad, string Unidad, double PrecioUnitario, double DescuentoPct);
 }

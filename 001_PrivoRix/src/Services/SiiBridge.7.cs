@@ -30,7 +30,7 @@ public static partial class SiiBridge
 
     /// <summary>Documento que el SII reporta como recibido por la empresa
     /// (DTEs de proveedores).</summary>
-    public sealed record DocumentoRecibido(
+    public sealed partial record DocumentoRecibido(
         string Codigo, string EmisorRut, string RazonSocial,
         string Tipo, string Folio, string Fecha, double Monto);
 
@@ -43,7 +43,7 @@ public static partial class SiiBridge
 
     /// <summary>Detalle íntegro de un recibido tal como lo publica el SII:
     /// líneas Detalle, totales y referencias.</summary>
-    public sealed record RecibidoSii(
+    public sealed partial record RecibidoSii(
         string Codigo,
         string RazonSocialEmisor,
         string GiroEmisor,
@@ -52,7 +52,7 @@ public static partial class SiiBridge
         double Iva,
         double Total,
         List<LineaRecibida> Detalle,
-        List<(string tipo, string folio, string fecha)> Referencias);
+        List<(string Tipo, string Folio, string Fecha, string Motivo)> Referencias);
 
     /// <summary>Avance del instalador del navegador.</summary>
     public sealed record AvanceNavegador(bool Instalando, int Pct, string Pieza, string Tamano);

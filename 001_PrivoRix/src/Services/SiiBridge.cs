@@ -425,16 +425,19 @@ public static partial class SiiBridge
             if (!health.IsSuccessStatusCode) return new Estado(false, false, "", "El puente SII respondió con un estado no válido.", "");
             var jsonHealth = await health.Content.ReadAsStringAsync(ct);
             var version = LeerTexto(jsonHealth, "version");
+            // El puente avisa en «reemplazo» la versión nueva que ya quedó instalada mientras él sigue abierto.
+            VersionPuente = version;
+            var reemplazo = LeerTexto(jsonHealth, "reemplazo");
             using var auth = await EnviarAsync(HttpMethod.Get, "auth/status", null, ct, TimeSpan.FromSeconds(4));
             // A failing auth/status still means the bridge is up; only the session is reported as
             // missing.
-            if (!auth.IsSuccessStatusCode) return new Estado(true, false, "", "El puente está listo; falta iniciar sesión en el SII.", version);
+            if (!auth.IsSuccessStatusCode) return new Estado(true, false, "", "El puente está listo; falta iniciar sesión en el SII.", version) { Reemplazo = reemplazo };
             var json = await auth.Content.ReadAsStringAsync(ct);
             var ok       = LeerBooleano(json, "authenticated");
             var rut      = LeerTexto(json, "rut");
             return ok
-                ? new Estado(true, true, rut, "Sesión SII activa en este equipo.", version)
-                : new Estado(true, false, "", "El puente está listo; falta iniciar sesión en el SII.", version);
+                ? new Estado(true, true, rut, "Sesión SII activa en este equipo.", version) { Reemplazo = reemplazo }
+                : new Estado(true, false, "", "El puente está listo; falta iniciar sesión en el SII.", version) { Reemplazo = reemplazo };
         }
         catch (Exception ex) when (EsErrorDeConexion(ex))
         {

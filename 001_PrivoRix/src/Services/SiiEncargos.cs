@@ -286,6 +286,29 @@ public static partial class SiiEncargos
     private static readonly string[] NombresDeSecreto =
         { "clave", "password", "contrasena", "contraseña", "pass", "secret", "token", "pin" };
 
+    /// <summary>Recorre todo el JSON: ningún campo, a ninguna profundidad, puede llamarse como un
+    /// secreto. Los nombres se comparan en minúsculas y con «_» entre palabras (claveSii → clave_sii).</summary>
+    private static void RevisarElemento(JsonElement e)
+    {
+        if (e.ValueKind == JsonValueKind.Array)
+            foreach (var x in e.EnumerateArray()) RevisarElemento(x);
+        if (e.ValueKind != JsonValueKind.Object) return;
+        foreach (var p in e.EnumerateObject())
+        {
+            var nombre = new StringBuilder();
+            for (int i = 0; i < p.Name.Length; i++)
+            {
+                char c = p.Name[i];
+                if (char.IsUpper(c) && i > 0 && char.IsLetterOrDigit(p.Name[i - 1]) && !char.IsUpper(p.Name[i - 1])) nombre.Append('_');
+                nombre.Append(c is '-' or ' ' ? '_' : char.ToLowerInvariant(c));
+            }
+            var campo = new NombreCampo { Nombre = nombre.ToString() };
+            if (NombresDeSecreto.Any(campo.Coincide))
+                throw new InvalidOperationException("Un encargo no puede llevar secretos (campo «" + p.Name + "»).");
+            RevisarElemento(p.Value);
+        }
+    }
+
     public static string Crear(
         Microsoft.Data.Sqlite.SqliteConnection cn, string tipo, string clave, object parametros,
         string? ventaUuid, Quien quien, DateTime ahoraUtc)

@@ -205,7 +205,7 @@ public static class SubcontratosService
         // TerminarEtapa takes no connection, so this one is closed before the call. The receipt
         // update above is already written whether or not closing the stage then succeeds.
         cn.Close();
-        return FabricaService.TerminarEtapa(ordenId, etapaId, pausar: false, ahora: t);
+        return FabricaService.TerminarEtapa(ordenId, etapaId, saltar: false, ahora: t);
     }
 
     /// Borra un envío cargado por error.
