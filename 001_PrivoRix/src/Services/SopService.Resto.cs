@@ -45,7 +45,7 @@ public static partial class SopService
             var mezcla = ids.ToDictionary(id => id, id => total > 0 ? porProducto[id] / total : 1.0 / ids.Count);
             var unidad = g.GroupBy(p => p.Unidad).OrderByDescending(u => u.Count()).First().Key;
             var precio = g.Sum(p => mezcla[p.Id] * p.Neto);
-            var stockHoy = g.Where(p => p.ControlaStock).Sum(p => fisico.GetValueOrDefault(p.Id));
+            double stockHoy = g.Where(p => p.ControlaStock).Sum(p => fisico.GetValueOrDefault(p.Id));
             var cobertura = coberturas.TryGetValue(clave, out var c) ? c : CoberturaPorDefecto;
             var pronostico = Enumerable.Range(1, 3).Sum(i => Math.Max(0, Dem(actual.AddMonths(-i)))) / 3;
 
