@@ -61,10 +61,5 @@ namespace PrivoRix.Services
                                    (Piso > 0 ? (Torre.Length > 0 ? " · " : "") + $"Zona {Piso}" : "");
         }
 
-        /// <summary>Retiro de materiales (lo que un responsable se lleva a obra).</summary>
-        public sealed partial record Retiro(long Id, long ObraId, string? Obra, long TrabajadorId,
-            string? Trabajador, long ProductoId, string? Codigo, string? Producto,
-            string? Unidad, double Cantidad, double CostoUnit, DateTime Fecha,
-            string? Item, string? Torre, int Piso, bool Anulado);
     }
 }

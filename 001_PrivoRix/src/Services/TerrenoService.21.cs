@@ -61,12 +61,4 @@ public static partial class TerrenoService
         /// <summary>% de margen sobre el contrato. null si la obra no tiene contrato.</summary>
         public double? MargenPct => Contrato > 0 ? Math.Round(Margen * 100d / Contrato, 1) : null;
     }
-
-    /// <summary>
-    /// Un vehículo — ya sea un vehículo de transporte con patente/kilometraje, o maquinaria pesada
-    /// con horómetro. El flag EsMaquinaria indica cuál de los dos es.
-    /// </summary>
-    public sealed record Vehiculo(long Id, string Patente, string Nombre, long? ConductorId, string Conductor,
-        double KmInicial, DateTime? RevTecnica, DateTime? Permiso, DateTime? Seguro, bool Activo, double KmActual,
-        DateTime? UltimoKm, bool EsMaquinaria = false, double HorasInicial = 0, double HorasActual = 0);
 }

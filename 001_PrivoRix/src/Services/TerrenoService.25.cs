@@ -6,14 +6,6 @@ namespace PrivoRix.Services;
 /// </summary>
 public static partial class TerrenoService
 {
-    /// <summary>
-    /// La eficiencia de un trabajador: horas estimadas contra reales, tareas en
-    /// plazo y uso de material, resumidas en un puntaje.
-    /// </summary>
-    public sealed partial record Eficiencia(long TrabajadorId, string Trabajador, string Cargo, int Tareas,
-        int Obras, double HorasEstimadas, double HorasReales, double IndiceTiempo, double EnPlazoPct,
-        double? IndiceMaterial, double Puntaje, bool PocosDatos);
-
     /// <summary>Lo que la IA leyó de un documento, en CLP.</summary>
     public sealed record GastoLeido(string Tipo, string Proveedor, string Rut, string Documento,
         string Folio, DateTime? Fecha, double Neto, double Iva, double Total, double Confianza,
@@ -35,17 +27,5 @@ public static partial class TerrenoService
         /// be null, or reading Length throws.
         /// </summary>
         public string Centro => Obra.Length > 0 ? Obra : Despensa;
-    }
-
-    /// Una línea del guía: lo que se despachó y va al documento.
-    public sealed partial record LineaGuia(long? ProductoId, string Codigo, string Descripcion, string Unidad,
-        double Cantidad, double NetoUnitario)
-    {
-        /// <summary>
-        /// Rounds to whole pesos. Math.Round uses banker's rounding by default, so a half goes to
-        /// the even number: 3 × 1250.5 = 3751.5 becomes 3752, but 1 × 2.5 becomes 2. Summing line
-        /// totals can therefore differ from rounding the grand total once.
-        /// </summary>
-        public double Neto => Math.Round(Cantidad * NetoUnitario);
     }
 }

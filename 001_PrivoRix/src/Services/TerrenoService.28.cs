@@ -7,9 +7,6 @@ namespace PrivoRix.Services;
 
 public static partial class TerrenoService
 {
-    public sealed record InsumoNuevo(long Id, string Tipo, string Descripcion,
-        double Cantidad, double CostoNeto, double CadaKm, double CadaHoras,
-        long? PlanId, string? Nota);
     /// <summary>Lo pedido al almacén para hacer la pieza — el detalle de la
     /// orden de la maestranza.</summary>
     public sealed record PiezaMaestranza(string Descripcion, double Cantidad, string Unidad);

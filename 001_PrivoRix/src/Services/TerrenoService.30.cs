@@ -57,10 +57,4 @@ public static partial class TerrenoService
 
         public IReadOnlyList<long> Personal { get; init; } = Array.Empty<long>();
     }
-
-    public sealed partial record LineaRequisicion(
-        long? ProductoId, string Codigo, string Descripcion, string Unidad,
-        double Cantidad, double EnBodega, bool Inventariable, string Proveedor = "",
-        long Id = 0, string EstadoItem = "PENDIENTE", string Obs = "",
-        long? ObraId = null, string ObraItem = "");
 }

@@ -63,5 +63,5 @@ public static partial class TerrenoService
     // ════════════════════════════════════════════════════════════════
     //  REVISIÓN, ARMADO Y PRUEBAS
     // ════════════════════════════════════════════════════════════════
-    public sealed record PasoTaller(long Id, DateTime Momento, string Etapa, string Tipo, string Texto, string Quien);
+    public sealed partial record PasoTaller(long Id, DateTime Momento, string Etapa, string Tipo, string Texto, string Quien);
 }

@@ -7,9 +7,6 @@ namespace PrivoRix.Services;
 /// <summary>El cuaderno de terreno: lo que se apunta en una obra, y lo que de eso se le cobra a un cliente.</summary>
 public static partial class TerrenoService
 {
-    public const string Despensa = "Despensa";
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private static long? Usuario => Plataforma.UsuarioActual?.Id;
 
     // ================================================================ La bitácora semanal
 
