@@ -11,6 +11,16 @@ namespace PrivoRix.Services;
 public sealed record ProductoCompras(string Nombre, double Veces, double Monto);
 
 /// <summary>
+/// Las compras de un mes del período: cuántas fueron y por cuánto.
+/// </summary>
+public sealed record MesCompras(string Mes, int Compras, double Monto);
+
+/// <summary>
+/// Una categoría de lo comprado, con su monto y su parte (%) del total.
+/// </summary>
+public sealed record CategoriaCompras(string Nombre, double Monto, double Pct);
+
+/// <summary>
 /// Una fila del comparativo: un cliente con sus totales, su promedio, su cadencia y
 /// cuando fue su ultima compra.
 /// </summary>

@@ -96,9 +96,9 @@ public static class TerminalPlantaService
     public static List<EnCola> Cola(long? etapaId, DateTime? ahora = null)
     {
         var hoy = ahora ?? DateTime.Now;
-        // Looks 365 days back and 14 days ahead, and includes completed orders. Only order-stage
+        // Looks 365 days back and 14 days ahead, and brings what is left from earlier days. Only order-stage
         // pairs that have a stage are kept.
-        var pares = FabricaService.Tablero(hoy.Date.AddDays(-365), hoy.Date.AddDays(14), incluirCompletadas: true, ahora: hoy)
+        var pares = FabricaService.Tablero(hoy.Date.AddDays(-365), hoy.Date.AddDays(14), conAtrasadas: true, ahora: hoy)
             .Where(x => x.EtapaId is not null);
         using var cn = Db.Open();
         var etapas = FabricaService.Etapas(cn, soloActivas: false).ToDictionary(e => e.Id);
@@ -279,9 +279,9 @@ public static class TerminalPlantaService
     /// mostrar con la etapa que sigue.</summary>
     public static (string? Error, string Mensaje) TerminarEtapa(long ordenId, long etapaId, DateTime? ahora = null)
     {
-        // Called with forzar false, so the usual checks apply. On error nothing else is read and
+        // Called with saltar false, so the stage ends as done. On error nothing else is read and
         // the message is empty.
-        var error = FabricaService.TerminarEtapa(ordenId, etapaId, forzar: false, ahora);
+        var error = FabricaService.TerminarEtapa(ordenId, etapaId, saltar: false, ahora);
         if (error is not null) return (error, "");
         using var cn = Db.Open();
         var etapas = PerfilesFabricaService.EtapasDeOrden(cn, ordenId, FabricaService.Etapas(cn, soloActivas: true));
@@ -298,7 +298,7 @@ public static class TerminalPlantaService
     // ---------------- Los problemas y las paradas ----------------
     /// <summary>El operario avisa de una parada de su máquina.</summary>
     public static string? Parada(long centroId, string motivo, string observacion, DateTime? ahora = null) =>
-        IndustriaService.RegistrarParada(centroId, ahora ?? DateTime.Now, motivo: motivo, observacion: observacion);
+        IndustriaService.RegistrarParada(centroId, ahora ?? DateTime.Now, null, motivo, false, observacion);
 
     /// <summary>Vuelve a andar: cierra la parada en curso.</summary>
     public static string? VolvioLaMaquina(long paradaId, DateTime? ahora = null) =>

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using PrivoRix.Data;
 using Microsoft.Data.Sqlite;
 using static PrivoRix.Data.Db;
 

@@ -1,5 +1,4 @@
 using PrivoRix.Data;
-using PrivoRix.Pdf;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.Services;
@@ -81,7 +80,7 @@ public static partial class TerrenoService
         // Only photos with original bytes count, and only the first three are kept, matching the
         // three photo columns. Any further photos are dropped.
         var marcadas = fotosMarcadas.Where(x => x.Original is { Length: > 0 }).Take(3).ToList();
-        var fotos = PrivoRix.Pdf.FotosMarcadas.Finales(marcadas);
+        var fotos = FotosMarcadas.Finales(marcadas);
         observacion = (observacion ?? "").Trim();
         // Las observaciones no se arreglan en silencio: se anota qué se vio para volver.
         if (!aprobada && observacion.Length < 3)
@@ -108,7 +107,7 @@ public static partial class TerrenoService
         // The id is read right after the INSERT on this connection. It must come before
         // GuardarExtras and AnotarTaller, which may write rows of their own.
         long id = Db.LastInsertId(cn);
-        PrivoRix.Pdf.FotosMarcadas.GuardarExtras(cn, "terr_maestranza_revisiones", id, marcadas);
+        FotosMarcadas.GuardarExtras(cn, "terr_maestranza_revisiones", id, marcadas);
         AnotarTaller(cn, ordenId, etapa, "REVISION", (aprobada ? "Revisión aprobada" : "Revisión con observaciones")
             + " por " + revisor + (observacion.Length > 0 ? ": " + observacion : "")
             + (lista.Count > 0 ? $" ({lista.Count} foto{(lista.Count == 1 ? "" : "s")})" : ""), ahora);
@@ -160,7 +159,7 @@ public static partial class TerrenoService
         string observacion, string revisor, IReadOnlyList<FotoParaGuardar> fotosMarcadas, DateTime? ahora = null)
     {
         var marcadas = fotosMarcadas.Where(x => x.Original is { Length: > 0 }).Take(3).ToList();
-        var fotos = PrivoRix.Pdf.FotosMarcadas.Finales(marcadas);
+        var fotos = FotosMarcadas.Finales(marcadas);
         observacion = (observacion ?? "").Trim();
         // The same rule as for stage reviews applies: an observed assembly needs at least 3
         // characters of text saying what was seen.
@@ -190,7 +189,7 @@ public static partial class TerrenoService
             ("$f3", lista.Count > 2 ? lista[2] : null),
             ("$u", Usuario));
         long id = Db.LastInsertId(cn);
-        PrivoRix.Pdf.FotosMarcadas.GuardarExtras(cn, "terr_maestranza_revisiones", id, marcadas);
+        FotosMarcadas.GuardarExtras(cn, "terr_maestranza_revisiones", id, marcadas);
         AnotarTaller(cn, ordenId, EtapaArmadoObra, "REVISION", (aprobada ? "Armado aprobado" : "Armado con observaciones")
             + " por " + revisor + (observacion.Length > 0 ? ": " + observacion : ""), ahora);
         // An observed assembly leaves the order EN_OBRA, so it can be reviewed again after

@@ -238,7 +238,7 @@ public static class TiendaService
         var c = Imagenes.Comprimir(ruta);
         // Returns null when Imagenes.Comprimir cannot process the file. Otherwise the Base64
         // result is decoded back into raw bytes.
-        return c is null ? null : Convert.FromBase64String(c.Value.B64);
+        return c is null ? null : Convert.FromBase64String(c.Value.base64);
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public static class TiendaService
             if (!File.Exists(ruta)) return "No se encontró el archivo.";
             // Both the new banner and a replaced image use the same limits: 1600 px on the longest
             // side and 700 KB.
-            var comp = Imagenes.ComprimirGrande(ruta, maxLado: 1600, maxBytes: 700 * 1024);
+            var comp = Imagenes.ComprimirGrande(ruta, ladoMaximo: 1600, maxBytes: 700 * 1024);
             if (comp is null) return "Formato de imagen no válido. Se aceptan JPG, PNG, GIF o WebP.";
             using var cn = Db.Open();
             // A position of 0 or less appends the banner at the end, after the highest order among
@@ -263,7 +263,7 @@ public static class TiendaService
             Db.Execute(cn,
                 "INSERT INTO tienda_banners (nombre, contenido, mime_type, orden, link, activo, titulo, texto)\n" +
                 "                             VALUES ($n, $c, $m, $o, $l, $a, $t, $x)",
-                ("$n", Path.GetFileName(ruta)), ("$c", comp.Value.Data), ("$m", comp.Value.Mime),
+                ("$n", Path.GetFileName(ruta)), ("$c", comp.Value.bytes), ("$m", comp.Value.mime),
                 ("$o", orden), ("$l", link.Trim()), ("$a", activo ? 1 : 0),
                 ("$t", titulo.Trim()), ("$x", texto.Trim()));
             return null;
@@ -279,14 +279,14 @@ public static class TiendaService
             using var cn = Db.Open();
             if (!string.IsNullOrWhiteSpace(rutaImagen))
             {
-                var comp = Imagenes.ComprimirGrande(rutaImagen, maxLado: 1600, maxBytes: 700 * 1024);
+                var comp = Imagenes.ComprimirGrande(rutaImagen, ladoMaximo: 1600, maxBytes: 700 * 1024);
                 if (comp is null) return "Formato de imagen no válido. Se aceptan JPG, PNG, GIF o WebP.";
                 Db.Execute(cn,
                     "UPDATE tienda_banners SET link = $l, activo = $a, contenido = $c, titulo = $t, texto = $x,\n" +
                     "                                        mime_type = $m, nombre = $n WHERE id = $id",
-                    ("$l", link.Trim()), ("$a", activo ? 1 : 0), ("$c", comp.Value.Data),
+                    ("$l", link.Trim()), ("$a", activo ? 1 : 0), ("$c", comp.Value.bytes),
                     ("$t", titulo.Trim()), ("$x", texto.Trim()),
-                    ("$m", comp.Value.Mime), ("$n", Path.GetFileName(rutaImagen)), ("$id", id));
+                    ("$m", comp.Value.mime), ("$n", Path.GetFileName(rutaImagen)), ("$id", id));
             }
             else
             {
@@ -1082,98 +1082,4 @@ public static class TiendaService
             "                             actualizado_en = datetime('now','localtime')",
             ("$u", Session.UserId), ("$l", max));
     }
-}
-
-// ---------- Clases de datos ----------
-
-public class BannerTienda
-{
-    /// <summary>
-    /// Nullable, unlike the other data classes. Banners read from the table always have an id.
-    /// </summary>
-    public long? Id { get; set; }
-    public string Nombre { get; set; } = "";
-    public string Link { get; set; } = "";
-    public string Titulo { get; set; } = "";
-    public string Texto { get; set; } = "";
-    public bool Activo { get; set; }
-    public int Orden { get; set; }
-    public string MimeType { get; set; } = "image/jpeg";
-    public byte[]? Contenido { get; set; }
-}
-
-public class OpcionEnvio
-{
-    public long Id { get; set; }
-    public string OptionKey { get; set; } = "";
-    /// <summary>
-    /// Values outside this list are saved as "flat".
-    /// </summary>
-    public string Tipo { get; set; } = "flat";   // pickup | flat | cod | pay_on_delivery
-    public string Etiqueta { get; set; } = "";
-    public string Descripcion { get; set; } = "";
-    public double Costo { get; set; }
-    public double CompraMinima { get; set; }
-    public double EnvioGratisDesde { get; set; }
-    public long? ProductoDespachoId { get; set; }
-    public bool Activa { get; set; }
-    public bool PideDireccion { get; set; }
-    public int Orden { get; set; }
-    public List<long> Sucursales { get; set; } = new();
-}
-
-public class PedidoTienda
-{
-    public long Id { get; set; }
-    public string Codigo { get; set; } = "";
-    public string CreadoEn { get; set; } = "";
-    public string ClienteNombre { get; set; } = "";
-    public string ClienteRut { get; set; } = "";
-    public string ClienteEmail { get; set; } = "";
-    public string ClienteTelefono { get; set; } = "";
-    public double Total { get; set; }
-    public double Subtotal { get; set; }
-    public double EnvioCosto { get; set; }
-    public string PagoEstado { get; set; } = "";
-    public string PagoMetodo { get; set; } = "";
-    public string PagoMetodoDetalle { get; set; } = "";
-    public string PagoReferencia { get; set; } = "";
-    public string Estado { get; set; } = "";
-    public string EstadoLogistico { get; set; } = "";
-    public string DocTipo { get; set; } = "";
-    /// <summary>
-    /// Null when the order has not been turned into an internal sale, or after it has been
-    /// cancelled.
-    /// </summary>
-    public long? VentaId { get; set; }
-    public string EnvioNombre { get; set; } = "";
-    public string EnvioDireccion { get; set; } = "";
-    public string EnvioComuna { get; set; } = "";
-    public string EnvioCiudad { get; set; } = "";
-    public string EnvioIndicaciones { get; set; } = "";
-}
-
-public class LineaPedido
-{
-    public string Producto { get; set; } = "";
-    public double Cantidad { get; set; }
-    public double PrecioUnitario { get; set; }
-    public double Subtotal { get; set; }
-}
-
-public class MovimientoPedido
-{
-    public string Estado { get; set; } = "";
-    public string Comentario { get; set; } = "";
-    public string Usuario { get; set; } = "";
-    public string CreadoEn { get; set; } = "";
-}
-
-public class AdjuntoPedido
-{
-    public long Id { get; set; }
-    public string Nombre { get; set; } = "";
-    public string Tipo { get; set; } = "";
-    public long Tamano { get; set; }
-    public string CreadoEn { get; set; } = "";
 }

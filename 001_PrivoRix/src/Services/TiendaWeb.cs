@@ -201,8 +201,8 @@ public static class TiendaWeb
             Db.Execute(cn, @"INSERT INTO tienda_web_media (nombre, uso, contenido, mime_type, ancho, alto)
                              VALUES ($n, $u, $c, $m, $w, $h)",
                 ("$n", (object)Path.GetFileName(ruta)), ("$u", (object)uso),
-                ("$c", (object)imagen.Value.Bytes), ("$m", (object)imagen.Value.Mime),
-                ("$w", (object)imagen.Value.Ancho), ("$h", (object)imagen.Value.Alto));
+                ("$c", (object)imagen.Value.bytes), ("$m", (object)imagen.Value.mime),
+                ("$w", (object)imagen.Value.w), ("$h", (object)imagen.Value.h));
             var id = Db.LastInsertId(cn);
             // The uuid is read back from the inserted row. If it comes back null, the marker is
             // just "media:".
@@ -449,8 +449,8 @@ public static class TiendaWeb
             {
                 var r = Imagenes.ComprimirGrande(rutaImagen, 1200, 409600);
                 if (r == null) return "Formato de imagen no válido. Se aceptan JPG, PNG, GIF o WebP.";
-                imagen = r.Value.Bytes;
-                mime = r.Value.Mime;
+                imagen = r.Value.bytes;
+                mime = r.Value.mime;
             }
             using var cn = Db.Open();
             var datos = new[]

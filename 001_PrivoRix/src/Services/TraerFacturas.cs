@@ -128,7 +128,7 @@ public static class TraerFacturas
         {
             string dt = mes.ToString("yyyy-MM");
             avance?.Invoke($"Revisando el Registro de Compras de {mes:MM-yyyy}…", null);
-            var detalle = await SiiBridge.ConsultarRegistroAsync(dt, soloReclamados: false, rutUsuario: empresa);
+            var detalle = await SiiBridge.ConsultarRegistroAsync(dt, venta: false, rutEmpresa: empresa);
             foreach (var r in detalle.Documentos)
             {
                 // Rows whose type isn't numeric are skipped silently.

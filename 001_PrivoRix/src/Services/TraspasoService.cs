@@ -77,10 +77,10 @@ public static class TraspasoService
                     ("$o", origenId), ("$d", destinoId), ("$u", Session.UserId));
                 InvComun.Kardex(cn, prodId, origenId,
                     $"Traspaso hacia Sucursal {nomDest} ( -{Num(cant)} )",
-                    DocRefTipo, nroComp, sumS: 0, restS: cant);
+                    DocRefTipo, nroComp, entrada: 0, salida: cant);
                 InvComun.Kardex(cn, prodId, destinoId,
                     $"Traspaso desde Sucursal {nomOrigen} ( +{Num(cant)} )",
-                    DocRefTipo, nroComp, sumS: cant, restS: 0);
+                    DocRefTipo, nroComp, entrada: cant, salida: 0);
                 aplicados++;
             }
             if (aplicados == 0) throw new InvalidOperationException("Datos inválidos");
@@ -144,9 +144,9 @@ public static class TraspasoService
                 InvComun.SumarStock(cn, prod, origen, cant);
                 InvComun.SumarStock(cn, prod, destino, -cant);
                 InvComun.Kardex(cn, prod, origen, "Eliminación de Traspaso",
-                    DocRefTipo, comprobante, sumS: cant, restS: 0);
+                    DocRefTipo, comprobante, entrada: cant, salida: 0);
                 InvComun.Kardex(cn, prod, destino, "Eliminación de Traspaso",
-                    DocRefTipo, comprobante, sumS: 0, restS: cant);
+                    DocRefTipo, comprobante, entrada: 0, salida: cant);
             }
             // Only lines not yet voided are marked, matching the selection above, so voiding twice
             // returns the "already voided" message instead of reversing stock again.
