@@ -325,6 +325,12 @@ public static partial class TerrenoService
         // Obras are sorted by total workload (programmed plus real), so the busiest come first.
         // Persons are sorted by name.
         return new HhProgramadoReal(obras.Values.OrderByDescending(o => o.Prog + o.Real).ToList(), personas.Values.OrderBy(x => x.Nombre).ToList());
+
+        // La fila de una obra (0 = Despensa) o de una persona, creada la primera vez que aparece.
+        HhComparada Obra(Dictionary<long, HhComparada> d, long id) => d.TryGetValue(id, out var x) ? x
+            : d[id] = new HhComparada(id, nombresObra.TryGetValue(id, out var n) ? n : Despensa, "");
+        HhComparada Persona(Dictionary<long, HhComparada> d, long id) => d.TryGetValue(id, out var x) ? x
+            : d[id] = new HhComparada(id, trab.TryGetValue(id, out var t) ? t.Nombre : "", t?.Cargo ?? "");
     }
 
     /// <summary>Insumos de un vehículo o equipo: cantidad, costo neto, cada cuántos km u horas se reponen y el plan de mantención al que pertenecen.</summary>

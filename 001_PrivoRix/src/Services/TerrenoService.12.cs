@@ -28,7 +28,7 @@ public static partial class TerrenoService
         if (t is null) return "Elige el trabajador.";
         // Worker id 0 as the order filter is taken to mean any order. The check is across all
         // orders, so a worker never has two hours running at once.
-        var abierta = HorasMaestranza(cn, 0, trabajadorId, soloAbiertas: true).FirstOrDefault();
+        var abierta = HorasMaestranza(cn, 0, trabajadorId, soloEnCurso: true).FirstOrDefault();
         if (abierta is not null)
             return abierta.OrdenId == ordenId ? "Ya estás trabajando en esta orden."
                                               : "Termina primero la orden en la que estás trabajando.";
@@ -41,7 +41,7 @@ public static partial class TerrenoService
     public static (double Horas, string? Error) TerminarMaestranza(long trabajadorId, DateTime? ahora = null, string nota = "")
     {
         using var cn = Db.Open();
-        var h = HorasMaestranza(cn, 0, trabajadorId, soloAbiertas: true).FirstOrDefault();
+        var h = HorasMaestranza(cn, 0, trabajadorId, soloEnCurso: true).FirstOrDefault();
         if (h is null) return (0, "No tienes una orden de maestranza en curso.");
         var fin = ahora ?? DateTime.Now;
         // Hours are clamped to between 0 and 12 and rounded to two places. A clock set back gives
@@ -137,7 +137,7 @@ public static partial class TerrenoService
     {
         if (cantidad <= 0) return (0, "Indica cuántas piezas se produjeron.");
         using var cn = Db.Open();
-        var orden = OrdenesMaestranza(cn, ordenId: ordenId, incAnuladas: false).FirstOrDefault();
+        var orden = OrdenesMaestranza(cn, id: ordenId).FirstOrDefault();
         if (orden is null || orden.Estado == "ANULADA") return (0, "La orden de maestranza ya no existe.");
         if (Trabajadores(cn).All(x => x.Id != trabajadorId)) return (0, "Elige el trabajador.");
         pieza = (pieza ?? "").Trim();
@@ -186,8 +186,8 @@ public static partial class TerrenoService
         // workshop hours for the same worker and site stay as separate rows, told apart by Tipo.
         var res = Jornadas(cn, desde, hasta, obraId, trabajadorId).Where(j => j.Horas > 0)
             .GroupBy(j => (j.TrabajadorId, j.ObraId))
-            .Select(g => new HorasHombre(g.Key.TrabajadorId, g.First().Trabajador, cargos.GetValueOrDefault(g.Key.TrabajadorId) ?? "", g.Key.ObraId, $"{g.First().ObraCodigo} · {g.First().Obra}",
-                Math.Round(g.Sum(j => j.Horas), 2), g.Count(), "Terreno", Math.Round(g.Sum(j => j.Costo)))).ToList();
+            .Select(g => new HorasHombre(g.Key.TrabajadorId, g.First().Trabajador, cargos.GetValueOrDefault(g.Key.TrabajadorId) ?? "", g.Key.ObraId, g.First().Obra,
+                "Terreno", Math.Round(g.Sum(j => j.Horas), 2), Math.Round(g.Sum(j => j.Costo)), g.Count())).ToList();
         // Cost is rounded per hour row before it is summed, so it matches the sum of the costs
         // shown per row. Days count distinct start dates, not records.
         res.AddRange(Db.Query(cn, @"SELECT h.trabajador_id, t.nombre, m.obra_id, o.codigo || ' · ' || o.nombre AS obra, SUM(h.horas) AS horas, SUM(ROUND(h.horas * h.valor_hh)) AS costo,
@@ -198,7 +198,7 @@ public static partial class TerrenoService
                                        AND ($o = 0 OR m.obra_id = $o) AND ($t = 0 OR h.trabajador_id = $t)
                                      GROUP BY h.trabajador_id, m.obra_id", ("$d", F(desde)), ("$h", F(hasta)), ("$o", obraId), ("$t", trabajadorId))
             .Select(r => new HorasHombre(L(r["trabajador_id"]), S(r["nombre"]), cargos.GetValueOrDefault(L(r["trabajador_id"])) ?? "", L(r["obra_id"]), S(r["obra"]),
-                Math.Round(D(r["horas"]), 2), L(r["dias"]), "Maestranza", Math.Round(D(r["costo"])))));
+                "Maestranza", Math.Round(D(r["horas"]), 2), Math.Round(D(r["costo"])), (int)L(r["dias"]))));
         // Rows are sorted by worker, then site, then type, so a worker's field and workshop rows
         // for one site sit next to each other.
         return res.OrderBy(x => x.Trabajador).ThenBy(x => x.Centro).ThenBy(x => x.Tipo).ToList();

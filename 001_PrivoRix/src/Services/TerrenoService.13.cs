@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using PrivoRix.Data;
-using PrivoRix.Utilities;
 
 namespace PrivoRix.Services;
 

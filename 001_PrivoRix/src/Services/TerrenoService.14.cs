@@ -12,7 +12,7 @@ public static partial class TerrenoService
     /// EstadosRequisicion holds value tuples, so an unknown code yields a default tuple whose
     /// Nombre is null, and the raw code is returned instead.
     /// </summary>
-    public static string NombreEstadoRequisicion(string e) => EstadosRequisicion.FirstOrDefault(x => x.Estado == e).Nombre ?? e;
+    public static string NombreEstadoRequisicion(string e) => EstadosRequisicion.FirstOrDefault(x => x.Codigo == e).Nombre ?? e;
 
     /// <summary>A dónde mandan los pedidos los botones de esta pantalla. Vacío: no se programó.</summary>
     public static string CorreoGerencia()
@@ -47,7 +47,7 @@ public static partial class TerrenoService
         using var cn = Db.Open();
         // Inactive crews are accepted here too, so a crew that was deactivated later can still be
         // scheduled.
-        if (Cuadrillas(cn, apenasActivas: false).All(c => c.Id != cuadrillaId)) return (0, "Elige la cuadrilla.");
+        if (Cuadrillas(cn, soloActivas: false).All(c => c.Id != cuadrillaId)) return (0, "Elige la cuadrilla.");
         var obra = Obra(cn, obraId);
         if (obra is null || obra.Estado == "ANULADA") return (0, "Elige la obra.");
         actividad = (actividad ?? "").Trim();
@@ -102,7 +102,7 @@ public static partial class TerrenoService
 
         // Only non-completed activities reach this point. The work (obra) is never changed by an
         // edit, only re-read to validate the item.
-        if (Cuadrillas(cn, apenasActivas: false).All(c => c.Id != cuadrillaId)) return "Elige la cuadrilla.";
+        if (Cuadrillas(cn, soloActivas: false).All(c => c.Id != cuadrillaId)) return "Elige la cuadrilla.";
         actividad = (actividad ?? "").Trim();
         if (itemId is > 0)
         {
@@ -148,7 +148,7 @@ public static partial class TerrenoService
                   .FirstOrDefault(x => x.Id == id);
             if (act is null) return (false, "Esa actividad ya no está en el programa.");
             if (act.Hecha) return (false, "Ya la marcó " + act.HechoPor + ".");
-            if (Trabajadores(cn, apenasActivos: false).All(t => t.Id != trabajadorId)) return (false, "Elige quién la marca.");
+            if (Trabajadores(cn, soloActivos: false).All(t => t.Id != trabajadorId)) return (false, "Elige quién la marca.");
             Db.Execute(cn, @"UPDATE terr_programa SET estado = 'HECHA', hecho_por = $t, hecho_en = $m, observacion = $o, updated_at = datetime('now','localtime') WHERE id = $i",
                        ("$t", trabajadorId), ("$m", FH(ahora ?? DateTime.Now)), ("$o", (observacion ?? "").Trim()), ("$i", id));
         }
@@ -166,7 +166,7 @@ public static partial class TerrenoService
                        ?? (act.Torre.Length == 0 && act.Piso == 0 && cas.Count == 1 ? cas[0] : null);
             // cruzado is true only if RegistrarAvance reports no error. Progress is dated on the
             // day of marking, not on the scheduled day.
-            if (cual is not null) cruzado = RegistrarAvance(act.ObraId, cual.ItemId, cual.Torre, cual.Piso, trabajadorId, observacion ?? "", foto, (ahora ?? DateTime.Now).Date).Error is null;
+            if (cual is not null) cruzado = RegistrarAvance(act.ObraId, cual.ItemId, cual.Torre, cual.Piso, trabajadorId, observacion ?? "", foto, (ahora ?? DateTime.Now).Date).error is null;
         }
         return (cruzado, null);
     }
@@ -265,9 +265,9 @@ public static partial class TerrenoService
                 return new LineaRequisicion(pid, S(l["codigo"]), S(l["descripcion"]), S(l["unidad"]), D(l["cantidad"]),
                                             cuenta ? ViewModels.InvComun.StockEn(cn, pid!.Value, suc) : 0, cuenta,
                                             S(l["proveedor"]), L(l["id"]),
-                                            EstadoLinea: S(l["estado"]).Length > 0 ? S(l["estado"]) : "PENDIENTE",
+                                            EstadoItem: S(l["estado"]).Length > 0 ? S(l["estado"]) : "PENDIENTE",
                                             Obs: S(l["obs"]),
-                                            ObraId: Ln(l["obra_id"]), ObraNombre: S(l["obra_item"]));
+                                            ObraId: Ln(l["obra_id"]), ObraItem: S(l["obra_item"]));
             }).ToList();
             // Los pasos se leen junto con la requisición: quién pidió, a quién pasó y quién la movió.
             var pasos = Db.Query(cn, @"SELECT momento, estado, quien, nota FROM terr_requisicion_pasos WHERE requisicion_id = $q ORDER BY id", ("$q", req))

@@ -60,7 +60,7 @@ public static partial class TerrenoService
             {
                 var error = RetirarMaterial(r.ObraId.Value, r.SolicitanteId.Value,
                                             l.ProductoId!.Value, l.Cantidad,
-                                            fecha: fecha).error;
+                                            fecha: fecha).Error;
                 // Withdrawals already made are not undone; the count tells the user how many
                 // materials left the warehouse before the failure, and the requisition stays
                 // APROBADA.
@@ -98,7 +98,7 @@ public static partial class TerrenoService
                   ('SOLICITADA','EN_OPERACIONES','EN_GERENCIA','APROBADA')",
                 ("$i", id)) == 0)
             return "Solo se anula una requisición que sigue abierta.";
-        PasoReq(cn, id, "ANULADA");
+        PasoReq(cn, id, "ANULADA", "");
         return null;
     }
 
@@ -383,7 +383,7 @@ public static partial class TerrenoService
             {
                 // Only the most recent review for this stage counts: an approval followed by a
                 // rejection blocks.
-                var rev = Revisiones(cn, orden: ordenId).LastOrDefault(r => r.Etapa == etapa.Clave);
+                var rev = Revisiones(cn, ordenId: ordenId).LastOrDefault(r => r.Etapa == etapa.Clave);
                 if (rev == null || !rev.Aprobada)
                     return (actual,
                         $"«{etapa.Nombre}» necesita su revisión aprobada antes de "

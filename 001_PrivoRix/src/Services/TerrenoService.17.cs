@@ -166,7 +166,7 @@ public static partial class TerrenoService
         if (!aprobada && observacion.Length < 3)
             return (0, "", "Anota qué se observó en el armado: con eso la cuadrilla sabe qué corregir.");
         using var cn = Db.Open();
-        var o = OrdenesMaestranza(cn, ordenId: ordenId).FirstOrDefault();
+        var o = OrdenesMaestranza(cn, id: ordenId).FirstOrDefault();
         if (o is null) return (0, "", "La orden ya no existe.");
         // A dispatched order is first marked as received, with the same log entry as
         // RecibirEnObra, so the assembly review can go ahead in one step.
@@ -238,7 +238,7 @@ public static partial class TerrenoService
             // The hard limit is 80 × 1024 × 1024 = 83,886,080 bytes.
             if (info.Length > 80L * 1024 * 1024) return (0, "El archivo pesa más de 80 MB.", "");
             using var cn = Db.Open();
-            var o = OrdenesMaestranza(cn, ordenId: ordenId).FirstOrDefault();
+            var o = OrdenesMaestranza(cn, id: ordenId).FirstOrDefault();
             if (o is null) return (0, "La orden ya no existe.", "");
             // The threshold is 2,500,000 bytes, which is decimal 2.5 MB. A file of exactly that
             // size is still stored in the database.
@@ -304,7 +304,7 @@ public static partial class TerrenoService
         try
         {
             using var cn = Db.Open();
-            var o = OrdenesMaestranza(cn, ordenId: ordenId).FirstOrDefault();
+            var o = OrdenesMaestranza(cn, id: ordenId).FirstOrDefault();
             if (o is null) return "La orden ya no existe.";
             // A "/" in the obra name would be read as a folder separator, so it is replaced.
             // RutaLibre chooses the final path.

@@ -85,7 +85,7 @@ public static partial class TerrenoService
     {
         var momento = ahora ?? DateTime.Now;
         using var cn = Db.Open();
-        var trab = Trabajadores(cn, incluirInactivos: false).FirstOrDefault(x => x.Id == trabajadorId);
+        var trab = Trabajadores(cn, soloActivos: true).FirstOrDefault(x => x.Id == trabajadorId);
         if (trab == null || !trab.Activo) return (0, "El trabajador no existe o está inactivo.");
         if (PermisoParaMarcar(trab) is { } msgPermiso) return (0, msgPermiso);
 

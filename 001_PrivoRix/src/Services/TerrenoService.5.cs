@@ -48,9 +48,9 @@ public static partial class TerrenoService
             movil.TryGetValue(o.Id, out var mov);
             // Recorded labour expenses are added to the cost of the work-day entries. Equipment,
             // subcontract and other are reported as one total.
-            list.Add(new CostoObra(o, contrato, Math.Round(R(ga, "MATERIAL")),
-                Math.Round(hm.costo + R(ga, "MANO_OBRA")), Math.Round(hm.horas, 1),
-                Math.Round(R(ga, "EQUIPO") + R(ga, "SUBCONTRATO") + R(ga, "OTRO")),
+            list.Add(new CostoObra(o, contrato, Math.Round(CadaCarta("MATERIAL", ga)),
+                Math.Round(hm.costo + CadaCarta("MANO_OBRA", ga)), Math.Round(hm.horas, 1),
+                Math.Round(CadaCarta("EQUIPO", ga) + CadaCarta("SUBCONTRATO", ga) + CadaCarta("OTRO", ga)),
                 AvanceObra(cn, o.Id).Item4,
                 Math.Round(mo.Item2), Math.Round(mo.Item1, 1), mov));
         }

@@ -246,7 +246,7 @@ public static partial class TerrenoService
         Requisicion? r;
         // This connection is closed before RetirarVarios runs, so the stock withdrawal does not
         // share a connection with this read.
-        using (var cn = Db.Open()) r = Requisiciones(cn, id: requisicionId).FirstOrDefault();
+        using (var cn0 = Db.Open()) r = Requisiciones(cn0, id: requisicionId).FirstOrDefault();
         if (r is null) return (0, "El pedido ya no existe.");
         if (r.Estado != "SOLICITADA") return (0, "Solo se entrega de bodega un pedido recién hecho por el operario (está: " + r.NombreEstado.ToLowerInvariant() + ").");
         if (r.ObraId is null or <= 0 || r.SolicitanteId is null or <= 0) return (0, "El pedido no dice la obra o quién lo pide.");

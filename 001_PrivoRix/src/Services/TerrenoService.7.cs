@@ -43,15 +43,15 @@ public static partial class TerrenoService
     {
         // An empty repeat name falls back to "Zona"; the weekly log uses "Piso" when the sheet has
         // none.
-        var repite = Linea(repiteNombre, 20); if (repite.Length == 0) repite = "Zona";
+        var repite = Recortar(repiteNombre, 20); if (repite.Length == 0) repite = "Zona";
         // Returns an error when no row was updated, meaning the sheet's id no longer exists.
         if (Db.Execute(cn, @"UPDATE terr_protocolos SET codigo = $c, revision = $r, titulo_doc = $t, elaborado_por = $ep, elaborado_cargo = $ec,
                                         revisado_por = $rp, revisado_cargo = $rc, controlado_por = $cp, controlado_cargo = $cc, repite_nombre = $rn,
                                         procedimiento_id = $pr, updated_at = datetime('now','localtime') WHERE id = $i",
-            ("$c", Linea(codigo, 40)), ("$r", Linea(revision, 20)), ("$t", Linea(tituloDoc, 160)),
-            ("$ep", Linea(elaboradoPor, 80)), ("$ec", Linea(elaboradoCargo, 80)),
-            ("$rp", Linea(revisadoPor, 80)), ("$rc", Linea(revisadoCargo, 80)),
-            ("$cp", Linea(controladoPor, 80)), ("$cc", Linea(controladoCargo, 80)), ("$rn", repite),
+            ("$c", Recortar(codigo, 40)), ("$r", Recortar(revision, 20)), ("$t", Recortar(tituloDoc, 160)),
+            ("$ep", Recortar(elaboradoPor, 80)), ("$ec", Recortar(elaboradoCargo, 80)),
+            ("$rp", Recortar(revisadoPor, 80)), ("$rc", Recortar(revisadoCargo, 80)),
+            ("$cp", Recortar(controladoPor, 80)), ("$cc", Recortar(controladoCargo, 80)), ("$rn", repite),
             ("$pr", procedimientoId is > 0 ? procedimientoId : (object)null), ("$i", id)) <= 0)
             return "El estado de avance ya no existe.";
         return null;

@@ -57,27 +57,27 @@ public static partial class TerrenoService
             var lineas = BitacoraSemanal(cn, t.Id, lunes);
             double y = 44;
             int pagina = 1;
-            EncabezadoBitacora(pdf, empresa, nombreEmpresa, lunes, ref y, ref pagina);
+            OamBloque(pdf, nombreEmpresa, empresa, ref y);
 
             // «I. DATOS»: dos columnas de igual ancho.
-            TituloBitacora(pdf, "I. DATOS", ref y);
+            OamSeccion("I. DATOS", pdf, ref y);
             // Two equal columns of 266 fill the 532-point table width that starts at x 40.
             const double mitad = 266;
-            CeldaBitacora(pdf, "NOMBRE", t.Nombre, 40, mitad, 18, y);
-            CeldaBitacora(pdf, "FECHA INICIO", lunes.ToString("dd / MM / yyyy"), 40 + mitad, mitad, 18, y);
+            OamCabDatos("NOMBRE", t.Nombre, 40, mitad, pdf, y, 18);
+            OamCabDatos("FECHA INICIO", lunes.ToString("dd / MM / yyyy"), 40 + mitad, mitad, pdf, y, 18);
             y += 18;
-            CeldaBitacora(pdf, "RUT", t.Rut, 40, mitad, 18, y);
-            CeldaBitacora(pdf, "FECHA DE TÉRMINO", lunes.AddDays(6).ToString("dd / MM / yyyy"), 40 + mitad, mitad, 18, y);
+            OamCabDatos("RUT", t.Rut, 40, mitad, pdf, y, 18);
+            OamCabDatos("FECHA DE TÉRMINO", lunes.AddDays(6).ToString("dd / MM / yyyy"), 40 + mitad, mitad, pdf, y, 18);
             y += 18;
-            CeldaBitacora(pdf, "PUESTO DE TRABAJO", t.Cargo, 40, mitad, 30, y);
-            CeldaBitacora(pdf, "FIRMA", "", 40 + mitad, mitad, 30, y);
+            OamCabDatos("PUESTO DE TRABAJO", t.Cargo, 40, mitad, pdf, y, 30);
+            OamCabDatos("FIRMA", "", 40 + mitad, mitad, pdf, y, 30);
             // Advances by 38, which is the 30-point signature row plus 8 points of space before
             // the next section.
             y += 38;
 
             // «II. ACTIVIDAD SEMANAL»: un bloque por día, y en él un renglón por actividad.
-            TituloBitacora(pdf, "II. ACTIVIDAD SEMANAL", ref y);
-            CabeceraBitacora(pdf, ref y);
+            OamSeccion("II. ACTIVIDAD SEMANAL", pdf, ref y);
+            OamCabTabla(pdf, ref y);
             for (int j = 0; j < 7; j++)
             {
                 var dia = lunes.AddDays(j);
@@ -134,7 +134,7 @@ public static partial class TerrenoService
                     y += alto;
                 }
             }
-            PieBitacora(pdf, t, y, pagina);
+            OamEncabezado(pdf, t.Nombre, lunes, pagina);
         }
         return pdf;
     }

@@ -17,7 +17,7 @@ public static partial class TerrenoService
         if (horasReales < 0 || horasReales > 400) return "Las horas van entre 0 y 400.";
         using var cn = Db.Open();
         var t = Db.Query(cn, "SELECT t.*, '' AS obra, '' AS trabajador FROM terr_tareas t WHERE t.id = $i",
-                new("$i", id)).Select(LeerTarea).FirstOrDefault();
+                ("$i", id)).Select(LeerTarea).FirstOrDefault();
         if (t?.TrabajadorId == 0 && trabajadorId <= 0) return "La tarea es de un cargo: indica quién la hizo.";
         if (t == null) return "La tarea ya no existe.";
         if (!t.Abierta) return $"La tarea ya está {NombreEstadoTarea(t.Estado).ToLowerInvariant()}.";
@@ -44,7 +44,7 @@ public static partial class TerrenoService
         // Reopening wipes start, finish and hours, so a later finish recalculates them from
         // scratch.
         return Db.Execute(cn, @"UPDATE terr_tareas SET estado = 'PENDIENTE', inicio = NULL, termino = NULL, horas_reales = 0, updated_at = datetime('now','localtime')
-                                WHERE id = $i AND estado IN ('TERMINADA','ANULADA','EN_CURSO')", new("$i", id)) > 0 ? null : "La tarea no se puede reabrir.";
+                                WHERE id = $i AND estado IN ('TERMINADA','ANULADA','EN_CURSO')", ("$i", id)) > 0 ? null : "La tarea no se puede reabrir.";
     }
 
     public static string? AnularTarea(long id)
@@ -52,7 +52,7 @@ public static partial class TerrenoService
         using var cn = Db.Open();
         // Cancelling is allowed from any other state, including finished.
         return Db.Execute(cn, "UPDATE terr_tareas SET estado = 'ANULADA', updated_at = datetime('now','localtime') WHERE id = $i AND estado <> 'ANULADA'",
-            new("$i", id)) > 0 ? null : "La tarea ya estaba anulada.";
+            ("$i", id)) > 0 ? null : "La tarea ya estaba anulada.";
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public static partial class TerrenoService
     public static byte[]? FotoRendicion(long id)
     {
         using var cn = Db.Open();
-        return Db.Scalar<byte[]>(cn, "SELECT foto FROM terr_rendiciones WHERE id = $i", new("$i", id));
+        return Db.Scalar<byte[]>(cn, "SELECT foto FROM terr_rendiciones WHERE id = $i", ("$i", id));
     }
 
     /// <summary>Guarda una rendición (nueva o editada). Devuelve el id.</summary>
@@ -207,7 +207,7 @@ public static partial class TerrenoService
         {
             // Edits are allowed only while the claim is pending review; reviewed claims must be
             // reopened first.
-            var estado = Db.Scalar<string>(cn, "SELECT estado FROM terr_rendiciones WHERE id = $i", new("$i", id));
+            var estado = Db.Scalar<string>(cn, "SELECT estado FROM terr_rendiciones WHERE id = $i", ("$i", id));
             if (estado == null) return (0, "La rendición ya no existe.");
             if (estado != "POR_REVISAR") return (0, $"La rendición ya fue {NombreEstadoRendicion(estado).ToLowerInvariant()}: reábrela para cambiarla.");
             Db.Execute(cn, @"UPDATE terr_rendiciones SET trabajador_id = $w, obra_id = $o, fecha = $f, tipo = $t, proveedor = $p, rut = $r, documento = $d, folio = $fo,
@@ -248,17 +248,17 @@ public static partial class TerrenoService
     public static string? ReabrirRendicion(long id)
     {
         using var cn = Db.Open();
-        var r = Db.Query(cn, "SELECT estado, gasto_id FROM terr_rendiciones WHERE id = $i", new("$i", id)).FirstOrDefault();
+        var r = Db.Query(cn, "SELECT estado, gasto_id FROM terr_rendiciones WHERE id = $i", ("$i", id)).FirstOrDefault();
         if (r == null) return "La rendición ya no existe.";
         if (S(r["estado"]) == "POR_REVISAR") return "La rendición ya está por revisar.";
         // Resetting the claim and deleting its generated expense happen together, so neither is
         // left half done.
         using var tx = cn.BeginTransaction();
-        Db.Execute(cn, @"UPDATE terr_rendiciones SET estado = 'POR_REVISAR', gasto_id = NULL, motivo = '', revisado_por = NULL, revisado_en = NULL, updated_at = datetime('now','localtime') WHERE id = $i", new("$i", id));
+        Db.Execute(cn, @"UPDATE terr_rendiciones SET estado = 'POR_REVISAR', gasto_id = NULL, motivo = '', revisado_por = NULL, revisado_en = NULL, updated_at = datetime('now','localtime') WHERE id = $i", ("$i", id));
         // The expense id was read before the update cleared it, so it is still available here for
         // the delete.
         var gid = Ln(r["gasto_id"]);
-        if (gid is { } g) Db.Execute(cn, "DELETE FROM obra_gastos WHERE id = $g", new("$g", g));
+        if (gid is { } g) Db.Execute(cn, "DELETE FROM obra_gastos WHERE id = $g", ("$g", g));
         tx.Commit();
         return null;
     }

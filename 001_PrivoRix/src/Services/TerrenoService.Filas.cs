@@ -38,7 +38,7 @@ public static partial class TerrenoService
         // break and once more at the end for the last page, so the first page gets its footer
         // through that final call.
         void Cabecera() { pdf.Texto(572, 770, $"Informe de maestranza {o.Numero} · pág. {pagina}", 8.5, false, "#555555", 2); }
-        void Nueva() { pdf.Salto(); pagina++; Cabecera(); y = 50; }
+        void Nueva() { pdf.NuevaPagina(); pagina++; Cabecera(); y = 50; }
         // Starts a new page when a block of the given height would pass 745. Every drawing step
         // asks first, so a block is never split across pages.
         void Asegura(double alto) { if (y + alto > 745) Nueva(); }
@@ -83,11 +83,11 @@ public static partial class TerrenoService
         {
             Asegura(14);
             pdf.Texto(40, y, p.Descripcion.Length > 70 ? p.Descripcion[..70] + "…" : p.Descripcion, 9.5);
-            pdf.Texto(430, y, $"{N(p.Cantidad)} {p.Unidad}".Trim(), 9.5, false, "#222222", 2);
+            pdf.Texto(430, y, $"{FormatearCantidad(p.Cantidad)} {p.Unidad}".Trim(), 9.5, false, "#222222", 2);
             // Produced quantities are matched to a piece by its description, ignoring case.
             // Renaming a piece therefore disconnects the output already recorded against it.
             double hecho = prod.Where(x => string.Equals(x.Pieza, p.Descripcion, StringComparison.OrdinalIgnoreCase)).Sum(x => x.Cantidad);
-            pdf.Texto(572, y, N(hecho), 9.5, false, "#222222", 2);
+            pdf.Texto(572, y, FormatearCantidad(hecho), 9.5, false, "#222222", 2);
             y += 13.5;
         }
 
@@ -182,7 +182,7 @@ public static partial class TerrenoService
                 Asegura(14);
                 // A worker's output is grouped by piece description ignoring case, for example "12
                 // Placa · 4 Viga".
-                string hechas = string.Join(" · ", prod.Where(p => p.TrabajadorId == ened.TrabajadorId).GroupBy(p => p.Pieza, StringComparer.OrdinalIgnoreCase).Select(g => N(g.Sum(x => x.Cantidad)) + " " + g.Key));
+                string hechas = string.Join(" · ", prod.Where(p => p.TrabajadorId == ened.TrabajadorId).GroupBy(p => p.Pieza, StringComparer.OrdinalIgnoreCase).Select(g => FormatearCantidad(g.Sum(x => x.Cantidad)) + " " + g.Key));
                 pdf.Texto(40, y, ened.Trabajador, 9.5);
                 pdf.Texto(300, y, $"{horas.Where(h => h.TrabajadorId == ened.TrabajadorId).Sum(h => h.Horas).ToString("0.0#", InvComun.Cl)} h", 9.5, false, "#222222", 2);
                 pdf.Texto(320, y, hechas.Length == 0 ? "—" : hechas.Length > 58 ? hechas[..58] + "…" : hechas, 9, false, "#222222");
@@ -193,7 +193,7 @@ public static partial class TerrenoService
             pdf.Texto(300, y, $"{horas.Sum(h => h.Horas).ToString("0.0#", InvComun.Cl)} h", 9.5, true, "#111111", 2);
             // The totals row uses the order's own produced and ordered counts rather than summing
             // the rows above.
-            pdf.Texto(320, y, $"{N(o.Producido)} piezas de {N(o.Pedido)}", 9.5, true);
+            pdf.Texto(320, y, $"{FormatearCantidad(o.Producido)} piezas de {FormatearCantidad(o.Pedido)}", 9.5, true);
             y += 18;
         }
 
@@ -209,7 +209,7 @@ public static partial class TerrenoService
             Asegura(14);
             pdf.Texto(40, y, S(m["codigo"]), 9.5);
             pdf.Texto(130, y, S(m["nombre"]), 9.5);
-            pdf.Texto(572, y, $"{N(D(m["cantidad"]))} {S(m["unidad"])}".Trim(), 9.5, false, "#222222", 2);
+            pdf.Texto(572, y, $"{FormatearCantidad(D(m["cantidad"]))} {S(m["unidad"])}".Trim(), 9.5, false, "#222222", 2);
             y += 13.5;
         }
 

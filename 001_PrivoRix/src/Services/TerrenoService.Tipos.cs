@@ -37,7 +37,7 @@ public static partial class TerrenoService
     }
 
     /// <summary>Marcación registrada.</summary>
-    public sealed record Marcacion(long Id, long TrabajadorId, string Trabajador,
+    public sealed partial record Marcacion(long Id, long TrabajadorId, string Trabajador,
         long ObraId, string Obra, string Tipo, DateTime Momento,
         double? Latitud, double? Longitud, double? DistanciaM,
         bool Dentro, string Origen, bool ConFoto, string Nota);

@@ -440,5 +440,5 @@ public static partial class TerrenoService
 
     /// <summary>Última marcación del trabajador.</summary>
     public static Marcacion? UltimaMarcacion(SqliteConnection cn, long trabajadorId)
-        => Marcaciones(cn, trabajadorId: trabajadorId, limite: 1).FirstOrDefault();
+        => Marcaciones(cn, null, null, trabajadorId: trabajadorId, tope: 1).FirstOrDefault();
 }

@@ -1,0 +1,137 @@
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+using PrivoRix.Data;
+
+namespace PrivoRix.Services;
+
+/// <summary>
+/// Lo que las demás piezas de TerrenoService usan y no estaba escrito en ninguna: cuadrillas y su gente,
+/// el resumen del día, los cierres y las alertas de la flota, el armado de jornadas y el salto de página
+/// de la bitácora semanal.
+/// </summary>
+public static partial class TerrenoService
+{
+    // -------- cuadrillas --------
+
+    /// <summary>Una persona de la cuadrilla con su rol (M1…M3 maestros, A1…A4 ayudantes).</summary>
+    public sealed record MiembroCuadrilla(long TrabajadorId, string Nombre, string Rol)
+    {
+        public string RolNombre => NombreRol(Rol);
+        public bool Maestro => NormalizarRol(Rol).StartsWith('M');
+    }
+
+    public sealed partial record Cuadrilla(long Id, string Nombre, string Linea, bool Activa,
+        IReadOnlyList<MiembroCuadrilla> Miembros)
+    {
+        /// <summary>"Equipo 1 · Línea A", o solo el nombre si no tiene línea.</summary>
+        public string Rotulo => Linea.Length > 0 ? $"{Nombre} · {Linea}" : Nombre;
+        public string MaestroNombre => string.Join(" · ", Miembros.Where(m => m.Maestro).Select(m => m.Nombre));
+        public string Ayudantes => string.Join(", ", Miembros.Where(m => !m.Maestro).Select(m => m.Nombre));
+    }
+
+    // -------- resumen del día y flota --------
+
+    /// <summary>Los números del panel «Hoy» del terreno.</summary>
+    public sealed record Hoy(int EnObra, int Trabajadores, int InconvenientesAbiertos, int StockCritico,
+        int AlertasFlota, int AlertasVencidas, int SinVisar);
+
+    /// <summary>Un día cerrado del registro de la flota.</summary>
+    public sealed record CierreDia(DateTime Fecha, string Nota, string Usuario);
+
+    /// <summary>Una alerta de la flota: papeles o mantención vencidos o por vencer. <see cref="Orden"/> ordena
+    /// lo más urgente primero (negativo = ya vencido).</summary>
+    public sealed record AlertaFlota(long VehiculoId, string Vehiculo, string Asunto, string Detalle, bool Vencido, int Orden);
+
+    /// <summary>
+    /// Las alertas de los vehículos activos: revisión técnica, permiso de circulación y seguro vencidos o a
+    /// menos de <paramref name="diasAviso"/> días, y las mantenciones de su pauta según km, horas o días desde
+    /// la última hecha de ese plan. Lo vencido va primero.
+    /// </summary>
+    public static List<AlertaFlota> AlertasFlota(SqliteConnection cn, DateTime? hoy = null, int diasAviso = 30)
+    {
+        var dia = (hoy ?? DateTime.Today).Date;
+        var res = new List<AlertaFlota>();
+        var mantenciones = Mantenciones(cn);
+        foreach (var v in Vehiculos(cn, true))
+        {
+            AsegurarAviso("Revisión técnica", v.RevTecnica, dia, diasAviso, res, v.Id, v.Rotulo);
+            AsegurarAviso("Permiso de circulación", v.Permiso, dia, diasAviso, res, v.Id, v.Rotulo);
+            AsegurarAviso("Seguro", v.Seguro, dia, diasAviso, res, v.Id, v.Rotulo);
+            foreach (var a in Asignaciones(cn, v.Id).Where(a => a.Aplica))
+            {
+                // La última mantención de ese plan en la unidad; sin ninguna, se cuenta desde el inicio.
+                var ultima = mantenciones.Where(m => m.VehiculoId == v.Id && m.PlanId == a.PlanId)
+                    .OrderByDescending(m => m.Fecha).FirstOrDefault();
+                AsegurarRevision(a.CadaKm, v.KmActual, ultima?.Km ?? v.KmInicial, "km", res, v.Id, v.Rotulo, a.Plan);
+                AsegurarRevision(a.CadaHoras, v.HorasActual, ultima?.Horas ?? v.HorasInicial, "h", res, v.Id, v.Rotulo, a.Plan);
+                if (a.CadaDias > 0 && ultima != null)
+                    AsegurarAviso(a.Plan, ultima.Fecha.AddDays(a.CadaDias), dia, diasAviso, res, v.Id, v.Rotulo);
+            }
+        }
+        return res.OrderBy(a => a.Orden).ToList();
+    }
+
+    // -------- jornadas --------
+
+    /// <summary>
+    /// Arma una jornada desde su ENTRADA y su SALIDA (null si sigue abierta). Las horas son el tiempo entre
+    /// ambas menos la colación, sin pasar de <see cref="HorasMaxJornada"/>; una jornada abierta no tiene horas.
+    /// Queda «a mano» si alguna de sus marcas se anotó desde la oficina.
+    /// </summary>
+    private static Jornada NuevaJornada(Dictionary<long, Trabajador> trab, Marcacion entrada, Marcacion? salida,
+        double colacion, bool enColacion)
+    {
+        trab.TryGetValue(entrada.TrabajadorId, out var t);
+        double horas = salida is null ? 0
+            : Math.Round(Math.Clamp((salida.Momento - entrada.Momento).TotalHours - colacion, 0, HorasMaxJornada), 2);
+        bool aMano = entrada.Origen == "OFICINA" || salida?.Origen == "OFICINA";
+        return new Jornada(entrada.TrabajadorId, t?.Nombre ?? entrada.Trabajador, t?.Cargo ?? "",
+            entrada.ObraId, entrada.Obra, entrada.Momento, salida?.Momento, horas, t?.ValorHh ?? 0,
+            aMano, entrada.Id, salida?.Id, Math.Round(colacion, 2), enColacion);
+    }
+
+    /// <summary>
+    /// Reparte las horas de un trabajador en un día entre ordinarias y extra: en día ordinario, lo que pasa de
+    /// la jornada es extra (las jornadas del día se suman en orden de entrada); en día no ordinario todo es
+    /// extra. Las extra se valorizan con el recargo de los parámetros.
+    /// </summary>
+    private static IEnumerable<Jornada> AsignarHH(List<Jornada> delDia, RecordatoriosService.ParametrosHh p)
+    {
+        double acumulado = 0;
+        foreach (var j in delDia.OrderBy(j => j.Entrada))
+        {
+            double tope = p.EsOrdinario(j.Entrada.Date) ? p.Jornada : 0;
+            double extra = Math.Max(0, acumulado + j.Horas - tope) - Math.Max(0, acumulado - tope);
+            acumulado += j.Horas;
+            yield return j with { HorasExtra = Math.Round(extra, 2), FactorExtra = p.FactorExtra };
+        }
+    }
+
+    // -------- el plan --------
+
+    /// <summary>El id con que el Plan muestra una fila del programa: negativo, -(id + base).</summary>
+    public static long IdPlanPrograma(long id) => -(id + BasePrograma);
+
+    // -------- bitácora semanal --------
+
+    /// <summary>
+    /// Salto de página de la bitácora semanal: si el bloque de <paramref name="alto"/> no cabe sobre 716,
+    /// cierra la hoja con su pie, abre otra con el encabezado y repite el título de la actividad y la
+    /// cabecera de la tabla.
+    /// </summary>
+    private static void SaltoBitacora(Pdf pdf, Dictionary<string, object?> empresa, string nombreEmpresa, DateTime lunes,
+        Trabajador t, double alto, ref double y, ref int pagina)
+    {
+        if (y + alto <= 716) return;
+        OamEncabezado(pdf, t.Nombre, lunes, pagina);
+        pdf.NuevaPagina();
+        pagina++;
+        y = 44;
+        OamBloque(pdf, nombreEmpresa, empresa, ref y);
+        OamSeccion("II. ACTIVIDAD SEMANAL (continuación)", pdf, ref y);
+        OamCabTabla(pdf, ref y);
+    }
+
+    /// <summary>Una cantidad con hasta tres decimales, a la chilena (de TerrenoService.Reportes.cs).</summary>
+    internal static string FormatearCantidad(double v) => v.ToString("#,##0.###", ViewModels.InvComun.Cl);
+}
