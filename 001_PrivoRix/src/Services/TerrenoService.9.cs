@@ -131,13 +131,13 @@ public static partial class TerrenoService
                 Math.Round(mias.Sum(t => t.HorasReales), 1),
                 Math.Round(rdm, 2), Math.Round(cumple, 0), indice, Math.Round(puntaje, 0), mias.Count < 3));
         }
-        // Rows with little data (PocoDato true) sort after the rest, because false orders before
+        // Rows with little data (PocosDatos true) sort after the rest, because false orders before
         // true.
-        var ordenado = rows.OrderBy(r => r.PocoDato).ThenByDescending(r => r.Puntaje).ThenBy(r => r.Nombre).ToList();
+        var ordenado = rows.OrderBy(r => r.PocosDatos).ThenByDescending(r => r.Puntaje).ThenBy(r => r.Trabajador).ToList();
         int lugar = 0;
         // Only rows with enough data get a consecutive place starting at 1. Little-data rows keep
         // place 0.
-        return ordenado.Select(r => r with { Lugar = r.PocoDato ? 0 : ++lugar }).ToList();
+        return ordenado.Select(r => r with { Lugar = r.PocosDatos ? 0 : ++lugar }).ToList();
     }
 
     // ── Rendiciones mensuales (gastos por trabajador) ──────────────

@@ -132,6 +132,73 @@ public static partial class TerrenoService
         OamCabTabla(pdf, ref y);
     }
 
+    // -------- hoja del estado de avance --------
+
+    /// <summary>
+    /// La hoja impresa del estado de avance de una obra: por cada ítem del protocolo, agrupado, cada lugar
+    /// (torre/zona) con su fecha, quién lo hizo y si está visado. Lo que falta sale en blanco para anotarlo a mano.
+    /// </summary>
+    public static Pdf HojaProtocoloPdf(SqliteConnection cn, long obraId, long protocoloId)
+    {
+        var obra = Obra(cn, obraId);
+        var p = ProtocoloPorId(cn, protocoloId);
+        var e = Db.Query(cn, "SELECT nombre, nombre_fantasia, rut FROM config_empresa WHERE id = 1").FirstOrDefault();
+        string empresa = e == null ? "" : S(e["nombre_fantasia"]).Length > 0 ? S(e["nombre_fantasia"]) : S(e["nombre"]);
+        var casilleros = Casilleros(cn, obraId).Where(c => c.ProtocoloId == protocoloId).ToList();
+        var pdf = new Pdf();
+        double y = 44;
+        int pagina = 1;
+        void Pie() => pdf.Texto(572, 770, $"Estado de avance · {p?.Nombre} · {obra?.Nombre} · página {pagina}", 8, false, "#777777", 2);
+        void Cabecera()
+        {
+            pdf.Rect(40, y, 532, 18, "#F6F8FA", "#8A97A8", .6);
+            pdf.Texto(46, y + 5, "ÍTEM", 8.5, true, "#333333");
+            pdf.Texto(280, y + 5, "LUGAR", 8.5, true, "#333333");
+            pdf.Texto(380, y + 5, "FECHA", 8.5, true, "#333333");
+            pdf.Texto(440, y + 5, "QUIÉN", 8.5, true, "#333333");
+            pdf.Texto(566, y + 5, "VISADO", 8.5, true, "#333333", 2);
+            y += 18;
+        }
+        void Asegura(double alto) { if (y + alto > 745) { Pie(); pdf.NuevaPagina(); pagina++; y = 44; Cabecera(); } }
+
+        pdf.Texto(40, y, empresa.ToUpperInvariant(), 13, true);
+        pdf.Texto(572, y, "ESTADO DE AVANCE", 13, true, "#111111", 2); y += 17;
+        pdf.Texto(40, y, (p?.TituloDoc.Length > 0 ? p.TituloDoc : p?.Nombre) ?? "", 10.5, true, "#1B2A3A");
+        if (p?.Referencia.Length > 0) pdf.Texto(572, y, p.Referencia, 9, false, "#444444", 2);
+        y += 15;
+        pdf.Texto(40, y, "Obra: " + (obra == null ? "" : obra.Codigo.Length > 0 ? obra.Codigo + " · " + obra.Nombre : obra.Nombre), 9.5);
+        pdf.Texto(572, y, $"Emitida el {DateTime.Now:dd-MM-yyyy HH:mm}", 9, false, "#444444", 2); y += 14;
+        int hechos = casilleros.Count(c => c.Hecho);
+        pdf.Texto(40, y, $"Hechos {hechos} de {casilleros.Count}" + (casilleros.Count > 0 ? $" ({Math.Round(hechos * 100.0 / casilleros.Count)} %)" : ""), 9.5, true);
+        y += 18;
+        Cabecera();
+        foreach (var g in casilleros.GroupBy(c => c.Grupo))
+        {
+            if (g.Key.Length > 0)
+            {
+                Asegura(34);
+                pdf.Rect(40, y, 532, 16, "#E8EEF5", "#8A97A8", .6);
+                pdf.Texto(46, y + 4, g.Key, 9, true, "#1B2A3A"); y += 16;
+            }
+            foreach (var c in g)
+            {
+                Asegura(16);
+                pdf.Rect(40, y, 532, 16, null, "#8A97A8", .6);
+                pdf.Texto(46, y + 4, c.Item.Length > 48 ? c.Item[..48] + "…" : c.Item, 8.5);
+                pdf.Texto(280, y + 4, c.Lugar, 8.5);
+                if (c.Hecho)
+                {
+                    pdf.Texto(380, y + 4, c.Fecha?.ToString("dd-MM-yyyy") ?? "", 8.5);
+                    pdf.Texto(440, y + 4, c.Quien.Length > 22 ? c.Quien[..22] + "…" : c.Quien, 8.5);
+                    pdf.Texto(566, y + 4, c.Visado ? "Sí" : "No", 8.5, false, c.Visado ? "#107C10" : "#9A6700", 2);
+                }
+                y += 16;
+            }
+        }
+        Pie();
+        return pdf;
+    }
+
     /// <summary>Una cantidad con hasta tres decimales, a la chilena (de TerrenoService.Reportes.cs).</summary>
     internal static string FormatearCantidad(double v) => v.ToString("#,##0.###", ViewModels.InvComun.Cl);
 }
