@@ -14,7 +14,8 @@ public static partial class Db
     /// <summary>Perfil activo (--perfil=NOMBRE o GESCOM_PERFIL); vacío si no hay.</summary>
     public static string Perfil => _perfil ??= LeerPerfil();
 
-    /// <summary>Crea el esquema si falta y deja la base al día: migraciones, uuid de las tablas que viajan y datos base.</summary>
+    /// <summary>Crea el esquema si falta y deja la base al día: migraciones, uuid de las tablas que viajan, datos base
+    /// y los disparadores de la cola de sincronización (no hace nada si ya están al día).</summary>
     public static void EnsureCreated()
     {
         using var cn = Open();
@@ -23,6 +24,7 @@ public static partial class Db
         Migrate(cn);
         MigrarViajeras(cn);
         Seed(cn);
+        MapaSync.AplicarDisparadores(cn);
     }
 
     public static List<Dictionary<string, object?>> Query(SqliteConnection cn, string sql, params (string, object?)[] args)
