@@ -151,7 +151,7 @@ public static partial class SensoresService
     public static (long id, string? error) Guardar(long? id, string codigo, string nombre, string senal, string protocolo,
         string direccion, string detalle, int cadaSeg, double factor, double desplazamiento, string unidad,
         long? centroId, long? puntoId, long? medidorId, double? minimo, double? maximo, double paradaMin, bool paradaSiQuieto,
-        int inspeccionCadaMin, bool activo)
+        int inspeccionCadaMin = 30, bool activo = true)
     {
         // The code is normalised to uppercase with spaces turned into dashes before validation and
         // before the duplicate check, so "horno t1" and "HORNO-T1" clash.

@@ -152,7 +152,7 @@ public static partial class SiiBridge
         }
         Prefs.Borrar("sii_puente_version_cerrada");
         Prefs.Borrar("sii_puente_version_cerrada_en");
-        Bitacora.Escribir("Puente SII: se cerró el puente " + vieja + " que seguía abierto; se enciende el nuevo.");
+        Bitacora.Escribir("Puente SII: se cerró el puente " + vieja + " que seguía abierto; se enciende el nuevo.", null);
         await AsegurarInicioAsync();
     }
 }

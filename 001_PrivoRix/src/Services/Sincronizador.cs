@@ -312,7 +312,7 @@ public static class Sincronizador
         }
         // La fila local tenía otro uuid (misma identidad o tabla de una sola fila): queda el alias.
         if (!string.IsNullOrEmpty(uuidAntes) && uuidAntes != p.Uuid)
-            Db.Execute(cn, "INSERT OR REPLACE INTO sync_alias (uuid_de, uuid_a) VALUES ($d, $a)", ("$d", uuidAntes), ("$a", p.Uuid));
+            Alias(cn, uuidAntes, p.Uuid);
 
         // Los detalles llegan completos: reemplazan a los de aquí.
         foreach (var (hijo, filas) in detalles)
@@ -334,6 +334,13 @@ public static class Sincronizador
         }
         if (sinEco) SinEco(cn, p.Uuid);
         return new Aplicacion(Resultado.Aplicado, faltan.Count > 0 ? "parcial" : "", faltan.Distinct().ToList());
+    }
+
+    /// <summary>Anota que el uuid <paramref name="de"/> ahora es <paramref name="a"/> (uno por uuid).</summary>
+    private static void Alias(SqliteConnection cn, string de, string a)
+    {
+        Db.Execute(cn, "DELETE FROM sync_alias WHERE uuid_de = $d", ("$d", de));
+        Db.Execute(cn, "INSERT INTO sync_alias (uuid_de, uuid_a) VALUES ($d, $a)", ("$d", de), ("$a", a));
     }
 
     /// <summary>Lo que escribieron los disparadores al aplicar algo que vino de la nube no se sube de vuelta.</summary>
@@ -381,7 +388,7 @@ public static class Sincronizador
             QuitarFila(cn, tabla, idDe.Value);
         }
         SinEco(cn, de);
-        Db.Execute(cn, "INSERT OR REPLACE INTO sync_alias (uuid_de, uuid_a) VALUES ($d, $a)", ("$d", de), ("$a", a));
+        Alias(cn, de, a);
         return true;
     }
 
