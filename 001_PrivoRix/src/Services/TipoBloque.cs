@@ -1,0 +1,15 @@
+namespace PrivoRix.Services;
+
+/// <summary>Tipo de un bloque de Documento (los informes armados en Bitacora.2.cs).</summary>
+public enum TipoBloque
+{
+    Titulo,
+    Subtitulo,
+    Seccion,
+    Campo,
+    Parrafo,
+    Vineta,
+    Nota,
+    Tabla,
+    Espacio,
+}

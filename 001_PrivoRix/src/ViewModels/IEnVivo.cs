@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace PrivoRix.ViewModels;
+
+/// <summary>
+/// Una página que se repinta sola cuando la sincronización con la nube (o la planta) toca
+/// alguna de las tablas que mira.
+/// </summary>
+public interface IEnVivo
+{
+    /// <summary>Nombres de las tablas que, si cambian, obligan a repintar la página.</summary>
+    IReadOnlyCollection<string> TablasQueMira { get; }
+
+    /// <summary>Falso mientras el usuario edita algo (un modal abierto, cambios sin guardar): el refresco queda pendiente.</summary>
+    bool PuedeRefrescarSolo { get; }
+
+    void Refrescar();
+}
