@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrivoRix.Models;
-using PrivoRix.Services.CalidadService;
+using static PrivoRix.Services.CalidadService;
 
 namespace PrivoRix.ViewModels
 {
