@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -109,13 +110,13 @@ public class BuscadorFila : Panel
         };
         // El texto va de la propiedad a la caja; la vuelta la hace AlCambiarCaja.
         // Las listas, en un solo sentido.
-        _caja.Bind(TextBox.TextProperty, GetObservable(TextoProperty));
+        _caja.Bind(TextBox.TextProperty, this.GetObservable(TextoProperty));
         _caja.PropertyChanged += AlCambiarCaja;
-        _caja.Bind(TextBox.WatermarkProperty, GetObservable(WatermarkProperty));   // and the hint placeholder
-        _lista.Bind(ItemsControl.ItemsSourceProperty, GetObservable(SugerenciasProperty));
+        _caja.Bind(TextBox.WatermarkProperty, this.GetObservable(WatermarkProperty));   // and the hint placeholder
+        _lista.Bind(ItemsControl.ItemsSourceProperty, this.GetObservable(SugerenciasProperty));
         // The index only goes from the property to the list.
-        _lista.Bind(SelectingItemsControl.SelectedIndexProperty, GetObservable(IndiceProperty));
-        _popup.Bind(Popup.IsOpenProperty, GetObservable(AbiertoProperty));
+        _lista.Bind(SelectingItemsControl.SelectedIndexProperty, this.GetObservable(IndiceProperty));
+        _popup.Bind(Popup.IsOpenProperty, this.GetObservable(AbiertoProperty));
 
         Children.Add(_caja);
         Children.Add(_popup);

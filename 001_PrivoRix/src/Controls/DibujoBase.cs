@@ -33,9 +33,22 @@ namespace PrivoRix.Controls
             ActualThemeVariantChanged += (_, _) => InvalidateVisual();
         }
 
+        /// <summary>Al pasar el mouse, la punta dice el texto de la zona sensible que hay debajo.</summary>
+        protected override void OnPointerMoved(Avalonia.Input.PointerEventArgs e)
+        {
+            base.OnPointerMoved(e);
+            var p = e.GetPosition(this);
+            string? texto = null;
+            // La última zona agregada es la que quedó dibujada encima.
+            for (int i = Zonas.Count - 1; i >= 0 && texto == null; i--)
+                if (Zonas[i].r.Contains(p)) texto = Zonas[i].accion;
+            if (!Equals(ToolTip.GetTip(this), texto))
+                ToolTip.SetTip(this, texto);
+        }
+
         // Recurso del tema activo; si no existe o no es pincel, el de reserva.
         protected IBrush Recurso(string clave, IBrush d)
-            => TryFindResource(clave, ActualThemeVariant, out var v) && v is IBrush b ? b : d;
+            => this.TryFindResource(clave, ActualThemeVariant, out var v) && v is IBrush b ? b : d;
 
         protected IBrush Tinta => Recurso("TextoPrincipal", Brushes.Black);
         protected IBrush Tenue => Recurso("TextoTenue", Brushes.Gray);
@@ -46,9 +59,9 @@ namespace PrivoRix.Controls
         protected IBrush Superficie => Recurso("SuperficieSuave", new SolidColorBrush(Color.Parse("#F3F4F6")));
         protected bool Oscuro => ActualThemeVariant == ThemeVariant.Dark;
 
-        protected static FormattedText Texto(string t, double tam, IBrush c, bool negrita = false)
+        protected static FormattedText Texto(string t, double tam, IBrush c, bool bold = false)
             => new(t, Cl, FlowDirection.LeftToRight,
-                   new Typeface(FontFamily.Default, FontStyle.Normal, negrita ? FontWeight.SemiBold : FontWeight.Normal),
+                   new Typeface(FontFamily.Default, FontStyle.Normal, bold ? FontWeight.SemiBold : FontWeight.Normal),
                    tam, c);
 
         /// <summary>

@@ -82,6 +82,12 @@ public partial class EditorRico : UserControl
     private readonly TextBlock _txtEstilo;
     private readonly TextBlock _txtTamano;
     private readonly TextBox _txtEnlace;
+    private readonly Button _btnEnlace;
+    private readonly Button _btnColor;
+    private readonly Button _btnTabla;
+
+    // Los botones que se encienden (negrita, viñetas…), por su clave.
+    private readonly Dictionary<string, ToggleButton> _interruptores;
 
     // Lleva la Html a la propiedad sin que volver a escribirla vuelva a
     // cargar el lienzo.

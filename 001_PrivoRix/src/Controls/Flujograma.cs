@@ -65,6 +65,13 @@ public partial class Flujograma : DibujoBase
         double cx = Math.Max(390, Bounds.Width / 2);
         var linea = new Pen(Tenue, 1.6);
         var fondo = Recurso("FondoMiniatura", Brushes.White);
+        // Flecha hacia abajo por el eje, de y1 a y2, con su punta.
+        void Flecha1(double y1, double y2)
+        {
+            dc.DrawLine(linea, new Point(cx, y1), new Point(cx, y2 - 6));
+            dc.DrawGeometry(Tenue, null, new PolylineGeometry(new[] {
+                new Point(cx - 5, y2 - 8), new Point(cx + 5, y2 - 8), new Point(cx, y2) }, true));
+        }
 
         double y = 10;
         dc.DrawText(Texto(d.Titulo, 15, Tinta, bold: true), new Point(cx - Texto(d.Titulo, 15, Tinta, bold: true).Width / 2, y));

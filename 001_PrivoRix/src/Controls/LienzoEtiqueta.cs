@@ -265,6 +265,18 @@ public partial class LienzoEtiqueta : Control
         return -1;
     }
 
+    /// <summary>El cursor según lo que hay bajo el punto: un nudo (estirar o girar), una pieza (mover) o nada.</summary>
+    private void PonerCursor(Point pt)
+    {
+        var asa = AsaEn(pt);
+        if (asa >= 0 && Seleccion is { } s)
+            Cursor = Girando ? CursoresDiseno.Giro(Diagonal(asa) + 90 + s.Angulo) : CursoresDiseno.FlechaDoble(Diagonal(asa) + s.Angulo);
+        else if (PiezaEn(pt) != null)
+            Cursor = new Cursor(StandardCursorType.SizeAll);
+        else
+            Cursor = Cursor.Default;
+    }
+
     /// <summary>La matriz que gira alrededor del centro del rectángulo.</summary>
     private static Matrix Giro(Rect r, double grados) => Math.Abs(grados) < 0.05 ? Matrix.Identity
         : Matrix.CreateTranslation(-r.Center.X, -r.Center.Y) * Matrix.CreateRotation(grados * Math.PI / 180)

@@ -151,6 +151,8 @@ namespace PrivoRix.Controls
 
             var dark = ActualThemeVariant == ThemeVariant.Dark;
             var tramos = Tramos != null && Tramos.Count == v.Count ? Tramos : null;
+            // Límites vigentes en el dato i: los de su tramo o, sin tramos, los fijos (Minimo/Maximo).
+            (double? Inferior, double? Superior) TermsVec(int i) => tramos != null ? (tramos[i].Inferior, tramos[i].Superior) : (Minimo, Maximo);
 
             var lo = v.Min();
             var hi = v.Max();

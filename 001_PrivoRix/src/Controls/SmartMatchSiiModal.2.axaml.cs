@@ -10,11 +10,6 @@ namespace PrivoRix.Controls;
 
 public partial class SmartMatchSiiModal : UserControl
 {
-    public SmartMatchSiiModal()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one suggestion row. Every binding without a source resolves against the row's
     /// DataContext, which is the suggestion item.

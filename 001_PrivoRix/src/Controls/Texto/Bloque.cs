@@ -51,7 +51,7 @@ public sealed class Bloque
     public bool EsCelda => Tipo == TipoBloque.Celda && !string.IsNullOrEmpty(Tabla);
 
     public bool EsLista
-        => Tipo is TipoBloque.ListaViñetas or TipoBloque.ListaNumerada;
+        => Tipo is TipoBloque.Vineta or TipoBloque.Numero;
 
     // ------------------------------------------------------------------
     // Texto

@@ -317,7 +317,7 @@ public sealed class Documento
                 continue;
             Bloques[i].Tipo = tipo;
             // Only list types keep indentation. Any other type resets it to 0.
-            if (tipo is not (TipoBloque.Item or TipoBloque.Bullet))
+            if (tipo is not (TipoBloque.Vineta or TipoBloque.Numero))
                 Bloques[i].Sangria = 0;
         }
     }
