@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels
 {
-    public partial class VentasViewModel : ViewModelBase, Services.IRefrescable
+    public partial class VentasViewModel : ViewModelBase, IRefrescable
     {
         public bool HayEstadoBoletaSii => EstadoBoletaSii.Length > 0;
 
