@@ -76,6 +76,8 @@ public static class TransicionModal
         if (!_animando.Add(tarjeta))
             return;
         var opacidad = tarjeta.Opacity;
+        // Si la opacidad venía de un estilo, al terminar se le devuelve al estilo.
+        var propia = tarjeta.IsSet(Visual.OpacityProperty);
         var reloj = Stopwatch.StartNew();
         Paso(0);
         var timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(16) };
@@ -89,7 +91,8 @@ public static class TransicionModal
             }
             timer.Stop();
             _animando.Remove(tarjeta);
-            tarjeta.Opacity = opacidad;
+            if (propia) tarjeta.Opacity = opacidad;
+            else tarjeta.ClearValue(Visual.OpacityProperty);
             // Queda con la escala que le dio el encaje (1: sin transformación).
             var escala = EncajeModal.Escala(tarjeta);
             tarjeta.RenderTransformOrigin = EncajeModal.Origen(tarjeta);
