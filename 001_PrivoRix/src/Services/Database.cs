@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Data.Sqlite;
-using PrivoRix.Helpers;
 using PrivoRix.Services;
 
 namespace PrivoRix.Services

@@ -54,7 +54,7 @@ public static class DatosPersonales
                 Nombre:   (string)r["razon_social"],
                 Contacto: string.Join(" · ", new[] { (string)r["telefono"], (string)r["email"] }
                                 .Where(s => s.Length > 0)),
-                Documentos: (int)Convert.ToInt64(r["docs"]),
+                Ventas:     (int)Convert.ToInt64(r["docs"]),
                 Deuda:      Convert.ToDouble(r["deuda"]))).ToList();
     }
 

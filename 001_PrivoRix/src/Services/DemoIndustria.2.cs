@@ -247,7 +247,7 @@ public static partial class DemoIndustria
             enPlanta += 3;
 
             // Una orden que pasa por un taller externo.
-            var ext = r.Etapas.FirstOrDefault(e => e.Tipo == "SUBCONTRATO");
+            var ext = r.Etapas.FirstOrDefault(e => e.Centro != null && r.Centros.First(c => c.Nombre == e.Centro).Tipo == "EXTERNO");
             if (ext != null)
             {
                 var cExt = r.Centros.First(c => c.Nombre == ext.Centro);

@@ -34,11 +34,11 @@ public static partial class DemoIndustria
             // skipped.
             if (pid <= 0) continue;
             puntoIds[etapa] = pid;
-            // The risk text is stored as the limit. Milk pasteurisation is watched continuously,
+            // The risk text is stored as the hazard. Milk pasteurisation is watched continuously,
             // and every other point is checked once per lot.
-            HaccpService.GuardarPcc(pid, esPcc: true, limite: riesgo,
-                monitoreo: etapa == "Pasteurización de leche" ? "Continuo (registro cada 15 minutos)" : "Cada lote",
-                accionCorrectiva: correccion, verificacion: "El jefe de calidad revisa y firma los registros del día; termómetros calibrados cada 6 meses");
+            HaccpService.GuardarPcc(pid, esPcc: true, peligro: riesgo,
+                frecuencia: etapa == "Pasteurización de leche" ? "Continuo (registro cada 15 minutos)" : "Cada lote",
+                accion: correccion, verificacion: "El jefe de calidad revisa y firma los registros del día; termómetros calibrados cada 6 meses");
         }
 
         // -- Análisis de peligros de las etapas fuertes y de la materia prima --
@@ -89,9 +89,9 @@ public static partial class DemoIndustria
                 // Each item fails with a 5% chance. When it fails, one of the four example
                 // deviation texts is picked at random.
                 var malo = rnd.NextDouble() < 0.05;
-                HaccpService.RegistrarBpm(item.Id, dia, cumplido: !malo,
-                    descripcionDesv: malo ? desv[rnd.Next(desv.Length)] : "",
-                    responsable: "Supervisora de turno (ejemplo)");
+                HaccpService.RegistrarBpm(item.Id, dia, cumple: !malo,
+                    observacion: malo ? desv[rnd.Next(desv.Length)] : "",
+                    quien: "Supervisora de turno (ejemplo)");
             }
         }
         // Only days before the day before yesterday get signed, so yesterday and today stay open
@@ -131,8 +131,8 @@ public static partial class DemoIndustria
             {
                 // 70.5 °C is below the 72 °C required for 15 seconds, so this records a deviation
                 // dated 20 days ago at 10:00.
-                CalidadService.InspeccionarYRevisar(ordenLeche, ptLeche, temperatura: 70.5,
-                    fecha: hoy.AddDays(-20).AddHours(10));
+                CalidadService.InspeccionarYRevisar(ordenLeche, ptLeche, 70.5, null, null, null,
+                    ahora: hoy.AddDays(-20).AddHours(10));
                 // Looks up the deviation just generated for that order so it can be closed an hour
                 // later, at 11:00 the same day.
                 var desvDoc = HaccpService.Desviaciones(true).FirstOrDefault(x => x.OrdenId == ordenLeche);
@@ -140,8 +140,8 @@ public static partial class DemoIndustria
                     HaccpService.CerrarDesviacion(desvDoc.Id,
                         causa: "Placa calefactora con incrustaciones",
                         accion: "La válvula de desvío devolvió la leche a pasteurizar; se limpió la placa (CIP)",
-                        destino: "LIBERADO", responsable: "Jefa de calidad (ejemplo)",
-                        fecha: hoy.AddDays(-20).AddHours(11));
+                        disposicion: "LIBERADO", quien: "Jefa de calidad (ejemplo)",
+                        ahora: hoy.AddDays(-20).AddHours(11));
             }
         }
 
@@ -159,7 +159,7 @@ public static partial class DemoIndustria
                 // The 155 minutes match the 2 h 35 min stated in the closing note.
                 HaccpService.TerminarRetiro(retiroId, cant,
                     "Se ubicó todo el lote en 2 h 35 min: la bodega en 20 minutos y los clientes por teléfono. Mejorar: tener a mano los contactos de cada cliente.",
-                    fecha: fechaRetiro.AddMinutes(155));
+                    ahora: fechaRetiro.AddMinutes(155));
             }
         }
     }

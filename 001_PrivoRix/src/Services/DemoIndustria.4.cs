@@ -75,9 +75,9 @@ public static partial class DemoIndustria
                 AuditoriasService.Responder(it.Id, "OBSERVACION",
                     "La última revisión por la dirección no tiene acta firmada");
             else if (it.Requisito == "10.3")
-                AuditoriasService.Responder(it.Id, "NO_APLICA");
+                AuditoriasService.Responder(it.Id, "NO_APLICA", "");
             else
-                AuditoriasService.Responder(it.Id, "CUMPLE");
+                AuditoriasService.Responder(it.Id, "CUMPLE", "");
         }
         // Closing comes after every item has been answered, one day after the planned date, at
         // noon.
@@ -97,11 +97,11 @@ public static partial class DemoIndustria
             AuditoriasService.Responder(bpm[i].Id, i == 2 ? "OBSERVACION" : "CUMPLE",
                 i == 2 ? "Desagüe de la sala de envasado con acumulación" : "");
         AuditoriasService.Planificar(null, "5S", "", "Bodega de insumos",
-            hoy.AddDays(-6), "Luis Pérez (demostración)");
+            hoy.AddDays(-6), "Luis Pérez (demostración)", "");
         AuditoriasService.Planificar(null, "HACCP", "Plan HACCP", "Lácteos y cecinas",
-            hoy.AddDays(40), "Carolina Muñoz (demostración)");
+            hoy.AddDays(40), "Carolina Muñoz (demostración)", "");
         AuditoriasService.Planificar(null, "SEGURIDAD", "Seguridad y salud laboral", "Toda la planta",
-            hoy.AddDays(75), "Prevencionista (demostración)");
+            hoy.AddDays(75), "Prevencionista (demostración)", "");
 
         // ---- Balanceo del corte del porcionado ----
         var prodPorcor = ProductoId(cn, "MM-PORCOR");
@@ -193,7 +193,7 @@ public static partial class DemoIndustria
             var (idC, err) = CambiosIngenieriaService.Guardar(null, "Cambiar el perfil del larguero a 40 × 40 × 2,5 mm",
                 "RECLAMO",
                 "Un cliente reclamó que el portón se dobla al abrirlo con viento. El perfil más grueso lo resuelve.",
-                SiHay(ProductoId(cn, "MM-PORCOR")), null, null, "RETRABAJAR", hoy.AddDays(5));
+                SiHay(ProductoId(cn, "MM-PORCOR")), null, null, "RETRABAJAR", hoy.AddDays(5), "");
             if (err == null)
             {
                 CambiosIngenieriaService.AgregarTarea(idC, "Actualizar el plano PL-MET-07", "Oficina técnica");
@@ -212,7 +212,7 @@ public static partial class DemoIndustria
         // Cambio emitido y aún sin evaluar
         CambiosIngenieriaService.Guardar(null, "Tapa con logo en relieve", "MEJORA",
             "Marketing quiere el logo en la tapa. Requiere modificar el molde de 16 cavidades.",
-            SiHay(ProductoId(cn, "PL-TAPA")));
+            SiHay(ProductoId(cn, "PL-TAPA")), null, null, "", null, "");
 
         // ---- Reclamos con sus disciplinas: uno en curso y otro cerrado ----
         {

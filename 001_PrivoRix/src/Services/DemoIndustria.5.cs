@@ -58,6 +58,26 @@ public static partial class DemoIndustria
             // Rango de cada orden, una vez consultado.
             var rangoDe = new Dictionary<long, (double? mi, double? ma, string codigo)>();
 
+            // La orden que se trabajaba a esa hora en las etapas del sensor (la que empezó más
+            // tarde si hay varias), o ninguna.
+            long? AnotarEn(SensoresService.Sensor sen, DateTime t)
+            {
+                var tramo = tramos.Where(x => x.Item2 <= t && t <= x.Item3).OrderByDescending(x => x.Item2).FirstOrDefault();
+                return tramo.Item1 > 0 ? tramo.Item1 : null;
+            }
+
+            // El rango con que se juzga el sensor en esa orden (el del producto si tiene uno
+            // propio en el control que lee) y el código del producto; sin orden, el del sensor.
+            (double? mi, double? ma, string codigo) RangoDeLaOrden(long? oid, SensoresService.Sensor sen)
+            {
+                if (oid is not long o) return (sen.Minimo, sen.Maximo, "");
+                if (rangoDe.TryGetValue(o, out var r)) return r;
+                var prod = CalidadService.ProductoDeOrden(cn, o);
+                var (mi, ma, _) = sen.PuntoId is long pu ? CalidadService.RangoPara(cn, pu, prod) : (sen.Minimo, sen.Maximo, false);
+                var codigo = prod is long pr ? Db.Scalar<string>(cn, "SELECT codigo FROM productos WHERE id = $p", ("$p", pr)) ?? "" : "";
+                return rangoDe[o] = (mi, ma, codigo);
+            }
+
             // This is the number of samples a live hour would hold at this sensor's interval, e.g.
             // CadaSeg = 10 gives 360. The twelve simulated values are then scaled to it, so the
             // sum and out-of-range count look like a real hour. An interval of zero or less counts

@@ -17,17 +17,15 @@ namespace PrivoRix.Services
         // Etapa con su centro, sus minutos base y sus tareas (nombre y materiales).
         public sealed record Etapa(string Nombre, string Color, string Centro, double MinBase,
             (string nombre, string[] materiales)[] Tareas = null);
-        // Insumo del demo con su precio por defecto.
-        public sealed partial record Insumo(string Nombre, string Tipo, string Unidad, double Precio, string Origen);
 
         /// <summary>
         /// Turns a service's error text into an exception prefixed with what was being loaded; a
         /// null error means success.
         /// </summary>
-        internal static void Comprobar(string err, string que) { if (err != null) throw new InvalidOperationException(que + ": " + err); }
+        internal static void OK(string err, string que) { if (err != null) throw new InvalidOperationException(que + ": " + err); }
 
         // Jornada industrial 08:00–19:00 L-S (domingo descansa): empuja la hora al siguiente turno hábil.
-        internal static DateTime SiguienteHoraHabil(DateTime t)
+        internal static DateTime LocalHora(DateTime t)
         {
             while (t.DayOfWeek == DayOfWeek.Sunday) t = t.Date.AddDays(1).AddHours(8);
             // Before 08:00 moves to 08:00 the same day; keeps the minutes of nothing, e.g. 06:45
@@ -41,103 +39,103 @@ namespace PrivoRix.Services
         }
 
         // Id del punto de control de calidad de una etapa.
-        private static long PuntoDeEtapa(SqliteConnection cn, string etapa, string nombre)
+        private static long AsegurarPuntoEtapa(SqliteConnection cn, string etapa, string nombre)
         {
             return Db.Scalar<long>(cn, @"SELECT p.id FROM fabrica_calidad_puntos p JOIN fabrica_etapas e ON e.id = p.etapa_id
                                                                          WHERE e.nombre = $e AND p.nombre = $n",
-                new("$e", etapa), new("$n", nombre));
+                ("$e", etapa), ("$n", nombre));
         }
-        private static long EtapaPorNombre(SqliteConnection cn, string n) { return Db.Scalar<long>(cn, "SELECT id FROM fabrica_etapas WHERE nombre = $n", new("$n", n)); }
+        private static long EtapaPorNombre(SqliteConnection cn, string n) { return Db.Scalar<long>(cn, "SELECT id FROM fabrica_etapas WHERE nombre = $n", ("$n", n)); }
 
-        private static long ProductoPorCodigo(SqliteConnection cn, string cod)
+        private static long ProductoId(SqliteConnection cn, string cod)
         {
             // IFNULL makes a missing code come back as 0 instead of null, so callers must treat 0
             // as "not found".
-            return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM productos WHERE codigo = $c), 0)", new("$c", cod));
+            return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM productos WHERE codigo = $c), 0)", ("$c", cod));
         }
-        private static long EtapaONinguna(SqliteConnection cn, string n)
+        private static long EtapaId(SqliteConnection cn, string n)
         {
-            return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM fabrica_etapas WHERE nombre = $n), 0)", new("$n", n));
+            return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM fabrica_etapas WHERE nombre = $n), 0)", ("$n", n));
         }
-        private static long? CentroPorNombre(SqliteConnection cn, string n)
+        private static long? MaquinaId(SqliteConnection cn, string n)
         {
-            return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", new("$n", n));
+            return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", ("$n", n));
         }
-        private static long? ClientePorInicio(SqliteConnection cn, string inicio)
+        private static long? ClienteId(SqliteConnection cn, string inicio)
         {
             // Prefix match through LIKE, so a % or _ in the start text acts as a wildcard; the
             // lowest id wins when several match.
-            return Db.Scalar<long?>(cn, "SELECT id FROM clientes WHERE razon_social LIKE $n ORDER BY id LIMIT 1", new("$n", inicio + "%"));
+            return Db.Scalar<long?>(cn, "SELECT id FROM clientes WHERE razon_social LIKE $n ORDER BY id LIMIT 1", ("$n", inicio + "%"));
         }
-        private static long? UltimoLote(SqliteConnection cn, string cod)
+        private static long? LoteId(SqliteConnection cn, string cod)
         {
             // The newest batch by date; null when the product has none.
-            return Db.Scalar<long?>(cn, "SELECT l.id FROM fabrica_lotes l JOIN productos p ON p.id = l.producto_id WHERE p.codigo = $c ORDER BY l.fecha DESC LIMIT 1", new("$c", cod));
+            return Db.Scalar<long?>(cn, "SELECT l.id FROM fabrica_lotes l JOIN productos p ON p.id = l.producto_id WHERE p.codigo = $c ORDER BY l.fecha DESC LIMIT 1", ("$c", cod));
         }
         /// <summary>
         /// Invariant culture keeps the date text sortable and the same on any system locale, which
         /// the ORDER BY on dates relies on.
         /// </summary>
-        internal static string FormatoFecha(DateTime t) { return t.ToString("yyyy-MM-dd HH:mm:ss", Inv); }
+        internal static string Spk(this DateTime t) { return t.ToString("yyyy-MM-dd HH:mm:ss", Inv); }
 
         // Registra un evento del sensor con la orden asociada si la hay.
         private static void RegistrarEvento(SqliteConnection cn, ref int eventos, long s, DateTime t, string tipo, string detalle, long? orden)
         {
             Db.Execute(cn, "INSERT INTO fabrica_sensor_eventos (sensor_id, ts, tipo, detalle, orden_id) VALUES ($s, $t, $ti, $d, $o)",
-                new("$s", s), new("$t", FormatoFecha(t)), new("$ti", tipo), new("$d", detalle), new("$o", orden));
+                ("$s", s), ("$t", t.Spk()), ("$ti", tipo), ("$d", detalle), ("$o", orden));
             eventos++;
         }
 
         // Sensores del demo: cada uno se crea solo si su código no existe todavía.
-        private static long? CentroDelSensor(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", new("$n", n)); }
-        private static long? EtapaDelPunto(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_etapas WHERE nombre = $n", new("$n", n)); }
+        private static long? CentroDelSensor(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", ("$n", n)); }
+        private static long? EtapaDelPunto(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_etapas WHERE nombre = $n", ("$n", n)); }
         private static long? ProductoPorNombre(SqliteConnection cn, string n)
         {
-            return Db.Scalar<long?>(cn, "SELECT id FROM productos WHERE nombre = $n AND IFNULL(borrado,0) = 0 LIMIT 1", new("$n", n));
+            return Db.Scalar<long?>(cn, "SELECT id FROM productos WHERE nombre = $n AND IFNULL(borrado,0) = 0 LIMIT 1", ("$n", n));
         }
-        private static long? AsegurarPunto(SqliteConnection cn, string etapa, string nombre, string unidad, double min, double max)
+        private static long? PuntoDeEtapa(SqliteConnection cn, string etapa, string nombre, string unidad, double min, double max)
         {
-            // Returns null when the stage is missing, so callers such as GuardarRango quietly do
+            // Returns null when the stage is missing, so callers such as RangoDeProducto quietly do
             // nothing.
             if (EtapaDelPunto(cn, etapa) is not long eId) return null;
-            var existe = Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE etapa_id = $e AND nombre = $n", new("$e", eId), new("$n", nombre));
+            var existe = Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE etapa_id = $e AND nombre = $n", ("$e", eId), ("$n", nombre));
             // Reuses the existing point so repeated runs do not duplicate it per stage and name.
             if (existe is not null) return existe;
-            CalidadService.GuardarPunto(null, eId, nombre, "MEDIDA", unidad, min, max);
+            CalidadService.GuardarPunto(null, eId, nombre, "MEDIDA", unidad, min, max, true);
             // Read back after saving because GuardarPunto does not hand back the id here; null if
             // the save did not take.
-            return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE etapa_id = $e AND nombre = $n", new("$e", eId), new("$n", nombre));
+            return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE etapa_id = $e AND nombre = $n", ("$e", eId), ("$n", nombre));
         }
         /// <summary>
         /// Saves the range only when both the point and a non-deleted product with that name exist.
         /// </summary>
-        private static void GuardarRango(SqliteConnection cn, long? punto, string producto, double min, double max) { if (punto is long pId && ProductoPorNombre(cn, producto) is long prId) CalidadService.GuardarRangoProducto(pId, prId, min, max); }
-        private static void CrearSensor(SqliteConnection cn, ref int creados, string cod, string nombre, string senal, string unidad, string centro, long? punto, double? min, double? max, string medidor = null)
+        private static void RangoDeProducto(SqliteConnection cn, long? punto, string producto, double min, double max) { if (punto is long pId && ProductoPorNombre(cn, producto) is long prId) CalidadService.GuardarRangoProducto(pId, prId, min, max); }
+        private static void CrearSensor(SqliteConnection cn, string cod, string nombre, string senal, string unidad, string centro, long? punto, double? min, double? max, string medidor, ref int creados)
         {
             // Keeps the call repeatable: an existing code is left untouched.
-            if (Db.Scalar<long>(cn, "SELECT COUNT(*) FROM fabrica_sensores WHERE codigo = $c", new("$c", cod)) > 0) return;
+            if (Db.Scalar<long>(cn, "SELECT COUNT(*) FROM fabrica_sensores WHERE codigo = $c", ("$c", cod)) > 0) return;
             long? cId = centro is null ? null : CentroDelSensor(cn, centro);
             // A centre name that does not resolve skips the sensor instead of creating it without
             // a centre; a null centre is allowed.
             if (centro is not null && cId is null) return; // el centro del demo no está sembrado → se omite este sensor
-            long? mId = medidor is null ? null : Db.Scalar<long?>(cn, "SELECT id FROM fabrica_medidores WHERE codigo = $c", new("$c", medidor));
+            long? mId = medidor is null ? null : Db.Scalar<long?>(cn, "SELECT id FROM fabrica_medidores WHERE codigo = $c", ("$c", medidor));
             // Unlike the seeded list, this path swallows the save error; only successful saves
             // increase the counter.
-            var (id, error2) = SensoresService.Guardar(null, cod, nombre, senal, "SIMULADO", "", "", 5, 1, 0, unidad, cId, punto, mId, min, max, 3, senal == "CONTADOR");
+            var (id, error2) = SensoresService.Guardar(null, cod, nombre, senal, "SIMULADO", "", "", 5, 1, 0, unidad, cId, punto, mId, min, max, 3, senal == "CONTADOR", 30, true);
             if (error2 is null) creados++;
         }
         // Etapa por nombre, o 0 si no existe.
-        private static long EtapaIdOCero(SqliteConnection cn, string n) { return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM fabrica_etapas WHERE nombre = $n), 0)", new("$n", n)); }
-        private static long? CentroDeEtapa(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", new("$n", n)); }
+        private static long BuscarEtapa(SqliteConnection cn, string n) { return Db.Scalar<long>(cn, "SELECT IFNULL((SELECT id FROM fabrica_etapas WHERE nombre = $n), 0)", ("$n", n)); }
+        private static long? CentroDeEtapa(SqliteConnection cn, string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", ("$n", n)); }
 
         static void CargarSensores(SqliteConnection cn, DateTime ahora)
         {
             // id a partir del nombre (o código) en cada fila de los sensores.
-            long? CentroId(string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", new("$n", n)); }
+            long? CentroId(string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_centros WHERE nombre = $n", ("$n", n)); }
             // Matches by point name alone, across all stages; with repeated names the row returned
             // is not fixed.
-            long? PuntoId(string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE nombre = $n", new("$n", n)); }
-            long? MedidorId(string c) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_medidores WHERE codigo = $c", new("$c", c)); }
+            long? PuntoId(string n) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_calidad_puntos WHERE nombre = $n", ("$n", n)); }
+            long? MedidorId(string c) { return Db.Scalar<long?>(cn, "SELECT id FROM fabrica_medidores WHERE codigo = $c", ("$c", c)); }
 
             // {codigo, nombre, señal, unidad (unidad física de la curva simulada), centro (nombre, o null),
             //  punto de control de calidad (nombre, o null), medidor (código, o null), min/max, contador}
@@ -157,7 +155,7 @@ namespace PrivoRix.Services
                 long? mId = medidor is null ? null : MedidorId(medidor);
                 // conector SIMULADO, con factor 1 y sin desplazamiento.
                 var (id, error) = SensoresService.Guardar(null, codigo, nombre, senal, "SIMULADO", "", "", 10, 1, 0,
-                    unidad, cId, pId, mId, min, max, 3, contador);
+                    unidad, cId, pId, mId, min, max, 3, contador, 30, true);
                 // A sensor that fails to save is reported and skipped, so the rest of the demo
                 // still loads.
                 if (error is not null) { Console.WriteLine("Sensor " + codigo + ": " + error); continue; }
@@ -176,7 +174,7 @@ namespace PrivoRix.Services
                     // so the pieces recorded match the stored readings exactly.
                     double lectura = Math.Round(s.Escalar(bruto), 4);     // el valor que se registra: ya escalado
                     Db.Execute(cn, "INSERT INTO fabrica_sensor_lecturas (sensor_id, ts, valor) VALUES ($s, $t, $v)",
-                        new("$s", id), new("$t", t.ToString("yyyy-MM-dd HH:mm:ss", Inv)), new("$v", lectura));
+                        ("$s", id), ("$t", t.ToString("yyyy-MM-dd HH:mm:ss", Inv)), ("$v", lectura));
                     // Only a rise counts as pieces: the first reading has no predecessor, and a
                     // drop (counter reset) or an equal value adds nothing. Example: 118 then 121
                     // records 3 pieces.
@@ -188,7 +186,7 @@ namespace PrivoRix.Services
                         var cuando = new DateTime(t.Year, t.Month, t.Day, t.Hour, (t.Minute / 15) * 15, 0);  // se acredita a cuartos de hora
                         Db.Execute(cn, @"INSERT INTO fabrica_sensor_piezas (sensor_id, desde, piezas) VALUES ($s, $d, $p)
                                      ON CONFLICT(sensor_id, desde) DO UPDATE SET piezas = piezas + $p",
-                            new("$s", id), new("$d", cuando.ToString("yyyy-MM-dd HH:mm:ss", Inv)), new("$p", lectura - a0));
+                            ("$s", id), ("$d", cuando.ToString("yyyy-MM-dd HH:mm:ss", Inv)), ("$p", lectura - a0));
                         totalPiezas += lectura - a0;
                     }
                     // Updated on every reading, including drops, so after a reset the next
@@ -197,7 +195,7 @@ namespace PrivoRix.Services
                     // estado actual del sensor: el mismo valor que se acaba de sembrar.
                     Db.Execute(cn, @"INSERT INTO fabrica_sensor_estado (sensor_id, ultimo_valor, ultimo_en, crudo, conexion) VALUES ($s, $v, $t, $c, 'OK')
                                  ON CONFLICT(sensor_id) DO UPDATE SET ultimo_valor = $v, ultimo_en = $t, crudo = $c, conexion = 'OK'",
-                        new("$s", id), new("$v", lectura), new("$t", t.ToString("yyyy-MM-dd HH:mm:ss", Inv)), new("$c", bruto));
+                        ("$s", id), ("$v", lectura), ("$t", t.ToString("yyyy-MM-dd HH:mm:ss", Inv)), ("$c", bruto));
                 }
             }
             // Set only after every sensor in the list has been processed, failed ones included.

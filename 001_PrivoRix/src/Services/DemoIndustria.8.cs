@@ -15,7 +15,7 @@ public static partial class DemoIndustria
     /// or neither; a null side should be read as unbounded rather than as zero.
     /// </summary>
     public sealed record Punto(string Etapa, string Nombre, string Tipo,
-        string Unidad, double? Min, double? Max);
+        string Unidad = "", double? Min = null, double? Max = null);
     /// <summary>
     /// Etapas names in Perfiles, Mantenciones and Instruccion are plain strings, so they must match
     /// the stage names in Etapas by text.

@@ -40,7 +40,7 @@ public static class DocumentoVenta
             {
                 using (var conn = Db.Open())
                     if (!FacturaAdjunta.Tiene(conn, ventaId)) return (null, "Esta venta no tiene su boleta guardada.");
-                var html = BoletaTermica.GenerarHtml(ventaId, conCopia: false);
+                var html = BoletaTermica.GenerarHtml(ventaId, autoImprimir: false);
                 var d = await SiiBridge.RenderizarHtmlAsync(html, ImpresionAjustes.PapelMm);
                 var ruta = Carpetas.RutaLibre($"Boleta {v.Folio}".Trim(), ".pdf");
                 await File.WriteAllBytesAsync(ruta, d.Pdf);

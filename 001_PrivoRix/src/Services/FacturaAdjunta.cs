@@ -29,10 +29,10 @@ public static class FacturaAdjunta
                 "SELECT COUNT(*) FROM ventas_documentos\n" +
                 "                               WHERE venta_id = $v AND borrado = 0 AND contenido IS NOT NULL\n" +
                 "                                 AND length(CAST(contenido AS BLOB)) > 0",
-                new("$v", ventaId)) > 0) return true;
+                ("$v", ventaId)) > 0) return true;
         // Respaldo: ventas importadas traen la imagen en la columna vieja.
         string datos = Db.Scalar<string>(cn, "SELECT docu_imagen_base64 FROM ventas WHERE id = $v",
-            new("$v", ventaId)) ?? "";
+            ("$v", ventaId)) ?? "";
         // Only a data URI for an image counts as a fallback invoice; any other text in the old
         // column is treated as no invoice.
         return datos.StartsWith("data:image/", StringComparison.Ordinal);
@@ -44,7 +44,7 @@ public static class FacturaAdjunta
             "SELECT nombre_archivo FROM ventas_documentos\n" +
             "                                 WHERE venta_id = $v AND borrado = 0 AND contenido IS NOT NULL\n" +
             "                                 ORDER BY id DESC LIMIT 1",
-            new("$v", ventaId)) ?? "";
+            ("$v", ventaId)) ?? "";
 
     /// <summary>El tipo de archivo, mirando sus primeros bytes — no la extensión, que se puede inventar.</summary>
     public static string MimeDe(byte[] datos)
@@ -123,7 +123,7 @@ public static class FacturaAdjunta
             using var cn = Db.Open();
             var venta = Db.Query(cn,
                 "SELECT tipo_documento, doc_numero FROM ventas WHERE id = $v AND borrado = 0",
-                new("$v", ventaId));
+                ("$v", ventaId));
             // A deleted or missing sale is rejected before any document row is touched.
             if (venta.Count == 0) return "La venta no existe.";
 
@@ -134,16 +134,16 @@ public static class FacturaAdjunta
             {
                 reemplazado = Db.Scalar<string>(cn,
                     "SELECT nombre_archivo FROM ventas_documentos\n                                                    WHERE venta_id = $v AND borrado = 0 ORDER BY id DESC LIMIT 1",
-                    new("$v", ventaId));
+                    ("$v", ventaId));
                 // Previous rows are soft-deleted and their content is cleared in the same
                 // transaction as the insert, so each sale has at most one live invoice with
                 // content.
                 Db.Execute(cn,
                     "UPDATE ventas_documentos SET borrado = 1, contenido = NULL\n                                  WHERE venta_id = $v AND borrado = 0",
-                    new("$v", ventaId));
+                    ("$v", ventaId));
                 Db.Execute(cn,
                     "INSERT INTO ventas_documentos (venta_id, nombre_archivo, mime_type, contenido)\n                                  VALUES ($v, $n, $m, $c)",
-                    new("$v", ventaId), new("$n", nombre), new("$m", mime), new("$c", datos));
+                    ("$v", ventaId), ("$n", nombre), ("$m", mime), ("$c", datos));
                 tx.Commit();
             }
             // Auditing runs after the commit, so an audit failure falls into the catch and reports
@@ -169,7 +169,7 @@ public static class FacturaAdjunta
     /// <summary>
     /// Guarda la factura de una venta en <c>Descargas</c>. Devuelve la ruta o un mensaje.
     /// </summary>
-    public static (string ruta, string error) Descargar(long ventaId, string nombreBase, bool nombreFijo = false)
+    public static (string Ruta, string Error) Descargar(long ventaId, string nombreBase, bool nombreFijo = false)
     {
         try
         {
@@ -181,7 +181,7 @@ public static class FacturaAdjunta
                 "                                     FROM ventas_documentos\n" +
                 "                                    WHERE venta_id = $v AND borrado = 0 AND contenido IS NOT NULL\n" +
                 "                                    ORDER BY id DESC LIMIT 1",
-                new("$v", ventaId));
+                ("$v", ventaId));
             // The newest live row wins. An empty or non-byte value falls through to the old base64
             // column.
             if (filas.Count > 0 && filas[0]["contenido"] is byte[] datos && datos.Length > 0)
@@ -216,7 +216,7 @@ public static class FacturaAdjunta
             // Respaldo: ventas importadas antes de la migración traen la imagen en la columna
             // vieja.
             string datosBase64 = Db.Scalar<string>(cn, "SELECT docu_imagen_base64 FROM ventas WHERE id = $v",
-                new("$v", ventaId)) ?? "";
+                ("$v", ventaId)) ?? "";
             int coma = datosBase64.IndexOf(',');
             // A comma at position 0 or missing means there is no payload to decode, so nothing is
             // written.
