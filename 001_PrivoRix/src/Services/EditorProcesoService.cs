@@ -65,11 +65,11 @@ public static class EditorProcesoService
         using var cn = Db.Open();
         var p = PerfilesFabricaService.Perfiles(cn, ambos: false).FirstOrDefault(x => x.Id == perfilId);
         if (p == null) return new List<Paso>();
-        var etapas = FabricaService.Etapas(cn, ambos: false).ToDictionary(e => e.Id);
-        var centros = IndustriaService.Centros(cn, ambos: false).ToDictionary(c => c.Id);
+        var etapas = FabricaService.Etapas(cn, soloActivas: true).ToDictionary(e => e.Id);
+        var centros = IndustriaService.Centros(cn, soloActivos: true).ToDictionary(c => c.Id);
         var deEtapa = IndustriaService.CentroDeEtapas(cn);   // un viaje, no uno por etapa
         var tareas = PerfilesFabricaService.Tareas(cn, ambas: true);
-        var puntos = CalidadService.Puntos(cn, ambos: true);
+        var puntos = CalidadService.Puntos(cn, soloActivos: false);
         // The lookups are done once and filtered per stage, so loading makes a fixed number of
         // queries however many stages the route has. A stage with no machine, or whose machine is
         // missing, gets null.
@@ -255,7 +255,7 @@ public static class EditorProcesoService
     /// su historial no se borra.</summary>
     public static string? MoverControlA(long puntoId, long etapaDestino)
     {
-        var punto = CalidadService.Puntos(ambos: false).FirstOrDefault(x => x.Id == puntoId);
+        var punto = CalidadService.Puntos(soloActivos: true).FirstOrDefault(x => x.Id == puntoId);
         if (punto == null) return "Ese control ya no existe.";
         // Moving a control onto its own stage is a no-op with no error.
         if (punto.EtapaId == etapaDestino) return null;
@@ -370,7 +370,7 @@ public static class EditorProcesoService
             if (centroId == null)
             {
                 var nuevo = IndustriaService.GuardarCentro(null, nombre, tipo, 8, 5, 0,
-                    ColoresEtapa[Math.Abs(nombre.GetHashCode()) % ColoresEtapa.Length]);
+                    ColoresEtapa[Math.Abs(nombre.GetHashCode()) % ColoresEtapa.Length], true);
                 if (nuevo.error != null) return (0, nuevo.error);
                 centroId = nuevo.id;
             }
@@ -442,7 +442,7 @@ public static class EditorProcesoService
     private static string? EditarControlSinAnotar(long puntoId, string nombre, bool esMedida,
         string unidad, double? minimo, double? maximo)
     {
-        var punto = CalidadService.Puntos(ambos: false).FirstOrDefault(x => x.Id == puntoId);
+        var punto = CalidadService.Puntos(soloActivos: true).FirstOrDefault(x => x.Id == puntoId);
         if (punto == null) return "Ese control ya no existe.";
         if (esMedida && minimo is { } lo && maximo is { } hi && lo > hi)
             return "El mínimo no puede ser mayor que el máximo.";
@@ -457,7 +457,7 @@ public static class EditorProcesoService
     /// se creó o, si ya existía, el que lleva el nombre del rubro.</summary>
     public static (long perfilId, string? error) DesdePlantilla(string rubro)
     {
-        if (FabricaService.Plantillas.All(p => p.rubro != rubro)) return (0, "Elige un rubro de la lista.");
+        if (FabricaService.Plantillas.All(p => p.Rubro != rubro)) return (0, "Elige un rubro de la lista.");
         // The ids from before are kept so the route that CompletarPerfil adds can be told apart.
         // When nothing new appears, the existing route with the rubro's name is returned.
         var antes = PerfilesFabricaService.Perfiles().Select(p => p.Id).ToHashSet();

@@ -390,6 +390,59 @@ public static partial class EscanerFacturas
         return (lectura, null, intentos);
     }
 
+    /// <summary>
+    /// El documento que devolvió la IA (tipo_doc, folio, fecha, rut_emisor, razon_social, giro,
+    /// rut_receptor, neto, exento, iva, total, pago, es_mercaderia, tipo_gasto, notas, confianza y
+    /// lineas con codigo, descripcion, cantidad, unitario y total), con la fecha, el RUT y el folio
+    /// ya limpios y revisado (<see cref="Revisar"/>).
+    /// </summary>
+    private static FacturaLeida Desde(JsonElement doc)
+    {
+        string T(JsonElement e, string k) => e.TryGetProperty(k, out var v) ? v.ValueKind switch
+        {
+            JsonValueKind.String => (v.GetString() ?? "").Trim(),
+            JsonValueKind.Number => v.GetRawText(),
+            _ => ""
+        } : "";
+        // Los montos pueden venir como número o como texto («1.190», «1190,5»).
+        double N(JsonElement e, string k)
+        {
+            if (!e.TryGetProperty(k, out var v)) return 0;
+            if (v.ValueKind == JsonValueKind.Number) return v.GetDouble();
+            var s = v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Replace("$", "").Trim() : "";
+            // Con coma decimal o con puntos de miles («1.190.000») se lee a la chilena; si no, «1190.5».
+            var cultura = s.Contains(',') || Regex.IsMatch(s, @"^-?\d{1,3}(\.\d{3})+$") ? Cl : CultureInfo.InvariantCulture;
+            return double.TryParse(s, NumberStyles.Number, cultura, out var d) ? d : 0;
+        }
+
+        var f = new FacturaLeida
+        {
+            TipoDoc = T(doc, "tipo_doc") is { Length: > 0 } tipo ? tipo : "Factura",
+            Folio = SoloFolio(T(doc, "folio")),
+            Fecha = FechaIso(T(doc, "fecha")),
+            RutEmisor = RutLimpio(T(doc, "rut_emisor")),
+            RazonSocial = T(doc, "razon_social"),
+            Giro = T(doc, "giro"),
+            RutReceptor = RutLimpio(T(doc, "rut_receptor")),
+            Neto = N(doc, "neto"), Exento = N(doc, "exento"), Iva = N(doc, "iva"), Total = N(doc, "total"),
+            Pago = T(doc, "pago"),
+            EsMercaderia = doc.TryGetProperty("es_mercaderia", out var em) && em.ValueKind == JsonValueKind.True,
+            // Un tipo de gasto fuera de la lista se deja en «Otros gastos».
+            TipoGasto = TiposGasto.FirstOrDefault(t => string.Equals(t, T(doc, "tipo_gasto"), StringComparison.OrdinalIgnoreCase)) ?? "Otros gastos",
+            Notas = T(doc, "notas"),
+            Confianza = N(doc, "confianza"),
+        };
+        if (doc.TryGetProperty("lineas", out var ls) && ls.ValueKind == JsonValueKind.Array)
+            foreach (var l in ls.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object))
+                f.Lineas.Add(new LineaLeida
+                {
+                    Codigo = T(l, "codigo"), Descripcion = T(l, "descripcion"),
+                    Cantidad = N(l, "cantidad"), Unitario = N(l, "unitario"), Total = N(l, "total"),
+                });
+        Revisar(f);
+        return f;
+    }
+
     /// <summary>Lo que la IA leyó del documento.</summary>
     public sealed class FacturaLeida
     {

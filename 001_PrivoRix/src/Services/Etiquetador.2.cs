@@ -436,10 +436,10 @@ namespace PrivoRix.Services
                 if (d == null) return null;
                 // The bitmap is cached against the Base64 text of the logo and decoded again only
                 // when that text changes. Any error means no logo.
-                if (_logo != null && _logoDe == d.Value.data) return _logo;
-                using var ms = new System.IO.MemoryStream(Convert.FromBase64String(d.Value.data));
+                if (_logo != null && _logoDe == d.Value.Base64) return _logo;
+                using var ms = new System.IO.MemoryStream(Convert.FromBase64String(d.Value.Base64));
                 _logo = new Avalonia.Media.Imaging.Bitmap(ms);
-                _logoDe = d.Value.data;
+                _logoDe = d.Value.Base64;
                 return _logo;
             }
             catch { return null; }

@@ -12,7 +12,7 @@ namespace PrivoRix.Services;
 /// </summary>
 public static partial class Etiquetador
 {
-    public static readonly (string, string)[] TiposPieza =
+    public static readonly (string tipo, string nombre)[] TiposPieza =
     {
         ("texto", "Texto"),
         ("barras", "Código de barras"),
@@ -74,7 +74,7 @@ public static partial class Etiquetador
         ("blanco", "En blanco"),
     };
 
-    public static readonly (string, string)[] Campos =
+    public static readonly (string campo, string nombre)[] Campos =
     {
         ("codigo", "Código"),
         ("nombre", "Nombre"),
@@ -125,7 +125,7 @@ public static partial class Etiquetador
     /// <summary>
     /// The empty key means the value is printed exactly as it is given.
     /// </summary>
-    public static readonly (string, string)[] FormatosNumero =
+    public static readonly (string formato, string nombre)[] FormatosNumero =
     {
         ("", "General (tal cual)"),
         ("numero", "Número · 1.234"),

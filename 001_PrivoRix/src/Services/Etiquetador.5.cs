@@ -4,7 +4,6 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using PrivoRix.UI;
 
 namespace PrivoRix.Services
 {

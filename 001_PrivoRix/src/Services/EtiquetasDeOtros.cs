@@ -789,4 +789,14 @@ public static partial class EtiquetasDeOtros
 
     /// <summary>Una medida en pulgadas (las etiquetas nuevas de DYMO), pasada a mm.</summary>
     internal static double Pulgadas(XElement? e) => Math.Round(Num(Uno(e)) * 25.4, 2);
+
+    /// <summary>El primer hijo directo con ese nombre (sin mirar el espacio de nombres), o null.</summary>
+    internal static XElement? Hijo(XElement? e, string nombre) => e?.Elements().FirstOrDefault(x => x.Name.LocalName == nombre);
+
+    /// <summary>El primer elemento con ese nombre en cualquier nivel debajo (sin mirar el espacio de nombres), o null.</summary>
+    internal static XElement? Descendiente(XElement? e, string nombre) => e?.Descendants().FirstOrDefault(x => x.Name.LocalName == nombre);
+
+    /// <summary>El valor de un atributo (sin mirar el espacio de nombres), o "" si no está.</summary>
+    internal static string Atributo(XElement? e, string nombre) =>
+        (e?.Attributes().FirstOrDefault(a => a.Name.LocalName == nombre)?.Value ?? "").Trim();
 }

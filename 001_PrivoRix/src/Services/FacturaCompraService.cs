@@ -626,6 +626,94 @@ namespace PrivoRix.Services
             catch (Exception ex) { tx.Rollback(); return ex.Message; }
         }
 
+        // ─────────────────────────────────────────────────────────────────────
+        //  Consulta de los documentos de compra y su detalle.
+        // ─────────────────────────────────────────────────────────────────────
+
+        private const string ColumnasFila = @"f.id, IFNULL(f.fecha,'') AS fecha, IFNULL(f.rut_proveedor,'') AS rut, IFNULL(f.razon_social_prov,'') AS razon,
+            IFNULL(f.giro_prov,'') AS giro, IFNULL(f.tipo_doc,'') AS tipo_doc, IFNULL(f.folio,'') AS folio, IFNULL(f.monto_neto,0) AS neto,
+            IFNULL(f.iva,0) AS iva, IFNULL(f.extras,0) AS extras, IFNULL(f.total,0) AS total, IFNULL(f.pago,'') AS pago,
+            IFNULL(f.adeudado,0) AS adeudado, IFNULL(f.medio_pago,'') AS medio, IFNULL(f.is_manual,0) AS manual,
+            IFNULL(f.factura_ref_id,0) AS ref_id, IFNULL(f.folio_ref,'') AS folio_ref, IFNULL(f.por_completar,0) AS por_completar,
+            IFNULL(f.visado,'') AS visado, IFNULL(f.tipo_gasto,'') AS tipo_gasto";
+
+        private static FacturaCompraFila Fila(Dictionary<string, object?> r)
+        {
+            string fecha = Convert.ToString(r["fecha"]) ?? "";
+            string iso = fecha.Length >= 10 ? fecha[..10] : fecha;
+            string folio = Convert.ToString(r["folio"]) ?? "";
+            return new FacturaCompraFila
+            {
+                Id = Convert.ToInt64(r["id"]), FechaIso = iso,
+                // Para mostrar: 2026-03-07 → 07-03-2026.
+                Fecha = DateTime.TryParseExact(iso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd-MM-yyyy") : iso,
+                Rut = Convert.ToString(r["rut"]) ?? "", RazonSocial = Convert.ToString(r["razon"]) ?? "", Giro = Convert.ToString(r["giro"]) ?? "",
+                TipoDoc = Convert.ToString(r["tipo_doc"]) ?? "", Folio = folio, FolioNum = ConciliacionService.FolioNumerico(folio),
+                Neto = D(r["neto"]), Iva = D(r["iva"]), Extras = D(r["extras"]), Total = D(r["total"]),
+                Pago = Convert.ToString(r["pago"]) ?? "", Adeudado = D(r["adeudado"]), MedioPago = Convert.ToString(r["medio"]) ?? "",
+                EsManual = Convert.ToInt64(r["manual"]) == 1, FacturaRefId = Convert.ToInt64(r["ref_id"]),
+                FolioRef = Convert.ToString(r["folio_ref"]) ?? "", PorCompletar = Convert.ToInt64(r["por_completar"]) == 1,
+                Visado = Convert.ToString(r["visado"]) ?? "", TipoGasto = Convert.ToString(r["tipo_gasto"]) ?? "",
+            };
+        }
+
+        /// <summary>
+        /// Los documentos de compra del período (por fecha del documento, sin los borrados), los más
+        /// nuevos primero. <paramref name="pago"/>: DEBE, PAGADO, ANULADO, <see cref="FiltroFaltaDetalle"/>
+        /// (los que esperan su detalle) o "" para todos; <paramref name="tipoDoc"/>: el tipo o "all";
+        /// <paramref name="buscar"/> busca en el proveedor, su RUT y el folio. Los totales no cuentan
+        /// los anulados ni las guías; las notas de crédito van aparte, en Creditos.
+        /// </summary>
+        public static (List<FacturaCompraFila> Filas, TotalesFacturas Totales) Consultar(string pago, DateTime? desde, DateTime? hasta,
+            string tipoDoc, string buscar)
+        {
+            using var cn = Db.Open();
+            string b = (buscar ?? "").Trim();
+            var filas = Db.Query(cn, $@"SELECT {ColumnasFila} FROM compras_factura f
+                 WHERE COALESCE(f.borrado,0) = 0
+                   AND ($d = '' OR substr(f.fecha,1,10) >= $d) AND ($h = '' OR substr(f.fecha,1,10) <= $h)
+                   AND ($p = '' OR ($p = $falta AND COALESCE(f.por_completar,0) = 1) OR f.pago = $p)
+                   AND ($t = 'all' OR f.tipo_doc = $t)
+                   AND ($b = '' OR f.razon_social_prov LIKE $bl OR f.rut_proveedor LIKE $bl OR f.folio LIKE $bl)
+                 ORDER BY substr(f.fecha,1,10) DESC, f.id DESC",
+                ("$d", desde?.ToString("yyyy-MM-dd") ?? ""), ("$h", hasta?.ToString("yyyy-MM-dd") ?? ""),
+                ("$p", pago ?? ""), ("$falta", FiltroFaltaDetalle), ("$t", string.IsNullOrEmpty(tipoDoc) ? "all" : tipoDoc),
+                ("$b", b), ("$bl", "%" + b + "%"))
+                .Select(Fila).ToList();
+
+            var tot = new TotalesFacturas();
+            foreach (var f in filas.Where(f => f.Pago != "ANULADO"))
+            {
+                switch (FamiliaDoc(f.TipoDoc))
+                {
+                    case "nc": tot.Creditos += f.Total; break;
+                    case "guia": break;
+                    default:
+                        tot.Neto += f.Neto; tot.Iva += f.Iva; tot.Extras += f.Extras; tot.Total += f.Total; tot.Adeudado += f.Adeudado;
+                        break;
+                }
+            }
+            return (filas, tot);
+        }
+
+        /// <summary>La cabecera de un documento de compra y sus líneas, en el orden en que se ingresaron.
+        /// Sin el documento, la cabecera es null y no hay líneas.</summary>
+        public static (FacturaCompraFila? Cabecera, List<DetalleFacturaLinea> Lineas) Detalle(long compraId)
+        {
+            using var cn = Db.Open();
+            var r = Db.Query(cn, $"SELECT {ColumnasFila} FROM compras_factura f WHERE f.id = $id", ("$id", compraId)).FirstOrDefault();
+            if (r is null) return (null, new List<DetalleFacturaLinea>());
+            var lineas = Db.Query(cn, @"SELECT IFNULL(descripcion,'') AS descripcion, IFNULL(codigo,'') AS codigo, IFNULL(detalle,'') AS detalle,
+                                              IFNULL(cantidad,0) AS cantidad, IFNULL(neto,0) AS neto, IFNULL(subtotal,0) AS subtotal
+                                         FROM compras_factura_detalle WHERE compra_id = $id ORDER BY id", ("$id", compraId))
+                .Select(l => new DetalleFacturaLinea
+                {
+                    Descripcion = Convert.ToString(l["descripcion"]) ?? "", Codigo = Convert.ToString(l["codigo"]) ?? "",
+                    Detalle = Convert.ToString(l["detalle"]) ?? "", Cantidad = D(l["cantidad"]), Neto = D(l["neto"]), Subtotal = D(l["subtotal"]),
+                }).ToList();
+            return (Fila(r), lineas);
+        }
+
         /// <summary>
         /// Saldo neto (entradas menos salidas) por producto y sucursal que el kardex tiene para
         /// esta compra y su reversa, con el último precio unitario registrado.

@@ -1,6 +1,6 @@
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 using Db = PrivoRix.Data.Db;
 
 namespace PrivoRix.Services;

@@ -139,8 +139,8 @@ public static class HistorialOrden
 
         var terminada = Ts(o["terminada_en"]);
         if (terminada is { } ter) ev.Add(new Evento(ter, "AccOrden", Verde, "Orden terminada", "Se registró lo producido"));
-        if (Ts(o["entregada_en"]) is { } ent)
-            ev.Add(new Evento(ent, "IconCamion", Azul, "Entregada", Convert.ToString(o["recibido_por"]) is { Length: > 0 } rec ? "Recibió " + rec : ""));
+        if (Ts(o["entregada_en"]) is { } entrega)
+            ev.Add(new Evento(entrega, "IconCamion", Azul, "Entregada", Convert.ToString(o["recibido_por"]) is { Length: > 0 } rec ? "Recibió " + rec : ""));
         // The invoice event is added only when the order is linked to a sale and that sale exists
         // with a readable date.
         if (o["venta_id"] is not null and not DBNull)
