@@ -10,8 +10,8 @@ public static class Actualizador
 {
     // version.json: { "version": "1.62.3", "url": "…Setup.exe", "url_mac": "…dmg",
     //                 "sha256": "…", "sha256_mac": "…", "notas": "…" }
-    public const string UrlVersion = "https://descargas.example/privorix/version.json";
-    public const string UrlVersionPiloto = "https://descargas.example/privorix/version-piloto.json";
+    public static readonly string UrlVersion = Environment.GetEnvironmentVariable("GESCOM_URL_ACTUALIZACION") ?? "https://descargas.example/privorix/version.json";
+    public static readonly string UrlVersionPiloto = UrlVersion[..(UrlVersion.LastIndexOf('/') + 1)] + "version-piloto.json";
 
     /// <summary>Programa instalado: Gescom o GescomLabel. En solo-etiqueta la versión es la
     /// de la app de etiquetas.</summary>

@@ -20,7 +20,7 @@ namespace PrivoRix.Services;
 /// </summary>
 public static class Licencia
 {
-    public const string UrlApi = "https://pdv-api.example/puntodeventas/pdv_win_api.php";
+    public static readonly string UrlApi = Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") ?? "https://pdv-api.example/puntodeventas/pdv_win_api.php";
 
     private const string ClavePublicaPem = "-----BEGIN PUBLIC KEY-----\nMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA3srtHhSidG3p7pEWCUc0\n1jwaeQQELJQeB02wFthaQOEZWBYfwxfWepfOamzHsbCGAy47H224nLeOu9MLOF0a\nNeZAOVJbwIpqP7cc5GX75qNp+LwhdKckvpQUJb8ZkNeMBTbPfs2uzDqSjpMeFzeg\nk+35cohx/cH43eSoDXN3FKUoLcD8V+5DOPiw0Sxydcpm8GHTXjCPibm+E0ITNSMa\nJjliYAmwSErH2mEaPcvB6JOQxmeIm+8eRQBs/zY0wYAwnqKECmLo+W8CAm/c7uTA\nKVB7KOQc4PU45oeC3VTaSnC27F81HlXWgYcPEoxSUj7z5ABIEi/+xSj+ZJ8kCcVi\n7QIDAQAB\n-----END PUBLIC KEY-----";
 

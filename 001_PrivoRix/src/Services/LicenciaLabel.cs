@@ -89,7 +89,7 @@ public static class LicenciaLabel
     {
         // A new client is created on each call so that each request carries its own timeout.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(segundos) };
-        var r = await http.PostAsync("https://pdv.example/puntodeventas/pdv_label_api.php",
+        var r = await http.PostAsync(Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL") ?? "https://pdv.example/puntodeventas/pdv_label_api.php",
             new StringContent(JsonSerializer.Serialize(cuerpo), Encoding.UTF8, "application/json"));
         return JsonSerializer.Deserialize<JsonElement>(await r.Content.ReadAsStringAsync());
     }

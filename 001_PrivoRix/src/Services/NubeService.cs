@@ -19,8 +19,8 @@ namespace PrivoRix.Services;
 public static partial class NubeService
 {
     /// <summary>Dirección del servidor de la nube. Igual en toda la aplicación: es parte del protocolo.</summary>
-    private const string ApiPorDefecto =
-        "https://nube.example/privorix/nube.php";
+    private static readonly string ApiPorDefecto =
+        Environment.GetEnvironmentVariable("GESCOM_URL_NUBE") ?? "https://nube.example/privorix/nube.php";
 
     private const int PorTanda = 200;
 

@@ -126,7 +126,8 @@ public static class Red
     {
         // Any HTTP response, whatever its status, counts as internet. Only an exception moves on
         // to the next target.
-        foreach (var url in new[] { "https://www.google.com/generate_204", "https://1.1.1.1/" })
+        foreach (var url in Environment.GetEnvironmentVariable("GESCOM_URL_INTERNET") is { Length: > 0 } prueba
+                     ? new[] { prueba } : new[] { "https://www.google.com/generate_204", "https://1.1.1.1/" })
         {
             try
             {

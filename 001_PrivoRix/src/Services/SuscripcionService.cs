@@ -35,7 +35,7 @@ public static class SuscripcionService
         // When this 20-second limit runs out, it surfaces as a TaskCanceledException, which Texto
         // reports as a timeout.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        var resp = await http.PostAsync("https://servidor.example/puntodeventas/pdv_win_api.php",
+        var resp = await http.PostAsync(Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") ?? "https://servidor.example/puntodeventas/pdv_win_api.php",
             new StringContent(JsonSerializer.Serialize(dato), Encoding.UTF8, "application/json"));
         // The HTTP status is not checked. Success depends only on "ok" in the body, and a body
         // that is not JSON throws here and ends in the generic message.
