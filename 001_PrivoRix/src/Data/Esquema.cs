@@ -2425,6 +2425,14 @@ CREATE TABLE IF NOT EXISTS fabrica_sop_familias (
 CREATE TABLE IF NOT EXISTS fabrica_spc_senales (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     nc_id INTEGER,
+    punto_id INTEGER,
+    orden_id INTEGER,
+    regla TEXT NOT NULL DEFAULT '',
+    detalle TEXT NOT NULL DEFAULT '',
+    fecha TEXT,
+    atendida_en TEXT,
+    atendida_nombre TEXT NOT NULL DEFAULT '',
+    accion TEXT NOT NULL DEFAULT '',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);

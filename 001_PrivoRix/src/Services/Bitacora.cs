@@ -23,7 +23,7 @@ public static class Bitacora
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => Escribir("TAREA", e.Exception);
     }
 
-    public static void Escribir(string origen, Exception? ex)
+    public static void Escribir(string origen, Exception? ex = null)
     {
         // Ruta is evaluated inside the try, so a bad path is also swallowed.
         try
