@@ -1,9 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Torrenex.Domain;
 using PrivoRix.ViewModels;
 using CommunityToolkit.Mvvm.Input;
-using Torrenex.Core;
 using MDialog = Avalonia.Controls.Window;
 
 namespace PrivoRix.Ventas;
@@ -11,7 +9,6 @@ namespace PrivoRix.Ventas;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Torrenex.Domain;
 using PrivoRix.ViewModels;
 using CommunityToolkit.Mvvm.Input;
 

@@ -10,7 +10,7 @@ using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
 
-using PrivoRix.Services.NotasSii;
+using static PrivoRix.Services.NotasSii;
 
 namespace PrivoRix.ViewModels;
 

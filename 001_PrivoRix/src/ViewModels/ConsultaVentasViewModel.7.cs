@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
-using PrivoRix.Services.Motivos;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using PrivoRix.Data;

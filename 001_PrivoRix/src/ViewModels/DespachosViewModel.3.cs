@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Models;
-using PrivoRix.Modules.Biblioteca;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;

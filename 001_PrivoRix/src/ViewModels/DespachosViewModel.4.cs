@@ -1,10 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Gescom.Data.Operaciones;
-using Gescom.Data.Repositorios;
-using PrivoRix.Servicios;
-using PrivoRix.Utilidades;
 using System;
 using System.Linq;
 using System.Net.Http;

@@ -5,7 +5,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using PrivoRix.Core;
 using Microsoft.Data.Sqlite;
 namespace PrivoRix.ViewModels;
 

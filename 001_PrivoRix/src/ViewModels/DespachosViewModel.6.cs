@@ -5,9 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using System.Text.Json;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using PrivoRix.Impresion;
 using PrivoRix.Services;
-using PrivoRix.Servicios;
 using PrivoRix.Views;
 
 namespace PrivoRix.ViewModels;
@@ -165,9 +163,9 @@ public partial class DialogoInv : ObservableObject
     private Action? _alSi;
 
     public void Confirmar(string titulo, string texto, Action alSi,
-        string textoSi = "Aceptar", string textoNo = "Cancelar", bool peligro = false)
+        string confirmar = "Aceptar", string textoNo = "Cancelar", bool peligro = false)
     {
-        Titulo = titulo; Texto = texto; TextoSi = textoSi; TextoNo = textoNo;
+        Titulo = titulo; Texto = texto; TextoSi = confirmar; TextoNo = textoNo;
         // Abierto is set last, after every text and the callback are in place, so the dialog opens
         // already filled in.
         SiPeligro = peligro; EsConfirmacion = true; _alSi = alSi; Abierto = true;

@@ -2,7 +2,6 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
-using PrivoRix.Helpers;
 using PrivoRix.Models;
 using PrivoRix.Services;
 

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.NotasSii;
+using static PrivoRix.Services.NotasSii;
 
 namespace PrivoRix.ViewModels;
 

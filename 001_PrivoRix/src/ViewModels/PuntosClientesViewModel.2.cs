@@ -1,8 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using Torrenex.Core;
-using Torrenex.Domain;
-using PrivoRix.Infrastructure;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

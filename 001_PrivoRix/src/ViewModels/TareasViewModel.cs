@@ -171,10 +171,10 @@ public partial class TareasViewModel : ViewModelBase, IEnVivo, IRefrescable
     public ObservableCollection<TipoFila> TiposLista { get; } = new();
 
     public List<IconoOpcion> IconosDisponibles { get; } = CrmTareas.Iconos
-        .Select(i => new IconoOpcion { Sf = i.sf, Etiqueta = i.etiqueta, Recurso = i.recurso }).ToList();
+        .Select(i => new IconoOpcion { Sf = i.Sf, Etiqueta = i.Etiqueta, Recurso = i.Recurso }).ToList();
 
     public List<ColorOpcion> ColoresDisponibles { get; } = CrmTareas.Colores
-        .Select(c => new ColorOpcion { Valor = c.valor, Etiqueta = c.etiqueta, Hex = c.hex }).ToList();
+        .Select(c => new ColorOpcion { Valor = c.Clave, Etiqueta = c.Nombre, Hex = c.Hex }).ToList();
 
     [ObservableProperty] private string _tipoTitulo = "Nuevo tipo de tarea";
     [ObservableProperty] private string _tipoNombre = "";
@@ -828,6 +828,32 @@ public partial class TareasViewModel : ViewModelBase, IEnVivo, IRefrescable
         NuevoMensaje = "";
         TareaError = "";
         CargarConversacion(TareaId);
+    }
+
+    /// <summary>Relee los comentarios y adjuntos de la tarea abierta en el modal.</summary>
+    private void CargarConversacion(long tareaId)
+    {
+        using var cn = Db.Open();
+        Comentarios.Clear();
+        foreach (var c in CrmTareas.Comentarios(cn, tareaId))
+            Comentarios.Add(new ComentarioFila
+            {
+                EsMio = string.Equals(c.Usuario, CrmTareas.UsuarioActual, StringComparison.OrdinalIgnoreCase),
+                Usuario = c.Usuario,
+                Mensaje = c.Mensaje,
+                Cuando = c.CreatedAt?.ToString("dd-MM-yyyy HH:mm") ?? "",
+            });
+        Adjuntos.Clear();
+        foreach (var a in CrmTareas.Adjuntos(cn, tareaId))
+            Adjuntos.Add(new AdjuntoFila
+            {
+                Id = a.Id,
+                Nombre = a.OriginalName.Length > 0 ? a.OriginalName : a.Filename,
+                Detalle = CrmTareas.Tamano(a.SizeBytes) + (a.CreatedAt is { } f ? " · " + f.ToString("dd-MM-yyyy HH:mm") : ""),
+            });
+        OnPropertyChanged(nameof(SinComentarios));
+        OnPropertyChanged(nameof(SinAdjuntos));
+        OnPropertyChanged(nameof(CuentaComentarios));
     }
 
     // ===== adjuntos (BLOB en tareas_adjuntos) =====

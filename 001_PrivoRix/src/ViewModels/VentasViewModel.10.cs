@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Controls;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Utils;
 
 
 namespace PrivoRix.ViewModels;

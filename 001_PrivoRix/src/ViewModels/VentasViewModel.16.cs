@@ -3,11 +3,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Ventas;
-using PrivoRix.Clientes;
-using Torrenex.Core;
-using Torrenex.Domain;
-using Torrenex.Impresion;
-using PrivoRix.Infrastructure;
 
 namespace PrivoRix.ViewModels;
 

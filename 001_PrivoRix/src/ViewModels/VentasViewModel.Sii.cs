@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using PrivoRix.Services.SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 
 namespace PrivoRix.ViewModels
 {

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using PrivoRix.Database;
 using PrivoRix.Models;
 using PrivoRix.Services;
 

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using PrivoRix.Data;
-using PrivoRix.Reportes;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
 

@@ -4,8 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Gescom.Services;
-using PrivoRix.Core;
 using PrivoRix.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
-using PrivoRix.Views.Predicciones;
 
 namespace PrivoRix.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using PrivoRix.Models;
 using PrivoRix.ViewModels;
-using PrivoRix.Services.Modulos;  
 
 namespace PrivoRix.Views
 {

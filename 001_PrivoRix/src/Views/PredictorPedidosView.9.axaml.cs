@@ -11,7 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using PrivoRix.Predictor;
 using PrivoRix.Services;
 
 namespace PrivoRix.Views

@@ -3,7 +3,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using PrivoRix.Converters;
 using PrivoRix.Models;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;

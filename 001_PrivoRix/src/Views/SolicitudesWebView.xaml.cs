@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PrivoRix.Controls;
-using PrivoRix.Services.Plataforma;
+using static PrivoRix.Services.Plataforma;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;

@@ -8,12 +8,10 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using PrivoRix.Infrastructure.Validation;
 using PrivoRix.Models;
-using PrivoRix.Services.Auth;
+using static PrivoRix.Services.Auth;
 using System;
 using PrivoRix.ViewModels;
-using PrivoRix.ViewModels.Base;
 
 namespace PrivoRix.Views
 {
