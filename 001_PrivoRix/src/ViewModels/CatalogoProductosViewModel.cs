@@ -284,6 +284,55 @@ public partial class CatalogoProductosViewModel : ViewModelBase, IRefrescable
     }
 
     /// <summary>
+    /// Lee de la caché local los productos activos de las subcategorías dadas, con su precio
+    /// vigente y si tienen imagen; el filtro de foto ('with', 'all', 'without') se aplica en la consulta.
+    /// </summary>
+    private static List<CatalogoItem> CargarItems(List<long> subcats, string filtroFoto)
+    {
+        var prms = subcats.Select((id, i) => ("$s" + i, (object?)id)).ToArray();
+        var foto = filtroFoto switch { "with" => " AND tiene_foto = 1", "without" => " AND tiene_foto = 0", _ => "" };
+        using var cn = Db.Open();
+        var filas = Db.Query(cn, $@"
+            SELECT * FROM (
+                SELECT p.id, p.codigo, p.nombre, p.descripcion, p.precio_venta, p.precio_oferta,
+                       p.subcategoria_id, COALESCE(s.nombre, '') AS subcat_nombre,
+                       EXISTS (SELECT 1 FROM productos_imagenes i
+                                WHERE i.producto_id = p.id AND i.imagen_base64 <> '' AND i.borrado = 0) AS tiene_foto
+                  FROM productos p
+                  LEFT JOIN subcategorias s ON s.id = p.subcategoria_id
+                 WHERE p.borrado = 0 AND p.activo = 1
+                   AND p.subcategoria_id IN ({string.Join(",", prms.Select(p => p.Item1))}))
+             WHERE 1 = 1{foto}", prms);
+        var items = new List<CatalogoItem>();
+        foreach (var f in filas)
+        {
+            var normal = Convert.ToDouble(f["precio_venta"] ?? 0);
+            var oferta = Convert.ToDouble(f["precio_oferta"] ?? 0);
+            // Sólo es oferta un precio positivo y menor que el normal.
+            bool hayOferta = oferta > 0 && oferta < normal;
+            var html = Convert.ToString(f["descripcion"]) ?? "";
+            bool conFoto = Convert.ToInt64(f["tiene_foto"] ?? 0) == 1;
+            items.Add(new CatalogoItem
+            {
+                Id = Convert.ToInt64(f["id"]),
+                Codigo = Convert.ToString(f["codigo"]) ?? "",
+                Nombre = Convert.ToString(f["nombre"]) ?? "",
+                DescripcionHtml = html,
+                Descripcion = TextoDeHtml(html),
+                SubcatNombre = Convert.ToString(f["subcat_nombre"]) ?? "",
+                Subcat = Convert.ToInt64(f["subcategoria_id"]),
+                PrecioNormal = normal,
+                PrecioOferta = hayOferta ? oferta : null,
+                PrecioVigente = hayOferta ? oferta : normal,
+                TieneOferta = hayOferta,
+                TieneFotoTabla = conFoto,
+                HasPhoto = conFoto,
+            });
+        }
+        return items;
+    }
+
+    /// <summary>
     /// Conserva el filtrado de productos (en <see cref="_items"/>) y pinta el
     /// listado a partir de los chips marcados y del filtro de foto.
     /// </summary>

@@ -1151,6 +1151,64 @@ namespace PrivoRix.ViewModels
             CargarDocsHistorial();
         }
 
+        /// <summary>Los documentos de venta del cliente (uno por venta), con sus líneas y abonos,
+        /// lo más reciente primero; el filtro de mes y año lo aplica FiltrarDocsHistorial.</summary>
+        private void CargarDocsHistorial()
+        {
+            _histDocsTodo.Clear();
+            if (HistCliente == null) return;
+            using var cn = Db.Open();
+            var prms = new (string, object?)[] { ("$cid", HistCliente.Id), ("$rut", HistCliente.Rut.Trim()),
+                ("$rs", HistCliente.Nombre.Trim()) };
+            const string delCliente = @"v.es_venta = 1 AND v.estado_documento <> 'ANULADO' AND v.borrado = 0
+               AND (v.id_cliente = $cid
+                    OR ($rut <> '' AND v.rut_cliente = $rut)
+                    OR ($rs <> '' AND v.razon_social = $rs))";
+            var lineas = Db.Query(cn, @"
+            SELECT vd.venta_id, date(v.fecha) AS fecha, p.codigo, p.nombre, vd.cantidad, vd.precio_unitario, vd.subtotal
+              FROM ventas_detalles vd
+              JOIN ventas v ON v.id = vd.venta_id
+              JOIN productos p ON p.id = vd.producto_id
+             WHERE " + delCliente + " ORDER BY vd.id", prms)
+                .GroupBy(r => L(r["venta_id"]))
+                .ToDictionary(g => g.Key, g => g.Select(r => new HistorialRow
+                {
+                    FechaIso = S(r["fecha"]), Codigo = S(r["codigo"]), Producto = S(r["nombre"]),
+                    CantidadNum = D(r["cantidad"]), PrecioNum = D(r["precio_unitario"]),
+                    SubtotalNum = D(r["subtotal"]),
+                }).ToList());
+            var abonos = Db.Query(cn, @"
+            SELECT ccd.venta_id, u.usuario, date(ccd.fecha) AS fecha, ccd.medio, ccd.monto, v.adeudado
+              FROM cierres_caja_detalle ccd
+              JOIN usuarios u ON u.id = ccd.usuario_id
+              JOIN ventas v ON v.id = ccd.venta_id
+             WHERE ccd.tipo_movto = 'ABONO' AND " + delCliente + " ORDER BY ccd.fecha", prms)
+                .GroupBy(r => L(r["venta_id"]))
+                .ToDictionary(g => g.Key, g => g.Select(r => new PagoClienteRow
+                {
+                    FechaIso = S(r["fecha"]), VentaId = L(r["venta_id"]), Usuario = S(r["usuario"]),
+                    MedioPago = S(r["medio"]), MontoNum = D(r["monto"]), AdeudadoNum = D(r["adeudado"]),
+                }).ToList());
+            foreach (var r in Db.Query(cn, @"
+            SELECT v.id, date(v.fecha) AS fecha, v.tipo_documento, v.folio, v.doc_numero, v.total, v.adeudado,
+                   COALESCE(mp.tipo, '') AS medio
+              FROM ventas v
+              LEFT JOIN medios_de_pago mp ON mp.id = v.medio_pago_id
+             WHERE " + delCliente + " ORDER BY v.fecha DESC, v.id DESC", prms))
+            {
+                long id = L(r["id"]);
+                var numero = S(r["folio"]).Length > 0 ? S(r["folio"]) : S(r["doc_numero"]);
+                _histDocsTodo.Add(new HistDocRow
+                {
+                    VentaId = id, FechaIso = S(r["fecha"]),
+                    Documento = (S(r["tipo_documento"]) + " " + numero).Trim(),
+                    TotalNum = D(r["total"]), DeudaNum = D(r["adeudado"]), MedioPago = S(r["medio"]),
+                    Lineas = lineas.TryGetValue(id, out var ls) ? ls : new(),
+                    Abonos = abonos.TryGetValue(id, out var ab) ? ab : new(),
+                });
+            }
+        }
+
         public void ElegirPagosCliente(ClienteRow c)
         {
             PagosCliente = c;

@@ -9,15 +9,6 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>Opción del combo «Mostrar».</summary>
-public sealed class OpcionOt
-{
-    public OpcionOt(string valor, string texto) { Valor = valor; Texto = texto; }
-    public string Valor { get; }
-    public string Texto { get; }
-    public override string ToString() => Texto;
-}
-
 /// <summary>
 /// «Costos OT»: para cada repuesto o servicio de un trabajo, el programa trae cuánto se cobró;
 /// el técnico anota cuánto costó la pieza y cuánto el flete, y el programa calcula el margen.

@@ -390,6 +390,146 @@ public partial class PredictorPedidosViewModel : ViewModelBase, IEnVivo, IRefres
         return null;
     }
 
+    /// <summary>
+    /// Pinta el árbol de familias, líneas y productos con su casilla tri-estado y cuántos
+    /// clientes en vista traen cada uno. Con texto en el buscador del árbol quedan solo los
+    /// productos que calzan (y sus ramas, abiertas).
+    /// </summary>
+    private void PintarArbol()
+    {
+        NodosArbol.Clear();
+        string q = BuscarArbol.Trim();
+        bool buscando = q.Length > 0;
+        var enVista = ContarEnVista();
+        string Cuenta(int n) => n > 0 ? n.ToString() : "";
+        foreach (var (catId, cat, subs) in _arbol)
+        {
+            var subsVisibles = subs
+                .Select(s => (s.SubId, s.Sub, Productos: buscando
+                    ? s.Productos.Where(p => p.Nombre.Contains(q, StringComparison.CurrentCultureIgnoreCase)).ToList()
+                    : s.Productos))
+                .Where(s => s.Productos.Count > 0).ToList();
+            if (subsVisibles.Count == 0) continue;
+            var pidsCat = subs.SelectMany(s => s.Productos).Select(p => p.Pid).ToList();
+            int nCat = pidsCat.Sum(p => enVista.GetValueOrDefault(p));
+            string claveCat = "c:" + catId;
+            bool catAbierta = buscando || _abiertos.Contains(claveCat);
+            NodosArbol.Add(new PredNodo
+            {
+                Clave = claveCat, Nombre = cat, Nivel = 0, Pids = pidsCat,
+                Cuenta = Cuenta(nCat), CuentaTooltip = $"{nCat} pedidos posibles en la vista",
+                Marcado = EstadoCk(pidsCat), Abierto = catAbierta, Atenuado = nCat == 0,
+            });
+            if (!catAbierta) continue;
+            foreach (var (subId, sub, productos) in subsVisibles)
+            {
+                var pidsSub = subs.First(s => s.SubId == subId).Productos.Select(p => p.Pid).ToList();
+                int nSub = pidsSub.Sum(p => enVista.GetValueOrDefault(p));
+                string claveSub = "s:" + catId + ":" + subId;
+                bool subAbierta = buscando || _abiertos.Contains(claveSub);
+                NodosArbol.Add(new PredNodo
+                {
+                    Clave = claveSub, Nombre = sub, Nivel = 1, Pids = pidsSub,
+                    Cuenta = Cuenta(nSub), CuentaTooltip = $"{nSub} pedidos posibles en la vista",
+                    Marcado = EstadoCk(pidsSub), Abierto = subAbierta, Atenuado = nSub == 0,
+                });
+                if (!subAbierta) continue;
+                foreach (var (pid, nombre, clientes, maxVeces) in productos)
+                {
+                    int n = enVista.GetValueOrDefault(pid);
+                    NodosArbol.Add(new PredNodo
+                    {
+                        Clave = "p:" + pid, Nombre = nombre, Nivel = 2, Pids = new List<long> { pid },
+                        Cuenta = Cuenta(n), CuentaTooltip = $"{n} de {clientes} clientes en la vista",
+                        Recompra = maxVeces > 0 ? "hasta ×" + maxVeces : "",
+                        Marcado = _selProd.Contains(pid), Atenuado = n == 0,
+                    });
+                }
+            }
+        }
+        ArbolVacio = NodosArbol.Count == 0;
+        int total = TotalProds();
+        SelResumen = TodoMarcado() ? "todo" : _selProd.Count == 0 ? "nada" : $"{_selProd.Count} de {total}";
+    }
+
+    /// <summary>
+    /// Pinta la tabla: los clientes en vista con lo que deberían pedir, agrupados por familia,
+    /// por familia y producto o sin agrupar (según «Agrupar»). Sin clientes deja una fila vacía
+    /// con atajos a los estados donde sí los hay.
+    /// </summary>
+    private void Pintar()
+    {
+        _expandido = null;
+        Filas.Clear();
+        var lista = ListaVisible();
+        if (lista.Count == 0)
+        {
+            var atajos = new List<PredAtajo>();
+            foreach (var (estado, n) in DondeEstan().OrderBy(k => RangoEstado(k.Key)))
+            {
+                if (!VerDormidos && estado == Filtro) continue;
+                atajos.Add(new PredAtajo { Destino = estado, Texto = $"{Etiqueta(estado)} ({n})" });
+            }
+            if (!TodoMarcado())
+                atajos.Add(new PredAtajo { Destino = "__todos_prod", Texto = "Todos los productos" });
+            Filas.Add(new PredFilaVacia
+            {
+                Mensaje = _datos.Count == 0 ? "No hay clientes con compras suficientes en el período."
+                    : "Ningún cliente calza con este filtro.",
+                Extra = atajos.Count > 0 ? "Hay clientes en:" : "",
+                Atajos = atajos,
+            });
+            return;
+        }
+
+        if (AgruparSel.Id == 2)
+        {
+            foreach (var c in Ordenados(lista, c => c)) Filas.Add(Fila(c, PedirDe(c)));
+            return;
+        }
+
+        // Por familia (línea) y, si se pide, también por producto dentro de ella.
+        var familias = new Dictionary<long, (string Sub, List<(PredCliente C, List<PredProducto> P)> Clientes)>();
+        foreach (var c in lista)
+            foreach (var g in PedirDe(c).GroupBy(p => p.SubId))
+            {
+                if (!familias.TryGetValue(g.Key, out var f)) familias[g.Key] = f = (g.First().Sub, new());
+                f.Clientes.Add((c, g.ToList()));
+            }
+        var es = StringComparer.Create(CultureInfo.GetCultureInfo("es"), false);
+        foreach (var (subId, (sub, clientes)) in familias.OrderBy(k => k.Value.Sub, es))
+        {
+            string clave = "f:" + subId;
+            bool cerrado = _gruposCerrados.Contains(clave);
+            Filas.Add(new PredFilaGrupo
+            {
+                Clave = clave, Nombre = sub, Cerrado = cerrado,
+                Meta = $"{clientes.Count} cliente{(clientes.Count == 1 ? "" : "s")} · {Fmt(clientes.Sum(x => x.C.MontoEsp))}",
+            });
+            if (cerrado) continue;
+            if (AgruparSel.Id == 0)
+            {
+                foreach (var (c, prods) in Ordenados(clientes, x => x.C)) Filas.Add(Fila(c, prods));
+                continue;
+            }
+            foreach (var prod in clientes.SelectMany(x => x.P).GroupBy(p => p.Pid)
+                         .OrderByDescending(g => g.Count()).ThenBy(g => g.First().Nombre, es))
+            {
+                string claveProd = clave + ":" + prod.Key;
+                bool prodCerrado = _gruposCerrados.Contains(claveProd);
+                var conProd = clientes.Where(x => x.P.Any(p => p.Pid == prod.Key)).ToList();
+                Filas.Add(new PredFilaGrupo
+                {
+                    Clave = claveProd, Nombre = prod.First().Nombre, Nivel2 = true, Cerrado = prodCerrado,
+                    Meta = $"{conProd.Count} cliente{(conProd.Count == 1 ? "" : "s")}",
+                });
+                if (prodCerrado) continue;
+                foreach (var (c, prods) in Ordenados(conProd, x => x.C))
+                    Filas.Add(Fila(c, prods.Where(p => p.Pid == prod.Key).ToList()));
+            }
+        }
+    }
+
     [RelayCommand]
     private void AlternarArbol() => ArbolAbierto = !ArbolAbierto;
 
