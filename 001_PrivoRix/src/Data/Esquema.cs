@@ -429,6 +429,14 @@ CREATE TABLE IF NOT EXISTS clientes (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS clientes_actividades (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    cliente_id INTEGER,
+    lead_snapshot TEXT,
+    tipo TEXT DEFAULT 'nota',
+    descripcion TEXT DEFAULT '',
+    resultado TEXT DEFAULT '',
+    usuario TEXT DEFAULT '',
+    fecha TEXT,
+    created_at TEXT DEFAULT (datetime('now','localtime')),
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);

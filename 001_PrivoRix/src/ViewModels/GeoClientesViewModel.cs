@@ -209,7 +209,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
     // --- Actividad ---
 
     public List<ComboItemTexto> TiposActividad { get; } =
-        PrivoRix.Services.CrmActividades.Tipos.Select(t => new ComboItemTexto(t.Codigo, t.Nombre)).ToList();
+        PrivoRix.Services.CrmActividades.Tipos.Select(t => new ComboItemTexto(t.Valor, t.Etiqueta)).ToList();
     [ObservableProperty] private string _actClienteNombre = "";
     [ObservableProperty] private string _actDescripcion = "";
     [ObservableProperty] private string _actResultado = "";

@@ -37,7 +37,7 @@ public partial class SolicitudesWebViewModel : ViewModelBase
     [
         new ComboItemTexto("", "Todas (sin descartadas)"),
         new ComboItemTexto("abiertas", "Abiertas"),
-        ..SolicitudesWebService.Estados.Select(e => new ComboItemTexto(e.Clave, e.Nombre)),
+        ..SolicitudesWebService.Estados.Select(e => new ComboItemTexto(e.Clave, e.Texto)),
     ];
 
     public List<ComboItemTexto> Tipos { get; } =
@@ -1027,6 +1027,112 @@ public partial class SolicitudesWebViewModel : ViewModelBase
         MensajeSel = null;
         FichaAbierta = true;
         PintarFicha(detalle);
+    }
+
+    /// <summary>
+    /// Llena la ficha con el detalle que mandó el servidor: cabecera, datos, borrador de la
+    /// cotización, conversación y bitácora. Mientras se pinta, los cambios no cuentan como sin guardar.
+    /// </summary>
+    private void PintarFicha(JsonElement d)
+    {
+        _pintando = true;
+        try
+        {
+            string T(JsonElement e, string k) => SolicitudesWebService.Txt(e, k);
+            FichaEstadoClave = T(d, "estado");
+            FichaVentaId = SolicitudesWebService.Ent(d, "venta_id");
+            var razon = T(d, "razon_social");
+            _fichaContacto = T(d, "contacto");
+            _fichaEmail = T(d, "email");
+            var creado = SolicitudesWebService.Fecha(d, "creado_en");
+            var tipo = T(d, "tipo") == "licencia" ? "Licencia" : "Equipos";
+            FichaTitulo = razon.Length > 0 ? razon : _fichaContacto.Length > 0 ? _fichaContacto : $"Solicitud N° {_fichaId}";
+            FichaSub = $"Solicitud N° {_fichaId} · {tipo}" + (creado is { } c ? " · " + c.ToString("dd-MM-yyyy HH:mm") : "");
+            ClienteFichaExiste = SolicitudesWebService.Num(d, "cliente_existente") > 0;
+            ClienteFicha = ClienteFichaExiste ? "Ya es cliente" : "Cliente nuevo";
+            Baja = SolicitudesWebService.Bool(d, "baja");
+
+            Llenar(DatosSolicitud, new[]
+            {
+                ("N°", _fichaId.ToString()), ("Tipo", tipo),
+                ("Recibida", creado?.ToString("dd-MM-yyyy HH:mm") ?? ""),
+                ("Estado", SolicitudesWebService.EstadoTexto(FichaEstadoClave)),
+            });
+            Llenar(DatosContacto, new[]
+            {
+                ("Razón social", razon), ("RUT", T(d, "rut")), ("Contacto", _fichaContacto),
+                ("Correo", _fichaEmail), ("Teléfono", T(d, "telefono")), ("Comuna", T(d, "comuna")),
+            });
+            Llenar(DatosPedido, new[] { ("Productos", T(d, "productos")) });
+            MensajeCliente = T(d, "mensaje");
+            Consentimiento = T(d, "consentimiento");
+
+            // El borrador se edita solo mientras no hay cotización en Gescom.
+            CotEditable = FichaVentaId == 0 && FichaEstadoClave is "NUEVA" or "COTIZADA" or "REVISAR";
+            Items.Clear();
+            foreach (var i in SolicitudesWebService.Lista(d, "items"))
+                AgregarItem(i, CotEditable);
+            var validez = T(d, "validez_dias");
+            Validez = validez.Length > 0 ? validez : "15";
+            Plazo = T(d, "plazo_entrega");
+            Intro = T(d, "intro");
+            Condiciones = T(d, "condiciones");
+
+            Mensajes.Clear();
+            foreach (var m in SolicitudesWebService.Lista(d, "mensajes"))
+            {
+                bool entrante = SolicitudesWebService.Bool(m, "entrante");
+                var de = T(m, "de");
+                var deNombre = T(m, "de_nombre");
+                var texto = T(m, "texto");
+                Mensajes.Add(new MensajeWebRow
+                {
+                    Id = SolicitudesWebService.Ent(m, "id"),
+                    Entrante = entrante,
+                    NoLeido = entrante && !SolicitudesWebService.Bool(m, "leido"),
+                    De = de,
+                    DeNombre = deNombre.Length > 0 ? deNombre : _fichaContacto.Length > 0 ? _fichaContacto : de,
+                    DeCorreo = T(m, "de_correo") is { Length: > 0 } dc ? dc : de,
+                    Para = T(m, "para") is { Length: > 0 } pa ? pa : _fichaEmail,
+                    Fecha = SolicitudesWebService.Fecha(m, "en") ?? SolicitudesWebService.Fecha(m, "fecha"),
+                    Asunto = T(m, "asunto"),
+                    Texto = texto,
+                    Error = SolicitudesWebService.Bool(m, "error"),
+                    ErrorTxt = T(m, "error_txt"),
+                    TieneHtml = T(m, "html").Length > 0 || SolicitudesWebService.Bool(m, "tiene_html"),
+                    Adjuntos = SolicitudesWebService.Lista(m, "adjuntos").Select(a => new AdjuntoWebRow
+                    {
+                        Id = SolicitudesWebService.Ent(a, "id"),
+                        Nombre = T(a, "nombre"),
+                        Mime = T(a, "tipo"),
+                        Tamano = SolicitudesWebService.Ent(a, "tamano"),
+                    }).ToList(),
+                    Quien = entrante ? (deNombre.Length > 0 ? deNombre : de) : T(m, "usuario"),
+                    Extracto = Extracto(texto),
+                });
+            }
+            ConversacionTitulo = Mensajes.Count > 0 ? $"Conversación ({Mensajes.Count})" : "Conversación";
+            CuentaCorreos = Mensajes.Count == 1 ? "1 correo" : $"{Mensajes.Count} correos";
+
+            Bitacora.Clear();
+            foreach (var b in SolicitudesWebService.Lista(d, "bitacora"))
+                Bitacora.Add(new BitacoraWebRow
+                {
+                    Fecha = SolicitudesWebService.Fecha(b, "en")?.ToString("dd-MM-yyyy HH:mm") ?? T(b, "en"),
+                    Accion = T(b, "texto"),
+                    Usuario = T(b, "usuario"),
+                    Detalle = T(b, "detalle"),
+                });
+
+            Sucio = false;
+            RecalcularTotales();
+            OnPropertyChanged(nameof(HayMensajes));
+            OnPropertyChanged(nameof(DestinatarioTxt));
+        }
+        finally
+        {
+            _pintando = false;
+        }
     }
 
     [RelayCommand]

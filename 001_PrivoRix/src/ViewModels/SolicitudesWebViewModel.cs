@@ -19,7 +19,7 @@ namespace PrivoRix.ViewModels
         /// Gives -1 when the state is not in SolicitudesWebService.Estados, so unknown states sort
         /// before known ones.
         /// </summary>
-        public int EstadoOrden => Array.FindIndex(SolicitudesWebService.Estados, e => e.clave == Estado);
+        public int EstadoOrden => Array.FindIndex(SolicitudesWebService.Estados, e => e.Clave == Estado);
         public TonoEstado Tono => SolicitudesWebViewModel.TonoDe(Estado);
         public DateTime? Creado { get; init; }
         public string Fecha => Creado?.ToString("dd-MM-yyyy HH:mm") ?? "";
