@@ -323,6 +323,18 @@ public static class EmisionFacturas
             .ToList();
     }
 
+    /// <summary>RUT y ciudad SII del emisor (config_empresa), o el aviso de lo que falta en Parámetros → Empresa.</summary>
+    public static (string? Error, string? Rut, string? Ciudad) DatosEmisor()
+    {
+        using var cn = PrivoRix.Data.Db.Open();
+        var e = PrivoRix.Data.Db.Query(cn, "SELECT rut, ciudad_sii FROM config_empresa WHERE id = 1").FirstOrDefault();
+        var rut = e is null ? "" : (Convert.ToString(e["rut"]) ?? "").Trim();
+        var ciudad = e is null ? "" : (Convert.ToString(e["ciudad_sii"]) ?? "").Trim();
+        if (rut.Length == 0) return ("Falta el RUT de la empresa en Parámetros → Empresa.", null, null);
+        if (ciudad.Length == 0) return ("Indica la Ciudad para emisión SII en Parámetros → Empresa.", null, null);
+        return (null, rut, ciudad);
+    }
+
     /// <summary>Aviso que impide emitir (sin turno de caja abierto), o <c>null</c> si se puede.</summary>
     public static string? AntesDeEmitir()
     {

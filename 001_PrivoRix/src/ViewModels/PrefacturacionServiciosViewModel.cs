@@ -727,7 +727,7 @@ public partial class PrefacturacionServiciosViewModel : ViewModelBase, IEnVivo, 
         if (f == null || !f.PuedeRegistrarVenta) return;
         // Sin caja abierta no se registra: se avisa.
         if (EmisionFacturas.AntesDeEmitir() is { } errCaja) { Avisar(errCaja, true); return; }
-        var medios = PrefacturacionServicios.Medios();
+        List<(long Id, string Nombre)> medios = PrefacturacionServicios.Medios();
         var metodo = f.PagoConsola.Metodo.Length > 0 ? f.PagoConsola.Metodo : "TRANSFERENCIA";
         var medio = medios.FirstOrDefault(m => m.Nombre.Equals(metodo, StringComparison.OrdinalIgnoreCase));
         if (medio.Id == 0) medio = medios.FirstOrDefault(m => m.Nombre.Equals("TRANSFERENCIA", StringComparison.OrdinalIgnoreCase));
