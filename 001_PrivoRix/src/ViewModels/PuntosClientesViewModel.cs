@@ -15,7 +15,7 @@ public partial class PuntosClientesViewModel : ViewModelBase, IEnVivo, IRefresca
 {
     public const string Titulo = "Programa Clientes";
 
-    public ReporteResultadosPuntosViewModel Resultados { get; } = new(ModoCuenta.Puntos);
+    public ReporteResultadosPuntosViewModel Resultados { get; } = new() { Embebido = true };
 
     [ObservableProperty] private int _pestania;
 
