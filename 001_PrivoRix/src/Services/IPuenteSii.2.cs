@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 
 namespace PrivoRix.Services
 {

@@ -24,7 +24,7 @@ public static partial class IndustriaService
             {
                 double horasCargadas = p.Bloques
                     .Where(b => b.Fila == f.Nombre && b.Compromiso.Date <= hasta.Date)
-                    .Sum(b => MinutosDeBloque(b, f)) / MinutosSinEstandar;
+                    .Sum(b => MinHabiles(b, f)) / MinutosSinEstandar;
                 int diasHabiles = Enumerable.Range(0, (int)dias)
                     .Select(i => desde.Date.AddDays(i))
                     .Count(d => ((int)d.DayOfWeek + 6) % 7 < f.DiasSemana);

@@ -1,4 +1,3 @@
-using Gescom.Data;
 
 namespace PrivoRix.Services;
 

@@ -15,9 +15,6 @@ public static partial class IndustriaService
 
     public sealed partial record Rinde(string Producto, double Pedido, double Producido, double Merma);
 
-    public sealed partial record Confiabilidad(long CentroId, string Centro, string Color,
-        double MinTrabajados, int Fallas, double MinFallas, double MinOtrasParadas);
-
     /// <summary>
     /// Ultima and Proxima stay null when unknown; CadaDias and CadaHoras take effect only when
     /// above zero.

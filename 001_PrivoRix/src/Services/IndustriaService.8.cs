@@ -18,7 +18,7 @@ public static partial class IndustriaService
         /// Units match Pedido and Producido; Pct ignores it. Pct is zero when nothing was ordered,
         /// so zero or negative Pedido never divides; 50 produced of 40 ordered gives 125.
         /// </summary>
-        public double Merma { get; init; }
+        public double Merma { get; init; } = Merma;
 
         /// <summary>% cumplido.</summary>
         public double Pct => Pedido > 0 ? Producido / Pedido * 100 : 0;

@@ -64,10 +64,12 @@ public static partial class IndustriaService
         return rows.Select(r => new Centro(Convert.ToInt64(r["id"]), Convert.ToString(r["nombre"]) ?? "",
             Convert.ToString(r["tipo"]) ?? "MAQUINA", Convert.ToDouble(r["horas_dia"]),
             Convert.ToInt32(r["dias_semana"]), Convert.ToDouble(r["costo_hora"]),
-            Convert.ToString(r["color"]) ?? "#2563eb", Convert.ToInt64(r["activo"]) != 0,
-            r["proveedor_id"] is null or DBNull ? null : Convert.ToInt64(r["proveedor_id"]),
-            Convert.ToString(r["proveedor"]) ?? "",
-            Convert.ToDouble(r["costo_externo"]), Convert.ToInt32(r["dias_externo"]))).ToList();
+            Convert.ToString(r["color"]) ?? "#2563eb", Convert.ToInt64(r["activo"]) != 0)
+        {
+            ProveedorId = r["proveedor_id"] is null or DBNull ? null : Convert.ToInt64(r["proveedor_id"]),
+            Proveedor = Convert.ToString(r["proveedor"]) ?? "",
+            CostoExterno = Convert.ToDouble(r["costo_externo"]), DiasExterno = Convert.ToInt32(r["dias_externo"])
+        }).ToList();
     }
 
     /// <summary>Lo que un centro externo lleva por su servicio y cuánto suele demorar.</summary>
@@ -204,6 +206,21 @@ public static partial class IndustriaService
         var libreDesde = new Dictionary<string, System.DateTime>();   // fila → cuándo se desocupa
         var filas = new Dictionary<string, Fila>();
         var bloques = new List<Bloque>();
+
+        // La fila de una etapa: su centro si lo tiene; si no, la etapa misma con la jornada
+        // habitual (8 h, lunes a viernes). Cada fila se registra una vez para el programa.
+        Fila ElegirFila(FabricaService.Etapa e)
+        {
+            var f = centroDe.TryGetValue(e.Id, out var cid) && centros.TryGetValue(cid, out var c)
+                ? new Fila(c.Nombre, c.Color, c.HorasDia, c.DiasSemana, true) { Externa = c.EsExterno }
+                : new Fila(e.Nombre, e.Color, 8, 5, false);
+            return filas.TryAdd(f.Nombre, f) ? f : filas[f.Nombre];
+        }
+
+        // Minutos ya trabajados de un tiempo registrado; uno abierto cuenta hasta t0.
+        double HorasReales(Dictionary<string, object?> r) => r["fin"] is null or DBNull
+            ? Math.Max(0, (t0 - (LeerTs(r["inicio"]) ?? t0)).TotalMinutes)
+            : Convert.ToDouble(r["minutos"]);
 
         var ordenes = Query(cn, @"SELECT o.id, o.numero, substr(o.fecha,1,10) AS fecha, IFNULL(o.hora_entrega,'') AS hora, IFNULL(c.razon_social,'') AS cliente
                                        FROM produccion_ordenes o LEFT JOIN clientes c ON c.id = o.cliente_id

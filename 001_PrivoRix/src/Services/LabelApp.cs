@@ -4,8 +4,6 @@ using System.Text.Json;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Database;
-using PrivoRix.Printing;
 
 namespace PrivoRix.Services;
 

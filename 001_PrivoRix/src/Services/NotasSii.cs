@@ -1,7 +1,7 @@
 using Microsoft.Data.Sqlite;
 using System.Text.RegularExpressions;
 using PrivoRix.Data;
-using SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 
 namespace PrivoRix.Services;
 

@@ -34,7 +34,7 @@ namespace PrivoRix.Services
             //  ( 11-jul-2026 ordenamiento del audit_obras ).
             var malo = apu.Select((a, i) => (a, i)).FirstOrDefault(x =>
                 x.a.Descripcion.Trim().Length == 0 || x.a.Cantidad <= 0 || x.a.CostoUnit < 0 ||
-                Tipos.All(t => t.Tipo != x.a.Tipo));
+                Tipos.All(t => t.Codigo != x.a.Tipo));
             // The reported line number is 1-based, to match what the user sees. Only the first bad
             // line is reported.
             if (malo.a != null) return (0, $"Análisis de precio, línea {malo.i + 1}: indica qué es, la cantidad (mayor que 0) y su costo.");

@@ -148,14 +148,20 @@ namespace PrivoRix.Services
                                 LEFT JOIN terr_retiros r ON r.gasto_id = g.id AND r.anulado = 0
                                 LEFT JOIN terr_trabajadores t ON t.id = r.trabajador_id
                                WHERE g.obra_id = $o ORDER BY g.fecha DESC, g.id DESC", ("$o", obraId))
-                .Select(r => new Gasto(Convert.ToInt64(r["id"]), Convert.ToInt64(r["obra_id"]), Id(r["partida_id"]),
+                .Select(r => new Gasto(Convert.ToInt64(r["id"]), Id(r["partida_id"]),
                     PartidaTxt(Convert.ToString(r["partida"])),
                     LeerFecha(r["fecha"]) ?? throw new InvalidDataException("El gasto no tiene fecha."),
                     Convert.ToString(r["tipo"])!, Convert.ToString(r["descripcion"])!, Convert.ToString(r["proveedor"])!, Convert.ToString(r["documento"])!,
-                    Convert.ToDouble(r["monto"]), Id(r["producto_id"]), r["cantidad"] == null ? null : Convert.ToDouble(r["cantidad"]), Id(r["retiro_id"]), Convert.ToString(r["retiro_quien"])!,
-                    Convert.ToString(r["guia_numero"])!))
+                    Convert.ToDouble(r["monto"]), Id(r["producto_id"]), r["cantidad"] == null ? null : Convert.ToDouble(r["cantidad"]))
+                    { RetiroId = Id(r["retiro_id"]), Retiro = Convert.ToString(r["retiro_quien"])!, GuiaNumero = Id(r["guia_numero"]) })
                 .GroupBy(g => g.Id).Select(g => g.First()).ToList();
         }
+
+        /// <summary>Un id que puede venir NULL de la base.</summary>
+        private static long? Id(object? v) => v is null or DBNull ? null : Convert.ToInt64(v, Inv);
+
+        /// <summary>El texto «ítem descripción» de la partida; vacío si el gasto no tiene partida.</summary>
+        private static string PartidaTxt(string? s) => (s ?? "").Trim();
 
         public static string? AgregarGasto(long obraId, long? partidaId, DateTime fecha, string tipo, string descripcion,
             string proveedor, string documento, double monto)

@@ -190,7 +190,7 @@ public static partial class ObrasService
         // audit entry is written after it, outside the transaction.
         tx.Commit();
         ConsultaVentaService.Auditar("obras", "devolucion_material", "obra", obraId,
-            $"Obra {o.Codigo}: {quien} devolvió {cantidad.ToString("#,##0.##", InvComun.Cl)} de {p["nombre"]} a {dest}. Motivo: {motivo}");
+            $"Obra {o.Codigo}: {quien} devolvió {cantidad.ToString("#,##0.##", InvComun.Cl)} de {p["nombre"]} a {dest}. Motivo: {motivo}", "info");
         return null;
 
     }
@@ -220,15 +220,15 @@ public static partial class ObrasService
         // the future.
         var diasT = o.Inicio is { } i2 ? Math.Max(0, (int)(hoyF - i2).TotalDays + 1) : 0;
         return new Resumen(
-            PresupuestoVenta: presup,
-            PresupuestoVentaAdic: ps.Where(p => p.Adicional).Sum(p => p.Total),
-            CostoDirectoTotal: ps.Sum(p => p.CostoDirecto),
-            AvanceValor: avance,
+            Contrato: presup,
+            ContratoAdicionales: ps.Where(p => p.Adicional).Sum(p => p.Total),
+            CostoDirecto: ps.Sum(p => p.CostoDirecto),
+            ValorAvanzado: avance,
             AvancePct: presup > 0 ? avance / presup * 100 : null,
-            EstadoVenta: estP.Sum(e => e.Total),
-            EstadoVentaEmit: estP.Where(e => e.Estado == "EMITIDO").Sum(e => e.Total),
-            Retencion: estP.Sum(e => e.Retencion),
-            CostoReal: gastos.Values.Sum(),
+            Cobrado: estP.Sum(e => e.Total),
+            PorCobrar: estP.Where(e => e.Estado == "EMITIDO").Sum(e => e.Total),
+            Retenido: estP.Sum(e => e.Retencion),
+            Gastado: gastos.Values.Sum(),
             PorTipo: Tipos.Select(x => (x.Nombre, ps.Sum(p => p.CostoPorTipo(x.Codigo)), gastos.GetValueOrDefault(x.Codigo))).ToList(),
             DiasPlazo: dias,
             DiasTranscurridos: diasT);

@@ -217,5 +217,4 @@ public static partial class ObrasService
 		public bool EsDevolucion => Cantidad < 0.0;
 	}
 
-	public sealed partial record Resumen(double Contrato, double ContratoAdicionales, double CostoDirecto, double ValorAvanzado, double? AvancePct, double Cobrado, double PorCobrar, double Retenido, double Gastado, IReadOnlyList<(string tipo, double cantidad, double monto)> PorTipo, int DiasPlazo, int DiasTranscurridos);
 }

@@ -137,7 +137,7 @@ public static class OrdenesCompraService
             Db.Execute(cn, @"INSERT INTO fabrica_oc_detalle (oc_id, producto_id, descripcion, cantidad, neto_unitario) VALUES ($o, $p, (SELECT nombre FROM productos WHERE id = $p), $c, $n)",
                 ("$o", id), ("$p", l.ProductoId), ("$c", l.Cantidad), ("$n", Math.Round(l.CostoNeto, 2)));
         tx.Commit();
-        ConsultaVentaService.Auditar("compras", "oc_crear", "orden_compra", id, $"Orden de compra N° {numero} a {prov.Nombre} ({ls.Count} insumos)");
+        ConsultaVentaService.Auditar("compras", "oc_crear", "orden_compra", id, $"Orden de compra N° {numero} a {prov.Nombre} ({ls.Count} insumos)", "info");
         return (id, numero, null);
     }
 
@@ -259,7 +259,7 @@ public static class OrdenesCompraService
         long compraId = res;
         using var cn = Db.Open();
         Db.Execute(cn, "UPDATE fabrica_oc SET estado = 'RECIBIDA', compra_id = $c, recibida_en = datetime('now','localtime'), updated_at = datetime('now','localtime') WHERE id = $i", ("$c", compraId), ("$i", id));
-        ConsultaVentaService.Auditar("compras", "oc_recibir", "orden_compra", id, $"Orden de compra N° {oc.Numero} recibida: compra {tipoDoc} {folio}");
+        ConsultaVentaService.Auditar("compras", "oc_recibir", "orden_compra", id, $"Orden de compra N° {oc.Numero} recibida: compra {tipoDoc} {folio}", "info");
         // Si el destino es una obra: al recibir, el mismo costo entra directo a la estructura de costo de esa
         // obra (la compra es real, no es el compromiso).
         if (oc.ObraId is long obraId &&
