@@ -348,6 +348,66 @@ public static partial class ImpresionDirecta
     }
 
     /// <summary>
+    /// Abre el cuadro clásico de impresión de Windows (PrintDlg) y manda el lote a la
+    /// impresora, las copias y el papel que ahí se elijan. Devuelve el error, o null si
+    /// salió o si el usuario cerró el cuadro (<paramref name="cancelado"/>).
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static string? CuadroWindows(LoteEtiquetas lote, string titulo, out bool cancelado, out string? aviso)
+    {
+        cancelado = false; aviso = null;
+        // PD_NOSELECTION | PD_NOPAGENUMS | PD_USEDEVMODECOPIESANDCOLLATE: sin rango de páginas;
+        // las copias quedan en el DEVMODE que se le pasa al documento.
+        const int Flags = 0x4 | 0x8 | 0x40000;
+        nint dueno = Avalonia.Application.Current?.ApplicationLifetime is
+            Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime { MainWindow: { } w }
+            ? w.TryGetPlatformHandle()?.Handle ?? 0 : 0;
+        bool ok;
+        nint hDevMode, hDevNames;
+        // La estructura va empaquetada a 1 byte en 32 bits y con alineación natural en 64.
+        if (Environment.Is64BitProcess)
+        {
+            var pd = new PrintDlg64 { lStructSize = Marshal.SizeOf<PrintDlg64>(), hwndOwner = dueno, Flags = Flags, nCopies = 1 };
+            ok = PrintDlg(ref pd);
+            (hDevMode, hDevNames) = (pd.hDevMode, pd.hDevNames);
+        }
+        else
+        {
+            var pd = new PrintDlg32 { lStructSize = Marshal.SizeOf<PrintDlg32>(), hwndOwner = dueno, Flags = Flags, nCopies = 1 };
+            ok = PrintDlg(ref pd);
+            (hDevMode, hDevNames) = (pd.hDevMode, pd.hDevNames);
+        }
+        try
+        {
+            if (!ok)
+            {
+                // Sin código de error extendido, el usuario cerró el cuadro.
+                int codigo = CommDlgExtendedError();
+                if (codigo == 0) { cancelado = true; return null; }
+                return $"El cuadro de impresión de Windows falló (código {codigo}).";
+            }
+            using var doc = new PrintDocument();
+            // Impresora y ajustes (copias, papel) tal como quedaron en el cuadro.
+            if (hDevNames != 0) doc.PrinterSettings.SetHdevnames(hDevNames);
+            if (hDevMode != 0)
+            {
+                doc.PrinterSettings.SetHdevmode(hDevMode);
+                doc.DefaultPageSettings.SetHdevmode(hDevMode);
+            }
+            if (!doc.PrinterSettings.IsValid)
+                return $"Windows no reconoce la impresora «{doc.PrinterSettings.PrinterName}».";
+            doc.DocumentName = titulo;
+            return MandarEtiquetasWindows(doc, lote, out aviso);
+        }
+        finally
+        {
+            // Los bloques que devuelve PrintDlg son del llamador.
+            if (hDevMode != 0) GlobalFree(hDevMode);
+            if (hDevNames != 0) GlobalFree(hDevNames);
+        }
+    }
+
+    /// <summary>
     /// Manda las etiquetas a la impresora con <see cref="PrintDocument"/>
     /// (como <see cref="ImprimirImagenWindows"/>).
     /// </summary>

@@ -225,7 +225,7 @@ public static class ImpresionVoucher
             if (logo == null) return null;
             // Any failure while decoding the base64 or the image leaves the receipt without a logo
             // instead of aborting the print.
-            var ms = new MemoryStream(Convert.FromBase64String(logo.Value.Datos));
+            var ms = new MemoryStream(Convert.FromBase64String(logo.Value.Base64));
             return System.Drawing.Image.FromStream(ms);
         }
         catch { return null; }
@@ -286,7 +286,7 @@ public static class ImpresionVoucher
             var logo = ImpresionDialogo.LogoEmpresa();
             if (logo != null)
             {
-                var bmp = Imagenes.Decodificar(logo.Value.Datos, 600);
+                var bmp = Imagenes.Decodificar(logo.Value.Base64, 600);
                 if (bmp != null)
                     panel.Children.Add(new Avalonia.Controls.Image
                     {

@@ -660,6 +660,52 @@ public static partial class IntercambioProcesos
             (string?)e.Attribute("controles"));
     }
 
+    /// <summary>Lo que Gescom dejó de una etapa en el dibujo: máquina, si es externa, tiempos y
+    /// las tareas y controles en el JSON de <see cref="TareasJson"/> y <see cref="ControlesJson"/>.
+    /// Un dato que falta o no se lee queda vacío, sin tumbar la importación.</summary>
+    private static PasoImp DatosGescom(string nombre, string? maquina, string? externo, string? minutos,
+        string? preparacion, string? tareas, string? controles)
+    {
+        static double? Num(string? s) => double.TryParse(s, NumberStyles.Float, Inv, out var v) ? v : null;
+        static string? Txt(JsonElement o, string campo) =>
+            o.TryGetProperty(campo, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        static double? Dbl(JsonElement o, string campo) =>
+            o.TryGetProperty(campo, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+        var paso = new PasoImp
+        {
+            Nombre = nombre.Trim(),
+            Maquina = (maquina ?? "").Trim(),
+            Externo = string.Equals((externo ?? "").Trim(), "true", StringComparison.OrdinalIgnoreCase),
+            Minutos = Num(minutos),
+            Preparacion = Num(preparacion),
+        };
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(tareas))
+            {
+                using var j = JsonDocument.Parse(tareas);
+                foreach (var t in j.RootElement.EnumerateArray())
+                    if (Txt(t, "Nombre") is { Length: > 0 } n)
+                        paso.Tareas.Add(new TareaImp(n, Txt(t, "Padre")));
+            }
+        }
+        catch (JsonException) { }
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(controles))
+            {
+                using var j = JsonDocument.Parse(controles);
+                foreach (var c in j.RootElement.EnumerateArray())
+                    if (Txt(c, "Nombre") is { Length: > 0 } n)
+                        paso.Controles.Add(new ControlImp(n,
+                            c.TryGetProperty("EsMedida", out var m) && m.ValueKind == JsonValueKind.True,
+                            Txt(c, "Unidad") ?? "", Dbl(c, "Minimo"), Dbl(c, "Maximo")));
+            }
+        }
+        catch (JsonException) { }
+        return paso;
+    }
+
     /// <summary>draw.io: los rectángulos son etapas, los rombos decisiones, las flechas el camino,
     /// los paralelogramos los materiales. También si la página viene comprimida.</summary>
     private static Borrador LeerDrawio(XDocument x)

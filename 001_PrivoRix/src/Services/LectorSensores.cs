@@ -314,6 +314,27 @@ public static partial class LectorSensores
         }
     }
 
+    // Una lectura de un sensor que se consulta (simulado, HTTP, Modbus TCP u OPC UA): el valor
+    // en crudo, antes del factor y el desplazamiento. Si el equipo no responde, lanza el motivo.
+    public static async Task<double> LeerUnaVez(SensoresService.Sensor s, CancellationToken ct)
+    {
+        switch (s.Protocolo)
+        {
+            case SensoresService.Simulado:
+                return ConectoresSensores.Simular(s, DateTime.Now);
+            case SensoresService.HttpConsulta:
+                return await ConectoresSensores.LeerHttp(s.Direccion.Trim(), (s.Detalle ?? "").Trim(), ct).ConfigureAwait(false);
+            case SensoresService.ModbusTcp:
+                if (!RegistroModbus.TryParse(s.Detalle, out var r))
+                    throw new InvalidOperationException("El registro Modbus no es válido: por ejemplo 40001 o 1:30001.");
+                return await ConectoresSensores.LeerModbus(s.Direccion, r, ct).ConfigureAwait(false);
+            case SensoresService.OpcUa:
+                return await ClienteOpcUa.LeerValor(s.Direccion, (s.Detalle ?? "").Trim(), ct).ConfigureAwait(false);
+            default:
+                throw new InvalidOperationException("Este sensor no se consulta: manda sus datos solo.");
+        }
+    }
+
     // Traduce un error técnico a algo que cualquiera entienda en la punta.
     public static string Explicar(Exception ex)
     {

@@ -466,12 +466,12 @@ public static class Licencia
             HashSet<string> traidos = Session.ModulosDesde(lista);
             // Orden: los módulos del binario (en su orden fijo) y, al final,
             // los extra reconocidos.
-            var resultante = Session.Modulos.Where(m => traidos.Contains(m.Clave))
-                .Select(m => m.Clave).ToList();
+            var resultante = Session.Modulos.Where(m => traidos.Contains(m.Item1))
+                .Select(m => m.Item1).ToList();
             // Extra keys unknown to the binary are kept only if made of ASCII letters, digits and
             // underscores, and sorted ordinally, so the same set always yields the same text.
             var extraOrden = traidos
-                .Where(t => !Session.Modulos.Any(m => string.Equals(m.Clave, t, StringComparison.OrdinalIgnoreCase)))
+                .Where(t => !Session.Modulos.Any(m => string.Equals(m.Item1, t, StringComparison.OrdinalIgnoreCase)))
                 .Where(t => t.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '_'))
                 .OrderBy(t => t, StringComparer.Ordinal);
             string listaFinal = string.Join(",", resultante.Concat(extraOrden));

@@ -257,7 +257,7 @@ public static class ManualProcesoPdf
         y += 34;
 
         // leyenda de las figuras que se usaron
-        var leyenda = FigurasIso.Leyenda.Where(l => usadas.Contains(l.Key)).ToList();
+        var leyenda = FigurasIso.Leyenda.Where(l => usadas.Contains(l.Forma)).ToList();
         // The legend is two columns of 22-pt rows, rounded up: 5 figures take 3 rows.
         Alto(30 + ((leyenda.Count + 1) / 2) * 22);
         pdf.Texto(X, y, "Figuras (norma ISO 5807)", 9, true, Gris);
@@ -266,8 +266,8 @@ public static class ManualProcesoPdf
         {
             // Odd entries go to the right column, 266 to the right.
             double lx = X + (i % 2) * 266, ly = y + (i / 2) * 22;
-            pdf.Figura(leyenda[i].Key, lx, ly, 26, 15, "#F3F4F6", Gris, 0.8);
-            pdf.Texto(lx + 32, ly + 3, leyenda[i].Nombre + ": " + leyenda[i].Uso, 8);
+            pdf.Figura(leyenda[i].Forma, lx, ly, 26, 15, "#F3F4F6", Gris, 0.8);
+            pdf.Texto(lx + 32, ly + 3, leyenda[i].Nombre + ": " + leyenda[i].Significa, 8);
         }
         y += ((leyenda.Count + 1) / 2) * 22;
 

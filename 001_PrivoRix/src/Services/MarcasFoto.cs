@@ -86,6 +86,102 @@ public static partial class MarcasFoto
         foreach (var m in marcas) Dibujar(dc, m, foto);
     }
 
+    /// <summary>Una marca sobre la foto en pantalla: las mismas medidas, halo y colores que al
+    /// aplanarla en el JPEG.</summary>
+    public static void Dibujar(DrawingContext dc, Marca m, Rect foto)
+    {
+        Point P(double[] c) => new(foto.X + c[0] * foto.Width, foto.Y + c[1] * foto.Height);
+        if (m.Puntos.Count == 0) return;
+        var lado = Math.Min(foto.Width, foto.Height);
+        // Un color ilegible se dibuja con el rojo de la paleta, como en ColorSk.
+        var col = Color.TryParse(m.Color, out var c0) ? c0 : Color.FromRgb(0xE5, 0x39, 0x35);
+        var grosor = Trazo(m.Tamano, lado);
+        var pincel = new SolidColorBrush(col);
+        var pluma = new Pen(pincel, grosor, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
+        var halo = new Pen(new SolidColorBrush(EsClaro(m.Color) ? Color.FromArgb(110, 0, 0, 0) : Color.FromArgb(120, 255, 255, 255)),
+            grosor * 1.9, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
+
+        switch (m.Tipo)
+        {
+            case Marca.Libre:
+                // Un toque solo es un punto lleno del ancho del trazo.
+                if (m.Puntos.Count == 1) { dc.DrawEllipse(pincel, null, P(m.Puntos[0]), grosor / 2, grosor / 2); break; }
+                {
+                    var ruta = new StreamGeometry();
+                    using (var g = ruta.Open())
+                    {
+                        g.BeginFigure(P(m.Puntos[0]), false);
+                        foreach (var pt in m.Puntos.Skip(1)) g.LineTo(P(pt));
+                        g.EndFigure(false);
+                    }
+                    dc.DrawGeometry(null, halo, ruta);
+                    dc.DrawGeometry(null, pluma, ruta);
+                }
+                break;
+
+            case Marca.Circulo or Marca.Rectangulo:
+                if (m.Puntos.Count < 2) break;
+                {
+                    var a = P(m.Puntos[0]); var b = P(m.Puntos[^1]);
+                    var r = new Rect(new Point(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y)), new Point(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)));
+                    if (m.Tipo == Marca.Circulo) { dc.DrawEllipse(null, halo, r); dc.DrawEllipse(null, pluma, r); }
+                    else { dc.DrawRectangle(null, halo, r); dc.DrawRectangle(null, pluma, r); }
+                }
+                break;
+
+            case Marca.Flecha:
+                if (m.Puntos.Count < 2) break;
+                {
+                    var a = P(m.Puntos[0]); var b = P(m.Puntos[^1]);
+                    var (s, t) = Puntas(a.X, a.Y, b.X, b.Y, grosor);
+                    var ruta = new StreamGeometry();
+                    using (var g = ruta.Open())
+                    {
+                        g.BeginFigure(a, false); g.LineTo(b); g.EndFigure(false);
+                        g.BeginFigure(new Point(s.X, s.Y), false); g.LineTo(b); g.LineTo(new Point(t.X, t.Y)); g.EndFigure(false);
+                    }
+                    dc.DrawGeometry(null, halo, ruta);
+                    dc.DrawGeometry(null, pluma, ruta);
+                }
+                break;
+
+            case Marca.Texto or Marca.Cuadro:
+                {
+                    var tam = Letra(m, lado);
+                    var tf = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.Bold);
+                    var lineas = Lineas(m.Escrito);
+                    var o = P(m.Puntos[0]);
+                    var avance = tam * 1.25;
+                    FormattedText Linea(string l) => new(l, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, tam, pincel);
+                    if (m.Tipo == Marca.Cuadro)
+                    {
+                        var pad = tam * 0.4;
+                        // Las mismas medidas de la caja que en Limites y en el JPEG.
+                        var ancho = lineas.Max(l => Linea(l.Length == 0 ? " " : l).WidthIncludingTrailingWhitespace);
+                        var caja = new Rect(o.X, o.Y, ancho + pad * 2, avance * lineas.Length + pad * 2 - (avance - tam));
+                        var fondo = new SolidColorBrush(EsClaro(m.Color) ? Color.FromArgb(235, 33, 33, 33) : Color.FromArgb(240, 255, 255, 255));
+                        dc.DrawRectangle(fondo, new Pen(pincel, Math.Max(1, tam * 0.09)), caja, tam * 0.25, tam * 0.25);
+                        for (var i = 0; i < lineas.Length; i++)
+                            dc.DrawText(Linea(lineas[i]), new Point(o.X + pad, o.Y + pad + i * avance - tam * 0.1));
+                    }
+                    else
+                    {
+                        var halot = new Pen(new SolidColorBrush(EsClaro(m.Color) ? Color.FromArgb(220, 0, 0, 0) : Color.FromArgb(235, 255, 255, 255)),
+                            Math.Max(1.5, tam * 0.16), lineJoin: PenLineJoin.Round);
+                        for (var i = 0; i < lineas.Length; i++)
+                        {
+                            var texto = Linea(lineas[i]);
+                            var lugar = new Point(o.X, o.Y + i * avance - tam * 0.1);
+                            // El contorno va debajo, para que la letra se lea sobre cualquier fondo.
+                            if (texto.BuildGeometry(lugar) is { } contorno) dc.DrawGeometry(null, halot, contorno);
+                            dc.DrawText(texto, lugar);
+                        }
+                    }
+                }
+                break;
+        }
+    }
+
     /// <summary>Rectángulo (en píxeles de la foto) donde cae una marca. Sirve para mover la
     /// marca cogiéndola.</summary>
     public static Rect Limites(Marca m, Rect foto)

@@ -395,10 +395,10 @@ public static class MrpIIService
             if (!unit.ControlaStock) continue;
             double minimo = Db.Scalar<double>(cn, "SELECT IFNULL(stock_minimo,0) FROM productos WHERE id = $p", ("$p", id));
             var recepA = new double[n];
-            foreach (var r in recepciones.Where(r => r.productoId == id))
+            foreach (var r in recepciones.Where(r => r.ProductoId == id))
             {
-                int s = IndiceSemana(semanas, r.fecha);
-                if (s >= 0) recepA[s] += r.cantidad;
+                int s = IndiceSemana(semanas, r.Cuando);
+                if (s >= 0) recepA[s] += r.Cantidad;
             }
             var proyectado = new double[n]; var pedir = new double[n];
             double p = unit.Stock;

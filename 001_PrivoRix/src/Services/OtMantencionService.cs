@@ -337,4 +337,39 @@ public static partial class OtMantencionService
         var s = Convert.ToString(v, Inv);
         return DateTime.TryParse(s, Inv, DateTimeStyles.None, out var d) ? d : (DateTime?)null;
     }
+
+    /// <summary>Una OT leída de <see cref="Sql"/>, con su lista de chequeo en el orden en que se anotó.</summary>
+    private static Ot Leer(SqliteConnection cn, Dictionary<string, object?> r)
+    {
+        static long? Id(object? v) => v is null or DBNull ? null : Convert.ToInt64(v, Inv);
+        static string Txt(object? v) => Convert.ToString(v, Inv) ?? "";
+        var id = Convert.ToInt64(r["id"], Inv);
+        return new Ot
+        {
+            Id = id,
+            Numero = Convert.ToInt64(r["numero"], Inv),
+            Fecha = Fecha(r["fecha"]) ?? DateTime.MinValue,
+            CentroId = Convert.ToInt64(r["centro_id"], Inv),
+            Centro = Txt(r["centro"]),
+            Tipo = r["tipo"] is null ? Correctiva : Txt(r["tipo"]),
+            PlanId = Id(r["plan_id"]),
+            Prioridad = r["prioridad"] is null ? "MEDIA" : Txt(r["prioridad"]),
+            Descripcion = Txt(r["descripcion"]),
+            Solicitante = Txt(r["solicitante"]),
+            Responsable = Txt(r["responsable"]),
+            Programada = Fecha(r["programada"]),
+            Inicio = Fecha(r["inicio"]),
+            Fin = Fecha(r["fin"]),
+            Estado = r["estado"] is null ? Solicitada : Txt(r["estado"]),
+            Trabajo = Txt(r["trabajo"]),
+            ParadaId = Id(r["parada_id"]),
+            RegistroId = Id(r["registro_id"]),
+            Costo = r["costo"] is null ? 0 : Convert.ToDouble(r["costo"], Inv),
+            RecibeConforme = Txt(r["recibe_conforme"]),
+            CerradaEn = Fecha(r["cerrada_en"]),
+            Chequeos = Db.Query(cn, "SELECT id, que, hecho FROM fabrica_mant_ot_chequeo WHERE ot_id = $o ORDER BY id", ("$o", id))
+                .Select(c => new Chequeo(Convert.ToInt64(c["id"], Inv), Txt(c["que"]), c["hecho"] is not null && Convert.ToInt64(c["hecho"], Inv) != 0))
+                .ToList(),
+        };
+    }
 }
