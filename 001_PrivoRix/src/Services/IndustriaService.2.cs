@@ -166,7 +166,7 @@ public static partial class IndustriaService
     }
 
     /// <summary>Registra una parada; sin <paramref name="fin"/> queda abierta. Devuelve el error o null.</summary>
-    public static string RegistrarParada(long centroId, DateTime inicio, DateTime? fin, string motivo, bool planificada, string observacion)
+    public static string RegistrarParada(long centroId, DateTime inicio, DateTime? fin = null, string motivo = "", bool planificada = false, string observacion = "")
     {
         motivo = (motivo ?? "").Trim();
         if (motivo.Length < 2)

@@ -95,7 +95,7 @@ public static partial class IndustriaService
 
     /// <summary>Guarda un centro (id null lo crea).</summary>
     public static (long id, string? error) GuardarCentro(long? id, string nombre, string tipo,
-        double horasDia, int diasSemana, double costoHora, string color, bool activo)
+        double horasDia, int diasSemana, double costoHora, string color, bool activo = true)
     {
         nombre = (nombre ?? "").Trim();
         if (nombre.Length < 2) return (0, "Escribe el nombre (ej.: Horno 1, Soldadora MIG, Mesa de armado).");

@@ -663,6 +663,86 @@ public static partial class NubeService
 
     public static Resultado Sincronizar() => Sincronizar(true);
 
+    /// <summary>
+    /// Una pasada con la nube: sube una tanda de la cola, baja los cambios desde el
+    /// <see cref="Cursor"/> (acción <c>bajar</c> {cursor} → <c>filas</c>, <c>cursor</c>,
+    /// <c>quedan</c> y, si la nube lo pide, <c>rebobinar</c>) y reintenta lo que espera
+    /// dependencias. Con <paramref name="completa"/> hace además lo de fondo: las fotos de los
+    /// productos y, al terminar de repasar la nube, la revisión completa.
+    /// </summary>
+    private static Resultado Sincronizar(bool completa)
+    {
+        if (!Conectada) return new Resultado(0, 0, new(), "Este equipo todavía no está conectado a una empresa.");
+        var avisos = new List<string>();
+        _tocadas = new(StringComparer.OrdinalIgnoreCase);
+        _aceptados = new(StringComparer.OrdinalIgnoreCase);
+        _rechazados = new(StringComparer.OrdinalIgnoreCase);
+        int subidos = 0, bajados = 0;
+        bool alDia = false;
+        string? error;
+        try
+        {
+            (subidos, error) = Subir(avisos);
+            if (error == null)
+            {
+                using SqliteConnection cn = Db.Open();
+                var (json, err) = Llamar("bajar", new { token = Token, esquema = 1, app = VersionApp, cursor = Cursor });
+                if (err != null) error = err;
+                else
+                {
+                    var r = json!.Value;
+                    var esperando = new List<JsonElement>();
+                    int llegaron = 0;
+                    if (r.TryGetProperty("filas", out JsonElement filas) && filas.ValueKind == JsonValueKind.Array)
+                        foreach (JsonElement f in filas.EnumerateArray())
+                        {
+                            llegaron++;
+                            // Lo que espera una dependencia se guarda y se le pide a la nube lo que falta.
+                            if (Intentar(cn, f, avisos)) bajados++;
+                            else { GuardarEnEspera(cn, f); esperando.Add(f); }
+                        }
+                    if (esperando.Count > 0) PedirFaltantes(cn, esperando, avisos);
+
+                    // El cursor solo avanza con lo que ya quedó guardado aquí (o en espera).
+                    if (PideRebobinar(r)) Cursor = 0;
+                    else if (r.TryGetProperty("cursor", out JsonElement c) && c.TryGetInt64(out long nuevo) && nuevo > Cursor)
+                        Cursor = nuevo;
+                    long quedan = r.TryGetProperty("quedan", out JsonElement q) && q.TryGetInt64(out long nq) ? nq : 0;
+                    AnotarPorRecibir(quedan, llegaron);
+                    alDia = quedan <= 0 && !PideRebobinar(r);
+
+                    bajados += ReintentarEspera(cn, avisos);
+                    if (completa)
+                    {
+                        bajados += ConciliarFotos(avisos);
+                        // La revisión completa se cierra cuando el cursor rebobinado llegó al final.
+                        if (RevisandoTodo && alDia)
+                        {
+                            BarrerHuerfanos(cn, avisos);
+                            RevisandoTodo = false;
+                        }
+                    }
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            error = "No se pudo sincronizar: " + e.Message;
+        }
+
+        var res = new Resultado(subidos, bajados, avisos, error)
+        {
+            Tablas = _tocadas,
+            Aceptados = _aceptados,
+            Rechazados = _rechazados,
+            AlDia = error == null && alDia && EnEspera() == 0,
+        };
+        _tocadas = null; _aceptados = null; _rechazados = null;
+        Ultima = res;
+        UltimaVez = DateTime.Now;
+        return res;
+    }
+
     /// <summary>Resultado de una revisión completa contra la nube.</summary>
     public record Revision(DateTime Cuando, int Quitados, int Marcados, long Revisados, string? Detenido,
                            int Traidos = 0, int NoEntran = 0, string? Motivo = null, int Actualizados = 0);
@@ -1519,7 +1599,7 @@ public static partial class NubeService
     /// <summary>Transporte de reemplazo para pruebas: (acción, cuerpo) -> (código, texto).</summary>
     public static Func<string, string, (int, string)>? TransportePrueba { get; set; }
 
-    private static (JsonElement? Json, string? Error) Llamar(string accion, object carga, HttpClient? cliente = null, Action<int>? alCodigo = null)
+    internal static (JsonElement? Json, string? Error) Llamar(string accion, object carga, HttpClient? cliente = null, Action<int>? alCodigo = null)
     {
         try
         {
