@@ -48,7 +48,7 @@ public static class ImpresionDialogo
             // A null from the direct Mac print means it printed; a message means it failed, and
             // that is logged before falling back to the HTML dialog.
             if (directa == null) return null;          // impreso
-            Bitacora.Escribir("Voucher directo (macOS): " + directa + " → se usa el diálogo.");
+            Bitacora.Escribir("Voucher directo (macOS): " + directa + " → se usa el diálogo.", null);
         }
         return ImprimirHtml(GenerarHtml(textoVoucher), "gescom_voucher");
     }

@@ -282,7 +282,7 @@ public static partial class NubeService
         UltimaRevision = rev;
         string txt = TextoRevision(rev);
         if (!avisos.Contains(txt)) avisos.Add(txt);
-        Bitacora.Escribir($"Nube: {txt} (revisados {rev.Revisados:N0})");
+        Bitacora.Escribir($"Nube: {txt} (revisados {rev.Revisados:N0})", null);
         InformarDiagnostico(txt, forzar: true);
     }
 
@@ -350,7 +350,7 @@ public static partial class NubeService
             if (viejos.Count > 0)
             {
                 Bitacora.Escribir($"Nube: en la revisión había {viejos.Count:N0} registros más viejos que en la nube " +
-                                  $"({string.Join(", ", viejos.GroupBy(f => f.t).Select(g => $"{g.Key} {g.Count()}"))}); se vuelven a pedir.");
+                                  $"({string.Join(", ", viejos.GroupBy(f => f.t).Select(g => $"{g.Key} {g.Count()}"))}); se vuelven a pedir.", null);
                 // Requests go in batches of 250 uuid. A failed batch stops the loop, and what
                 // remains is left for a later review.
                 foreach (var lote in viejos.Chunk(250))
@@ -369,7 +369,7 @@ public static partial class NubeService
             if (perdidos.Count == 0) return (0, 0, null);
 
             Bitacora.Escribir($"Nube: en la revisión faltaban {perdidos.Count:N0} registros aquí " +
-                              $"({string.Join(", ", perdidos.GroupBy(f => f.t).Select(g => $"{g.Key} {g.Count()}"))}); se piden.");
+                              $"({string.Join(", ", perdidos.GroupBy(f => f.t).Select(g => $"{g.Key} {g.Count()}"))}); se piden.", null);
             foreach (var lote in perdidos.Chunk(250))
             {
                 var (json, err) = Llamar("traer", new { token = Token, esquema = 1, app = VersionApp, uuids = lote.Select(f => f.uuid).ToArray() });
@@ -399,7 +399,7 @@ public static partial class NubeService
         }
         catch (Exception e)
         {
-            Bitacora.Escribir("Nube: no se pudo revisar lo que faltaba aquí: " + e.Message);
+            Bitacora.Escribir("Nube: no se pudo revisar lo que faltaba aquí: " + e.Message, null);
             return (0, 0, null);
         }
     }
@@ -930,7 +930,7 @@ public static partial class NubeService
                 // does not flood the log.
                 if (r.Error != null && (FallasSeguidas == 1 || FallasSeguidas == 3))
                     Bitacora.Escribir($"Nube (falla {FallasSeguidas} seguida): {r.Error}" +
-                                      (Red.UltimaCausa.Length > 0 ? $" [causa: {Red.UltimaCausa}]" : ""));
+                                      (Red.UltimaCausa.Length > 0 ? $" [causa: {Red.UltimaCausa}]" : ""), null);
 
                 if (r.Subidos > 0 || r.Bajados > 0 || r.Avisos.Count > 0) AlSincronizar?.Invoke(r);
 
