@@ -124,9 +124,9 @@ public static class OrdenTrabajoPdf
                 double altoBox = 54;
                 double bx = X1 - anchoBox, by = iniY;
 
-                pdf.Rect(bx, by, anchoBox, altoBox, stroke: Rojo, borde: 3);
-                pdf.Texto(bx + anchoBox / 2, by + 9, "ORDEN DE TRABAJO", 16.5, true, Rojo, anchor: 1);
-                pdf.Texto(bx + anchoBox / 2, by + 9 + 16.5 + 4, "Nº " + otId, 13.5, true, Rojo, anchor: 1);
+                pdf.Rect(bx, by, anchoBox, altoBox, stroke: Rojo, grosor: 3);
+                pdf.Texto(bx + anchoBox / 2, by + 9, "ORDEN DE TRABAJO", 16.5, true, Rojo, align: 1);
+                pdf.Texto(bx + anchoBox / 2, by + 9 + 16.5 + 4, "Nº " + otId, 13.5, true, Rojo, align: 1);
             }
         }
         // Keeps the client table below whichever is taller, the company block or the 54-point
@@ -161,7 +161,7 @@ public static class OrdenTrabajoPdf
         Fila("Cliente:", S(ot["cliente"]), "Receptor:", S(ot["receptor"]));
         Fila("Fono:", S(ot["fono"]), null, null);
         // The frame is drawn after the rows, because its height is only known once y has advanced.
-        pdf.Rect(X0, yTablaDatos, W, y - yTablaDatos + 2, stroke: Negro, borde: 0.8);
+        pdf.Rect(X0, yTablaDatos, W, y - yTablaDatos + 2, stroke: Negro, grosor: 0.8);
         y += 10;
 
         // --- textos (solo texto: html eliminado) ---
@@ -186,7 +186,7 @@ public static class OrdenTrabajoPdf
         double obsH = 19.5 + Math.Max(obsLineas.Count * 11.5, 38) + 4;
         // The observations box is never split; it moves whole to a new page if it does not fit.
         if (y + obsH > 760) { pdf.NuevaPagina(); y = X0; }
-        pdf.Rect(X0, y, W, obsH, stroke: Negro, borde: 0.8);
+        pdf.Rect(X0, y, W, obsH, stroke: Negro, grosor: 0.8);
         pdf.Texto(38, y + 4, "Observaciones:", 9, true);
         {
             double oy = y + 4 + 11.5 + 3;
@@ -211,7 +211,7 @@ public static class OrdenTrabajoPdf
             pdf.Texto(p0, y + 4, "Saldo pendiente:", 9, true);
             pdf.Texto(p1, y + 4, Peso(saldo), 9);
             y += rh2;
-            pdf.Rect(X0, yPago, W, y - yPago + 2, stroke: Negro, borde: 0.8);
+            pdf.Rect(X0, yPago, W, y - yPago + 2, stroke: Negro, grosor: 0.8);
             y += 10;
         }
 
@@ -238,7 +238,7 @@ public static class OrdenTrabajoPdf
                 // header is repeated on the new page.
                 if (y + rowH > 760)
                 {
-                    pdf.Rect(X0, tablaIni, W, y - tablaIni + 2, stroke: Negro, borde: 0.8);
+                    pdf.Rect(X0, tablaIni, W, y - tablaIni + 2, stroke: Negro, grosor: 0.8);
                     pdf.NuevaPagina();
                     y = X0;
                     tablaIni = y;
@@ -253,13 +253,13 @@ public static class OrdenTrabajoPdf
                 pdf.Texto(d1, y + 4, Peso(Convert.ToDouble(it["subtotal"] ?? 0)), 9, false, Negro, 2);
                 y += rowH;
             }
-            pdf.Rect(X0, tablaIni, W, y - tablaIni + 2, stroke: Negro, borde: 0.8);
+            pdf.Rect(X0, tablaIni, W, y - tablaIni + 2, stroke: Negro, grosor: 0.8);
             y += 10;
         }
 
         // --- total ---
         if (y + 20 > 760) { pdf.NuevaPagina(); y = X0; }
-        pdf.Texto(X1, y, "Total: " + Peso(total), 13.5, true, anchor: 2);
+        pdf.Texto(X1, y, "Total: " + Peso(total), 13.5, true, align: 2);
         y += 23.5;
 
         // --- firmas ---
