@@ -347,12 +347,13 @@ public sealed partial class Pdf
         return ms.ToArray();
     }
 
-    /// <summary>Escribe el PDF en el archivo (crea la carpeta si falta).</summary>
-    public void Guardar(string ruta)
+    /// <summary>Escribe el PDF en el archivo (crea la carpeta si falta) y devuelve su ruta.</summary>
+    public string Guardar(string ruta)
     {
         var carpeta = Path.GetDirectoryName(Path.GetFullPath(ruta));
         if (!string.IsNullOrEmpty(carpeta)) Directory.CreateDirectory(carpeta);
         File.WriteAllBytes(ruta, Generar());
+        return ruta;
     }
 
     // ───────────────────────────────────────────────────────────── apoyo
