@@ -90,7 +90,7 @@ public static partial class PrototipoCompras
                 // The returned flag is false when this supplier's code already belongs to another
                 // product; the line still goes in, and the summary asks for a review.
                 var asociado = AsignarCodigoProveedor(cn, emparejado.EsDelMaestro, emparejado.EsDelMaestro ? emparejado.MaestroId : emparejado.ProtoId,
-                    rut, doc.ProveedorNombre, codigo, permitirContenidoNuevo: true, unidadesPorPack: l.UnidadesPorPack);
+                    rut, doc.ProveedorNombre, codigo, deLaPrueba: true, unidades: l.UnidadesPorPack);
 
                 // Learning from the line only happens for master products; trial products keep
                 // just the supplier code linked above.
@@ -121,7 +121,7 @@ public static partial class PrototipoCompras
                 // A product created here is linked at one unit per pack, whatever the line's pack
                 // size.
                 AsignarCodigoProveedor(cn, false, pid, rut, doc.ProveedorNombre,
-                    CodigosDeLinea(l.CodigoProveedor).FirstOrDefault() ?? "", permitirContenidoNuevo: true, unidadesPorPack: 1);
+                    CodigosDeLinea(l.CodigoProveedor).FirstOrDefault() ?? "", deLaPrueba: true, unidades: 1);
 
                 // The automatic code needs the new row id, so it can only be written after the
                 // insert. Id 42 becomes PR00042; ids over 99999 just get more digits.

@@ -15,7 +15,7 @@ public static partial class PrototipoCompras
 {
     // Todo lo que la pantalla necesita para buscar sugerencias y mostrar PDFs y códigos
     // nuevos. Se consulta el maestro una sola vez al armar el índice.
-    public sealed class IndiceCodigos
+    public sealed partial class IndiceCodigos
     {
         // código de maestro normalizado → candidatos (debería haber 1; 2 sería un código
         // repetido, que detectamos aparte)
@@ -33,12 +33,12 @@ public static partial class PrototipoCompras
         public Dictionary<string, List<Candidato>> Descripciones { get; }
             = new Dictionary<string, List<Candidato>>();
         // para la coincidencia difusa por palabras del nombre
-        public List<(Candidato Candidato, HashSet<string> Palabras)> Nombres { get; }
-            = new List<(Candidato Candidato, HashSet<string> Palabras)>();
+        public List<(Candidato Nombre, HashSet<string> Tokens)> Nombres { get; }
+            = new List<(Candidato Nombre, HashSet<string> Tokens)>();
         // descripciones de proveedor con su candidato, rut normalizado y nombre del
         // proveedor. Sirve para verlas, buscarlas y detectar descripciones diferentes
         // que apuntan a un mismo producto.
-        public List<(Candidato Candidato, string Descripcion, string Rut, string ProveedorNombre)> Alias { get; }
+        public List<(Candidato c, string texto, string rut, string etiqueta)> Alias { get; }
             = new List<(Candidato, string, string, string)>();
 
         public static IndiceCodigos Armar(SqliteConnection cn)
@@ -174,8 +174,4 @@ public static partial class PrototipoCompras
     // Un código del proveedor guardado en el prototipo.
     public sealed record CodigoProveedor(string Rut, string Nombre, string Codigo);
 
-    // Linea de un pedido/compra que el prototipo necesita mostrar en la grilla.
-    public sealed partial record Documento(string Folio, string Fecha, string Rut, string Proveedor,
-        string Codigo, string Descripcion, double Cantidad, string Unidad,
-        double CostoNeto, double CostoConIva, string Estado);
 }
