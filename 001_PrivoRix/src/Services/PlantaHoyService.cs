@@ -48,7 +48,7 @@ public static class PlantaHoyService
         using var _ = CacheCalculo.Abrir();
         // El mismo Programar y Tablero que alimentan Producción: así "no alcanzan" no discrepa
         // de lo que esos tableros ya muestran.
-        var ordenes = FabricaService.Tablero(new DateTime(2000, 1, 1), new DateTime(2100, 1, 1), ahora: n);
+        var ordenes = FabricaService.Tablero(new DateTime(2000, 1, 1), new DateTime(2100, 1, 1), true, ahora: n);
         // Lo del día se lee de terminada_en; "Terminadas" sale de produccion_ordenes (estado TERMINADO).
         List<(string, int)> fichadas;
         using (var c = PrivoRix.Data.Db.Open())
@@ -90,7 +90,7 @@ public static class PlantaHoyService
         // today.
         var (insp, aprob) = CalidadService.Resumen(hoy.AddDays(-29), hoy);
         // Lo subcontratado que todavía no volvió.
-        var subc = SubcontratosService.Lista(hoy, hoy, soloActivos: true);
+        var subc = SubcontratosService.Lista(hoy, hoy, soloAbiertos: true);
         // Del programa al día de hoy salen las órdenes que no van a alcanzar a tiempo.
         var programa = IndustriaService.Programar(n);
         // El costo de la calidad de los últimos 30 días y su peso sobre las ventas.
@@ -105,7 +105,7 @@ public static class PlantaHoyService
             costoPct = cc.Ventas > 0 ? cc.Fallas / cc.Ventas * 100 : null;
         }
         catch (Exception ex) { Bitacora.Escribir("PlantaHoy: costo de la calidad", ex); }
-        var avisos = AvisosIndustriaService.Calcular(n, soloPendientes: true);
+        var avisos = AvisosIndustriaService.Calcular(n, true);
         if (programa.OrdenesAtrasadas > 0)
         {
             // Several blocks can belong to one order, so numbers are de-duplicated and at most

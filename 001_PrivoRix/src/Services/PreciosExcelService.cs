@@ -33,7 +33,7 @@ public static class PreciosExcelService
     public static (bool ok, string mensaje) Exportar()
     {
         using var cn = Db.Open();
-        var listas = ListasPrecioService.Listas(cn, solo_activas: true);
+        var listas = ListasPrecioService.Listas(cn, soloActivas: true);
         var precios = listas.ToDictionary(l => l.Id, l => ListasPrecioService.PreciosDeLista(cn, l.Id));
         var cols = new List<string> { "Código", "Nombre", TituloLista("Detallista") };
         cols.AddRange(listas.Select(l => TituloLista(l.Nombre)));
@@ -111,7 +111,7 @@ public static class PreciosExcelService
         using var cn = Db.Open();
 
         // Fila de encabezado: la primera con una celda «Código»/«cod»/«sku».
-        var listas = ListasPrecioService.Listas(cn, solo_activas: false);
+        var listas = ListasPrecioService.Listas(cn, soloActivas: false);
         // The header row can sit below title rows. Rows above it are ignored.
         int iCab = hoja.Filas.FindIndex(f => f.Any(c => Plano(c) is "codigo" or "cod" or "sku"));
         if (iCab < 0)

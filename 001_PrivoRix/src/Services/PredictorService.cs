@@ -279,7 +279,7 @@ public static partial class PredictorService
             long pid = Convert.ToInt64(r["producto_id"]);
             // The tuple is a value copy; Cant changes only survive because of the write back two
             // lines below, while Dias is a shared list.
-            var p = porProd.TryGetValue(pid, out var x) ? x : (r["codigo"] as string ?? "", r["nombre"] as string ?? "", new List<DateTime>(), 0d);
+            (string Codigo, string Nombre, List<DateTime> Dias, double Cant) p = porProd.TryGetValue(pid, out var x) ? x : (r["codigo"] as string ?? "", r["nombre"] as string ?? "", new List<DateTime>(), 0d);
             p.Dias.Add(Dia(r["f"]));
             p.Cant += Convert.ToDouble(r["cant"] ?? 0);
             porProd[pid] = p;
@@ -502,6 +502,16 @@ public static partial class PredictorService
     private static string InvComunFecha(object? v) =>
         DateTime.TryParse(Convert.ToString(v), CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var d) ? d.ToString("dd-MM-yyyy") : "";
+
+    /// <summary>Una fila de predictor_gestiones como gestión de la bitácora del cliente.</summary>
+    private static PredGestion Gestion(Dictionary<string, object?> r) => new()
+    {
+        Fecha = InvComunFecha(r["fecha"]),
+        Usuario = Convert.ToString(r["usuario"]) ?? "",
+        Canal = Convert.ToString(r["canal"]) ?? "",
+        Resultado = Convert.ToString(r["resultado"]) ?? "",
+        Nota = Convert.ToString(r["nota"]) ?? "",
+    };
 
     /// <summary>Normaliza un teléfono a formato wa.me (solo dígitos, con código país 56).
     /// Devuelve null si tras limpiar no queda nada enviable.</summary>

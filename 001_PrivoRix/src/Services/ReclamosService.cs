@@ -127,6 +127,35 @@ public static partial class ReclamosService
     public sealed record Afectado(string Lote, string Producto, string Cliente, long? NumeroOrden, string Comparte, bool Retenido);
     public sealed record Resumen(int Abiertos, int SinContencion, int Vencidos, double? DiasPromedioCierre, double? PctProcede, double Costo12m, IReadOnlyList<(string Producto, int Cuantos)> PorProducto);
 
+    /// <summary>Un reclamo leído de su fila (la de <see cref="Sql"/>), con sus acciones.</summary>
+    static Reclamo Leer(SqliteConnection cn, Dictionary<string, object?> r)
+    {
+        string T(string k) => Convert.ToString(r[k], Inv) ?? "";
+        long? L(string k) => r[k] is null ? null : Convert.ToInt64(r[k], Inv);
+        double D(string k) => r[k] is null ? 0 : Convert.ToDouble(r[k], Inv);
+        var id = Convert.ToInt64(r["id"], Inv);
+        var acciones = Db.Query(cn, "SELECT id, tipo, que, responsable, compromiso, hecha FROM fabrica_reclamo_acciones WHERE reclamo_id = $r ORDER BY id", ("$r", id))
+            .Select(a => new Accion(Convert.ToInt64(a["id"], Inv), Convert.ToString(a["tipo"]) ?? "", Convert.ToString(a["que"]) ?? "",
+                Convert.ToString(a["responsable"]) ?? "", a["compromiso"] is null ? null : Fecha(a["compromiso"]!), Convert.ToInt64(a["hecha"] ?? 0L, Inv) == 1))
+            .ToList();
+        return new Reclamo
+        {
+            Id = id, Numero = L("numero") ?? 0, Fecha = Fecha(r["fecha"]!) ?? DateTime.Today,
+            ClienteId = L("cliente_id"), ProductoId = L("producto_id"), LoteId = L("lote_id"), OrdenId = L("orden_id"), NumeroOrden = L("numero_orden"),
+            Cantidad = D("cantidad"), Procede = L("procede") is { } p ? p == 1 : null,
+            ContencionFecha = r["contencion_fecha"] is null ? null : Fecha(r["contencion_fecha"]!),
+            Costo = D("costo"), CerradoEn = r["cerrado_en"] is null ? null : Fecha(r["cerrado_en"]!),
+            Cliente = T("cliente"), Producto = T("producto"), Lote = T("lote"),
+            Gravedad = T("gravedad") is { Length: > 0 } g ? g : "MEDIA",
+            Descripcion = T("descripcion"), Equipo = T("equipo"), ContencionTxt = T("contencion"), Porques = T("porques"),
+            CausaRaiz = T("causa_raiz"), CausaCategoria = T("causa_categoria"), Prevencion = T("prevencion"),
+            Cierre = T("cierre"), Respuesta = T("respuesta"),
+            // Un reclamo recién creado no trae estado: está abierto.
+            Estado = T("estado") is { Length: > 0 } e ? e : Abierto,
+            Acciones = acciones,
+        };
+    }
+
     public static List<Reclamo> Lista(bool soloAbiertos = false)
     {
         using var cn = Db.Open();
