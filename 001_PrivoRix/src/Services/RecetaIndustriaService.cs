@@ -131,7 +131,7 @@ public static class RecetaIndustriaService
             // entry and a negative one an exit, and both columns are never filled.
             InvComun.SumarStock(cn, s.ProductoId, sucursalId, cant);
             InvComun.Kardex(cn, s.ProductoId, sucursalId, tipo, "PRODUCCION", ordenId,
-                entrada: Math.Max(0, cant), salida: Math.Max(0, -cant), valorUnit: s.ValorUnit);
+                entrada: Math.Max(0, cant), salida: Math.Max(0, -cant), precioUnit: s.ValorUnit);
         }
     }
 

@@ -56,7 +56,7 @@ public static class ReposicionService
         {
             // Takes the description from the current product name, since the id may no longer
             // exist by the time of saving.
-            var p = cn.Query("SELECT nombre FROM productos WHERE id = $p", ("$p", c.ProductoId));
+            var p = Query(cn, "SELECT nombre FROM productos WHERE id = $p", ("$p", c.ProductoId));
             if (p.Count == 0) return (0, "El producto ya no existe.");
             nombre = p[0]["nombre"]?.ToString() ?? "";
         }
@@ -109,7 +109,7 @@ public static class ReposicionService
         double stockAntes;
         using (var cn = Open())
         {
-            var rows = cn.Query("SELECT nombre, codigo, manejainventario FROM productos WHERE id = $p",
+            var rows = Query(cn, "SELECT nombre, codigo, manejainventario FROM productos WHERE id = $p",
                                 ("$p", productoId));
             if (rows.Count == 0) return new ResultadoEntrada("El producto ya no existe.");
             // A missing or null flag counts as 0, so only products that explicitly track stock
