@@ -159,7 +159,7 @@ namespace PrivoRix.Services
             var msg = TerminalPlantaService.Pausar(e.OperarioId, fin);
             // The log entry is written only when pausing returned no message, that is, when the
             // clock was actually closed.
-            if (msg is null) Bitacora.Escribir($"Reloj olvidado cerrado: {e.Nombre}, N° {e.Numero} · {e.Etapa}, desde {e.Desde:dd-MM HH:mm} hasta {fin:dd-MM HH:mm}");
+            if (msg is null) Bitacora.Escribir($"Reloj olvidado cerrado: {e.Nombre}, N° {e.Numero} · {e.Etapa}, desde {e.Desde:dd-MM HH:mm} hasta {fin:dd-MM HH:mm}", null);
             return msg;
         }
 

@@ -109,7 +109,7 @@ public static class Preconfiguracion
                 // A failed first download is only logged, because the data was already adopted and
                 // the machine counts as connected.
                 var r = await Task.Run(NubeService.Sincronizar);
-                if (r.Error != null) Bitacora.Escribir("Preparar equipo: primera bajada: " + r.Error);
+                if (r.Error != null) Bitacora.Escribir("Preparar equipo: primera bajada: " + r.Error, null);
             }
             else
             {
@@ -146,7 +146,7 @@ public static class Preconfiguracion
         }
         else
         {
-            Bitacora.Escribir("Puente SII automático: " + inicio.Mensaje);
+            Bitacora.Escribir("Puente SII automático: " + inicio.Mensaje, null);
         }
     }
 }

@@ -168,7 +168,7 @@ public static class RepararPuente
         return n;
     }
 
-    private static void Registrar(string texto) => Bitacora.Escribir("Puente SII: " + texto);
+    private static void Registrar(string texto) => Bitacora.Escribir("Puente SII: " + texto, null);
 
     /// <summary>
     /// launchd user GUI domain, for example "gui/501" for uid 501.
