@@ -46,7 +46,7 @@ public static class CilindrosGarantiaImpresa
         string txt(string col) => (emp.GetValueOrDefault(col) as string ?? "").Trim();
         // The trade name wins when it is set; otherwise the legal name is used.
         string empresa = txt("nombre_fantasia").Length > 0 ? txt("nombre_fantasia") : txt("nombre");
-        var cli = Db.Query(cn, "SELECT razon_social, rut, direccion, comuna FROM clientes WHERE id = $id", new("$id", clienteId)).FirstOrDefault();
+        var cli = Db.Query(cn, "SELECT razon_social, rut, direccion, comuna FROM clientes WHERE id = $id", ("$id", clienteId)).FirstOrDefault();
         // A missing client row leaves the client fields blank; the signature line still prints,
         // with no name.
         static string cliTxt(Dictionary<string, object?>? c, string col) => c == null ? "" : (Convert.ToString(c[col]) ?? "").Trim();
@@ -65,7 +65,7 @@ public static class CilindrosGarantiaImpresa
 
         sb.Append("<table><tr>");
         // The logo is embedded as a data URI, so the page never has to fetch a file.
-        if (logo is { } lg) sb.Append($"<td style='width:90pt;padding:0 12pt 0 0'><img src='data:{lg.Mime};base64,{lg.B64}' style='max-width:86pt;max-height:60pt'></td>");
+        if (logo is { } lg) sb.Append($"<td style='width:90pt;padding:0 12pt 0 0'><img src='data:{lg.Mime};base64,{lg.Base64}' style='max-width:86pt;max-height:60pt'></td>");
         sb.Append($"<td style='padding:0'><b style='font-size:13pt'>{H(empresa)}</b><br><span class='suave'>")
           .Append(H(string.Join(" · ", new[] { txt("rut"), txt("giro"), txt("direccion"), txt("fono") }.Where(x => x.Length > 0))))
           .Append($"</span></td><td class='n suave' style='padding:0;width:110pt'>{DateTime.Now:dd-MM-yyyy}</td></tr></table>");

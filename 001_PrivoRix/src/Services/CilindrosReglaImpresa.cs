@@ -52,7 +52,7 @@ public static class CilindrosReglaImpresa
         var r = CilindrosService.ReglaDe(cn, clienteId);
         // No client is looked up for the general rule; cli stays null, and that marks the general
         // sheet below.
-        var cli = clienteId is { } id and > 0 ? Db.Query(cn, "SELECT razon_social, rut, direccion, comuna FROM clientes WHERE id = $id", new("$id", id)).FirstOrDefault() : null;
+        var cli = clienteId is { } id and > 0 ? Db.Query(cn, "SELECT razon_social, rut, direccion, comuna FROM clientes WHERE id = $id", ("$id", id)).FirstOrDefault() : null;
         string cliTxt(string col) => cli == null ? "" : (Convert.ToString(cli[col]) ?? "").Trim();
         // If the stored billing key has no entry in ModosFacturacion, the raw key is printed
         // instead.
@@ -79,7 +79,7 @@ public static class CilindrosReglaImpresa
 
         // Encabezado: logo, datos de la empresa y fecha.
         sb.Append("<table><tr>");
-        if (logo is { } lg) sb.Append($"<td style='width:90pt;padding:0 12pt 0 0'><img src='data:{lg.Mime};base64,{lg.B64}' style='max-width:86pt;max-height:60pt'></td>");
+        if (logo is { } lg) sb.Append($"<td style='width:90pt;padding:0 12pt 0 0'><img src='data:{lg.Mime};base64,{lg.Base64}' style='max-width:86pt;max-height:60pt'></td>");
         sb.Append($"<td style='padding:0'><b style='font-size:13pt'>{H(empresa)}</b><br><span class='suave'>")
           .Append(H(string.Join(" · ", new[] { txt("rut"), txt("giro"), txt("direccion"), txt("fono") }.Where(x => x.Length > 0))))
           .Append($"</span></td><td class='n suave' style='padding:0;width:110pt'>{DateTime.Now:dd-MM-yyyy}</td></tr></table>");
