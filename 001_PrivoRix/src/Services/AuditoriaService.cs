@@ -256,6 +256,22 @@ public static partial class AuditoriaService
             System.Text.Json.JsonValueKind.True => 1,
             _ => 0
         };
+    /// Lo que interesa de datos_json de una venta auditada: el total (null si no viene o no se lee).
+    private sealed record DatosVenta(double? Total);
+
+    private static DatosVenta LeerDatos(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return new DatosVenta(null);
+        try
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+                   && doc.RootElement.TryGetProperty("total", out var t)
+                ? new DatosVenta(Numero(t)) : new DatosVenta(null);
+        }
+        catch (System.Text.Json.JsonException) { return new DatosVenta(null); }
+    }
+
     /// Redondear a decimales sin depender de `Math.Round(v, n)`, que por
     /// defecto redondea "a lo banquero"; aquí el medio se aleja del cero.
     public static double Redondear(double v, int decimales)

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using PrivoRix.Data;
-using PrivoRix.Diagnostics;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.Services;
@@ -498,10 +497,12 @@ public static class AuditoriasService
     // ------------------------------------------------------------------ Informe
     /// <summary>Informe de auditoría en PDF: las preguntas con su resultado y evidencia, lo que no
     /// cumple (con su no conformidad y PDCA) y la conclusión con las firmas de quien auditó y de los auditados.</summary>
-    public static string Informe(long id, DateTime? ahora = null, Empresa? empresa = null)
+    public static string Informe(long id, string carpeta, DateTime? ahora = null)
     {
         var a = PorId(id) ?? throw new InvalidOperationException("Auditoría no encontrada.");
-        empresa ??= Empresas.Actual();
+        string razonSocial;
+        using (var cn = Db.Open())
+            razonSocial = Db.Scalar<string>(cn, "SELECT IFNULL(nombre, '') FROM config_empresa WHERE id = 1") ?? "";
         ahora ??= DateTime.Now;
         var p = new Pdf(58);
         var y = 40.0;
@@ -515,9 +516,15 @@ public static class AuditoriasService
                 p.Texto(40, y, l, tam, neg, color); y += tam * 1.35;
             }
         }
-        if (File.Exists(FabricaPaths.Logo)) p.Imagen(40, 36, FabricaPaths.Logo, 56);
+        // El logo de la empresa, 56 puntos de ancho.
+        if (ImpresionDialogo.LogoEmpresa() is { } logo)
+        {
+            var lb = Convert.FromBase64String(logo.Base64);
+            var (lw, lh) = Pdf.MedirImagen(lb);
+            if (lw > 0) p.Imagen(lb, 40, 36, 56, 56 * lh / lw);
+        }
         // The heading starts at x = 104 to leave room for the 56-point logo drawn at x = 40.
-        p.Texto(104, y - 2, empresa.RazonSocial, 14, true, Pdf.Verde); y += 22;
+        p.Texto(104, y - 2, razonSocial, 14, true, Pdf.Verde); y += 22;
         p.Texto(104, y - 2, $"Auditoría interna N° {a.Numero} · {NombreTipo(a.Tipo)}", 12, true); y += 16;
         p.Linea(40, y, 555, y, .4, "#6b7280"); y += 10;
         Renglon(a.Titulo, 12, true);
@@ -572,7 +579,7 @@ public static class AuditoriasService
         Renglon($"Generado en Gescom el {ahora:dd-MM-yyyy HH:mm}.", 8, false, "#6b7280");
         // The file name uses only the audit number, so each new report replaces the previous one
         // for the same audit.
-        var ruta = Path.Combine(empresa.CarpetaInformes, "Auditoria N° " + a.Numero + ".pdf");
+        var ruta = Path.Combine(carpeta, "Auditoria N° " + a.Numero + ".pdf");
         p.Guardar(ruta);
         return ruta;
     }

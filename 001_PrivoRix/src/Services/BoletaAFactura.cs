@@ -9,7 +9,7 @@ namespace PrivoRix.Services;
 /// factura. La boleta se anula con Nota de Crédito SII (61) y la MISMA venta
 /// se convierte en factura.
 /// </summary>
-public static class BoletaAFactura
+public static partial class BoletaAFactura
 {
     /// <summary>Por qué una boleta NO se puede pasar a factura; null si se puede.</summary>
     public static string? NoSePuede(long ventaId)

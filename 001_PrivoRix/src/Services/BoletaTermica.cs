@@ -1,7 +1,5 @@
 using System.Text;
 using PrivoRix.Data;
-using PrivoRix.Modelos;
-using PrivoRix.Services.Sii;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.Services;

@@ -34,6 +34,8 @@ public static class CalidadService
         ("ACEPTADO", "Se aceptó igual"),
         ("DEVOLUCION", "Devolución del cliente"),
     };
+    /// <summary>Estado de una no conformidad para mostrar: «ABIERTA» → «Abierta», «CERRADA» → «Cerrada».</summary>
+    public static string NombreEstado(string estado) => estado switch { "ABIERTA" => "Abierta", "CERRADA" => "Cerrada", _ => estado };
     /// <summary>Estados del PDCA de una no conformidad (los muestra la pantalla como una línea de avance).</summary>
     public const string Planificar = "Planificar", Hacer = "Hacer", Verificar = "Verificar", Actuar = "Actuar", Cerrada = "Cerrada";
 

@@ -82,6 +82,29 @@ public static partial class CambiosIngenieriaService {
     static DateTime? Fecha(object? v)
         => DateTime.TryParse(Convert.ToString(v, Inv), Inv, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
 
+    /// <summary>Una fila de <see cref="Sql"/> con sus tareas.</summary>
+    static Cambio Leer(SqliteConnection cn, Dictionary<string, object?> r) {
+        long? N(object? v) => v is null ? null : Convert.ToInt64(v, Inv);
+        string S(object? v) => Convert.ToString(v, Inv) ?? "";
+        long id = Convert.ToInt64(r["id"], Inv);
+        return new Cambio {
+            Id = id, Numero = N(r["numero"]) ?? 0, Fecha = Fecha(r["fecha"]) ?? DateTime.MinValue,
+            Titulo = S(r["titulo"]), Motivo = S(r["motivo"]), Descripcion = S(r["descripcion"]),
+            ProductoId = N(r["producto_id"]), Producto = S(r["producto"]),
+            DocumentoId = N(r["documento_id"]), Documento = S(r["documento"]),
+            ReclamoId = N(r["reclamo_id"]), ReclamoNumero = N(r["reclamo_numero"]),
+            Disposicion = S(r["disposicion"]), Vigencia = Fecha(r["vigencia"]),
+            Estado = S(r["estado"]) is { Length: > 0 } e ? e : Propuesto,
+            AprobadoPor = S(r["aprobado_nombre"]), AprobadoEn = Fecha(r["aprobado_en"]),
+            ImplementadoEn = Fecha(r["implementado_en"]), RecetaVersion = r["receta_version"] is null ? null : Convert.ToInt32(r["receta_version"], Inv),
+            Observacion = S(r["observacion"]),
+            Tareas = Db.Query(cn, "SELECT id, que, IFNULL(responsable,'') AS responsable, IFNULL(hecha,0) AS hecha FROM fabrica_cambio_tareas WHERE cambio_id = $c ORDER BY id",
+                    ("$c", id))
+                .Select(t => new Tarea(Convert.ToInt64(t["id"], Inv), S(t["que"]), S(t["responsable"]), Convert.ToInt64(t["hecha"], Inv) != 0))
+                .ToList(),
+        };
+    }
+
     public static List<Cambio> Lista(bool soloAbiertos = false) {
         using var cn = Db.Open();
         // Finished states (implemented, rejected) sort last because the boolean expression

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
-using SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 using PrivoRix.Data;
 
 namespace PrivoRix.Services;

@@ -126,7 +126,7 @@ public static class ConectoresSensores
 
     /// Lee un valor de un equipo Modbus TCP (CLP, analizador...): una lectura de registros con la
     /// función, el registro, la unidad y la cantidad de palabras configurados. La dirección es "host:puerto".
-    public static async Task<double> LeerModbus(string direccion, SensoresService.RegistroModbus r, CancellationToken ct)
+    public static async Task<double> LeerModbus(string direccion, RegistroModbus r, CancellationToken ct)
     {
         var (host, puerto) = HostPuerto(direccion, 502);
         using var tcp = new TcpClient();

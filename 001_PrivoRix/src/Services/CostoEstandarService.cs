@@ -96,17 +96,17 @@ public static class CostoEstandarService
         var cab = Db.Query(cn, @"SELECT o.numero, IFNULL(o.terminada_en, o.fecha) AS t,
                                       (SELECT GROUP_CONCAT(p.nombre, ' · ') FROM produccion_ordenes_detalle d JOIN productos p ON p.id = d.producto_id WHERE d.orden_id = o.id) AS productos
                                  FROM produccion_ordenes o WHERE o.id = $o",
-            new("$o", ordenId)).First();
+            ("$o", ordenId)).First();
 
         double tarifaEst = TarifaEstandar(cn);
-        var etapas = FabricaService.Etapas(cn, todas: false);
+        var etapas = FabricaService.Etapas(cn);
         var centroDe = IndustriaService.CentroDeEtapas(cn);
         var centros = IndustriaService.Centros(cn).ToDictionary(c => c.Id);
         var productos = PerfilesFabricaService.EtapasDeOrden(cn, ordenId, etapas);
 
         double merma = Db.Scalar<double>(cn,
             "SELECT IFNULL(SUM(cantidad * costo_unit), 0) FROM produccion_mermas WHERE orden_id = $o AND estado = 'VIGENTE'",
-            new("$o", ordenId));
+            ("$o", ordenId));
 
         double manoObraEst = 0, manoObraReal = 0, eficiencia = 0, tarifa = 0;
         double maquinaEst = 0, maquinaReal = 0;
