@@ -1,5 +1,6 @@
 using PrivoRix.Data;
 using PrivoRix.ViewModels;
+using PrivoRix.Controls.Texto;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
