@@ -199,4 +199,33 @@ public static class NotasSii
     /// <summary>Compatibilidad con llamadas antiguas: registra como corrección, sin exigir factura.</summary>
     public static string? Guardar(long ventaId, int tipoDte, string folio, double total, byte[] pdf)
         => Registrar(ventaId, tipoDte, folio, "", 0, 0, total, "corrige", pdf, false).Error;
+
+    /// <summary>
+    /// Busca en el SII (por el puente local) la nota de crédito ya emitida sobre una boleta y la
+    /// vincula a su venta: anula si cubre el monto de la boleta, si no corrige.
+    /// </summary>
+    public static async Task<Resultado> VincularNotaDeBoletaAsync(long ventaId, CancellationToken ct = default)
+    {
+        string empresa, folioBoleta;
+        List<string> yaVinculadas;
+        using (var c = Db.Open())
+        {
+            empresa = (Db.Scalar<string>(c, "SELECT rut FROM config_empresa WHERE id = 1") ?? "").Trim();
+            folioBoleta = (Db.Scalar<string>(c, "SELECT doc_numero FROM ventas WHERE id = $v AND borrado = 0", ("$v", ventaId)) ?? "").Trim();
+            yaVinculadas = Db.Query(c, "SELECT folio FROM ventas_notas_sii WHERE tipo_dte = 61 AND borrado = 0")
+                .Select(r => Convert.ToString(r["folio"]) ?? "").ToList();
+        }
+        if (empresa.Length == 0) return new Resultado("Falta el RUT de la empresa en Parámetros → Empresa.", false, "");
+        if (folioBoleta.Length == 0) return new Resultado("La boleta no tiene folio: no se puede buscar su nota en el SII.", false, "");
+        var (monto, _, fecha, _, _) = BoletaSii.DatosParaNota(ventaId);
+        var nota = await SiiBridge.BuscarNotaDeBoletaAsync(empresa, folioBoleta, fecha, yaVinculadas, ct);
+        if (nota is null || nota.Folio.Length == 0)
+            return new Resultado("El SII no tiene una nota de crédito sobre la boleta N° " + folioBoleta + ".", false, "");
+        var rep = nota.Representacion;
+        double total = rep is not null && rep.Total > 0 ? rep.Total : nota.Monto;
+        // Cubre la boleta (con un peso de holgura por redondeo) → la anula; si no, la corrige.
+        var modo = total >= monto - 1 ? "anula" : "corrige";
+        return Registrar(ventaId, 61, nota.Folio, rep?.FechaIso ?? "", rep?.Neto ?? 0, rep?.Iva ?? 0, total, modo, nota.Pdf,
+            soloFactura: false, totalDocumento: monto);
+    }
 }

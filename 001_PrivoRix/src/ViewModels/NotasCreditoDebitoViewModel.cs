@@ -518,7 +518,7 @@ public partial class NotasCreditoDebitoViewModel : ViewModelBase, IRefrescable
 
             // IVA y bruto son los del documento.
             var r = NotasSii.Registrar(factura.Id, tipoDte, folio, doc.FechaIso, doc.Neto, doc.Iva, doc.Total,
-                                      modo, null, esFacturaBd: !factura.EsBoleta, montoBoletaAnulada: montoBoleta);
+                                      modo, null, soloFactura: !factura.EsBoleta, totalDocumento: montoBoleta);
             if (r.Error is not null) throw new InvalidOperationException(r.Error);
             ModalAbierto = false;
             Cargar();
@@ -625,8 +625,8 @@ public partial class NotasCreditoDebitoViewModel : ViewModelBase, IRefrescable
                     if (s.Factura.EsBoleta && monto <= 0) monto = s.MontoBoleta;
                     var r = NotasSii.Registrar(s.Factura.Id, s.TipoDte, consulta.Folio, doc?.FechaIso ?? "",
                                               doc?.Neto ?? 0, doc?.Iva ?? 0, monto, s.Modo, consulta.Pdf,
-                                              esFacturaBd: !s.Factura.EsBoleta,
-                                              montoBoletaAnulada: s.Factura.EsBoleta && s.MontoBoleta > 0 ? s.MontoBoleta : null);
+                                              soloFactura: !s.Factura.EsBoleta,
+                                              totalDocumento: s.Factura.EsBoleta && s.MontoBoleta > 0 ? s.MontoBoleta : null);
                     Cargar();
                     if (r.Error is not null) MostrarError(r.Error);
                     else MostrarOk(r.Bloqueada ? r.Mensaje : "Nota vinculada. " + r.Mensaje);
