@@ -78,11 +78,13 @@ public partial class DespachosViewModel : ViewModelBase, IEnVivo, IRefrescable
         // Rows that have a Caida entry sort first, because they get key 0 against 1 for the
         // others. An empty city is keyed as "~" rather than "" so those rows do not gather at the
         // start.
-        foreach (var f in _borrador.Select(e => new BorradorRow(e, caidas.GetValueOrDefault(e)))
-                             .OrderBy(f => f.Caida == null ? 1 : 0)
+        foreach (var f in _borrador.Select(e => caidas.GetValueOrDefault(e) is { } c
+                                 ? new BorradorRow(e, c.Dato, c.Motivo, c.Descripcion)
+                                 : new BorradorRow(e, _datosBorrador.GetValueOrDefault(e), ""))
+                             .OrderBy(f => f.Disponible ? 1 : 0)
                              .ThenBy(f => f.Ciudad == "" ? "~" : f.Ciudad, cmp)
                              .ThenBy(f => f.RazonSocial, cmp)
-                             .ThenBy(f => f.Item, cmp))
+                             .ThenBy(f => f.Producto, cmp))
             BorradorFilas.Add(f);
         MensajeBorrador = BorradorFilas.Count == 0
             ? "El borrador está vacío. Marca líneas en «Por despachar» para armarlo."
@@ -114,7 +116,7 @@ public partial class DespachosViewModel : ViewModelBase, IEnVivo, IRefrescable
         PedirConfirmacion("¿Vaciar el borrador del manifiesto?",
             $"Se quitan las {_borrador.Count} línea(s) del borrador. Las ventas siguen en " +
             "«Por despachar»; no se borra nada más.",
-            "Sí, vaciar", peligroso: true, () =>
+            "Sí, vaciar", destructiva: true, () =>
             {
                 LimpiarBorrador();
                 LlenarBorrador();
