@@ -220,7 +220,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
         }
         EditandoTarjeta = false;
         // Reloaded without reframing so the map stays where the user was.
-        Cargar(reencuadrar: false);
+        Cargar(encuadrar: false);
     }
 
     [RelayCommand]
@@ -240,7 +240,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
                 else Db.Execute(cn, "UPDATE clientes_ubicaciones SET estado = 0, updated_at = datetime('now','localtime') WHERE id = $id", ("$id", u.LocId));
             }
             CerrarTarjeta();
-            Cargar(reencuadrar: false);
+            Cargar(encuadrar: false);
         }, "Eliminar", "Cancelar");
     }
 
@@ -317,7 +317,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
         CargarCategorias(cn);
         CargarClientesRapidos(cn);
         CargarUbicaciones(cn);
-        AplicarFiltros(reencuadrar: true);
+        AplicarFiltros(encuadrar: true);
     }
 
     /// <summary>Alterna la capa de calor sobre el mapa. Requiere pines con el mapa
@@ -537,7 +537,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
         // The quick-client list is reloaded too, so EsYaCliente recognizes the new client in later
         // searches.
         using (var cn2 = Db.Open()) { CargarClientesRapidos(cn2); CargarUbicaciones(cn2); }
-        AplicarFiltros(reencuadrar: false);
+        AplicarFiltros(encuadrar: false);
         MostrarAviso("Cliente creado: " + razon, error: false, positivo: false);
 
         // The task form opens last, after the map is reloaded, using the id captured inside the

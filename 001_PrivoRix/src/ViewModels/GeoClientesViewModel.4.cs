@@ -372,6 +372,33 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
             l.Select(f => new { nombre = f.Nombre, filtros = new { categoria = f.Categoria, texto = f.NombreFiltro, comuna = f.Comuna } }),
             new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
 
+    /// <summary>Las combinaciones guardadas (lo que escribe <see cref="EscribirFiltros"/>); vacía si no hay o no se lee.</summary>
+    private List<FiltroGeo> LeerFiltros()
+    {
+        var l = new List<FiltroGeo>();
+        try
+        {
+            using var doc = JsonDocument.Parse(Prefs.GetTexto(ClaveFiltros, "[]"));
+            if (doc.RootElement.ValueKind != JsonValueKind.Array) return l;
+            static string T(JsonElement e, string k) =>
+                e.ValueKind == JsonValueKind.Object && e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+            foreach (var e in doc.RootElement.EnumerateArray())
+            {
+                var f = e.TryGetProperty("filtros", out var fi) ? fi : default;
+                var cat = T(f, "categoria");
+                l.Add(new FiltroGeo
+                {
+                    Nombre = T(e, "nombre"),
+                    Categoria = cat.Length > 0 ? cat : "all",
+                    NombreFiltro = T(f, "texto"),
+                    Comuna = T(f, "comuna"),
+                });
+            }
+        }
+        catch (JsonException) { }
+        return l;
+    }
+
     private void MostrarFiltros()
     {
         var l = LeerFiltros();

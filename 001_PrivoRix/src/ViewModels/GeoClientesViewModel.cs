@@ -17,7 +17,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
 
     [ObservableProperty] private ComboItemTexto _capaElegida = null!;
 
-    [ObservableProperty] private GeoCaja _vista = null!;
+    [ObservableProperty] private GeoCaja _vista;
     [ObservableProperty] private EncuadreMapa _encuadre = null!;
     [ObservableProperty] private bool _mapaCalor;
 
@@ -73,7 +73,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
     /// <summary>
     /// Pin position before a drag starts, kept so the move can be put back.
     /// </summary>
-    private (double Lat, double Lng) _posAntesDeMover;
+    private (double lat, double lng) _posAntesDeMover;
 
     [ObservableProperty] private bool _buscandoDireccion;
     [ObservableProperty] private bool _buscandoPoi;
@@ -113,11 +113,11 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
     // --- Exportar ---
     [ObservableProperty] private bool _exportarAbierto;
 
-    private List<(long Id, string Name, string?)> _categorias = new();
+    private List<(long Id, string Nombre, string? Color)> _categorias = new();
 
-    private List<(long Id, string Name)> _comunas = new();
+    private List<(long Id, string Texto)> _comunas = new();
 
-    private List<(long Id, string Name)> _clientesRapidos = new();
+    private List<(long Id, string Nombre)> _clientesRapidos = new();
 
     public List<ComboItem> CategoriasCombo { get; private set; } = new();
     public List<string> ComunasNombres { get; private set; } = new();
@@ -271,12 +271,12 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
 
     public static string Emoji(string? color) => ClientesViewModel.EmojiDeColor(NormalizarColor(color));
 
-    private void MostrarAviso(string texto, bool error = false, bool info = false)
+    private void MostrarAviso(string texto, bool error = false, bool positivo = false)
     {
         Aviso = texto;
         AvisoEsError = error;
         // Red for errors, blue for info, green otherwise; error wins when both flags are set.
-        AvisoFondo = error ? "#ff3b30" : info ? "#0a84ff" : "#34c759";
+        AvisoFondo = error ? "#ff3b30" : positivo ? "#0a84ff" : "#34c759";
         // Keeps the text this call showed, so the 3.2 second timer only clears the notice if no
         // later call has replaced it; a newer message keeps its full time.
         var marca = texto;
