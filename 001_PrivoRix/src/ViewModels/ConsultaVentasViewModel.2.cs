@@ -505,7 +505,7 @@ public partial class ConsultaVentasViewModel : ViewModelBase, IEnVivo, IRefresca
         Recargar(id, "Venta actualizada correctamente", false);
     }
 
-    private void Recargar(long id, string mensaje, bool esError)
+    private void Recargar(long id, string mensaje, bool esError = false)
     {
         Cargar();
         var fila = _todas.FirstOrDefault(x => x.Id == id);

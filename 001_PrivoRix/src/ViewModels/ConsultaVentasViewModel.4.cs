@@ -53,7 +53,7 @@ public partial class ConsultaVentasViewModel : ViewModelBase, IEnVivo, IRefresca
     /// Recorded as a warning. lote is appended to the reference verbatim, and an empty motive is
     /// written as "Sin motivo".
     /// </summary>
-    private static void AuditarPagadoADebe(long ventaId, double total, string motivo, string origen, string lote)
+    private static void AuditarPagadoADebe(long ventaId, double total, string motivo, string origen, string lote = "")
         => ConsultaVentaService.Auditar("ventas", "pagado_a_debe", "venta", ventaId,
             $"VENTA N° {ventaId} cambió de PAGADO a DEBE{lote} · Monto: $ {InvComun.N0(total)}" +
             (motivo.Length > 0 ? " · Motivo: " + motivo : " · Sin motivo") +
