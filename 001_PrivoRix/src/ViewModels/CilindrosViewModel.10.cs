@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Controls;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 using static PrivoRix.Services.CilindrosService;
 
 namespace PrivoRix.ViewModels;

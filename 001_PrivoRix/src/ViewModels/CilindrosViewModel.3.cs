@@ -159,8 +159,8 @@ namespace PrivoRix.ViewModels
         TotalLista = $"{Lista.Count:N0} cilindro(s)" + (nArr > 0 ? $" · {nArr:N0} arrendado(s)" : "");
     }
 
-    public List<string> Impresoras { get; } = EtiquetasService.ImpresorasInstaladas();
-    public List<ET.Formato> Formatos { get; } = EtiquetasService.Formatos;
+    public List<string> Impresoras { get; } = ImpresionVoucher.OpcionesImpresora();
+    public List<ET.Formato> Formatos { get; } = EtiquetasService.Formatos.ToList();
 
     public bool EsTermica => FormatoSel is { Hoja: false };
     public bool DisenoEstandar => DisenoSel?.P == null;

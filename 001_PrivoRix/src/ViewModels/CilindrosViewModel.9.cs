@@ -65,7 +65,7 @@ public partial class CilindrosViewModel : ViewModelBase
             Prefs.SetTexto("cilindros_diseno_etiqueta", value.P?.Nombre ?? "");
     }
 
-    partial void OnAccionSelChanged((string, string, string) value)
+    partial void OnAccionSelChanged((string Clave, string Nombre, string Ayuda) value)
     {
         OnPropertyChanged(nameof(AyudaAccion));
         OnPropertyChanged(nameof(PideGas));

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
-using PrivoRix.Data.Repositories;
 using PrivoRix.Models;
 using PrivoRix.Services;
 
@@ -39,10 +38,10 @@ namespace PrivoRix.ViewModels
         [ObservableProperty] private bool _fichaAbierta;
         [ObservableProperty] private CilFila _ficha;
         /// <summary>
-        /// The tuple keeps action key, caption and colour together, so they change as one value on
+        /// The tuple keeps action key, name and help text together, so they change as one value on
         /// selection.
         /// </summary>
-        [ObservableProperty] private (string Accion, string Titulo, string Color) _accionSel;
+        [ObservableProperty] private (string Clave, string Nombre, string Ayuda) _accionSel;
         [ObservableProperty] private CilindrosService.TipoGas _gasSel;
         /// <summary>
         /// An id of 0 leaves the new ticket without a client.

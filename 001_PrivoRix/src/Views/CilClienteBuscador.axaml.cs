@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;

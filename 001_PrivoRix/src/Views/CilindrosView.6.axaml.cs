@@ -5,8 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Gescom.Api;
-using Gescom.Core.Api;
 
 namespace PrivoRix.Views
 {
