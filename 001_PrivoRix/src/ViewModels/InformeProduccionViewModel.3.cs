@@ -49,7 +49,7 @@ public partial class InformeProduccionViewModel : ViewModelBase, IRefrescable
         ClientesFiltro = [new ComboItem(-1, "(Todos los clientes)"), new ComboItem(0, "Local (mesón)")];
         ClientesFiltro.AddRange(InvComun.Tabla(@"SELECT id, razon_social AS nombre FROM clientes
                                              WHERE id IN (SELECT cliente_id FROM produccion_ordenes WHERE cliente_id IS NOT NULL)
-                                             ORDER BY razon_social").Where(c => c.Id > 0));
+                                             ORDER BY razon_social", "").Where(c => c.Id > 0));
         // Assigned through the field so no change handler fires; the single calculation runs on
         // the next line.
         _clienteSel = ClientesFiltro[0];
@@ -153,6 +153,6 @@ public partial class InformeProduccionViewModel : ViewModelBase, IRefrescable
         // The result of the export is shown in the status line and marked as an error when it
         // fails.
         EstadoEsError = !res.Ok;
-        Estado = res.Mensaje;
+        Estado = res.Msg;
     }
 }

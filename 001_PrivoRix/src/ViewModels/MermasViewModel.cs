@@ -5,7 +5,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
-using PrivoRix.ViewModels.Dialogs;
 
 namespace PrivoRix.ViewModels;
 

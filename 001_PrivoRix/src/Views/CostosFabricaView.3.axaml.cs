@@ -1,6 +1,6 @@
 using Avalonia.Interactivity; using Avalonia.Controls; using Avalonia.Input; using System; using System.Globalization; using System.Linq; using System.Threading.Tasks;
 using Avalonia.Controls; using Avalonia.Input; using Avalonia.Interactivity;
-using Avalonia.Threading; using PrivoRix.Svc; using PrivoRix.ViewModels;
+using Avalonia.Threading; using PrivoRix.ViewModels;
 using Avalonia; using Avalonia.Controls.Templates; using Avalonia.Data; using Avalonia.Layout; using Avalonia.Media;
 
 namespace PrivoRix.Views;

@@ -95,7 +95,7 @@ public partial class InformeProduccionView : UserControl
         Grid.SetColumn(acciones, 1);
         acciones.Children.Add(CrearBotonAccion("turquesa", "ImprimirCommand",
             "El informe completo en hoja carta", "IconImprimir", "Imprimir"));
-        acciones.Children.Add(CrearBotonAccion("verde", "ExportarExcelCommand",
+        acciones.Children.Add(CrearBotonAccion("verde", "ExportarCommand",
             "Exporta a Excel la pestaña que estás viendo", "IconFlechaTendencia", "Exportar a Excel"));
         encabezado.Children.Add(acciones);
 
@@ -128,8 +128,8 @@ public partial class InformeProduccionView : UserControl
         filtros.Children.Add(CrearCampoFecha("Hasta", "Hasta"));
 
         var comboCliente = new ComboBox();
-        comboCliente.Bind(ComboBox.ItemsSourceProperty, new Binding("Clientes"));
-        comboCliente.Bind(ComboBox.SelectedItemProperty, new Binding("ClienteSeleccionado"));
+        comboCliente.Bind(ComboBox.ItemsSourceProperty, new Binding("ClientesFiltro"));
+        comboCliente.Bind(ComboBox.SelectedItemProperty, new Binding("ClienteSel"));
         comboCliente.DisplayMemberBinding = new Binding("Nombre");
         comboCliente.HorizontalAlignment = HorizontalAlignment.Stretch;
         filtros.Children.Add(new StackPanel
@@ -151,47 +151,47 @@ public partial class InformeProduccionView : UserControl
 
         var separacion = new Thickness(0, 0, 10, 0);
         totales.Children.Add(CrearTarjetaTotal(0, separacion, "TextoVioleta", "Producido",
-            "TotalProducidoTexto", true, CrearDetalle("ProducidoDetalle")));
+            "ProducidoTxt", true, CrearDetalle("OrdenesTxt")));
         totales.Children.Add(CrearTarjetaTotal(1, separacion, "Acento", "Valor (neto)",
-            "TotalValorTexto", false, CrearDetalle("ValorDetalle", recortar: true)));
+            "ValorTxt", false, CrearDetalle("ValorDetalle", recortar: true)));
         totales.Children.Add(CrearTarjetaTotal(2, separacion, "TextoAdvertencia", "Costo de producción",
-            "TotalCostoTexto", false, CrearDetalleFijo("según las recetas")));
+            "CostoTxt", false, CrearDetalleFijo("según las recetas")));
         totales.Children.Add(CrearTarjetaTotal(3, separacion, "VerdeTotal", "Ganancia",
-            "TotalGananciaTexto", false, CrearDetalle("GananciaDetalle")));
+            "GananciaTxt", false, CrearDetalle("MargenTxt")));
         totales.Children.Add(CrearTarjetaTotal(4, new Thickness(0), "TextoPeligro", "Mermas",
-            "TotalMermasTexto", false, CrearDetalle("MermasDetalle")));
+            "MermaTxt", false, CrearDetalle("MermaDetalle")));
 
         // Pestañas con el detalle
         var pestanas = new TabControl();
-        pestanas.Bind(TabControl.SelectedIndexProperty, new Binding("PestanaSeleccionada"));
+        pestanas.Bind(TabControl.SelectedIndexProperty, new Binding("Pestania"));
 
         var grillaProductos = CrearGrilla("Productos");
         grillaProductos.Columns.Add(ColumnaTexto("Producto", "Producto", Estrella, 170, numerica: false));
-        grillaProductos.Columns.Add(ColumnaTexto("Producido", "Producido", Auto, 100));
-        grillaProductos.Columns.Add(ColumnaTexto("A clientes", "AClientes", Auto, 100));
-        grillaProductos.Columns.Add(ColumnaTexto("Local", "Local", Auto, 90));
-        grillaProductos.Columns.Add(ColumnaTexto("Valor neto", "ValorTexto", Auto, 110, ordenarPor: "Valor"));
-        grillaProductos.Columns.Add(ColumnaTexto("Costo", "Costo", Auto, 100));
-        grillaProductos.Columns.Add(ColumnaTexto("Ganancia", "GananciaTexto", Auto, 110, ordenarPor: "Ganancia"));
+        grillaProductos.Columns.Add(ColumnaTexto("Producido", "ProducidoTxt", Auto, 100));
+        grillaProductos.Columns.Add(ColumnaTexto("A clientes", "ClientesTxt", Auto, 100));
+        grillaProductos.Columns.Add(ColumnaTexto("Local", "LocalTxt", Auto, 90));
+        grillaProductos.Columns.Add(ColumnaTexto("Valor neto", "ValorTxt", Auto, 110, ordenarPor: "Valor"));
+        grillaProductos.Columns.Add(ColumnaTexto("Costo", "CostoTxt", Auto, 100));
+        grillaProductos.Columns.Add(ColumnaTexto("Ganancia", "GananciaTxt", Auto, 110, ordenarPor: "Ganancia"));
         grillaProductos.Columns.Add(ColumnaPlantilla("Margen", Auto, 90,
-            new FuncDataTemplate<InfProductoRow>((_, _) => CrearCelda("MargenTexto"))));
-        grillaProductos.Columns.Add(ColumnaTexto("Merma", "Merma", Auto, 110));
+            new FuncDataTemplate<InfProductoRow>((_, _) => CrearCelda("MargenTxt"))));
+        grillaProductos.Columns.Add(ColumnaTexto("Merma", "MermaTxt", Auto, 110));
         pestanas.Items.Add(new TabItem { Header = "Por producto", Content = grillaProductos });
 
-        var grillaClientes = CrearGrilla("PorCliente");
+        var grillaClientes = CrearGrilla("Clientes");
         var columnaCliente = ColumnaPlantilla("Cliente", Estrella, 200,
             new FuncDataTemplate<InfClienteRow>((_, _) => CrearCelda("Cliente")));
         columnaCliente.SortMemberPath = "Cliente";
         grillaClientes.Columns.Add(columnaCliente);
         grillaClientes.Columns.Add(ColumnaTexto("Órdenes", "Ordenes", Auto, 80));
         grillaClientes.Columns.Add(ColumnaTexto("Cantidad", "Cantidad", Auto, 120, numerica: false));
-        grillaClientes.Columns.Add(ColumnaTexto("Valor neto", "ValorTexto", Auto, 110, ordenarPor: "Valor"));
-        grillaClientes.Columns.Add(ColumnaTexto("Costo", "Costo", Auto, 100));
-        grillaClientes.Columns.Add(ColumnaTexto("Ganancia", "GananciaTexto", Auto, 110, ordenarPor: "Ganancia"));
+        grillaClientes.Columns.Add(ColumnaTexto("Valor neto", "ValorTxt", Auto, 110, ordenarPor: "Valor"));
+        grillaClientes.Columns.Add(ColumnaTexto("Costo", "CostoTxt", Auto, 100));
+        grillaClientes.Columns.Add(ColumnaTexto("Ganancia", "GananciaTxt", Auto, 110, ordenarPor: "Ganancia"));
         grillaClientes.Columns.Add(ColumnaPlantilla("Margen", Auto, 90,
-            new FuncDataTemplate<InfClienteRow>((_, _) => CrearCelda("MargenTexto"))));
-        grillaClientes.Columns.Add(ColumnaTexto("% del total", "Porcentaje", Auto, 100));
-        grillaClientes.Columns.Add(ColumnaTexto("Facturado", "Facturado", Auto, 110));
+            new FuncDataTemplate<InfClienteRow>((_, _) => CrearCelda("MargenTxt"))));
+        grillaClientes.Columns.Add(ColumnaTexto("% del total", "ParticipacionTxt", Auto, 100));
+        grillaClientes.Columns.Add(ColumnaTexto("Facturado", "FacturadoTxt", Auto, 110));
         pestanas.Items.Add(new TabItem { Header = "Por cliente", Content = grillaClientes });
 
         var grafico = new LienzoGrafico
@@ -199,16 +199,16 @@ public partial class InformeProduccionView : UserControl
             Height = 210,
             Margin = new Thickness(6, 6, 6, 4)
         };
-        grafico.Bind(LienzoGrafico.FuenteProperty, new Binding("GraficoDias"));
+        grafico.Bind(LienzoGrafico.FuenteProperty, new Binding("Grafico"));
         Grid.SetRow(grafico, 0);
-        var grillaDias = CrearGrilla("PorDia");
+        var grillaDias = CrearGrilla("Dias");
         Grid.SetRow(grillaDias, 1);
         grillaDias.Columns.Add(ColumnaTexto("Fecha", "Fecha", Auto, 140, numerica: false));
         grillaDias.Columns.Add(ColumnaTexto("Órdenes", "Ordenes", Auto, 80));
-        grillaDias.Columns.Add(ColumnaTexto("Producido", "Producido", Estrella, 150, numerica: false));
-        grillaDias.Columns.Add(ColumnaTexto("Valor neto", "ValorTexto", Auto, 110));
-        grillaDias.Columns.Add(ColumnaTexto("Costo", "Costo", Auto, 100));
-        grillaDias.Columns.Add(ColumnaTexto("Ganancia", "GananciaTexto", Auto, 110));
+        grillaDias.Columns.Add(ColumnaTexto("Producido", "Cantidad", Estrella, 150, numerica: false));
+        grillaDias.Columns.Add(ColumnaTexto("Valor neto", "ValorTxt", Auto, 110));
+        grillaDias.Columns.Add(ColumnaTexto("Costo", "CostoTxt", Auto, 100));
+        grillaDias.Columns.Add(ColumnaTexto("Ganancia", "GananciaTxt", Auto, 110));
         pestanas.Items.Add(new TabItem
         {
             Header = "Por día",
@@ -229,8 +229,8 @@ public partial class InformeProduccionView : UserControl
         var grillaInsumos = CrearGrilla("Insumos");
         Grid.SetRow(grillaInsumos, 1);
         grillaInsumos.Columns.Add(ColumnaTexto("Insumo", "Insumo", Estrella, 200, numerica: false));
-        grillaInsumos.Columns.Add(ColumnaTexto("Consumo", "Consumo", Auto, 140));
-        grillaInsumos.Columns.Add(ColumnaTexto("Costo neto", "CostoTexto", Auto, 120, ordenarPor: "Costo"));
+        grillaInsumos.Columns.Add(ColumnaTexto("Consumo", "ConsumoTxt", Auto, 140));
+        grillaInsumos.Columns.Add(ColumnaTexto("Costo neto", "CostoTxt", Auto, 120, ordenarPor: "Costo"));
         pestanas.Items.Add(new TabItem
         {
             Header = "Insumos consumidos",
@@ -247,8 +247,8 @@ public partial class InformeProduccionView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        mensajeVacio.Bind(TextBlock.TextProperty, new Binding("MensajeVacio"));
-        mensajeVacio.Bind(TextBlock.IsVisibleProperty, new Binding("MensajeVacio.Length"));
+        mensajeVacio.Bind(TextBlock.TextProperty, new Binding("Mensaje"));
+        mensajeVacio.Bind(TextBlock.IsVisibleProperty, new Binding("Mensaje.Length"));
         mensajeVacio.Classes.Add("label");
 
         var tarjetaPestanas = new Border
@@ -262,8 +262,8 @@ public partial class InformeProduccionView : UserControl
 
         // Aviso al pie
         var aviso = new AvisoLinea();
-        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Aviso") { Mode = BindingMode.TwoWay });
-        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("AvisoEsError"));
+        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Estado") { Mode = BindingMode.TwoWay });
+        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("EstadoEsError"));
         Grid.SetRow(aviso, 4);
         aviso.Margin = new Thickness(0, 6, 0, 0);
         aviso.FontSize = 12;

@@ -5,8 +5,8 @@ namespace PrivoRix.Views
     public partial class InformeProduccionView : UserControl
     {
         /// <summary>
-        /// Loads the layout from the matching XAML file before the panel is used.
+        /// Builds the layout (InformeProduccionView.2.axaml.cs) before the panel is used.
         /// </summary>
-        public InformeProduccionView() => InitializeComponent(true);
+        public InformeProduccionView() => InitializeComponent();
     }
 }

@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PrivoRix.Data;
+using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
 {
@@ -16,7 +17,7 @@ namespace PrivoRix.Views
         /// Get-only, so anything bound to this instance never goes stale, and the collection raises
         /// notifications on add and remove.
         /// </summary>
-        public ObservableCollection<Perdida> Items { get; } = new();
+        public ObservableCollection<MermaRow> Items { get; } = new();
 
         public MermasView()
         {

@@ -7,6 +7,11 @@ namespace PrivoRix.Views
 {
     public partial class PreciosClienteView : UserControl
     {
+        public PreciosClienteView()
+        {
+            InitializeComponent();
+        }
+
         private void QuitarFila_Click(object? sender, RoutedEventArgs e)
         {
             // Only acts when the clicked control's DataContext is a row and the view is bound to
