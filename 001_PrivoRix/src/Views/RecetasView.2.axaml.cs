@@ -26,11 +26,11 @@ public partial class RecetasView : UserControl
             else return;
             e.Handled = true;
         }, RoutingStrategies.Tunnel);
-        var tabla = FindControl<DataGrid>("TablaRecetas")!;
-        var buscadorInsumo = FindControl<TextBox>("BuscadorInsumo")!;
-        var listaInsumos = FindControl<ListBox>("ListaSugerencias")!;
-        var buscadorElab = FindControl<TextBox>("BuscadorElaborado")!;
-        var listaElab = FindControl<ListBox>("ListaElaborado")!;
+        var tabla = this.FindControl<DataGrid>("TablaRecetas")!;
+        var buscadorInsumo = this.FindControl<TextBox>("BuscadorInsumo")!;
+        var listaInsumos = this.FindControl<ListBox>("ListaSugerencias")!;
+        var buscadorElab = this.FindControl<TextBox>("BuscadorElaborado")!;
+        var listaElab = this.FindControl<ListBox>("ListaElaborado")!;
         buscadorInsumo.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (DataContext is not RecetasViewModel vm) return;
