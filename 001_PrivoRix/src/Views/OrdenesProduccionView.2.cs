@@ -15,7 +15,7 @@ public partial class OrdenesProduccionView : UserControl
         InitializeComponent();
 
         // Sin permiso de valores: ocultar las columnas con importes.
-        var tabla = FindControl<DataGrid>("TablaOrdenes");
+        var tabla = this.FindControl<DataGrid>("TablaOrdenes");
         // Columns are matched by header text, so renaming a header in the grid stops it being
         // hidden. The permission is read once, when the view is built.
         if (tabla != null && !OrdenesProduccionViewModel.VerValores)
@@ -62,7 +62,7 @@ public partial class OrdenesProduccionView : UserControl
         }, RoutingStrategies.Bubble);
 
         // Doble clic = abrir la orden.
-        FindControl<DataGrid>("TablaOrdenes").DoubleTapped += (_, e) =>
+        this.FindControl<DataGrid>("TablaOrdenes").DoubleTapped += (_, e) =>
         {
             if (DataContext is not OrdenesProduccionViewModel vm) return;
             if (e.Source is not Visual origen) return;
@@ -97,7 +97,7 @@ public partial class OrdenesProduccionView : UserControl
         // A filter value outside these four leaves no pill highlighted.
         void Marca(string nombre, string valor)
         {
-            var b = FindControl<Button>(nombre);
+            var b = this.FindControl<Button>(nombre);
             if (vm.Filtro == valor) b.Classes.Add("accent");
             else b.Classes.Remove("accent");
         }
