@@ -236,7 +236,7 @@ public partial class PrefacturaProduccionViewModel : ViewModelBase, IEnVivo, IRe
         try
         {
             var matriz = ComprobanteEntregaPdf.Generar(marcadas.Select(f => f.Id).ToList(),
-                resumen: true, numFactura: NumFactura);
+                conResumen: true, numFactura: NumFactura);
             // Queda en Descargas.
             OrdenesProduccionViewModel.AbrirArchivo(matriz);
             Aviso($"Resumen y {marcadas.Count} comprobante(s) de entrega guardados en " +
@@ -451,10 +451,10 @@ public partial class PrefacturaProduccionViewModel : ViewModelBase, IEnVivo, IRe
                 throw new InvalidOperationException("No hay una sesión SII activa. Iníciala en Impuestos → Configuración SII.");
 
             var solicitud = new SiiBridge.SolicitudFactura(
-                Emisor: empresa.Trim(), CiudadEmision: ciudad.Trim().ToUpperInvariant(),
-                RutReceptor: rutCliente.Trim(), Fecha: DateTime.Today, FormaPago: "credito",
+                Empresa: empresa.Trim(), CiudadEmisor: ciudad.Trim().ToUpperInvariant(),
+                ReceptorRut: rutCliente.Trim(), FechaEmision: DateTime.Today, FormaPago: "credito",
                 Items: lineas.Select(l => new SiiBridge.LineaFactura(
-                    l.L.Codigo, l.L.Nombre, Detalle: "", l.L.Cantidad, VentasViewModel.UnidadSii(l.Unidad),
+                    l.L.Codigo, l.L.Nombre, Descripcion: "", l.L.Cantidad, VentasViewModel.UnidadSii(l.Unidad),
                     // El precio se manda NETO: el SII le agrega el IVA al emitir.
                     Math.Round(l.Neto ? l.L.PrecioUnitario : l.L.PrecioUnitario / (1 + iva), 2), 0)).ToList());
 
@@ -530,7 +530,7 @@ public partial class PrefacturaProduccionViewModel : ViewModelBase, IEnVivo, IRe
                         string adjunto;
                         if (emision.Pdf != null)
                         {
-                            var perr = FacturaAdjunta.Guardar(ventaId, "Factura_" + folio + ".pdf", emision.Pdf, cliPuede: true);
+                            var perr = FacturaAdjunta.Guardar(ventaId, "Factura_" + folio + ".pdf", emision.Pdf, auditar: true);
                             adjunto = perr == null
                                 ? " PDF oficial adjunto." + ImpresionFactura.TextoDescarga(ventaId, folio)
                                 : " El PDF no se adjuntó (" + perr + ").";
@@ -577,7 +577,7 @@ public partial class PrefacturaProduccionViewModel : ViewModelBase, IEnVivo, IRe
         // stays pending.
         if (_siiPdfPendiente is not { } pendiente || pendiente.Folio != folio.Trim()) return "";
         _siiPdfPendiente = null;
-        var err = FacturaAdjunta.Guardar(ventaId, "Factura_" + pendiente.Folio + ".pdf", pendiente.Pdf, cliPuede: true);
+        var err = FacturaAdjunta.Guardar(ventaId, "Factura_" + pendiente.Folio + ".pdf", pendiente.Pdf, auditar: true);
         return err == null ? " PDF oficial adjunto." + ImpresionFactura.TextoDescarga(ventaId, pendiente.Folio)
                            : " El PDF no se adjuntó (" + err + ").";
     }
@@ -657,7 +657,7 @@ public partial class PrefacturaProduccionViewModel : ViewModelBase, IEnVivo, IRe
         var ids = EntregasPendientes.Where(e => e.Incluir).Select(e => e.Id).ToList();
         if (ids.Count == 0) { EntregasError = "Marca al menos una orden."; return; }
         try { OrdenesProduccionViewModel.AbrirArchivo(
-                ComprobanteEntregaPdf.Generar(ids, resumen: false, numFactura: NumFactura));
+                ComprobanteEntregaPdf.Generar(ids, conResumen: false, numFactura: NumFactura));
               EntregasError = ""; }
         catch (Exception ex) { EntregasError = "No se pudo generar el comprobante: " + ex.Message; }
     }
