@@ -80,9 +80,9 @@ namespace PrivoRix.ViewModels
         void Cargar()
         {
             Etapas.Clear();
-            foreach (var e in FabricaService.Etapas(todas: false)) Etapas.Add(new EtapaRow { E = e });
+            foreach (var e in FabricaService.Etapas(soloActivas: true)) Etapas.Add(new EtapaRow { E = e });
             Operarios.Clear();
-            foreach (var o in FabricaService.Operarios(todos: false)) Operarios.Add(new OperarioRow { O = o });
+            foreach (var o in FabricaService.Operarios(soloActivos: true)) Operarios.Add(new OperarioRow { O = o });
             // SinEtapas is computed from Etapas and has no backing field, so it has to be
             // announced by hand after each reload.
             OnPropertyChanged(nameof(SinEtapas));
