@@ -14,7 +14,7 @@ namespace PrivoRix.Views
         public OptimizadorCorteView()
         {
             InitializeComponent();
-            if (FindControl<ListBox>("ListaProductos") is { } lista)
+            if (this.FindControl<ListBox>("ListaProductos") is { } lista)
             {
                 lista.SelectionChanged += (_, _) =>
                 {
