@@ -107,7 +107,7 @@ public partial class PlantaViewModel : ViewModelBase, IEnVivo, IRefrescable
     [ObservableProperty] private bool _estadoEsError;
     private void Aviso(string t, bool e) { Estado = t; EstadoEsError = e; }
     public IReadOnlyList<string> Plantillas { get; } =
-        Services.FabricaService.Plantillas.Select(p => p.Nombre).ToList();
+        Services.FabricaService.Plantillas.Select(p => p.Rubro).ToList();
     [RelayCommand]
     private void UsarPlantilla(string? rubro)
     {

@@ -442,7 +442,7 @@ namespace PrivoRix.Views
         {
             // The point is in view coordinates. Nothing under it, or no "columna" Border above the
             // hit, yields null.
-            if (InputHitTest(punto) is not Visual v) return null;
+            if (this.InputHitTest(punto) is not Visual v) return null;
             return (v.GetSelfAndVisualAncestors().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("columna")))
                 ?.DataContext as ColumnaPlantaRow;
         }
