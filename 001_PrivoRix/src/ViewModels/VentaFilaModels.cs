@@ -1,7 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
-using PrivoRix.Services.NotasSii;
+using static PrivoRix.Services.NotasSii;
 
 namespace PrivoRix.ViewModels;
 

@@ -73,7 +73,7 @@ public partial class VentasViewModel : ViewModelBase, IRefrescable
         // centre.
         long elegido = CentroCosto?.Id ?? 0;
         List<Models.ComboItem> lista = new() { new(0, "Despensa (centro principal)") };
-        lista.AddRange(TerrenoService.Obras(cn, incluirTerminadas: false)
+        lista.AddRange(TerrenoService.Obras(cn, soloVigentes: true)
             .Where(o => o.Estado != "TERMINADA" || o.Id == elegido)
             .Select(o => new Models.ComboItem(o.Id, o.Codigo + " · " + o.Nombre)));
         CentrosCosto = lista;

@@ -509,9 +509,8 @@ namespace PrivoRix.ViewModels
                     isAbono ? "ABONOS" : medio.Nombre.ToUpperInvariant(),
                     clienteId, rsocial, rut, "", "", "", "",
                     abonos,
-                    descontarStock: true,
                     listaPrecioId: ListaPrecioVenta,  // venta de cartón: lista de precios del cliente
-                    ptsGanados: ptsG, ptsCanjeado: ptsC, autoDesguace: true);
+                    puntosClienteId: ptsG, puntosCanje: ptsC);
                 if (r.Error != null)
                 {
                     MostrarResultado(true, "No se pudo cobrar", r.Error, "", "", false);
@@ -598,9 +597,7 @@ namespace PrivoRix.ViewModels
                 var r = VentaService.Finalizar(LineasDelCarro(false), tipo, "", null, "",
                     _vrDocCliente?.Id ?? 0, _vrDocCliente != null ? _vrDocCliente.RazonSocial : nombre.Length > 0 ? nombre : "CONSUMIDOR FINAL",
                     _vrDocCliente?.Rut ?? "", "", "", "", "", null,
-                    descontarStock: true,
-                    listaPrecioId: ListaPrecioVenta, // cotización a cartón: lista de precios del cliente
-                    ptsGanados: 0, ptsCanjeado: 0, autoDesguace: true);
+                    listaPrecioId: ListaPrecioVenta); // cotización a cartón: lista de precios del cliente
                 if (r.Error != null)
                 {
                     MostrarResultado(true, cot ? "No se pudo generar la cotización" : "No se pudo generar la nota",
@@ -621,7 +618,7 @@ namespace PrivoRix.ViewModels
             }
         }
 
-        private void MostrarResultado(bool error, string titulo, string doc, string total, string detalle, bool imprimiendo)
+        private void MostrarResultado(bool error = false, string titulo = "", string doc = "", string total = "", string detalle = "", bool imprimiendo = false)
         {
             VrResultadoError = error;
             VrResultadoTitulo = titulo;

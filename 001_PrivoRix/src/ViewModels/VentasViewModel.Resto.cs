@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -624,7 +625,7 @@ public partial class VentasViewModel
     /// Shared by every instance and guarded by FotosLock. Sig is stored next to the bitmap, and
     /// either one may be null.
     /// </summary>
-    private static readonly Dictionary<long, (string? Sig, Bitmap? Bmp)> Fotos = new();
+    private static readonly Dictionary<long, (string? Firma, Bitmap? Bmp)> Fotos = new();
     /// <summary>
     /// Ids in the order they were cached, kept beside Fotos so the cache has an insertion
     /// order.
@@ -653,4 +654,408 @@ public partial class VentasViewModel
     /// <summary>¿Este equipo puede abrir el portal del SII (Windows o macOS)? En Linux no.</summary>
     public static bool FacturaSiiEnEsteEquipo { get; set; } = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();
 
+
+    private sealed partial record ProductoVenta(
+        long Id, string Codigo, string Nombre, double Precio, double Stock, string Unidad, bool SinInventario);
+
+    // ==================== Escritos desde sus llamadores (no estaban en ninguna pieza) ====================
+
+    public BuscadorCliente VrDocBuscador => _vrDocBuscador ??= new BuscadorCliente
+    {
+        AlRutCompleto = ResolverRutDocRapido,
+        AlElegir = UsarClienteEnDocRapido,
+    };
+
+    public BuscadorCliente VrFactBuscador => _vrFactBuscador ??= new BuscadorCliente
+    {
+        AlRutCompleto = ResolverRutFactura,
+        AlElegir = UsarClienteItemFactura,
+    };
+
+    /// <summary>Algún modal o panel del POS está encima de la venta.</summary>
+    public bool HayModalAbierto =>
+        ConfirmAbierto || ModalEfectivoAbierto || ModalAbonosAbierto || ModalClienteAbierto || ModalNuevoClienteAbierto
+        || ModalCajaAbierto || FichaAbierta || PuntosModalAbierto || BorradoresAbierto || LineaAbierta
+        || VrCobrarAbierto || VrEfectivoAbierto || VrAbonoAbierto || VrDocAbierto || VrResultadoAbierto
+        || VrFactClienteAbierto || VrFactMedioAbierto || AsistenteFactura != null;
+
+    public bool AbonoSeleccionado => ReferenceEquals(MedioSel, _medioAbono);
+    public string AbPuntosMontoTexto => PuntosPesos(PuntosDeTexto(AbPuntos));
+    public bool FichaPuedeMenos => FichaTamano > FichaFsMin;
+    public bool FichaPuedeMas => FichaTamano < FichaFsMax;
+
+    // ---- Diálogo de confirmación (Sí / No, y opcionalmente «cancelar» y un botón extra) ----
+    public bool ConfirmHayCancelar => ConfirmTextoCancelar.Length > 0;
+    public bool ConfirmHayExtra => ConfirmTextoExtra.Length > 0;
+    public double ConfirmAncho => ConfirmHayExtra ? 560 : ConfirmHayCancelar ? 480 : 420;
+
+    private void Confirmar(string titulo, string texto, string okTexto, string cancelTexto, Action ok,
+        Action? cancel = null, string textoCancelar = "", string textoExtra = "", Action? extra = null)
+    {
+        ConfirmTitulo = titulo;
+        ConfirmTexto = texto;
+        ConfirmTextoSi = okTexto;
+        ConfirmTextoNo = cancelTexto;
+        ConfirmTextoCancelar = textoCancelar;
+        ConfirmTextoExtra = textoExtra;
+        _confirmSi = ok;
+        _confirmNo = cancel;
+        _confirmExtra = extra;
+        ConfirmAbierto = true;
+    }
+
+    /// <summary>Cierra el diálogo y corre la acción elegida (se suelta antes, por si abre otro).</summary>
+    private void CerrarConfirmacion(Action? accion)
+    {
+        ConfirmAbierto = false;
+        _confirmSi = _confirmNo = _confirmExtra = null;
+        accion?.Invoke();
+    }
+
+    [RelayCommand] private void ConfirmarSi() => CerrarConfirmacion(_confirmSi);
+    [RelayCommand] private void ConfirmarNo() => CerrarConfirmacion(_confirmNo);
+    [RelayCommand] private void ConfirmarCancelar() => CerrarConfirmacion(null);
+    [RelayCommand] private void ConfirmarExtra() => CerrarConfirmacion(_confirmExtra);
+
+    // ---- Productos ----
+
+    /// <summary>Un producto leído con <see cref="SelectProducto"/>: el precio es el de oferta cuando la hay.</summary>
+    private static ProductoVenta AProducto(Dictionary<string, object?> r)
+    {
+        double venta = Convert.ToDouble(r["precio_venta"] ?? 0), oferta = Convert.ToDouble(r["precio_oferta"] ?? 0);
+        return new ProductoVenta(
+            Convert.ToInt64(r["id"]), Convert.ToString(r["codigo"]) ?? "", Convert.ToString(r["nombre"]) ?? "",
+            oferta > 0 && oferta < venta ? oferta : venta,
+            Convert.ToDouble(r["stock"] ?? 0), Convert.ToString(r["unidad"]) ?? "",
+            // Un pack no mueve stock propio; sin manejo de inventario tampoco se controla.
+            Convert.ToInt64(r["manejainventario"] ?? 1L) == 0 || Convert.ToInt64(r["es_pack"] ?? 0L) == 1);
+    }
+
+    /// <summary>Lee un producto activo con la condición dada (<c>$x</c> es su valor), con el stock de la sucursal.</summary>
+    private static ProductoVenta? LeerProducto(string condicion, object valor)
+    {
+        using var cn = Db.Open();
+        var filas = Db.Query(cn, SelectProducto + "\n             WHERE p.activo = 1 AND " + condicion + " LIMIT 1",
+            ("$x", valor), ("$s", Session.SucursalId));
+        return filas.Count == 0 ? null : AProducto(filas[0]);
+    }
+
+    /// <summary>Suma el producto al carro (a su línea si ya está, salvo las de cantidad fija).</summary>
+    private void AgregarProducto(ProductoVenta p, double cantidad, bool cantidadFija)
+    {
+        if (EdicionSiiBloqueada) return;
+        if (!cantidadFija && Carro.FirstOrDefault(i => i.ProductoId == p.Id && !i.CantidadFija) is { } linea)
+        {
+            linea.Cantidad += cantidad;
+            CarroSel = linea;
+            EstadoEsError = false;
+            Estado = "";
+            return;
+        }
+        if (_validarStock && !p.SinInventario && p.Stock < cantidad)
+        {
+            EstadoEsError = true;
+            Estado = $"Sin stock suficiente de {p.Nombre} (quedan {p.Stock.ToString("0.##", Cl)}).";
+            return;
+        }
+        double precio = PrecioCobrar(p.Id, p.Precio);
+        var it = new ItemCarro
+        {
+            ProductoId = p.Id, Codigo = p.Codigo, Nombre = p.Nombre,
+            PrecioBase = precio, Tramos = TramosDe(p.Id),
+            Cantidad = cantidad, PrecioUnitario = precio, CantidadFija = cantidadFija,
+            PrecioDetallista = p.Precio, PrecioAuto = precio,
+            Stock = p.Stock, Unidad = p.Unidad, SinInventario = p.SinInventario,
+            StockMaximo = _validarStock && !p.SinInventario ? p.Stock : null,
+            IvaRate = _ivaRate,
+            MostrarDetalle = EsCotizacion || Industrial,
+        };
+        it.StockInsuficiente = AvisoStock;
+        // La línea nueva queda arriba, como las que trae un borrador.
+        Carro.Insert(0, it);
+        CarroSel = it;
+        EstadoEsError = false;
+        Estado = "";
+        PedirFotosPorId(new[] { p.Id });
+    }
+
+    /// <summary>Agrega el producto elegido en la lista de resultados.</summary>
+    [RelayCommand]
+    private void AgregarResultado(ResultadoBusqueda? r)
+    {
+        r ??= ResultadoSel;
+        if (r == null) return;
+        if (r.Plu is > 0)
+        {
+            EstadoEsError = true;
+            Estado = $"{r.Nombre} se vende por peso. Escanea el código de barras desde la balanza tipificadora.";
+            return;
+        }
+        if (LeerProducto("p.id = $x", r.Id) is { } p) AgregarProducto(p, 1, false);
+    }
+
+    /// <summary>Aviso de la línea que pidió más de lo que hay.</summary>
+    private void AvisoStock()
+    {
+        EstadoEsError = true;
+        Estado = "No hay más stock: la cantidad quedó en lo disponible.";
+    }
+
+    [RelayCommand]
+    private void Quitar(ItemCarro? item)
+    {
+        if (item == null) return;
+        ConsultaVentaService.Auditar("carrito", "eliminar_linea", "", null,
+            $"Quitó de la venta: {item.Nombre} x{item.CantidadCorta} (${Math.Round(item.Subtotal).ToString("N0", Cl)})",
+            "info", new { productoId = item.ProductoId, cantidad = item.Cantidad, precioUnitario = item.PrecioUnitario });
+        Carro.Remove(item);
+    }
+
+    /// <summary>Deja la venta en blanco: carro, cliente, documento, medio de pago, abonos y puntos.</summary>
+    private void Resetear()
+    {
+        _restaurandoVenta = true;
+        try
+        {
+            Carro.Clear();
+            LimpiarPuntos();
+            Buscar = "";
+            if (ListasPrecio.Count > 0) ListaPrecioSel = ListasPrecio[0];
+            ClienteSel = null;
+            IdCliente = 0;
+            Rut = RazonSocial = Direccion = DocNumero = "";
+            Atencion = DetalleAdicional = Condiciones = ValidezDoc = "";
+            ElegirMedio(null);
+            _abonos = null;
+            _abonoPuntosTotal = 0;
+            _vrFactCliente = null;
+            _vrFactMedio = null;
+            _vrFactCobroAutorizado = false;
+            VrFactOcupado = "";
+            PintarClienteFactura();
+        }
+        finally { _restaurandoVenta = false; }
+        RecalcularTotal();
+        ActualizarDetallePestana();
+    }
+
+    [RelayCommand]
+    private void Limpiar()
+    {
+        DesbloquearSii();
+        Resetear();
+        EstadoEsError = false;
+        Estado = "";
+    }
+
+    /// <summary>Guarda la venta (el documento elegido); el cajero no puede repetirlo mientras se guarda.</summary>
+    [RelayCommand]
+    private async Task Finalizar()
+    {
+        if (_guardando) return;
+        _guardando = true;
+        try
+        {
+            // Cede un turno a la interfaz antes de escribir (el botón alcanza a verse ocupado).
+            await Task.Yield();
+            FinalizarInterno();
+        }
+        finally { _guardando = false; }
+    }
+
+    /// <summary>Cierra una pestaña de venta sin guardar; si era la activa, se pasa a la vecina.</summary>
+    private void CerrarAhora(VentaAbierta p)
+    {
+        int i = Pestanas.IndexOf(p);
+        if (i < 0) return;
+        bool eraActiva = ReferenceEquals(p, _pestanaActiva);
+        Pestanas.Remove(p);
+        if (eraActiva)
+        {
+            _pestanaActiva = null;
+            var otra = Pestanas[Math.Min(i, Pestanas.Count - 1)];
+            TraerDePestana(otra);
+            Activar(otra);
+        }
+        AvisarPestanas();
+    }
+
+    // ---- Tipo de documento ----
+
+    private void ActualizarTiposBotones()
+    {
+        foreach (var b in TiposBotones)
+        {
+            b.IsSelected = b.Tipo == TipoSel;
+            // Con una factura del SII en curso no se cambia de documento.
+            b.Habilitado = b.IsSelected || !EdicionSiiBloqueada;
+        }
+        OnPropertyChanged(nameof(TipoBotonSel));
+    }
+
+    private void SeleccionarTipo(TipoDocItem t)
+    {
+        if (!t.Habilitado || (EdicionSiiBloqueada && t.Tipo != TipoSel))
+        {
+            EstadoEsError = true;
+            Estado = "Esta venta tiene una factura del SII en curso: termínala o quítala antes de cambiar el documento.";
+            return;
+        }
+        TipoSel = t.Tipo;
+    }
+
+    /// <summary>En la forma web, la cotización y la nota de venta parten con la validez y las
+    /// condiciones de la empresa; los demás documentos no las llevan.</summary>
+    private void AlElegirTipo(string tipo)
+    {
+        if (tipo is "COTIZACIÓN" or "NOTA DE VENTA")
+        {
+            using var cn = Db.Open();
+            var e = Db.Query(cn, "SELECT validez_documento, condiciones_pago FROM config_empresa WHERE id = 1").FirstOrDefault();
+            if (e == null) return;
+            if (ValidezDoc.Trim().Length == 0) ValidezDoc = Convert.ToString(e["validez_documento"]) ?? "";
+            if (Condiciones.Trim().Length == 0) Condiciones = Convert.ToString(e["condiciones_pago"]) ?? "";
+        }
+        else
+        {
+            ValidezDoc = "";
+            Condiciones = "";
+        }
+    }
+
+    // ---- Clientes ----
+
+    /// <summary>RUT sin puntos ni espacios y en mayúsculas (como se compara en la base).</summary>
+    private static string NormalizarRut(string? rut) =>
+        (rut ?? "").Replace(".", "").Replace(" ", "").Trim().ToUpperInvariant();
+
+    /// <summary>El cliente del maestro con ese RUT (con o sin puntos), o null.</summary>
+    private static ClienteItem? ClientePorRut(string? rut)
+    {
+        var r = NormalizarRut(rut);
+        if (r.Length == 0) return null;
+        using var cn = Db.Open();
+        var f = Db.Query(cn, @"SELECT id, rut, razon_social, direccion FROM clientes
+                               WHERE borrado = 0 AND REPLACE(REPLACE(UPPER(rut),'.',''),' ','') = $r
+                               ORDER BY (estado = 'Activo') DESC, id LIMIT 1", ("$r", r)).FirstOrDefault();
+        return f == null ? null : new ClienteItem
+        {
+            Id = Convert.ToInt64(f["id"]), Rut = Convert.ToString(f["rut"]) ?? "",
+            RazonSocial = Convert.ToString(f["razon_social"]) ?? "", Direccion = Convert.ToString(f["direccion"]) ?? "",
+        };
+    }
+
+    /// <summary>Dirección comparable: sin tildes, en minúsculas y sin signos ni espacios de más.</summary>
+    private static string Limpio(string? texto)
+    {
+        var t = BusquedaTexto.SinTildes(texto ?? "").ToLowerInvariant();
+        t = Regex.Replace(t, @"[^a-z0-9ñ]+", " ");
+        return t.Trim();
+    }
+
+    /// <summary>Crear cliente dentro de la venta (cuando la plataforma no trae su propio alta).</summary>
+    private void AbrirCrearCliente() => AbrirFichaCliente(new FichaCliente(), false, false, null);
+
+    // ---- Cobro: efectivo y abonos de la venta normal ----
+
+    private void AbrirEfectivo()
+    {
+        PagaCon = "";
+        VueltoTexto = "";
+        ModalEfectivoAbierto = true;
+    }
+
+    [RelayCommand] private void CerrarEfectivo() => ModalEfectivoAbierto = false;
+
+    /// <summary>Con el vuelto ya visto, sigue al cobro.</summary>
+    [RelayCommand]
+    private async Task AceptarEfectivo()
+    {
+        ModalEfectivoAbierto = false;
+        await Finalizar();
+    }
+
+    private void AbrirAbonos()
+    {
+        AbTotalVentaTexto = "$" + Math.Round(Carro.Sum(i => i.Subtotal)).ToString("N0", Cl);
+        var a = _abonos;
+        AbEfectivo = (a?.Efectivo ?? 0).ToString("0", CultureInfo.InvariantCulture);
+        AbTarjetas = (a?.Tarjetas ?? 0).ToString("0", CultureInfo.InvariantCulture);
+        AbCheque = (a?.Cheque ?? 0).ToString("0", CultureInfo.InvariantCulture);
+        AbTransfer = (a?.Transfer ?? 0).ToString("0", CultureInfo.InvariantCulture);
+        AbPuntos = (a?.Puntos ?? 0).ToString(CultureInfo.InvariantCulture);
+        AbError = "";
+        ModalAbonosAbierto = true;
+    }
+
+    [RelayCommand] private void CerrarAbonos() => ModalAbonosAbierto = false;
+
+    /// <summary>Registra los montos de cada medio; lo que falte para el total queda debiendo.</summary>
+    [RelayCommand]
+    private void ConfirmarAbonos()
+    {
+        var a = new AbonosVenta
+        {
+            Efectivo = LeerMonto(AbEfectivo), Tarjetas = LeerMonto(AbTarjetas),
+            Cheque = LeerMonto(AbCheque), Transfer = LeerMonto(AbTransfer),
+            Puntos = PuntosDeTexto(AbPuntos),
+        };
+        double total = Math.Round(Carro.Sum(i => i.Subtotal));
+        double pagado = a.Efectivo + a.Tarjetas + a.Cheque + a.Transfer;
+        if (pagado < 0 || a.Puntos < 0) { AbError = "No se permiten montos negativos."; return; }
+        if (pagado > total + 0.5) { AbError = "Los abonos superan el total de la venta."; return; }
+        if (pagado - total < 0.5 && IdCliente <= 0 && pagado < total - 0.5 && a.Puntos == 0)
+        { AbError = "Lo que queda debiendo necesita un cliente: elige uno en «Datos cliente»."; return; }
+        _abonos = a;
+        if (a.Puntos > 0) MarcarAbonoPuntos();
+        ElegirMedio(_medioAbono);
+        ModalAbonosAbierto = false;
+        AvisarPuntos();
+    }
+
+    // ---- Catálogo en miniaturas ----
+
+    /// <summary>Trae la página siguiente de miniaturas con el filtro y la categoría del catálogo.</summary>
+    private void CargarPaginaMiniaturas(Microsoft.Data.Sqlite.SqliteConnection cn)
+    {
+        if (_mnFin) return;
+        var pm = ParamsCatalogo().Select(x => (x.Item1, (object?)x.Item2)).ToList();
+        pm.Add(("$lim", PaginaMiniaturas));
+        pm.Add(("$off", _mnOffset));
+        var filas = Db.Query(cn, SelectProducto + "\n              LEFT JOIN categorias c ON c.id = p.categoria_id" + FiltroCatalogo() +
+            "\n               AND ($c = 0 OR IFNULL(c.id, -1) = $c)\n             ORDER BY p.nombre LIMIT $lim OFFSET $off", pm.ToArray());
+        var ids = new List<long>();
+        foreach (var r in filas)
+        {
+            var p = AProducto(r);
+            Miniaturas.Add(new MiniaturaItem
+            {
+                Id = p.Id, Codigo = p.Codigo, Nombre = p.Nombre,
+                Precio = PrecioCobrar(p.Id, p.Precio), PrecioNormal = Convert.ToDouble(r["precio_venta"] ?? 0),
+                Plu = r["plu_balanza"] is null ? null : Convert.ToInt64(r["plu_balanza"]) as long?,
+                ManejaInventario = !p.SinInventario, Stock = p.Stock,
+            });
+            ids.Add(p.Id);
+        }
+        _mnOffset += filas.Count;
+        _mnFin = filas.Count < PaginaMiniaturas || _mnOffset >= _mnTotal;
+        HayMasMiniaturas = !_mnFin;
+        SinMiniaturas = Miniaturas.Count == 0;
+        ProgresoMiniaturas = $"{Miniaturas.Count} de {_mnTotal}";
+        PedirFotosPorId(ids);
+    }
+
+    // ---- Importar factura del SII ----
+
+    /// <summary>Con el cliente ya resuelto, las líneas del PDF pasan al asistente que las calza
+    /// con productos; las notas del documento quedan en el detalle.</summary>
+    private void AplicarImportacion(FacturaSii f)
+    {
+        if (DetalleAdicional.Trim().Length == 0) DetalleAdicional = SmartMatchSii.Notas(f.Items);
+        SmartMatch.Abrir(f.Items);
+        EstadoEsError = false;
+        Estado = f.Items.Count == 0
+            ? "La factura no trae líneas de producto."
+            : $"Factura N° {f.Folio} importada: revisa los productos ({f.Items.Count}).";
+    }
 }

@@ -273,7 +273,7 @@ namespace PrivoRix.ViewModels
             try { await SiiPuente.Actual.CancelarEmisionAsync(id!); } catch { }
         }
 
-        private void DescartarFacturaRapida(string? aviso)
+        private void DescartarFacturaRapida(string? aviso = null)
         {
             _ = DejarDeEsperarAsync();
             OlvidarFacturaSii();
@@ -503,7 +503,7 @@ namespace PrivoRix.ViewModels
                 // The external reference is created only while it is empty, so a retry of the same
                 // invoice reuses it instead of creating a new one.
                 if (_referenciaFacturaSii.Length == 0) _referenciaFacturaSii = Guid.NewGuid().ToString("N");
-                var prep = await SiiPuente.Actual.LlenarFacturaAsync(solicitud, referenciaExterna: _referenciaFacturaSii);
+                var prep = await SiiPuente.Actual.LlenarFacturaAsync(solicitud, referencia: _referenciaFacturaSii);
                 // The receiver name returned by the SII only replaces a missing business name or
                 // one equal to the RUT.
                 if (prep.Receptor.Length > 0 && (cliente.RazonSocial.Length == 0 || cliente.RazonSocial == cliente.Rut))
@@ -545,7 +545,7 @@ namespace PrivoRix.ViewModels
                     if (_vrFactMedio != null && Math.Abs(dif) <= 2 && Carro.Count > 0)
                     {
                         _vrFactCobroAutorizado = true;
-                        RegistrarCobro(_vrFactMedio);
+                        RegistrarCobro(_vrFactMedio, null);
                     }
                     else
                     {

@@ -265,7 +265,7 @@ namespace PrivoRix.ViewModels
                     AsistenteFactura = null;
                     SoltarBorrador();          // token definitivo: el .json y el botón Restaurar se van
                     LimpiarTrasFacturaEmitida(rapida);
-                    if (rapida) MostrarResultado(titulo: "Factura emitida", mensaje: mensaje);
+                    if (rapida) MostrarResultado(titulo: "Factura emitida", doc: mensaje);
                     EstadoEsError = false;
                     Estado = mensaje;
                 },
@@ -284,7 +284,7 @@ namespace PrivoRix.ViewModels
                                  ? " En la venta " + (Carro.Count == 1 ? "queda 1 producto" : $"quedan {Carro.Count} productos") +
                                    " por facturar: presiona facturar para seguir."
                                  : "");
-                    if (rapida) MostrarResultado(titulo: "Factura guardada", mensaje: Estado);
+                    if (rapida) MostrarResultado(titulo: "Factura guardada", doc: Estado);
                 });
             // Each part is saved as soon as it is issued, so the parts already issued stay
             // recorded even if a later part fails.
