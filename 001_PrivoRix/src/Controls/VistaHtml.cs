@@ -6,7 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PrivoRix.Services;
-using PrivoRix.Services.Plataforma;
+using static PrivoRix.Services.Plataforma;
 using System;
 using System.Collections.Generic;
 using System.Linq;
