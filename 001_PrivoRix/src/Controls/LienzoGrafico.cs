@@ -12,7 +12,7 @@ namespace PrivoRix.Controls;
 /// Dibuja un <see cref="Grafico"/>: columnas, barras, líneas, áreas, torta y dona,
 /// con los colores del tema, guías discretas, etiquetas y zonas para el tooltip.
 /// </summary>
-public class LienzoGrafico : Control
+public partial class LienzoGrafico : Control
 {
     /// <summary>
     /// The Grafico being drawn. Changing it triggers both a new measure and a redraw, as registered
@@ -366,6 +366,7 @@ public class LienzoGrafico : Control
         for (var s = 0; s < g.Series.Count; s++)
             DibujarTrazo(ctx, g, s, trazo, n, X, Y, conArea, Y(System.Math.Max(min, 0)));
 
+        DibujarReferencia(ctx, g, trazo, Y);
         EtiquetasX(ctx, g, trazo, n, X);
     }
 
