@@ -27,7 +27,7 @@ public partial class SmartMatchSiiModal : UserControl
         button.Classes.Add("sii-sug");
         // The row's DataContext is the item, so the command is looked up on the enclosing
         // ItemsControl's DataContext instead.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SeleccionarSugerenciaCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.ElegirSugerenciaCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
@@ -51,9 +51,9 @@ public partial class SmartMatchSiiModal : UserControl
 
         // The Panel stacks all three texts in the same cell. Each is visible only while its flag
         // is true.
-        scorePanel.Children.Add(BuildScoreText("EsAlta", "TextoExito", 1.0));
-        scorePanel.Children.Add(BuildScoreText("EsMedia", "TextoAdvertencia", 1.0));
-        scorePanel.Children.Add(BuildScoreText("EsBaja", null, 0.6));
+        scorePanel.Children.Add(BuildScoreText("PctAlto", "TextoExito", 1.0));
+        scorePanel.Children.Add(BuildScoreText("PctMedio", "TextoAdvertencia", 1.0));
+        scorePanel.Children.Add(BuildScoreText("PctBajo", null, 0.6));
 
         var codigo = new TextBlock
         {
@@ -84,7 +84,7 @@ public partial class SmartMatchSiiModal : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(10, 0, 0, 0),
         };
-        detalle.Bind(TextBlock.TextProperty, new Binding("DetalleTexto"));
+        detalle.Bind(TextBlock.TextProperty, new Binding("StockTexto"));
         Grid.SetColumn(detalle, 3);
         grid.Children.Add(detalle);
 
@@ -113,7 +113,7 @@ public partial class SmartMatchSiiModal : UserControl
         };
         if (opacity < 1.0)
             text.Opacity = opacity;
-        text.Bind(TextBlock.TextProperty, new Binding("ScoreTexto"));
+        text.Bind(TextBlock.TextProperty, new Binding("PctTexto"));
         // A null key keeps the inherited foreground. The resource observable follows later changes
         // to the brush, such as a theme switch.
         if (foregroundKey != null)

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -12,6 +13,8 @@ public partial class SmartMatchSiiModal : UserControl
     public SmartMatchSiiModal()
     {
         InitializeComponent();
+        // Las filas de sugerencias se arman en código (BuildSugerenciaItem).
+        SiiSugerencias.ItemTemplate = new FuncDataTemplate<SiiSugerencia>((_, _) => BuildSugerenciaItem());
 
         // Enter en el campo → dispara búsqueda
         SiiBuscarBox.AddHandler(KeyDownEvent, (_, e) =>
