@@ -11,7 +11,7 @@ namespace PrivoRix.Controls;
 /// Cuentagotas: se toma una foto UNA sola vez al empezar y desde ahí se lee el color del punto
 /// indicado sobre los píxeles ya leídos, sin volver a capturar mientras se mueve.
 /// </summary>
-public class Cuentagotas : Control
+public partial class Cuentagotas : Control
 {
     private const int Lado = 13;
     private const double Radio = 62d;      // radio de la lupa (DIP)
