@@ -237,6 +237,15 @@ namespace PrivoRix.Controls
             }
             if (_presion is not { } inicio)
                 return;
+            // Sin el botón apretado la suelta no llegó (se perdió la captura): el gesto se da por perdido.
+            if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            {
+                _presion = null;
+                _arrastrando = false;
+                _moviendoPin = false;
+                _pinArrastrado = null;
+                return;
+            }
             if (!_arrastrando)
             {
                 if (Distancia(inicio, p) < UmbralArrastre)
@@ -263,18 +272,6 @@ namespace PrivoRix.Controls
             }
             _ultimo = p;
             e.Handled = true;
-        }
-
-        protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
-        {
-            base.OnPointerCaptureLost(e);
-            // Sin captura (otra ventana, Alt+Tab) no llega la suelta: el gesto se da por perdido.
-            if (_presion is null)
-                return;
-            _presion = null;
-            _arrastrando = false;
-            _moviendoPin = false;
-            _pinArrastrado = null;
         }
 
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
