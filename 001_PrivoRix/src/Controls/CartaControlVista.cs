@@ -107,7 +107,7 @@ namespace PrivoRix.Controls
                 // The hover area is a 14 px square centred on the point, slightly larger than the
                 // 10 px flagged dot.
                 Zonas.Add((new Rect(puntos[i].X - 7, puntos[i].Y - 7, 14, 14),
-                           $"{v.Valor.ToString("0.###", Cl)} {c.Unidad}\nOrden N° {v.Orden} · {v.Fecha:dd-MM-yyyy HH:mm}"
+                           $"{v.Valor.ToString("0.###", Cl)} {c.Unidad}\nOrden N° {v.Numero} · {v.Fecha:dd-MM-yyyy HH:mm}"
                            + (fuera ? "\n⚠ Fuera de control o de rango" : "")));
             }
 
