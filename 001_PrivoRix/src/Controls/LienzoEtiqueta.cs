@@ -6,7 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 using static PrivoRix.Services.Etiquetador.PlantillaEtiqueta;
 
 namespace PrivoRix.Controls;
