@@ -177,7 +177,7 @@ public partial class Flujograma : DibujoBase
         y += 58;
 
         // Leyenda: una figura por símbolo que realmente se usa
-        var leyenda = FigurasIso.Leyenda.Where(l => usadas.Contains(l.Figura)).ToList();
+        var leyenda = FigurasIso.Leyenda.Where(l => usadas.Contains(l.Forma)).ToList();
         double anchoLeyenda = 196;
         // At least one legend item per row, even when the control is narrower than a single item.
         int cadaFila = Math.Max(1, (int)((Bounds.Width - 20) / anchoLeyenda));
@@ -186,8 +186,8 @@ public partial class Flujograma : DibujoBase
         {
             // Items fill each row left to right and then wrap, 24 apart vertically.
             double lx = 10 + (i % cadaFila) * anchoLeyenda, ly = y + 18 + (i / cadaFila) * 24;
-            FigurasIsoGeo.Dibujar(dc, leyenda[i].Figura, new Rect(lx, ly, 30, 18), Superficie, new Pen(Tenue, 1.2));
-            dc.DrawText(Cabe($"{leyenda[i].Simbolo}: {leyenda[i].Significado}", 9.5, Tinta, anchoLeyenda - 40), new Point(lx + 36, ly + 2));
+            FigurasIsoGeo.Dibujar(dc, leyenda[i].Forma, new Rect(lx, ly, 30, 18), Superficie, new Pen(Tenue, 1.2));
+            dc.DrawText(Cabe($"{leyenda[i].Nombre}: {leyenda[i].Significa}", 9.5, Tinta, anchoLeyenda - 40), new Point(lx + 36, ly + 2));
         }
     }
 
