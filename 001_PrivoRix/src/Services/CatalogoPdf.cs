@@ -231,7 +231,7 @@ public static class CatalogoPdf
 
     static void Tarjeta(Pdf pdf, CatalogoItem it, double y, double alto)
     {
-        pdf.Rect(Margen, y, W, alto, fill: "#ffffff", stroke: BordeCard, grosor: Px, rTL: RadioCard, rTR: RadioCard, rBR: RadioCard, rBL: RadioCard);
+        pdf.Rect(Margen, y, W, alto, fill: "#ffffff", stroke: BordeCard, grosor: Px, r: RadioCard, c1: RadioCard, c2: RadioCard, c3: RadioCard);
 
         // When the body is shorter than the photo box, alto is 165 and the box starts at the top
         // of the card.
@@ -321,8 +321,8 @@ public static class CatalogoPdf
         double x = cx - ancho / 2, y = cy - alto / 2;
         // The frame and the sun are drawn with Rect. The sun is a 3.6 pt square with 1.8 pt
         // corners, which makes it a circle.
-        pdf.Rect(x, y, ancho, alto, null, stroke: GrisIcono, grosor: 1.4, rTL: 2.5, rTR: 2.5, rBR: 2.5, rBL: 2.5);
-        pdf.Rect(x + 5, y + 4, 3.6, 3.6, fill: GrisIcono, stroke: null, grosor: 1, rTL: 1.8, rTR: 1.8, rBR: 1.8, rBL: 1.8);
+        pdf.Rect(x, y, ancho, alto, null, stroke: GrisIcono, grosor: 1.4, r: 2.5, c1: 2.5, c2: 2.5, c3: 2.5);
+        pdf.Rect(x + 5, y + 4, 3.6, 3.6, fill: GrisIcono, stroke: null, grosor: 1, r: 1.8, c1: 1.8, c2: 1.8, c3: 1.8);
         // Silueta de la montaña, abierta por la base.
         pdf.Linea(x + 2, y + alto - 3, x + 8.5, y + 9.5, GrisIcono, 1.4);
         pdf.Linea(x + 8.5, y + 9.5, x + 12, y + 12.5, GrisIcono, 1.4);

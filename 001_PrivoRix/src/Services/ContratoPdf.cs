@@ -29,7 +29,7 @@ namespace PrivoRix.Services
             var doc = new Pdf();
             double y = YIni;
             string emp = string.IsNullOrWhiteSpace(empresaNombre) ? "Nombre de la empresa" : empresaNombre.Trim();
-            foreach (var l in doc.Envolver(emp.ToUpperInvariant(), W, 14, negrita: true))
+            foreach (var l in doc.Envolver(emp.ToUpperInvariant(), W, 14, bold: true))
             {
                 // x = 306 is the page centre, and align: 1 centres the text on that point.
                 doc.Texto(306, y, l, 14, true, Negro, align: 1); y += 18;

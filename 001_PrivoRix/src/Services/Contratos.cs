@@ -172,6 +172,19 @@ public static class Contratos
         };
     }
 
+    // Snapshot de la empresa (config_empresa); lo que falta queda "".
+    public static DatosEmpresa Empresa()
+    {
+        using var cn = Db.Open();
+        var r = Db.Query(cn, "SELECT nombre, rut, direccion FROM config_empresa WHERE id = 1").FirstOrDefault();
+        return r == null ? new DatosEmpresa() : new DatosEmpresa
+        {
+            Nombre = S(r["nombre"]).Trim(),
+            Rut = S(r["rut"]).Trim(),
+            Direccion = S(r["direccion"]).Trim()
+        };
+    }
+
     // Para el selector de sucursal ({{NOMBRE_SUCURSAL}} /
     // {{DIRECCION_SUCURSAL}}). "" = sin sucursal: esos dos marcadores
     // quedan en blanco (el original devolvia null y no reemplazaba).

@@ -63,12 +63,12 @@ public static class EditorProcesoService
     public static List<Paso> Pasos(long perfilId)
     {
         using var cn = Db.Open();
-        var p = PerfilesFabricaService.Perfiles(cn, ambos: false).FirstOrDefault(x => x.Id == perfilId);
+        var p = PerfilesFabricaService.Perfiles(cn, soloActivos: false).FirstOrDefault(x => x.Id == perfilId);
         if (p == null) return new List<Paso>();
         var etapas = FabricaService.Etapas(cn, soloActivas: true).ToDictionary(e => e.Id);
         var centros = IndustriaService.Centros(cn, soloActivos: true).ToDictionary(c => c.Id);
         var deEtapa = IndustriaService.CentroDeEtapas(cn);   // un viaje, no uno por etapa
-        var tareas = PerfilesFabricaService.Tareas(cn, ambas: true);
+        var tareas = PerfilesFabricaService.Tareas(cn, soloActivas: true);
         var puntos = CalidadService.Puntos(cn, soloActivos: false);
         // The lookups are done once and filtered per stage, so loading makes a fixed number of
         // queries however many stages the route has. A stage with no machine, or whose machine is

@@ -47,7 +47,7 @@ public static class FacturaCompraPdf
         // The header takes the taller of the supplier panel and the fixed 78-point RUT box, so the
         // two boxes stay aligned.
         double alturaCabecera = Math.Max(altoCuerpo, altoPanel);
-        pdf.Rect(X0, y0, alto, alturaCabecera, null, BordePanel, 1.0, r0: 4, r1: 4, r2: 4, r3: 4);
+        pdf.Rect(X0, y0, alto, alturaCabecera, null, BordePanel, 1.0, r: 4, c1: 4, c2: 4, c3: 4);
 
         double cy = y0 + 8;
         foreach (var ln in líNombre) { pdf.Texto(X0 + 8, cy, ln, 12.4, bold: true, color: Rojo); cy += 14; }
@@ -56,13 +56,13 @@ public static class FacturaCompraPdf
 
         double bx = 328;
         // The box runs from 328 to 578, ending on the right margin; text is centred at bx + 125.
-        pdf.Rect(bx, y0, 250, altoPanel, null, RojoBorde, grueso: 2);
-        pdf.Texto(bx + 125, y0 + 12, "R.U.T.: " + f.Rut, 12, bold: true, color: Rojo, alinear: 1);
-        pdf.Texto(bx + 125, y0 + 32, f.TipoDoc.ToUpperInvariant(), 11, bold: true, color: Rojo, alinear: 1);
-        pdf.Texto(bx + 125, y0 + 52, "Nº " + f.Folio, 12, bold: true, color: Rojo, alinear: 1);
+        pdf.Rect(bx, y0, 250, altoPanel, null, RojoBorde, grosor: 2);
+        pdf.Texto(bx + 125, y0 + 12, "R.U.T.: " + f.Rut, 12, bold: true, color: Rojo, align: 1);
+        pdf.Texto(bx + 125, y0 + 32, f.TipoDoc.ToUpperInvariant(), 11, bold: true, color: Rojo, align: 1);
+        pdf.Texto(bx + 125, y0 + 52, "Nº " + f.Folio, 12, bold: true, color: Rojo, align: 1);
 
         double y = y0 + alturaCabecera + 10;
-        pdf.Texto(X1, y, "Fecha Emisión: " + f.Fecha, 10, bold: true, color: "#000000", alinear: 2);
+        pdf.Texto(X1, y, "Fecha Emisión: " + f.Fecha, 10, bold: true, color: "#000000", align: 2);
 
         // ---- Tabla de detalle: descripción, cantidad, neto, subtotal ----
         y += 22;
@@ -76,7 +76,7 @@ public static class FacturaCompraPdf
                 pdf.Rect(tx, y, anchos[c], 20, CabTabla, BordeTabla);
                 if (c == 0) pdf.Texto(tx + 6, y + 5, cab[c], 10, bold: true, color: Azul);
                 else pdf.Texto(tx + anchos[c] - 6, y + 5, cab[c], 10, bold: true, color: Azul,
-                    alinear: 2);
+                    align: 2);
                 tx += anchos[c];
             }
             y += 20;
@@ -110,7 +110,7 @@ public static class FacturaCompraPdf
                     foreach (var ln in desc) { pdf.Texto(tx + 6, dy, ln, 10f); dy += 12; }
                 }
                 else pdf.Texto(tx + anchos[c] - 6, y + 5,
-                    celdas[c], 10, alinear: 2);
+                    celdas[c], 10, align: 2);
             }
             y += alt;
         }
@@ -124,7 +124,7 @@ public static class FacturaCompraPdf
         y += 12;
         // The box is 200 wide and ends 20 points inside the right margin.
         double tox = X1 - 220;
-        pdf.Rect(tox, y, 200, 86, null, "#cccccc", 1.0, r0: 4, r1: 4, r2: 4, r3: 4);
+        pdf.Rect(tox, y, 200, 86, null, "#cccccc", 1.0, r: 4, c1: 4, c2: 4, c3: 4);
         var totales = new[]
         {
             ("MONTO NETO $", f.Neto, false), ("I.V.A. 19% $", f.Iva, false),
@@ -134,7 +134,7 @@ public static class FacturaCompraPdf
         foreach (var (eti, val, fuerte) in totales)
         {
             pdf.Texto(tox + 12, ty, eti, 9f, true, fuerte ? Azul : "#000000", 0);
-            pdf.Texto(tox + 200 - 12, ty, N0(val), 9f, true, fuerte ? Azul : "#000000", alinear: 2);
+            pdf.Texto(tox + 200 - 12, ty, N0(val), 9f, true, fuerte ? Azul : "#000000", align: 2);
             ty += 17;
         }
 

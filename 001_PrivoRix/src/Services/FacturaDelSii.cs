@@ -153,7 +153,7 @@ public static class FacturaDelSii
             var guardado = Guardar(ventaId, folio, rutCliente, doc);
             ConsultaVentaService.Auditar("ventas", "adjuntar_factura", "venta", ventaId,
                 "Factura N° " + folio + " traída del SII: " + guardado,
-                metadata: new { ventaId, archivo = guardado, bytes = doc.Pdf?.Length ?? 0 });
+                "info", datos: new { ventaId, archivo = guardado, bytes = doc.Pdf?.Length ?? 0 });
             return null;
         }
         catch (OperationCanceledException) { return "Se canceló."; }

@@ -30,7 +30,7 @@ public static class HistorialImportacionesPdf
             y = 40;
             // The trade name is used when present, otherwise the legal name.
             pdf.Texto(X0, y, Txt("nombre_fantasia") is { Length: > 0 } f ? f : Txt("nombre"), 12, true);
-            pdf.Texto(X1, y, "SUBIDA MASIVA DE FACTURAS", 13, true, alineacion: 2); y += 18;
+            pdf.Texto(X1, y, "SUBIDA MASIVA DE FACTURAS", 13, true, align: 2); y += 18;
             var activas = filas.Where(f => f.Activa).ToList();
             // Only active rows count as entered, and only their net amounts are summed. With
             // es-CL, 1234567 prints as "1.234.567".
@@ -40,7 +40,7 @@ public static class HistorialImportacionesPdf
             pdf.Linea(X0, y, X1, y, Negro, 1);
             y += 6;
             pdf.Rect(X0, y, 520, 16, Cabecera);
-            void H(double x, string t, int al = 0) => pdf.Texto(x, y + 4, t, 8, true, alineacion: al);
+            void H(double x, string t, int al = 0) => pdf.Texto(x, y + 4, t, 8, true, align: al);
             H(50, "Ingresada"); H(124, "Proveedor"); H(326, "Tipo"); H(358, "Folio");
             H(436, "Líneas", 2); H(502, "Neto", 2); H(562, "Estado", 2);
             y += 22;
@@ -64,9 +64,9 @@ public static class HistorialImportacionesPdf
             pdf.Texto(124, y, Ajustar(f.Proveedor, 195, 8), 8);
             pdf.Texto(326, y, f.TipoCorto, 8);
             pdf.Texto(358, y, f.Folio, 8);
-            pdf.Texto(436, y, f.Lineas.ToString(Cl), 8, alineacion: 2);
-            pdf.Texto(502, y, f.NetoTexto, 8, alineacion: 2);
-            pdf.Texto(562, y, f.EstadoTexto, 8, color: f.Activa ? Negro : Gris, alineacion: 2);
+            pdf.Texto(436, y, f.Lineas.ToString(Cl), 8, align: 2);
+            pdf.Texto(502, y, f.NetoTexto, 8, align: 2);
+            pdf.Texto(562, y, f.EstadoTexto, 8, color: f.Activa ? Negro : Gris, align: 2);
             y += 12;
             // This draws the row separator 3 points above the next row's baseline.
             pdf.Linea(X0, y - 3, X1, y - 3, Borde, 0.5);

@@ -151,9 +151,8 @@ public static class IndicadoresService
 
             // The accumulator is a value tuple, so the updated copy must be stored back under the
             // same key.
-            var acc = lineas.TryGetValue(nombre, out var previo)
-                ? previo
-                : (color, new HashSet<string>(), 0, 0d, 0d, 0d, 0d, 0d, 0);
+            if (!lineas.TryGetValue(nombre, out var acc))
+                acc = (color, new HashSet<string>(), 0, 0d, 0d, 0d, 0d, 0d, 0);
             foreach (var un in unidadesMedida) acc.Unidades.Add(un);
             // Hours per profile come from the cost's real minutes, not from the time-log query
             // used for weekly hours.

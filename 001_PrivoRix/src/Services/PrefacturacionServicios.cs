@@ -348,15 +348,12 @@ public static class PrefacturacionServicios
             // folio is SD-10000, which still sorts numerically because the query casts to INTEGER.
             folio = PrefijoSinFactura + (maximo + 1).ToString("0000");
         }
-        // esComanda=true: este documento no necesita quemar la comanda de cocina ni despertar la vista
-        // de pantalla en cada cliente sin factura.
         var r = VentaService.Finalizar(new List<LineaVenta>
         {
             new() { ProductoId = productoId, Codigo = prodCodigo, Nombre = prodNombre, Descripcion = detalle,
                     Cantidad = 1, PrecioUnitario = total }
         }, "BOLETA", folio, medioId, medioNombre, clienteId, c.Nombre, RutSinFactura,
-           comentario: "Sin DTE (cliente sin RUT) · " + detalle,
-           esComanda: true);
+           detalle: "Sin DTE (cliente sin RUT) · " + detalle);
         if (r.Error != null) return (0, "", r.Error);
         // The folio is stored on the prefacturación row only after the sale succeeded; on error
         // nothing is linked and no folio is recorded locally.

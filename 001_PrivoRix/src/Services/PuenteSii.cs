@@ -83,7 +83,7 @@ public sealed class PuenteSiiADistancia : IPuenteSii
         // and type maps onto the same key.
         var enc = await SiiRemoto.PedirAsync("nota_preparar", SiiRemoto.ClaveNota(ventaUuid, tipoNota),
             new { empresa, folio, tipoNota, modo = anular ? "anula" : "corrige" },
-            ventaUuid, ct, avance, repreguntar: true);
+            ventaUuid, ct, avance);
         // The queued job's result is read back as the opened emission; an empty or malformed
         // result yields blank fields instead of an exception.
         var abierta = Abierta(enc);
@@ -114,7 +114,7 @@ public sealed class PuenteSiiADistancia : IPuenteSii
         }
         catch { }
         var enc = await SiiRemoto.PedirAsync("factura_llenar",
-            SiiRemoto.ClaveFactura(referencia), new { solicitud }, ventaUuid, ct, avance, repreguntar: true);
+            SiiRemoto.ClaveFactura(referencia), new { solicitud }, ventaUuid, ct, avance);
         var abierta = Abierta(enc);
         // When the bridge reports zero lines, the count falls back to the request's own items,
         // e.g. 0 reported with 3 items gives 3.
