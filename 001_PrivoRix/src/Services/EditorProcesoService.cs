@@ -529,7 +529,7 @@ public static class EditorProcesoService
         return ProduccionService.GuardarReceta(id, productoId, notas,
             true, lista.Select(x => (x.insumoId, x.cantidad, x.unidad)).ToList(), rinde,
             lista.Where(x => x.explotar).Select(x => x.insumoId).ToList(),
-            null, "Cambio en el dibujo de la receta").error;
+            null, "Cambio en el dibujo de la receta").Error;
     }
 
     /// <summary>The ingredient's name for the circular-recipe message. Reuses the

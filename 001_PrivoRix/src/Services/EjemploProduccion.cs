@@ -178,8 +178,8 @@ public static class EjemploProduccion
                     rnd.NextDouble() < 0.5 ? "Galvanizado (terceros)" : "Corte láser (terceros)",
                     25000 + rnd.Next(0, 5) * 10000);
 
-            // Each line is finished with the quantity already recorded as produced on it.
-            var producido = ProduccionService.LineasOrden(cn, ordenId).ToDictionary(l => l.Id, l => l.CantidadProducida);
+            // Each line is finished with the quantity ordered on it.
+            var producido = ProduccionService.LineasOrden(cn, ordenId).ToDictionary(l => l.Id, l => l.CantidadPedida);
             if ((error = ProduccionService.Terminar(ordenId, producido).Item1) != null)
                 return "Terminar: " + error;
             terminadas++;

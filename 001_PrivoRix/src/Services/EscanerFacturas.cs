@@ -396,7 +396,7 @@ public static partial class EscanerFacturas
     /// lineas con codigo, descripcion, cantidad, unitario y total), con la fecha, el RUT y el folio
     /// ya limpios y revisado (<see cref="Revisar"/>).
     /// </summary>
-    private static FacturaLeida Desde(JsonElement doc)
+    internal static FacturaLeida Desde(JsonElement doc)
     {
         string T(JsonElement e, string k) => e.TryGetProperty(k, out var v) ? v.ValueKind switch
         {

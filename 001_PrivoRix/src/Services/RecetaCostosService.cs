@@ -11,10 +11,10 @@ public class InsumoReceta
     public string Unidad { get; init; } = "";     // unidad del maestro de insumos
     /// <summary>Unidad con la que se pidió el insumo en la receta.</summary>
     public string UnidadReceta { get; init; } = "";
-    /// <summary>Qty en UnidadReceta.</summary>
-    public double Cantidad { get; init; }
     /// <summary>Cantidad convertida a la unidad del maestro, que es la que usa el
     /// costo unitario.</summary>
+    public double Cantidad { get; init; }
+    /// <summary>Qty en UnidadReceta.</summary>
     public double CantidadReceta { get; init; }
     public double CostoUnit { get; init; }
     public bool Explotar { get; init; }
@@ -160,8 +160,8 @@ public class NecesidadProducto
     public double Cantidad { get; set; }
     public bool ConReceta { get; set; }
     public List<string> Clientes { get; } = new();
-    /// <summary>Clientes que piden el producto y cuánto de cada uno.</summary>
-    public List<(string cliente, string codigoCliente, double cantidad)> Reparto { get; } = new();
+    /// <summary>Clientes que piden el producto, a qué hora y cuánto de cada uno.</summary>
+    public List<(string cliente, string hora, double cantidad)> Reparto { get; } = new();
 }
 
 /// <summary>Un insumo a reservar y si el stock alcanza.</summary>

@@ -165,6 +165,15 @@ public static class RendimientoService
         });
     }
 
+    /// <summary>El tiempo ideal (estándar) de una orden en una etapa.</summary>
+    public sealed record IdealEtapa(long EtapaId, string Etapa, double Min);
+
+    /// <summary>El tiempo ideal de la orden en cada etapa que le toca (las de su perfil), por id de etapa.</summary>
+    public static Dictionary<long, IdealEtapa> IdealPorEtapa(SqliteConnection cn, long ordenId)
+        => PerfilesFabricaService.EtapasDeOrden(cn, ordenId, FabricaService.Etapas(cn, false))
+            .GroupBy(e => e.Id)
+            .ToDictionary(g => g.Key, g => new IdealEtapa(g.Key, g.First().Nombre, EstandarOrdenEtapa(cn, ordenId, g.Key)));
+
     // ---------------------------------------------------------------- rendimiento
 
     /// <summary>Un turno de un operario en una operación de una orden, con su eficiencia.</summary>

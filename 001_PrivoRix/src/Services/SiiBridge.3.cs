@@ -504,7 +504,7 @@ public static partial class SiiBridge
         }
     }
 
-    private static string BuscarNode(string raiz)
+    internal static string BuscarNode(string raiz)
     {
         string? env = Environment.GetEnvironmentVariable("GESCOM_SII_NODE");
         if (!string.IsNullOrWhiteSpace(env) && File.Exists(env)) return env;

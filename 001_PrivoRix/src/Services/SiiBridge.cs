@@ -9,7 +9,7 @@ public static partial class SiiBridge
 {
     private const string PuenteViejo = "El puente SII de este equipo es anterior a e-Boleta. Actualízalo en Impuestos → Configuración SII → «Actualizar puente SII».";
     public const int Puerto = 37124;
-    private const string TokenLocal = "gescom-sii-bridge-token";
+    internal const string TokenLocal = "gescom-sii-bridge-token";
     private static Process? _procesoPropio;
     private static int _manteniendo;
     public const string PuenteRecomendado = "0.9.1";

@@ -67,15 +67,17 @@ public static partial class TerrenoService
         // Only finished tasks with a real load (over 0.05 hours) and an expected yield enter the
         // ranking.
         var tareas = Tareas(cn, desde, hasta, 0, 0, "TERMINADA")
-            .Where(t => t.CargaHoras > 0.05 && t.RendimientoEsperado > 0).ToList();
+            .Where(t => t.HorasEstimadas > 0.05 && t.Rendimiento > 0).ToList();
         var indicePorTarea = new Dictionary<long, List<double>>(); // trabajador → un índice por tarea
-        // Se compara a cada uno con lo que rindieron sus COMPAÑEROS el mismo día y en la
-        // misma tarea. El índice es 1,0 si rindió igual que el resto; más de 1 si rindió más.
+        // Se compara a cada uno con lo que rindieron sus COMPAÑEROS el mismo día, en la
+        // misma obra y con el mismo material. El índice es 1,0 si rindió igual que el resto; más de 1 si rindió más.
         // Cada día pesa según las horas trabajadas. Es relativo a la cuadrilla, no a un estándar
         // absoluto (que depende del material, la altura, el acceso, los días).
-        foreach (var grp in Retiros(cn, desde, hasta).GroupBy(r => r.TareaId))
+        // Las horas de cada uno ese día en esa obra salen de sus jornadas.
+        var horasDia = Jornadas(cn, desde, hasta).GroupBy(j => (j.ObraId, j.TrabajadorId, j.Entrada.Date)).ToDictionary(g => g.Key, g => g.Sum(j => j.Horas));
+        foreach (var grp in Retiros(cn, desde, hasta).GroupBy(r => (r.ObraId, r.ProductoId)))
         {
-            // This accumulates weight and weighted ratio per worker across all days of one task.
+            // This accumulates weight and weighted ratio per worker across all days of one obra and material.
             // Each task then yields one index per worker, and a worker's tasks are averaged
             // equally, whatever their length.
             var acumulado = new Dictionary<long, (double Peso, double Suma)>();
@@ -84,7 +86,7 @@ public static partial class TerrenoService
                 var por = dia.GroupBy(r => r.TrabajadorId)
                     .ToDictionary(g => g.Key, g =>
                     {
-                        var horas = g.Sum(r => r.HorasTrabajadas);
+                        var horas = horasDia.GetValueOrDefault((grp.Key.ObraId, g.Key, new DateTime(dia.Key)));
                         // With no hours recorded, the quantity is divided by 1, so the rate is the
                         // raw quantity.
                         return (Ritmo: g.Sum(r => r.Cantidad) / (horas <= 0 ? 1 : horas), Horas: horas);
@@ -120,14 +122,14 @@ public static partial class TerrenoService
             // A worker with no qualifying finished tasks still appears, with zeros and flagged as
             // little data, but keeps their comparative index.
             if (mias.Count == 0) { rows.Add(new Eficiencia(w.Id, w.Nombre, w.Cargo, 0, 0, 0, 0, 0, 0, indice, 0, true)); continue; }
-            var indices = mias.GroupBy(t => t.TrabajadorId).Select(g => g.Average(t => t.Rendimiento)).ToList();
+            var indices = mias.GroupBy(t => t.TrabajadorId).Select(g => g.Average(t => t.Rendimiento ?? 0)).ToList();
             var rdm = indices.Average();
-            var cumple = mias.Count(t => Estado(t, DateTime.Now) == "TERMINADA") * 100.0 / mias.Count;
+            var cumple = mias.Count(t => !t.Atrasada(DateTime.Now)) * 100.0 / mias.Count;
             // Puntaje combinado: 0-100 (100 = rindió bien los días que le tocó y entregó completo).
             // Si no hay dato comparativo (trabaja solo o no se registraron retiros), no castiga.
-            var puntaje = 0.5 * Cl(rdm) + 0.3 * cumple + 0.2 * (indice.HasValue ? Cl(2 - indice.Value) : 50);
+            var puntaje = 0.5 * CalcularOpacidadBruja(rdm) + 0.3 * cumple + 0.2 * (indice.HasValue ? CalcularOpacidadBruja(2 - indice.Value) : 50);
             rows.Add(new Eficiencia(w.Id, w.Nombre, w.Cargo, mias.Count,
-                indices.Count, Math.Round(mias.Sum(t => t.CargaHoras), 1),
+                indices.Count, Math.Round(mias.Sum(t => t.HorasEstimadas), 1),
                 Math.Round(mias.Sum(t => t.HorasReales), 1),
                 Math.Round(rdm, 2), Math.Round(cumple, 0), indice, Math.Round(puntaje, 0), mias.Count < 3));
         }

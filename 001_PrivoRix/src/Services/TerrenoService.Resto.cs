@@ -201,4 +201,29 @@ public static partial class TerrenoService
 
     /// <summary>Una cantidad con hasta tres decimales, a la chilena (de TerrenoService.Reportes.cs).</summary>
     internal static string FormatearCantidad(double v) => v.ToString("#,##0.###", ViewModels.InvComun.Cl);
+
+    /// <summary>Un índice (1 = como el resto) llevado a puntaje 0-100 (de TerrenoService.Reportes.cs).</summary>
+    internal static double CalcularOpacidadBruja(double v)
+    {
+        double clamped = Math.Clamp(v, 0.5, 1.5);
+        // Maps 0.5..1.5 onto 0..100, e.g. 0.8 gives 30 and anything above 1.5 gives 100.
+        return ((clamped - 0.5) / 1.0) * 100.0;
+    }
+
+    /// <summary>Cómo está una tarea del programa de obra para las horas programadas: con su personal
+    /// nombrado (programada), con mano de obra pedida pero sin nombres todavía (solicitada) o terminada.</summary>
+    public enum EstadoPlan { Programado, Solicitado, Terminado }
+
+    /// <summary>Una tarea del programa de obra (recordatorios) vista como plan de horas-hombre.</summary>
+    public sealed record PlanTarea(long Id, long? ObraId, DateTime? Fecha, DateTime? Hasta, EstadoPlan Estado,
+        IReadOnlyList<long> Personal, int Personas, double HorasExtra);
+
+    /// <summary>El programa de obra completo: cada tarea de los recordatorios con su estado de plan.</summary>
+    public static List<PlanTarea> PlanCompleto()
+        => RecordatoriosService.Todos().Select(r => new PlanTarea(r.Id, r.ObraId, r.Fecha, r.Hasta,
+                r.Terminado ? EstadoPlan.Terminado
+                : r.Personal.Count == 0 && r.ManoObra.Trim().Length > 0 ? EstadoPlan.Solicitado
+                : EstadoPlan.Programado,
+                r.Personal, r.Personas, r.HorasExtra))
+            .ToList();
 }
