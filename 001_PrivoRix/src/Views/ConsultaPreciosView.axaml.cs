@@ -13,6 +13,8 @@ namespace PrivoRix.Views;
 
 public partial class ConsultaPreciosView : UserControl
 {
+    public ConsultaPreciosView() { InitializeComponent(); }
+
     // ── Foco ──
 
     /// <summary>Reenfoca la caja de búsqueda. Hace falta tras limpiar/elegir.</summary>
