@@ -7,14 +7,6 @@ using PrivoRix.Data;
 
 namespace PrivoRix.ViewModels
 {
-    /// <summary>Fila de la grilla de comunas.</summary>
-    public class ComunaFila
-    {
-        public long Id { get; set; }
-        public string Comuna { get; set; } = "";
-        public bool Activo { get; set; }
-    }
-
     public partial class ComunasViewModel : ViewModelBase, IEnVivo, IRefrescable
     {
         /// <summary>

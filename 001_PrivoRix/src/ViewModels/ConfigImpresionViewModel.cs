@@ -163,7 +163,7 @@ namespace PrivoRix.ViewModels
                 {
                     var logo = ImpresionDialogo.LogoEmpresa();
                     Logo = logo is null ? null
-                        : Imagenes.Decodificar(logo.Value.b64, 600);
+                        : Imagenes.Decodificar(logo.Value.Base64, 600);
                 }
                 catch { Logo = null; }
             }
@@ -250,7 +250,7 @@ namespace PrivoRix.ViewModels
             long folio = BoletaTermica.UltimoConPdfSii(factura);
             return folio > 0
                 ? BoletaTermica.GenerarHtml(folio, conGuion)
-                : BoletaTermica.GenerarHtml(0, conGuion, muestra: true, factura: factura);
+                : BoletaTermica.GenerarHtml(0, conGuion, forzarMuestra: true, facturaDeMuestra: factura);
         }
 
         // Dibuja el documento como se imprimirá, con la misma pasada del SII y

@@ -8,20 +8,6 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>Una fila de la grilla de sucursales (CLAUDE.md TABLAS).</summary>
-public class SucursalFila
-{
-    public long Id { get; set; }
-    public string Nombre { get; set; } = "";
-    public string Abreviatura { get; set; } = "";
-    public string Comuna { get; set; } = "";
-    public string Direccion { get; set; } = "";
-    public string Fono { get; set; } = "";
-    public string Caja { get; set; } = "";
-    public bool Consignacion { get; set; }
-    public bool Activo { get; set; }
-}
-
 /// <summary>
 /// Mantenimiento de SUCURSALES (CLAUDE.md TABLAS: sucursales): lista buscable
 /// por nombre y modal Nueva/Editar, con el flag "consignación" por sucursal.

@@ -7,7 +7,6 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
-using PrivoRix.Data.Entities;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels

@@ -7,13 +7,9 @@ namespace PrivoRix.Views;
 
 public partial class AyudaView : UserControl
 {
-    /// <summary>
-    /// Defaults open general help in "usuario" mode with no specific topic.
-    /// </summary>
-    public AyudaView(string modo = "usuario", string caso = "")
+    public AyudaView()
     {
+        // El DataContext es el AyudaViewModel que abrió el menú (ViewLocator).
         InitializeComponent();
-        // Components load first, so bindings resolve against this view model.
-        DataContext = new AyudaViewModel(modo, caso);
     }
 }

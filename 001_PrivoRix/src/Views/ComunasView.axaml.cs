@@ -4,6 +4,14 @@ namespace PrivoRix.Views;
 
 public partial class ComunasView : UserControl
 {
+    public ComunasView()
+    {
+        InitializeComponent();
+        // Pinchar en la fila la edita; Esc cierra el modal.
+        Controls.ModalRegistro.AbrirAlPinchar(Tabla, Editar_Click);
+        Controls.ModalRegistro.CerrarConEscape(this, OnEscape);
+    }
+
     private void Editar_Click(object? fila)
     {
         // Ignores anything but a ComunaFila row.

@@ -6,6 +6,13 @@ namespace PrivoRix.Views {
 
     public partial class ListasPrecioView : UserControl
     {
+        public ListasPrecioView()
+        {
+            InitializeComponent();
+            // Pinchar en la fila la edita; Esc cierra el modal.
+            PrivoRix.Controls.ModalRegistro.AbrirAlPinchar(Tabla, EditarAlDobleClic);
+            PrivoRix.Controls.ModalRegistro.CerrarConEscape(this, EscapeAlMarco);
+        }
         private void EditarAlDobleClic(object fila)
         {
             if (fila is PrivoRix.ViewModels.ListaPrecioFila lfila && DataContext is PrivoRix.ViewModels.ListasPrecioViewModel v)

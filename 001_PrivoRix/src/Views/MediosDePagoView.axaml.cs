@@ -6,6 +6,14 @@ namespace PrivoRix.Views;
 
 public partial class MediosDePagoView : UserControl
 {
+    public MediosDePagoView()
+    {
+        InitializeComponent();
+        // Pinchar en la fila la edita; Esc cierra el modal.
+        PrivoRix.Controls.ModalRegistro.AbrirAlPinchar(Tabla, OnFilaDobleClick);
+        PrivoRix.Controls.ModalRegistro.CerrarConEscape(this, OnEscape);
+    }
+
     private void OnFilaDobleClick(object? fila)
     {
         // Ignores clicks that land on anything other than a data row.

@@ -5,6 +5,13 @@ namespace PrivoRix.Views;
 
 public partial class MiSuscripcionView : UserControl
 {
+    public MiSuscripcionView()
+    {
+        InitializeComponent();
+        // Esc cancela la confirmación abierta.
+        PrivoRix.Controls.ModalRegistro.CerrarConEscape(this, Esc);
+    }
+
     /// <summary>
     /// El confirmar inline (Dar de baja) se cancela con Escape — bajo la regla del
     /// proyecto: el teclado acelera, nunca es el único camino.

@@ -12,7 +12,7 @@ namespace PrivoRix.Views;
 
 public partial class PedidosOnlineView : UserControl
 {
-    public PedidosOnlineView() => InitializeComponent();
+
 
     internal static IDataTemplate CrearCeldaSeleccion(string rutaMarcado) =>
         new FuncDataTemplate<object>((_, _) =>

@@ -7,6 +7,14 @@ namespace PrivoRix.Views;
 
 public partial class ProveedoresView : UserControl
 {
+    public ProveedoresView()
+    {
+        InitializeComponent();
+        // Pinchar en la fila lo edita; Esc cierra el modal.
+        PrivoRix.Controls.ModalRegistro.AbrirAlPinchar(Tabla, OnFilaDoubleTapped);
+        PrivoRix.Controls.ModalRegistro.CerrarConEscape(this, EncontrarProveedor_EscPerdido);
+    }
+
     /// <summary>
     /// Only a ProveedorRow with a ProveedoresViewModel as DataContext opens the editor; any other
     /// argument or context is ignored.

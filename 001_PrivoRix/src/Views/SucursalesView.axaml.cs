@@ -6,6 +6,14 @@ namespace PrivoRix.Views;
 
 public partial class SucursalesView : UserControl
 {
+    public SucursalesView()
+    {
+        InitializeComponent();
+        // Pinchar en la fila la edita; Esc cierra el modal.
+        PrivoRix.Controls.ModalRegistro.AbrirAlPinchar(Tabla, EditarFila);
+        PrivoRix.Controls.ModalRegistro.CerrarConEscape(this, CerrarModalSiAbierto);
+    }
+
     private static Action<object>? accionFila;
 
     private void EditarFila(object fila)

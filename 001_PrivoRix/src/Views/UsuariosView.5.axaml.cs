@@ -6,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PrivoRix;
-using PrivoRix.Services.Db;
+using PrivoRix.Data;
 using PrivoRix.ViewModels;
 using Microsoft.Data.Sqlite;
 
