@@ -59,4 +59,16 @@ public partial class VistaTema
     public string FooterMuted { get; }
     public string Linea { get; }
 
+    /// <summary>Las piezas de un juego de colores ya completado (TemasTienda.Completar); lo que falta queda vacío.</summary>
+    public VistaTema(IReadOnlyDictionary<string, string> c)
+    {
+        string V(string k) => c.TryGetValue(k, out var v) ? v : "";
+        Bg = V("bg"); Bg2 = V("bg2"); Surf = V("surf"); Surf2 = V("surf2");
+        Text = V("text"); Muted = V("muted"); Dim = V("dim");
+        Accent = V("accent"); Accent2 = V("accent2"); OnAccent = V("onAccent");
+        Nav = V("nav"); NavText = V("navText");
+        Cta = V("cta"); CtaText = V("ctaText"); CtaMuted = V("ctaMuted");
+        Footer = V("footer"); FooterText = V("footerText"); FooterMuted = V("footerMuted");
+        Linea = V("line");
+    }
 }
