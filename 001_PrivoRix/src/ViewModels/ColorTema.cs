@@ -60,7 +60,7 @@ public partial class VistaTema
     public string Linea { get; }
 
     /// <summary>Las piezas de un juego de colores ya completado (TemasTienda.Completar); lo que falta queda vacío.</summary>
-    public VistaTema(IReadOnlyDictionary<string, string> c)
+    public VistaTema(Dictionary<string, string> c)
     {
         string V(string k) => c.TryGetValue(k, out var v) ? v : "";
         Bg = V("bg"); Bg2 = V("bg2"); Surf = V("surf"); Surf2 = V("surf2");
