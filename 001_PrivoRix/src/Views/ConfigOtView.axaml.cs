@@ -9,6 +9,8 @@ public partial class ConfigOtView : UserControl
     public ConfigOtView()
     {
         InitializeComponent();
+        // Pinchar en la fila abre el párrafo.
+        PrivoRix.Controls.ModalRegistro.AbrirAlPinchar(Tabla, VerFila);
 
         // Escape only counts as handled when a modal was actually closed, so with no open form the
         // key keeps bubbling to parent handlers.
