@@ -13,14 +13,6 @@ namespace PrivoRix.ViewModels;
 /// </summary>
 public partial class ProductosViewModel : ViewModelBase
 {
-    [ObservableProperty] private string _resumenPrecios = "";
-    [ObservableProperty] private string _detallePrecios = "";
-    [ObservableProperty] private bool _puedeAplicarPrecios;
-    [ObservableProperty] private bool _tramosAbierto;
-    [ObservableProperty] private int _listaTramoIdx;
-    [ObservableProperty] private string _tramosError = "";
-    [ObservableProperty] private string _proveedoresResumen = "";
-    [ObservableProperty] private int _pestanaFicha;
 
     partial void OnBuscarChanged(string value) => Cargar();
 
