@@ -15,12 +15,9 @@ public static class CodigoBalanza
         return (r[0]["balanza_prefijos"]?.ToString() ?? "", r[0]["balanza_modo"]?.ToString() ?? "peso");
     }
 
-    /// <summary>Los prefijos escritos, limpios y sin repetir ("20, 25,26" → "20,25,26"); texto vacío si
-    /// alguno no es un número de 2 dígitos.</summary>
+    /// <summary>Los prefijos escritos que son números de 2 dígitos, limpios y sin repetir
+    /// ("20, 25,x,26" → "20,25,26"); texto vacío si no queda ninguno.</summary>
     public static string Normalizar(string? texto)
-    {
-        var partes = (texto ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (partes.Length == 0 || partes.Any(p => p.Length != 2 || !p.All(char.IsAsciiDigit))) return "";
-        return string.Join(",", partes.Distinct());
-    }
+        => string.Join(",", (texto ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(p => p.Length == 2 && p.All(char.IsAsciiDigit)).Distinct());
 }
