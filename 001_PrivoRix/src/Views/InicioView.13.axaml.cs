@@ -13,7 +13,6 @@ namespace PrivoRix.Views
     // un contador y sus tarjetas.
     public partial class InicioView : UserControl
     {
-        public InicioView() { InitializeComponent(); }
 
         // Columna del tablero (plantilla de cada estado).
         private static Control CrearColumnaKanban()

@@ -15,10 +15,6 @@ namespace PrivoRix.Views;
 
 public partial class InicioView : UserControl
 {
-    public InicioView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Control CrearFilaTarea()
     {

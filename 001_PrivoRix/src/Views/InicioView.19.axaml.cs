@@ -23,5 +23,4 @@ public partial class InicioView : UserControl
         }, RoutingStrategies.Tunnel, handledEventsToo: true);
     }
 
-    public InicioView() => InitializeComponent();
 }

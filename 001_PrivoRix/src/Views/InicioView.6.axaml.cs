@@ -12,10 +12,6 @@ namespace PrivoRix.Views
 {
     public partial class InicioView : UserControl
     {
-        public InicioView()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Only Border tiles with a string Tag navigate. Other senders, or a null App.Nav, do

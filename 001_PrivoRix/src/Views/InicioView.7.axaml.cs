@@ -12,10 +12,6 @@ namespace PrivoRix.Views;
 
 public partial class InicioView : UserControl
 {
-    public InicioView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Control CrearTarjetaTopProductos()
     {

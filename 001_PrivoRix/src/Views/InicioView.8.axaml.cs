@@ -12,7 +12,6 @@ namespace PrivoRix.Views;
 
 public partial class InicioView : UserControl
 {
-    public InicioView() => InitializeComponent();
 
     /// <summary>Arranca la carga de los KPIs.</summary>
     private void OnLoaded(object? sender, RoutedEventArgs e)

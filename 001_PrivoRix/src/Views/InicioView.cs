@@ -18,10 +18,6 @@ namespace PrivoRix.Views;
 /// </summary>
 public partial class InicioView : UserControl
 {
-    public InicioView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Panel de la paleta de colores de una columna: las muestras se ajustan en filas.
