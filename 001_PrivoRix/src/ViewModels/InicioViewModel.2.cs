@@ -44,6 +44,26 @@ public sealed partial class FichaWidget : ObservableObject
         ["turquesa"] = ("#3BB7BC", "#137A7F"),
         ["rosa"]    = ("#EE89A6", "#C24A6E"),
     };
+
+    /// <summary>Una ficha con su valor, su etiqueta, el icono (clave de recurso), el tinte
+    /// (clave de <see cref="Tonos"/>; uno desconocido va en gris) y la clave con que filtra.</summary>
+    public static FichaWidget Hacer(string valor, string etiqueta, string icono, string color, string clave)
+    {
+        var (suave, saturado) = Tonos.TryGetValue(color, out var t) ? t : Tonos["gris"];
+        return new FichaWidget
+        {
+            Valor = valor,
+            Etiqueta = etiqueta,
+            Clave = clave,
+            Icono = Avalonia.Application.Current is { } app && app.TryGetResource(icono, null, out var r) ? r as Geometry : null,
+            Fondo = new LinearGradientBrush
+            {
+                StartPoint = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Relative),
+                EndPoint = new Avalonia.RelativePoint(1, 1, Avalonia.RelativeUnit.Relative),
+                GradientStops = { new GradientStop(Color.Parse(suave), 0), new GradientStop(Color.Parse(saturado), 1) },
+            },
+        };
+    }
 }
 
 /// Una fila de las listas que muestra un widget.
@@ -54,6 +74,11 @@ public sealed class FilaWidget
     public string Derecha { get; init; } = "";
     /// ej stock bajo / reservas, va en ámbar
     public bool Alerta { get; init; }
+    /// Tinte (clave de color) e icono (clave de recurso) de la fila; subtítulo y etiqueta al lado.
+    public string Color { get; init; } = "";
+    public string Icono { get; init; } = "";
+    public string Subtitulo { get; init; } = "";
+    public string Etiqueta { get; init; } = "";
 }
 
 /// <summary>
