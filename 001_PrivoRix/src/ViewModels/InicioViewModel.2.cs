@@ -310,7 +310,7 @@ public abstract partial class WidgetInicio : ObservableObject
     /// Formatea un número del widget: enteros sin decimales, el resto con hasta 1 decimal.
     protected static string N0(double n) => n.ToString("#,##0.#", Clp);
 
-    protected static List<OpcionFiltro> OpcionesObras(bool conTodas)
+    protected static List<OpcionFiltro> OpcionesObras(bool conTodas = true)
     {
         var o = new List<OpcionFiltro>();
         // The "all works" option has an empty value, which ObraElegida maps to 0.

@@ -261,7 +261,7 @@ public sealed class WCostoObras : WidgetInicio
             h = DateTime.Today;
         }
         // Principal cost centres are left out of the rows, the totals and the flag count.
-        _cc = TerrenoService.CentrosDeCosto(cn, d, h).Where(c => !c.Principal).ToList();
+        _cc = TerrenoService.CentrosDeCosto(cn, d, h, todas: false).Where(c => !c.Principal).ToList();
         // Projects are ranked by the share of the contract already spent, and only the top 5 (wide
         // panel) or 3 are kept. A project with no contract value scores 0 and sinks to the bottom.
         Filas = _cc.OrderByDescending(c => c.Contrato > 0 ? Gastado(c) / c.Contrato : 0)
