@@ -13,9 +13,9 @@ namespace PrivoRix.ViewModels;
 /// Administración de la tienda web: fichas de productos, categorías y
 /// colecciones del catálogo. El mensaje avisa si salió o muestra la causa.
 /// </summary>
-public partial class ConfigTiendaViewModel(Action<string> irA) : ViewModelBase, IEnVivo, IRefrescable
+public partial class ConfigTiendaViewModel : ViewModelBase, IEnVivo, IRefrescable
 {
-    private readonly Action<string> _irA = irA;
+    private readonly Action<string>? _irA;
 
     private bool _cargando;
     private JsonDocument? _sitio;
