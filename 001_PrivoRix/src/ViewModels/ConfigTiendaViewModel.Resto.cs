@@ -8,10 +8,27 @@ using System.Linq;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de ConfigTiendaViewModel.7.cs (que queda fuera por ser otra forma de la pantalla):
-// los avisos de cambio de sus propiedades.
+// Lo propio de ConfigTiendaViewModel.5.cs (campos) y .7.cs (avisos de cambio), que quedan fuera.
 public partial class ConfigTiendaViewModel
 {
+    // Campos de ConfigTiendaViewModel.5.cs que ninguna otra pieza declara (.5 queda fuera: los
+    // demás los repite).
+    [ObservableProperty] private CategoriaWeb? categoriaEnEdicion;
+    [ObservableProperty] private long colId;
+    [ObservableProperty] private int colOrden;
+    [ObservableProperty] private int cwOrden;
+    [ObservableProperty] private bool cwQuitarImagen;
+    [ObservableProperty] private Avalonia.Media.Imaging.Bitmap? cwVista;
+    [ObservableProperty] private bool estadoCategoriaEsError;
+    [ObservableProperty] private bool estadoColeccionEsError;
+    [ObservableProperty] private bool estadoProductoEsError;
+    [ObservableProperty] private bool modalCategoriaAbierto;
+    [ObservableProperty] private bool modalColeccionAbierto;
+    [ObservableProperty] private bool modalProductoAbierto;
+    [ObservableProperty] private ProductoWeb? productoEnEdicion;
+    [ObservableProperty] private bool pwDestacado;
+    [ObservableProperty] private int pwOrden;
+
     partial void OnBuscarProductoWebChanged(string value)
     {
         // _cargando suppresses reloads while fields are filled in bulk, so a load doesn't
