@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using PrivoRix.Services.Plataforma;
+using static PrivoRix.Services.Plataforma;
 using Microsoft.Data.Sqlite;
 
 /// <summary>The storefront's look: palette, type and shape choices plus the
@@ -34,7 +34,7 @@ public partial class ConfigTiendaViewModel : ViewModelBase, IEnVivo, IRefrescabl
             // The price-list group is added only when at least one active list exists. The first
             // option's value is empty and means the Detallista price; the other values are list
             // ids written with the invariant culture.
-            var listas = ListasPrecioService.Listas(solo_activas: true);
+            var listas = ListasPrecioService.Listas(soloActivas: true);
             if (listas.Count > 0)
                 GruposEmpresa.Add(G("Precios", "La lista de precios con que vende la tienda. Los productos sin precio en esa lista se venden al precio Detallista.",
                     O("ajustes.lista_precio", "Lista de precios de la tienda",

@@ -29,6 +29,9 @@ public partial class ConfigTiendaViewModel
     [ObservableProperty] private bool pwDestacado;
     [ObservableProperty] private int pwOrden;
 
+    /// <summary>Filtro del catálogo web: solo los productos con foto (lo lee CargarProductosWeb).</summary>
+    [ObservableProperty] private bool _soloConFoto;
+
     partial void OnBuscarProductoWebChanged(string value)
     {
         // _cargando suppresses reloads while fields are filled in bulk, so a load doesn't
@@ -37,6 +40,11 @@ public partial class ConfigTiendaViewModel
     }
 
     partial void OnSoloEnLineaChanged(bool value)
+    {
+        if (!_cargando) CargarProductosWeb();
+    }
+
+    partial void OnSoloConFotoChanged(bool value)
     {
         if (!_cargando) CargarProductosWeb();
     }

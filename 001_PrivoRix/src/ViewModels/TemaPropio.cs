@@ -27,7 +27,7 @@ public partial class TemaPropio : ObservableObject
     public Dictionary<string, string> Oscuro() => Colores.Where(c => TemasTienda.Hex(c.Oscuro) != null).ToDictionary(c => c.Clave, c => TemasTienda.Hex(c.Oscuro)!);
 
     /// <summary>Pone los dos modos de una (al abrir un tema ya guardado para editarlo).</summary>
-    public void Fijar(IReadOnlyDictionary<string, string> claro, IReadOnlyDictionary<string, string>? oscuro)
+    public void Fijar(IReadOnlyDictionary<string, string> claro, IReadOnlyDictionary<string, string>? oscuro = null)
     {
         // Each assignment below would trigger Recalcular through AlCambiar; the flag makes the
         // whole load cost one recalculation at the end.
