@@ -88,6 +88,8 @@ public partial class ConfigTiendaViewModel
         // they can't be added twice.
         foreach (var (id, nombre) in TiendaWeb.BuscarProductosEnLinea(value, 30))
             if (ColProductos.All(p => p.ProductoId != id))
+                ColResultados.Add(new ItemColeccion { ProductoId = id, Nombre = nombre });
+    }
 
     partial void OnPestaniaChanged(int value)
     {
@@ -160,6 +162,4 @@ public partial class ConfigTiendaViewModel
     {
         OnPropertyChanged(nameof(TituloModalTema));
     }
-
-    // =================================================================
 }
