@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using PrivoRix.Services.PrototipoCompras;
+using static PrivoRix.Services.PrototipoCompras;
 
 namespace PrivoRix.ViewModels;
 

@@ -56,7 +56,7 @@ public partial class ProductosViewModel : ViewModelBase
     [ObservableProperty] private string _notaPrecio = "";
     /// <summary>Fotos nuevas que se guardan con el producto al pulsar Guardar.
     /// Cada una: (ruta del archivo seleccionado, extensión).</summary>
-    private readonly List<(string, string)> _fotosPendientes = new();
+    private readonly List<(string b64, string mime)> _fotosPendientes = new();
 
     /// <summary>Precios del producto en cada lista, uno por fila.</summary>
     public ObservableCollection<PrecioListaFila> PreciosListas { get; } = new();

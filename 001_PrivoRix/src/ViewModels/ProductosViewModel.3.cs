@@ -375,7 +375,7 @@ public partial class ProductosViewModel : ViewModelBase
             if (comp is null) { mal++; continue; }
             Db.Execute(cn, @"INSERT INTO productos_imagenes (producto_id, imagen_base64, mime_type, orden)
                              VALUES ($p, $b, $m, $o)",
-                ("$p", EditId), ("$b", comp.Value.b64), ("$m", comp.Value.mime), ("$o", ++orden));
+                ("$p", EditId), ("$b", comp.Value.base64), ("$m", comp.Value.mime), ("$o", ++orden));
             ok++;
         }
         CargarImagenes(EditId);
@@ -420,7 +420,7 @@ public partial class ProductosViewModel : ViewModelBase
         {
             var comp = Services.Imagenes.Comprimir(ruta);
             if (comp is null) { mal++; continue; }
-            _fotosPendientes.Add((comp.Value.b64, comp.Value.mime));
+            _fotosPendientes.Add((comp.Value.base64, comp.Value.mime));
             ok++;
         }
         CargarImagenes(0);

@@ -65,7 +65,7 @@ public partial class ProductosViewModel : ViewModelBase
         // 1º las LISTAS: «Detallista» (lista 0) primero, después las demás (también las inactivas).
         var listas = new List<(long? Id, string Nombre)> { (null, "Detallista") };
         // If the lists can't be read, only Detallista is offered, so the tier screen still opens.
-        try { listas.AddRange(ListasPrecioService.Listas(incluirInactivas: true).Select(l => ((long?)l.Id, l.Nombre))); } catch { }
+        try { listas.AddRange(ListasPrecioService.Listas(soloActivas: false).Select(l => ((long?)l.Id, l.Nombre))); } catch { }
         ListasTramo.Clear();
         foreach (var (_, nombre) in listas) ListasTramo.Add(nombre);
 

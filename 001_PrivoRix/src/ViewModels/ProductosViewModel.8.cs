@@ -4,7 +4,7 @@ using Avalonia.Media.Imaging;
 using Microsoft.Data.Sqlite;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.PrototipoCompras;
+using static PrivoRix.Services.PrototipoCompras;
 
 namespace PrivoRix.ViewModels;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Converters;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
