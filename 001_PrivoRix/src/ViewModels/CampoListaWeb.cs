@@ -114,6 +114,36 @@ public class ListaWeb
     public string[] Opciones3 => Columnas.ElementAtOrDefault(2)?.Opciones ?? Array.Empty<string>();
     public string[] Opciones4 => Columnas.ElementAtOrDefault(3)?.Opciones ?? Array.Empty<string>();
 
+    /// <summary>Rellena las filas desde el JSON guardado (el de <see cref="Json"/>): una fila por
+    /// objeto, cada celda con el valor de la clave de su columna. Un JSON vacío o dañado deja la
+    /// lista vacía.</summary>
+    public void Cargar(string? json)
+    {
+        Filas.Clear();
+        if (string.IsNullOrWhiteSpace(json)) return;
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind != JsonValueKind.Array) return;
+            foreach (var o in doc.RootElement.EnumerateArray())
+            {
+                if (o.ValueKind != JsonValueKind.Object) continue;
+                var v = new string[4];
+                for (int i = 0; i < Columnas.Length && i < 4; i++)
+                    v[i] = o.TryGetProperty(Columnas[i].Clave, out var e) ? e.ValueKind switch
+                    {
+                        JsonValueKind.String => e.GetString() ?? "",
+                        JsonValueKind.True => "1",
+                        JsonValueKind.False => "0",
+                        JsonValueKind.Null or JsonValueKind.Undefined => "",
+                        _ => e.GetRawText(),
+                    } : "";
+                Filas.Add(new FilaLista { V1 = v[0] ?? "", V2 = v[1] ?? "", V3 = v[2] ?? "", V4 = v[3] ?? "" });
+            }
+        }
+        catch (JsonException) { Filas.Clear(); }
+    }
+
     /// <summary>Las filas, en JSON, omitiendo las que quedaron en blanco.</summary>
     public string Json()
     {
