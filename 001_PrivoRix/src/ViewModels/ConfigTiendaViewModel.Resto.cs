@@ -162,4 +162,62 @@ public partial class ConfigTiendaViewModel
     {
         OnPropertyChanged(nameof(TituloModalTema));
     }
+
+    /// <summary>Llena la pestaña Diseño con lo guardado (o, si falta, con lo que la tienda trae por
+    /// omisión): la galería de paletas (las de serie y los temas propios), las letras, las elegidas y
+    /// los ajustes de tipografía por rol y de color por grupo (el JSON de TipografiaJson).</summary>
+    private void CargarDiseno(Dictionary<string, string> contenido, System.Text.Json.JsonElement? defecto)
+    {
+        string Valor(string clave) => contenido.TryGetValue(clave, out var v) && v.Length > 0 ? v
+            : defecto is { } d ? TiendaWeb.ValorDe(d, clave) : "";
+
+        Paletas.Clear();
+        foreach (var p in OpcionDiseno.PaletasDeRespaldo) Paletas.Add(p);
+        CargarTemasPropios(contenido);
+        Fuentes.Clear();
+        foreach (var f in OpcionDiseno.FuentesDeRespaldo) Fuentes.Add(f);
+
+        if (Roles.Count == 0)
+            foreach (var (clave, etiqueta) in new[] { ("display", "Titular"), ("h3", "Subtítulo"), ("lead", "Bajada"),
+                         ("body", "Texto"), ("eyebrow", "Antetítulo"), ("btn", "Botón"), ("precio", "Precio") })
+                Roles.Add(new RolTipografico { Clave = clave, Etiqueta = etiqueta });
+        if (GruposColor.Count == 0)
+            foreach (var g in GrupoColorTipo.Nuevos()) GruposColor.Add(g);
+
+        // Tipografía: lo que no trae el JSON vuelve a su valor de partida.
+        foreach (var r in Roles) { r.Tamano = "100"; r.Peso = ""; r.Mayusculas = false; r.Cursiva = false; }
+        foreach (var g in GruposColor) g.Color = "";
+        try
+        {
+            var json = Valor("diseno.tipografia");
+            if (json.Length > 0)
+            {
+                using var doc = System.Text.Json.JsonDocument.Parse(json);
+                var raiz = doc.RootElement;
+                if (raiz.TryGetProperty("roles", out var roles) && roles.ValueKind == System.Text.Json.JsonValueKind.Object)
+                    foreach (var r in Roles)
+                    {
+                        if (!roles.TryGetProperty(r.Clave, out var f) || f.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                        if (f.TryGetProperty("size", out var sz) && sz.TryGetDouble(out var n))
+                            r.Tamano = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        if (f.TryGetProperty("peso", out var pe)) r.Peso = pe.ValueKind == System.Text.Json.JsonValueKind.String ? pe.GetString() ?? "" : pe.GetRawText();
+                        r.Mayusculas = f.TryGetProperty("mayus", out var my) && my.ValueKind == System.Text.Json.JsonValueKind.String && my.GetString() == "upper";
+                        r.Cursiva = f.TryGetProperty("cursiva", out var cu) && cu.ValueKind == System.Text.Json.JsonValueKind.True;
+                    }
+                if (raiz.TryGetProperty("color", out var color) && color.ValueKind == System.Text.Json.JsonValueKind.Object)
+                    foreach (var g in GruposColor)
+                        if (color.TryGetProperty(g.Clave, out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Object
+                            && c.TryGetProperty("color", out var hx) && TemasTienda.Hex(hx.GetString()) is { } h)
+                            g.Color = h;
+            }
+        }
+        catch (System.Text.Json.JsonException) { /* un valor dañado deja la tipografía de partida */ }
+
+        var idPaleta = Valor("diseno.paleta");
+        PaletaElegida = Paletas.FirstOrDefault(p => p.Id == (idPaleta.Length > 0 ? idPaleta : _paletaDefecto))
+                        ?? Paletas.FirstOrDefault(p => p.Id == _paletaDefecto) ?? Paletas.FirstOrDefault();
+        var idFuente = Valor("diseno.fuente");
+        FuenteElegida = Fuentes.FirstOrDefault(f => f.Id == (idFuente.Length > 0 ? idFuente : _fuenteDefecto))
+                        ?? Fuentes.FirstOrDefault();
+    }
 }
