@@ -116,6 +116,56 @@ public class VistaPreviaTienda
     /// Only a key present in Base may be passed as rol; any other key makes the indexer throw
     /// KeyNotFoundException.
     /// </summary>
+    /// <summary>La maqueta de la tienda con unos colores, un modo, unas esquinas ("recto", "suave" o
+    /// "redondo"), la letra elegida, los ajustes de cada rol, el color de cada grupo y los textos
+    /// vigentes (por la clave de su campo).</summary>
+    public static VistaPreviaTienda Armar(VistaTema colores, bool oscuro, string radio, OpcionDiseno? fuente,
+                                          IEnumerable<RolTipografico> roles, IEnumerable<GrupoColorTipo> grupos,
+                                          Func<string, string> texto)
+    {
+        var porRol = new Dictionary<string, RolTipografico>();
+        foreach (var r in roles) porRol[r.Clave] = r;
+        // El color de un grupo vale para cada uno de sus roles; un color no válido no cuenta.
+        var colorDeRol = new Dictionary<string, string>();
+        foreach (var g in grupos)
+            if (TemasTienda.Hex(g.Color) is { } hex)
+                foreach (var rol in g.Roles) colorDeRol[rol] = hex;
+        var (tarjeta, interno, boton) = radio switch
+        {
+            "recto" => (0.0, 0.0, 0.0),
+            "redondo" => (16.0, 10.0, 24.0),
+            _ => (9.0, 6.0, 20.0),
+        };
+        var nombre = texto("footer.copy");
+        return new VistaPreviaTienda
+        {
+            Oscuro = oscuro,
+            Fuente = fuente ?? OpcionDiseno.FuentesDeRespaldo[0],
+            Colores = colores,
+            RadioTarjeta = new CornerRadius(tarjeta),
+            RadioInterno = new CornerRadius(interno),
+            RadioBoton = new CornerRadius(boton),
+            Antetitulo = Hacer("eyebrow", texto("inicio.hero.eyebrow"), colores.Accent2, porRol, colorDeRol, mayusDefecto: true),
+            Titular = Hacer("display", texto("inicio.hero.titulo"), colores.Text, porRol, colorDeRol),
+            Bajada = Hacer("lead", Recortar(texto("inicio.hero.bajada"), 140), colores.Muted, porRol, colorDeRol),
+            BotonPrincipal = Hacer("btn", texto("inicio.hero.cta_principal"), colores.OnAccent, porRol, colorDeRol),
+            BotonSecundario = Hacer("btn", texto("inicio.hero.cta_secundario"), colores.Text, porRol, colorDeRol),
+            TituloSeccion = Hacer("h3", "Destacados", colores.Text, porRol, colorDeRol),
+            Producto = Hacer("h3", "Producto de ejemplo", colores.Text, porRol, colorDeRol),
+            Producto2 = Hacer("h3", "Otro producto", colores.Text, porRol, colorDeRol),
+            Stock = Hacer("body", "En stock", colores.Muted, porRol, colorDeRol),
+            Precio = Hacer("precio", "$12.990", colores.Accent, porRol, colorDeRol),
+            Precio2 = Hacer("precio", "$8.490", colores.Accent, porRol, colorDeRol),
+            BotonAgregar = Hacer("btn", "Agregar", colores.OnAccent, porRol, colorDeRol),
+            FranjaAntetitulo = Hacer("eyebrow", texto("inicio.banner.eyebrow"), colores.CtaMuted, porRol, colorDeRol, mayusDefecto: true),
+            FranjaTitulo = Hacer("display", texto("inicio.banner.titulo"), colores.CtaText, porRol, colorDeRol),
+            FranjaTexto = Hacer("lead", Recortar(texto("inicio.banner.texto"), 120), colores.CtaMuted, porRol, colorDeRol),
+            FranjaBoton = Hacer("btn", texto("inicio.banner.cta"), colores.Cta, porRol, colorDeRol),
+            PieTexto = Hacer("body", Recortar(texto("footer.nota"), 90), colores.FooterMuted, porRol, colorDeRol),
+            PieCopy = nombre,
+        };
+    }
+
     private static EstiloTexto Hacer(string rol, string t, string colorDefecto,
                                      Dictionary<string, RolTipografico> porRol,
                                      Dictionary<string, string> colorDeRol,
