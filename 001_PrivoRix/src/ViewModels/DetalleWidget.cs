@@ -214,6 +214,13 @@ public sealed partial class ItemDetalle : ObservableObject
     public HashSet<string> Grupos { get; init; } = new();
     public string Titulo     { get; init; } = "";
     public string Subtitulo  { get; init; } = "";
+    // Lo que la lista de tareas del inicio (WTareas) anota en cada fila: la fecha en texto, el
+    // origen, la tarea misma, si se puede completar y el texto del botón que la completa.
+    public string FechaTxt   { get; init; } = "";
+    public string Dim        { get; init; } = "";
+    public object? Ctx       { get; init; }
+    public bool Completa     { get; init; }
+    public string LlenaTxt   { get; init; } = "";
     public string Etiqueta   { get; init; } = "";   // badge naranja a la derecha de los chips
     public string Color      { get; init; } = "azul";
     public string Derecha    { get; init; } = "";

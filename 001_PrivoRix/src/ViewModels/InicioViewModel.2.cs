@@ -47,7 +47,7 @@ public sealed partial class FichaWidget : ObservableObject
 
     /// <summary>Una ficha con su valor, su etiqueta, el icono (clave de recurso), el tinte
     /// (clave de <see cref="Tonos"/>; uno desconocido va en gris) y la clave con que filtra.</summary>
-    public static FichaWidget Hacer(string valor, string etiqueta, string icono, string color, string clave)
+    public static FichaWidget Hacer(string valor, string etiqueta, string icono, string color, string clave = "")
     {
         var (suave, saturado) = Tonos.TryGetValue(color, out var t) ? t : Tonos["gris"];
         return new FichaWidget
