@@ -205,7 +205,7 @@ public class ConfiguracionTests
     public async Task MiSuscripcion_ServidorRechazaYSeAvisa()
     {
         BaseNueva();
-        var vm = new MiSuscripcionViewModel();
+        var vm = new MiSuscripcionViewModel(cargar: false);
         await vm.Cargar();
         Assert.False(vm.HayDatos);
         Assert.True(vm.HayError);
