@@ -9,29 +9,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>Una fila de la grilla de trabajadores.</summary>
-public class TrabajadorRow
-{
-    public TerrenoService.Trabajador T { get; set; } = null!;
-    public Bitmap? Foto { get; set; }
-
-    /// <summary>Valor hora: se ve y se guarda solo con el permiso «Ver costos».</summary>
-    public bool VerCostos { get; set; }
-    public string Valor => VerCostos ? InvComun.N0(T.ValorHh) : "—";
-}
-
-/// <summary>Una fila de la grilla de obras.</summary>
-public class ObraTerrenoRow
-{
-    public TerrenoService.ObraT O { get; set; } = null!;
-    public TerrenoService.Avance Avance { get; set; } = null!;
-
-    /// <summary>Monto del contrato: se ve y se guarda solo con el permiso «Ver costos».</summary>
-    public bool VerCostos { get; set; }
-    public string Monto => VerCostos && O.MontoContrato > 0 ? InvComun.N0(O.MontoContrato) : "—";
-
-    public override string ToString() => O.Nombre;
-}
+// TrabajadorRow y ObraTerrenoRow: las filas con los nombres que usa el XAML están en TerrenoViewModels.cs.
 
 /// <summary>
 /// Configuración → Terreno: obras (con su geocerca y su avance), trabajadores, protocolos y cuadrillas.
@@ -90,7 +68,7 @@ public partial class ConfigTerrenoViewModel : ViewModelBase
                 Plantilla = TerrenoService.PlantillaConsentimiento(cn);
             foreach (var o in TerrenoService.Obras(cn, false))
                 Obras.Add(new ObraTerrenoRow { O = o, VerCostos = VerCostos,
-                                               Avance = TerrenoService.AvanceObra(cn, o.Id).ConRespaldo });
+                                               Avance = TerrenoService.AvanceObra(cn, o.Id).pct });
             Trabajadores.Clear();
             foreach (var t in TerrenoService.Trabajadores(cn, false))
                 Trabajadores.Add(new TrabajadorRow
