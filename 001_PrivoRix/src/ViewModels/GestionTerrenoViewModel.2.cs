@@ -314,10 +314,10 @@ public partial class GestionTerrenoViewModel : ViewModelBase, IEnVivo, IRefresca
     /// Estado and EstadoEsError are always set together, so the message never keeps the error style
     /// of a previous message.
     /// </summary>
-    private void Aviso(string texto, bool esError)
+    private void Aviso(string texto, bool enRojo = false)
     {
         Estado = texto;
-        EstadoEsError = esError;
+        EstadoEsError = enRojo;
     }
 
     public List<ComboItem> Obras { get; private set; }

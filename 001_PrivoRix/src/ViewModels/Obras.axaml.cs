@@ -109,10 +109,10 @@ public partial class ObrasViewModel
     public string FichaTitulo => Obra is { } o ? o.Codigo + " · " + o.Nombre : "";
     public string FichaSub => Obra is { } o ? (o.Cliente.Length > 0 ? o.Cliente : "Sin cliente") + (o.Direccion.Length > 0 ? " · " + o.Direccion : "") : "";
     /// <summary>Aviso de la ficha de la obra — NO pisa el de la pestaña Obras de atrás.</summary>
-    private void AvisoFicha(string t, bool e)
+    private void AvisoFicha(string t, bool error = false)
     {
         FichaEstado = t;
-        FichaEstadoEsError = e;
+        FichaEstadoEsError = error;
     }
 
     // ================================================================ ficha de la obra

@@ -47,7 +47,7 @@ namespace PrivoRix.ViewModels
             if (err != null) { EdGaError = err; return; }
             EdGaAbierto = false;
             RecargarFicha();
-            AvisoFicha("Gasto corregido.", info: false);
+            AvisoFicha("Gasto corregido.");
         }
 
         // El edit de anotación reemplaza fotos (máx 3 se mantiene: quito y adjunto).
@@ -98,7 +98,7 @@ namespace PrivoRix.ViewModels
             // replace the old ones and their indexes can now point to different images.
             foreach (var k in _minis.Keys.Where(k => k.Item1 == _edNoId).ToList()) _minis.Remove(k);
             CargarBitacora();
-            AvisoFicha("Anotación corregida.", info: false);
+            AvisoFicha("Anotación corregida.");
         }
 
         // Los diálogos (editar obra, gasto, anotación) no deben cerrarse por un refresco en vivo.

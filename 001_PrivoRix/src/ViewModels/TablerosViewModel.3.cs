@@ -164,10 +164,10 @@ public partial class TablerosViewModel : ViewModelBase
     private DateTime D => (Desde ?? DateTime.Today.AddDays(-60)).Date;
     private DateTime H => (Hasta ?? DateTime.Today).Date;
 
-    public void Avisar(string texto, bool error)
+    public void Avisar(string texto, bool esError = false)
     {
         Aviso = texto;
-        AvisoEsError = error;
+        AvisoEsError = esError;
     }
 
     public void Cargar()
