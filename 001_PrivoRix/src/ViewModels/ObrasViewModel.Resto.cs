@@ -221,4 +221,26 @@ public partial class ObrasViewModel
         {
             FiltrarNotas();
         }
+
+    public ObrasViewModel() => Cargar();
+
+    // ── Cargar: escrito desde sus llamadores (filtros, confirmaciones, refresco en vivo) ──
+    /// <summary>Lista de obras según el estado y el texto buscados, con su contrato y avance.</summary>
+    private void Cargar()
+    {
+        var estado = ObrasService.Estados.FirstOrDefault(e => e.Nombre == EstadoFiltro).Codigo ?? "";
+        using var cn = PrivoRix.Data.Db.Open();
+        var obras = ObrasService.Obras(cn, estado, (Buscar ?? "").Trim());
+        Filas.Clear();
+        double total = 0;
+        foreach (var o in obras)
+        {
+            var r = ObrasService.Calcular(o.Id);
+            total += r.Contrato;
+            Filas.Add(new ObraRow { O = o, Contrato = r.Contrato, Avance = r.AvancePct });
+        }
+        Totales = obras.Count == 1 ? "1 obra" : $"{obras.Count} obras";
+        if (total > 0) Totales += " · contratos por $" + InvComun.N0(total);
+        Mensaje = obras.Count == 0 ? "No hay obras con este filtro." : "";
+    }
 }
