@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media;
-using PrivoRix.Core;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;

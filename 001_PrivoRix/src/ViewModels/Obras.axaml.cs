@@ -14,7 +14,7 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;

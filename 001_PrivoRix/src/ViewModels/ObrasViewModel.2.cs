@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Helpers;
 using PrivoRix.Models;
 using PrivoRix.Services;
 using PrivoRix.Views;

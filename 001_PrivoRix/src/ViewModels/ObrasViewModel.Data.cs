@@ -5,7 +5,6 @@ using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Core;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;

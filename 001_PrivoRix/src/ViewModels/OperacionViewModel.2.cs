@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using PrivoRix.Services.Models;
 using Avalonia.Media;
 using TS = PrivoRix.Services.TerrenoService;
 

@@ -162,9 +162,9 @@ public partial class ProgramaTrabajoViewModel : ViewModelBase, IEnVivo, IRefresc
                         {
                             var items = programa
                                 .Where(p => p.CuadrillaId == c.Id && p.Fecha.Date == d.Date)
-                                .Select(p => new TarjetaPrograma(p, MkBrush(p.ObraId, 1)))
+                                .Select(p => new TarjetaPrograma { A = p, Color = MkBrush(p.ObraId, 1) })
                                 .ToList();
-                            return new CeldaPrograma { CuadrillaId = c.Id, Fecha = d, Items = items };
+                            return new CeldaPrograma { CuadrillaId = c.Id, Fecha = d, Actividades = items };
                         }).ToList()
                     });
                 }
