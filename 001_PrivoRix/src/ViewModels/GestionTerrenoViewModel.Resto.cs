@@ -163,11 +163,7 @@ public partial class GestionTerrenoViewModel
     }
 
     // ── de GestionTerrenoViewModel.10.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.2.cs, GestionTerrenoViewModel.cs) ──
-    /// <summary>
-    /// Every change to the search text re-runs the piece filter at once, so the list follows each
-    /// keystroke; assigning PiezaFiltro from code also triggers a refilter.
-    /// </summary>
-    partial void OnPiezaFiltroChanged(string value) => AplicarFiltroPieza();
+    // OnPiezaFiltroChanged: el de GestionTerrenoViewModel.12.cs.
 
     // ── de GestionTerrenoViewModel.11.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.2.cs, GestionTerrenoViewModel.cs) ──
     /// <summary>

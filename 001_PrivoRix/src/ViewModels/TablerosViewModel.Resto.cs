@@ -539,13 +539,5 @@ public partial class TablerosViewModel
     [RelayCommand] private void AbrirKpi(string k) => VerPlazoPlaneado(k);
 
     // ── de TablerosViewModel.8.cs (pieza fuera del build: repite miembros de TablerosViewModel.2.cs, TablerosViewModel.3.cs, TablerosViewModel.6.cs, TablerosViewModel.cs) ──
-        /// <summary>
-        /// Every change, including a reset to null, reloads the task list for the work site.
-        /// </summary>
-        partial void OnEvObraChanged(ComboItem? v) => LoadEvTareasDeObra();
-
-        /// <summary>
-        /// Every change of the calendar work site, including null, rebuilds the Gantt data.
-        /// </summary>
-        partial void OnCalObraChanged(ComboItem? v) => EvCultivarGantt();
+        // OnEvObraChanged y OnCalObraChanged de TablerosViewModel.8.cs: otra forma de los de TablerosViewModel.10.cs (arriba).
 }
