@@ -120,7 +120,7 @@ public partial class GestionTerrenoViewModel : ViewModelBase, IEnVivo, IRefresca
     // Obras y trabajadores de la planificación (incluye la opción sin obra / nadie)
     void Combos()
     {
-        ObrasVigentes = TerrenoComun.ComboObras(soloVigentes: true, sinObra: "Despensa (sin obra)");
+        ObrasVigentes = TerrenoComun.ComboObras(true, "Despensa (sin obra)");
         OnPropertyChanged(nameof(ObrasVigentes));
         TrabajadoresActivos = TerrenoComun.ComboTrabajadores(true, "(Nadie en particular)");
         OnPropertyChanged(nameof(TrabajadoresActivos));

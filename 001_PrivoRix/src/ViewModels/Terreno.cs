@@ -141,7 +141,7 @@ public static class TerrenoComun
     /// Same shape as ComboObras: the empty option first with id 0, then the workers the service
     /// returns.
     /// </summary>
-    public static List<ComboItem> ComboTrabajadores(bool soloActivos, string vacio)
+    public static List<ComboItem> ComboTrabajadores(bool soloActivos, string vacio = "")
     {
         var l = new List<ComboItem> { new(0, vacio) };
         l.AddRange(TerrenoService.Trabajadores(soloActivos).Select(t => new ComboItem(t.Id, t.Nombre)));

@@ -198,8 +198,8 @@ public partial class TerrenoViewModel : ViewModelBase, IEnVivo, IRefrescable
         // Setting the filters in the constructor fires their change handlers. The flag keeps them
         // from loading four times, and a single Cargar runs at the end.
         _cargando = true;
-        Obras = TerrenoComun.ComboObras(todas: false, otras: "(Todas las obras)");
-        Trabajadores = TerrenoComun.ComboTrabajadores(todos: false, otros: "(Todos)");
+        Obras = TerrenoComun.ComboObras(true, "(Todas las obras)");
+        Trabajadores = TerrenoComun.ComboTrabajadores(true, "(Todos)");
         ObraFiltro = Obras[0];
         TrabajadorFiltro = Trabajadores[0];
         // The first entry of Obras is the one ObraFiltro starts on. The Avance tab needs a
@@ -464,9 +464,9 @@ public partial class TerrenoViewModel : ViewModelBase, IEnVivo, IRefrescable
                 true);
             return;
         }
-        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(todos: true, otros: "(Elige el trabajador)");
+        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(false, "(Elige el trabajador)");
         OnPropertyChanged(nameof(TrabajadoresActivos));
-        ObrasVigentes = TerrenoComun.ComboObras(todas: true, otras: "(Elige la obra)");
+        ObrasVigentes = TerrenoComun.ComboObras(false, "(Elige la obra)");
         OnPropertyChanged(nameof(ObrasVigentes));
         MTrabajador = TrabajadoresActivos[0];
         MObra = ObrasVigentes[0];
@@ -527,7 +527,7 @@ public partial class TerrenoViewModel : ViewModelBase, IEnVivo, IRefrescable
     {
         if (!c.PuedeMarcar) return;
         _avCasillero = c;
-        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(todos: true, otros: "(Sin indicar)");
+        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(false, "(Sin indicar)");
         OnPropertyChanged(nameof(TrabajadoresActivos));
         AvTitulo = c.Item + (c.C.Lugar.Length > 0 ? " · " + c.C.Lugar : "");
         AvTrabajador = TrabajadoresActivos[0];
@@ -626,9 +626,9 @@ public partial class TerrenoViewModel : ViewModelBase, IEnVivo, IRefrescable
                 true);
             return;
         }
-        ObrasVigentes = TerrenoComun.ComboObras(todas: true, otras: "(Elige la obra)");
+        ObrasVigentes = TerrenoComun.ComboObras(false, "(Elige la obra)");
         OnPropertyChanged(nameof(ObrasVigentes));
-        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(todos: true, otros: "(Sin indicar)");
+        TrabajadoresActivos = TerrenoComun.ComboTrabajadores(false, "(Sin indicar)");
         OnPropertyChanged(nameof(TrabajadoresActivos));
         // The obra chosen in the Avance tab is preselected if it is among the current obras.
         // Otherwise the first entry is used.
