@@ -788,7 +788,7 @@ public partial class ConfigTerrenoViewModel : ViewModelBase
     [ObservableProperty] private string _qNombre = "";
     [ObservableProperty] private string _qLinea = "";
     public List<ComboItemTexto> RolesCuadrilla { get; } = TerrenoService.RolesCuadrilla
-        .Select(r => new ComboItemTexto(r.rol, r.etiqueta)).ToList();
+        .Select(r => new ComboItemTexto(r.Codigo, r.Nombre)).ToList();
     public List<ComboItem> PersonasCuadrilla { get; private set; } = new();
     public List<string> LineasCuadrilla { get; private set; } = new();
     public ObservableCollection<MiembroFila> QMiembros { get; } = new();
@@ -859,7 +859,7 @@ public partial class ConfigTerrenoViewModel : ViewModelBase
 
     /// <summary>El siguiente rol libre de ese tipo (A2 si A1 ya está, por ejemplo).</summary>
     private string? SiguienteRol(char tipo, ICollection<string> usados)
-        => TerrenoService.RolesCuadrilla.Select(r => r.rol)
+        => TerrenoService.RolesCuadrilla.Select(r => r.Codigo)
             .FirstOrDefault(k => k[0] == tipo && !usados.Contains(k));
 
     [RelayCommand]

@@ -334,7 +334,7 @@ public partial class EjecutadoObraViewModel : ViewModelBase, IEnVivo, IRefrescab
         // The marks on the photo are stored only once the progress row exists. Without an id there
         // is no row to attach them to.
         if (f is not null && avanceId > 0)
-        { using var cn = Db.Open(); FotosMarcadas.GuardarExtras(cn, "terr_avances", avanceId, f); }
+        { using var cn = Db.Open(); FotosMarcadas.GuardarExtras(cn, "terr_avances", avanceId, new[] { f }); }
         MarcarAbierta = false;
         CargarLugares();
     }
