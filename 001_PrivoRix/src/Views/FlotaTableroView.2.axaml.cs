@@ -16,7 +16,7 @@ namespace PrivoRix.Views
     /// <summary>La pestaña Flota: dos acciones de todos los días sobre la flota.</summary>
     public partial class FlotaTableroView : UserControl
     {
-        public FlotaTableroView() => InitializeComponent();
+        // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
 
         private void InitializeComponent()
         {
@@ -83,13 +83,13 @@ namespace PrivoRix.Views
             filaIndicadores.Children.Add(indicadores);
             tablero.Children.Add(filaIndicadores);
 
-            // ConstruirPanelTarjetas and ConstruirTarjetaVehiculo are not defined in this file, so
-            // the class must supply them in another partial part. The template ignores its item,
+            // El panel (WrapItemsPanel) y la tarjeta (CrearTarjetaVehiculo) están en otras piezas de
+            // la clase. The template ignores its item,
             // so each card gets its data through the inherited DataContext.
             var tarjetas = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => ConstruirPanelTarjetas()),
-                ItemTemplate = new FuncDataTemplate<TarjetaVehiculo>((_, _) => ConstruirTarjetaVehiculo()),
+                ItemsPanel = WrapItemsPanel,
+                ItemTemplate = new FuncDataTemplate<TarjetaVehiculo>((_, _) => CrearTarjetaVehiculo()),
             };
             tarjetas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tarjetas"));
             var lista = new ScrollViewer

@@ -13,8 +13,5 @@ public partial class FlotaTableroView : UserControl
     /// </summary>
     private static readonly ITemplate<Panel?> WrapItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    public FlotaTableroView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
 }

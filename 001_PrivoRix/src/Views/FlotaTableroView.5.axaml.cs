@@ -13,10 +13,7 @@ namespace PrivoRix.Views;
 /// <summary>Tablero de Flota.</summary>
 public partial class FlotaTableroView : UserControl
 {
-    public FlotaTableroView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
+    // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
 
     /// <summary>Tarjeta de un vehículo del tablero.</summary>
     private Control CrearTarjetaVehiculo()
@@ -220,5 +217,18 @@ public partial class FlotaTableroView : UserControl
         botonMantencionContenido.Children.Add(new TextBlock { Text = "Mantención", FontSize = 12.5 });
 
         return tarjeta;
+    }
+
+    /// <summary>Un aviso del vehículo (revisión técnica, permiso, seguro, mantención): el texto
+    /// con el color del aviso (rojo si está vencido, ámbar si está por vencer).</summary>
+    private static Control CrearFilaAviso()
+    {
+        var fila = new Border { CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3, 8, 3) };
+        fila.Bind(Border.BackgroundProperty, new Binding("Fondo"));
+        var texto = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+        texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
+        texto.Bind(TextBlock.ForegroundProperty, new Binding("Tinta"));
+        fila.Child = texto;
+        return fila;
     }
 }

@@ -6,10 +6,7 @@ namespace PrivoRix.Views;
 
 public partial class ProgramaTrabajoView : UserControl
 {
-    public ProgramaTrabajoView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de ProgramaTrabajoView.2.axaml.cs (con los manejadores de clic y toque)
 
     /// <summary>
     /// Escape marks the event handled only when the view model reports it closed something, so
