@@ -205,7 +205,7 @@ public class TerrenoTests
         using (var cn = Db.Open())
             Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta, costo, manejainventario, stock_minimo) VALUES ('CEM', 'Cemento 25 kg', 1, 5990, 4000, 1, 10)");
         var vm = new MaterialesTerrenoViewModel { Pestania = MaterialesTerrenoViewModel.PestaniaStock };
-        Assert.Contains(vm.Stock, s => s.S.Nombre == "Cemento 25 kg");
+        Assert.Contains(vm.Stock, s => s.Producto == "Cemento 25 kg");
     }
 
     [Fact] // J115 Tablero de flota (FlotaTableroViewModel)
