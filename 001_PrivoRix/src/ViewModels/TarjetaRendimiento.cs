@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
-using Torrenex.Shared.Data;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels
