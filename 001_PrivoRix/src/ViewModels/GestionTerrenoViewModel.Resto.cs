@@ -59,8 +59,8 @@ public partial class GestionTerrenoViewModel
         foreach (var g in filas.GroupBy(p => p.TrabajadorId))
         {
             // Sus horas de taller en el período, día por día.
-            var hs = horasD.Where(x => x.Trab == g.Key).ToList();
-            double sobre(System.Func<DateTime, bool> t) => hs.Where(x => t(x.Fecha)).Sum(x => x.Horas);
+            var hs = horasD.Where(x => x.TrabajadorId == g.Key).ToList();
+            double sobre(System.Func<DateTime, bool> t) => hs.Where(x => t(x.Dia)).Sum(x => x.Horas);
             // Tendencia compares workshop hours, not pieces, in the second half of the period
             // against the first. For example, 10 h then 15 h gives +50 %. It stays empty if either
             // half has no hours.

@@ -26,10 +26,7 @@ namespace PrivoRix.Views
     {
         private PrivoRix.ViewModels.DocumentosViewModel? _docsVm;
 
-        public GestionTerrenoView()
-        {
-            InitializeComponent();
-        }
+        // constructor: el de GestionTerrenoView.axaml.cs
 
         protected override void OnInitialized()
         {

@@ -14,10 +14,7 @@ namespace PrivoRix.Views
     /// </summary>
     public partial class GestionTerrenoView : UserControl
     {
-        public GestionTerrenoView()
-        {
-            this.InitializeComponent();
-        }
+        // constructor: el de GestionTerrenoView.axaml.cs
 
         /// <summary>
         /// async void is the event-handler form; the DataContext check runs before the picker

@@ -17,10 +17,7 @@ namespace PrivoRix.Views;
 
 public partial class MaestranzaView : UserControl
 {
-    public MaestranzaView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de MaestranzaView.2.axaml.cs
 
     private Control CrearBotonFotos()
     {

@@ -11,10 +11,7 @@ namespace PrivoRix.Views
 {
     public partial class MaestranzaView : UserControl
     {
-        public MaestranzaView()
-        {
-            InitializeComponent();
-        }
+        // constructor: el de MaestranzaView.2.axaml.cs
 
         // Fila de un ítem de la orden: quitar, descripción, producto, cantidad y precio.
         internal static readonly FuncDataTemplate<object> PlantillaItemOrden = new FuncDataTemplate<object>((_, _) =>

@@ -11,10 +11,7 @@ namespace PrivoRix.Views;
 
 public partial class PersonalTerrenoView : UserControl
 {
-    public PersonalTerrenoView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de PersonalTerrenoView.2.axaml.cs (con los botones de cada fila)
 
     // Los botones +/- del zoom se reconocen por sus classes.
     private void zoom_ClickTemporal(object sender, RoutedEventArgs e)
