@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
-using Gescom.Controls;
 using PrivoRix.Models;
 
 namespace PrivoRix.Views;

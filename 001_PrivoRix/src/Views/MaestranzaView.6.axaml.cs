@@ -11,7 +11,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrivoRix.Services;
-using PrivoRix.Services.Adjuntos;
+using static PrivoRix.Services.Adjuntos;
 
 namespace PrivoRix.Views;
 

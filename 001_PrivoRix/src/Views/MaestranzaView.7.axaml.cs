@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using PrivoRix.Services.Maestranza;
 
 
 namespace PrivoRix.Views;
