@@ -12,6 +12,11 @@ namespace PrivoRix.Views
 {
     public partial class LabelShellView : UserControl
     {
+        public LabelShellView()
+        {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// Wired to BtnCambiarCarpeta, which has no Command binding in the markup. async void is
         /// required for an event handler, so any exception here is not observed by a caller.
