@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using PrivoRix.ViewModels;
-using PrivoRix.Helpers;
 
 namespace PrivoRix.Views
 {
