@@ -108,10 +108,12 @@ public class LabelTests
         Assert.Equal(0, shell.SinGuardar);
 
         var ruta = Assert.Single(Directory.GetFiles(carpeta, "*.etiqueta", SearchOption.AllDirectories));
-        // Como al abrirla desde el escritorio: llega por ArchivoAbierto y la carcasa la pasa al diseñador.
+        // Como al abrir GescomLabel con ese archivo: llega por ArchivoAbierto antes que la ventana y la
+        // carcasa nueva lo pasa a su diseñador.
         ArchivoAbierto.Recibir(ruta);
-        shell.AbrirArchivoPendiente();
-        var abierta = d.Sel!.P;
+        var otra = new LabelShellViewModel(_ => { });
+        Assert.False(ArchivoAbierto.HayPendiente);
+        var abierta = otra.Disenador.Sel!.P;
         Assert.NotSame(original, abierta);
         Assert.Equal(new[] { "texto", "barras" }, abierta.Piezas.Select(p => p.Tipo));
         Assert.Equal(original.Piezas.Select(p => p.Texto), abierta.Piezas.Select(p => p.Texto));

@@ -23,6 +23,8 @@ public partial class LabelShellViewModel : ViewModelBase
         _alPerderLicencia = alPerderLicencia;
         LabelApp.AbrirAlmacen();
         _disenador = new EtiquetadorViewModel();
+        // Y lo que llegó antes de que existiera la carcasa (el .etiqueta de la línea de órdenes).
+        AbrirArchivoPendiente();
         _licencia  = LicenciaLabel.Verificar();
         // Not awaited. The method catches its own exceptions and posts every result to the UI
         // thread.
