@@ -174,8 +174,8 @@ public partial class MainViewModel : ViewModelBase
         var nov = Novedades.AlAbrir();
         if (nov is { } n)
         {
-            TituloNovedades = n.titulo;
-            LineasNovedades = string.Join("\n", n.lineas.Select(l => "·  " + l));
+            TituloNovedades = n.Titulo;
+            LineasNovedades = string.Join("\n", n.Lineas.Select(l => "·  " + l));
             HayNovedades = true;
         }
 

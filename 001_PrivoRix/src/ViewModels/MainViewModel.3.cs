@@ -58,7 +58,7 @@ public partial class MainViewModel : ViewModelBase
             clientesItems.AddRange(new (string, string, Func<ViewModelBase>, string, string)[]
             {
                 ("Geo Clientes", "geo_consultar", () => new GeoClientesViewModel(), null, "IconMapa"),
-                ("Tareas", "geo_consultar", () => new TareasGeoViewModel(), null, "IconTareas"),
+                ("Tareas", "geo_consultar", () => new TareasViewModel(), null, "IconTareas"),
                 ("Actividades", "geo_consultar", () => new ActividadesViewModel(), null, "IconHistorial"),
             });
         }
@@ -125,7 +125,7 @@ public partial class MainViewModel : ViewModelBase
             ("Bandeja de facturas",
              BandejaFacturasViewModel.Disponible ? "compras_acceso" : "\0",
              () => new BandejaFacturasViewModel(), null, "IconCajaFlechaArriba"),
-            ("Facturas", "compras_acceso", () => new FacturasCompraViewModel(), null, "IconDocumentoTexto"),
+            ("Facturas", "compras_acceso", () => new ComprasViewModel(), null, "IconDocumentoTexto"),
             (PrototipoComprasViewModel.Titulo,
              PrototipoCompras.SubidaMasivaDisponible ? "compras_acceso" : "\0",
              () => new PrototipoComprasViewModel(), null, "IconBalanza"),
@@ -136,7 +136,7 @@ public partial class MainViewModel : ViewModelBase
              () => new OrdenesCompraViewModel(), null, "IconCarrito"),
             ("Egresos Varios", "egv_crear", () => new EgresosVariosViewModel(), null, "IconBilletera"),
             ("Comparador de Precios", "com_comparador", () => new ComparadorPreciosViewModel(), null, "IconEtiquetas"),
-            ("Estimador de compras", "compras_acceso", () => new EstimadorCompraViewModel(), null, "IconCarrito"));
+            ("Estimador de compras", "compras_acceso", () => new EstimadorComprasViewModel(), null, "IconCarrito"));
 
         // lazyInventario is created but no row here uses it; each inventory row builds its own
         // view.
@@ -197,10 +197,10 @@ public partial class MainViewModel : ViewModelBase
         {
             Grupo("Producción", "IconProduccion",
                 ("Recetas", "prod_recetas", () => new RecetasViewModel(), null, "IconLibroOk"),
-                ("Producción", "prod_pedidos", () => new PedidosProduccionViewModel(), null, "IconProduccion"),
+                ("Producción", "prod_pedidos", () => new ProduccionViewModel(), null, "IconProduccion"),
                 ("Órdenes", "prod_ordenes", () => new OrdenesProduccionViewModel(), null, "IconPortapapelesTarea"),
                 ("Entregas", "prod_entregas", () => new EntregasProduccionViewModel(), null, "IconCamion"),
-                ("Prefactura", "prod_facturar", () => new FacturarProduccionViewModel(), null, "IconReciboDinero"),
+                ("Prefactura", "prod_facturar", () => new PrefacturaProduccionViewModel(), null, "IconReciboDinero"),
                 ("Precios por cliente", "prod_precios", () => new PreciosClienteViewModel(), null, "IconEtiquetas"),
                 ("Mermas", "prod_mermas", () => new MermasViewModel(), null, "IconFlechaTendenciaBaja"),
                 ("Informe de producción", "prod_informe", () => new InformeProduccionViewModel(), null, "IconGraficoMultiple"),
@@ -217,7 +217,7 @@ public partial class MainViewModel : ViewModelBase
         if (fabrica && Session.IndustriaActiva())
         {
             Grupo("Industria", "IconProduccion",
-                ("Tu planta hoy", "fab_planta", () => new UnidadInicioViewModel(), null, "IconInicio"),
+                ("Tu planta hoy", "fab_planta", () => new TuPlantaHoyViewModel(IrA, TieneEntrada), null, "IconInicio"),
                 // ── Planificar ──
                 ("§Planificar", "", null, null, null),
                 ("Programación de la planta", "fab_planta", () => new ProgramacionPlantaViewModel(), null, "IconCalendario"),
@@ -231,7 +231,7 @@ public partial class MainViewModel : ViewModelBase
                 ("Subcontratación", "fab_planta", () => new SubcontratosViewModel(), null, "IconCamion"),
                 // ── Producir ──
                 ("§Producir", "", null, null, null),
-                ("Tablero de la planta", "fab_planta", () => new TableroPlantaViewModel(), null, "IconGraficoMultiple"),
+                ("Tablero de la planta", "fab_planta", () => new TableroIndustriaViewModel(IrA, TieneEntrada), null, "IconGraficoMultiple"),
                 ("Terminal de planta", "fab_planta", () => new TerminalPlantaViewModel(), null, "IconPersonasLista"),
                 ("Tablet de planta", "fab_planta", () => new TabletPlantaViewModel(), null, "IconPersonasLista"),
                 ("Pantalla de planta (andon)", "fab_planta", () => new AndonViewModel(false), null, "IconVelocimetro"),
@@ -240,7 +240,7 @@ public partial class MainViewModel : ViewModelBase
                 ("Centros de trabajo", "fab_config", () => new CentrosTrabajoViewModel(), null, "IconOpciones"),
                 ("Balanceo de línea", "fab_planta", () => new BalanceoViewModel(), null, "IconBarras"),
                 ("Cambios de ingeniería y documentos", "fab_ingenieria", () => new IngenieriaViewModel(), null, "IconListaVinetas"),
-                ("Diagramas del proceso", "fab_ingenieria", () => new DiagramasViewModel(), null, "IconGraficoMultiple"),
+                ("Diagramas del proceso", "fab_ingenieria", () => new ProcesoViewModel(IrA), null, "IconGraficoMultiple"),
                 ("Productos a medida", "fab_ingenieria", () => new ProductosMedidaViewModel(), null, "IconListaVinetas"),
                 ("Lotes y trazabilidad", "fab_planta", () => new LotesViewModel(), null, "IconEtiquetas"),
                 ("Números de serie y garantías", "fab_planta", () => new SeriesViewModel(), null, "IconEtiquetas"),
@@ -304,23 +304,23 @@ public partial class MainViewModel : ViewModelBase
             // Several rows below open the same view type with a different Pestania or Modo. Each
             // click creates a new instance, unlike the shared cylinder view.
             Grupo("Terreno", "IconUbicacion",
-                ("Inicio de operación", "terr_ver", () => new InicioTerrenoViewModel(), null, "IconInicio"),
+                ("Inicio de operación", "terr_ver", () => new OperacionViewModel(IrA, TieneEntrada), null, "IconInicio"),
                 ("Estados de avance y procedimientos", "terr_ver", () => new DocumentosTerrenoViewModel(), null, "IconPortapapelesTarea"),
                 // Con el plan de obras se muestra su gestión; sin obras, la configuración de terreno.
                 obrasPlan
                     ? ("Obras", "obr_ver", () => new ObrasViewModel(), null, "IconUbicacion")
                     : ("Obras y geocercas", "terr_editar", () => new ConfigTerrenoViewModel(), null, "IconUbicacion"),
                 ("Cuadrillas", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 4 }, null, "IconPersonasLista"),
-                ("Programa de trabajo", "terr_ver", () => new CalendarioTerrenoViewModel(), null, "IconCalendarioMes"),
+                ("Programa de trabajo", "terr_ver", () => new ProgramaTrabajoViewModel(IrA), null, "IconCalendarioMes"),
                 ("Tableros", "terr_tableros", () => new TablerosViewModel(), null, "IconCuadricula"),
-                ("Hoy en terreno", "terr_ver", () => new HoyTerrenoViewModel(), null, "IconCalendarioDia"),
+                ("Hoy en terreno", "terr_ver", () => new TerrenoViewModel(IrA), null, "IconCalendarioDia"),
                 ("Ejecutado de la obra", "terr_ver", () => new EjecutadoObraViewModel(0), null, "IconOk"),
-                ("Inconvenientes", "terr_ver", () => new InconvenientesViewModel(), null, "IconAlerta"),
+                ("Inconvenientes", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaInconvenientes }, null, "IconAlerta"),
                 ("Visor de obras", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 1 }, null, "IconMapa"));
             Grupo("Personal en terreno", "IconPersonaCirculo",
                 ("Mi jornada", "terr_marcar", () => new MiJornadaViewModel(), null, "IconPersonaCirculo"),
                 ("Dónde está el personal", "terr_ver", () => new PersonalTerrenoViewModel(), null, "IconUbicacion"),
-                ("Asistencia", "terr_ver", () => new AsistenciaTerrenoViewModel(), null, "IconReloj"),
+                ("Asistencia", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaAsistencia }, null, "IconReloj"),
                 ("Movimientos del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 2 }, null, "IconListaVinetas"),
                 ("Bitácora del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 4 }, null, "IconLibroOk"),
                 ("Tareas del personal", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 1, Modo = "tareas" }, null, "IconPortapapelesTarea"),
@@ -331,26 +331,26 @@ public partial class MainViewModel : ViewModelBase
                 ("Revisiones de taller", "terr_ver", () => new MaestranzaViewModel { Pestania = 2 }, null, "IconEscudoOk"),
                 ("Análisis de planos", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"));
             Grupo("Despensa", "IconCajaFlechaArriba",
-                ("Entregar material", "terr_ver", () => new DespensaViewModel(), null, "IconCajaFlechaArriba"),
+                ("Entregar material", "terr_ver", () => new MaterialesTerrenoViewModel(IrA), null, "IconCajaFlechaArriba"),
                 ("Petición de materiales", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 5, Modo = "peticiones" }, null, "IconCarrito"),
-                ("Stock crítico", "terr_ver", () => new StockCriticoViewModel(), null, "IconAlerta"),
+                ("Stock crítico", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaStock }, null, "IconAlerta"),
                 ("Guías de despacho", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 4, Modo = "guias" }, null, "IconCamion"),
                 ("Rendición de gastos", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 3, Modo = "gastos" }, null, "IconBilletera"));
             Grupo("Flota", "IconCamion",
-                ("Tablero de flota", "terr_ver", () => new FlotaViewModel(), null, "IconCuadricula"),
+                ("Tablero de flota", "terr_ver", () => new FlotaTableroViewModel(IrA), null, "IconCuadricula"),
                 ("Vehículos y maquinaria", "terr_ver", () => new FlotaTerrenoViewModel(), null, "IconCamion"),
                 ("Kilometraje y combustible", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 1 }, null, "IconVelocimetro"),
                 ("Mantenciones", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 2 }, null, "IconPortapapelesAjustes"));
             Grupo("Reportes de producción", "IconGraficoMultiple",
-                ("Panel de rendimiento", "terr_ver", () => new IndicadoresProduccionViewModel(), null, "IconGraficoMultiple"),
+                ("Panel de rendimiento", "terr_ver", () => new RendimientoViewModel(IrA), null, "IconGraficoMultiple"),
                 ("Centros de costo", "terr_costos", () => new GestionTerrenoViewModel { Modo = "costos" }, null, "IconCalculadoraDinero"),
-                ("Costo por obra", "terr_costos", () => new CostosObraViewModel(), null, "IconDinero"),
+                ("Costo por obra", "terr_costos", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaCostos }, null, "IconDinero"),
                 ("Tablero de producción", "terr_ver", () => new MaestranzaViewModel { Pestania = 3 }, null, "IconTendencia"),
                 ("Análisis y planos de fabricación", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"),
                 ("Horas hombre por centro de costo", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 6, Modo = "horas" }, null, "IconReloj"),
                 ("Horas hombre: programado y real", "terr_ver", () => new HorasProgramadoRealViewModel(), null, "IconCalendarioOk"),
                 ("Ranking de eficiencia", "terr_costos", () => new GestionTerrenoViewModel { Pestania = 2, Modo = "ranking" }, null, "IconTrofeo"),
-                ("Consumo de materiales por trabajador", "terr_ver", () => new ConsumoTrabajadorViewModel(), null, "IconUsoDatos"));
+                ("Consumo de materiales por trabajador", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaConsumo }, null, "IconUsoDatos"));
         }
 
         // The cash register needs a point of sale; a direct-sale setup gets no Caja entry.
@@ -361,7 +361,7 @@ public partial class MainViewModel : ViewModelBase
         if (!Plataforma.EsTelefono || PrivoRix.Services.SiiRemoto.Puentes().Count > 0)
         {
             Grupo("Impuestos", "IconBanco",
-                ("Configuración SII", "sii_consultar", () => new ConfigSiiViewModel(), null, "IconOpciones"),
+                ("Configuración SII", "sii_consultar", () => new AccesoSiiViewModel(), null, "IconOpciones"),
                 ("Registro de Compra y Venta", "sii_consultar", () => new RegistroCompraVentaSiiViewModel(), null, "IconBanco"),
                 ("Cuadratura SII e IVA", "sii_consultar", () => new CuadraturaSiiViewModel(), null, "IconBalanza"),
                 ("Reparar puente SII", Plataforma.EsTelefono ? "\0" : "sii_consultar", () => new RepararPuenteViewModel(), null, "IconLlave"));
@@ -369,7 +369,7 @@ public partial class MainViewModel : ViewModelBase
 
         Grupo("Reportes", "IconInformes",
             ("Auditoría Interna", "auditoria_ver", () => new ReporteAuditoriaInternaViewModel(), null, "IconEscudoOk"),
-            ("Alertas del Día", "rep_dashboard_alertas", () => new DashboardAlertasViewModel(), null, "IconRayo"),
+            ("Alertas del Día", "rep_dashboard_alertas", () => new ReporteAlertasDiaViewModel(IrA), null, "IconRayo"),
             ("Cobranzas", "cobranza_ver", () => new CobranzaViewModel(), null, "IconReciboDinero"),
             ("Resumen General", "rep_resumen", () => new ReporteResumenGeneralViewModel(), null, "IconVelocimetro"),
             ("Ventas Diarias", "rep_ventas_d", () => new ReporteVentasDiariasViewModel(), null, "IconCalendarioDia"),
@@ -421,7 +421,7 @@ public partial class MainViewModel : ViewModelBase
         {
             config.AddRange(new (string, string, Func<ViewModelBase>, string, string)[]
             {
-                ("Configuración de tienda", "config_store", () => new ConfigStoreViewModel(), null, "IconTienda"),
+                ("Configuración de tienda", "config_store", () => new ConfigTiendaViewModel(), null, "IconTienda"),
                 ("Pedidos online", "config_store", () => new PedidosOnlineViewModel(), null, "IconCarrito"),
             });
         }
@@ -440,10 +440,10 @@ public partial class MainViewModel : ViewModelBase
                 null, PuntosService.Contratado ? "IconEstrella" : "IconEscudoCandado"),
             ("Proveedores", "cfg_proveedores", () => new ProveedoresViewModel(), null, "IconCamion"),
             ("Sucursales", "cfg_sucursales", () => new SucursalesViewModel(), null, "IconEdificio"),
-            ("Recursos Humanos", "cfg_personal", () => new PersonalViewModel(), null, "IconTarjetaContacto"),
+            ("Recursos Humanos", "cfg_personal", () => new UsuariosViewModel(), null, "IconTarjetaContacto"),
             ("Comunas", "cfg_comunas", () => new ComunasViewModel(), null, "IconUbicacion"),
             ("Usuarios", "cfg_usuarios", () => new UsuariosViewModel(), null, "IconPersonaCirculo"),
-            ("Permisos", SoloAdministrador, () => new PermisosViewModel(), null, "IconEscudoCandado"),
+            ("Permisos", SoloAdministrador, () => new UsuariosViewModel(), null, "IconEscudoCandado"),
             ("Parámetros", "cfg_parametros", () => new ParametrosViewModel(), null, "IconOpciones"),
             ("Orden de Trabajo", "work_order", () => new ConfigOtViewModel(), null, "IconPortapapelesAjustes"),
             ("Impresión", "", () => new ConfigImpresionViewModel(), null, "IconImprimir"),
@@ -455,7 +455,7 @@ public partial class MainViewModel : ViewModelBase
         Grupo("Configuración", "IconParametros", config.ToArray());
 
         // Help is added after all groups so it is always the last entry.
-        Items.Add(new NavItem("Ayuda", "IconAyuda", () => new PrivoRix.ViewModels.AyudaViewModel()));
+        Items.Add(new NavItem("Ayuda", "IconAyuda", () => new PrivoRix.ViewModels.AyudaViewModel(IrA)));
 
         // Shortcuts and the bar are loaded only after Items is complete, since they are built from
         // the finished menu.

@@ -4,7 +4,6 @@ using System.Linq;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PrivoRix.Pages;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;

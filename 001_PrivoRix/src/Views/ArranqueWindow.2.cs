@@ -15,7 +15,7 @@ namespace PrivoRix.Views;
 /// Se siembra con <see cref="AgregarPaso"/>; cada cargador avisa con <see cref="EnCurso"/> al empezar su parte. Si una
 /// base se cuelga, se ve exactamente cuál: el paso detenido queda el último marcado.
 /// </summary>
-public sealed class ArranqueWindow : Window
+public sealed partial class ArranqueWindow : Window
 {
     private readonly StackPanel _pasos = new() { Spacing = 8 };
     private readonly ProgressBar _barra = new() { IsIndeterminate = true, Height = 6, MinHeight = 6, CornerRadius = new CornerRadius(3) };
