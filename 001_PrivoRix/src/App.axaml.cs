@@ -185,7 +185,7 @@ public partial class App : Application
         arranque.Boton("Actualizar después", () => despues.Cancel());
         // p is a fraction from 0 to 1. For example, 0.42 shows as "42 %" in the text and as 42 on
         // the progress bar.
-        var error = await Services.Actualizador.DescargarEInstalar(info, p => arranque.EnCurso(PasoLabelActualizar, $"{titulo} Descargando… {p:P0}", p * 100), reiniciar: true, cancelacion: despues.Token);
+        var error = await Services.Actualizador.DescargarEInstalar(info, p => arranque.EnCurso(PasoLabelActualizar, $"{titulo} Descargando… {p:P0}", p * 100), automatico: true, cancelar: despues.Token);
         arranque.QuitarBoton();
         if (error != null)
         {
@@ -197,7 +197,7 @@ public partial class App : Application
         arranque.EnCurso(PasoLabelActualizar, "Instalando GescomLabel " + info.Version + "… Se vuelve a abrir solo.", 100);
         await Task.Delay(900); // que alcance a leerse
         // Returning true makes the caller return without opening the designer. The relaunch after
-        // installing is requested with reiniciar: true.
+        // installing is requested with automatico: true.
         desktop.Shutdown();
         return true;
     }
@@ -225,7 +225,7 @@ public partial class App : Application
         if (!Services.PlantaPractica.Activa)
         {
             Services.SiiBridge.ArrancarEnSegundoPlanoAsync();
-            if (Services.NubeService.Conectada) Services.NubeService.Arrancar(intervaloMinutos: 5);
+            if (Services.NubeService.Conectada) Services.NubeService.Arrancar(cadaSegundos: 5);
             Services.SiiEjecutor.Arrancar();
             Services.Respaldo.Automatico();
         }

@@ -59,6 +59,11 @@ sealed partial class Program
             })
             .WithInterFont()
             .LogToTrace(Avalonia.Logging.LogEventLevel.Warning);
+
+    /// <summary>Cómo dibuja la ventana en macOS: Metal si lo hay, si no OpenGL y, en último
+    /// caso, por software (en las otras plataformas no se usa).</summary>
+    private static AvaloniaNativeRenderingMode[] ModoDeDibujoMac() =>
+        [AvaloniaNativeRenderingMode.Metal, AvaloniaNativeRenderingMode.OpenGl, AvaloniaNativeRenderingMode.Software];
 } 
 
 /// <summary>

@@ -20,7 +20,7 @@ public partial class MainViewModel : ViewModelBase
         // Home opens the cylinder screen instead of the normal start screen when the app runs as
         // the cylinder app; the choice is made once per build.
         Items.Add(new NavItem("Inicio", "IconInicio",
-            Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel())));
+            Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel(IrA))));
 
         // The contracted module list is read once and kept in _modulosDelMenu, so every check
         // below uses the same set for this build.

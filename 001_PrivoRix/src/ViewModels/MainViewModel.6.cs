@@ -10,8 +10,6 @@ namespace PrivoRix.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    [ObservableProperty] private int _solicitudesWebMensajes;
-
     partial void OnBuscarMenuChanged(string value)
     {
         ResultadosMenu.Clear();

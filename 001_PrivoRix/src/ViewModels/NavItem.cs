@@ -82,8 +82,8 @@ public partial class NavItem : ObservableObject
     /// <summary>Ruta legible del acceso: el div y el nombre ("Mantención/Panel de control").</summary>
     public string Ruta => Padre == null ? Titulo : Padre.Titulo + "/" + Titulo;
     /// <summary>Lo que mira el buscador del menú: el nombre, el div donde cae y la marca
-    /// técnica, sin tildes.</summary>
-    public string Texto => BusquedaTexto.SinTildes($"{Nombre} {Padre?.Nombre} {Tecnico}".Trim());
+    /// técnica.</summary>
+    public string Texto => $"{Nombre} {Padre?.Nombre} {Tecnico}".Trim();
 
     /// <summary>
     /// Changing this also changes EnBloque for the entry itself; the children are notified by hand

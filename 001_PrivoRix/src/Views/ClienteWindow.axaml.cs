@@ -22,6 +22,66 @@ public partial class ClienteWindow : Window
     /// <summary>Editor del bloque Ubicación.</summary>
     private readonly UbicacionesClienteEditor _ubicacion = new();
 
+    public ClienteWindow()
+    {
+        InitializeComponent();
+        CargarCombos();
+        PrepararUbicacion();
+        TxtRut.TextChanged += Rut_TextChanged;
+        CuerpoDatos.SizeChanged += Cuerpo_SizeChanged;
+        KeyDown += Ventana_KeyDown;
+        BtnCancelar.Click += Cancelar_Click;
+        BtnGuardar.Click += Guardar_Click;
+    }
+
+    /// <summary>Crea el cliente con lo escrito (como el alta de Clientes) y cierra devolviéndolo.</summary>
+    private void Guardar()
+    {
+        var nombre = (TxtNombre.Text ?? "").Trim();
+        var rut = (TxtRut.Text ?? "").Trim();
+        if (nombre.Length == 0) { MsgError.Text = "RUT y Razón Social son obligatorios"; return; }
+        // El RUT es opcional: se revisa solo si se escribió.
+        if (rut.Length > 0 && !Services.OrdenTrabajoService.RutValido(rut)) { MsgError.Text = "El RUT no es válido."; return; }
+        if (_ubicacion.ErrorCoordenadas is { Length: > 0 }) { MsgError.Text = "Revise las coordenadas de la ubicación."; return; }
+
+        using var cn = Db.Open();
+        if (rut.Length > 0 && Db.Scalar<long>(cn,
+            @"SELECT COUNT(*) FROM clientes
+                                   WHERE upper(replace(replace(rut,'.',''),'-','')) = $r AND rut <> '' AND borrado = 0",
+            ("$r", Services.OrdenTrabajoService.LimpiarRut(rut))) > 0)
+        {
+            MsgError.Text = "Ya existe un cliente con este RUT";
+            return;
+        }
+
+        var giro = (TxtGiro.Text ?? "").Trim();
+        var direccion = (TxtDireccion.Text ?? "").Trim();
+        var comuna = CmbComuna.SelectedItem as ComboItem;
+        var categoria = CmbCategoria.SelectedItem as EstadoClienteItem;
+        long id;
+        // El cliente, su giro, su estado y su ubicación entran juntos o no entra nada.
+        using (var tx = cn.BeginTransaction())
+        {
+            ClientesViewModel.RegistrarGiro(cn, giro);
+            Db.Execute(cn,
+                @"INSERT INTO clientes (rut, razon_social, direccion, giro, comuna, comuna_id, contacto, telefono,
+                                                   email, notas, categoria_id, seguimiento, estado)
+                             VALUES ($r, $n, $dir, $giro, $comuna, $comuna_id, $con, $tel, $email, $notas, $cat, $seg, 'Activo')",
+                ("$r", rut), ("$n", nombre), ("$dir", direccion), ("$giro", giro),
+                ("$comuna", comuna is { Id: > 0 } ? comuna.Nombre : ""),
+                ("$comuna_id", comuna is { Id: > 0 } ? (object)comuna.Id : System.DBNull.Value),
+                ("$con", (TxtContacto.Text ?? "").Trim()), ("$tel", (TxtTelefono.Text ?? "").Trim()),
+                ("$email", (TxtEmail.Text ?? "").Trim()), ("$notas", (TxtNotas.Text ?? "").Trim()),
+                ("$cat", categoria is { Id: > 0 } ? (object)categoria.Id : System.DBNull.Value),
+                ("$seg", ChkSeguimiento.IsChecked == true ? 1 : 0));
+            id = Db.LastInsertId(cn);
+            GuardarEstadoYUbicacion(cn, id, categoria!);
+            tx.Commit();
+        }
+        _resultado = new ClienteItem { Id = id, Rut = rut, RazonSocial = nombre, Direccion = direccion };
+        Close();
+    }
+
     private void PrepararUbicacion()
     {
         _ubicacion.DatosDireccion = () =>

@@ -30,7 +30,7 @@ public partial class LoginView : UserControl
     public int CuadroVideo { get; private set; } = -1;
     public LoginView()
     {
-        InitializeComponent(true);
+        InitializeComponent();
         Classes.Set("animar", Animar);
         _fotos = new[] { Foto1, Foto2, Foto3, Foto4 };
         // Any failure reading the session falls back to the normal rotating slides.

@@ -189,7 +189,7 @@ namespace PrivoRix.Views {
             textosFoto.Children.Add(puntitos);
 
             var version = new TextBlock { FontSize = 11, Foreground = new ImmutableSolidColorBrush(4286553284U) };
-            version.Bind(TextBlock.TextProperty, new Binding("Version"));
+            version.Bind(TextBlock.TextProperty, new Binding("VersionLabel"));
             Grid.SetRow(version, 2);
             rotulos.Children.Add(version);
 
@@ -223,7 +223,7 @@ namespace PrivoRix.Views {
                 CornerRadius = new CornerRadius(16),
                 ClipToBounds = true
             };
-            logoCompacto.Bind(Visual.IsVisibleProperty, new Binding("!HayCabeceraImg"));
+            logoCompacto.Bind(Visual.IsVisibleProperty, new Binding("!TieneLogo"));
             logoCompacto.Child = new Image { Source = Imagen("avares://Gescom/Assets/logo.png"), Stretch = Stretch.UniformToFill };
             marcaCompacta.Children.Add(logoCompacto);
             encabezado.Children.Add(marcaCompacta);
@@ -234,8 +234,8 @@ namespace PrivoRix.Views {
                 MaxWidth = 220,
                 Margin = new Thickness(0, 0, 0, 20)
             };
-            cabecera.Bind(Image.SourceProperty, new Binding("CabeceraImg"));
-            cabecera.Bind(Visual.IsVisibleProperty, new Binding("HayCabeceraImg"));
+            cabecera.Bind(Image.SourceProperty, new Binding("LogoEmpresa"));
+            cabecera.Bind(Visual.IsVisibleProperty, new Binding("TieneLogo"));
             RenderOptions.SetBitmapInterpolationMode(cabecera, BitmapInterpolationMode.HighQuality);
             encabezado.Children.Add(cabecera);
 
@@ -252,9 +252,9 @@ namespace PrivoRix.Views {
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            eslogan.Bind(TextBlock.TextProperty, new Binding("EslogannMostrar"));
+            eslogan.Bind(TextBlock.TextProperty, new Binding("NombreEmpresa"));
             ConRecurso(eslogan, TextBlock.ForegroundProperty, "Acento");
-            eslogan.Bind(Visual.IsVisibleProperty, new Binding("EslogannMostrar") { Converter = StringConverters.IsNotNullOrEmpty });
+            eslogan.Bind(Visual.IsVisibleProperty, new Binding("NombreEmpresa") { Converter = StringConverters.IsNotNullOrEmpty });
             encabezado.Children.Add(eslogan);
 
             encabezado.Children.Add(new TextBlock {
@@ -266,10 +266,10 @@ namespace PrivoRix.Views {
             });
 
             var cajaDatos = CajaAviso(new Thickness(14, 12, 14, 12));
-            cajaDatos.Bind(Visual.IsVisibleProperty, new Binding("HayEslogan"));
+            cajaDatos.Bind(Visual.IsVisibleProperty, new Binding("HayNubePendiente"));
             var contenidoDatos = new StackPanel { Spacing = 9 };
             var textosDatos = new StackPanel { Spacing = 3 };
-            textosDatos.Children.Add(TextoAviso("EslogannTexto"));
+            textosDatos.Children.Add(TextoAviso("NubePendienteTexto"));
             textosDatos.Children.Add(new TextBlock {
                 Text = "Puedes entrar y trabajar desde ya: los datos de la empresa ya están en este equipo.",
                 FontSize = 11,
@@ -283,21 +283,21 @@ namespace PrivoRix.Views {
                 CornerRadius = new CornerRadius(2),
                 Margin = new Thickness(25, 0, 0, 0)
             };
-            esperaDatos.Bind(ProgressBar.IsIndeterminateProperty, new Binding("!Listo"));
-            esperaDatos.Bind(Visual.IsVisibleProperty, new Binding("!Listo"));
+            esperaDatos.Bind(ProgressBar.IsIndeterminateProperty, new Binding("!NubePendienteProblema"));
+            esperaDatos.Bind(Visual.IsVisibleProperty, new Binding("!NubePendienteProblema"));
             contenidoDatos.Children.Add(esperaDatos);
             cajaDatos.Child = contenidoDatos;
             formulario.Children.Add(cajaDatos);
 
             var cajaAviso = CajaAviso(new Thickness(14, 12, 14, 12));
-            cajaAviso.Bind(Visual.IsVisibleProperty, new Binding("HayAviso"));
+            cajaAviso.Bind(Visual.IsVisibleProperty, new Binding("Recibiendo"));
             var contenidoAviso = new StackPanel { Spacing = 9 };
-            contenidoAviso.Children.Add(FilaConIcono(IconoAviso("IconAyuda", "Acento", 10), TextoAviso("AvisoTxt")));
+            contenidoAviso.Children.Add(FilaConIcono(IconoAviso("IconAyuda", "Acento", 10), TextoAviso("TextoRecepcion")));
             var progresoAviso = new ProgressBar {
                 Minimum = 0,
                 Maximum = 100
             };
-            progresoAviso.Bind(RangeBase.ValueProperty, new Binding("AvisoProgreso"));
+            progresoAviso.Bind(RangeBase.ValueProperty, new Binding("AvanceRecepcion"));
             progresoAviso.Height = 4;
             progresoAviso.MinHeight = 4;
             progresoAviso.CornerRadius = new CornerRadius(2);
@@ -321,12 +321,12 @@ namespace PrivoRix.Views {
             formulario.Children.Add(cajaAviso);
 
             var cajaPlanes = CajaAviso(new Thickness(14, 11, 14, 11));
-            cajaPlanes.Bind(Visual.IsVisibleProperty, new Binding("AvisoPlanes") { Converter = StringConverters.IsNotNullOrEmpty });
-            cajaPlanes.Child = FilaConIcono(IconoAviso("IconAyuda", "Acento", 10), TextoAviso("AvisoPlanes"));
+            cajaPlanes.Bind(Visual.IsVisibleProperty, new Binding("PistaInstalacionNueva") { Converter = StringConverters.IsNotNullOrEmpty });
+            cajaPlanes.Child = FilaConIcono(IconoAviso("IconAyuda", "Acento", 10), TextoAviso("PistaInstalacionNueva"));
             formulario.Children.Add(cajaPlanes);
 
             var acceso = new StackPanel { Spacing = 16 };
-            acceso.Bind(Visual.IsVisibleProperty, new Binding("!HayConfig"));
+            acceso.Bind(Visual.IsVisibleProperty, new Binding("!PideCambioClave"));
             acceso.Classes.Add("entra-4");
 
             var campoUsuario = Nombrar(new TextBox { PlaceholderText = "Tu usuario" }, "CampoUsuario");
@@ -334,20 +334,20 @@ namespace PrivoRix.Views {
             acceso.Children.Add(Campo("Usuario", campoUsuario));
 
             var campoClave = new TextBox { PasswordChar = '•', PlaceholderText = "Tu clave" };
-            campoClave.Bind(TextBox.TextProperty, new Binding("Clave"));
+            campoClave.Bind(TextBox.TextProperty, new Binding("Password"));
             acceso.Children.Add(Campo("Clave", campoClave));
 
             var sucursal = new ComboBox();
-            sucursal.Bind(ItemsControl.ItemsSourceProperty, new Binding("Negocios"));
-            sucursal.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NegocioSel"));
+            sucursal.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sucursales"));
+            sucursal.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SucursalSeleccionada"));
             sucursal.HorizontalAlignment = HorizontalAlignment.Stretch;
             var campoSucursal = Campo("Sucursal", sucursal);
-            campoSucursal.Bind(Visual.IsVisibleProperty, new Binding("NegocioEsSeleccionable"));
+            campoSucursal.Bind(Visual.IsVisibleProperty, new Binding("VariasSucursales"));
             acceso.Children.Add(campoSucursal);
             formulario.Children.Add(acceso);
 
             var cambioClave = new StackPanel { Spacing = 16 };
-            cambioClave.Bind(Visual.IsVisibleProperty, new Binding("HayConfig"));
+            cambioClave.Bind(Visual.IsVisibleProperty, new Binding("PideCambioClave"));
             var explicacion = new StackPanel { Spacing = 6 };
             explicacion.Children.Add(new TextBlock {
                 Text = "Define tu clave",
@@ -380,9 +380,9 @@ namespace PrivoRix.Views {
                 BorderBrush = new ImmutableSolidColorBrush(1087452216U),
                 BorderThickness = new Thickness(1)
             };
-            cajaError.Bind(Visual.IsVisibleProperty, new Binding("AvisoError") { Converter = StringConverters.IsNotNullOrEmpty });
+            cajaError.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
             var textoError = new TextBlock();
-            textoError.Bind(TextBlock.TextProperty, new Binding("AvisoError"));
+            textoError.Bind(TextBlock.TextProperty, new Binding("Error"));
             ConRecurso(textoError, TextBlock.ForegroundProperty, "TextoPeligro");
             textoError.FontSize = 12.5;
             textoError.TextWrapping = TextWrapping.Wrap;
@@ -394,14 +394,14 @@ namespace PrivoRix.Views {
                 Spacing = 8,
                 Margin = new Thickness(0, 18, 0, 0)
             };
-            trabajando.Bind(Visual.IsVisibleProperty, new Binding("Trabajando"));
+            trabajando.Bind(Visual.IsVisibleProperty, new Binding("Entrando"));
             trabajando.Children.Add(new ProgressBar {
                 IsIndeterminate = true,
                 Width = 70,
                 VerticalAlignment = VerticalAlignment.Center
             });
             var paso = new TextBlock();
-            paso.Bind(TextBlock.TextProperty, new Binding("Paso"));
+            paso.Bind(TextBlock.TextProperty, new Binding("EntrandoTexto"));
             paso.FontSize = 12.5;
             paso.Opacity = 0.8;
             paso.VerticalAlignment = VerticalAlignment.Center;
@@ -412,11 +412,11 @@ namespace PrivoRix.Views {
             entrar.Classes.Add("accent");
             entrar.Classes.Add("entrar");
             entrar.Classes.Add("entra-6");
-            entrar.Bind(Button.CommandProperty, new Binding("Entrar"));
+            entrar.Bind(Button.CommandProperty, new Binding("IngresarCommand"));
             entrar.Margin = new Thickness(0, 26, 0, 0);
             entrar.IsDefault = true;
-            entrar.Bind(Visual.IsVisibleProperty, new Binding("!HayConfig"));
-            entrar.Bind(InputElement.IsEnabledProperty, new Binding("!Trabajando"));
+            entrar.Bind(Visual.IsVisibleProperty, new Binding("!PideCambioClave"));
+            entrar.Bind(InputElement.IsEnabledProperty, new Binding("!Entrando"));
             var contenidoEntrar = new StackPanel {
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
@@ -430,10 +430,10 @@ namespace PrivoRix.Views {
             var confirmar = new Button();
             confirmar.Classes.Add("accent");
             confirmar.Classes.Add("entrar");
-            confirmar.Bind(Button.CommandProperty, new Binding("Confirmar"));
+            confirmar.Bind(Button.CommandProperty, new Binding("ConfirmarClaveNuevaCommand"));
             confirmar.Margin = new Thickness(0, 26, 0, 0);
             confirmar.IsDefault = true;
-            confirmar.Bind(Visual.IsVisibleProperty, new Binding("HayConfig"));
+            confirmar.Bind(Visual.IsVisibleProperty, new Binding("PideCambioClave"));
             var contenidoConfirmar = new StackPanel {
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
@@ -445,7 +445,7 @@ namespace PrivoRix.Views {
             formulario.Children.Add(confirmar);
 
             var versionCompacta = Nombrar(new TextBlock(), "VersionCompacta");
-            versionCompacta.Bind(TextBlock.TextProperty, new Binding("Version"));
+            versionCompacta.Bind(TextBlock.TextProperty, new Binding("VersionLabel"));
             versionCompacta.FontSize = 10.5;
             versionCompacta.Opacity = 0.4;
             versionCompacta.HorizontalAlignment = HorizontalAlignment.Center;
@@ -454,7 +454,32 @@ namespace PrivoRix.Views {
 
             NameScope.SetNameScope(this, nombres);
             nombres.Complete();
+
+            Raiz = raiz;
+            PanelMarca = panelMarca;
+            Foto1 = nombres.Find<Image>("Foto1")!;
+            Foto2 = nombres.Find<Image>("Foto2")!;
+            Foto3 = nombres.Find<Image>("Foto3")!;
+            Foto4 = nombres.Find<Image>("Foto4")!;
+            Velo = nombres.Find<Border>("Velo")!;
+            Rotulos = rotulos;
+            LogosVista = nombres.Find<Viewbox>("LogosVista")!;
+            LogosCliente = nombres.Find<StackPanel>("LogosCliente")!;
+            FotoTitulo = fotoTitulo;
+            FotoTexto = fotoTexto;
+            Puntitos = puntitos;
         }
+
+        // Los controles con nombre que usa LoginView.axaml.cs, como los daría el XAML.
+        private Grid Raiz = null!;
+        private Border PanelMarca = null!;
+        private Image Foto1 = null!, Foto2 = null!, Foto3 = null!, Foto4 = null!;
+        private Border Velo = null!;
+        private Grid Rotulos = null!;
+        private Viewbox LogosVista = null!;
+        private StackPanel LogosCliente = null!;
+        private TextBlock FotoTitulo = null!, FotoTexto = null!;
+        private StackPanel Puntitos = null!;
 
         private void AgregarEstilos() {
             Styles.Add(new Style(x => x.OfType<StackPanel>().Name("Formulario").Descendant().OfType<TextBox>()) {

@@ -23,9 +23,12 @@ namespace PrivoRix.Views;
 /// </summary>
 public partial class MainView : UserControl
 {
-    public MainView()
+    /// <summary>
+    /// Lo que arma el constructor (MainView.axaml.cs) para la pantalla completa, la lista del
+    /// menú y el arrastre de los atajos.
+    /// </summary>
+    private void EngancharArrastresYPantallaCompleta()
     {
-        InitializeComponent();
         // Al mostrarse sigue los cambios de pantalla completa y, si ya está
         // activa, la aplica.
         AttachedToVisualTree += (_, _) =>
@@ -183,7 +186,7 @@ public partial class MainView : UserControl
         // Releasing the button before the threshold is reached drops the pending press.
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
         {
-            LimpiarPrensa();
+            CancelarArrastre();
             return;
         }
         var desp = e.GetPosition(this) - _prensa.Value;
@@ -202,7 +205,7 @@ public partial class MainView : UserControl
             (origen == listaBarra ? "barra" : origen == lista ? "cajon" : "menu")));
         // This keeps the press event in a local before the press state is reset.
         var evento = _toque;
-        LimpiarPrensa();
+        CancelarArrastre();
         if (origen == navegacion)
         {
             desplazaMenu.Offset = default;

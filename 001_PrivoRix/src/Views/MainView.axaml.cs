@@ -15,12 +15,13 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        EngancharArrastresYPantallaCompleta();
         AttachedToVisualTree += AlActivarVentana;
         KeyDown += AlPresionarTeclaMenu;
         SizeChanged += AlCambiarTamano;
         DataContextChanged += AlCambiarContexto;
 
-        var nav = this.FindControl<ListBox>("Navegacion");
+        var nav = this.FindControl<ListBox>("navegacion");
         if (nav is not null) nav.PointerReleased += Navegacion_PointerReleased;
 
         var barra = this.FindControl<Grid>("BarraSuperior");
@@ -30,7 +31,7 @@ public partial class MainView : UserControl
             barra.PointerReleased += BarraSuperior_PointerReleased;
         }
 
-        var lista = this.FindControl<ItemsControl>("ListaAtajos");
+        var lista = this.FindControl<ItemsControl>("navegacion");
         if (lista is not null)
         {
             lista.AddHandler(DragDrop.DropEvent, ListaAtajos_Drop);
@@ -265,6 +266,24 @@ public partial class MainView : UserControl
             else if (v.WindowState == WindowState.FullScreen)
                 v.WindowState = _estadoAntes;
         }
+    }
+
+    // Una página que pide (o suelta) la pantalla completa; el aviso puede llegar de cualquier hilo.
+    private void AlCambiar(bool activa) =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => AplicarPantallaCompleta(activa));
+
+    /// Escala de la página: en industria, el tamaño fijo guardado o el automático según el
+    /// espacio; fuera de industria, el tamaño normal.
+    private void AjustarTamano()
+    {
+        var enIndustria = DataContext is MainViewModel { PaginaIndustria: true };
+        var tamano = TamanoIndustria;
+        EscalaIndustria = !enIndustria ? 1.0
+            : tamano > 0 ? tamano / 100.0
+            : EscalaAutoIndustria(Bounds.Width, Bounds.Height);
+        if (this.FindControl<LayoutTransformControl>("EscalaPagina") is { } escala)
+            escala.LayoutTransform = EscalaIndustria == 1.0 ? null
+                : new Avalonia.Media.ScaleTransform(EscalaIndustria, EscalaIndustria);
     }
 
     private static readonly DataFormat<string> FormatoAtajo =

@@ -29,7 +29,7 @@ public partial class VoucherWindow : Window
             // image.
             try
             {
-                LogoVoucher.Source = Imagenes.Decodificar(logo.Value.Ruta, 440);
+                LogoVoucher.Source = Imagenes.Decodificar(logo.Value.Base64, 440);
                 LogoVoucher.IsVisible = LogoVoucher.Source != null;
             }
             catch { }
