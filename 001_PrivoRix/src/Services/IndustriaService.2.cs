@@ -24,7 +24,7 @@ public static partial class IndustriaService
             {
                 double horasCargadas = p.Bloques
                     .Where(b => b.Fila == f.Nombre && b.Compromiso.Date <= hasta.Date)
-                    .Sum(b => MinutosDeBloque(b, f)) / MinutosSinEstandar;
+                    .Sum(b => MinHabiles(b, f)) / MinutosSinEstandar;
                 int diasHabiles = Enumerable.Range(0, (int)dias)
                     .Select(i => desde.Date.AddDays(i))
                     .Count(d => ((int)d.DayOfWeek + 6) % 7 < f.DiasSemana);
@@ -166,7 +166,7 @@ public static partial class IndustriaService
     }
 
     /// <summary>Registra una parada; sin <paramref name="fin"/> queda abierta. Devuelve el error o null.</summary>
-    public static string RegistrarParada(long centroId, DateTime inicio, DateTime? fin, string motivo, bool planificada, string observacion)
+    public static string RegistrarParada(long centroId, DateTime inicio, DateTime? fin = null, string motivo = "", bool planificada = false, string observacion = "")
     {
         motivo = (motivo ?? "").Trim();
         if (motivo.Length < 2)

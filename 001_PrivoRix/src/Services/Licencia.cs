@@ -20,7 +20,7 @@ namespace PrivoRix.Services;
 /// </summary>
 public static class Licencia
 {
-    public const string UrlApi = "https://pdv-api.example/puntodeventas/pdv_win_api.php";
+    public static readonly string UrlApi = Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") ?? "https://pdv-api.example/puntodeventas/pdv_win_api.php";
 
     private const string ClavePublicaPem = "-----BEGIN PUBLIC KEY-----\nMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA3srtHhSidG3p7pEWCUc0\n1jwaeQQELJQeB02wFthaQOEZWBYfwxfWepfOamzHsbCGAy47H224nLeOu9MLOF0a\nNeZAOVJbwIpqP7cc5GX75qNp+LwhdKckvpQUJb8ZkNeMBTbPfs2uzDqSjpMeFzeg\nk+35cohx/cH43eSoDXN3FKUoLcD8V+5DOPiw0Sxydcpm8GHTXjCPibm+E0ITNSMa\nJjliYAmwSErH2mEaPcvB6JOQxmeIm+8eRQBs/zY0wYAwnqKECmLo+W8CAm/c7uTA\nKVB7KOQc4PU45oeC3VTaSnC27F81HlXWgYcPEoxSUj7z5ABIEi/+xSj+ZJ8kCcVi\n7QIDAQAB\n-----END PUBLIC KEY-----";
 
@@ -466,12 +466,12 @@ public static class Licencia
             HashSet<string> traidos = Session.ModulosDesde(lista);
             // Orden: los módulos del binario (en su orden fijo) y, al final,
             // los extra reconocidos.
-            var resultante = Session.Modulos.Where(m => traidos.Contains(m.Clave))
-                .Select(m => m.Clave).ToList();
+            var resultante = Session.Modulos.Where(m => traidos.Contains(m.Item1))
+                .Select(m => m.Item1).ToList();
             // Extra keys unknown to the binary are kept only if made of ASCII letters, digits and
             // underscores, and sorted ordinally, so the same set always yields the same text.
             var extraOrden = traidos
-                .Where(t => !Session.Modulos.Any(m => string.Equals(m.Clave, t, StringComparison.OrdinalIgnoreCase)))
+                .Where(t => !Session.Modulos.Any(m => string.Equals(m.Item1, t, StringComparison.OrdinalIgnoreCase)))
                 .Where(t => t.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '_'))
                 .OrderBy(t => t, StringComparer.Ordinal);
             string listaFinal = string.Join(",", resultante.Concat(extraOrden));
