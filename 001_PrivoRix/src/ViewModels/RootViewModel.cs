@@ -55,6 +55,8 @@ public partial class RootViewModel : ViewModelBase
     /// <summary>Cierra la sesión y vuelve al login.</summary>
     void CerrarSesion()
     {
+        // La vista que se deja apaga sus relojes y suelta la nube antes de volver al ingreso.
+        (CurrentView as MainViewModel)?.Detener();
         Session.Clear();
         CurrentView = CrearLogin();
     }
