@@ -13,7 +13,9 @@ public partial class RootViewModel : ViewModelBase
 
     public RootViewModel()
     {
-        if (PlantaPractica.Activa)
+        // La licencia se revisa antes que nada: sin ella tampoco se abre la planta de práctica.
+        var licencia = Licencia.Verificar();
+        if (PlantaPractica.Activa && licencia.Valida)
         {
             // Modo práctica: en vez del login, una ventana que prepara los datos y abre el sistema.
             // Al cerrar sesión se cierra la aplicación.
@@ -36,7 +38,6 @@ public partial class RootViewModel : ViewModelBase
         }
         // The license is checked even when a preconfiguration is present, since module review and
         // cloud sync below depend on it in both cases.
-        var licencia = Licencia.Verificar();
         // Con preconfiguración, la activación arranca sola.
         if (Preconfiguracion.Leer() != null)
         {
