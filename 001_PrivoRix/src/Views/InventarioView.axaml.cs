@@ -6,6 +6,8 @@ namespace PrivoRix.Views
 {
     public partial class InventarioView : UserControl
     {
+        public InventarioView() => InitializeComponent();
+
         /// <summary>Esc cierra el panel de detalle si está abierto.</summary>
         private void CerrarPanelConEscape(object? sender, KeyEventArgs e)
         {
