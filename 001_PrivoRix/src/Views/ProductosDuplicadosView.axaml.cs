@@ -1,13 +1,22 @@
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
 public partial class ProductosDuplicadosView : UserControl
 {
+    public ProductosDuplicadosView() => InitializeComponent();
+
+    // Sí si el clic cayó sobre un marcador (casilla) que se maneja solo.
+    private static bool SobreMarcador(PointerPressedEventArgs e) =>
+        e.Source is Visual v && v.FindAncestorOfType<ToggleButton>(includeSelf: true) is not null;
+
     private void Dialogo_KeyDown(object? sender, KeyEventArgs e)
     {
         // Escape acts only while the dialog is open. A confirmation answers No. A notice has only
