@@ -214,7 +214,7 @@ public partial class EgresosVariosViewModel : ViewModelBase, IEnVivo, IRefrescab
             new[] { "Fecha", "N° Doc", "Descripción", "Total", "Pago", "Adeudado" },
             Filas.Select(f => (IReadOnlyList<object>)new object[]
                 { f.Fecha, f.Folio, f.Descripcion, f.TotalNum, f.Pago, f.AdeudadoNum }),
-            12, 14, 45, 14, 12, 14);
+            new double[] { 12, 14, 45, 14, 12, 14 });
         EstadoEsError = !ok;
         Estado = msg;
     }
