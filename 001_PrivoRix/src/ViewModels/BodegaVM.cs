@@ -67,7 +67,7 @@ public class RetiroRow
     /// <summary>Dónde está, p. ej. <c>A-1: 5 · B-1: 2</c>.</summary>
     public string Desde       => L.Desde.Count == 0
         ? "no está ubicado"
-        : string.Join(" · ", L.Desde.Select(d => d.Ubicacion.Codigo + ": " + Q(d.Cantidad)));
+        : string.Join(" · ", L.Desde.Select(d => d.Donde.Codigo + ": " + Q(d.Retirar)));
     /// <summary>Lo que no alcanza: no está ubicado o no hay stock.</summary>
     public string Falta       => L.Falta > 0 ? "faltan " + Q(L.Falta) + " (sin ubicar o sin stock)" : "";
     /// <summary>

@@ -128,7 +128,7 @@ public partial class BodegaViewModel : ViewModelBase
         // A full reload is needed because a withdrawal changes both product placements and
         // location contents.
         Cargar();
-        Aviso($"{r.Nombre}: retirado de {string.Join(", ", r.L.Desde.Select(d => d.U.Codigo))}.", false);
+        Aviso($"{r.Nombre}: retirado de {string.Join(", ", r.L.Desde.Select(d => d.Donde.Codigo))}.", false);
     }
 
     // ── Mover / ubicar ───────────────────────────────────────────
