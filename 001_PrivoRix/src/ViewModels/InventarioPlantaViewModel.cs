@@ -130,6 +130,56 @@ public partial class InventarioPlantaViewModel : ViewModelBase
                        + "Se cuentan en Inventario → Conteo de Inventario.";
     }
 
+    // ABC y rotación de los últimos `Dias` días (hoy incluido), con sus indicadores y gráficos.
+    private void CargarAnalisis()
+    {
+        var hoy = DateTime.Today;
+        _items = InventarioIndustriaService.Analizar(hoy.AddDays(-(Math.Max(1, Dias) - 1)), hoy);
+
+        // Inmovilizado: el valor en bodega de lo que tiene stock y no se usó en el período.
+        KpiInmovilizado = "$" + InvComun.N0(_items.Where(i => i.SinMovimiento).Sum(i => i.ValorStock));
+        // Rotación de la empresa al año, pesada por valor: consumo valorizado sobre stock promedio valorizado.
+        double consumo = _items.Sum(i => i.Valor), promedio = _items.Sum(i => i.Promedio * i.CostoUnit);
+        KpiRotacion = promedio > 0 && Dias > 0
+            ? (consumo / promedio * 365.0 / Dias).ToString("0.#", InvComun.Cl) + " veces/año" : "—";
+
+        var clases = new[] { 'A', 'B', 'C' };
+        double total = _items.Where(i => i.Clase != '-').Sum(i => i.Valor);
+        ResumenAbc = total > 0
+            ? string.Join(" · ", clases.Select(c =>
+              {
+                  var de = _items.Where(i => i.Clase == c).ToList();
+                  return $"{de.Count} {c} ({de.Sum(i => i.Valor) / total * 100:0} % del valor)";
+              })) + $" · consumo de los últimos {Dias} días"
+            : $"Sin consumo valorizado en los últimos {Dias} días.";
+        GraficoAbc = new Grafico
+        {
+            Titulo = "Valor consumido por clase",
+            Etiquetas = clases.Select(c => c.ToString()).ToList(),
+            Series = { new SerieGrafico { Nombre = "Valor", Colores = { "#D92D20", "#F79009", "#12B76A" },
+                Valores = clases.Select(c => _items.Where(i => i.Clase == c).Sum(i => i.Valor)).ToList() } },
+        };
+
+        // Cuántos productos con stock caen en cada tramo de cobertura.
+        var conStock = _items.Where(i => i.StockHoy > 0).ToList();
+        var tramos = new (string Nombre, Func<InventarioIndustriaService.Item, bool> Es)[]
+        {
+            ("Sin movimiento", i => i.SinMovimiento),
+            ("Menos de 30 días", i => i.Cobertura is < 30),
+            ("30 a 90 días", i => i.Cobertura is >= 30 and < 90),
+            ("90 a 180 días", i => i.Cobertura is >= 90 and < 180),
+            ("Más de 180 días", i => i.Cobertura is >= 180),
+        };
+        GraficoRotacion = new Grafico
+        {
+            Titulo = "Productos por cobertura",
+            EsMoneda = false,
+            Etiquetas = tramos.Select(t => t.Nombre).ToList(),
+            Series = { new SerieGrafico { Nombre = "Productos", Valores = tramos.Select(t => (double)conStock.Count(t.Es)).ToList() } },
+        };
+        Filtrar();
+    }
+
     [RelayCommand]
     private void Cargar()
     {

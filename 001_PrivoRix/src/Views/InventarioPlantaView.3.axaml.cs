@@ -4,8 +4,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using dominio;
-using negocio;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
