@@ -7,7 +7,6 @@ using PrivoRix.Models;
 using PrivoRix.Services;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using InvComun = PrivoRix.Services.InventarioService;
 
 namespace PrivoRix.ViewModels {
     /// Las órdenes de compra que se le encargan a un proveedor. El MRP las propone cuando falta

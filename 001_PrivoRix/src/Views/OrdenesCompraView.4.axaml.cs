@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using PrivoRix.Services.Backup;
 using PrivoRix.ViewModels;
 
 
