@@ -187,6 +187,33 @@ public partial class EstimadorComprasViewModel
         CompraEstado = "";
     }
 
+    [RelayCommand]
+    private void GuardarCompra()
+    {
+        var f = Detalle;
+        if (f is null) return;
+        // Error hasta que se grabe, así cada salida temprana se muestra como error.
+        CompraEstadoEsError = true;
+        if (CompraProveedor is null) { CompraEstado = "Indica el proveedor."; return; }
+        if (CompraFecha is not DateTime fecha) { CompraEstado = "Indica la fecha del documento."; return; }
+        if (!InvComun.LeerNumero(CompraCantidadTxt, out var cant)) { CompraEstado = "Indica la cantidad comprada."; return; }
+        if (!InvComun.LeerNumero(CompraCostoTxt, out var costo)) { CompraEstado = "Indica el costo neto unitario."; return; }
+
+        // Las demás reglas (permiso, tipo, pago, topes) las revisa el servicio; su texto se muestra tal cual.
+        var (numero, error) = ReposicionService.IngresarCompra(new CompraReposicion
+        {
+            ProductoId = f.Id, Fecha = fecha.Date,
+            RutProveedor = CompraProveedor.Rut, RazonSocial = CompraProveedor.RazonSocial,
+            TipoDoc = CompraTipoDoc, Folio = CompraFolio, Pago = CompraPago, MedioPago = CompraMedio,
+            Nota = CompraNota, Cantidad = cant, NetoUnitario = costo,
+        });
+        if (error is not null) { CompraEstado = error; return; }
+
+        SubCompraAbierta = false;
+        CompraEstado = "";
+        TrasReponer(f.Id, $"Compra N° {numero} registrada: +{ConUnidad(cant)} de {f.NombreTexto} a {CompraProveedor.RazonSocial}.");
+    }
+
     /// <summary>Redondea hacia arriba con lo que el campo deja ver: lo justo no debe quedar corto y el texto en otro decimal.</summary>
     public static string TextoCantidad(double v, int decimales)
     {

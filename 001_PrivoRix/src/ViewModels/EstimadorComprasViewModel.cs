@@ -179,13 +179,11 @@ public partial class EstimadorComprasViewModel : ViewModelBase, IEnVivo, IRefres
         try
         {
             // A failure leaves _todas and the shown rows unchanged; only a notice is shown.
-            arr = EstimadorComprasService.Calcular(new ParametrosEstimador
-            {
-                DiasPeriodo = periodo,
-                DiasCubrir = cubrir,
-                SucursalId = Session.SucursalId,
-                Hoy = hoy,
-            });
+            arr = EstimadorComprasService.Calcular(new ParametrosEstimador(
+                DiasPeriodo: periodo,
+                DiasCubrir: cubrir,
+                SucursalId: Session.SucursalId,
+                Hoy: hoy));
         }
         catch (Exception ex)
         {
