@@ -825,6 +825,37 @@ public partial class TraspasosViewModel : ViewModelBase, IRefrescable
         Terminar(guiaId, $"Guía de despacho N° {numero} emitida a {cliente.RazonSocial}. Queda por facturar.");
     }
 
+    private void EmitirTraslado(TraspasoSucursalItem destino, List<(long ProductoId, double Cantidad, double Precio)> lineas,
+                                string chofer, string rutChofer, string patente)
+    {
+        // La guía de un traspaso ya guardado no vuelve a mover el stock; la armada a mano lo
+        // traspasa ahora, con su comprobante.
+        long comp = _guiaComprobante;
+        bool movidoAhora = comp == 0;
+        if (movidoAhora)
+        {
+            var (c, err) = TraspasoService.Ejecutar(destino.Id, lineas.Select(l => (l.ProductoId, l.Cantidad)).ToList());
+            if (err is not null) { GuiaError = string.IsNullOrWhiteSpace(err) ? "Error en servidor" : err; return; }
+            comp = c;
+        }
+        var id = (from l in lineas select ((long?)l.ProductoId, "", l.Cantidad, l.Precio)).ToList();
+        var (guiaId, numero, e) = TerrenoService.CrearGuia(DateTime.Today, "Traslado entre bodegas", null,
+            destino.Nombre, "", "", chofer, null, GuiaObservacion.Trim(), id,
+            new TerrenoService.DatosGuia()
+            { ChoferRut = rutChofer, Patente = patente, Tipo = TerrenoService.TipoTraslado, SucursalDestinoId = destino.Id, Comprobante = comp });
+        if (e is not null)
+        {
+            GuiaError = movidoAhora ? $"El traspaso quedó registrado (comprobante N° {comp}), pero la guía no: {e}" : e;
+            if (movidoAhora) { FijarComprobante(comp); LimpiarPestanaTraspaso(); }
+            return;
+        }
+        RecordarTransporte(chofer, rutChofer, patente);
+        // Lo preparado en «Traspaso» ya se movió con la guía.
+        if (movidoAhora) LimpiarPestanaTraspaso();
+        GuiaAbierta = false;
+        Terminar(guiaId, $"Guía de traslado N° {numero} emitida a {destino.Nombre} (comprobante N° {comp}).");
+    }
+
     private void Terminar(long guiaId, string texto)
     {
         CargarGuias();

@@ -54,7 +54,7 @@ public partial class TraspasosView : UserControl
             vm.PropertyChanged += (s, pe) =>
             {
                 if (pe.PropertyName == nameof(TraspasosViewModel.GuiaAbierta)) RestaurarFocoGuia(vm);
-                else if (pe.PropertyName == nameof(TraspasosViewModel.SeleccionandoCliente) && !vm.SeleccionandoCliente) RestaurarFocoGuia(vm);
+                else if (pe.PropertyName == nameof(TraspasosViewModel.GuiaSinCliente) && !vm.GuiaSinCliente) RestaurarFocoGuia(vm);
             };
             RestaurarFocoGuia(vm);
         };
