@@ -198,6 +198,12 @@ namespace PrivoRix.ViewModels
             SugerenciasVisibles = Sugerencias.Count > 0;
         }
 
+        /// <summary>La pantalla vuelve a verse: la comparación en curso se repite con los datos de hoy.</summary>
+        public void AlAbrir()
+        {
+            if (_hayBusqueda && !SugerenciasVisibles) Ejecutar();
+        }
+
         public void CerrarSugerencias()
         {
             _debounce.Stop();
