@@ -24,7 +24,7 @@ namespace PrivoRix.Services;
 /// revisar o, si está habilitada, se le pregunta a la IA. El inventario no se mueve
 /// hasta que el usuario confirme.
 /// </summary>
-public static class EmparejadorCompras
+public static partial class EmparejadorCompras
 {
     /// <summary>Palabras vacías: no dicen nada del producto.</summary>
     private static readonly HashSet<string> Vacias = new()

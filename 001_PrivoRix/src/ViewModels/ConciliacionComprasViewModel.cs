@@ -297,7 +297,7 @@ public partial class ConciliacionComprasViewModel : ViewModelBase, IEnVivo, IRef
 
             // Las propuestas se piden solo para lo no conciliado.
             var pendientes = Filas.Where(f => !f.Conciliado).Select(f => f.DetId).ToList();
-            EmparejadorCompras.ProponerPendientes(pendientes, reparar: true);
+            EmparejadorCompras.ProponerPendientes(pendientes, soloNuevas: false);
             var props = EmparejadorCompras.Propuestas(pendientes);
             foreach (var f in Filas)
                 if (props.TryGetValue(f.DetId, out var p))
@@ -441,7 +441,7 @@ public partial class ConciliacionComprasViewModel : ViewModelBase, IEnVivo, IRef
     [RelayCommand]
     private void ProponerDeNuevo()
     {
-        var r = EmparejadorCompras.ProponerPendientes(null, reparar: false);
+        var r = EmparejadorCompras.ProponerPendientes(null, soloNuevas: true);
         Cargar();
         Aviso($"Propuestas recalculadas: {r.Seguras} seguras, {r.Propuestas} por revisar y {r.SinPropuesta} sin propuesta"
             + (r.ProveedoresOmitidos > 0 ? $" ({r.ProveedoresOmitidos} línea(s) no son de inventario)." : "."), false);
@@ -824,15 +824,15 @@ public partial class ConciliacionComprasViewModel : ViewModelBase, IEnVivo, IRef
         foreach (var f in filas)
             if (estados.TryGetValue(f.DetId, out var est))
             {
-                f.Conciliado = est.Conciliado;
+                f.Conciliado = est.conciliado;
                 // After a revert, the row's selected product is left as it was. Only the
                 // conciliated id is cleared.
-                f.ProductoConciliadoId = est.Conciliado ? est.ProductoId : null;
-                if (est.Conciliado)
+                f.ProductoConciliadoId = est.conciliado ? est.productoId : null;
+                if (est.conciliado)
                 {
-                    f.ProductoSelId = est.ProductoId;
-                    f.ProductoSelNombre = est.Nombre;
-                    f.FijarTextoBuscador(est.Nombre);
+                    f.ProductoSelId = est.productoId;
+                    f.ProductoSelNombre = est.producto;
+                    f.FijarTextoBuscador(est.producto);
                 }
             }
         ActualizarBotonGuardar();

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using Ofx = PrivoRix.Services.OfxImport.Transaccion;
 
 namespace PrivoRix.ViewModels
 {
