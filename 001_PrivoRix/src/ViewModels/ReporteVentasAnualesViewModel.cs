@@ -234,6 +234,11 @@ public static class RepVentasComun
         "Julio", "Agosto", "Septiembre", "Octubre", "Noviembre", "Diciembre" };
     public static readonly string[] MesesCortos = { "Ene", "Feb", "Mar", "Abr", "May", "Jun", "Jul", "Ago", "Sep", "Oct", "Nov", "Dic" };
 
+    /// <summary>Primer año del combo: el primero con ventas, o el actual si no hay.</summary>
+    public static int MinAnio => Math.Min(AniosConVentas().DefaultIfEmpty(DateTime.Today.Year).Min(), DateTime.Today.Year);
+    /// <summary>Último año del combo: el actual, o el último con ventas si es posterior.</summary>
+    public static int MaxAnio => Math.Max(AniosConVentas().DefaultIfEmpty(DateTime.Today.Year).Max(), DateTime.Today.Year);
+
     /// <summary>Años con ventas registradas (para cargar combos de filtro).</summary>
     public static List<int> AniosConVentas()
     {

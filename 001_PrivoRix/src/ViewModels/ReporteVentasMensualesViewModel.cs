@@ -33,6 +33,13 @@ public partial class ReporteVentasMensualesViewModel : ViewModelBase, IEnVivo, I
     public void Refrescar() { if ((DateTime.Now - _abiertaEn).TotalSeconds < 2) return; Cargar(); }
     public List<int> Anios { get; } = Enumerable.Range(RepVentasComun.MinAnio, RepVentasComun.MaxAnio - RepVentasComun.MinAnio + 1).ToList();
 
+    public ReporteVentasMensualesViewModel()
+    {
+        // Abre en el año actual (o el borde más cercano del rango).
+        AnioSel = DateTime.Today.Year;
+        Consultar();
+    }
+
     [RelayCommand]
     private void Consultar()
     {

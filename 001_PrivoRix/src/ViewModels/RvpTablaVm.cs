@@ -16,6 +16,12 @@ public partial class RvpTablaVm : ObservableObject
 {
     /// <summary>Nombre de la tabla.</summary>
     public string Categoria { get; init; } = "";
+    /// <summary>Título de la tabla del detallado ("Informe completo", "Sucursal: …").</summary>
+    public string Titulo { get; init; } = "";
+    /// <summary>Lo que muestra la tarjeta: el título del detallado o la categoría del general.</summary>
+    public string TituloTabla => Titulo.Length > 0 ? Titulo : Categoria;
+    /// <summary>Las filas del detallado, dadas al crear la tabla.</summary>
+    public IEnumerable<RvpFilaDetalleVm> FilasD { init => CargarDetalle(value); }
     /// <summary>"Neto" o "Con IVA": con qué precio se calcularon las celdas.</summary>
     public string Base { get; init; } = "Neto";
     private List<RvpFilaDetalleVm> _det = new();

@@ -50,20 +50,20 @@ public partial class ReporteVentasProductosView : UserControl
         var panel = new StackPanel();
         // Both views are always built. This binding decides which one shows, so switching views
         // does not rebuild the controls.
-        panel.Bind(Visual.IsVisibleProperty, new Binding("EsVistaDetalle"));
+        panel.Bind(Visual.IsVisibleProperty, new Binding("EsDetallado"));
 
         var encabezado = NuevaFila(ColumnasDetalle);
-        encabezado.Children.Add(Encabezado(0, "fecha", "EncFecha", false));
-        encabezado.Children.Add(Encabezado(1, "venta", "EncVenta", false));
-        encabezado.Children.Add(Encabezado(2, "prod", "EncProducto", false));
-        encabezado.Children.Add(Encabezado(3, "estado", "EncEstado", false));
-        encabezado.Children.Add(Encabezado(4, "cant", "EncCantidad", true));
-        encabezado.Children.Add(Encabezado(5, "unidad", "EncUnidad", false));
-        encabezado.Children.Add(Encabezado(6, "sub", "EncSubtotal", true));
-        encabezado.Children.Add(Encabezado(7, "costo", "EncCosto", true));
-        encabezado.Children.Add(Encabezado(8, "margen", "EncMargen", true));
-        encabezado.Children.Add(Encabezado(9, "pct", "EncPorcentaje", true, AyudaPorcentaje));
-        encabezado.Children.Add(Encabezado(10, "rec", "EncRecargo", true, AyudaRecargo));
+        encabezado.Children.Add(Encabezado(0, "fecha", "HFecha", false));
+        encabezado.Children.Add(Encabezado(1, "venta", "HVenta", false));
+        encabezado.Children.Add(Encabezado(2, "prod", "HProducto", false));
+        encabezado.Children.Add(Encabezado(3, "estado", "HEstado", false));
+        encabezado.Children.Add(Encabezado(4, "cant", "HCantidad", true));
+        encabezado.Children.Add(Encabezado(5, "unidad", "HUnidad", false));
+        encabezado.Children.Add(Encabezado(6, "sub", "HSubtotal", true));
+        encabezado.Children.Add(Encabezado(7, "costo", "HCosto", true));
+        encabezado.Children.Add(Encabezado(8, "margen", "HMargen", true));
+        encabezado.Children.Add(Encabezado(9, "pct", "HPct", true, AyudaPorcentaje));
+        encabezado.Children.Add(Encabezado(10, "rec", "HRecargo", true, AyudaRecargo));
         panel.Children.Add(Cabecera(encabezado));
 
         var filas = new ItemsControl
@@ -80,19 +80,19 @@ public partial class ReporteVentasProductosView : UserControl
         Grid.SetColumnSpan(etiqueta, 6);
         etiqueta.Text = "Total";
         totales.Children.Add(etiqueta);
-        totales.Children.Add(CeldaTotal(6, "TotalSubtotal"));
-        totales.Children.Add(CeldaTotal(7, "TotalCosto"));
+        totales.Children.Add(CeldaTotal(6, "TSubtotal"));
+        totales.Children.Add(CeldaTotal(7, "TCosto"));
         // Margin, percentage and markup all turn "neg" from the single MargenNegativo flag, not
         // from their own values.
-        totales.Children.Add(CeldaTotal(8, "TotalMargen", true));
-        totales.Children.Add(CeldaTotal(9, "TotalPorcentaje", true));
-        totales.Children.Add(CeldaTotal(10, "TotalRecargo", true));
+        totales.Children.Add(CeldaTotal(8, "TMargen", true));
+        totales.Children.Add(CeldaTotal(9, "TPct", true));
+        totales.Children.Add(CeldaTotal(10, "TRecargo", true));
         panel.Children.Add(PieTotales(totales));
 
         var nota = new TextBlock { FontSize = 11.5, Margin = new Thickness(4, 6, 0, 0) };
         nota.Classes.Add("label");
-        nota.Bind(TextBlock.TextProperty, new Binding("NotaDetalle"));
-        nota.Bind(Visual.IsVisibleProperty, new Binding("MostrarNotaDetalle"));
+        nota.Bind(TextBlock.TextProperty, new Binding("AvisoSinCosto"));
+        nota.Bind(Visual.IsVisibleProperty, new Binding("HayAviso"));
         panel.Children.Add(nota);
 
         return panel;
@@ -101,21 +101,21 @@ public partial class ReporteVentasProductosView : UserControl
     private static Control CrearVistaGeneral()
     {
         var panel = new StackPanel();
-        panel.Bind(Visual.IsVisibleProperty, new Binding("EsVistaGeneral"));
+        panel.Bind(Visual.IsVisibleProperty, new Binding("EsGeneral"));
 
         var encabezado = NuevaFila(ColumnasGeneral);
-        encabezado.Children.Add(Encabezado(0, "prod", "EncProducto", false));
-        encabezado.Children.Add(Encabezado(1, "cant", "EncCantidad", true));
-        encabezado.Children.Add(Encabezado(2, "unidad", "EncUnidad", false));
-        encabezado.Children.Add(Encabezado(3, "vunit", "EncValorUnitario", true,
+        encabezado.Children.Add(Encabezado(0, "prod", "HProducto", false));
+        encabezado.Children.Add(Encabezado(1, "cant", "HCantidad", true));
+        encabezado.Children.Add(Encabezado(2, "unidad", "HUnidad", false));
+        encabezado.Children.Add(Encabezado(3, "vunit", "HVentaUnit", true,
             "Precio promedio real al que se vendió cada unidad en el período"));
-        encabezado.Children.Add(Encabezado(4, "sub", "EncSubtotal", true));
-        encabezado.Children.Add(Encabezado(5, "cunit", "EncCostoUnitario", true));
-        encabezado.Children.Add(Encabezado(6, "costo", "EncCostoTotal", true));
-        encabezado.Children.Add(Encabezado(7, "margen", "EncMargen", true));
-        encabezado.Children.Add(Encabezado(8, "gunit", "EncGananciaUnitaria", true, "Ganancia por unidad vendida"));
-        encabezado.Children.Add(Encabezado(9, "pct", "EncPorcentaje", true, AyudaPorcentaje));
-        encabezado.Children.Add(Encabezado(10, "rec", "EncRecargo", true, AyudaRecargo));
+        encabezado.Children.Add(Encabezado(4, "sub", "HSubtotal", true));
+        encabezado.Children.Add(Encabezado(5, "cunit", "HCostoUnit", true));
+        encabezado.Children.Add(Encabezado(6, "costo", "HCostoTotal", true));
+        encabezado.Children.Add(Encabezado(7, "margen", "HMargen", true));
+        encabezado.Children.Add(Encabezado(8, "gunit", "HGananciaUnit", true, "Ganancia por unidad vendida"));
+        encabezado.Children.Add(Encabezado(9, "pct", "HPct", true, AyudaPorcentaje));
+        encabezado.Children.Add(Encabezado(10, "rec", "HRecargo", true, AyudaRecargo));
         panel.Children.Add(Cabecera(encabezado));
 
         var filas = new ItemsControl
@@ -133,12 +133,12 @@ public partial class ReporteVentasProductosView : UserControl
         totales.Children.Add(etiqueta);
         // Columns 2, 3, 5 and 8 (unit, unit value, unit cost, unit gain) get no total. Only the
         // columns that add up across products are shown here.
-        totales.Children.Add(CeldaTotal(1, "TotalCantidad"));
-        totales.Children.Add(CeldaTotal(4, "TotalSubtotal"));
-        totales.Children.Add(CeldaTotal(6, "TotalCosto"));
-        totales.Children.Add(CeldaTotal(7, "TotalMargen", true));
-        totales.Children.Add(CeldaTotal(9, "TotalPorcentaje", true));
-        totales.Children.Add(CeldaTotal(10, "TotalRecargo", true));
+        totales.Children.Add(CeldaTotal(1, "TCantidad"));
+        totales.Children.Add(CeldaTotal(4, "TSubtotal"));
+        totales.Children.Add(CeldaTotal(6, "TCosto"));
+        totales.Children.Add(CeldaTotal(7, "TMargen", true));
+        totales.Children.Add(CeldaTotal(9, "TPct", true));
+        totales.Children.Add(CeldaTotal(10, "TRecargo", true));
         panel.Children.Add(PieTotales(totales));
 
         return panel;
@@ -213,7 +213,7 @@ public partial class ReporteVentasProductosView : UserControl
     {
         var celda = Celda(columna);
         if (marcarNegativo)
-            celda.BindClass("neg", new Binding("MargenNegativo"), null!);
+            celda.BindClass("neg", new Binding("TNegativo"), null!);
         celda.Bind(TextBlock.TextProperty, new Binding(valorPath));
         return celda;
     }

@@ -1,5 +1,7 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
 {
@@ -10,6 +12,8 @@ namespace PrivoRix.Views
         public ReporteVentasProductosView()
         {
             InitializeComponent();
+            // Cada bloque se pinta con las tablas armadas en código (CrearGrupoTablas).
+            ListaBloques.ItemTemplate = new FuncDataTemplate<RvpBloqueVm>((_, _) => CrearGrupoTablas());
             // Contenido tracks Desplazador's width but never drops below AnchoMinimo; e.g. 900
             // gives 1150, 1400 gives 1400.
             Desplazador.SizeChanged += (_, e) =>
