@@ -25,7 +25,7 @@ namespace PrivoRix.ViewModels;
 /// El cálculo vive aparte (<see cref="Calcular"/>, sin UI) para poder probarlo en batería contra
 /// una base de datos armada a mano.
 /// </summary>
-public class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo, IRefrescable
+public partial class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo, IRefrescable
 {
     /// <summary>
     /// Window title, exposed as a constant so it can be read without building the view model.
@@ -113,7 +113,7 @@ public class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo, IRefres
 
             decimal total = (decimal)Filas.Sum(f => f.Total);
             SinDatos = Filas.Count == 0;
-            KpiTotal = Plata.De(total);
+            KpiTotal = ReporteIngresosMedioPagoViewModel.Clp((double)total);
             KpiDocumentos = $"{Filas.Sum(f => f.Documentos)}";
 
             // Every row with a non-zero list counts as wholesale; only ListaId 0 is retail.
@@ -121,18 +121,21 @@ public class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo, IRefres
             var detal = Filas.Where(f => f.ListaId == 0).ToList();
             decimal totalMayo = (decimal)mayo.Sum(f => f.Total);
             decimal totalDetal = (decimal)detal.Sum(f => f.Total);
-            KpiMayorista = Plata.De(totalMayo);
+            KpiMayorista = ReporteIngresosMedioPagoViewModel.Clp((double)totalMayo);
             // Shares are guarded against a zero total. With a total of 1000 and wholesale at 250,
             // this shows "25.0 %".
             KpiMayoristaSub = mayo.Count == 0
                 ? "Sin listas mayoristas con ventas"
                 : $"{(total > 0 ? totalMayo / total : 0):P1} del total — {mayo.Sum(f => f.Documentos)} documentos";
-            KpiDetallista = Plata.De(totalDetal);
+            KpiDetallista = ReporteIngresosMedioPagoViewModel.Clp((double)totalDetal);
             KpiDetallistaSub = $"{(total > 0 ? totalDetal / total : 0):P1} del total — {detal.Sum(f => f.Documentos)} documentos";
 
             // Serie por documentos, no por pesos: es lo que se puede comparar entre listas
             // cuyos recargos distan tanto (ver el porqué en el título del gráfico).
-            Grafico = Grafica.Porcentaje(Filas.Where(f => f.Documentos > 0).ToList(), f => f.Documentos, f => f.Color);
+            var conDocs = Filas.Where(f => f.Documentos > 0).ToList();
+            Grafico = Grafico.Composicion(TipoGrafico.Torta, "Documentos por lista (los recargos no se comparan en pesos)",
+                conDocs.Select(f => f.Lista), conDocs.Select(f => (double)f.Documentos), moneda: false,
+                colores: conDocs.Select(f => f.Color).ToList());
             Dialogo.Ok("");
         }
         catch (Exception e)
@@ -152,8 +155,8 @@ public class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo, IRefres
         using var c = Db.Open();
         // Only lists that are not deleted are included, so a sale on a deleted list has no name
         // here.
-        var nombres = ListasPrecioService.Listas(c, incluirBorradas: false).ToDictionary(l => l.Id, l => l.Nombre);
-        var ids = ListasPrecioService.Listas(c, incluirBorradas: false).Select(l => l.Id).ToList();
+        var nombres = ListasPrecioService.Listas(c, soloActivas: false).ToDictionary(l => l.Id, l => l.Nombre);
+        var ids = ListasPrecioService.Listas(c, soloActivas: false).Select(l => l.Id).ToList();
 
         // lista_precio_id NULL = la venta se hizo sin lista asignada: se agrupa aparte como
         // "Detallista" antes que sumarla al mayorista, que sobreestimaría el negocio mayorista.
