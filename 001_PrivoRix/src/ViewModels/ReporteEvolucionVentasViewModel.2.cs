@@ -278,6 +278,16 @@ namespace PrivoRix.ViewModels
             Calcular();
         }
 
+        /// <summary>
+        /// Un periodo con su cabecera ("Marzo 2024" o "2024"); queda marcado si lo estaba antes.
+        /// </summary>
+        private static PeriodoEvolucion ConstruirPeriodo(string clave, bool anual, HashSet<string> marcadas) => new()
+        {
+            Clave = clave,
+            Etiqueta = anual ? clave : MesesNombre[int.Parse(clave[5..], CultureInfo.InvariantCulture) - 1] + " " + clave[..4],
+            Activo = marcadas.Contains(clave),
+        };
+
         private void AlMarcarPeriodo(object sender, PropertyChangedEventArgs e)
         {
             if (_silencio || e.PropertyName != nameof(PeriodoEvolucion.Activo)) return;

@@ -152,6 +152,56 @@ public partial class ReporteEvolucionVentasView : UserControl
 			};
 		};
 
+	/// <summary>
+	/// Rehace las columnas de resultados: producto, una por periodo (su cabecera marca o desmarca
+	/// el periodo), variación y tendencia (un clic abre el gráfico del producto).
+	/// </summary>
+	private void ArmarColumnas()
+	{
+		_resultados.Columns.Clear();
+		if (_vm == null) return;
+		_resultados.Columns.Add(new DataGridTemplateColumn
+		{
+			Header = "Producto", Tag = "producto", MinWidth = 220,
+			Width = new DataGridLength(1, DataGridLengthUnitType.Star),
+			CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<EvolucionRow>(CeldaNombre),
+		});
+		for (int i = 0; i < _vm.Periodos.Count; i++)
+		{
+			var periodo = _vm.Periodos[i];
+			var marca = new CheckBox { Content = periodo.Etiqueta, DataContext = periodo };
+			marca.Bind(CheckBox.IsCheckedProperty, new Avalonia.Data.Binding(nameof(PeriodoEvolucion.Activo)) { Mode = Avalonia.Data.BindingMode.TwoWay });
+			_resultados.Columns.Add(new DataGridTemplateColumn
+			{
+				Header = marca, MinWidth = 110,
+				CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<EvolucionRow>(CeldaPeriodo(i)),
+			});
+		}
+		_resultados.Columns.Add(new DataGridTemplateColumn
+		{
+			Header = "Variación %", Tag = "variacion", MinWidth = 120,
+			CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<EvolucionRow>(CeldaVariacion),
+		});
+		_resultados.Columns.Add(new DataGridTemplateColumn
+		{
+			Header = "Tendencia", Tag = "tendencia", MinWidth = 130,
+			CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<EvolucionRow>(CeldaTendencia),
+		});
+		PintarEncabezados();
+	}
+
+	/// <summary>Celda de tendencia: un botón que abre el gráfico del producto.</summary>
+	private Control? CeldaTendencia(EvolucionRow? f, INameScope a)
+	{
+		if (f == null) return null;
+		var t = new TextBlock { Text = f.TendenciaTexto };
+		Colorear(t, f.Tendencia);
+		var b = new Button { Content = t };
+		b.Classes.Add("celda-tendencia");
+		b.Click += (_, _) => _vm?.AbrirTendencia(f);
+		return b;
+	}
+
 	// ---------------------------------------------------------------------
 	// Recomendaciones: orden y flechita en las cabeceras
 	// ---------------------------------------------------------------------
