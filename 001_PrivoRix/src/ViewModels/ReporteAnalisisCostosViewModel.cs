@@ -642,6 +642,49 @@ public partial class ReporteAnalisisCostosViewModel : ViewModelBase, IEnVivo, IR
             .Select(r => Convert.ToString(r["proveedor"]) ?? "").ToList();
     }
 
+    /// <summary>Total comprado (neto) por proveedor en el mes y en el mes anterior, con la
+    /// variación de cada uno y la del total; sin compras el mes anterior, la variación es null.</summary>
+    public static CostosMesDatos DatosMes(int mes, int anio)
+    {
+        var inicio = new DateTime(anio, mes, 1);
+        var previo = inicio.AddMonths(-1);
+        using var cn = Db.Open();
+        var rows = Db.Query(cn, @"
+            SELECT COALESCE(f.razon_social_prov, 'SIN PROVEEDOR') AS proveedor,
+                   strftime('%Y-%m', f.fecha) AS periodo,
+                   SUM(d.subtotal) AS total
+              FROM compras_factura_detalle d
+              JOIN compras_factura f ON f.id = d.compra_id
+             WHERE COALESCE(f.borrado, 0) = 0
+               AND strftime('%Y-%m', f.fecha) IN ($mes, $prev)
+             GROUP BY proveedor, periodo",
+            ("$mes", inicio.ToString("yyyy-MM")), ("$prev", previo.ToString("yyyy-MM")));
+        var actual = new Dictionary<string, double>(StringComparer.Ordinal);
+        var anterior = new Dictionary<string, double>(StringComparer.Ordinal);
+        foreach (var r in rows)
+        {
+            var destino = Convert.ToString(r["periodo"]) == inicio.ToString("yyyy-MM") ? actual : anterior;
+            var prov = Proveedor(r["proveedor"]);
+            destino[prov] = destino.GetValueOrDefault(prov) + D(r["total"]);
+        }
+        var proveedores = actual.Keys.Union(anterior.Keys).Select(p =>
+        {
+            double hoy = actual.GetValueOrDefault(p), antes = anterior.GetValueOrDefault(p);
+            return new CostoProveedorMes
+            {
+                Proveedor = p, TotalMes = hoy, VarAbs = hoy - antes,
+                VarPct = antes > 0 ? (hoy - antes) / antes : null,
+            };
+        }).ToList();
+        double total = actual.Values.Sum(), totalAntes = anterior.Values.Sum();
+        return new CostosMesDatos
+        {
+            Proveedores = proveedores,
+            TotalMes = total,
+            VarGlobal = totalAntes > 0 ? (total - totalAntes) / totalAntes : null,
+        };
+    }
+
     /// <summary>Evolución anual de costos por proveedor → producto → 12 meses: unitario (subtotal/
     /// cantidad) y subtotal de cada mes. Un solo barrido agregado.</summary>
     public static List<CostoEvolFila> DatosEvolucion(int anio)

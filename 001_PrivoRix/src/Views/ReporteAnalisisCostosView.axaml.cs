@@ -62,6 +62,21 @@ public partial class ReporteAnalisisCostosView : UserControl
         }
     }
 
+    /// <summary>Un clic en la fila de un proveedor de la matriz la abre o la cierra.</summary>
+    private void AlTocarFilaMatriz(object? sender, TappedEventArgs e)
+    {
+        if (DataContext is ReporteAnalisisCostosViewModel viewModel
+            && (e.Source as Control)?.DataContext is CostoMatrizFila { EsGrupo: true } fila)
+            viewModel.AlternarGrupo(fila);
+    }
+
+    /// <summary>La estrella del panel lateral pone o quita al proveedor de los favoritos.</summary>
+    private void AlternarFavorito(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is ReporteAnalisisCostosViewModel viewModel && sender is Button { Tag: string proveedor })
+            viewModel.AlternarFavorito(proveedor);
+    }
+
     private void AjustarAnchoSugerencias(object? sender, EventArgs e)
     {
         // Keeps the list at least 360 wide and never narrower than the search box, e.g. a 420-wide
