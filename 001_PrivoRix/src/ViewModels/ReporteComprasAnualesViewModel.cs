@@ -269,10 +269,3 @@ public partial class ReporteComprasAnualesViewModel : ViewModelBase, IEnVivo, IR
         FilasRanking = filas;
     }
 }
-
-/// <summary>Fila de "Compras Diarias": fecha y monto ya formateados.</summary>
-public class FilaCompraDiaria
-{
-    public string Fecha { get; init; } = "";
-    public string Compras { get; init; } = "";
-}

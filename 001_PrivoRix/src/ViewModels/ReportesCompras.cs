@@ -14,7 +14,7 @@ namespace PrivoRix.ViewModels;
 /// compras_factura y compras_boleta (vigentes: no borradas y no anuladas),
 /// sin Notas de Crédito Electrónicas.
 /// </summary>
-public class ReporteComprasDiariasViewModel : ViewModelBase, IEnVivo, IRefrescable
+public partial class ReporteComprasDiariasViewModel : ViewModelBase, IEnVivo, IRefrescable
 {
     public const string Flag = "rep_compras_d";
     /// <summary>
@@ -174,7 +174,7 @@ public class ReporteComprasDiariasViewModel : ViewModelBase, IEnVivo, IRefrescab
 }
 
 /// <summary>Mensuales: por mes del año elegido.</summary>
-public class ReporteComprasMensualesViewModel : ViewModelBase, IEnVivo, IRefrescable
+public partial class ReporteComprasMensualesViewModel : ViewModelBase, IEnVivo, IRefrescable
 {
     public const string Flag = "rep_compras_m";
     public bool PuedeRefrescarSolo => !Dialogo.Abierto;
