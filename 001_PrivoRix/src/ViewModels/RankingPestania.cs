@@ -118,9 +118,9 @@ public partial class RankingBloque : ObservableObject
         finally { _sincronizando = false; }
         RehacerGrafico();
     }
-    public static Grafico Torta(IReadOnlyList<RankingFila> filas, bool moneda) => new()
+    public static Grafico Torta(IReadOnlyList<RankingFila> filas, bool pesosSalida = false) => new()
     {
-        Tipo = TipoGrafico.Torta, EsMoneda = moneda,
+        Tipo = TipoGrafico.Torta, EsMoneda = pesosSalida,
         Etiquetas = filas.Select(f => f.Nombre).ToList(),
         Series = { new SerieGrafico { Valores = filas.Select(f => f.Total).ToList(), Colores = Grafico.CiclicosChartJs(filas.Count) } },
         Leyenda = true, LadoLeyenda = LadoLeyenda.Derecha, LeyendaCorte = 30,
