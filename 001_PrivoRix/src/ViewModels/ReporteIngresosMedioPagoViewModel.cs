@@ -234,7 +234,8 @@ public partial class ReporteIngresosMedioPagoViewModel : ViewModelBase, IEnVivo,
         TicketsTexto = tickets.ToString("N0", RankingBloque.Cl) + (tickets == 1 ? " ticket" : " tickets");
         SinDatos = filas.Count == 0;
         // With no rows the chart is cleared rather than drawn empty.
-        Grafico = filas.Count == 0 ? null : ReporteCajaViewModel.Grafico("por-medio", filas.Cast<object>().ToList());
+        Grafico = filas.Count == 0 ? null : Grafico.Composicion(TipoGrafico.Torta, "Ingresos por medio de pago",
+            filas.Select(f => f.Medio), filas.Select(f => f.Total), colores: filas.Select(f => f.Color).ToList());
     }
 
     public static string Clp(double n) => "$" + Math.Round(n).ToString("N0", RankingBloque.Cl);
