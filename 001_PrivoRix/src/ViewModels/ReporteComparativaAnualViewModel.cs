@@ -169,6 +169,57 @@ namespace PrivoRix.ViewModels
             Pintar(a, p, metrica == "monto", mA, mP);
         }
 
+        /// <summary>
+        /// Llena tarjetas, tabla y gráfico con los dos años: actual (a) y anterior (p), mes a mes,
+        /// en pesos o en cantidades según la métrica.
+        /// </summary>
+        private void Pintar(int a, int p, bool esMonto, double[] mA, double[] mP)
+        {
+            Func<double, string> fmt = esMonto ? FmtClp : FmtInt;
+            string ConSigno(double d) => (d < 0 ? "-" : "+") + fmt(Math.Abs(d));
+            double totA = mA.Sum(), totP = mP.Sum();
+
+            EtiquetaAnterior = "Año " + p;
+            EtiquetaActual = "Año " + a;
+            EncabezadoAnterior = p.ToString();
+            EncabezadoActual = a.ToString();
+            TotalAnterior = fmt(totP);
+            TotalActual = fmt(totA);
+            VarMonto = ConSigno(totA - totP);
+            VarMontoSube = totA >= totP;
+            // Sin nada el año anterior no hay porcentaje: "Nuevo" si este año sí hay.
+            VarTotalNuevo = totP == 0 && totA > 0;
+            if (totP == 0) { VarTotal = VarTotalNuevo ? "Nuevo" : "—"; VarTotalSube = VarTotalBaja = false; }
+            else
+            {
+                var pct = (totA - totP) / totP * 100;
+                VarTotal = (pct > 0 ? "+" : "") + Pct(pct) + "%";
+                VarTotalSube = pct > 0;
+                VarTotalBaja = pct < 0;
+            }
+
+            Filas = Enumerable.Range(0, 12).Select(i =>
+            {
+                bool nuevo = mP[i] == 0 && mA[i] > 0;
+                double pct = mP[i] == 0 ? 0 : (mA[i] - mP[i]) / mP[i] * 100;
+                return new FilaComparativaAnual
+                {
+                    Mes = ReportesComprasComun.MesesNombres[i],
+                    Anterior = fmt(mP[i]),
+                    Actual = fmt(mA[i]),
+                    VariacionMonto = ConSigno(mA[i] - mP[i]),
+                    VariacionPct = nuevo ? "Nuevo" : (pct > 0 ? "+" : "") + Pct(pct) + "%",
+                    MontoSube = mA[i] >= mP[i],
+                    PctSube = pct >= 0,
+                    EsNuevo = nuevo,
+                };
+            }).ToList();
+
+            Grafico = Grafico.Doble(TipoGrafico.BarrasAgrupadas, $"{p} vs {a}", ReportesComprasComun.MesesAbr,
+                p.ToString(), mP, "#C9CBCF", a.ToString(), mA, "#36A2EB", esMonto);
+            Mensaje = totA == 0 && totP == 0 ? "Sin ventas en estos dos años." : "";
+        }
+
         public static string FmtClp(double n)
             => "$" + FmtInt(n);
 
