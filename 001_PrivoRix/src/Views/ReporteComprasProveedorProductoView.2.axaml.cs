@@ -17,7 +17,6 @@ namespace PrivoRix.Views;
 /// <summary>Compras por proveedor y producto.</summary>
 public partial class ReporteComprasProveedorProductoView : UserControl
 {
-    public ReporteComprasProveedorProductoView() { InitializeComponent(); }
 
     /// <summary>
     /// The layout is built in code, not loaded from markup. The two data grids register their names
@@ -215,10 +214,10 @@ public partial class ReporteComprasProveedorProductoView : UserControl
                 Margin = new Thickness(12, 0, 0, 0),
                 Children =
                 {
-                    BotonExportar("verde", "ExportarExcelCommand",
+                    BotonExportar("verde", "ExcelCommand",
                         "Guarda el resumen y el detalle en Excel en la carpeta Descargas y lo abre",
                         "IconTabla", "Exportar Excel"),
-                    BotonExportar("rojo", "ExportarPdfCommand",
+                    BotonExportar("rojo", "PdfCommand",
                         "Guarda el informe en PDF en la carpeta Descargas y lo abre",
                         "IconDocumentoTexto", "Exportar PDF"),
                 },
@@ -270,21 +269,21 @@ public partial class ReporteComprasProveedorProductoView : UserControl
                     Margin = new Thickness(0, 0, 12, 6),
                     Children =
                     {
-                        ChipPeriodo("Este mes", "EsteMesCommand"),
-                        ChipPeriodo("Mes anterior", "MesAnteriorCommand"),
-                        ChipPeriodo("Este año", "EsteAnioCommand"),
+                        ChipPeriodo("Este mes", "PeriodoMesCommand"),
+                        ChipPeriodo("Mes anterior", "PeriodoMesAnteriorCommand"),
+                        ChipPeriodo("Este año", "PeriodoAnioCommand"),
                     },
                 },
                 CampoFecha("Desde", "Desde"),
                 CampoFecha("Hasta", "Hasta"),
-                CampoLista("Proveedor", 200, "Proveedores", "ProveedorSeleccionado", "Elegir proveedor", "Todos los proveedores"),
-                CampoLista("Producto", 210, "Productos", "ProductoSeleccionado", "Elegir producto", "Todos los productos"),
+                CampoLista("Proveedor", 200, "Proveedores", "Proveedor", "Elegir proveedor", "Todos los proveedores"),
+                CampoLista("Producto", 210, "Productos", "Producto", "Elegir producto", "Todos los productos"),
                 new Button
                 {
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Margin = new Thickness(0, 0, 10, 6),
                     [!Button.CommandProperty] = new Binding("QuitarFiltrosCommand"),
-                    [!Visual.IsVisibleProperty] = new Binding("HayFiltros"),
+                    [!Visual.IsVisibleProperty] = new Binding("HayFiltro"),
                     [ToolTip.TipProperty] = "Quitar el filtro de proveedor y de producto",
                     Content = new StackPanel
                     {
@@ -362,10 +361,10 @@ public partial class ReporteComprasProveedorProductoView : UserControl
         Children =
         {
             TarjetaKpi("Acento", "Total comprado",
-                ValorKpi("TotalCompradoTexto", "Acento", true),
-                DetalleKpi(ruta: "TotalCompradoDetalle")),
+                ValorKpi("KTotal", "Acento", true),
+                DetalleKpi(ruta: "KIva")),
             TarjetaKpi("TextoExito", "Neto",
-                ValorKpi("TotalNetoTexto", "TextoExito", true),
+                ValorKpi("KNeto", "TextoExito", true),
                 DetalleKpi(texto: "Las notas de crédito restan")),
             TarjetaKpi("TextoVioleta", "Proveedores · productos",
                 new StackPanel
@@ -374,15 +373,15 @@ public partial class ReporteComprasProveedorProductoView : UserControl
                     Spacing = 6,
                     Children =
                     {
-                        ValorKpi("CantidadProveedoresTexto", "TextoVioleta", false),
+                        ValorKpi("KProveedores", "TextoVioleta", false),
                         new TextBlock { Classes = { "kpi-valor" }, Text = "·", Opacity = 0.4 },
-                        ValorKpi("CantidadProductosTexto", "TextoVioleta", false),
+                        ValorKpi("KProductos", "TextoVioleta", false),
                     },
                 },
                 DetalleKpi(texto: "con compras en el período")),
             TarjetaKpi("TextoAdvertencia", "Documentos",
-                ValorKpi("CantidadDocumentosTexto", "TextoAdvertencia", false),
-                DetalleKpi(ruta: "DocumentosDetalle")),
+                ValorKpi("KDocumentos", "TextoAdvertencia", false),
+                DetalleKpi(ruta: "KDocumentosSub")),
         },
     };
 
@@ -495,14 +494,14 @@ public partial class ReporteComprasProveedorProductoView : UserControl
             Columns =
             {
                 ColumnaPlantilla<LineaCompraProvProd>("", DataGridLength.Auto, CeldaIconoLinea),
-                ColumnaTexto("Fecha", "FechaTexto", DataGridLength.Auto, 100, orden: "Fecha"),
+                ColumnaTexto("Fecha", "FechaTxt", DataGridLength.Auto, 100, orden: "Fecha"),
                 ColumnaTexto("Proveedor", "Proveedor", Estrella, 200),
                 ColumnaTexto("Documento", "Documento", DataGridLength.Auto, 120),
                 ColumnaTexto("Código", "Codigo", DataGridLength.Auto, 90),
                 ColumnaTexto("Producto", "Producto", Estrella, 220),
-                ColumnaTexto("Cantidad", "CantidadTexto", DataGridLength.Auto, 100, orden: "Cantidad", numerica: true),
-                ColumnaTexto("Precio neto", "PrecioTexto", DataGridLength.Auto, 110, orden: "Precio", numerica: true),
-                ColumnaTexto("Neto", "NetoTexto", DataGridLength.Auto, 110, orden: "Neto", numerica: true),
+                ColumnaTexto("Cantidad", "CantidadTxt", DataGridLength.Auto, 100, orden: "Cantidad", numerica: true),
+                ColumnaTexto("Precio neto", "PrecioTxt", DataGridLength.Auto, 110, orden: "Precio", numerica: true),
+                ColumnaTexto("Neto", "NetoTxt", DataGridLength.Auto, 110, orden: "Neto", numerica: true),
             },
         };
         // Registered for the same reason as TablaResumen, before the scope is completed.
@@ -515,7 +514,7 @@ public partial class ReporteComprasProveedorProductoView : UserControl
             Padding = new Thickness(4),
             Child = new TabControl
             {
-                [!SelectingItemsControl.SelectedIndexProperty] = new Binding("PestanaSeleccionada"),
+                [!SelectingItemsControl.SelectedIndexProperty] = new Binding("Pestania"),
                 Items =
                 {
                     new TabItem
@@ -539,7 +538,7 @@ public partial class ReporteComprasProveedorProductoView : UserControl
                                             // When off, the summary shows only one total row per
                                             // supplier. When on, each supplier is followed by its
                                             // products.
-                                            [!ToggleButton.IsCheckedProperty] = new Binding("ConProductos"),
+                                            [!ToggleButton.IsCheckedProperty] = new Binding("MostrarProductos"),
                                             OnContent = "Con sus productos",
                                             OffContent = "Solo el total por proveedor",
                                         },
@@ -558,8 +557,8 @@ public partial class ReporteComprasProveedorProductoView : UserControl
                                                 },
                                                 new ComboBox
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("OpcionesOrden"),
-                                                    [!SelectingItemsControl.SelectedIndexProperty] = new Binding("OrdenSeleccionado"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Ordenes"),
+                                                    [!SelectingItemsControl.SelectedIndexProperty] = new Binding("Orden"),
                                                     MinWidth = 190,
                                                 },
                                             },
@@ -633,8 +632,8 @@ public partial class ReporteComprasProveedorProductoView : UserControl
     /// </summary>
     private static TextBlock MensajeSinDatos() => new TextBlock
     {
-        [!TextBlock.TextProperty] = new Binding("MensajeVacio"),
-        [!Visual.IsVisibleProperty] = new Binding("SinDatos"),
+        [!TextBlock.TextProperty] = new Binding("VacioTxt"),
+        [!Visual.IsVisibleProperty] = new Binding("Vacio"),
         Classes = { "label" },
         HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center,
