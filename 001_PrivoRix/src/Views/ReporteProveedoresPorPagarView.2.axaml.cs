@@ -10,8 +10,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Torrenex.Models;
-using Torrenex.Services;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
@@ -29,6 +27,10 @@ namespace PrivoRix.Views
         public ReporteProveedoresPorPagarView()
         {
             InitializeComponent();
+            // Las filas del resumen y las tarjetas por proveedor se arman en código.
+            ListaResumen.ItemTemplate = FilaProveedorTemplate;
+            ListaBloques.ItemTemplate = new FuncDataTemplate<PagoProveedorBloque>((_, scope) => CrearTarjetaProveedor(scope));
+            AddHandler(Button.ClickEvent, AlClic, RoutingStrategies.Bubble, true);
         }
 
         private static Control CrearFilaProveedor()
@@ -61,8 +63,8 @@ namespace PrivoRix.Views
             Grid.SetColumn(celdaNombre, 0);
             fila.Children.Add(celdaNombre);
 
-            fila.Children.Add(CrearCeldaImporte("Total", 1));
-            fila.Children.Add(CrearCeldaImporte("Saldo", 2));
+            fila.Children.Add(CrearCeldaImporte("TotalFacturadoTexto", 1));
+            fila.Children.Add(CrearCeldaImporte("TotalAdeudadoTexto", 2));
 
             return fila;
         }

@@ -12,8 +12,6 @@ namespace PrivoRix.Views
 {
     public partial class ReporteProveedoresPorPagarView : UserControl
     {
-        public ReporteProveedoresPorPagarView() { InitializeComponent(); }
-
         /// <summary>
         /// Builds one supplier card. All bindings resolve against the card's DataContext.
         /// </summary>
@@ -43,7 +41,7 @@ namespace PrivoRix.Views
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap
             };
-            titulo.Bind(TextBlock.TextProperty, new Binding("NombreProveedor"));
+            titulo.Bind(TextBlock.TextProperty, new Binding("Proveedor"));
             titulo.Bind(TextBlock.ForegroundProperty, titulo.GetResourceObservable("Acento"));
             encabezado.Children.Add(titulo);
 
@@ -83,7 +81,7 @@ namespace PrivoRix.Views
 
             var documentos = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<PagoDocumento>((_, scope) => CrearFilaDocumento(scope))
+                ItemTemplate = new FuncDataTemplate<PagoDocumento>((_, scope) => CrearFilaDocumento())
             };
             documentos.Bind(ItemsControl.ItemsSourceProperty, new Binding("Documentos"));
             tabla.Children.Add(documentos);
@@ -97,7 +95,7 @@ namespace PrivoRix.Views
                 FontWeight = FontWeight.Bold,
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            totalFacturado.Bind(TextBlock.TextProperty, new Binding("TotalFacturado"));
+            totalFacturado.Bind(TextBlock.TextProperty, new Binding("TotalFacturadoTexto"));
             pie.Children.Add(CrearCelda("pie", 1, null, totalFacturado));
 
             var totalAdeudado = new TextBlock
@@ -105,7 +103,7 @@ namespace PrivoRix.Views
                 FontWeight = FontWeight.Bold,
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            totalAdeudado.Bind(TextBlock.TextProperty, new Binding("TotalAdeudado"));
+            totalAdeudado.Bind(TextBlock.TextProperty, new Binding("TotalAdeudadoTexto"));
             pie.Children.Add(CrearCelda("pie", 2, null, totalAdeudado));
             tabla.Children.Add(pie);
 

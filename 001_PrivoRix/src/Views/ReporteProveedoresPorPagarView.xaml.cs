@@ -16,7 +16,7 @@ namespace PrivoRix.Views
             // Only this cell overrides the border: no top, with left, right and bottom at 1.
             var cprov = new Border { Classes = { "celda" }, BorderThickness = new Avalonia.Thickness(1,0,1,1) };
             var tprov = new TextBlock();
-            tprov.Bind(TextBlock.TextProperty, new Binding("Proveedor"));
+            tprov.Bind(TextBlock.TextProperty, new Binding("MesNombre"));
             cprov.Child = tprov; Grid.SetColumn(cprov, 0);
 
             // Celda del documento; el botón lleva la fila completa en Tag
@@ -26,18 +26,18 @@ namespace PrivoRix.Views
             // reads the whole row from the button, not just the number.
             btn1.Bind(Control.TagProperty, new Binding());
             var tnum = new TextBlock();
-            tnum.Bind(TextBlock.TextProperty, new Binding("Numero"));
+            tnum.Bind(TextBlock.TextProperty, new Binding("NumDoc"));
             btn1.Content = tnum;
             cnum.Child = btn1; Grid.SetColumn(cnum, 1);
 
             var cdate = new Border { Classes = { "celda" } };
             var tdate = new TextBlock { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
-            tdate.Bind(TextBlock.TextProperty, new Binding("FechaTexto"));
+            tdate.Bind(TextBlock.TextProperty, new Binding("FacturadoTexto"));
             cdate.Child = tdate; Grid.SetColumn(cdate, 2);
 
             var camt = new Border { Classes = { "celda" } };
             var tamt = new TextBlock { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
-            tamt.Bind(TextBlock.TextProperty, new Binding("MontoTexto"));
+            tamt.Bind(TextBlock.TextProperty, new Binding("AdeudadoTexto"));
             camt.Child = tamt; Grid.SetColumn(camt, 3);
 
             root.Children.Add(cprov); root.Children.Add(cnum); root.Children.Add(cdate); root.Children.Add(camt);
