@@ -3,19 +3,18 @@ namespace PrivoRix.ViewModels;
 /// <summary>Una fila del informe de margen de venta (V8 QTreeWidgetItem).</summary>
 public class MargenVentaFila
 {
-    /// <summary>
-    /// All values arrive already formatted as text for display. This class does no formatting or
-    /// calculation of its own.
-    /// </summary>
+    public long VentaId { get; init; }
+    public string DocNumero { get; init; } = "";
     public string Fecha { get; init; } = "";
     public string Documento { get; init; } = "";
     public string Cliente { get; init; } = "";
-    public string Cantidad { get; init; } = "";
+    public double Cantidad { get; init; }
+    public double PrecioLinea { get; init; }
     public string PrecioUnit { get; init; } = "";
-    public string Costo { get; init; } = "";
+    public double Costo { get; init; }
     public string Descuento { get; init; } = "";
-    public string Subtotal { get; init; } = "";
-    public string Margen { get; init; } = "";
+    public double Subtotal { get; init; }
+    public double Margen { get; init; }
     public string Estado { get; init; } = "";
     public bool SinCosto { get; init; }
     public bool Rojo { get; init; }
@@ -28,4 +27,13 @@ public class MargenVentaFila
     /// case without a converter.
     /// </summary>
     public bool EstadoOtro => !EstadoPagado;
+
+    // Los montos de la línea, como los muestra el detalle.
+    public string FechaTexto => InvComun.Fecha(Fecha);
+    public string CantidadTexto => Cantidad.ToString("#,##0.##", RankingBloque.Cl);
+    public string PrecioTexto => ReporteIngresosMedioPagoViewModel.Clp(PrecioLinea);
+    public string SubtotalTexto => ReporteIngresosMedioPagoViewModel.Clp(Subtotal);
+    public string CostoTexto => ReporteIngresosMedioPagoViewModel.Clp(Costo);
+    public string MargenTexto => ReporteIngresosMedioPagoViewModel.Clp(Margen);
+    public bool EnPerdida => Margen < 0;
 }
