@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Helpers;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels

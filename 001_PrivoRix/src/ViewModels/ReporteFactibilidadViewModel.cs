@@ -406,7 +406,7 @@ namespace PrivoRix.ViewModels
                 FxFmt.Redondear(d.PctCost), d.D.Stock, FxFmt.Redondear(d.ValorStockNeto), FxFmt.Fecha(d.D.Ult),
                 d.Dias >= 9999 ? null : (object?)(double)d.Dias, (double)d.D.Ncli, (double)d.D.Ndoc, d.Tend, d.VerdTxt });
             var r = InvComun.Exportar($"Factibilidad Productos {_meses}m", "Factibilidad", cols, filas);
-            MensajeEsError = !r.ok; Mensaje = r.msg;
+            MensajeEsError = !r.Ok; Mensaje = r.Msg;
         }
 
         // ---------------------------------------------------- simulador de escenarios ---

@@ -10,6 +10,8 @@ public partial class ReporteFactibilidadView : UserControl
 {
     private const double AnchoMinimo = 1180;
 
+    public ReporteFactibilidadView() => InitializeComponent();
+
     private void DesplazadorTamanoCambiado(object? s, SizeChangedEventArgs ev)
     {
         // Content is 1180 wide until the scroll area exceeds that, e.g. 900 gives 1180, 1400 gives
