@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Gescom.Services;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels

@@ -15,9 +15,9 @@ public partial class ReporteClientesInactivosView : UserControl
     {
         InitializeComponent();
 
-        var tabla = this.FindControl<DataGrid>("TablaClientes")!;
+        var tabla = this.FindControl<DataGrid>("Tabla")!;
         var textos = tabla.Columns.Where(c => c.Header is string).ToDictionary(c => c, c => (string)c.Header!);
-        tabla.SortingColumn += (_, e) =>
+        tabla.Sorting += (_, e) =>
         {
             // Marking the event handled keeps the grid from sorting rows itself, so the view
             // model's order is the only one applied.
