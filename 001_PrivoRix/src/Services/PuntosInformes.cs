@@ -7,7 +7,7 @@ namespace PrivoRix.Services;
 /// <summary>
 /// Informes de los puntos: qué socios hay, qué compran y cada cuánto vuelven.
 /// </summary>
-public static class PuntosInformes
+public static partial class PuntosInformes
 {
     private static readonly CultureInfo Cl = CultureInfo.GetCultureInfo("es-CL");
 
