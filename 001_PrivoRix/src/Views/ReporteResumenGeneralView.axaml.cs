@@ -11,12 +11,10 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;
-using Torrenex.Models;
 using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls.Documents;
 using System.Timers;
-using AvaloniaApplication1;
 using System.Text.Json;
 using System.Net.Http;
 using SkiaSharp;
@@ -26,7 +24,6 @@ using Avalonia.Controls.Shapes;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using Microsoft.Data.Sqlite;
-using Torrenex.Views;
 
 namespace PrivoRix.Views;
 
