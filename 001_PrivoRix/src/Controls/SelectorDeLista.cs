@@ -1,16 +1,19 @@
+using System;
 using System.Collections;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace PrivoRix.Controls;
 
 /// <summary>
-/// Un campo que muestra lo elegido de una lista y, al tocarlo, abre el buscador sobre esa lista
-/// (BuscadorGlobal.AbrirEnLista) para elegir otro. Sin nada elegido muestra <see cref="Vacio"/>.
+/// Elige un elemento de una lista larga. Se ve como un botón con el elegido (o el texto de
+/// <see cref="Vacio"/>); al pulsarlo se abre el buscador flotante sobre la lista
+/// (<see cref="BuscadorGlobal.AbrirEnLista"/>), que filtra mientras se escribe.
 /// </summary>
-public class SelectorDeLista : UserControl
+public class SelectorDeLista : Button
 {
     public static readonly StyledProperty<IEnumerable?> ItemsSourceProperty =
         AvaloniaProperty.Register<SelectorDeLista, IEnumerable?>(nameof(ItemsSource));
@@ -18,60 +21,66 @@ public class SelectorDeLista : UserControl
     public static readonly StyledProperty<object?> SelectedItemProperty =
         AvaloniaProperty.Register<SelectorDeLista, object?>(nameof(SelectedItem), defaultBindingMode: BindingMode.TwoWay);
 
-    public IEnumerable? ItemsSource
+    /// <summary>El título del buscador que se abre.</summary>
+    public static readonly StyledProperty<string> TituloProperty =
+        AvaloniaProperty.Register<SelectorDeLista, string>(nameof(Titulo), "Elegir");
+
+    /// <summary>Lo que se lee mientras no hay nada elegido.</summary>
+    public static readonly StyledProperty<string> VacioProperty =
+        AvaloniaProperty.Register<SelectorDeLista, string>(nameof(Vacio), "Elegir…");
+
+    public IEnumerable? ItemsSource { get => GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
+    public object? SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
+    public string Titulo { get => GetValue(TituloProperty); set => SetValue(TituloProperty, value); }
+    public string Vacio { get => GetValue(VacioProperty); set => SetValue(VacioProperty, value); }
+
+    private readonly TextBlock _texto = new()
     {
-        get => GetValue(ItemsSourceProperty);
-        set => SetValue(ItemsSourceProperty, value);
-    }
+        TextTrimming = TextTrimming.CharacterEllipsis,
+        VerticalAlignment = VerticalAlignment.Center,
+    };
 
-    public object? SelectedItem
-    {
-        get => GetValue(SelectedItemProperty);
-        set => SetValue(SelectedItemProperty, value);
-    }
-
-    /// <summary>Título del buscador que se abre.</summary>
-    public string Titulo { get; set; } = "";
-
-    /// <summary>Lo que se muestra sin nada elegido.</summary>
-    public string Vacio { get => _vacio; set { _vacio = value; Pintar(); } }
-    private string _vacio = "";
-
-    /// <summary>El texto de un ítem: su ToString (los ítems de combo muestran su nombre).</summary>
-    public static string TextoDe(object item) => item?.ToString() ?? "";
-
-    /// <summary>El código de un ítem, si tiene una propiedad Codigo; si no, vacío.</summary>
-    public static string CodigoDe(object item) =>
-        item?.GetType().GetProperty("Codigo")?.GetValue(item)?.ToString() ?? "";
-
-    private readonly TextBlock _texto = new() { TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+    /// <summary>Se ve con el estilo de un botón común.</summary>
+    protected override Type StyleKeyOverride => typeof(Button);
 
     public SelectorDeLista()
     {
-        var boton = new Button
-        {
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            HorizontalContentAlignment = HorizontalAlignment.Left,
-            Content = _texto,
-        };
-        boton.Click += (_, _) =>
-        {
-            if (ItemsSource is null) return;
-            BuscadorGlobal.AbrirEnLista(this, Titulo, ItemsSource, "", elegido => SelectedItem = elegido);
-        };
-        Content = boton;
-        Pintar();
+        HorizontalAlignment = HorizontalAlignment.Stretch;
+        HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        var grilla = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        grilla.Children.Add(_texto);
+        var flecha = new TextBlock { Text = "▾", Opacity = 0.6, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(flecha, 1);
+        grilla.Children.Add(flecha);
+        Content = grilla;
+        Mostrar();
+    }
+
+    /// <summary>El texto con que se muestra un elemento de la lista.</summary>
+    public static string TextoDe(object elemento) => elemento?.ToString() ?? "";
+
+    /// <summary>El código de un elemento, si tiene una propiedad Codigo; si no, vacío.</summary>
+    public static string CodigoDe(object elemento)
+        => elemento?.GetType().GetProperty("Codigo")?.GetValue(elemento)?.ToString() ?? "";
+
+    protected override void OnClick()
+    {
+        base.OnClick();
+        BuscadorGlobal.AbrirEnLista(this, Titulo, ItemsSource ?? Array.Empty<object>(), "",
+            elegido => SetCurrentValue(SelectedItemProperty, elegido));
     }
 
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
     {
         base.OnPropertyChanged(change);
-        if (change.Property == SelectedItemProperty) Pintar();
+        if (change.Property == SelectedItemProperty || change.Property == VacioProperty)
+            Mostrar();
     }
 
-    private void Pintar()
+    private void Mostrar()
     {
-        var t = SelectedItem is null ? "" : TextoDe(SelectedItem);
-        _texto.Text = t.Length > 0 ? t : Vacio;
+        bool hay = SelectedItem is not null;
+        _texto.Text = hay ? TextoDe(SelectedItem!) : Vacio;
+        _texto.Opacity = hay ? 1 : 0.6;
     }
 }
