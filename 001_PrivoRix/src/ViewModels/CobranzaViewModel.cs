@@ -134,7 +134,7 @@ public partial class CobranzaViewModel : ViewModelBase, IEnVivo, IRefrescable
             return;
         }
         var (path, err) = FacturaAdjunta.Descargar(DocumentoSel.VentaId,
-            $"{DocumentoSel.TipoDoc} {DocumentoSel.DocMostrar}".Trim(), abrir: false);
+            $"{DocumentoSel.TipoDoc} {DocumentoSel.DocMostrar}".Trim(), false);
         if (path is null || err is not null) { Aviso(err ?? "Esta venta no tiene factura guardada.", true); return; }
         PrivoRix.Services.Plataforma.AbrirEnSistema(path);
         Aviso($"Factura guardada en {PrivoRix.Services.Carpetas.DescargasNombre}.", false);

@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
 using PrivoRix.Controls;
-using PrivoRix.Services.EnvioDocumento;
+using PrivoRix.Services;
 using PrivoRix.ViewModels;
 using System;
 using System.Linq;
