@@ -136,7 +136,7 @@ public partial class ReporteAlertasDiaViewModel : ViewModelBase, IEnVivo, IRefre
         // Empty customer names show as "-"; an empty list swaps in the celebration message instead
         // of rows.
         CxcTop = a.CxcTop
-            .Select(f => new AlertaTopRow(f.Cliente.Length > 0 ? f.Cliente : "-", Clp(f.Total)))
+            .Select(f => new AlertaTopRow(f.Cliente.Length > 0 ? f.Cliente : "-", Clp(f.Adeudado)))
             .ToList();
         CxcVacio = CxcTop.Count == 0 ? "Sin vencidas 🎉" : "";
 
@@ -145,7 +145,7 @@ public partial class ReporteAlertasDiaViewModel : ViewModelBase, IEnVivo, IRefre
         SinStockTotal = Clp(a.SinStockTotal);
         SinStockTop = a.SinStockTop
             .Select(p => new AlertaTopRow(p.Nombre.Length > 0 ? p.Nombre : "-",
-                "mín " + p.Minimo.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)))
+                "mín " + p.StockMinimo.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)))
             .ToList();
         SinStockVacio = SinStockTop.Count == 0 ? "Todo abastecido 🎉" : "";
 
