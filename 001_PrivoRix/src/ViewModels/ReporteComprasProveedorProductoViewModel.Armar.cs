@@ -16,13 +16,13 @@ public partial class ReporteComprasProveedorProductoViewModel
 
         var provSel = Proveedor?.Clave ?? "";
         var prodSel = Producto?.Clave ?? "";
-        var lineas = (_res?.Lineas ?? new List<Linea>())
+        var lineas = (_res?.Lineas ?? new List<ComprasProveedorProductoService.Linea>())
             .Where(l => provSel == "" || ClaveProveedor(l.Rut, l.Proveedor) == provSel)
             .Where(l => prodSel == "" || (!l.SinCantidad && ClaveProducto(l.ProductoId, l.Producto) == prodSel))
             .ToList();
         // Los documentos que entran: los del proveedor y, con un producto elegido, sólo los que lo traen.
         var conLineas = lineas.Select(l => l.CompraId).ToHashSet();
-        var docs = (_res?.Documentos ?? new List<Documento>())
+        var docs = (_res?.Documentos ?? new List<ComprasProveedorProductoService.Documento>())
             .Where(d => provSel == "" || ClaveProveedor(d.Rut, d.Proveedor) == provSel)
             .Where(d => prodSel == "" || conLineas.Contains(d.Id))
             .ToList();
