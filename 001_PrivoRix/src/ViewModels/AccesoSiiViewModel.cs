@@ -652,7 +652,7 @@ public partial class AccesoSiiViewModel : ViewModelBase, IEnVivo, IRefrescable
         {
             var b = await ServiceSii.EmitirBoletaAsync(new ServiceSii.SolicitudBoleta(
                 "ensayo-" + Guid.NewGuid().ToString("N"), RutEmpresa, 1000, 39, 1,
-                EboletaSucursal.Trim(), "Ensayo de Gescom", true, ubi?.lat, ubi?.lon));
+                EboletaSucursal.Trim(), "Ensayo de Gescom", true, ubi?.Lat, ubi?.Lon));
             AvisoEboleta($"Ensayo correcto, no se emitió nada. Sucursal del SII: {b.Sucursal} · medio de pago: {b.MedioPago}.");
         }
         catch (ServiceSii.BoletaSinSesionException ex)
