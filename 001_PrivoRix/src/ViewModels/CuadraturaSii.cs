@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace PrivoRix.ViewModels;
 
 /// <summary>Régimen de pagos provisionales mensuales, con su tasa si la tiene.</summary>
-public sealed record RegimenPpm(string Clave, string Nombre, double? Tasa);
+public sealed record RegimenPpm(string Clave, string Nombre, double? Tasa = null);
 
 /// <summary>Un documento tributario, de venta o de compra.</summary>
 /// <param name="Tipo">Código DTE.</param>

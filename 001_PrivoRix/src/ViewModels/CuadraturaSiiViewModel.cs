@@ -11,7 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using PrivoRix.Services.SiiBridge;
+using static PrivoRix.Services.SiiBridge;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;
@@ -429,7 +429,7 @@ public partial class CuadraturaSiiViewModel : ViewModelBase, IRefrescable
         double totalLocal = TotalIva(local), totalSii = TotalIva(sii);
         double diferencia = Math.Round(totalSii - totalLocal, MidpointRounding.AwayFromZero);
         // A side is flagged when its rounded VAT difference exceeds the same per-document limit.
-        return new ResumenCuadraturaFila(lado, totalLocal, totalSii, diferencia, Math.Abs(diferencia) > limite, r.SoloTorrenex.Count, r.OtroPeriodo.Count,
+        return new ResumenCuadraturaFila(lado, totalLocal, totalSii, diferencia, Math.Abs(diferencia) > limite, r.SoloGescom.Count, r.OtroPeriodo.Count,
                                          r.SoloSii.Count, r.Distintos.Count, r.SinFolio.Count);
     }
 
@@ -437,7 +437,7 @@ public partial class CuadraturaSiiViewModel : ViewModelBase, IRefrescable
     private static void Llenar(ObservableCollection<ExcepcionCuadraturaFila> destino, ResultadoCuadratura r, bool compras)
     {
         destino.Clear();
-        foreach (var d in r.SoloTorrenex)
+        foreach (var d in r.SoloGescom)
             destino.Add(Fila("Solo Torrenex", "local", d, null, compras));
         foreach (var (local, sii) in r.OtroPeriodo)
             destino.Add(Fila("Registrada en " + MesAnio(local.Fecha), "otro", local, sii, compras));
@@ -499,7 +499,7 @@ public partial class CuadraturaSiiViewModel : ViewModelBase, IRefrescable
             if (k.Length == 0) { r.SinFolio.Add(d); continue; }
             if (!siiPorClave.TryGetValue(k, out var cola) || cola.Count == 0)
             {
-                r.SoloTorrenex.Add(d);
+                r.SoloGescom.Add(d);
                 continue;
             }
 

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -14,6 +15,9 @@ namespace PrivoRix.Views;
 
 public partial class CuadraturaSiiView : UserControl
 {
+    // The screen is built in code; there is no .axaml for it.
+    public CuadraturaSiiView() => ConstruirVista();
+
     private void ConstruirVista()
     {
         // These class styles go on the view itself, so they apply only inside this screen; the
