@@ -113,6 +113,40 @@ public partial class MaterialesMrpViewModel : ViewModelBase
         EstadoEsError = !ok;
     }
 
+    /// Llena la tabla (con el filtro de solo lo que hay que comprar), los faltantes, los números y el gráfico.
+    private void Pintar()
+    {
+        Filas.Clear();
+        foreach (var l in _todas.Where(Enfoque)) Filas.Add(new LineaMrpRow { L = l });
+
+        // Los faltantes, los que hacen falta antes primero; las tarjetas muestran los 6 primeros.
+        var falt = _todas.Where(l => l.Faltante > 0).OrderBy(l => l.Cuando ?? System.DateTime.MaxValue).ToList();
+        Faltantes.Clear();
+        foreach (var l in falt.Take(6)) Faltantes.Add(new LineaMrpRow { L = l });
+        FaltantesMas = falt.Count > 6 ? $"y {falt.Count - 6} más en la tabla" : "";
+        OnPropertyChanged(nameof(HayFaltantes));
+
+        var comprar = _todas.Where(l => l.Sugerido > 0).ToList();
+        KpiComprar = comprar.Count.ToString();
+        KpiFaltan = falt.Count.ToString();
+        KpiCosto = "$" + InvComun.N0(comprar.Sum(l => l.CostoEstimado));
+        KpiProveedores = comprar.Where(l => l.Proveedor.Length > 0).Select(l => l.Proveedor)
+            .Distinct(System.StringComparer.OrdinalIgnoreCase).Count().ToString();
+
+        var top = comprar.Where(l => l.CostoEstimado > 0).OrderByDescending(l => l.CostoEstimado).Take(10).ToList();
+        Grafico = top.Count == 0 ? null : new Grafico
+        {
+            Tipo = TipoGrafico.BarrasHorizontales,
+            Titulo = "Lo que más cuesta comprar",
+            Subtitulo = $"Costo estimado de los {top.Count} insumos más caros de reponer en {Dias} días",
+            Etiquetas = top.Select(l => l.Nombre).ToList(),
+            Series = { new SerieGrafico { Nombre = "Costo estimado", Color = "#D35400", Valores = top.Select(l => l.CostoEstimado).ToList() } },
+        };
+
+        Mensaje = _todas.Count == 0 ? "Ninguna orden abierta ni pedido habitual pide materiales en este horizonte."
+            : Filas.Count == 0 ? "No hay nada que comprar en este horizonte." : "";
+    }
+
     /// <summary>
     /// Days and the habitual-items switch change the demand, so they need a new service call.
     /// </summary>

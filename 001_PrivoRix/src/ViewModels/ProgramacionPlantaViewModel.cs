@@ -38,7 +38,7 @@ public partial class ProgramacionPlantaViewModel : ViewModelBase, IEnVivo, IRefr
     public void Refrescar() => Calcular();
 
     public bool HayAtrasadas => Atrasadas.Count > 0;
-    public bool SinCentros => IndustriaService.Centros(indirecto: true).Count == 0;
+    public bool SinCentros => IndustriaService.Centros(soloActivos: true).Count == 0;
 
     [RelayCommand]
     private void Zoom(string? f)

@@ -49,7 +49,7 @@ public partial class SimulacionViewModel : ViewModelBase
     {
         using (var cn = Db.Open())
         {
-            foreach (var c in IndustriaService.Centros(cn, incluirInactivos: true).Where(c => !c.EsExterno))
+            foreach (var c in IndustriaService.Centros(cn, soloActivos: false).Where(c => !c.EsExterno))
                 Centros.Add(new ComboItem(c.Id, c.Nombre));
         }
         // Id 0 stands for no centre and sits first, so the machine preset treats it as unset.
@@ -80,6 +80,51 @@ public partial class SimulacionViewModel : ViewModelBase
             CentroSel = Centros.FirstOrDefault(c => c.Nombre == cuello) ?? CentroSel;
         }
         Simular();
+    }
+
+    /// Corre el escenario que está en pantalla y muestra la comparación con el plan de hoy.
+    [RelayCommand]
+    private void Simular()
+    {
+        try
+        {
+            var esc = new Escenario(Num(DemandaTxt), CentroSel is { Id: > 0 } c ? c.Id : null, Num(HorasExtraTxt),
+                OtraMaquina, Num(MaterialesTxt), Num(PrecioTxt), ConPronostico);
+            var r = SimulacionService.Simular(DateTime.Today, Session.SucursalId, esc);
+            var b = r.Base; var e = r.Escenario;
+            Comparacion.Clear();
+            Comparacion.Add(new FilaComparacion("Venta", Pesos(b.Venta), Pesos(e.Venta), Delta(b.Venta, e.Venta, true)));
+            Comparacion.Add(new FilaComparacion("Costo", Pesos(b.Costo), Pesos(e.Costo), Delta(b.Costo, e.Costo, false)));
+            Comparacion.Add(new FilaComparacion("Margen", Pesos(b.Margen), Pesos(e.Margen), Delta(b.Margen, e.Margen, true)));
+            Comparacion.Add(new FilaComparacion("Compras", Pesos(b.Compras), Pesos(e.Compras), Delta(b.Compras, e.Compras, false)));
+            Comparacion.Add(new FilaComparacion("Centros sobrecargados", b.CentrosSobrecargados.ToString(),
+                e.CentrosSobrecargados.ToString(), Delta(b.CentrosSobrecargados, e.CentrosSobrecargados, false)));
+            Comparacion.Add(new FilaComparacion("Centro más cargado", $"{b.Cuello} ({b.CuelloUso:0} %)",
+                $"{e.Cuello} ({e.CuelloUso:0} %)", Delta(b.CuelloUso, e.CuelloUso, false)));
+            Comparacion.Add(new FilaComparacion("Líneas que no alcanzan su takt", $"{b.LineasNoAlcanzan} de {b.Lineas}",
+                $"{e.LineasNoAlcanzan} de {e.Lineas}", Delta(b.LineasNoAlcanzan, e.LineasNoAlcanzan, false)));
+            CentrosSim.Clear();
+            foreach (var cs in r.Centros) CentrosSim.Add(new CentroSimRow { C = cs });
+            Lectura.Clear();
+            foreach (var l in r.Lectura) Lectura.Add(l);
+            Grafico = r.Centros.Count == 0 ? null : new Grafico
+            {
+                Titulo = "Carga de los centros",
+                Subtitulo = "Uso de la semana más cargada: hoy y en el escenario",
+                EsMoneda = false, Sufijo = " %", LineaReferencia = 100, RotuloReferencia = "100 %",
+                Etiquetas = r.Centros.Select(x => x.Centro).ToList(),
+                Series =
+                {
+                    new SerieGrafico { Nombre = "Hoy", Color = "#9E9E9E", Valores = r.Centros.Select(x => x.UsoBase).ToList() },
+                    new SerieGrafico { Nombre = "Escenario", Color = "#0078D4", Valores = r.Centros.Select(x => x.UsoEscenario).ToList() },
+                },
+            };
+            Estado = ""; EstadoEsError = false;
+        }
+        catch (Exception ex)
+        {
+            Estado = "No se pudo simular: " + ex.Message; EstadoEsError = true;
+        }
     }
 
     /// <summary>

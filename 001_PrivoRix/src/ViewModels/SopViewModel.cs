@@ -54,6 +54,54 @@ namespace PrivoRix.ViewModels
 
         private static readonly CultureInfo Es = CultureInfo.GetCultureInfo("es-CL");
 
+        /// Lee el plan de todas las familias, los números de arriba, la capacidad y el ciclo del mes.
+        [RelayCommand]
+        private void Cargar()
+        {
+            try
+            {
+                var hoy = DateTime.Today;
+                _plan = SopService.Plan(Session.SucursalId, hoy);
+                SinProductos = _plan.Count == 0;
+                Familias = _plan.Select(f => f.Nombre).ToList();
+                OnPropertyChanged(nameof(Familias));
+
+                KpiVenta = "$" + InvComun.N0(_plan.Sum(f => f.Futuros.Sum(m => m.Venta)));
+                var aciertos = _plan.Where(f => f.Precision.HasValue).Select(f => f.Precision!.Value).ToList();
+                KpiPrecision = aciertos.Count == 0 ? "—" : $"{aciertos.Average() * 100:0} %";
+                KpiQuiebres = _plan.Count(f => f.QuiebreDeStock).ToString();
+
+                var cap = SopService.CapacidadPlan(_plan, hoy);
+                var usos = Enumerable.Range(0, cap.Meses.Count).Select(cap.Uso).Where(u => u.HasValue).Select(u => u!.Value).ToList();
+                KpiCapacidad = usos.Count == 0 ? "—" : $"{usos.Max() * 100:0} %";
+                GraficoCapacidad = cap.HorasNecesarias.All(h => h <= 0) ? null : new Grafico
+                {
+                    Titulo = "Horas de planta",
+                    Subtitulo = cap.HorasMes > 0 ? $"Lo que pide la producción acordada; la planta da {cap.HorasMes:#,##0} h al mes" : "Sin centros de trabajo: no se sabe cuánto da la planta",
+                    EsMoneda = false, Sufijo = " h", DecimalesCortos = 0,
+                    LineaReferencia = cap.HorasMes > 0 ? cap.HorasMes : null, RotuloReferencia = "capacidad",
+                    Etiquetas = cap.Meses.Select(m => m.ToString("MMM yy", Es)).ToList(),
+                    Series = { new SerieGrafico { Nombre = "Horas", Color = "#E67E22", Valores = cap.HorasNecesarias.ToList() } },
+                };
+
+                var ciclo = SopService.CicloDe(hoy);
+                CicloAprobado = ciclo?.Aprobado == true;
+                CicloTexto = CicloAprobado
+                    ? $"El plan de {NombreMes(hoy)} está aprobado" + (ciclo!.AprobadoPor.Length > 0 ? $" por {ciclo.AprobadoPor}" : "")
+                      + (ciclo.AprobadoEn is { } en ? $" el {en:dd-MM-yyyy}." : ".")
+                    : $"El plan de {NombreMes(hoy)} todavía no se aprueba: revísalo con ventas y producción y apruébalo.";
+
+                // Se queda en la familia que se miraba, si sigue existiendo.
+                if (Familia != null && Familias.Contains(Familia)) MostrarFamilia();
+                else Familia = Familias.FirstOrDefault();
+                if (Familia == null) MostrarFamilia();
+            }
+            catch (Exception ex)
+            {
+                Aviso("No se pudo armar el S&OP: " + ex.Message, true);
+            }
+        }
+
         // Avisa en la barra de estado.
         private void Aviso(string t, bool e) { Estado = t; EstadoEsError = e; }
 

@@ -12,6 +12,13 @@ namespace PrivoRix.Views;
 /// </summary>
 public partial class ProgramacionPlantaView : UserControl
 {
+    public ProgramacionPlantaView()
+    {
+        InitializeComponent();
+        Gantt.AlMover = Mover;
+        AddHandler(KeyDownEvent, CerrarConEscape, RoutingStrategies.Tunnel);
+    }
+
     /// <summary>
     /// Forwards a drag-drop reorder to the view model; does nothing when the DataContext is not
     /// that view model.
