@@ -110,7 +110,7 @@ public class PlanFila
     /// en el orden en que salen en el desplegable.</summary>
     public static readonly IReadOnlyList<OpcionEstrategia> Opciones
         = PrivoRix.Services.MrpIIService.Estrategias
-            .Select(e => new OpcionEstrategia(e.Clave, e.Nombre, e.Detalle)).ToList();
+            .Select(e => new OpcionEstrategia(e.Codigo, e.Nombre, e.Detalle)).ToList();
     /// <summary>
     /// Every row exposes the same shared list, so item references match across rows and the
     /// selection lookup can compare by key.

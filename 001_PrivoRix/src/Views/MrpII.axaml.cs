@@ -25,6 +25,9 @@ public partial class MrpIIView : UserControl
     public MrpIIView()
     {
         ConstruirContenido();
+        // Las celdas del plan se guardan al salir de ellas o con Enter.
+        AddHandler(Avalonia.Input.InputElement.LostFocusEvent, OnPlanCeldaTextBoxSaveOnce, Avalonia.Interactivity.RoutingStrategies.Bubble);
+        AddHandler(Avalonia.Input.InputElement.KeyDownEvent, OnPlanCeldaKeyDownTab, Avalonia.Interactivity.RoutingStrategies.Bubble);
     }
 
     private void ConstruirContenido()
@@ -57,7 +60,7 @@ public partial class MrpIIView : UserControl
         // The selected tab is two-way bound to "PestanaSeleccionada". The index order of the tabs
         // listed above is therefore part of the contract with the view model. Reordering them
         // changes which tab a given index opens.
-        pestanas.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("PestanaSeleccionada"));
+        pestanas.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Pestania"));
         // Row 2 is the star row of the outer grid, so the tabs take all the height left after the
         // header, the indicators and the notice.
         Grid.SetRow(pestanas, 2);
@@ -65,8 +68,8 @@ public partial class MrpIIView : UserControl
         var aviso = new AvisoLinea { Margin = new Thickness(2, 8, 2, 0), FontSize = 12 };
         // TwoWay lets the notice control write the text back, for example to clear it. The view
         // model then sees the message as gone.
-        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Mensaje") { Mode = BindingMode.TwoWay });
-        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("MensajeEsError"));
+        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Estado") { Mode = BindingMode.TwoWay });
+        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("EstadoEsError"));
         Grid.SetRow(aviso, 3);
 
         // The rows are header, indicators, tabs and notice. Each child sets its own row index, so
@@ -101,7 +104,7 @@ public partial class MrpIIView : UserControl
         recalcular.Classes.Add("azul");
         // The command binding also drives IsEnabled from CanExecute, so the button greys out
         // whenever the view model disallows a recalculation.
-        recalcular.Bind(Button.CommandProperty, new Binding("RecalcularCommand"));
+        recalcular.Bind(Button.CommandProperty, new Binding("CalcularCommand"));
         // Column 1 is Auto, so the button keeps its natural width and the title takes the rest.
         Grid.SetColumn(recalcular, 1);
 
@@ -135,11 +138,11 @@ public partial class MrpIIView : UserControl
             Margin = new Thickness(0, 0, 0, 10),
             Children =
             {
-                Indicador(0, "Productos en el plan", "ProductosEnPlan", "IconProduccion", "#E67E22"),
-                Indicador(1, "Órdenes por lanzar", "OrdenesPorLanzar", "IconPortapapelesTarea", "#2E86C1"),
-                Indicador(2, "Insumos que faltarían", "InsumosFaltantes", "IconAlerta", "#D13438", "TextoPeligro"),
-                Indicador(3, "Centros sobrecargados", "CentrosSobrecargados", "IconVelocimetro", "#C77700", "TextoAdvertencia"),
-                Indicador(4, "Margen del plan", "MargenPlan", "IconCalculadoraDinero", "#27AE60")
+                Indicador(0, "Productos en el plan", "KpiProducir", "IconProduccion", "#E67E22"),
+                Indicador(1, "Órdenes por lanzar", "KpiPorLanzar", "IconPortapapelesTarea", "#2E86C1"),
+                Indicador(2, "Insumos que faltarían", "KpiFaltan", "IconAlerta", "#D13438", "TextoPeligro"),
+                Indicador(3, "Centros sobrecargados", "KpiSobrecarga", "IconVelocimetro", "#C77700", "TextoAdvertencia"),
+                Indicador(4, "Margen del plan", "KpiMargen", "IconCalculadoraDinero", "#27AE60")
             }
         };
         Grid.SetRow(indicadores, 1);
@@ -177,15 +180,15 @@ public partial class MrpIIView : UserControl
         };
         // The items are bound before the selection. This lets the selected product find its match
         // in the list when the view model already holds one.
-        producto.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProductosPlan"));
-        producto.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProductoParaOrdenes"));
+        producto.Bind(ItemsControl.ItemsSourceProperty, new Binding("SemanasCombo"));
+        producto.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SemanaLanzar"));
 
         var crear = new Button { Margin = new Thickness(0, 0, 0, 4), Content = new TextBlock { Text = "Crear órdenes" } };
         crear.Classes.Add("verde");
-        crear.Bind(Button.CommandProperty, new Binding("CrearOrdenesCommand"));
+        crear.Bind(Button.CommandProperty, new Binding("LanzarCommand"));
 
         var sumar = new CheckBox { Margin = new Thickness(14, 0, 0, 4), Content = "Sumar el pronóstico" };
-        sumar.Bind(ToggleButton.IsCheckedProperty, new Binding("SumarPronostico"));
+        sumar.Bind(ToggleButton.IsCheckedProperty, new Binding("ConPronostico"));
         ToolTip.SetTip(sumar, "Para lo que se fabrica para stock: cada semana se planea lo pedido o lo pronosticado, lo que sea mayor. Apágalo si solo fabricas contra pedido. Cómo se pronostica: pestaña «Pronóstico».");
 
         var ayuda = new TextBlock
@@ -229,7 +232,7 @@ public partial class MrpIIView : UserControl
                 {
                     acciones,
                     EncabezadoSemanas(new Thickness(0, 0, 14, 4), PanelEncabezadoPlan, CeldaEncabezadoPlan),
-                    Filas("FilasPlan", new FuncDataTemplate<PlanFila>((_, _) => FilaPlan()))
+                    Filas("Plan", new FuncDataTemplate<PlanFila>((_, _) => FilaPlan()))
                 }
             }
         };
@@ -249,7 +252,7 @@ public partial class MrpIIView : UserControl
                     Nota("Stock proyectado al final de cada semana: el de hoy − lo que pide el plan + lo que llega en órdenes de compra. Rojo: no alcanza; ámbar: bajo el mínimo. «Pedir» va en la semana en que hay que hacer el pedido (una semana antes, por el plazo de entrega).",
                         new Thickness(2, 0, 0, 8)),
                     EncabezadoSemanas(new Thickness(0, 0, 14, 4), PanelEncabezadoMateriales, CeldaEncabezadoMateriales),
-                    Filas("FilasMateriales", new FuncDataTemplate<MaterialFila>((_, _) => FilaMaterial()))
+                    Filas("Materiales", new FuncDataTemplate<MaterialFila>((_, _) => FilaMaterial()))
                 }
             }
         };
@@ -268,7 +271,7 @@ public partial class MrpIIView : UserControl
                 {
                     TarjetaGrafico("GraficoCapacidad", "Capacidad", "El plan no ocupa centros de trabajo."),
                     EncabezadoSemanas(new Thickness(0, 10, 14, 4), PanelEncabezadoCapacidad, CeldaEncabezadoCapacidad),
-                    Filas("FilasCapacidad", new FuncDataTemplate<CapacidadFila>((_, _) => FilaCapacidad()))
+                    Filas("Capacidad", new FuncDataTemplate<CapacidadFila>((_, _) => FilaCapacidad()))
                 }
             }
         };
@@ -276,14 +279,14 @@ public partial class MrpIIView : UserControl
 
     private TabItem PestanaFinanzas()
     {
-        var tabla = Tabla("FilasFinanzas");
+        var tabla = Tabla("Finanzas");
         tabla.Columns.Add(Columna("Semana", "Semana", Estrella, 150));
         tabla.Columns.Add(Columna("Materiales", "Materiales", DataGridLength.Auto, 110, numero: true));
         tabla.Columns.Add(Columna("Mano de obra", "ManoObra", DataGridLength.Auto, 110, numero: true));
         tabla.Columns.Add(Columna("Máquina", "Maquina", DataGridLength.Auto, 100, numero: true));
         tabla.Columns.Add(Columna("Costo", "Costo", DataGridLength.Auto, 110, numero: true));
         tabla.Columns.Add(Columna("Venta", "Venta", DataGridLength.Auto, 110, numero: true));
-        tabla.Columns.Add(Columna("Compras a pagar", "ComprasAPagar", DataGridLength.Auto, 120, numero: true));
+        tabla.Columns.Add(Columna("Compras a pagar", "Compras", DataGridLength.Auto, 120, numero: true));
         // Margin uses a template instead of a text column so the cell can style its own value.
         // CeldaMargen builds it for each row.
         tabla.Columns.Add(ColumnaPlantilla("Margen", DataGridLength.Auto, 110,
@@ -313,15 +316,15 @@ public partial class MrpIIView : UserControl
         var grafico = TarjetaGrafico("GraficoRitmo", "Takt", "Aún no hay líneas con demanda y tiempos estándar.");
         Grid.SetRow(grafico, 1);
 
-        var tabla = Tabla("FilasRitmo");
+        var tabla = Tabla("Ritmo");
         tabla.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
         tabla.Columns.Add(ColumnaPlantilla("Línea (perfil)", DataGridLength.Auto, 180,
             new FuncDataTemplate<RitmoFila>((_, _) => CeldaLinea())));
-        tabla.Columns.Add(Columna("Unidades/semana", "UnidadesSemana", DataGridLength.Auto, 110, numero: true));
-        tabla.Columns.Add(Columna("Tiempo disponible", "TiempoDisponible", DataGridLength.Auto, 120));
+        tabla.Columns.Add(Columna("Unidades/semana", "Unidades", DataGridLength.Auto, 110, numero: true));
+        tabla.Columns.Add(Columna("Tiempo disponible", "Disponible", DataGridLength.Auto, 120));
         tabla.Columns.Add(Columna("Takt", "Takt", DataGridLength.Auto, 120));
-        tabla.Columns.Add(Columna("Etapa más lenta", "EtapaLenta", DataGridLength.Auto, 130));
-        tabla.Columns.Add(Columna("Demora", "Demora", DataGridLength.Auto, 130));
+        tabla.Columns.Add(Columna("Etapa más lenta", "Cuello", DataGridLength.Auto, 130));
+        tabla.Columns.Add(Columna("Ciclo", "Ciclo", DataGridLength.Auto, 130));
         tabla.Columns.Add(ColumnaPlantilla("Estado", DataGridLength.Auto, 170,
             new FuncDataTemplate<RitmoFila>((_, _) => CeldaEstado())));
         tabla.Columns.Add(Columna("Cada etapa (por unidad)", "Etapas", Estrella, 260));
@@ -333,7 +336,7 @@ public partial class MrpIIView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         sinRitmo.Classes.Add("label");
-        sinRitmo.Bind(Visual.IsVisibleProperty, new Binding("SinRitmo"));
+        sinRitmo.Bind(Visual.IsVisibleProperty, new Binding("RitmoVacio"));
 
         // The table and the empty message share one Grid cell, overlaid. Only the "SinRitmo"
         // binding decides whether the message covers the table.
@@ -364,12 +367,12 @@ public partial class MrpIIView : UserControl
         var tituloMetodo = new TextBlock { Text = "Cómo pronostica la empresa" };
         tituloMetodo.Classes.Add("label");
 
-        var metodo = new ComboBox { DisplayMemberBinding = new Binding("Texto"), MinWidth = 380 };
-        metodo.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetodosPronostico"));
-        metodo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("MetodoPronostico"));
+        var metodo = new ComboBox { DisplayMemberBinding = new Binding("Nombre"), MinWidth = 380 };
+        metodo.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetodosEmpresa"));
+        metodo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("MetodoEmpresaSel"));
 
         var resumen = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        resumen.Bind(TextBlock.TextProperty, new Binding("ResumenPronostico"));
+        resumen.Bind(TextBlock.TextProperty, new Binding("KpiPronostico"));
 
         var explicacionMetodo = new StackPanel
         {
@@ -394,15 +397,15 @@ public partial class MrpIIView : UserControl
             }
         };
 
-        var tabla = Tabla("FilasPronostico");
+        var tabla = Tabla("Pronosticos");
         tabla.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
-        tabla.Bind(DataGrid.SelectedItemProperty, new Binding("PronosticoSeleccionado"));
+        tabla.Bind(DataGrid.SelectedItemProperty, new Binding("PronosticoSel"));
         tabla.Columns.Add(Columna("Producto", "Producto", Estrella, 180));
         tabla.Columns.Add(Columna("Método", "Metodo", DataGridLength.Auto, 150));
         tabla.Columns.Add(Columna("Historia", "Historia", DataGridLength.Auto, 80, numero: true));
         tabla.Columns.Add(ColumnaPlantilla("Error", DataGridLength.Auto, 70,
             new FuncDataTemplate<PronosticoFila>((_, _) => CeldaError())));
-        tabla.Columns.Add(Columna("Próx. 4 semanas", "ProximasCuatroSemanas", DataGridLength.Auto, 120, numero: true));
+        tabla.Columns.Add(Columna("Próx. 4 semanas", "Proximas", DataGridLength.Auto, 120, numero: true));
 
         var sinPronostico = new TextBlock
         {
@@ -414,7 +417,7 @@ public partial class MrpIIView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         sinPronostico.Classes.Add("label");
-        sinPronostico.Bind(Visual.IsVisibleProperty, new Binding("SinPronostico"));
+        sinPronostico.Bind(Visual.IsVisibleProperty, new Binding("SinPronosticos"));
 
         var productos = Tarjeta(new Panel { Children = { tabla, sinPronostico } }, new Thickness(4));
 
@@ -422,10 +425,10 @@ public partial class MrpIIView : UserControl
         producto.Classes.Add("section-title");
         // The fallback is an empty string so the title stays blank, instead of showing a binding
         // error, while nothing is selected.
-        producto.Bind(TextBlock.TextProperty, new Binding("PronosticoSeleccionado.Producto") { FallbackValue = "" });
+        producto.Bind(TextBlock.TextProperty, new Binding("PronosticoSel.Producto") { FallbackValue = "" });
 
         var vista = new PronosticoVista { Height = 280 };
-        vista.Bind(PronosticoVista.DatosProperty, new Binding("VistaPronostico"));
+        vista.Bind(PronosticoVista.DatosProperty, new Binding("PronosticoVista"));
 
         var tituloMeses = new TextBlock
         {
@@ -435,12 +438,12 @@ public partial class MrpIIView : UserControl
         tituloMeses.Classes.Add("label");
 
         var estacionalidad = new LienzoGrafico { Height = 230 };
-        estacionalidad.Bind(LienzoGrafico.FuenteProperty, new Binding("GraficoEstacionalidad"));
+        estacionalidad.Bind(LienzoGrafico.FuenteProperty, new Binding("GraficoMeses"));
 
         var meses = new StackPanel { Spacing = 2, Children = { tituloMeses, estacionalidad } };
         // The month section hides itself whenever "GraficoEstacionalidad" is null. This keeps the
         // title from standing alone with no chart under it.
-        meses.Bind(Visual.IsVisibleProperty, new Binding("GraficoEstacionalidad") { Converter = ObjectConverters.IsNotNull });
+        meses.Bind(Visual.IsVisibleProperty, new Binding("GraficoMeses") { Converter = ObjectConverters.IsNotNull });
 
         var seleccionado = Tarjeta(new ScrollViewer
         {
@@ -451,8 +454,8 @@ public partial class MrpIIView : UserControl
                 {
                     producto,
                     vista,
-                    NotaEnlazada("ExplicacionPronostico"),
-                    NotaEnlazada("DetallePronostico"),
+                    NotaEnlazada("PronosticoLectura"),
+                    NotaEnlazada("PronosticoComparacion"),
                     meses
                 }
             }
@@ -527,7 +530,7 @@ public partial class MrpIIView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(panel),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => celda())
         };
-        semanas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Semanas"));
+        semanas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Encabezados"));
         Grid.SetColumn(semanas, 1);
 
         var encabezado = new Grid
