@@ -111,7 +111,7 @@ namespace PrivoRix.ViewModels
             _porEnviar.Clear();
             // The wide date range and conTerminados take in every board, finished ones too; the
             // open-job check below does the filtering.
-            var tableros = FabricaService.Tablero(new(2000, 1, 1), new(2100, 1, 1), conTerminados: true);
+            var tableros = FabricaService.Tablero(new(2000, 1, 1), new(2100, 1, 1), conAtrasadas: true);
             using (var c = Db.Open())
             {
                 var externas = SubcontratosService.EtapasExternas(c);
@@ -166,6 +166,48 @@ namespace PrivoRix.ViewModels
         public bool PuedeRefrescarSolo => !Envio.Abierto && !ElegirAbierto;
 
         private void Aviso(string t, bool e = false) { Estado = t; EstadoEsError = e; }
+
+        /// Lo que está afuera (Dias = 0) o lo que se mandó en los últimos Dias días, con lo que
+        /// sigue afuera; los números de arriba, el resumen por proveedor y el gráfico.
+        [RelayCommand]
+        private void Cargar()
+        {
+            try
+            {
+                var ahora = DateTime.Now;
+                var lista = SubcontratosService.Lista(ahora.Date.AddDays(-Math.Max(0, Dias)), ahora.Date, soloAbiertos: Dias <= 0);
+                Filas.Clear();
+                foreach (var s in lista) Filas.Add(new SubcontratoRow { S = s });
+                var provs = SubcontratosService.ResumenPorProveedor(lista, ahora);
+                Proveedores.Clear();
+                foreach (var p in provs) Proveedores.Add(new ProveedorSubRow { P = p });
+
+                var abiertos = lista.Where(s => s.Abierto).ToList();
+                KpiAfuera = abiertos.Count.ToString();
+                KpiAtrasados = abiertos.Count(s => s.Atrasado(ahora)).ToString();
+                KpiCosto = "$" + N0(lista.Sum(s => s.Costo));
+                int recibidos = lista.Count(s => s.Recibido.HasValue);
+                KpiATiempo = recibidos == 0 ? "—" : $"{lista.Count(s => s.Recibido.HasValue && !s.Atrasado(ahora)) * 100.0 / recibidos:0} %";
+
+                var top = provs.Where(p => p.Costo > 0).Take(8).ToList();
+                Grafico = top.Count == 0 ? null : new Grafico
+                {
+                    Tipo = TipoGrafico.BarrasHorizontales,
+                    Titulo = "Costo por proveedor",
+                    Subtitulo = Dias <= 0 ? "Lo que está afuera" : $"Los últimos {Dias} días",
+                    Etiquetas = top.Select(p => p.Proveedor.Length > 0 ? p.Proveedor : "(sin nombre)").ToList(),
+                    Series = { new SerieGrafico { Nombre = "Costo", Color = "#8E44AD", Valores = top.Select(p => p.Costo).ToList() } },
+                };
+
+                using (var c = Db.Open()) SinExternos = SubcontratosService.EtapasExternas(c).Count == 0;
+                Mensaje = Filas.Count > 0 ? ""
+                    : Dias <= 0 ? "No hay trabajos afuera." : $"No se mandó nada afuera en los últimos {Dias} días.";
+            }
+            catch (Exception ex)
+            {
+                Aviso("No se pudo leer la subcontratación: " + ex.Message, true);
+            }
+        }
 
         /// <summary>Llegó lo que se mandó: se abre su recepción.</summary>
         public void Recibir(SubcontratoRow r) => Envio.AbrirRecepcion(r.S);

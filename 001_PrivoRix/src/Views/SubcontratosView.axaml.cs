@@ -15,15 +15,21 @@ namespace PrivoRix.Views;
 
 public partial class SubcontratosView : UserControl
 {
-    /// <summary>
-    /// With loadXaml false the XAML is not loaded and the view stays empty.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
+    public SubcontratosView()
     {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        AddHandler(KeyDownEvent, FieldKey, RoutingStrategies.Bubble);
+        AddHandler(Button.ClickEvent, AlHacerClic, RoutingStrategies.Bubble);
+    }
+
+    // Los botones de cada envío llevan la fila en Tag: «Llegó» abre su recepción, «Quitar» lo borra.
+    private void AlHacerClic(object? s, RoutedEventArgs e)
+    {
+        if (DataContext is not ViewModels.SubcontratosViewModel vm || e.Source is not Button { Tag: ViewModels.SubcontratoRow r } b) return;
+        if (b.CommandParameter is "recibir") vm.Recibir(r);
+        else if (b.CommandParameter is "quitar") vm.Quitar(r);
+        else return;
+        e.Handled = true;
     }
 
     /// <summary>
