@@ -9,6 +9,11 @@ namespace PrivoRix.ViewModels;
 /// </summary>
 public class KpiPlantaRow
 {
+    public KpiPlantaRow(string titulo, string valor, string detalle, IBrush color, string destino, string iconoKey)
+    {
+        Titulo = titulo; Valor = valor; Detalle = detalle; Color = color; Destino = destino; IconoKey = iconoKey;
+    }
+
     public string Titulo { get; init; } = "";
     public string Valor { get; init; } = "";
     public string Detalle { get; init; } = "";

@@ -150,7 +150,7 @@ public partial class TableroIndustriaViewModel : ViewModelBase, IEnVivo, IRefres
 
             // === Últimos avisos (los que avisan solos) — todos los deptos =
             Avisos.Clear();
-            var avisos = AvisosIndustriaService.Calcular(ahora, soloUrgentes: true);
+            var avisos = AvisosIndustriaService.Calcular(ahora).Where(a => a.Urgente).ToList();
             if (prog.OrdenesAtrasadas > 0)
             {
                 // An order can have several late blocks, so numbers are de-duplicated. At most 5
