@@ -115,7 +115,7 @@ public partial class TableroIndustriaViewModel : ViewModelBase, IEnVivo, IRefres
 
             // === Terciarizados, programación, avisos ======================
             var subs = SubcontratosService.Lista(desde: hoy, hasta: hoy);
-            var prog = IndustriaService.Programar(desde: ahora);
+            var prog = IndustriaService.Programar(ahora);
 
             // === Tarjetas =================================================
             Kpis.Clear();

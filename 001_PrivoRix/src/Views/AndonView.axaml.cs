@@ -33,4 +33,23 @@ public partial class AndonView : UserControl
         BotonCerrar.Click += (_, _) => (TopLevel.GetTopLevel(this) as Window)?.Close();
     }
 
+    // El tablero en una ventana propia a pantalla completa (televisor o segundo monitor), con su
+    // propio modelo en modo aparte; Esc la cierra.
+    private void AbrirAparte()
+    {
+        var vista = new AndonView { DataContext = new AndonViewModel(true) };
+        var ventana = new Window
+        {
+            Title = "Pantalla de planta",
+            Content = vista,
+            WindowState = WindowState.FullScreen,
+        };
+        ventana.KeyDown += (_, e) =>
+        {
+            if (e.Key == Avalonia.Input.Key.Escape) { ventana.Close(); e.Handled = true; }
+        };
+        ventana.Closed += (_, _) => (vista.DataContext as AndonViewModel)?.Detener();
+        ventana.Show();
+    }
+
 }
