@@ -8,6 +8,28 @@ namespace PrivoRix.Views;
 
 public partial class TareasFabricaView : UserControl
 {
+    public TareasFabricaView()
+    {
+        InitializeComponent();
+        BotonFoto.Click += ImagenClic;
+        AddHandler(KeyDownEvent, DialogoKeyDown, RoutingStrategies.Bubble);
+        // Las etapas y las tareas llevan su fila en Tag y lo que hacen en CommandParameter.
+        AddHandler(Button.ClickEvent, (_, e) =>
+        {
+            if (DataContext is not TareasFabricaViewModel vm || e.Source is not Button b) return;
+            switch (b.Tag)
+            {
+                case EtapaTareasRow et: vm.Elegir(et); break;
+                case TareaArbolRow t when b.CommandParameter is "editar": vm.Editar(t); break;
+                case TareaArbolRow t when b.CommandParameter is "sub": vm.NuevaSubtarea(t); break;
+                case TareaArbolRow t when b.CommandParameter is "subir": vm.Mover(t, -1); break;
+                case TareaArbolRow t when b.CommandParameter is "bajar": vm.Mover(t, 1); break;
+                default: return;
+            }
+            e.Handled = true;
+        }, RoutingStrategies.Bubble);
+    }
+
     private async void ImagenClic(object? sender, RoutedEventArgs e)
     {
         // Bails out before opening the picker when no view model is attached, so a chosen file is
