@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.ViewModels.Catalogos;
 
 namespace PrivoRix.ViewModels;
 

@@ -32,7 +32,7 @@ public partial class CentrosTrabajoViewModel : ViewModelBase
         new[] { "#2E86C1", "#D35400", "#27AE60", "#8E44AD", "#C0392B", "#16A085", "#B7950B", "#5D6D7E" };
 
     public IReadOnlyList<ComboItemTexto> Tipos { get; } = IndustriaService.TiposCentro
-        .Select(t => new ComboItemTexto(t.Valor, t.Texto)).ToList();
+        .Select(t => new ComboItemTexto(t.Tipo, t.Nombre)).ToList();
 
     // El formulario.
     [ObservableProperty] private string _nombre = "";
@@ -69,7 +69,7 @@ public partial class CentrosTrabajoViewModel : ViewModelBase
         Centros.Clear();
         Etapas.Clear();
         using var c = Db.Open();
-        var etapas = FabricaService.Etapas(c, incluirInactivas: true);
+        var etapas = FabricaService.Etapas(c, soloActivas: false);
         var de = IndustriaService.CentroDeEtapas(c);
         var todos = IndustriaService.Centros(c, false);
         foreach (var ce in todos)
@@ -97,7 +97,8 @@ public partial class CentrosTrabajoViewModel : ViewModelBase
         // El resumen: cuánto cabe cada semana.
         Resumen.Clear();
         var activos = todos.Where(c => c.Activo).ToList();
-        void Num(string v, string t, string icono, string col) => Resumen.Add(new NumeroPlantaRow(v, t, icono, col));
+        void Num(string v, string t, string icono, string col) => Resumen.Add(new NumeroPlantaRow
+            { Valor = v, Texto = t, IconoKey = icono, Color = IconoEtapaGeo.Pincel(col, 1), Fondo = IconoEtapaGeo.Pincel(col, 0.16) });
         Num(activos.Count(c => c.Tipo == "MAQUINA").ToString(), "máquinas", "IconOpciones", "#E67E22");
         Num(activos.Count(c => c.Tipo == "PUESTO").ToString(), "puestos de trabajo", "IconPersonasLista", "#2E86C1");
         Num(activos.Count(c => c.EsExterno).ToString(), "servicios de afuera", "IconCamion", "#8E44AD");
@@ -119,7 +120,7 @@ public partial class CentrosTrabajoViewModel : ViewModelBase
         Aviso(err == null ? $"«{r.Nombre}» se hace en {(r.Centro is { Id: > 0 } ca ? ca.Nombre : "ningún centro")}." : err,
               err != null);
         // Solo se refrescan las etapas de cada centro — sin recargar la lista de etapas.
-        var etapas = FabricaService.Etapas(incluirInactivas: true);
+        var etapas = FabricaService.Etapas(soloActivas: false);
         using var d = Db.Open();
         var de = IndustriaService.CentroDeEtapas(d);
         // A copy is taken first because Centros is cleared and refilled from the same rows.
