@@ -114,10 +114,10 @@ public partial class IngenieriaViewModel : ViewModelBase
     [ObservableProperty] private string _cRechazo = "";
 
     public List<ComboItemTexto> MotivosCombo { get; } = CambiosIngenieriaService.Motivos
-        .Select(m => new ComboItemTexto(m.Valor, m.Texto)).ToList();
+        .Select(m => new ComboItemTexto(m.Id, m.Txt)).ToList();
 
     public List<ComboItemTexto> DisposicionesCombo { get; } = CambiosIngenieriaService.Disposiciones
-        .Select(m => new ComboItemTexto(m.Valor, m.Texto)).ToList();
+        .Select(m => new ComboItemTexto(m.Id, m.Txt)).ToList();
 
     public ObservableCollection<string> Impacto { get; } = new();
     public ObservableCollection<TareaCambioRow> Tareas { get; } = new();
@@ -385,7 +385,7 @@ public partial class IngenieriaViewModel : ViewModelBase
     [ObservableProperty] private bool _dActivo = true;
 
     public List<ComboItemTexto> TiposDoc { get; } = DocumentosService.Tipos
-        .Select(t => new ComboItemTexto(t.Valor, t.Texto)).ToList();
+        .Select(t => new ComboItemTexto(t.Clave, t.Texto)).ToList();
     public ObservableCollection<RevisionRow> Revisiones { get; } = new();
     [ObservableProperty] private string _dArchivo = "";
     [ObservableProperty] private string _dCambios = "";

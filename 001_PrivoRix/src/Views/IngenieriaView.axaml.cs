@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
