@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using InvComun = PrivoRix.Inventario.ModulosComun;
 using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;
