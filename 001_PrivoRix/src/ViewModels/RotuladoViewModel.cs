@@ -150,14 +150,13 @@ public partial class RotuladoViewModel : ViewModelBase
             foreach (var s in r.Sellos) Sellos.Add(s);
 
             var porP = r.PorPorcion;
-            // A nutrient the service leaves null is still printed as zero, with whatever prefix
-            // RotuladoService.A gives; the per-serving cell is left empty only when there is no
-            // per-serving value at all.
+            // A nutrient the service leaves null is still printed as zero, as on the label PDF;
+            // the per-serving cell is left empty only when there is no per-serving value at all.
             void Fila(string nombre, double? v100, double? vP, string uni, int dec, bool baja)
                 => Tabla.Add(new TablaNutricionalRow { Nombre = nombre,
-                    ValorTxt = Pref(RotuladoService.A(v100), N(v100 ?? 0, dec), uni),
-                    PorPorcionTxt = vP == null ? "" : Pref(RotuladoService.A(vP), N(vP ?? 0, dec), uni),
-                    ValorBajo = baja });
+                    Por100 = N(v100 ?? 0, dec) + " " + uni,
+                    PorPorcion = vP == null ? "" : N(vP ?? 0, dec) + " " + uni,
+                    Sangria = baja });
             Fila("Energía", r.Por100.Energia, porP?.Energia, "kcal", 0, false);
             Fila("Proteínas", r.Por100.Proteinas, porP?.Proteinas, "g", 1, false);
             Fila("Grasas totales", r.Por100.Grasas, porP?.Grasas, "g", 1, false);
