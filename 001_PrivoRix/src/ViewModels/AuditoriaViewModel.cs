@@ -3,7 +3,7 @@ using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrivoRix.Services;
-using static InvComun;
+using static PrivoRix.ViewModels.InvComun;
 using A = PrivoRix.Services.AuditoriasService;
 
 namespace PrivoRix.ViewModels;

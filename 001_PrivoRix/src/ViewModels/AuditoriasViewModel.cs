@@ -59,7 +59,7 @@ public partial class AuditoriasViewModel : ViewModelBase
     [ObservableProperty] private string _kpiCumplimiento = "—";
     [ObservableProperty] private string _estado = "";
 
-    public List<ComboItemTexto> TiposL { get; } = AuditoriasService.Tipos.Select(t => new ComboItemTexto(t.Valor, t.Nombre)).ToList();
+    public List<ComboItemTexto> TiposL { get; } = AuditoriasService.Tipos.Select(t => new ComboItemTexto(t.Clave, t.Nombre)).ToList();
 
     [ObservableProperty] private bool _fichaAbierta;
     [ObservableProperty] private int _fichaPestania; // 0 planif, 1 ejecución, 2 resultado

@@ -63,7 +63,7 @@ public partial class AuditoriasView : UserControl
         };
         Grid.SetColumn(anios, 1);
         anios.Bind(ItemsControl.ItemsSourceProperty, new Binding("Anios"));
-        anios.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("AnioSeleccionado"));
+        anios.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Anio"));
         cabecera.Children.Add(anios);
 
         var planificar = new Button { VerticalAlignment = VerticalAlignment.Center };
@@ -82,11 +82,11 @@ public partial class AuditoriasView : UserControl
 
         var indicadores = new UniformGrid { Columns = 5, Margin = new Thickness(0, 0, 0, 10) };
         Grid.SetRow(indicadores, 1);
-        indicadores.Children.Add(Tarjeta(Numero("En el programa", "TotalProgramadas", "IconCalendario", "#2E86C1", null), true));
-        indicadores.Children.Add(Tarjeta(Numero("Realizadas", "TotalRealizadas", "IconOk", "#27AE60", "TextoExito"), true));
-        indicadores.Children.Add(Tarjeta(Numero("Atrasadas", "TotalAtrasadas", "IconReloj", "#D13438", "TextoPeligro"), true));
-        indicadores.Children.Add(Tarjeta(Numero("Hallazgos abiertos", "HallazgosAbiertos", "IconAlerta", "#C77700", "TextoAdvertencia"), true));
-        indicadores.Children.Add(Tarjeta(Numero("Cumplimiento promedio", "CumplimientoPromedio", "IconVelocimetro", "#27AE60", null), false));
+        indicadores.Children.Add(Tarjeta(Numero("En el programa", "KpiProgramadas", "IconCalendario", "#2E86C1", null), true));
+        indicadores.Children.Add(Tarjeta(Numero("Realizadas", "KpiRealizadas", "IconOk", "#27AE60", "TextoExito"), true));
+        indicadores.Children.Add(Tarjeta(Numero("Atrasadas", "KpiAtrasadas", "IconReloj", "#D13438", "TextoPeligro"), true));
+        indicadores.Children.Add(Tarjeta(Numero("Hallazgos abiertos", "KpiHallazgos", "IconAlerta", "#C77700", "TextoAdvertencia"), true));
+        indicadores.Children.Add(Tarjeta(Numero("Cumplimiento promedio", "KpiCumplimiento", "IconVelocimetro", "#27AE60", null), false));
         principal.Children.Add(indicadores);
 
         var consejo = new TextBlock
@@ -116,10 +116,10 @@ public partial class AuditoriasView : UserControl
         ambito.Register("TablaAud", TablaAud);
         TablaAud.Bind(DataGrid.ItemsSourceProperty, new Binding("Auditorias"));
         TablaAud.Columns.Add(ColumnaTexto("N°", "Numero", DataGridLength.Auto, 60));
-        TablaAud.Columns.Add(ColumnaTexto("Fecha", "FechaTexto", DataGridLength.Auto, 100));
+        TablaAud.Columns.Add(ColumnaTexto("Fecha", "Fecha", DataGridLength.Auto, 100));
         TablaAud.Columns.Add(ColumnaTexto("Tipo", "Tipo", DataGridLength.Auto, 200));
-        TablaAud.Columns.Add(ColumnaTexto("Qué se audita", "Alcance", new DataGridLength(1, DataGridLengthUnitType.Star), 220));
-        TablaAud.Columns.Add(ColumnaTexto("Auditor", "Auditor", DataGridLength.Auto, 140));
+        TablaAud.Columns.Add(ColumnaTexto("Qué se audita", "Titulo", new DataGridLength(1, DataGridLengthUnitType.Star), 220));
+        TablaAud.Columns.Add(ColumnaTexto("FAuditor", "Auditor", DataGridLength.Auto, 140));
         TablaAud.Columns.Add(ColumnaPlantilla("Estado",
             new FuncDataTemplate<AuditoriaRow>((_, _) => new TextBlock
             {
@@ -132,9 +132,9 @@ public partial class AuditoriasView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 [!TextBlock.TextProperty] = new Binding("Cumplimiento")
             }), 110));
-        TablaAud.Columns.Add(ColumnaTexto("Hallazgos", "HallazgosTexto", DataGridLength.Auto, 130));
+        TablaAud.Columns.Add(ColumnaTexto("Hallazgos", "Hallazgos", DataGridLength.Auto, 130));
         TablaAud.Columns.Add(ColumnaPlantilla("",
-            new FuncDataTemplate<AuditoriaRow>((_, _) => new Panel()), null));
+            new FuncDataTemplate<AuditoriaRow>((_, _) => BotonAbrir()), null));
         panelTabla.Children.Add(TablaAud);
 
         var sinAuditorias = new TextBlock
@@ -149,13 +149,13 @@ public partial class AuditoriasView : UserControl
         principal.Children.Add(marcoTabla);
 
         var aviso = new AvisoLinea { Margin = new Thickness(2, 8, 2, 0), FontSize = 12 };
-        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Mensaje") { Mode = BindingMode.TwoWay });
-        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("MensajeEsError"));
+        aviso.Bind(AvisoLinea.TextoProperty, new Binding("Estado") { Mode = BindingMode.TwoWay });
+        aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("EstadoEsError"));
         Grid.SetRow(aviso, 4);
         principal.Children.Add(aviso);
 
         var capa = new Panel();
-        capa.Bind(IsVisibleProperty, new Binding("EditorAbierto"));
+        capa.Bind(IsVisibleProperty, new Binding("FichaAbierta"));
         raiz.Children.Add(capa);
         capa.Children.Add(new Border { Background = new ImmutableSolidColorBrush(0x66000000) });
 
@@ -181,25 +181,25 @@ public partial class AuditoriasView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         titulo.Classes.Add("section-title");
-        titulo.Bind(TextBlock.TextProperty, new Binding("TituloEditor"));
+        titulo.Bind(TextBlock.TextProperty, new Binding("FichaTitulo"));
         barraTitulo.Children.Add(titulo);
         var cerrarX = new Button { Content = new TextBlock { Text = "✕", FontSize = 15 } };
         Grid.SetColumn(cerrarX, 1);
         cerrarX.Classes.Add("plano");
-        cerrarX.Bind(Button.CommandProperty, new Binding("CerrarEditorCommand"));
+        cerrarX.Bind(Button.CommandProperty, new Binding("CerrarFichaCommand"));
         barraTitulo.Children.Add(cerrarX);
         cuerpo.Children.Add(barraTitulo);
 
         var avisoEditor = new TextBlock { Margin = new Thickness(0, 4, 0, 6) };
         Grid.SetRow(avisoEditor, 1);
         avisoEditor.Classes.Add("hint");
-        avisoEditor.Bind(TextBlock.TextProperty, new Binding("AvisoEditor"));
-        avisoEditor.Bind(IsVisibleProperty, new Binding("AvisoEditor.Length"));
+        avisoEditor.Bind(TextBlock.TextProperty, new Binding("FResumen"));
+        avisoEditor.Bind(IsVisibleProperty, new Binding("FResumen.Length"));
         cuerpo.Children.Add(avisoEditor);
 
         var pestanas = new TabControl();
         Grid.SetRow(pestanas, 2);
-        pestanas.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("PestanaEditor"));
+        pestanas.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("FichaPestania"));
         cuerpo.Children.Add(pestanas);
 
         var tabDatos = new TabItem { Header = "Datos" };
@@ -214,24 +214,24 @@ public partial class AuditoriasView : UserControl
 
         var filaTipo = new Grid { ColumnDefinitions = new ColumnDefinitions("300,10,*") };
         var tipo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        tipo.Bind(ItemsControl.ItemsSourceProperty, new Binding("TiposAuditoria"));
-        tipo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("TipoSeleccionado"));
+        tipo.Bind(ItemsControl.ItemsSourceProperty, new Binding("TiposL"));
+        tipo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("FTipo"));
         tipo.DisplayMemberBinding = new Binding("Nombre");
-        tipo.Bind(IsEnabledProperty, new Binding("!EsExistente"));
+        tipo.Bind(IsEnabledProperty, new Binding("!Existe"));
         filaTipo.Children.Add(Campo("Tipo", tipo, 0));
-        filaTipo.Children.Add(Campo("Qué se audita", Texto("Alcance", "Sistema de calidad · producción y bodega"), 2));
+        filaTipo.Children.Add(Campo("Qué se audita", Texto("FTitulo", "Sistema de calidad · producción y bodega"), 2));
         datos.Children.Add(filaTipo);
 
         var filaArea = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,160") };
-        filaArea.Children.Add(Campo("Área o proceso", Texto("Area", "Panadería, bodega, despacho…"), 0));
+        filaArea.Children.Add(Campo("Área o proceso", Texto("FArea", "Panadería, bodega, despacho…"), 0));
         var fecha = new SelectorFecha();
-        fecha.Bind(SelectorFecha.FechaProperty, new Binding("Fecha"));
+        fecha.Bind(SelectorFecha.FechaProperty, new Binding("FFecha"));
         filaArea.Children.Add(Campo("Fecha", fecha, 2));
         datos.Children.Add(filaArea);
 
         var filaPersonas = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
-        filaPersonas.Children.Add(Campo("Auditor", Texto("Auditor", "Quién audita (de otra área)"), 0));
-        filaPersonas.Children.Add(Campo("Auditados", Texto("Auditados", "Jefe del área y quienes participan"), 2));
+        filaPersonas.Children.Add(Campo("Auditor", Texto("FAuditor", "Quién audita (de otra área)"), 0));
+        filaPersonas.Children.Add(Campo("Auditados", Texto("FAuditados", "Jefe del área y quienes participan"), 2));
         datos.Children.Add(filaPersonas);
 
         var guardarDatos = new Button
@@ -246,7 +246,7 @@ public partial class AuditoriasView : UserControl
         pestanas.Items.Add(tabDatos);
 
         var tabChequeo = new TabItem { Header = "Lista de chequeo" };
-        tabChequeo.Bind(IsEnabledProperty, new Binding("EsExistente"));
+        tabChequeo.Bind(IsEnabledProperty, new Binding("Existe"));
         var chequeo = new Grid
         {
             RowDefinitions = new RowDefinitions("*,Auto"),
@@ -255,6 +255,7 @@ public partial class AuditoriasView : UserControl
         tabChequeo.Content = chequeo;
         var preguntas = new ItemsControl();
         preguntas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Chequeo"));
+        preguntas.ItemTemplate = new FuncDataTemplate<ChequeoRow>((_, _) => FilaChequeo());
         chequeo.Children.Add(new ScrollViewer { Content = preguntas });
 
         var nuevaPregunta = new Grid
@@ -276,7 +277,7 @@ public partial class AuditoriasView : UserControl
         pestanas.Items.Add(tabChequeo);
 
         var tabConclusion = new TabItem { Header = "Conclusión y hallazgos" };
-        tabConclusion.Bind(IsEnabledProperty, new Binding("EsExistente"));
+        tabConclusion.Bind(IsEnabledProperty, new Binding("Existe"));
         var conclusion = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,*"),
@@ -290,8 +291,8 @@ public partial class AuditoriasView : UserControl
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 80
         };
-        textoConclusion.Bind(TextBox.TextProperty, new Binding("Conclusion"));
-        textoConclusion.Bind(TextBox.IsReadOnlyProperty, new Binding("SoloLectura"));
+        textoConclusion.Bind(TextBox.TextProperty, new Binding("FConclusion"));
+        textoConclusion.Bind(TextBox.IsReadOnlyProperty, new Binding("!Editable"));
         conclusion.Children.Add(Campo("Conclusión (fortalezas, debilidades y si el sistema es eficaz)", textoConclusion, 0));
 
         var explicacion = new TextBlock
@@ -315,14 +316,14 @@ public partial class AuditoriasView : UserControl
         };
         hallazgos.Bind(DataGrid.ItemsSourceProperty, new Binding("Hallazgos"));
         hallazgos.Columns.Add(ColumnaTexto("Requisito", "Requisito", DataGridLength.Auto, 100));
-        hallazgos.Columns.Add(ColumnaTexto("Hallazgo", "Descripcion", new DataGridLength(1, DataGridLengthUnitType.Star), 200));
+        hallazgos.Columns.Add(ColumnaTexto("Hallazgo", "Pregunta", new DataGridLength(1, DataGridLengthUnitType.Star), 200));
         hallazgos.Columns.Add(ColumnaTexto("Gravedad", "Gravedad", DataGridLength.Auto, 85));
         hallazgos.Columns.Add(ColumnaTexto("Evidencia", "Evidencia", new DataGridLength(1, DataGridLengthUnitType.Star), 200));
         hallazgos.Columns.Add(ColumnaPlantilla("No conformidad",
             new FuncDataTemplate<HallazgoRow>((_, _) => new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                [!TextBlock.TextProperty] = new Binding("NoConformidad")
+                [!TextBlock.TextProperty] = new Binding("Estado")
             }), 190));
         marcoHallazgos.Child = hallazgos;
         conclusion.Children.Add(marcoHallazgos);
@@ -334,7 +335,7 @@ public partial class AuditoriasView : UserControl
             Margin = new Thickness(0, 8, 0, 0),
             FontWeight = FontWeight.SemiBold
         };
-        errorEditor.Bind(AvisoLinea.TextoProperty, new Binding("MensajeEditor") { Mode = BindingMode.TwoWay });
+        errorEditor.Bind(AvisoLinea.TextoProperty, new Binding("FError") { Mode = BindingMode.TwoWay });
         Grid.SetRow(errorEditor, 3);
         cuerpo.Children.Add(errorEditor);
 
@@ -353,33 +354,33 @@ public partial class AuditoriasView : UserControl
 
         var informe = new Button { Content = new TextBlock { Text = "Informe PDF" } };
         Grid.SetColumn(informe, 1);
-        informe.Bind(Button.CommandProperty, new Binding("InformePdfCommand"));
-        informe.Bind(IsVisibleProperty, new Binding("EsExistente"));
+        informe.Bind(Button.CommandProperty, new Binding("InformeCommand"));
+        informe.Bind(IsVisibleProperty, new Binding("Existe"));
         botones.Children.Add(informe);
 
         var cerrarVentana = new Button { Margin = new Thickness(0, 0, 8, 0), Content = new TextBlock { Text = "Cerrar ventana" } };
         Grid.SetColumn(cerrarVentana, 3);
-        cerrarVentana.Bind(Button.CommandProperty, new Binding("CerrarEditorCommand"));
+        cerrarVentana.Bind(Button.CommandProperty, new Binding("CerrarFichaCommand"));
         botones.Children.Add(cerrarVentana);
 
         var guardar = new Button { Margin = new Thickness(0, 0, 8, 0), Content = new TextBlock { Text = "Guardar" } };
         Grid.SetColumn(guardar, 4);
         guardar.Classes.Add("azul");
         guardar.Bind(Button.CommandProperty, new Binding("GuardarCommand"));
-        guardar.Bind(IsVisibleProperty, new Binding("PuedeResponder"));
+        guardar.Bind(IsVisibleProperty, new Binding("PuedeTerminar"));
         botones.Children.Add(guardar);
 
         var terminar = new Button { Margin = new Thickness(0, 0, 8, 0), Content = new TextBlock { Text = "Terminar auditoría" } };
         Grid.SetColumn(terminar, 5);
         terminar.Classes.Add("verde");
         terminar.Bind(Button.CommandProperty, new Binding("TerminarCommand"));
-        terminar.Bind(IsVisibleProperty, new Binding("PuedeResponder"));
+        terminar.Bind(IsVisibleProperty, new Binding("PuedeTerminar"));
         botones.Children.Add(terminar);
 
         var cerrarAuditoria = new Button { Content = new TextBlock { Text = "Cerrar auditoría" } };
         Grid.SetColumn(cerrarAuditoria, 6);
         cerrarAuditoria.Classes.Add("verde");
-        cerrarAuditoria.Bind(Button.CommandProperty, new Binding("CerrarAuditoriaCommand"));
+        cerrarAuditoria.Bind(Button.CommandProperty, new Binding("CerrarCommand"));
         cerrarAuditoria.Bind(IsVisibleProperty, new Binding("PuedeCerrar"));
         botones.Children.Add(cerrarAuditoria);
         cuerpo.Children.Add(botones);
