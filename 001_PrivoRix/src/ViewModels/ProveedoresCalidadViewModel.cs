@@ -79,6 +79,37 @@ public partial class ProveedoresCalidadViewModel : ViewModelBase
     partial void OnDesdeChanged(DateTime? value) => CargarRecepciones();
     partial void OnHastaChanged(DateTime? value) => CargarRecepciones();
 
+    /// La evaluación de los proveedores (12 meses), su resumen y gráfico, y las recepciones del período.
+    [RelayCommand]
+    private void Cargar()
+    {
+        try
+        {
+            var ev = ProveedoresCalidadService.Evaluar();
+            Evaluacion.Clear();
+            foreach (var e in ev.OrderByDescending(e => e.Nota ?? -1)) Evaluacion.Add(new EvaluacionProveedorRow { E = e });
+            int a = ev.Count(e => e.Clase == "A"), b = ev.Count(e => e.Clase == "B"), c = ev.Count(e => e.Clase == "C");
+            Resumen = ev.Count == 0 ? "Todavía no hay compras ni recepciones para evaluar proveedores."
+                : $"{ev.Count} proveedores en 12 meses · {a} clase A · {b} clase B · {c} clase C";
+            var conNota = ev.Where(e => e.Nota is not null).OrderByDescending(e => e.Nota).Take(12).ToList();
+            Grafico = conNota.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasHorizontales,
+                Titulo = "Nota de cada proveedor",
+                Subtitulo = "Calidad, puntualidad y precio (sobre 100): A desde 85, B desde 70",
+                EsMoneda = false, DecimalesCortos = 0, LineaReferencia = 85,
+                Etiquetas = conNota.Select(e => e.Proveedor).ToList(),
+                Series = { new SerieGrafico { Nombre = "Nota", Valores = conNota.Select(e => e.Nota!.Value).ToList(),
+                    Colores = conNota.Select(e => e.Clase switch { "A" => "#27AE60", "B" => "#C77700", _ => "#D13438" }).ToList() } },
+            };
+            CargarRecepciones();
+        }
+        catch (Exception ex)
+        {
+            Aviso("No se pudo evaluar a los proveedores: " + ex.Message, true);
+        }
+    }
+
     private void CargarRecepciones()
     {
         // A cleared date falls back to the same three-month window the constructor sets, and both

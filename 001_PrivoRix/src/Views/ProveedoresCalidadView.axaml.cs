@@ -13,6 +13,13 @@ public partial class ProveedoresCalidadView : UserControl
     public ProveedoresCalidadView()
     {
         InitializeComponent();
+        AddHandler(KeyDownEvent, ManejarEscape, Avalonia.Interactivity.RoutingStrategies.Bubble);
+        // La ✕ de cada inspección lleva la fila en Tag.
+        AddHandler(Button.ClickEvent, (_, e) =>
+        {
+            if (e.Source is Button { Tag: RecepcionRow r } && DataContext is ProveedoresCalidadViewModel vm)
+            { vm.Eliminar(r); e.Handled = true; }
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble);
     }
 
     // Escape mientras el formulario de inspección está abierto lo cierra.
