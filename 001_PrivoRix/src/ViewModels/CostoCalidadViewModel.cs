@@ -63,6 +63,71 @@ public partial class CostoCalidadViewModel : ViewModelBase
     /// </summary>
     partial void OnSoloAnotadoChanged(bool value) => Calcular();
 
+    /// Valoriza el período: los números de arriba, la lectura, los gráficos (por mes y el Pareto de
+    /// las fallas), el resumen por categoría y las partidas.
+    [RelayCommand]
+    private void Calcular()
+    {
+        try
+        {
+            var d = (Desde ?? DateTime.Today.AddMonths(-11)).Date;
+            var h = (Hasta ?? DateTime.Today).Date;
+            var r = CostoCalidadService.Calcular(d, h);
+            KpiTotal = Plata(r.Total);
+            KpiPctVentas = r.PctVentas is double pv ? pv.ToString("0.#", InvComun.Cl) + " %" : "—";
+            KpiFallas = Plata(r.Fallas);
+            KpiControl = Plata(r.Control);
+            Lectura = r.Total <= 0 ? "No hay costos de calidad en el período."
+                : r.FallasPorPeso is double fp
+                    ? $"Por cada $1 que se pone en prevenir y controlar, las fallas cuestan ${fp.ToString("0.##", InvComun.Cl)}."
+                    : "Todo el costo son fallas: no hay nada anotado en prevención ni en control.";
+
+            Resumen.Clear();
+            foreach (var c in CostoCalidadService.Categorias)
+            {
+                var m = r.De(c.Codigo);
+                Resumen.Add(new ResumenCategoriaRow(c.Nombre, Plata(m),
+                    r.Total > 0 ? (m / r.Total * 100).ToString("0", InvComun.Cl) + " %" : "—",
+                    new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.Parse(c.Color))));
+            }
+
+            Partidas.Clear();
+            foreach (var p in r.Partidas.Where(p => !SoloAnotado || p.ManualId.HasValue).OrderByDescending(p => p.Fecha))
+                Partidas.Add(new PartidaCalidadRow { P = p });
+
+            var meses = CostoCalidadService.PorMes(d, h);
+            GraficoMeses = meses.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.ColumnasApiladas,
+                Titulo = "Costo de la calidad por mes",
+                Subtitulo = "Prevención, evaluación y fallas",
+                LeyendaAbajo = true,
+                Etiquetas = meses.Select(m => m.Mes.ToString("MMM yy", InvComun.Cl)).ToList(),
+                Series = CostoCalidadService.Categorias.Select(c => new SerieGrafico
+                {
+                    Nombre = c.Nombre, Color = c.Color, Valores = meses.Select(m => m.Por[c.Codigo]).ToList(),
+                }).ToList(),
+            };
+            var pareto = CostoCalidadService.ParetoFallas(r).Take(10).ToList();
+            GraficoPareto = pareto.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasHorizontales,
+                Titulo = "En qué se va lo que falla",
+                Subtitulo = "Las causas de las fallas, de la que más cuesta a la que menos",
+                Etiquetas = pareto.Select(b => b.Motivo).ToList(),
+                Series = { new SerieGrafico { Nombre = "Costo", Color = "#D13438", Valores = pareto.Select(b => b.Valor).ToList() } },
+            };
+
+            using (var cn = PrivoRix.Data.Db.Open())
+                SinCostoHora = CostoCalidadService.CostoHora(cn) > 0 ? ""
+                    : "Sin costo por hora de la mano de obra, el tiempo de inspección y de reproceso se valoriza en $0: configúralo en los centros de trabajo.";
+        }
+        catch (Exception ex)
+        {
+            Aviso("No se pudo valorizar el costo de la calidad: " + ex.Message, true);
+        }
+    }
+
     private void Aviso(string t, bool e)
     {
         Estado = t;
@@ -72,7 +137,7 @@ public partial class CostoCalidadViewModel : ViewModelBase
     // ── Anotar un costo que no viene automático ──────────────────────────────
 
     public List<ComboItemTexto> CategoriasL { get; } = CostoCalidadService.Categorias
-        .Select(c => new ComboItemTexto(c.Codigo, c.Etiqueta)).ToList();
+        .Select(c => new ComboItemTexto(c.Codigo, c.Nombre)).ToList();
 
     [ObservableProperty] private bool _anotarAbierto;
     [ObservableProperty] private DateTime? _aFecha = DateTime.Today;
@@ -90,7 +155,7 @@ public partial class CostoCalidadViewModel : ViewModelBase
     /// </summary>
     partial void OnACategoriaChanged(ComboItemTexto? value)
         => AEjemplos = value == null ? ""
-            : "Ejemplos: " + CostoCalidadService.Categorias.First(c => c.Codigo == value.Valor).Ejemplos + ".";
+            : "Ejemplos: " + CostoCalidadService.Categorias.First(c => c.Codigo == value.Valor).Descripcion + ".";
 
     public bool AExiste => _aId.HasValue;
 

@@ -1,7 +1,6 @@
 using Avalonia.Collections;
 using Avalonia.Data;
 using Avalonia.Platform.Storage;
-using PrivoRix.Modelos;
 using PrivoRix.Services;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media.Immutable;
@@ -31,7 +30,7 @@ namespace PrivoRix.ViewModels
         /// </summary>
         public Avalonia.Media.IBrush CategoriaFg => new ImmutableSolidColorBrush(
             Avalonia.Media.Color.Parse(CostoCalidadService.Categorias
-                .First(c => c.Clave == P.Categoria).Color));
+                .First(c => c.Codigo == P.Categoria).Color));
         public string Concepto => P.Concepto;
         public string Detalle => P.Detalle;
         public string Origen => P.Origen;
