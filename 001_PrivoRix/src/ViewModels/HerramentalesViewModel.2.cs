@@ -16,7 +16,7 @@ public partial class HerramentalesViewModel : ViewModelBase
         // Only active, internal centres are offered.
         Centros = new System.Collections.Generic.List<Models.ComboItem> { new(0, "—") }
             .Concat(IndustriaService.Centros(soloActivos: true).Where(c => !c.EsExterno).Select(c => new Models.ComboItem(c.Id, c.Nombre))).ToList();
-        Etapas = FabricaService.Etapas(soloActivos: true).Select(e => new Models.ComboItem(e.Id, e.Nombre)).ToList();
+        Etapas = FabricaService.Etapas(soloActivas: true).Select(e => new Models.ComboItem(e.Id, e.Nombre)).ToList();
         // Only active products with at least one active, non-deleted recipe can be linked, capped
         // at 3000 names.
         using (var conn = Data.Db.Open())
