@@ -112,6 +112,55 @@ public partial class OeeViewModel : ViewModelBase
         Aviso("Parada registrada.", false);
     }
 
+    /// El OEE de cada centro en el período (con lo que contaron sus sensores), el gráfico, las
+    /// paradas y el Pareto de sus motivos (en minutos).
+    [RelayCommand]
+    private void Buscar()
+    {
+        try
+        {
+            var d = (Desde ?? DateTime.Today.AddDays(-30)).Date;
+            var h = (Hasta ?? DateTime.Today).Date;
+            var oee = IndustriaService.CalcularOee(d, h);
+            var contado = IndustriaService.ContadoPorSensor(d, h.AddDays(1));
+            Filas.Clear();
+            foreach (var o in oee)
+                Filas.Add(new OeeRow { O = o, Contado = contado.TryGetValue(o.CentroId, out var c) ? c : null });
+            var conDatos = oee.Where(o => o.HayDatos).ToList();
+            Grafico = conDatos.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasAgrupadas,
+                Titulo = "OEE por centro",
+                Subtitulo = "Disponibilidad × rendimiento × calidad (sobre 85 % es clase mundial)",
+                EsMoneda = false, Sufijo = " %", DecimalesCortos = 0, LeyendaAbajo = true, LineaReferencia = 85,
+                Etiquetas = conDatos.Select(o => o.Centro).ToList(),
+                Series =
+                {
+                    new SerieGrafico { Nombre = "OEE", Color = "#2E86C1", Valores = conDatos.Select(o => Math.Round(o.Total * 100, 1)).ToList() },
+                    new SerieGrafico { Nombre = "Disponibilidad", Color = "#27AE60", Valores = conDatos.Select(o => Math.Round(o.Disponibilidad * 100, 1)).ToList() },
+                    new SerieGrafico { Nombre = "Rendimiento", Color = "#E67E22", Valores = conDatos.Select(o => Math.Round(o.Rendimiento * 100, 1)).ToList() },
+                    new SerieGrafico { Nombre = "Calidad", Color = "#8E44AD", Valores = conDatos.Select(o => Math.Round(o.Calidad * 100, 1)).ToList() },
+                },
+            };
+            var paradas = IndustriaService.Paradas(d, h.AddDays(1));
+            Paradas.Clear();
+            foreach (var p in paradas.OrderByDescending(p => p.Inicio)) Paradas.Add(new ParadaRow { P = p });
+            // Pareto de los motivos de las paradas no planificadas, en horas, con su porcentaje acumulado.
+            var porMotivo = paradas.Where(p => !p.Planificada).GroupBy(p => p.Motivo.Length > 0 ? p.Motivo : "Sin motivo")
+                .Select(g => (Motivo: g.Key, Min: g.Sum(p => p.Minutos))).OrderByDescending(x => x.Min).ToList();
+            double total = porMotivo.Sum(x => x.Min), acum = 0;
+            ParetoParadas = porMotivo.Select(x =>
+            {
+                acum += x.Min;
+                return new CalidadService.BarraPareto(x.Motivo, Math.Round(x.Min / 60.0, 1), total > 0 ? acum / total * 100 : 0);
+            }).ToList();
+        }
+        catch (Exception ex)
+        {
+            Aviso("No se pudo calcular el OEE: " + ex.Message, true);
+        }
+    }
+
     /// <summary>Una máquina parada vuelve a funcionar → se cierra la parada.</summary>
     public void CerrarParada(ParadaRow p)
     {

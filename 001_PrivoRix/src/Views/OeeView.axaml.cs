@@ -6,6 +6,21 @@ namespace PrivoRix.Views;
 
 public partial class OeeView : UserControl
 {
+    public OeeView()
+    {
+        InitializeComponent();
+        AddHandler(KeyDownEvent, Tecla, Avalonia.Interactivity.RoutingStrategies.Bubble);
+        // Los botones de cada parada llevan la fila en Tag.
+        AddHandler(Button.ClickEvent, (_, e) =>
+        {
+            if (DataContext is not OeeViewModel vm || e.Source is not Button { Tag: ParadaRow p } b) return;
+            if (b.CommandParameter is "volvio") vm.CerrarParada(p);
+            else if (b.CommandParameter is "quitar") vm.QuitarParada(p);
+            else return;
+            e.Handled = true;
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble);
+    }
+
     // Esc cierra el modal de registrar una parada.
     private void Tecla(object? sender, KeyEventArgs e)
     {
