@@ -57,6 +57,70 @@ public partial class MantenimientoViewModel : ViewModelBase
     public bool PuedeConfigurar => Session.HasPerm("fab_config");
     private void Aviso(string t, bool e) { Estado = t; EstadoEsError = e; }
 
+    /// Todo lo de la pantalla: los planes preventivos y su estado, lo que se hizo en el período,
+    /// la confiabilidad de cada máquina (MTBF / MTTR), las órdenes de trabajo, los repuestos que
+    /// piden los próximos preventivos y la disponibilidad por semana.
+    [RelayCommand]
+    private void Cargar()
+    {
+        try
+        {
+            var d = (Desde ?? DateTime.Today.AddDays(-90)).Date;
+            var h = (Hasta ?? DateTime.Today).Date;
+            var planes = IndustriaService.Planes();
+            Planes.Clear();
+            foreach (var p in planes) Planes.Add(new PlanMantRow { P = p });
+            KpiVencidos = planes.Count(p => p.Activo && p.Estado == "Vencido").ToString();
+            KpiPronto = planes.Count(p => p.Activo && p.Estado == "Pronto").ToString();
+
+            var regs = IndustriaService.Registros(d, h);
+            Registros.Clear();
+            foreach (var r in regs) Registros.Add(new RegistroMantRow { R = r });
+            KpiCosto = "$" + InvComun.N0(regs.Sum(r => r.Costo));
+            KpiCorrectivas = regs.Count(r => r.Tipo != "PREVENTIVO").ToString();
+
+            var conf = IndustriaService.CalcularConfiabilidad(d, h.AddDays(1)).Where(c => c.HayDatos).ToList();
+            Confiabilidad.Clear();
+            foreach (var c in conf) Confiabilidad.Add(new ConfiabilidadRow { C = c });
+            SinFallas = conf.All(c => c.Fallas == 0);
+            var conMtbf = conf.Where(c => c.MtbfHoras is not null).ToList();
+            GraficoConfiabilidad = conMtbf.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasHorizontales,
+                Titulo = "Horas de trabajo entre fallas (MTBF)",
+                Subtitulo = "Más es mejor: cuánto trabaja cada máquina antes de fallar",
+                EsMoneda = false, Sufijo = " h", DecimalesCortos = 0,
+                Etiquetas = conMtbf.Select(c => c.Centro).ToList(),
+                Series = { new SerieGrafico { Nombre = "MTBF", Valores = conMtbf.Select(c => Math.Round(c.MtbfHoras!.Value, 1)).ToList(),
+                    Colores = conMtbf.Select(c => c.Color).ToList() } },
+            };
+            // Costo por mes de lo hecho, preventivo contra correctivo.
+            var meses = regs.GroupBy(r => new DateTime(r.Fecha.Year, r.Fecha.Month, 1)).OrderBy(g => g.Key).ToList();
+            Grafico = meses.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.ColumnasApiladas,
+                Titulo = "Costo de mantención por mes",
+                Subtitulo = "Preventivo contra correctivo",
+                LeyendaAbajo = true,
+                Etiquetas = meses.Select(g => g.Key.ToString("MMM yy", InvComun.Cl)).ToList(),
+                Series =
+                {
+                    new SerieGrafico { Nombre = "Preventivo", Color = "#107C10", Valores = meses.Select(g => g.Where(r => r.Tipo == "PREVENTIVO").Sum(r => r.Costo)).ToList() },
+                    new SerieGrafico { Nombre = "Correctivo", Color = "#D13438", Valores = meses.Select(g => g.Where(r => r.Tipo != "PREVENTIVO").Sum(r => r.Costo)).ToList() },
+                },
+            };
+
+            CargarOts();
+            CargarNecesidades();
+            CargarDisponibilidad();
+        }
+        catch (Exception ex)
+        {
+            Aviso("No se pudo leer la mantención: " + ex.Message, true);
+            Bitacora.Escribir("Mantenimiento", ex);
+        }
+    }
+
     // ---------- plan ----------
     [ObservableProperty] private bool _planAbierto;
     [ObservableProperty] private ComboItem? _planCentro;
@@ -686,7 +750,7 @@ public partial class MantenimientoViewModel : ViewModelBase
     /// Fills weeks with no value by carrying the last known percentage forward. Weeks before the
     /// first value show 100. Weekly values of none, 0.9, none give 100, 90, 90.
     /// </summary>
-    private static List<double> Seguidos(IEnumerable<SemanaDisp> semanas)
+    private static List<double> Seguidos(IEnumerable<RepuestosService.SemanaDisp> semanas)
     {
         var lista = new List<double>();
         double? ultima = null;

@@ -1,6 +1,5 @@
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PrivoRix.Canvas;
 using PrivoRix.Data;
 using PrivoRix.Services;
 
