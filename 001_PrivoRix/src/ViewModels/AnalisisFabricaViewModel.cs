@@ -123,7 +123,7 @@ public partial class AnalisisFabricaViewModel : ViewModelBase
         // kept and the last 4 are summed into one grey slice.
         var costos8 = costos.Count > 9
             ? costos.Take(8).Select(e => (etapa: e.Etapa, costo: e.CostoManoObra, color: e.Color))
-                .Append(("Otras etapas", costos.Skip(8).Sum(e => e.CostoManoObra), "#95A5A6")).ToList()
+                .Append((etapa: "Otras etapas", costo: costos.Skip(8).Sum(e => e.CostoManoObra), color: "#95A5A6")).ToList()
             : costos.Select(e => (etapa: e.Etapa, costo: e.CostoManoObra, color: e.Color)).ToList();
         CostoEtapa = etapas.Count == 0 ? null : Grafico.Composicion(TipoGrafico.Dona, "Costo de mano de obra por etapa",
             costos8.Select(x => x.etapa), costos8.Select(x => x.costo), true, periodo,
@@ -215,10 +215,10 @@ public partial class AnalisisFabricaViewModel : ViewModelBase
                       Colores = rendimiento.Select(o => o.Estandar / o.MinMedidos >= 0.95 ? "#107C10" : o.Estandar / o.MinMedidos >= 0.80 ? "#B25E00" : "#D13438").ToList() } },
         };
 
-        // Counts of checked steps, labelled by the Etapa of each row.
+        // Counts of checked steps, labelled by the operator of each row.
         var tareas = IndustriaService.TareasPorOperario(desde, hasta);
         Tareas = tareas.Count == 0 ? null : Grafico.Simple(TipoGrafico.BarrasHorizontales,
-            "Pasos del checklist marcados", tareas.Select(t => t.Etapa), tareas.Select(t => (double)t.Pasos),
+            "Pasos del checklist marcados", tareas.Select(t => t.Operario), tareas.Select(t => (double)t.Tareas),
             "#16A085", false, periodo, null);
 
         // The service is asked for the 10 products with the most ordered, which matches the
