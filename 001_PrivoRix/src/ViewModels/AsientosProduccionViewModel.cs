@@ -173,7 +173,7 @@ public partial class AsientosProduccionViewModel : ViewModelBase
     private void PedirCierre()
     {
         if (Desde is not { } d || Hasta is not { } h) return;
-        var err = CierresService.Pedir("ASIENTOS", d, h).Error;
+        var err = CierresService.Pedir("ASIENTOS", d, h).error;
         if (err != null) { Estado = err; EstadoEsError = true; return; }
         Estado = "Cierre pedido: otra persona con permiso de aprobar lo firma en Aprobaciones y bitácora.";
         EstadoEsError = false;
