@@ -36,6 +36,51 @@ public partial class IndirectosViewModel : ViewModelBase
     /// </summary>
     partial void OnDiasChanged(int value) => Cargar();
 
+    /// Los conceptos de costo fijo (con su tasa en el período) y la parte que le toca a cada orden
+    /// de los últimos Dias días, los números de arriba, la lectura y el gráfico.
+    private void Cargar()
+    {
+        try
+        {
+            var hasta = DateTime.Today;
+            var a = IndirectosService.Analizar(hasta.AddDays(-(Dias - 1)), hasta);
+            var todos = IndirectosService.Conceptos();
+            Conceptos.Clear();
+            foreach (var c in todos)
+                Conceptos.Add(new ConceptoIndirectoRow { C = c, T = a.Tasas.FirstOrDefault(t => t.Concepto.Id == c.Id) });
+            SinConceptos = todos.Count == 0;
+            Ordenes.Clear();
+            foreach (var o in a.Ordenes.OrderBy(o => o.Resultado)) Ordenes.Add(new OrdenIndirectoRow { O = o });
+
+            KpiIndirectos = "$" + InvComun.N0(a.Indirectos);
+            KpiContribucion = (a.Contribucion < 0 ? "−$" : "$") + InvComun.N0(Math.Abs(a.Contribucion))
+                + (a.ContribucionPct is double p ? $" ({p.ToString("0.#", InvComun.Cl)} %)" : "");
+            KpiResultado = (a.Resultado < 0 ? "−$" : "$") + InvComun.N0(Math.Abs(a.Resultado));
+            KpiResultadoFg = a.Ordenes.Count == 0 ? Paleta.Gris : a.Resultado < 0 ? Paleta.Rojo : Paleta.Verde;
+            KpiEquilibrio = a.PuntoEquilibrio is double pe ? "$" + InvComun.N0(pe) : "—";
+            Lectura = a.Ordenes.Count == 0 ? $"No hay órdenes terminadas en los últimos {Dias} días."
+                : (a.Resultado < 0
+                    ? $"Las órdenes de estos {Dias} días no alcanzan a pagar los gastos fijos: faltan ${InvComun.N0(-a.Resultado)}."
+                    : $"Después de pagar los gastos fijos, las órdenes de estos {Dias} días dejan ${InvComun.N0(a.Resultado)}.")
+                  + (a.SinRepartir > 0 ? $" ${InvComun.N0(a.SinRepartir)} de indirectos no se pudieron repartir (faltan minutos o unidades en las órdenes)." : "");
+            Grafico = new Grafico
+            {
+                Tipo = TipoGrafico.Columnas,
+                Titulo = "La plata del período",
+                Subtitulo = $"Últimos {Dias} días",
+                Etiquetas = { "Venta", "Costo directo", "Indirectos", "Resultado" },
+                Series = { new SerieGrafico { Nombre = "Monto", Valores = { a.Venta, a.CostoDirecto, a.Indirectos, a.Resultado },
+                    Colores = { "#2E86C1", "#E67E22", "#8E44AD", a.Resultado < 0 ? "#D13438" : "#27AE60" } } },
+            };
+            Estado = ""; EstadoEsError = false;
+        }
+        catch (Exception ex)
+        {
+            Estado = "No se pudieron repartir los indirectos: " + ex.Message;
+            EstadoEsError = true;
+        }
+    }
+
     [RelayCommand]
     private void Elegir(string? d)
     {
@@ -56,7 +101,7 @@ public partial class IndirectosViewModel : ViewModelBase
     [ObservableProperty] private string _nombre = "";
     [ObservableProperty] private string _montoTxt = "";
     public List<ComboItemTexto> BasesOpciones { get; } = IndirectosService.Bases
-        .Select(b => new ComboItemTexto(b.Nombre, b.Valor)).ToList();
+        .Select(b => new ComboItemTexto(b.Cod, b.Nombre)).ToList();
     [ObservableProperty] private bool _activo = true;
     [ObservableProperty] private string _fichaError = "";
 
