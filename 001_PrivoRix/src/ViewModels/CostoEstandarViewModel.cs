@@ -76,6 +76,62 @@ public partial class CostoEstandarViewModel : ViewModelBase
         if (int.TryParse(d, out var v)) Dias = v;
     }
 
+    /// Las órdenes terminadas en los últimos Dias días, estándar contra real: los números de
+    /// arriba, la lectura, de qué causa es el sobrecosto y qué productos se pasan más.
+    [RelayCommand]
+    private void Calcular()
+    {
+        try
+        {
+            var hasta = DateTime.Today;
+            var ordenes = CostoEstandarService.Periodo(hasta.AddDays(-(Dias - 1)), hasta);
+            Filas.Clear();
+            foreach (var o in ordenes.OrderByDescending(o => o.Diferencia)) Filas.Add(new CostoEstandarRow { O = o });
+            double est = ordenes.Sum(o => o.Estandar), real = ordenes.Sum(o => o.Real), dif = real - est, valor = ordenes.Sum(o => o.Valor);
+            KpiEstandar = "$" + InvComun.N0(est);
+            KpiReal = "$" + InvComun.N0(real);
+            KpiDiferencia = (dif > 0 ? "+$" : dif < 0 ? "−$" : "$") + InvComun.N0(Math.Abs(dif))
+                + (est > 0 ? $" ({(dif > 0 ? "+" : "")}{(dif / est * 100).ToString("0.#", InvComun.Cl)} %)" : "");
+            KpiDiferenciaFg = est > 0 && dif / est * 100 > 5 ? Paleta.Rojo : dif > 0 ? Paleta.Ambar : Paleta.Verde;
+            KpiMargen = valor > 0 ? $"{(valor - est) / valor * 100:0} % → {(valor - real) / valor * 100:0} %" : "—";
+            int sin = ordenes.Count(o => o.EtapasSinEstandar > 0);
+            KpiDetalle = ordenes.Count == 0 ? "" : $"{ordenes.Count} orden(es) terminadas, {ordenes.Count(o => o.Diferencia > 0)} con sobrecosto"
+                + (sin > 0 ? $" · {sin} con etapas sin tiempo estándar" : "");
+            Mensaje = ordenes.Count == 0 ? $"No hay órdenes terminadas en los últimos {Dias} días." : "";
+
+            var causas = CostoEstandarService.Causas.Select(c => (c, v: ordenes.Sum(o => o.PorCausa.GetValueOrDefault(c)))).ToList();
+            GraficoCausas = ordenes.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasHorizontales,
+                Titulo = "De qué causa es la diferencia",
+                Subtitulo = "Real menos estándar, por causa (positivo = sobrecosto)",
+                Etiquetas = causas.Select(x => x.c).ToList(),
+                Series = { new SerieGrafico { Nombre = "Diferencia", Valores = causas.Select(x => Math.Round(x.v)).ToList(),
+                    Colores = causas.Select(x => x.v > 0 ? "#D13438" : "#107C10").ToList() } },
+            };
+            var prods = CostoEstandarService.ResumenPorProducto(ordenes).OrderByDescending(p => p.Diferencia).Take(10).ToList();
+            GraficoProductos = prods.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasAgrupadas,
+                Titulo = "Productos: estándar contra real",
+                Subtitulo = "Los que más se pasan del estándar",
+                LeyendaAbajo = true,
+                Etiquetas = prods.Select(p => p.Producto).ToList(),
+                Series =
+                {
+                    new SerieGrafico { Nombre = "Estándar", Color = "#2E86C1", Valores = prods.Select(p => p.Estandar).ToList() },
+                    new SerieGrafico { Nombre = "Real", Color = "#E67E22", Valores = prods.Select(p => p.Real).ToList() },
+                },
+            };
+            Estado = ""; EstadoEsError = false;
+        }
+        catch (Exception ex)
+        {
+            Estado = "No se pudo comparar el costo: " + ex.Message;
+            EstadoEsError = true;
+        }
+    }
+
     [RelayCommand]
     private void Exportar()
     {
