@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.Jobs;
 
 namespace PrivoRix.ViewModels;
 
