@@ -87,6 +87,76 @@ public partial class SensoresEnVivoViewModel : ViewModelBase, IEnVivo, IRefresca
         Cargar();
     }
 
+    /// Lee los sensores activos con su estado, su contexto y sus últimas lecturas (o, con una orden
+    /// elegida, lo que midieron durante esa orden), los filtra y los agrupa por línea. Si nada cambió
+    /// desde la vuelta anterior, no vuelve a pintar.
+    private void Cargar()
+    {
+        try
+        {
+            var ahora = DateTime.Now;
+            Hora = ahora.ToString("HH:mm:ss");
+            var filas = new List<SensorVivoRow>();
+            using (var cn = Open())
+                foreach (var sen in PrivoRix.Services.SensoresService.Lista(true))
+                {
+                    var r = new SensorRow { S = sen, E = PrivoRix.Services.SensoresService.EstadoDe(cn, sen.Id) };
+                    var ctx = PrivoRix.Services.SensoresService.ContextoDe(sen);
+                    var lec = PorOrden
+                        ? PrivoRix.Services.SensoresService.LecturasDeOrden(sen.Id, OrdenSel!.Id)
+                        : PrivoRix.Services.SensoresService.LecturasConContexto(sen.Id);
+                    // Con una orden elegida, solo los sensores que midieron algo durante ella.
+                    if (PorOrden && lec.Count == 0) continue;
+                    filas.Add(new SensorVivoRow
+                    {
+                        R = r, C = ctx, DeLaOrden = PorOrden,
+                        Valores = lec.Select(l => l.Item2).ToList(),
+                        Tramos = lec.Select(l => (l.Item4, l.Item5, l.Item3)).ToList(),
+                    });
+                }
+            int problemas = filas.Count(f => f.ConProblema);
+            TextoProblemas = problemas > 0 ? $"Con problemas ({problemas})" : "Con problemas";
+            var vistas = filas.Where(f => Filtro switch
+            {
+                "problemas" => f.ConProblema,
+                "medidas" => f.R.S.Senal == PrivoRix.Services.SensoresService.Medida,
+                "maquinas" => f.R.S.Senal is PrivoRix.Services.SensoresService.Estado or PrivoRix.Services.SensoresService.Contador,
+                "energia" => f.R.S.Senal == PrivoRix.Services.SensoresService.Energia,
+                _ => true,
+            }).ToList();
+
+            var firma = Filtro + "|" + Agrupar + "|" + (OrdenSel?.Id ?? 0) + "|" + string.Join(";", vistas.Select(f =>
+                $"{f.R.S.Id}:{f.R.E?.En:O}:{f.R.E?.Valor}:{f.R.EstadoTxt}:{f.Valores.Count}"));
+            Resumen = filas.Count == 0 ? "" : $"{filas.Count} sensor(es) · {problemas} con problemas";
+            if (firma == _firma) return;
+            _firma = firma;
+
+            Sensores.Clear();
+            foreach (var f in vistas) Sensores.Add(f);
+            Grupos.Clear();
+            if (Agrupar == "linea" && !PorOrden)
+                foreach (var g in vistas.GroupBy(f => f.R.S.Centro.Length > 0 ? f.R.S.Centro : "Sin máquina"))
+                {
+                    var grupo = new GrupoSensoresRow
+                    {
+                        Titulo = g.Key,
+                        Detalle = g.FirstOrDefault(f => f.C.HayOrden) is { } conOrden ? $"N° {conOrden.C.Numero} · {conOrden.C.Producto}" : "",
+                        Color = g.Any(f => f.ConProblema) ? Paleta.Rojo : Paleta.Verde,
+                    };
+                    foreach (var f in g) grupo.Sensores.Add(f);
+                    Grupos.Add(grupo);
+                }
+            else
+            {
+                var grupo = new GrupoSensoresRow();
+                foreach (var f in vistas) grupo.Sensores.Add(f);
+                Grupos.Add(grupo);
+            }
+            OnPropertyChanged(nameof(SinSensores));
+        }
+        catch (Exception ex) { PrivoRix.Services.Bitacora.Escribir("Sensores en vivo", ex); }
+    }
+
     private void CargarOrdenes()
     {
         // Keep the chosen Id before the list is replaced, so the selection can be restored

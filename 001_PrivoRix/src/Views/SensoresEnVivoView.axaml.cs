@@ -16,9 +16,21 @@ namespace PrivoRix.Views;
 public partial class SensoresEnVivoView : UserControl
 {
     /// <summary>
-    /// Attach and detach handlers are expected to be wired from the markup.
+    /// The attach, detach and key handlers are wired here.
     /// </summary>
-    public SensoresEnVivoView() => InitializeComponent();
+    public SensoresEnVivoView()
+    {
+        InitializeComponent();
+        AttachedToVisualTree += OnAttached;
+        DetachedFromVisualTree += OnDetached;
+        KeyDown += OnCardsKeyDown;
+        // El botón de cada tarjeta abre la ficha del sensor.
+        AddHandler(Button.ClickEvent, (_, e) =>
+        {
+            if (e.Source is Button { Tag: SensorVivoRow f } && DataContext is SensoresEnVivoViewModel vm)
+            { vm.AbrirFicha(f); e.Handled = true; }
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble);
+    }
 
     // La vista se monta → los sensores vuelven a actualizarse; al salir se detiene.
     private void OnAttached(object? s, VisualTreeAttachmentEventArgs e)
