@@ -12,7 +12,7 @@ public class Accion8dRow
     /// First throws if A.Tipo matches no entry in TiposAccion, so every stored type must exist
     /// there.
     /// </summary>
-    public string Tipo => ReclamosService.TiposAccion.First(t => t.Id == A.Tipo).Etiqueta;
+    public string Tipo => ReclamosService.TiposAccion.First(t => t.Codigo == A.Tipo).Nombre;
     public string Que => A.Que;
     /// <summary>
     /// Empty parts are dropped so a missing owner or date leaves no stray separator, e.g. "Ana ·

@@ -105,7 +105,7 @@ public partial class ReclamosViewModel : ViewModelBase
     // Pestaña 3 · Acciones (D7 + D8).
     public ObservableCollection<Accion8dRow> Acciones { get; } = new();
     public List<ComboItemTexto> TiposAccion { get; } = ReclamosService.TiposAccion
-        .Select(t => new ComboItemTexto(t.Valor, t.Nombre)).ToList();
+        .Select(t => new ComboItemTexto(t.Codigo, t.Nombre)).ToList();
     [ObservableProperty] private ComboItemTexto? _accTipo;
     [ObservableProperty] private string _accQue = "";
     [ObservableProperty] private string _accResp = "";
@@ -138,6 +138,37 @@ public partial class ReclamosViewModel : ViewModelBase
         ArmarDisciplinas(null);
         OnPropertyChanged(nameof(Existe));
         FichaAbierta = true;
+    }
+
+    /// La lista (solo los abiertos, o todos), los indicadores de los reclamos y el gráfico de los
+    /// productos con más reclamos en 12 meses.
+    private void Buscar()
+    {
+        try
+        {
+            Reclamos.Clear();
+            foreach (var r in ReclamosService.Lista(SoloAbiertos)) Reclamos.Add(new ReclamoRow { R = r });
+            var ind = ReclamosService.Indicadores();
+            KpiAbiertos = ind.Abiertos.ToString() + (ind.Vencidos > 0 ? $" ({ind.Vencidos} vencidos)" : "");
+            KpiSinContencion = ind.SinContencion.ToString();
+            KpiCierre = ind.DiasPromedioCierre is double d ? d.ToString("0.#", InvComun.Cl) + " días" : "—";
+            KpiProcede = ind.PctProcede is double p ? $"{p:0} %" : "—";
+            KpiCosto = "$" + InvComun.N0(ind.Costo12m);
+            Grafico = ind.PorProducto.Count == 0 ? null : new Grafico
+            {
+                Tipo = TipoGrafico.BarrasHorizontales,
+                Titulo = "Productos con más reclamos",
+                Subtitulo = "Últimos 12 meses",
+                EsMoneda = false, DecimalesCortos = 0,
+                Etiquetas = ind.PorProducto.Select(x => x.Producto).ToList(),
+                Series = { new SerieGrafico { Nombre = "Reclamos", Color = "#D13438", Valores = ind.PorProducto.Select(x => (double)x.Cuantos).ToList() } },
+            };
+        }
+        catch (Exception ex)
+        {
+            Estado = "No se pudieron leer los reclamos: " + ex.Message;
+            EstadoEsError = true;
+        }
     }
 
     public void Abrir(ReclamoRow r) => Abrir(r.R.Id);
@@ -236,7 +267,7 @@ public partial class ReclamosViewModel : ViewModelBase
         var res = ReclamosService.Guardar(_id, (FFecha ?? DateTime.Today).Date, cli?.Id,
             cli == null ? FCliente : "", null, FLote?.Id, cantidad, FGravedad, FDescripcion,
             FProcede switch { 1 => true, 2 => false, _ => null });
-        if (res.Err != null) { FichaError = res.Err; FichaPestania = 0; return false; }
+        if (res.Error != null) { FichaError = res.Error; FichaPestania = 0; return false; }
         double costo = 0;
         // The cost is read only after the main data has been saved. A bad cost therefore fails
         // after Guardar has already given the complaint an id, and it sends the user to tab 1.
