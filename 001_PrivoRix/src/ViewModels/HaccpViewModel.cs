@@ -27,7 +27,7 @@ public partial class HaccpViewModel : ViewModelBase
 
     public HaccpViewModel()
     {
-        Etapas = FabricaService.Etapas(incluirNinguna: true).Select(e => new ComboItem(e.Id, e.Nombre)).ToList();
+        Etapas = FabricaService.Etapas().Select(e => new ComboItem(e.Id, e.Nombre)).ToList();
         using var cn = Db.Open();
         Productos = new List<ComboItem>(new[] { new ComboItem(0, "Todos los productos") })
             .Concat(Db.Query(cn, @"SELECT DISTINCT p.id, p.nombre FROM productos p
@@ -81,7 +81,7 @@ public partial class HaccpViewModel : ViewModelBase
     public ObservableCollection<PeligroRow> PeligrosL { get; } = new();
     public List<ComboItem> PuntosSinVacio => PuntosControl.Where(p => p.Id > 0).ToList();
 
-    public List<ComboItemTexto> TiposPeligro { get; } = HaccpService.TiposPeligro.Select(t => new ComboItemTexto(t.Codigo, t.Texto)).ToList();
+    public List<ComboItemTexto> TiposPeligro { get; } = HaccpService.TiposPeligro.Select(t => new ComboItemTexto(t.Code, t.Nombre)).ToList();
 
     public void AbrirPeligro(PeligroRow r)
     {
@@ -140,7 +140,7 @@ public partial class HaccpViewModel : ViewModelBase
     public bool PelSignificativo => HaccpService.Significativo(PelSeveridad, PelProbabilidad);
 
     public string PelDecision => PelSignificativo
-        ? HaccpService.Decidir(Respuestas).Texto
+        ? HaccpService.Decidir(Respuestas).Mensaje
         : "No significativo (riesgo bajo): lo controlan las buenas prácticas (BPM).";
 
     /// <summary>
@@ -148,8 +148,8 @@ public partial class HaccpViewModel : ViewModelBase
     /// sequence is still incomplete (Pcc is null).
     /// </summary>
     public IBrush PelDecisionFg => !PelSignificativo ? Paleta.Gris
-        : HaccpService.Decidir(Respuestas).Pcc == true ? Paleta.Rojo
-        : HaccpService.Decidir(Respuestas).Pcc == false ? Paleta.Verde : Paleta.Ambar;
+        : HaccpService.Decidir(Respuestas).EsPcc == true ? Paleta.Rojo
+        : HaccpService.Decidir(Respuestas).EsPcc == false ? Paleta.Verde : Paleta.Ambar;
 
     // Cada pregunta solo se muestra si ya es la que toca: P2 si P1 fue sí, P3 si P2 fue no, P4 si P3 fue sí.
     public bool VerP1 => PelSignificativo;
@@ -215,7 +215,7 @@ public partial class HaccpViewModel : ViewModelBase
         CargarPeligros();
         // The hint to create a control point is shown only when the hazard is significant, the
         // questions decide it is a PCC, and no point has been chosen yet (the "—" entry has Id 0).
-        Aviso(PelSignificativo && HaccpService.Decidir(Respuestas).Pcc == true && !(PelPunto?.Id > 0)
+        Aviso(PelSignificativo && HaccpService.Decidir(Respuestas).EsPcc == true && !(PelPunto?.Id > 0)
             ? "Peligro guardado: la etapa es un PCC. Crea o elige el punto de control que lo vigila y márcalo como PCC en la pestaña «Puntos críticos (PCC)»."
             : "Peligro guardado.", false);
     }
@@ -343,7 +343,7 @@ public partial class HaccpViewModel : ViewModelBase
 
     [ObservableProperty] private string _desvTitulo = "", _desvAccionPlan = "", _desvCausa = "", _desvAccion = "", _desvQuien = "", _desvError = "";
     [ObservableProperty] private ComboItemTexto? _desvDisposicion;
-    public List<ComboItemTexto> Disposiciones { get; } = HaccpService.Disposiciones.Select(t => new ComboItemTexto(t.Codigo, t.Texto)).ToList();
+    public List<ComboItemTexto> Disposiciones { get; } = HaccpService.Disposiciones.Select(t => new ComboItemTexto(t.Code, t.Nombre)).ToList();
 
     partial void OnVerCerradasChanged(bool value) => CargarDesviaciones();
 
@@ -354,12 +354,12 @@ public partial class HaccpViewModel : ViewModelBase
         DesviacionesL.Clear();
         // Open deviations are listed with no date limit. Closed ones are limited to the last 90
         // days.
-        foreach (var d in HaccpService.Desviaciones(abiertas: !VerCerradas,
+        foreach (var d in HaccpService.Desviaciones(soloAbiertas: !VerCerradas,
             desde: VerCerradas ? DateTime.Today.AddDays(-90) : null)) DesviacionesL.Add(new DesviacionRow { D = d });
         SinDesviaciones = DesviacionesL.Count == 0;
         // These counts always cover all open deviations and the last 14 days, whatever the "show
         // closed" filter says.
-        KpiDesv = HaccpService.Desviaciones(abiertas: true).Count.ToString();
+        KpiDesv = HaccpService.Desviaciones(soloAbiertas: true).Count.ToString();
         KpiSinRevisar = HaccpService.DiasSinRevisar(14).Count.ToString();
         CargarRevision();
     }
@@ -442,6 +442,43 @@ public partial class HaccpViewModel : ViewModelBase
         foreach (var b in BpmL.Where(b => !b.Anotado)) { b.Cumple = true; b.NoCumple = false; }
     }
 
+    /// <summary>
+    /// The day's checklist: the items due that day (weekly ones only on Mondays), each filled with
+    /// what was already recorded for the day; plus the compliance by area over the last 30 days.
+    /// </summary>
+    private void CargarBpm()
+    {
+        var dia = (DiaBpm ?? DateTime.Today).Date;
+        var items = HaccpService.ItemsBpm();
+        var regs = HaccpService.RegistrosBpm(dia);
+        BpmL.Clear();
+        foreach (var i in items.Where(i => HaccpService.TocaEl(i, dia)))
+        {
+            regs.TryGetValue(i.Id, out var reg);
+            BpmL.Add(new BpmRow
+            {
+                I = i,
+                Cumple = reg?.Cumple == true,
+                NoCumple = reg?.Cumple == false,
+                Observacion = reg?.Observacion ?? "",
+                Quien = reg?.Quien ?? "",
+            });
+        }
+        SinBpm = items.Count == 0;
+        var anotados = BpmL.Count(b => b.Anotado);
+        BpmResumen = BpmL.Count == 0
+            ? (items.Count == 0 ? "La lista está vacía: carga la lista típica y ajústala." : $"El {dia:dd-MM-yyyy} no toca ningún punto.")
+            : $"{anotados} de {BpmL.Count} punto(s) anotados el {dia:dd-MM-yyyy}"
+              + (BpmL.Any(b => b.NoCumple) ? $", {BpmL.Count(b => b.NoCumple)} no cumple(n)." : ".");
+
+        CumplimientoL.Clear();
+        var cum = HaccpService.Cumplimiento(DateTime.Today.AddDays(-30), DateTime.Today);
+        foreach (var c in cum) CumplimientoL.Add(new CumplimientoRow { C = c });
+        var regsTot = cum.Sum(c => c.Registros);
+        // The KPI is the overall compliance of the last 30 days, weighted by records.
+        KpiBpm = regsTot == 0 ? "—" : ((double)cum.Sum(c => c.Cumple) * 100 / regsTot).ToString("0", InvComun.Cl) + " %";
+    }
+
     // ================================ SIMULACRO DE RETIRO ================================
 
     public bool HayEnCurso => RetiroEnCurso != null;
@@ -512,8 +549,8 @@ public partial class HaccpViewModel : ViewModelBase
 
         // El rastreo del lote del simulacro en curso, hacia atrás (←) y hacia adelante (→)
         Rastreo.Clear();
-        if (RetiroEnCurso is { } r)
-            foreach (var p in Services.LotesService.Rastrear(r.R.Lote))
+        if (RetiroEnCurso is { } enCurso)
+            foreach (var p in Services.LotesService.Rastrear(enCurso.R.Lote))
                 Rastreo.Add(new string(' ', Math.Max(0, p.Nivel + 1) * 3) + (p.Nivel < 0 ? "← " : p.Nivel > 0 ? "→ " : "● ")
                     + p.Titulo + (p.Detalle.Length > 0 ? " · " + p.Detalle : ""));
 
