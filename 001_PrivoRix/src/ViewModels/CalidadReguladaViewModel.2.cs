@@ -13,42 +13,6 @@ using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;
 
-public class FilaPlanRow
-{
-    public CalidadReguladaService.FilaPlan F { get; set; } = null!;
-    public bool PrimeraDelPaso { get; set; }
-}
-
-public class EstudioMsaRow { public CalidadReguladaService.EstudioMsa E { get; set; } = null!; }
-
-public class PpapRow
-{
-    public CalidadReguladaService.Ppap P { get; set; } = null!;
-}
-
-public class ElementoPpapRow : ViewModelBase
-{
-    public CalidadReguladaService.ElementoPpap E { get; set; } = null!;
-    public bool Requerido { get; set; }
-    public bool Editable { get; set; }
-    public bool Listo { get; set; }
-    public bool NoAplica { get; set; }
-    public string? Nota { get; set; }
-}
-
-public class FilaMsa
-{
-    public int Operador { get; set; }
-    public int Ensayo { get; set; }
-    public string Titulo { get; set; } = "";
-    public List<CeldaMsa> Celdas { get; } = new List<CeldaMsa>();
-}
-
-public class CeldaMsa : ViewModelBase
-{
-    public string Texto { get; set; } = "";
-}
-
 public partial class CalidadReguladaViewModel : ViewModelBase
 {
     [ObservableProperty] private int _pestania;

@@ -7,9 +7,20 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
-public partial class CalidadReguladaView : UserControl, IDisposable, IEnfocable
+public partial class CalidadReguladaView : UserControl
 {
-    public CalidadReguladaView() { InitializeComponent(); Unloaded += OnUnloaded; AddHandler(InputElement.KeyDownEvent, OnCapa, RoutingStrategies.Tunnel); }
+    public CalidadReguladaView()
+    {
+        InitializeComponent();
+        AddHandler(InputElement.KeyDownEvent, OnCapa, RoutingStrategies.Tunnel);
+        // Ticking «listo» or «no aplica» on a PPAP element saves it at once; the check box carries
+        // its row in Tag.
+        AddHandler(Button.ClickEvent, (_, e) =>
+        {
+            if (e.Source is CheckBox { Tag: ElementoPpapRow row } && DataContext is CalidadReguladaViewModel vm)
+                vm.GuardarElemento(row);
+        });
+    }
 
     /// <summary>
     /// Tunnel routing runs this before focused children see Escape, so an open signature dialog
@@ -34,12 +45,5 @@ public partial class CalidadReguladaView : UserControl, IDisposable, IEnfocable
             && DataContext is CalidadReguladaViewModel vm
             && (tb.Text ?? "") != row.E.Nota)
             vm.GuardarElemento(row);
-    }
-
-    private void OnCrearNC(object? sender, RoutedEventArgs e)
-    {
-        // Refreshes the approval merge before creating the report.
-        if (DataContext is CalidadReguladaViewModel vm)
-        { vm.RefrescarFusionPpap(); vm.CrearNoConformidad(); }
     }
 }
