@@ -30,7 +30,7 @@ namespace PrivoRix.ViewModels
         [RelayCommand] private void Cargar() { CargarEnergia(); CargarSeguridad(); }
 
         // ============================ 1) ENERGÍA ============================
-        [ObservableProperty] private Grafico _graficoEnergia;
+        [ObservableProperty] private Grafico? _graficoEnergia;
         [ObservableProperty] private string _resumenEnergia = "";
         public System.Collections.ObjectModel.ObservableCollection<MedidorRow> Medidores { get; } = new();
         public System.Collections.ObjectModel.ObservableCollection<MesEnergiaRow> Meses { get; } = new();
@@ -53,7 +53,7 @@ namespace PrivoRix.ViewModels
         private long? _medId;
 
         public List<ComboItemTexto> TiposMedidor { get; } =
-            EnergiaSeguridadService.TiposMedidor.Select(t => new ComboItemTexto(t.Valor, t.Nombre)).ToList();
+            EnergiaSeguridadService.TiposMedidor.Select(t => new ComboItemTexto(t.Codigo, t.Txt)).ToList();
 
         partial void OnMTipoChanged(ComboItemTexto value)
         {
@@ -152,11 +152,11 @@ namespace PrivoRix.ViewModels
         [ObservableProperty] private string _iDiasTxt = "";
         [ObservableProperty] private string _iError = "";
         [ObservableProperty] private bool _iEsAbierto = true;
-        [ObservableProperty] private Grafico _graficoSeguridad;
+        [ObservableProperty] private Grafico? _graficoSeguridad;
         private long? _incId;
 
         public List<ComboItemTexto> TiposIncidente { get; } =
-            EnergiaSeguridadService.TiposIncidente.Select(t => new ComboItemTexto(t.Valor, t.Nombre)).ToList();
+            EnergiaSeguridadService.TiposIncidente.Select(t => new ComboItemTexto(t.Codigo, t.Txt)).ToList();
 
         [RelayCommand] private void NuevoIncidente()
         {
@@ -204,5 +204,73 @@ namespace PrivoRix.ViewModels
             EnergiaSeguridadService.EliminarIncidente(id); IncAbierto = false; CargarSeguridad();
         }
         [RelayCommand] private void CerrarIncModal() { IncAbierto = false; }
+
+        /// <summary>
+        /// The meters, the last twelve months of consumption and cost (oldest first in the chart,
+        /// newest first in the table) and the KPIs of the current month.
+        /// </summary>
+        private void CargarEnergia()
+        {
+            Medidores.Clear();
+            foreach (var m in EnergiaSeguridadService.Medidores()) Medidores.Add(new MedidorRow { M = m });
+            var meses = EnergiaSeguridadService.Resumen(12);
+            Meses.Clear();
+            foreach (var m in Enumerable.Reverse(meses)) Meses.Add(new MesEnergiaRow { M = m });
+            var actual = meses.LastOrDefault();
+            KpiCostoMes = actual is { Costo: > 0 } ? "$" + InvComun.N0(actual.Costo) : "—";
+            KpiPorUnidad = actual?.CostoPorUnidad is double cu ? "$" + InvComun.N0(cu) : "—";
+            var es = System.Globalization.CultureInfo.GetCultureInfo("es-CL");
+            GraficoEnergia = Grafico.Simple(TipoGrafico.Barras, "Costo de la energía por mes",
+                meses.Select(m => m.Mes.ToString("MMM yy", es)), meses.Select(m => m.Costo), "#2E86C1", true,
+                "En rojo, los meses 25 % sobre el promedio de los tres anteriores",
+                meses.Select(m => m.Alza ? "#D13438" : "#2E86C1").ToList());
+            int alzas = meses.Count(m => m.Alza);
+            ResumenEnergia = Medidores.Count == 0
+                ? "Sin medidores: crea uno por cada contador (la luz, el gas, el agua) y anota lo que marca cada mes."
+                : $"{Medidores.Count} medidor(es)" + (alzas > 0 ? $" · {alzas} mes(es) con el costo en alza" : "");
+        }
+
+        /// <summary>
+        /// The incidents and the safety indicators of the last year, with a chart of incidents per
+        /// month by type.
+        /// </summary>
+        private void CargarSeguridad()
+        {
+            var todos = EnergiaSeguridadService.Incidentes();
+            Incidentes.Clear();
+            foreach (var i in todos) Incidentes.Add(new IncidenteRow { I = i });
+            var ind = EnergiaSeguridadService.Indicadores();
+            KpiDiasSin = ind.DiasSinAccidentes?.ToString() ?? "sin accidentes";
+            KpiRecord = ind.Record is int r ? $"récord: {r} días" : "";
+            KpiAccidentabilidad = ind.Accidentabilidad is double a ? a.ToString("0.##", InvComun.Cl) + " %" : "—";
+            KpiSiniestralidad = ind.Siniestralidad is double si ? si.ToString("0.#", InvComun.Cl) : "—";
+            KpiFrecuencia = ind.Frecuencia is double f ? f.ToString("0.#", InvComun.Cl) : "—";
+            ResumenSeguridad = $"Último año: {ind.Accidentes12m} accidente(s), {ind.ConTiempo12m} con tiempo perdido ({ind.DiasPerdidos12m} días), "
+                + $"{ind.CasiAccidentes12m} casi accidente(s), {ind.Condiciones12m} condición(es) insegura(s) · {ind.Abiertos} abierto(s)"
+                + (ind.HorasHombre12m < EnergiaSeguridadService.MinHorasFrecuencia ? " · pocas horas registradas para la tasa de frecuencia" : "");
+
+            var es = System.Globalization.CultureInfo.GetCultureInfo("es-CL");
+            var hoy = DateTime.Today;
+            var meses = Enumerable.Range(0, 12).Select(k => new DateTime(hoy.Year, hoy.Month, 1).AddMonths(k - 11)).ToList();
+            string[] colores = { "#D13438", "#C77700", "#2E86C1", "#6B5B95" };
+            var grafico = new Grafico
+            {
+                Tipo = TipoGrafico.BarrasApiladas,
+                Titulo = "Incidentes por mes",
+                EsMoneda = false,
+                Etiquetas = meses.Select(m => m.ToString("MMM yy", es)).ToList(),
+                LeyendaAbajo = true,
+            };
+            for (int t = 0; t < EnergiaSeguridadService.TiposIncidente.Length; t++)
+            {
+                var (codigo, txt) = EnergiaSeguridadService.TiposIncidente[t];
+                grafico.Series.Add(new SerieGrafico
+                {
+                    Nombre = txt, Color = colores[t % colores.Length],
+                    Valores = meses.Select(m => (double)todos.Count(i => i.Tipo == codigo && i.Fecha.Year == m.Year && i.Fecha.Month == m.Month)).ToList(),
+                });
+            }
+            GraficoSeguridad = grafico;
+        }
     }
 }
