@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Helpers;
 using PrivoRix.Models;
 using PrivoRix.Services;
 

@@ -116,6 +116,61 @@ public partial class FichaSensorViewModel : ViewModelBase
     [ObservableProperty] private IReadOnlyList<DateTime> _vivoTiempos = Array.Empty<DateTime>();
     [ObservableProperty] private IReadOnlyDictionary<long, string> _vivoOrdenes = new Dictionary<long, string>();
 
+    /// <summary>
+    /// The live tab: the last 60 readings with the order and range each was judged by, the
+    /// current value and state in words (the same ones the sensor cards use), what the machine is
+    /// doing now and the range that applies to it.
+    /// </summary>
+    void CargarVivo()
+    {
+        var s = _s;
+        if (s == null) return;
+        try
+        {
+            var ahora = DateTime.Now;
+            var ctx = SensoresService.ContextoDe(s);
+            var lec = SensoresService.LecturasConContexto(s.Id);
+            var fila = new SensorRow
+            {
+                S = s,
+                E = SensoresService.EstadoDe(s.Id),
+                Historia = lec.Select(l => l.Item2).ToList(),
+                PiezasHoy = s.Senal == "CONTADOR" && s.CentroId is long cid
+                    ? SensoresService.PiezasContadas(cid, ahora.Date, ahora.Date.AddDays(1)) : 0,
+                Ahora = ahora,
+            };
+            var vivo = new SensorVivoRow { R = fila, C = ctx };
+
+            VivoValores = lec.Select(l => l.Item2).ToList();
+            VivoTramos = lec.Select(l => (l.Item4, l.Item5, l.Item3)).ToList();
+            VivoTiempos = lec.Select(l => l.Item1).ToList();
+            // Only orders not yet named are looked up, so the dictionary grows while the card is
+            // open instead of being rebuilt every two seconds.
+            var faltan = lec.Where(l => l.Item3 is long o && !VivoOrdenes.ContainsKey(o)).Select(l => l.Item3!.Value).Distinct().ToList();
+            if (faltan.Count > 0)
+            {
+                var nombres = new Dictionary<long, string>(VivoOrdenes);
+                foreach (var kv in SensoresService.NombresDeOrdenes(faltan)) nombres[kv.Key] = kv.Value;
+                VivoOrdenes = nombres;
+            }
+            VivoMin = ctx.Minimo;
+            VivoMax = ctx.Maximo;
+            VivoValor = (vivo.Valor + " " + fila.ValorUnidad).TrimEnd();
+            VivoEstado = vivo.EstadoTxt + (fila.Hace.Length > 0 ? " · " + fila.Hace : "");
+            VivoColor = vivo.Tono;
+            VivoAhora = vivo.Ahora;
+            VivoRango = vivo.RangoTxt;
+            VivoEje = lec.Count >= 2
+                ? $"Las últimas {lec.Count} lecturas, desde las {lec[0].Item1:HH:mm:ss} hasta las {lec[^1].Item1:HH:mm:ss}."
+                : lec.Count == 1 ? "Una sola lectura por ahora." : "Todavía no llega ninguna lectura.";
+        }
+        catch (Exception ex)
+        {
+            Estado = "No se pudo leer el sensor: " + ex.Message;
+            Bitacora.Escribir("Ficha del sensor: en vivo", ex);
+        }
+    }
+
     // ---------------- historia ----------------
 
     [ObservableProperty] private string _periodo = "hoy";
@@ -395,15 +450,15 @@ public partial class FichaSensorViewModel : ViewModelBase
             foreach (var (niv, txt) in salud.Puntos) SaludPuntos.Add(new SaludPuntoRow { Nivel = niv, Texto = txt });
 
             var edo = SensoresService.EstadoDe(s.Id);
-            var conn = SensoresService.Protocolos.FirstOrDefault(p => p.Id == s.Protocolo);
+            var conn = SensoresService.Protocolos.FirstOrDefault(p => p.code == s.Protocolo);
             Datos.Clear();
             // Rows with an empty value are skipped, so optional data simply does not appear.
-            void Fila(string d, string v) { if (v.Length > 0) Datos.Add(new() { Dato = d, Valor = v }); }
+            void Fila(string d, string v) { if (v.Length > 0) Datos.Add(new() { Nombre = d, Valor = v }); }
             Fila("Código", s.Codigo);
             Fila("Qué mide", SensoresService.NombreSenal(s.Senal) + (s.Unidad.Length > 0 ? " (" + s.Unidad + ")" : ""));
             Fila("Cómo se conecta", SensoresService.NombreProtocolo(s.Protocolo));
-            Fila(conn.Direccion.Length > 0 ? "Dirección" : "", s.Direccion);
-            Fila(conn.Detalle.Length > 0 ? "Detalle de la conexión" : "", s.Detalle);
+            Fila((conn.dir ?? "").Length > 0 ? "Dirección" : "", s.Direccion);
+            Fila((conn.det ?? "").Length > 0 ? "Detalle de la conexión" : "", s.Detalle);
             Fila("Se lee cada", $"{s.CadaSeg} s");
             Fila("Escala", s.Factor == 1 && s.Desplazamiento == 0
                 ? "el dato tal como llega"

@@ -108,10 +108,10 @@ namespace PrivoRix.ViewModels
             _esteEquipoLee = LectorSensores.EsteEquipoLee();
 
             Senales = SensoresService.Senales
-                .Select(x => new OpcionSensor { Clave = x.Clave, Nombre = x.Nombre, Explicacion = x.Explicacion, IconoKey = x.IconoKey })
+                .Select(x => new OpcionSensor { Clave = x.Item1, Nombre = x.Item2, Explicacion = x.Item4, IconoKey = x.Item3 })
                 .ToList();
             Protocolos = SensoresService.Protocolos
-                .Select(x => new OpcionSensor { Clave = x.Clave, Nombre = x.Nombre, Explicacion = x.Explicacion, IconoKey = x.IconoKey })
+                .Select(x => new OpcionSensor { Clave = x.code, Nombre = x.nombre, Explicacion = x.detalle })
                 .ToList();
 
             CargarCombos();
@@ -182,7 +182,7 @@ namespace PrivoRix.ViewModels
                 foreach (var s in todos)
                 {
                     var e = EstadoDe(s.Id);
-                    var curva = Lecturas(s.Id, 60).Select(x => x.Valor).ToList();
+                    var curva = Lecturas(s.Id, 60).Select(x => x.Item2).ToList();
                     double piezas = s.Senal == "CONTADOR" && s.CentroId is long cid
                         ? PiezasContadas(cid, ahora.Date, ahora.Date.AddDays(1))
                         : 0;
@@ -287,9 +287,9 @@ namespace PrivoRix.ViewModels
         public bool NoEsUltimoPaso => Paso < 4;
 
         public string AyudaDireccion => SensoresService.Protocolos
-            .FirstOrDefault(p => p.Clave == Protocolo?.Clave).Direccion ?? "";
+            .FirstOrDefault(p => p.code == Protocolo?.Clave).dir ?? "";
         public string AyudaDetalle => SensoresService.Protocolos
-            .FirstOrDefault(p => p.Clave == Protocolo?.Clave).Detalle ?? "";
+            .FirstOrDefault(p => p.code == Protocolo?.Clave).det ?? "";
         public bool PideDireccion => AyudaDireccion.Length > 0;
         public bool PideDetalle => AyudaDetalle.Length > 0;
         public bool EsEntrada => Protocolo?.Clave == "HTTP_ENTRADA";

@@ -8,6 +8,13 @@ namespace PrivoRix.Views;
 
 public partial class FichaSensorView : UserControl
 {
+    public FichaSensorView()
+    {
+        InitializeComponent();
+        DataContextChanged += AlCambiarContexto;
+        KeyDown += AlPulsarTecla;
+    }
+
     /// <summary>Al pasar a pantalla completa el marco pierde su margen; al volver, lo recupera.</summary>
     private void AlCambiarContexto(object? sender, EventArgs e)
     {
