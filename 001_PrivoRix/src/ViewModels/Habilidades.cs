@@ -116,7 +116,7 @@ public partial class AsistenciaRow : ObservableObject
     /// "LIBRE" is prepended so a person with no shift that day still matches an entry in the list.
     /// </summary>
     public List<ComboItemTexto> Opciones { get; } = HabilidadesService.EstadosAsistencia
-        .Select(e => new ComboItemTexto(e.Codigo, e.Etiqueta))
+        .Select(e => new ComboItemTexto(e.Codigo, e.Nombre))
         .Prepend(new ComboItemTexto("LIBRE", "Libre (no le toca)")).ToList();
     public string Nombre => P.Nombre;
     public string Turno => P.Turno.Length > 0 ? P.Turno : "sin turno";
