@@ -115,7 +115,7 @@ public partial class TableroIndustriaViewModel : ViewModelBase, IEnVivo, IRefres
 
             // === Terciarizados, programación, avisos ======================
             var subs = SubcontratosService.Lista(desde: hoy, hasta: hoy);
-            var prog = IndustriaService.Programar(desde: ahora);
+            var prog = IndustriaService.Programar(ahora);
 
             // === Tarjetas =================================================
             Kpis.Clear();
@@ -150,7 +150,7 @@ public partial class TableroIndustriaViewModel : ViewModelBase, IEnVivo, IRefres
 
             // === Últimos avisos (los que avisan solos) — todos los deptos =
             Avisos.Clear();
-            var avisos = AvisosIndustriaService.Calcular(ahora, soloUrgentes: true);
+            var avisos = AvisosIndustriaService.Calcular(ahora).Where(a => a.Urgente).ToList();
             if (prog.OrdenesAtrasadas > 0)
             {
                 // An order can have several late blocks, so numbers are de-duplicated. At most 5
