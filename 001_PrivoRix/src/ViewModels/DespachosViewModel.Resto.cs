@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
+using PrivoRix.Services;
 namespace PrivoRix.ViewModels;
 
 // Lo propio de DespachosViewModel.5.cs (los manejadores de cambio); sus campos repiten los de DespachosViewModel.cs.
@@ -192,5 +194,63 @@ public partial class DespachosViewModel : ViewModelBase, IEnVivo, IRefrescable
 		if (_armandoEditor) return;
 		LlenarProductosPerfil();
 		ActualizarTodosEnNodo();
+	}
+
+	// ===== Editor de perfiles: gestos de la vista y guardar / eliminar =====
+
+	/// <summary>Pinchar la fila de un producto lo suma al perfil o lo saca.</summary>
+	public void AlternarProductoPerfil(ProductoPerfilRow fila) => fila.Marcado = !fila.Marcado;
+
+	/// <summary>El botón quitar de la lista «del perfil».</summary>
+	public void QuitarProductoPerfil(ProductoPerfilRow fila) => fila.Marcado = false;
+
+	/// <summary>Guarda el perfil del editor (nuevo o existente) con los productos marcados.</summary>
+	[RelayCommand]
+	private void GuardarPerfil()
+	{
+		var (id, error) = DespachoPerfilService.Guardar(_perfilEditId, PerfilNombre, _perfilSel.ToList());
+		if (error != null)
+		{
+			EstadoPerfiles = error;
+			EstadoPerfilesEsError = true;
+			return;
+		}
+		CargarPerfilesReparto();
+		CargarPerfilesEditor();
+		_armandoEditor = true;
+		PerfilEditorSel = PerfilesEditor.FirstOrDefault(p => p.Valor == id.ToString(CultureInfo.InvariantCulture));
+		_armandoEditor = false;
+		CargarPerfilEnEditor(id);
+		EstadoPerfiles = "Perfil «" + PerfilNombre + "» guardado.";
+		EstadoPerfilesEsError = false;
+	}
+
+	/// <summary>Elimina el perfil del editor, previa confirmación.</summary>
+	[RelayCommand]
+	private void EliminarPerfil()
+	{
+		if (_perfilEditId <= 0) return;
+		long id = _perfilEditId;
+		string nombre = PerfilNombre;
+		PedirConfirmacion("¿Eliminar el perfil?",
+			"El perfil «" + nombre + "» deja de estar disponible para filtrar despachos. Los productos no cambian.",
+			"Sí, eliminar", destructiva: true, () =>
+			{
+				var error = DespachoPerfilService.Eliminar(id);
+				if (error != null)
+				{
+					EstadoPerfiles = error;
+					EstadoPerfilesEsError = true;
+					return;
+				}
+				CargarPerfilesReparto(PerfilActivoId == id ? 0 : -1);
+				CargarPerfilesEditor();
+				_armandoEditor = true;
+				PerfilEditorSel = PerfilesEditor.FirstOrDefault();
+				_armandoEditor = false;
+				CargarPerfilEnEditor(0);
+				EstadoPerfiles = "Perfil «" + nombre + "» eliminado.";
+				EstadoPerfilesEsError = false;
+			});
 	}
 }
