@@ -93,7 +93,7 @@ public partial class ConsultaVentasViewModel : ViewModelBase, IEnVivo, IRefresca
     [RelayCommand] private void CerrarDetalle() => CerrarPanel();
 
     /// El panel de detalle se cierra con Escape (como la ventana "Nueva Venta").
-    public new bool CerrarModalSuperior()
+    public bool CerrarModalSuperior()
     {
         // Un modal que abre este mismo panel tiene prioridad y se cierra primero.
         if (MotivoAbierto) { CancelarMotivoCommand.Execute(null); return true; }

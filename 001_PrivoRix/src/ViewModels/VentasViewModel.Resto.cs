@@ -781,7 +781,7 @@ public partial class VentasViewModel
 
     /// <summary>Agrega el producto elegido en la lista de resultados.</summary>
     [RelayCommand]
-    private void AgregarResultado(ResultadoBusqueda? r)
+    public void AgregarResultado(ResultadoBusqueda? r)
     {
         r ??= ResultadoSel;
         if (r == null) return;
@@ -1058,4 +1058,167 @@ public partial class VentasViewModel
             ? "La factura no trae líneas de producto."
             : $"Factura N° {f.Folio} importada: revisa los productos ({f.Items.Count}).";
     }
+
+    // ==== Gestos de la vista (VentasView.4/.5.axaml.cs, VentasSuperView) ====
+
+    /// <summary>Cierra la lista de sugerencias del buscador.</summary>
+    public void CerrarSugerencias()
+    {
+        ResultadoSel = null;
+        Resultados.Clear();
+    }
+
+    /// <summary>Flechas del buscador: mueve la sugerencia elegida, sin salirse de la lista.</summary>
+    public void MoverSugerencia(int paso)
+    {
+        if (Resultados.Count == 0) return;
+        int i = ResultadoSel is null ? (paso > 0 ? -1 : Resultados.Count) : Resultados.IndexOf(ResultadoSel);
+        ResultadoSel = Resultados[Math.Clamp(i + paso, 0, Resultados.Count - 1)];
+    }
+
+    /// <summary>F8: vacía la venta (con las mismas reglas que el botón Limpiar).</summary>
+    [RelayCommand]
+    private void Vaciar() => Limpiar();
+
+    /// <summary>Enter en el buscador: la sugerencia elegida; si no, el código exacto, la etiqueta de la
+    /// balanza (prefijo, PLU de 5 dígitos y peso o precio de 5) o la única coincidencia.</summary>
+    public void AgregarPorTexto()
+    {
+        var texto = (Buscar ?? "").Trim();
+        if (MostrarResultados && ResultadoSel is { } elegido)
+        {
+            AgregarResultado(elegido);
+            Buscar = "";
+            CerrarSugerencias();
+            return;
+        }
+        if (texto.Length == 0) return;
+        if (LeerProducto("p.codigo = $x", texto) is { } porCodigo)
+            AgregarProducto(porCodigo, 1, false);
+        else if (LeerEtiquetaBalanza(texto) is { } pesado)
+            AgregarProducto(pesado.Producto, pesado.Cantidad, true);
+        else if (Resultados.Count == 1)
+            AgregarResultado(Resultados[0]);
+        else
+        {
+            EstadoEsError = true;
+            Estado = Resultados.Count > 1
+                ? "Hay varios productos con «" + texto + "»: elige uno de la lista."
+                : "No hay un producto con el código «" + texto + "».";
+            return;
+        }
+        Buscar = "";
+        CerrarSugerencias();
+    }
+
+    /// <summary>Etiqueta EAN-13 de la balanza: prefijo de 2 dígitos de los ajustes, PLU de 5, peso en
+    /// gramos (o precio en pesos, según el modo) de 5 y dígito verificador.</summary>
+    private static (ProductoVenta Producto, double Cantidad)? LeerEtiquetaBalanza(string codigo)
+    {
+        if (codigo.Length != 13 || !codigo.All(char.IsAsciiDigit)) return null;
+        var (prefijos, modo) = CodigoBalanza.Ajustes();
+        if (!prefijos.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Contains(codigo[..2]))
+            return null;
+        long plu = long.Parse(codigo.Substring(2, 5), CultureInfo.InvariantCulture);
+        double valor = double.Parse(codigo.Substring(7, 5), CultureInfo.InvariantCulture);
+        var p = LeerProducto("CAST(IFNULL(NULLIF(p.plu_balanza, ''), '0') AS INTEGER) = $x", plu);
+        if (p is null) return null;
+        double cantidad = modo == "precio"
+            ? (p.Precio > 0 ? Math.Round(valor / p.Precio, 3) : 0)
+            : valor / 1000.0;
+        return cantidad > 0 ? (p, cantidad) : null;
+    }
+
+    /// <summary>El RUT escrito en la venta: el cliente del maestro si existe; si no, con Enter
+    /// (<paramref name="quick"/>) se abre su ficha para crearlo (con los datos del SII si se puede).</summary>
+    public void BuscarPorRut(bool quick)
+    {
+        var rut = (Rut ?? "").Trim();
+        if (rut.Length == 0) return;
+        if (ClientePorRut(rut) is { } c)
+        {
+            if (c.Id != IdCliente) AsignarCliente(c);
+            return;
+        }
+        if (quick && ClienteSii.RutValido(rut)) ResolverRut(rut);
+    }
+
+    /// <summary>Cliente elegido en la lista del modal de clientes.</summary>
+    [RelayCommand]
+    private void ElegirCliente(ClienteItem? c)
+    {
+        if (c is null) return;
+        ClienteSel = c;
+        ModalClienteAbierto = false;
+        BuscarCliente = "";
+    }
+
+    [RelayCommand]
+    private void CerrarFicha() => FichaAbierta = false;
+
+    /// <summary>Escape: cierra solo la capa de más arriba. Devuelve false si no había nada abierto.</summary>
+    public bool CerrarModalSuperior()
+    {
+        if (ConfirmAbierto) { ConfirmarCancelarCommand.Execute(null); return true; }
+        if (AsistenteFactura != null) { AsistenteFactura = null; return true; }
+        if (ModalNuevoClienteAbierto) { ModalNuevoClienteAbierto = false; return true; }
+        if (FichaAbierta) { FichaAbierta = false; return true; }
+        if (LineaAbierta) { CerrarLineaCommand.Execute(null); return true; }
+        if (PuntosModalAbierto) { CerrarPuntosCommand.Execute(null); return true; }
+        if (BorradoresAbierto) { CerrarBorradoresCommand.Execute(null); return true; }
+        if (ModalClienteAbierto) { ModalClienteAbierto = false; return true; }
+        if (ModalEfectivoAbierto) { CerrarEfectivoCommand.Execute(null); return true; }
+        if (ModalAbonosAbierto) { CerrarAbonosCommand.Execute(null); return true; }
+        if (ModalCajaAbierto) { ModalCajaAbierto = false; return true; }
+        if (VrFactMedioAbierto) { CerrarMedioFacturaCommand.Execute(null); return true; }
+        if (VrFactClienteAbierto) { CerrarClienteFacturaCommand.Execute(null); return true; }
+        if (VrResultadoAbierto) { CerrarResultadoCommand.Execute(null); return true; }
+        if (VrDocAbierto) { CerrarDocRapidoCommand.Execute(null); return true; }
+        if (VrAbonoAbierto) { CerrarAbonoRapidoCommand.Execute(null); return true; }
+        if (VrEfectivoAbierto) { CerrarEfectivoRapidoCommand.Execute(null); return true; }
+        if (VrCobrarAbierto) { CerrarCobrarCommand.Execute(null); return true; }
+        if (VrAvisoVaciadoAbierto) { CerrarAvisoVaciadoCommand.Execute(null); return true; }
+        return false;
+    }
+
+    // ==== Modales de la venta normal que la vista abre y cierra ====
+
+    /// <summary>Abre el buscador de clientes de la venta.</summary>
+    [RelayCommand]
+    private void AbrirCliente()
+    {
+        BuscarCliente = "";
+        ModalClienteAbierto = true;
+    }
+
+    [RelayCommand]
+    private void CerrarCliente() => ModalClienteAbierto = false;
+
+    /// <summary>Guarda la ficha del cliente nuevo (o la actualizada) y la usa en la venta.</summary>
+    [RelayCommand]
+    private void GuardarNuevoCliente() => GuardarFichaCliente();
+
+    [RelayCommand]
+    private void CerrarNuevoCliente() => ModalNuevoClienteAbierto = false;
+
+    /// <summary>Abre la caja del turno con el monto inicial escrito; después el cajero repite lo que
+    /// estaba haciendo (cobrar o emitir).</summary>
+    [RelayCommand]
+    private void ConfirmarCaja()
+    {
+        var texto = (MontoInicialCaja ?? "").Trim().Replace(".", "").Replace(",", ".");
+        if (!double.TryParse(texto.Length == 0 ? "0" : texto, NumberStyles.Float, CultureInfo.InvariantCulture, out var monto) || monto < 0)
+        {
+            CajaMsg = "Escribe el monto inicial de la caja (0 si parte vacía).";
+            return;
+        }
+        var error = CajaService.Abrir(Math.Floor(monto));
+        if (error != null) { CajaMsg = error; return; }
+        ModalCajaAbierto = false;
+        EstadoEsError = false;
+        Estado = "Caja abierta con $" + Math.Floor(monto).ToString("N0", Cl) + ". Ya puedes cobrar.";
+    }
+
+    [RelayCommand]
+    private void CancelarCaja() => ModalCajaAbierto = false;
 }

@@ -84,7 +84,7 @@ public partial class VentasSuperView : UserControl
             ideal = tag switch
             {
                 "stock"    => Mid(i => i.StockTexto, 82),
-                "cantidad" => Mid(i => i.Cantidad, compacto ? 66 : 80),
+                "cantidad" => Mid(i => i.CantidadTexto, compacto ? 66 : 80),
                 "precio"   => Mid(i => i.PrecioTexto, compacto ? 92 : 106),
                 "subtotal" => Mid(i => i.SubtotalRapido, compacto ? 104 : 128),
                 _          => -1
@@ -145,14 +145,54 @@ public partial class VentasSuperView : UserControl
                  || v == CajaSugerenciasSuper || CajaSugerenciasSuper.IsVisualAncestorOf(v))) return;
             vm.CerrarSugerencias();
         }, RoutingStrategies.Tunnel);
-        void Alcancar(object? _, KeyEventArgs e)
+        // Enter en el buscador agrega lo escrito (o la sugerencia elegida); las flechas recorren
+        // las sugerencias.
+        BuscadorSuper.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (DataContext is not VentasViewModel vm) return;
+            switch (e.Key)
+            {
+                case Key.Up when vm.MostrarResultados: vm.MoverSugerencia(-1); e.Handled = true; break;
+                case Key.Down when vm.MostrarResultados: vm.MoverSugerencia(1); e.Handled = true; break;
+                case Key.Enter: vm.AgregarPorTexto(); e.Handled = true; break;
+            }
+        }, RoutingStrategies.Tunnel);
+        // Enter en el RUT busca el cliente (y ofrece crearlo); al salir del campo solo se busca.
+        RutBoxSuper.KeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter || DataContext is not VentasViewModel vm) return;
-            vm.BuscarPorRut(true);
+            vm.BuscarPorRut(quick: true);
             e.Handled = true;
-        }
-        BuscadorSuper.KeyDown += Alcancar;
+        };
         RutBoxSuper.LostFocus += (_, __) =>
-            (DataContext as VentasViewModel)?.BuscarPorRut(alCancelar: false);
+            (DataContext as VentasViewModel)?.BuscarPorRut(quick: false);
+    }
+
+    /// <summary>F4 y el cambio a esta vista llevan el foco al buscador.</summary>
+    public void EnfocarBuscador() =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => { BuscadorSuper.Focus(); BuscadorSuper.SelectAll(); });
+
+    /// <summary>El carro de la venta avisa aquí para reajustar el ancho de las columnas.</summary>
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_vm != null) _vm.Carro.CollectionChanged -= AlCambiarCarro;
+        _vm = DataContext as VentasViewModel;
+        if (_vm == null) return;
+        _vm.Carro.CollectionChanged += AlCambiarCarro;
+        AlCambiarCarro(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+    }
+
+    /// <summary>Clic en una sugerencia: la agrega y devuelve el foco al buscador.</summary>
+    private void AgregarSugerenciaSuper_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: ResultadoBusqueda r } && DataContext is VentasViewModel vm)
+        {
+            vm.AgregarResultado(r);
+            vm.Buscar = "";
+            vm.CerrarSugerencias();
+            e.Handled = true;
+            EnfocarBuscador();
+        }
     }
 }
