@@ -160,6 +160,56 @@ public partial class PredictorPedidosViewModel : ViewModelBase, IEnVivo, IRefres
     [RelayCommand]
     private void CerrarDocumento() => DocAbierto = false;
 
+    /// <summary>Abre el documento de venta de la ficha del cliente: encabezado, líneas y si tiene su
+    /// PDF del SII guardado.</summary>
+    public void AbrirDocumento(long ventaId)
+    {
+        using var cn = Data.Db.Open();
+        var filas = Data.Db.Query(cn, @"SELECT tipo_documento, doc_numero, folio, fecha, razon_social, rut_cliente,
+                                                neto, iva, total, estado_pago, detalle
+                                           FROM ventas WHERE id = $id", ("$id", ventaId));
+        if (filas.Count == 0) return;
+        var v = filas[0];
+        string Txt(string c) => Convert.ToString(v[c]) ?? "";
+        double Num(string c) => v[c] is null ? 0 : Convert.ToDouble(v[c], CultureInfo.InvariantCulture);
+        var cl = CultureInfo.GetCultureInfo("es-CL");
+        _docVentaId = ventaId;
+        _docFolio = Txt("folio").Length > 0 ? Txt("folio") : Txt("doc_numero");
+        string tipo = Txt("tipo_documento");
+        DocTitulo = (tipo.Length > 0 ? tipo : "Documento") + (_docFolio.Length > 0 ? " N° " + _docFolio : "");
+        DocTotal = "$" + Math.Round(Num("total")).ToString("N0", cl);
+        DocDetalle = Txt("detalle").Trim();
+        DocKv.Clear();
+        DocKv.Add(new PredKv { Clave = "Fecha", Valor = Txt("fecha") });
+        DocKv.Add(new PredKv { Clave = "Cliente", Valor = Txt("razon_social") });
+        if (Txt("rut_cliente").Length > 0) DocKv.Add(new PredKv { Clave = "RUT", Valor = Txt("rut_cliente") });
+        DocKv.Add(new PredKv { Clave = "Neto", Valor = "$" + Math.Round(Num("neto")).ToString("N0", cl) });
+        DocKv.Add(new PredKv { Clave = "IVA", Valor = "$" + Math.Round(Num("iva")).ToString("N0", cl) });
+        DocKv.Add(new PredKv { Clave = "Estado", Valor = Txt("estado_pago") });
+        DocItems.Clear();
+        foreach (var r in Data.Db.Query(cn, @"SELECT IFNULL(p.codigo, '') AS codigo,
+                                                     COALESCE(NULLIF(d.descripcion, ''), p.nombre, '') AS nombre,
+                                                     d.cantidad, d.precio_unitario, d.subtotal
+                                                FROM ventas_detalles d
+                                                LEFT JOIN productos p ON p.id = d.producto_id
+                                               WHERE d.venta_id = $v ORDER BY d.id", ("$v", ventaId)))
+        {
+            DocItems.Add(new PredDocItem
+            {
+                Codigo = Convert.ToString(r["codigo"]) ?? "",
+                Nombre = Convert.ToString(r["nombre"]) ?? "",
+                Cant = Convert.ToDouble(r["cantidad"] ?? 0, CultureInfo.InvariantCulture).ToString("#,##0.###", cl),
+                Precio = "$" + Math.Round(Convert.ToDouble(r["precio_unitario"] ?? 0, CultureInfo.InvariantCulture)).ToString("N0", cl),
+                Subtotal = "$" + Math.Round(Convert.ToDouble(r["subtotal"] ?? 0, CultureInfo.InvariantCulture)).ToString("N0", cl),
+            });
+        }
+        DocTienePdfSii = Services.FacturaAdjunta.Tiene(cn, ventaId);
+        DocTextoDescargar = tipo.Contains("BOLETA", StringComparison.OrdinalIgnoreCase) ? "Descargar boleta" : "Descargar PDF";
+        DocAviso = "";
+        DocAvisoEsError = false;
+        DocAbierto = true;
+    }
+
     // ═══ Ficha del CLIENTE ═══
     [ObservableProperty] private bool _fichaAbierta;
     [ObservableProperty] private string _fichaTitulo = "Cliente";
