@@ -47,7 +47,7 @@ public partial class TareasView : UserControl
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);
 
         OrdenarTiposArrastrando();
-        ListaTipos.AddHandler(InputElement.ContextRequestedEvent, VentanaTipos,
+        ListaTipos.AddHandler(InputElement.ContextRequestedEvent, MenuLista,
             Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble,
             handledEventsToo: false);
         RecuperarArrastrando();
@@ -180,13 +180,13 @@ public partial class TareasView : UserControl
         ListaTipos.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
         {
             if (_tipoArrastrado is not null)
-            { e.Pointer.Capture(null); FinArrastreTipo(); e.Handled = true; }
+            { e.Pointer.Capture(null); TerminarArrastreTipo(); e.Handled = true; }
             else _tipoPresionado = null;
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
 
         // Runs on every capture loss, including the one caused by releasing capture on pointer
         // release.
-        ListaTipos.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => FinArrastreTipo(),
+        ListaTipos.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => TerminarArrastreTipo(),
             RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
     }
 
@@ -195,6 +195,8 @@ public partial class TareasView : UserControl
     private TareaFila? _papelPresionada, _papelArrastrada;
     private Avalonia.Point _papelInicio;
     private Border? _fantasma, _tarjetaOrigen;
+    // La carpeta bajo el puntero mientras se arrastra una tarjeta (resaltada con la clase «destino»).
+    private Avalonia.Controls.Button? _carpetaDestino;
 
     private void RecuperarArrastrando()
     {
@@ -274,12 +276,12 @@ public partial class TareasView : UserControl
             // Soltar runs before the capture is released. Releasing raises PointerCaptureLost,
             // whose handler calls Soltar only while _papelArrastrada is still set.
             if (_papelArrastrada is not null)
-            { Soltar(raton: true); e.Pointer.Capture(null); e.Handled = true; }
+            { TerminarArrastreTarjeta(true); e.Pointer.Capture(null); e.Handled = true; }
             else _papelPresionada = null;
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
 
         Lista.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) =>
-        { if (_papelArrastrada is not null) Soltar(raton: false); },
+        { if (_papelArrastrada is not null) TerminarArrastreTarjeta(false); },
             RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
     }
 
