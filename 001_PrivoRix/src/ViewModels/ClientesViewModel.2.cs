@@ -515,8 +515,18 @@ namespace PrivoRix.ViewModels
             }
         }
 
+        /// <summary>Dentro del historial, el cambio entre «Compras» (3) y «Pagos» (4).</summary>
+        [RelayCommand]
+        private void IrAPestania(string pestania)
+        {
+            if (int.TryParse(pestania, out var n) && n is >= 0 and <= 4) Pestania = n;
+        }
+
         /// <summary>Tarjetas de cliente + articulados, sólo en sus pestañas.</summary>
         public bool EnHistorial => Pestania == 3 || Pestania == 4;
+
+        /// <summary>Dentro del historial se muestran los pagos (pestaña 4) en vez de las compras.</summary>
+        public bool EnPagos => Pestania == 4;
 
         /// <summary>
         /// Null and DBNull count as 0; numbers are converted with the invariant culture so the
@@ -1271,7 +1281,7 @@ namespace PrivoRix.ViewModels
         /// totals, because the cards change scope between the customer list and the customer's own
         /// sales.
         /// </summary>
-        partial void OnPestaniaChanged(int value) { OnPropertyChanged(nameof(PestaniaEscritorio)); OnPropertyChanged(nameof(EnHistorial)); ActualizarTarjetas(); }
+        partial void OnPestaniaChanged(int value) { OnPropertyChanged(nameof(PestaniaEscritorio)); OnPropertyChanged(nameof(EnHistorial)); OnPropertyChanged(nameof(EnPagos)); ActualizarTarjetas(); }
         partial void OnPagosMesChanged(ComboItem? value) { if (!_cargandoFiltros) FiltrarPagos(); }
         partial void OnPagosAnioChanged(ComboItem? value) { if (!_cargandoFiltros) FiltrarPagos(); }
 
