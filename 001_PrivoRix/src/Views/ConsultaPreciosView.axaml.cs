@@ -13,7 +13,12 @@ namespace PrivoRix.Views;
 
 public partial class ConsultaPreciosView : UserControl
 {
-    public ConsultaPreciosView() { InitializeComponent(); }
+    public ConsultaPreciosView()
+    {
+        InitializeComponent();
+        // AttachedToVisualTree no es un evento enrutado: se engancha aquí, no en el XAML.
+        ItemsSugerencias.AttachedToVisualTree += Rejilla_AttachedToVisualTree;
+    }
 
     // ── Foco ──
 
