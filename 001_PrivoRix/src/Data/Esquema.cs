@@ -598,11 +598,11 @@ CREATE TABLE IF NOT EXISTS territorios_venta (
 CREATE TABLE IF NOT EXISTS cierres_caja (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     sucursal_id INTEGER,
-    fecha_apertura TEXT,
+    fecha_apertura TEXT DEFAULT (datetime('now','localtime')),
     usuario_id INTEGER,
     monto_inicial REAL DEFAULT 0,
     fecha_cierre TEXT,
-    status TEXT DEFAULT '',
+    status TEXT DEFAULT 'ABIERTA',
     anulado INTEGER NOT NULL DEFAULT 0,
     total_ventas REAL DEFAULT 0,
     total_efectivo REAL DEFAULT 0,
