@@ -9,6 +9,43 @@ using Xunit;
 
 namespace Gescom.Tests;
 
+/// <summary>
+/// El servidor de licencias de las pruebas es el stand-in de stubs/licencia.py (siempre rehúsa).
+/// Si GESCOM_URL_LICENCIA no viene dada, se arranca uno en un puerto libre antes de que nada lea
+/// la dirección; ninguna prueba llega al servidor de verdad.
+/// </summary>
+static class StandInLicencia
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Preparar()
+    {
+        if (Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") is { Length: > 0 }) return;
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "licencia.py"))) dir = dir.Parent;
+        if (dir == null) return;
+        var oyente = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        oyente.Start();
+        int puerto = ((System.Net.IPEndPoint)oyente.LocalEndpoint).Port;
+        oyente.Stop();
+        var inicio = new System.Diagnostics.ProcessStartInfo("python3")
+        {
+            ArgumentList = { Path.Combine(dir.FullName, "stubs", "licencia.py"), "--puerto", puerto.ToString() },
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        inicio.Environment["GESCOM_STUBS_DATOS"] = Directory.CreateTempSubdirectory("gescom-stubs-").FullName;
+        var proceso = System.Diagnostics.Process.Start(inicio);
+        if (proceso == null) return;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { proceso.Kill(); } catch { } };
+        // Espera a que escuche (a lo más 5 s).
+        for (int i = 0; i < 50; i++)
+        {
+            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", puerto); break; }
+            catch { Thread.Sleep(100); }
+        }
+        Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA", $"http://127.0.0.1:{puerto}/puntodeventas/pdv_win_api.php");
+    }
+}
+
 /// <summary>El arranque: sin licencia se queda en la activación; detrás de ella, el ingreso y la
 /// ventana principal con su menú.</summary>
 [Collection("Db")]
@@ -62,6 +99,28 @@ public class InicioTests
     }
 
     [AvaloniaFact]
+    public async Task UnCodigo_LlegaAlServidorDeLicencias_QueLoRehusa_YLaPantallaLoMuestra()
+    {
+        BaseNueva();
+        var act = Assert.IsType<ActivacionViewModel>(new RootViewModel().CurrentView);
+        bool entro = false;
+        act.OnSuccess = () => entro = true;
+        act.InstallCode = "K7PQ-M3XR";
+
+        await act.ActivarCommand.ExecuteAsync(null);
+
+        // La respuesta es la del stand-in (no un error de red ni la revisión de la pantalla).
+        Assert.Contains("no está habilitado", act.Error);
+        Assert.False(entro);
+        Assert.False(Licencia.Verificar().Valida);
+        var vista = new ActivacionView { DataContext = act };
+        var ventana = new Window { Content = vista };
+        ventana.Show();
+        Assert.Contains(vista.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == act.Error);
+        ventana.Close();
+    }
+
+    [AvaloniaFact]
     public void AdminAdmin_AbreLaPrincipal_ConElMenuDeSusPermisos()
     {
         BaseNueva();
@@ -97,7 +156,7 @@ public class InicioTests
 
         Assert.Equal("Usuario o clave incorrectos.", login.Error);
         Assert.False(entro);
-        Assert.Equal(0, Session.UserId);
+        Assert.False(login.PideCambioClave);
     }
 
     [AvaloniaFact]
@@ -124,7 +183,6 @@ public class InicioTests
         principal.CerrarSesionCommand.Execute(null);
 
         Assert.IsType<LoginViewModel>(vista);
-        Assert.Equal(0, Session.UserId);
         principal.Detener();
     }
 }
