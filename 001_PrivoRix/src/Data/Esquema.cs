@@ -169,6 +169,10 @@ CREATE TABLE IF NOT EXISTS listas_precio (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS precios_cliente (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    cliente_id INTEGER,
+    producto_id INTEGER,
+    precio REAL DEFAULT 0,
+    updated_at TEXT DEFAULT (datetime('now','localtime')),
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -429,6 +433,14 @@ CREATE TABLE IF NOT EXISTS clientes (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS clientes_actividades (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    cliente_id INTEGER,
+    lead_snapshot TEXT,
+    tipo TEXT DEFAULT 'nota',
+    descripcion TEXT DEFAULT '',
+    resultado TEXT DEFAULT '',
+    usuario TEXT DEFAULT '',
+    fecha TEXT,
+    created_at TEXT DEFAULT (datetime('now','localtime')),
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -1216,18 +1228,33 @@ CREATE TABLE IF NOT EXISTS corte_despieces (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     producto_id INTEGER,
     material_id INTEGER,
+    etiqueta TEXT DEFAULT '',
+    largo REAL DEFAULT 0,
+    ancho REAL DEFAULT 0,
+    cantidad INTEGER DEFAULT 0,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS corte_materiales (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     producto_id INTEGER,
+    tipo TEXT DEFAULT 'BARRA',
+    largo REAL DEFAULT 0,
+    ancho REAL DEFAULT 0,
+    kerf REAL DEFAULT 0,
+    retazo_min REAL DEFAULT 0,
+    rotar INTEGER NOT NULL DEFAULT 0,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS corte_retazos (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     material_id INTEGER,
+    largo REAL DEFAULT 0,
+    ancho REAL DEFAULT 0,
+    origen TEXT DEFAULT '',
+    fecha TEXT DEFAULT (datetime('now','localtime')),
+    estado TEXT DEFAULT 'DISPONIBLE',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -1282,7 +1309,7 @@ CREATE TABLE IF NOT EXISTS produccion_programa (
     activo INTEGER NOT NULL DEFAULT 1,
     frecuencia TEXT DEFAULT '',
     borrado INTEGER NOT NULL DEFAULT 0,
-    dias_semana INTEGER DEFAULT 0,
+    dias_semana TEXT DEFAULT '',
     fecha_puntual TEXT,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT);
@@ -2142,6 +2169,8 @@ CREATE TABLE IF NOT EXISTS fabrica_perfil_etapas (
 CREATE TABLE IF NOT EXISTS fabrica_perfiles (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     nombre TEXT DEFAULT '',
+    color TEXT DEFAULT '',
+    activo INTEGER NOT NULL DEFAULT 1,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -2228,7 +2257,7 @@ CREATE TABLE IF NOT EXISTS fabrica_reclamos (
     contencion TEXT DEFAULT '',
     equipo TEXT DEFAULT '',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTO',
     borrado INTEGER NOT NULL DEFAULT 0,
     cliente_nombre TEXT DEFAULT '',
     costo REAL DEFAULT 0,
@@ -2238,7 +2267,7 @@ CREATE TABLE IF NOT EXISTS fabrica_reclamos (
     cantidad REAL DEFAULT 0,
     producto_id INTEGER,
     causa_raiz TEXT DEFAULT '',
-    procede INTEGER NOT NULL DEFAULT 0,
+    procede INTEGER,
     gravedad TEXT DEFAULT '',
     causa_categoria TEXT DEFAULT '',
     descripcion TEXT DEFAULT '',
@@ -2463,6 +2492,7 @@ CREATE TABLE IF NOT EXISTS fabrica_tareas (
     min_estimado REAL DEFAULT 0,
     etapa_id INTEGER,
     instruccion TEXT DEFAULT '',
+    instruccion_foto BLOB,
     padre_id INTEGER,
     activo INTEGER NOT NULL DEFAULT 1,
     orden INTEGER DEFAULT 0,
@@ -3187,6 +3217,16 @@ CREATE TABLE IF NOT EXISTS terr_vehiculos (
 CREATE TABLE IF NOT EXISTS cil_cargos (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     tipo TEXT DEFAULT '',
+    cilindro_id INTEGER,
+    cliente_id INTEGER,
+    movimiento_id INTEGER,
+    desde TEXT,
+    hasta TEXT,
+    cantidad REAL DEFAULT 0,
+    monto REAL DEFAULT 0,
+    estado TEXT DEFAULT 'pendiente',
+    venta_id INTEGER,
+    creado_en TEXT DEFAULT (datetime('now','localtime')),
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -3197,27 +3237,57 @@ CREATE TABLE IF NOT EXISTS cil_cilindros (
     producto_id INTEGER,
     borrado INTEGER NOT NULL DEFAULT 0,
     estado TEXT DEFAULT '',
+    cliente_id INTEGER,
+    salida TEXT,
+    creado_en TEXT DEFAULT (datetime('now','localtime')),
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS cil_garantias (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    cilindro_id INTEGER,
+    cliente_id INTEGER,
+    movimiento_id INTEGER,
+    monto REAL DEFAULT 0,
+    estado TEXT DEFAULT '',
+    fecha TEXT,
+    medio TEXT DEFAULT '',
+    cobrada_en TEXT,
+    devuelta_en TEXT,
+    devuelta_medio TEXT DEFAULT '',
+    notas TEXT DEFAULT '',
+    usuario TEXT DEFAULT '',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS cil_movimientos (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    cilindro_id INTEGER,
+    tipo TEXT DEFAULT '',
+    fecha TEXT DEFAULT (datetime('now','localtime')),
+    cliente_id INTEGER,
+    usuario TEXT DEFAULT '',
+    notas TEXT DEFAULT '',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS cil_precios (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     clave TEXT DEFAULT '',
+    valor REAL,
+    valor_atraso REAL,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS cil_reglas (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     clave TEXT DEFAULT '',
+    plazo_dias INTEGER,
+    dias_gracia INTEGER,
+    atraso_dia REAL,
+    facturacion TEXT,
+    dia_facturacion INTEGER,
+    credito INTEGER,
+    notas TEXT,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
