@@ -64,6 +64,14 @@ namespace PrivoRix.ViewModels
         public string VentaN { get; init; } = "";
         public string Detalle { get; init; } = "";
         public string Ip { get; init; } = "";
+        public string Accion { get; init; } = "";
+        public string Referencia { get; init; } = "";
+        public string Motivo { get; init; } = "";
+        /// <summary>
+        /// What the void undid: ⚠️ reopened a cash close, 📦 reversed stock, 💳 needs a payment check.
+        /// </summary>
+        public string ImpactoIcon { get; init; } = "";
+        public string Login { get; init; } = "";
     }
 
     public class SospechosaRow
@@ -78,6 +86,11 @@ namespace PrivoRix.ViewModels
         public string Tipo { get; init; } = "";
         public string Referencia { get; init; } = "";
         public string Ip { get; init; } = "";
+        public string Usuario { get; init; } = "";
+        public string Sucursal { get; init; } = "";
+        public string Modulo { get; init; } = "";
+        public string Accion { get; init; } = "";
+        public string SospechaTexto { get; init; } = "";
     }
 
     /// <summary>

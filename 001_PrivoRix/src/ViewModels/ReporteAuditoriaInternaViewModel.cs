@@ -308,7 +308,7 @@ public partial class ReporteAuditoriaInternaViewModel : ViewModelBase, IEnVivo, 
                 Sucursal = r.SucursalNombre.Length > 0 ? r.SucursalNombre : $"—",
                 Accion = r.Accion,
                 Referencia = r.Referencia,
-                Motivo = InvComun.Motivo(r.Motivo),
+                Motivo = r.Motivo.Length > 0 ? r.Motivo : "—",
                 ImpactoIcon = r.ReabreCaja ? "⚠️" : r.ReversaStock ? "📦" : r.ExigeRevisionPago ? "💳" : "",
                 Login = r.Login.Length > 0 ? r.Login : $"—",
             }).ToList();
@@ -373,7 +373,7 @@ public partial class ReporteAuditoriaInternaViewModel : ViewModelBase, IEnVivo, 
                 Modulo = r.Modulo,
                 Accion = r.Accion,
                 Referencia = r.Referencia,
-                SospechaTexto = r.SospechaTexto.Length > 0 ? r.SospechaTexto : InvComun.Sinod(r.Motivo),
+                SospechaTexto = r.SospechaTexto.Length > 0 ? r.SospechaTexto : r.Motivo.Length > 0 ? r.Motivo : "—",
                 Ip = r.Ip,
             }).ToList();
             MensajeSospechosas = filas.Count == 0 ? "No hay actividad sospechosa en este período. 🎉" : "";
