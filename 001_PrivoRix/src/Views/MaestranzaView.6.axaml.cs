@@ -11,16 +11,13 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrivoRix.Services;
-using PrivoRix.Services.Adjuntos;
+using static PrivoRix.Services.Adjuntos;
 
 namespace PrivoRix.Views;
 
 public partial class MaestranzaView : UserControl
 {
-    public MaestranzaView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de MaestranzaView.2.axaml.cs
 
     private Control CrearBotonFotos()
     {
