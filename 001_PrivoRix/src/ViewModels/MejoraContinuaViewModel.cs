@@ -257,8 +257,8 @@ public partial class MejoraContinuaViewModel : ViewModelBase
             var e = MejoraContinuaService.Eses[i];
             AudNotas.Add(new NotaSRow
             {
-                Nombre = $"{i + 1}. {e.Pal}",
-                Pregunta = e.Q,
+                Nombre = $"{i + 1}. {e.Ese}",
+                Pregunta = e.Pregunta,
                 Nota = notas != null ? notas[i] : 3,
                 Cambio = ActualizarTotal,
             });
@@ -431,4 +431,76 @@ public partial class MejoraContinuaViewModel : ViewModelBase
     }
 
     internal static string Duracion(double m) => FabricaService.Duracion(m);
+
+    /// <summary>
+    /// The steps of the chosen stage's changeover with its KPIs: the whole change today, what is
+    /// left with the machine stopped once the external steps are separated, the target, and the
+    /// real average of the last 90 days; plus a chart of each step now against its target.
+    /// </summary>
+    private void CargarSmed()
+    {
+        Pasos.Clear();
+        if (Etapa is null)
+        {
+            HayPasos = false;
+            KpiHoy = KpiSeparando = KpiMeta = KpiReal = "—";
+            ResumenSmed = SinEtapas ? "Primero crea las etapas en Producción → Configurar fábrica." : "Elige la etapa.";
+            ConfiguradoSmed = "";
+            GraficoSmed = null;
+            return;
+        }
+        var pasos = MejoraContinuaService.Pasos(Etapa.Id);
+        foreach (var p in pasos) Pasos.Add(new SmedPasoRow { P = p });
+        HayPasos = Pasos.Count > 0;
+        var r = MejoraContinuaService.Resumen(Etapa.Id);
+        KpiHoy = r.Pasos > 0 ? Duracion(r.Hoy) : "—";
+        KpiSeparando = r.Pasos > 0 ? Duracion(r.Separando) : "—";
+        KpiMeta = r.Pasos > 0 ? Duracion(r.Meta) : "—";
+        KpiReal = r.RealPromedio is double rp ? $"{Duracion(rp)} ({r.RealVeces} cambios)" : "sin cambios medidos";
+        ConfiguradoSmed = r.Configurado > 0
+            ? $"El catálogo dice hoy {Duracion(r.Configurado)} de preparación por orden."
+            : "La etapa todavía no tiene tiempo de preparación en el catálogo.";
+        ResumenSmed = r.Pasos == 0
+            ? "Anota los pasos del cambio, uno por uno, con lo que toma cada uno."
+            : $"Con la meta se ahorran {Duracion(r.Ahorro)} por cambio"
+              + (r.AhorroPct is double ap ? $" ({ap * 100:0} %)" : "")
+              + (r.CambiosMes > 0 ? $" · {r.CambiosMes} cambios el último mes: {r.HorasMes:0.#} horas de máquina al mes" : "")
+              + (r.PesosMes > 0 ? $" (${InvComun.N0(r.PesosMes)})" : "") + ".";
+        GraficoSmed = pasos.Count == 0 ? null : new Grafico
+        {
+            Tipo = TipoGrafico.BarrasAgrupadas,
+            Titulo = "Cada paso: ahora y la meta",
+            EsMoneda = false, Sufijo = " min", DecimalesCortos = 1,
+            Etiquetas = pasos.Select(p => $"{p.Orden}. {p.Descripcion}").ToList(),
+            LeyendaAbajo = true,
+            Series =
+            {
+                new SerieGrafico { Nombre = "Ahora", Color = "#D13438", Valores = pasos.Select(p => p.Minutos).ToList() },
+                new SerieGrafico { Nombre = "Meta", Color = "#107C10", Valores = pasos.Select(p => p.Meta).ToList() },
+            },
+        };
+    }
+
+    /// <summary>
+    /// Every audited area with its last audit (lowest score first), the area names for the new
+    /// audit box and a chart of the areas' scores.
+    /// </summary>
+    private void Cargar5s()
+    {
+        var areas = MejoraContinuaService.Areas();
+        Areas.Clear();
+        foreach (var a in areas) Areas.Add(new Area5sRow { A = a });
+        NombresArea = areas.Select(a => a.Nombre).ToList();
+        OnPropertyChanged(nameof(NombresArea));
+        int vencidas = areas.Count(a => a.Vencida), atrasadas = areas.Sum(a => a.Atrasadas);
+        Resumen5s = areas.Count == 0
+            ? "Todavía no hay auditorías 5S: elige un área y anota cómo está cada S, de 0 a 5."
+            : $"{areas.Count} área(s) · {areas.Count(a => a.Ultima.Nivel == "Bien")} bien, {areas.Count(a => a.Ultima.Nivel == "Regular")} regular, {areas.Count(a => a.Ultima.Nivel == "Mal")} mal"
+              + (vencidas > 0 ? $" · {vencidas} con la auditoría vencida" : "")
+              + (atrasadas > 0 ? $" · {atrasadas} acción(es) atrasada(s)" : "");
+        Grafico5s = areas.Count == 0 ? null : Grafico.Simple(TipoGrafico.BarrasHorizontales, "Las 5S por área (última auditoría)",
+            areas.Select(a => a.Nombre), areas.Select(a => Math.Round(a.Ultima.Pct * 100, 0)), "#2E86C1", false,
+            "Bien sobre 80 %, regular entre 60 y 80 %, mal bajo 60 %",
+            areas.Select(a => a.Ultima.Nivel switch { "Bien" => "#107C10", "Regular" => "#B25E00", _ => "#D13438" }).ToList());
+    }
 }

@@ -37,9 +37,9 @@ public partial class MejoraContinuaView : UserControl
             // toggle would fall into the switch. By Click time IsChecked already holds the new
             // state; null counts as unchecked.
             var chk = controls.OfType<CheckBox>().FirstOrDefault();
-            if (chk is not null && chk.Tag is Accion5sRow accion && chk.Classes.Contains("mc-hecha"))
+            if (chk is not null && chk.Tag is Accion5sRow hecha && chk.Classes.Contains("mc-hecha"))
             {
-                vm.MarcarAccion(accion, chk.IsChecked == true);
+                vm.MarcarAccion(hecha, chk.IsChecked == true);
                 e.Handled = true;
                 return;
             }
