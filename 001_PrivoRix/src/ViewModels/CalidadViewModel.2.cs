@@ -52,7 +52,7 @@ public partial class CalidadViewModel : ViewModelBase
     [ObservableProperty] private string _ncCausaRaiz = "";
     // Análisis de Ishikawa: las seis categorías (6M), una por una, con su detalle.
     public string[] TitulosIsh { get; } = CalidadService.Categorias6M
-        .Select(c => c.Nombre + " (" + c.Detalle + ")").ToArray();
+        .Select(c => c.Nombre + " (" + c.Ejemplos + ")").ToArray();
     [ObservableProperty] private string _ish0 = "", _ish1 = "", _ish2 = "", _ish3 = "", _ish4 = "", _ish5 = "";
     public ObservableCollection<AccionNcRow> AccionesNc { get; } = new();
     [ObservableProperty] private string _nuevaAccion = "";
@@ -100,7 +100,7 @@ public partial class CalidadViewModel : ViewModelBase
     [ObservableProperty] private string _instError = "";
     [ObservableProperty] private DateTime? _calFecha = DateTime.Today;
     public List<ComboItemTexto> ResultadosCal { get; } = InstrumentosService.Resultados
-        .Select(r => new ComboItemTexto(r.codigo, r.nombre)).ToList();
+        .Select(r => new ComboItemTexto(r.Codigo, r.Texto)).ToList();
     [ObservableProperty] private string _calCertificado = "";
     [ObservableProperty] private string _calCostoTxt = "";
     [ObservableProperty] private string _calObs = "";

@@ -44,7 +44,7 @@ namespace PrivoRix.ViewModels
 
             // Asks the service for measurement points only, then keeps only those with `EsMedida`.
             // Each item is labelled "stage · name" for the chart picker.
-            PuntosMedida = CalidadService.Puntos(null, soloMedida: true)
+            PuntosMedida = CalidadService.Puntos(null, true)
                 .Where(p => p.EsMedida)
                 .Select(p => new ComboItem(p.Id, $"{p.Etapa} · {p.Nombre}")).ToList();
             OnPropertyChanged(nameof(PuntosMedida));
@@ -195,14 +195,14 @@ namespace PrivoRix.ViewModels
         /// para guardarlo.</summary>
         private Dictionary<string, IReadOnlyList<string>> IshikawaDatos() =>
             CalidadService.Categorias6M
-                .Select((c, i) => (Clave: c.Clave, Lineas: (IReadOnlyList<string>)Lineas(TextosIsh[i])))
+                .Select((c, i) => (Clave: c.Codigo, Lineas: (IReadOnlyList<string>)Lineas(TextosIsh[i])))
                 .ToDictionary(x => x.Clave, x => x.Lineas);
 
         /// <summary>El pez tal como está ahora, sin guardar: así se ve
         /// cómo queda mientras se escribe.</summary>
         public IshikawaDatos Ishikawa => new(NcMotivo,
             CalidadService.Categorias6M.Select((c, i) =>
-                (c.Clave, c.Nombre, (IReadOnlyList<string>)Lineas(TextosIsh[i]))).ToList(),
+                (c.Codigo, c.Nombre, (IReadOnlyList<string>)Lineas(TextosIsh[i]))).ToList(),
             NcCategoria?.Clave ?? "");
 
         // --------------- el PDCA de la no conformidad --------------
@@ -424,7 +424,7 @@ namespace PrivoRix.ViewModels
             // Las seis cajas del pez: lo que estaba escrito vuelve a salir,
             // con sus líneas (una por pregunta).
             var ishikawa = CalidadService.Categorias6M.Select(
-                k => causa is not null && causa.Ishikawa.TryGetValue(k.Clave, out var l)
+                k => causa is not null && causa.Ishikawa.TryGetValue(k.Codigo, out var l)
                      ? string.Join("\n", l) : "").ToArray();
             Ish0 = ishikawa[0];
             Ish1 = ishikawa[1];

@@ -251,7 +251,9 @@ public partial class CalidadViewModel : ViewModelBase
     public const int PestaniaControlProceso = 6;
     [ObservableProperty] private DateTime? _desde;
     [ObservableProperty] private DateTime? _hasta;
+    [ObservableProperty] private string _estado = "";
     [ObservableProperty] private bool _estadoEsError;
+    [ObservableProperty] private string _observacion = "";
     [ObservableProperty] private ComboItem? _ordenSel;
     [ObservableProperty] private ComboItem? _operarioSel;
     [ObservableProperty] private bool _puntoAbierto;
@@ -285,4 +287,49 @@ public partial class CalidadViewModel : ViewModelBase
 
     private SenalSpcRow? _senal;
     private long? _senalParaNc;
+
+    /// <summary>A notice that is not an error (the same as Aviso with false).</summary>
+    private void Aviso(string t) => Aviso(t, false);
+
+    /// <summary>
+    /// The analysis of the period: inspection and non-conformity KPIs, the Pareto of causes, the
+    /// control chart of the chosen measured point, process capability of every measured point
+    /// with tolerance, first pass yield by stage and the root causes by 6M category.
+    /// </summary>
+    private void Analizar()
+    {
+        var (total, aprobadas) = CalidadService.Resumen(D, H);
+        KpiInspecciones = total.ToString();
+        KpiAprobadas = total == 0 ? "—" : (aprobadas * 100.0 / total).ToString("0", InvComun.Cl) + " %";
+        var ncs = CalidadService.NoConformidades(D, H);
+        KpiAbiertas = ncs.Count(n => n.Abierta).ToString();
+        KpiRechazado = ncs.Sum(n => n.Cantidad).ToString("#,##0.##", InvComun.Cl);
+
+        Pareto = CalidadService.Pareto(D, H, ParetoPorCantidad);
+
+        var carta = PuntoCartaSel is { Id: > 0 } pc ? CalidadService.Carta(pc.Id, D, H) : null;
+        if (carta is not null) Carta = carta;
+        CartaLectura = carta is null ? "Elige un punto con medida para ver su carta."
+            : carta.Valores.Count == 0 ? "Ese punto no tiene medidas en el período."
+            : $"{carta.Valores.Count} medida(s) · promedio {carta.Promedio.ToString("0.###", InvComun.Cl)} {carta.Unidad}".TrimEnd()
+              + (carta.FueraDeControl > 0 ? $" · {carta.FueraDeControl} fuera de los límites de control" : " · todas dentro de los límites de control")
+              + (carta.FueraDeRango > 0 ? $" · {carta.FueraDeRango} fuera de la tolerancia" : "");
+
+        Capacidades.Clear();
+        foreach (var c in CalidadService.Capacidades(D, H)) Capacidades.Add(new CapacidadProcesoRow { C = c });
+        SinCapacidades = Capacidades.Count == 0;
+
+        var fpy = CalidadService.Fpy(D, H);
+        KpiFpy = fpy.Fpy is double f ? (f * 100).ToString("0.#", InvComun.Cl) + " %" : "—";
+        FpyLectura = fpy.Producido <= 0 ? "No hay órdenes terminadas en el período."
+            : $"De {fpy.Producido.ToString("#,##0.##", InvComun.Cl)} unidades producidas, {fpy.ConProblema.ToString("#,##0.##", InvComun.Cl)} tuvieron merma, reproceso o devolución"
+              + (fpy.Encadenado is double e ? $" · encadenando las etapas, {(e * 100).ToString("0.#", InvComun.Cl)} % sale bien a la primera." : ".");
+        GraficoFpy = fpy.Etapas.Count == 0 ? null : Grafico.Simple(TipoGrafico.BarrasHorizontales, "Bien a la primera, por etapa",
+            fpy.Etapas.Select(x => x.Etapa), fpy.Etapas.Select(x => Math.Round((x.Fpy ?? 1) * 100, 1)), "#107C10", false,
+            "Lo que pasó por la etapa sin merma, reproceso ni devolución", fpy.Etapas.Select(x => x.Color).ToList());
+
+        var causas = CalidadService.CausasPorCategoria(D, H);
+        GraficoCausas = causas.Count == 0 ? null : Grafico.Simple(TipoGrafico.Barras, "Causas raíz por categoría (6M)",
+            causas.Select(x => x.Grupo), causas.Select(x => (double)x.N), "#6B5B95", false, "No conformidades con su causa clasificada");
+    }
 }

@@ -33,7 +33,7 @@ namespace PrivoRix.ViewModels
         /// <summary>
         /// When the matching label's text is null, the stored result code is shown as-is.
         /// </summary>
-        public string Resultado=>InstrumentosService.Resultados.FirstOrDefault(r=>r.Value==C.Resultado).Text??C.Resultado;
+        public string Resultado=>InstrumentosService.Resultados.FirstOrDefault(r=>r.Codigo==C.Resultado).Texto??C.Resultado;
         /// <summary>
         /// Empty parts are dropped before joining, so no stray separators appear. Cost appears only
         /// when it is above zero.

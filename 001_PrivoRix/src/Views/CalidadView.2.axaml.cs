@@ -1,3 +1,4 @@
+using Avalonia;
 using System.CodeDom.Compiler;
 using System.Linq;
 using Avalonia.Controls;

@@ -10,16 +10,6 @@ namespace PrivoRix.Views
 {
     public partial class CalidadView : UserControl
     {
-        internal DataGrid TablaPuntos;
-        internal DataGrid TablaNc;
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            TablaPuntos = this.FindControl<DataGrid>("TablaPuntos");
-            TablaNc = this.FindControl<DataGrid>("TablaNc");
-        }
         private void TablaKeyDown(object sender, KeyEventArgs e)
         {
             // Every other key passes through untouched.
