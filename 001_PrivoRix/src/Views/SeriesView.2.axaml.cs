@@ -5,18 +5,14 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
-using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
-using PrivoRix.Barcode;
 using PrivoRix.Controls;
 using PrivoRix.Data;
-using PrivoRix.Logica;
 using PrivoRix.Models;
-using PrivoRix.Print;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
 using Microsoft.Data.Sqlite;
@@ -29,6 +25,7 @@ namespace PrivoRix.Views
         public SeriesView()
         {
             InitializeComponent();
+            EngancharEventos();
         }
 
         /// <summary>
@@ -184,9 +181,9 @@ namespace PrivoRix.Views
                 Children =
                 {
                     principal,
-                    Modal("DetalleVisible", 640, CrearDetalle()),
-                    Modal("NumerarVisible", 560, CrearNumerar()),
-                    Modal("ConSerieVisible", 620, CrearConSerie())
+                    Modal("FichaAbierta", 640, CrearDetalle()),
+                    Modal("NumerarAbierto", 560, CrearNumerar()),
+                    Modal("ConfigAbierta", 620, CrearConSerie())
                 }
             };
 
@@ -210,7 +207,7 @@ namespace PrivoRix.Views
                 TextWrapping = TextWrapping.Wrap
             }, TextBlock.TextProperty, "DetalleSubtitulo");
 
-            var cerrar = BotonCerrar("CerrarDetalleCommand");
+            var cerrar = BotonCerrar("CerrarFichaCommand");
             cerrar.VerticalAlignment = VerticalAlignment.Top;
 
             var cabecera = new Grid
@@ -503,7 +500,7 @@ namespace PrivoRix.Views
                 Spacing = 12,
                 Children =
                 {
-                    CabeceraModal("Productos con número de serie", "CerrarConSerieCommand"),
+                    CabeceraModal("Productos con número de serie", "CerrarConfigCommand"),
                     new ScrollViewer
                     {
                         MaxHeight = 220,
@@ -528,7 +525,7 @@ namespace PrivoRix.Views
                         HorizontalAlignment = HorizontalAlignment.Right,
                         Children =
                         {
-                            Comando("CerrarConSerieCommand", new TextBlock { Text = "Cerrar" }),
+                            Comando("CerrarConfigCommand", new TextBlock { Text = "Cerrar" }),
                             guardar
                         }
                     }

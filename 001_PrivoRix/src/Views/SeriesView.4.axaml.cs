@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -15,9 +16,9 @@ namespace PrivoRix.Views;
 /// </summary>
 public partial class SeriesView : UserControl
 {
-    public SeriesView()
+    /// <summary>The row buttons and Escape, wired once the code-built tree exists.</summary>
+    private void EngancharEventos()
     {
-        InitializeComponent();
 
         // Un clic sobre la lista de series o sobre su configuracion propia abre
         // la serie / edita o quita su configuracion. Subimos por el arbol visual
