@@ -82,7 +82,7 @@ namespace PrivoRix.ViewModels
         }
 
         // ===== El camino: lo que hay se arrastra y se suelta encima de un hueco.
-        public List<string> Rubros { get; } = FabricaService.Plantillas.Select(p => p.Nombre).ToList();
+        public List<string> Rubros { get; } = FabricaService.Plantillas.Select(p => p.Rubro).ToList();
         [ObservableProperty] private string _etapaNueva = "";
         [ObservableProperty] private string _caminoNombre = ""; // nombre del camino
         [ObservableProperty] private string _errorModal = "";
@@ -196,10 +196,10 @@ namespace PrivoRix.ViewModels
 
                 case TareaEditRow tarea:
                     if (destino is TareaEditRow otraTarea)
-                        Hecho(EditorProcesoService.MoverTareaA(tarea.T.Id, otraTarea.T.EtapaId, otraTarea.T.Id),
+                        Hecho(MoverTareaA(tarea.T.Id, otraTarea.T.EtapaId, otraTarea.T.Id),
                             $"«{tarea.Nombre}» ahora va antes de «{otraTarea.Nombre}».");
                     else if (destino is PasoEditRow pasoDeTarea)
-                        Hecho(EditorProcesoService.MoverTareaA(tarea.T.Id, pasoDeTarea.EtapaId, null),
+                        Hecho(MoverTareaA(tarea.T.Id, pasoDeTarea.EtapaId, null),
                             $"«{tarea.Nombre}» ahora es parte de «{pasoDeTarea.Nombre}».");
                     return;
 
@@ -315,9 +315,7 @@ namespace PrivoRix.ViewModels
         public ObservableCollection<PiezaRow> PiezasNuevas { get; } = new();   // ETAPA_NUEVA: los rubros
         public ObservableCollection<PiezaRow> PiezasMaquinas { get; } = new(); // MAQUINA
         public ObservableCollection<PiezaRow> PiezasEtapas { get; } = new();   // ETAPA
-        [ObservableProperty] private string _buscarPaleta = "";
         public ObservableCollection<PiezaRow> PiezasInsumos { get; } = new();  // nodos de ingredientes arrastrables
-        [ObservableProperty] private string _buscarPieza = "";
         public ObservableCollection<HallazgoProcesoRow> Hallazgos { get; } = new();
 
         // Caminos: los productos que salen del proceso elegido.

@@ -354,7 +354,7 @@ public partial class ProcesoViewModel : ViewModelBase
         if (_insertarExterna)
         {
             var nombre = EtapaElegida is { Id: > 0 } ee ? ee.Nombre : EtapaNueva.Trim();
-            var errM = EditorProcesoService.AsignarMaquina(etapaId, null, nombre + " (servicio externo)", "EXTERNO").Error;
+            var errM = EditorProcesoService.AsignarMaquina(etapaId, null, nombre + " (servicio externo)", "EXTERNO").error;
             if (errM is not null) { ErrorModal = errM; return; }
         }
         ModalInsertar = false;
@@ -428,12 +428,12 @@ public partial class ProcesoViewModel : ViewModelBase
             if (me.Id == -1)
             {
                 var errM = EditorProcesoService.AsignarMaquina(r.EtapaId, null,
-                    MaquinaNueva.Trim().Length > 0 ? MaquinaNueva : PasoNombre, MaquinaExterna ? "EXTERNO" : "MAQUINA").Error;
+                    MaquinaNueva.Trim().Length > 0 ? MaquinaNueva : PasoNombre, MaquinaExterna ? "EXTERNO" : "MAQUINA").error;
                 if (errM is not null) { ErrorModal = errM; return; }
             }
             else if (me.Id != actual)
             {
-                var errM = EditorProcesoService.AsignarMaquina(r.EtapaId, me.Id > 0 ? me.Id : null, "", "MAQUINA").Error;
+                var errM = EditorProcesoService.AsignarMaquina(r.EtapaId, me.Id > 0 ? me.Id : null, "", "MAQUINA").error;
                 if (errM is not null) { ErrorModal = errM; return; }
             }
         }

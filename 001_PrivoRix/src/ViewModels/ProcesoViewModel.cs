@@ -78,7 +78,7 @@ public partial class ProcesoViewModel : ViewModelBase
     [ObservableProperty]
     private bool _modalImportar;
     [ObservableProperty]
-    private bool _importarDeTorrenex;
+    private bool _importarDeGescom;
     private IntercambioProcesos.Borrador? _borrador;
     [ObservableProperty]
     private bool _modalExcel;
@@ -153,7 +153,7 @@ public partial class ProcesoViewModel : ViewModelBase
             var q = BuscarPieza.Trim();
             // At most 4000 searchable items are fetched and only the first 60 matches are shown,
             // which keeps the palette short.
-            foreach (var (Id, Nombre, Detalle) in EditorProcesoService.Buscables(4000).Where(r => { if (q.Length == 0) return true; var s = BusquedaTexto.SinTildes(r.Nombre); return BusquedaTexto.Palabras(q).Select(BusquedaTexto.SinTildes).All(w => s.Contains(w, StringComparison.OrdinalIgnoreCase)); }).Take(60))
+            foreach (var (Id, Nombre, Detalle) in EditorProcesoService.Buscables(4000).Where(r => { if (q.Length == 0) return true; var s = BusquedaTexto.SinTildes(r.nombre); return BusquedaTexto.Palabras(q).Select(BusquedaTexto.SinTildes).All(w => s.Contains(w, StringComparison.OrdinalIgnoreCase)); }).Take(60))
                 PiezasInsumos.Add(new PiezaRow { Tipo = "INSUMO", Id = Id, Nombre = Nombre, Detalle = Detalle, Color = "#8E44AD" });
         } catch (Exception ex) { Bitacora.Escribir("Piezas de la receta", ex); }
     }
@@ -238,7 +238,7 @@ public partial class ProcesoViewModel : ViewModelBase
                 // When the node can take ingredients, an insumo is added unless it is the node's
                 // own product or already sits in the same RelId; a duplicate gives null.
                 if (sip.PuedeAgregar)
-                    return siq.Id == sip.ProductoId || Nodos.Any(n => n.ProductoId == siq.Id && n.RelId == sip.RelId)
+                    return siq.Id == sip.ProductoId || Nodos.Any(n => n.ProductoId == siq.Id && n.PadreId == sip.ProductoId)
                         ? null : $"Agregar «{siq.Nombre}» a «{sip.Nombre}»";
                 // Un ingrediente se CAMBIA por otro: arrastrarle uno encima no lo agrega a la receta de al lado, lo cambia.
                 return !sip.EsIngrediente || sip.ProductoId == siq.Id ? null : $"Cambiar «{sip.Nombre}» por «{siq.Nombre}»";
@@ -252,7 +252,7 @@ public partial class ProcesoViewModel : ViewModelBase
                 // node's current parent or the node itself, or when the target's root recipe
                 // already holds this product.
                 if (!desde.HasValue || !sip.PuedeAgregar || sip.ProductoId == desde.Value || sip.ProductoId == sis.ProductoId ||
-                    Nodos.Any(n => n.ProductoId == sis.ProductoId && n.ParRaizId == sip.ParRaizId) ||  // ya lo lleva
+                    Nodos.Any(n => n.ProductoId == sis.ProductoId && n.PadreId == sip.ProductoId) ||  // ya lo lleva
                     Nodos.Count(n => n.ProductoId == sis.ProductoId) <= 1) // lo quitaría de TODAS sus recetas: eso lo borra, no lo mueve
                     return null;
                 return $"Pasar «{sis.Nombre}» a la receta de «{sip.Nombre}»";

@@ -16,7 +16,6 @@ using Avalonia.VisualTree;
 using PrivoRix.Models;
 using PrivoRix.Data;
 using PrivoRix.Services;
-using PrivoRix.Utils;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
