@@ -1,6 +1,5 @@
 using Avalonia.Media;
 using PrivoRix.Services;
-using PrivoRix.Services.Almacen;
 using System.Collections.Generic;
 
 namespace PrivoRix.ViewModels;
