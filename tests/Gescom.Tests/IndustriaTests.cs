@@ -1,0 +1,638 @@
+using PrivoRix.Data;
+using PrivoRix.Models;
+using PrivoRix.Services;
+using PrivoRix.ViewModels;
+using Xunit;
+
+namespace Gescom.Tests;
+
+/// <summary>
+/// El menú Industria (J052–J098): cada pantalla a través de su view model real, sobre una base
+/// nueva con el admin conectado. Una prueba por pantalla, cada una por un camino distinto.
+/// </summary>
+[Collection("Db")]
+public class IndustriaTests
+{
+    // ───────────────────────────── ayudas ─────────────────────────────
+
+    private static void BaseNueva()
+    {
+        var carpeta = Directory.CreateTempSubdirectory("gescom-ind-");
+        Db.UsarRuta(Path.Combine(carpeta.FullName, "gescom.db"));
+        Db.EnsureCreated();
+        Auth.ReiniciarFreno();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+    }
+
+    private static long Producto(string codigo, string nombre, double precio = 1190, double costo = 500)
+    {
+        using var cn = Db.Open();
+        Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta, costo, manejainventario) VALUES ($c, $n, 1, $p, $k, 1)",
+            ("$c", codigo), ("$n", nombre), ("$p", precio), ("$k", costo));
+        return Db.LastInsertId(cn);
+    }
+
+    private static long Cliente(string nombre)
+    {
+        using var cn = Db.Open();
+        Db.Execute(cn, "INSERT INTO clientes (razon_social, rut, estado) VALUES ($n, '11.111.111-1', 'Activo')", ("$n", nombre));
+        return Db.LastInsertId(cn);
+    }
+
+    /// <summary>Una etapa activa con su nombre; devuelve su id.</summary>
+    private static long Etapa(string nombre)
+    {
+        Assert.Null(FabricaService.GuardarEtapa(null, nombre, "#2E86C1", true));
+        return FabricaService.Etapas().First(e => e.Nombre == nombre).Id;
+    }
+
+    /// <summary>Un operario activo; devuelve su id.</summary>
+    private static long Operario(string nombre)
+    {
+        Assert.Null(FabricaService.GuardarOperario(null, nombre, 5000, true));
+        using var cn = Db.Open();
+        return FabricaService.Operarios(cn).First(o => o.Nombre == nombre).Id;
+    }
+
+    /// <summary>Una orden pendiente de un cliente, con un producto.</summary>
+    private static long Orden(long cliente, long producto, double cantidad = 3)
+    {
+        var (id, _, err) = ProduccionService.CrearOrden(cliente, DateTime.Today, new[] { (producto, cantidad) }, "");
+        Assert.Null(err);
+        return id;
+    }
+
+    private static long Scalar(string sql)
+    {
+        using var cn = Db.Open();
+        return Db.Scalar<long>(cn, sql);
+    }
+
+    // ───────────────────────────── Planificar ─────────────────────────────
+
+    [Fact]
+    public void TuPlantaHoy_SinOrdenesDiceQueNoHayNadaAtrasado()
+    {
+        BaseNueva();
+        var vm = new TuPlantaHoyViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.NotEmpty(vm.FraseGeneral);
+    }
+
+    [Fact]
+    public void ProgramacionPlanta_CalculaElProgramaDeUnaOrden()
+    {
+        BaseNueva();
+        Etapa("Corte");
+        Orden(Cliente("Ferretería Sur"), Producto("MESA", "Mesa"));
+        var vm = new ProgramacionPlantaViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.NotEmpty(vm.Resumen);
+    }
+
+    [Fact]
+    public void MrpII_CalculaElPlanMaestro()
+    {
+        BaseNueva();
+        Orden(Cliente("Cliente MRP"), Producto("SILLA", "Silla"), 10);
+        var vm = new MrpIIViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void Sop_CargaLasFamiliasSinError()
+    {
+        BaseNueva();
+        Producto("BANCA", "Banca");
+        var vm = new SopViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void Simulacion_SimulaMasDemanda()
+    {
+        BaseNueva();
+        var vm = new SimulacionViewModel();
+        vm.DemandaTxt = "20";
+        vm.SimularCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void MaterialesMrp_SinOrdenesNoHayFaltantes()
+    {
+        BaseNueva();
+        var vm = new MaterialesMrpViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.False(vm.HayFaltantes);
+    }
+
+    [Fact]
+    public void Kanban_SinLazosLoDice()
+    {
+        BaseNueva();
+        var vm = new KanbanViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.True(vm.SinLazos);
+        Assert.Equal("0", vm.KpiLazos);
+    }
+
+    [Fact]
+    public void Subcontratos_CargaSinEnvios()
+    {
+        BaseNueva();
+        var vm = new SubcontratosViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.Empty(vm.Filas);
+    }
+
+    // ───────────────────────────── Producir ─────────────────────────────
+
+    [Fact]
+    public void TableroIndustria_ArmaSusIndicadores()
+    {
+        BaseNueva();
+        var vm = new TableroIndustriaViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.NotEmpty(vm.Kpis);
+    }
+
+    [Fact]
+    public void TerminalPlanta_UnaPersonaEmpiezaUnaOrdenYLaPausa()
+    {
+        BaseNueva();
+        var etapa = Etapa("Armado");
+        var op = Operario("Ana Pérez");
+        Orden(Cliente("Cliente Terminal"), Producto("CAJA", "Caja"));
+        var vm = new TerminalPlantaViewModel();
+        vm.Elegir(vm.Personas.First(p => p.P.OperarioId == op));
+        var fila = vm.Cola.First(c => c.C.EtapaId == etapa);
+        vm.Empezar(fila);
+        Assert.True(vm.HayTrabajo, vm.Estado);
+        vm.PausarCommand.Execute(null);
+        Assert.False(vm.HayTrabajo, vm.Estado);
+        vm.Detener();
+    }
+
+    [Fact]
+    public void TabletPlanta_CambiaLaClaveDeLaTablet()
+    {
+        BaseNueva();
+        var vm = new TabletPlantaViewModel();
+        vm.CambiarClaveCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void Andon_SinMaquinasLoDice()
+    {
+        BaseNueva();
+        var vm = new AndonViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.True(vm.SinMaquinas);
+        vm.Detener();
+    }
+
+    [Fact]
+    public void PerfilesFabrica_CreaUnCaminoConUnaEtapa()
+    {
+        BaseNueva();
+        Etapa("Pintura");
+        var vm = new PerfilesFabricaViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.Nombre = "Línea de pintura";
+        vm.EtapaParaAgregar = vm.EtapasDisponibles.First();
+        vm.AgregarEtapaCommand.Execute(null);
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.Error);
+        Assert.Contains(PerfilesFabricaService.Perfiles(), p => p.Nombre == "Línea de pintura");
+    }
+
+    [Fact]
+    public void TareasFabrica_AgregaUnaTareaALaEtapa()
+    {
+        BaseNueva();
+        var etapa = Etapa("Soldadura");
+        var vm = new TareasFabricaViewModel();
+        vm.NuevaTareaCommand.Execute(null);
+        vm.Nombre = "Revisar el cordón";
+        vm.GuardarCommand.Execute(null);
+        using var cn = Db.Open();
+        Assert.Contains(PerfilesFabricaService.Tareas(cn, etapa), t => t.Nombre == "Revisar el cordón");
+    }
+
+    [Fact]
+    public void CentrosTrabajo_CreaUnCentro()
+    {
+        BaseNueva();
+        var vm = new CentrosTrabajoViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.Nombre = "Torno CNC";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.Error);
+        Assert.Contains(IndustriaService.Centros(false), c => c.Nombre == "Torno CNC");
+    }
+
+    [Fact]
+    public void Balanceo_CalculaElTaktDeUnProducto()
+    {
+        BaseNueva();
+        Producto("RUEDA", "Rueda");
+        var vm = new BalanceoViewModel();
+        vm.ProductoSel = vm.Productos.FirstOrDefault();
+        vm.DemandaTxt = "100";
+        vm.MinDiaTxt = "480";
+        vm.CalcularCommand.Execute(null);
+        Assert.NotEmpty(vm.KpiTakt);
+    }
+
+    [Fact]
+    public void Ingenieria_GuardaUnCambioDeIngenieria()
+    {
+        BaseNueva();
+        var vm = new IngenieriaViewModel();
+        vm.NuevoCambioCommand.Execute(null);
+        vm.CTitulo = "Cambiar el tornillo M6 por M8";
+        vm.CMotivo = vm.MotivosCombo.First();
+        vm.GuardarCambioCommand.Execute(null);
+        Assert.True(string.IsNullOrEmpty(vm.CError), vm.CError);
+        Assert.Contains(vm.Cambios, c => c.Titulo.Contains("M8"));
+    }
+
+    [Fact]
+    public void Diagramas_CreaUnCaminoNuevoConSuPrimeraEtapa()
+    {
+        BaseNueva();
+        var vm = new ProcesoViewModel(_ => { });
+        vm.NuevoCaminoCommand.Execute(null);
+        vm.CaminoNombre = "Camino de prueba";
+        vm.EtapaNueva = "Cortar";
+        vm.ConfirmarInsertarCommand.Execute(null);
+        Assert.False(vm.ModalInsertar, vm.ErrorModal);
+        Assert.Contains(PerfilesFabricaService.Perfiles(), p => p.Nombre == "Camino de prueba");
+    }
+
+    [Fact]
+    public void ProductosMedida_CreaUnModelo()
+    {
+        BaseNueva();
+        var vm = new ProductosMedidaViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.NombreModelo = "Cortina a medida";
+        vm.FormulaPrecio = "1000";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.ErrorModal);
+        Assert.NotEmpty(vm.Modelos);
+    }
+
+    [Fact]
+    public void Lotes_CreaUnLoteDeInsumo()
+    {
+        BaseNueva();
+        Producto("HAR", "Harina");
+        var vm = new LotesViewModel();
+        vm.NuevoInsumoCommand.Execute(null);
+        vm.ProductoSel = vm.Productos.First();
+        vm.CantidadTxt = "25";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.Error);
+        Assert.Single(vm.Lotes);
+    }
+
+    [Fact]
+    public void Series_ActivaUnProductoConNumeroDeSerie()
+    {
+        BaseNueva();
+        var bomba = Producto("BOMBA", "Bomba de agua");
+        var vm = new SeriesViewModel();
+        vm.AbrirConSerieCommand.Execute(null);
+        vm.ProductoSerie = vm.Productos.First(p => p.Id == bomba);
+        vm.PrefijoSerie = "BOM";
+        vm.GarantiaMeses = "24";
+        vm.GuardarConSerieCommand.Execute(null);
+        Assert.True(string.IsNullOrEmpty(vm.MensajeConSerie), vm.MensajeConSerie);
+        Assert.Contains(vm.ProductosConSerie, c => c.C.ProductoId == bomba && c.C.GarantiaMeses == 24);
+    }
+
+    // ───────────────────────────── Calidad ─────────────────────────────
+
+    [Fact]
+    public void Calidad_CreaUnPuntoDeControl()
+    {
+        BaseNueva();
+        Etapa("Horneado");
+        var vm = new CalidadViewModel();
+        vm.NuevoPuntoCommand.Execute(null);
+        vm.PuntoEtapa = vm.Etapas.First();
+        vm.PuntoNombre = "Temperatura del horno";
+        vm.PuntoEsMedida = true;
+        vm.PuntoMinTxt = "180";
+        vm.PuntoMaxTxt = "220";
+        vm.GuardarPuntoCommand.Execute(null);
+        Assert.False(vm.PuntoAbierto, vm.PuntoError);
+        Assert.Contains(vm.Puntos, p => p.Nombre == "Temperatura del horno");
+    }
+
+    [Fact]
+    public void Calidad_ControlDelProceso_AbreEnLaPestanaSpc()
+    {
+        BaseNueva();
+        var vm = new CalidadViewModel { Pestania = CalidadViewModel.PestaniaControlProceso, TituloPantalla = "¿Mi proceso va bien?" };
+        vm.BuscarCommand.Execute(null);
+        Assert.Equal("¿Mi proceso va bien?", vm.ClaveEncabezado);
+        Assert.True(vm.SinCartasSpc);
+    }
+
+    [Fact]
+    public void Reclamos_AbreUnReclamoNuevo()
+    {
+        BaseNueva();
+        Cliente("Supermercado Norte");
+        var vm = new ReclamosViewModel();
+        vm.NuevoCommand.Execute(null);
+        Assert.True(vm.FichaAbierta);
+        Assert.Equal(0, vm.FichaPestania);
+    }
+
+    [Fact]
+    public void Haccp_CargaLaListaTipicaDeBuenasPracticas()
+    {
+        BaseNueva();
+        var vm = new HaccpViewModel();
+        vm.CargarListaTipicaCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.NotEmpty(vm.BpmL);
+    }
+
+    [Fact]
+    public void Rotulado_FiltraLosProductos()
+    {
+        BaseNueva();
+        Producto("GALL", "Galletas de avena");
+        Producto("JUGO", "Jugo de naranja");
+        var vm = new RotuladoViewModel();
+        vm.Buscar = "avena";
+        vm.FiltrarCommand.Execute(null);
+        Assert.All(vm.Filas, f => Assert.Contains("avena", f.Nombre, StringComparison.OrdinalIgnoreCase));
+    }
+
+    [Fact]
+    public void Auditorias_PlanificaElAnio()
+    {
+        BaseNueva();
+        var vm = new AuditoriasViewModel();
+        vm.PlanificarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void ProveedoresCalidad_AbreUnaRecepcionNueva()
+    {
+        BaseNueva();
+        var vm = new ProveedoresCalidadViewModel();
+        vm.NuevaCommand.Execute(null);
+        Assert.True(vm.ModalAbierto);
+    }
+
+    [Fact]
+    public void CostoCalidad_AnotaUnCostoAMano()
+    {
+        BaseNueva();
+        var vm = new CostoCalidadViewModel();
+        vm.AnotarCommand.Execute(null);
+        vm.ACategoria = vm.CategoriasL.First();
+        vm.AConcepto = "Capacitación en inspección";
+        vm.AMontoTxt = "50000";
+        vm.GuardarAnotadoCommand.Execute(null);
+        Assert.False(vm.AnotarAbierto, vm.AError);
+        Assert.NotEmpty(vm.Partidas);
+    }
+
+    [Fact]
+    public void CalidadRegulada_AbreUnPpapNuevo()
+    {
+        BaseNueva();
+        Producto("PIEZA", "Pieza estampada");
+        var vm = new CalidadReguladaViewModel();
+        vm.NuevoPpapCommand.Execute(null);
+        vm.ProductoPpap = vm.ProductosPpap.First();
+        vm.CrearPpapCommand.Execute(null);
+        Assert.False(vm.ModalPpap, vm.ErrorModal);
+        Assert.Single(vm.Ppaps);
+    }
+
+    // ───────────────────────────── Mantener ─────────────────────────────
+
+    [Fact]
+    public void Mantenimiento_AbreUnaOrdenDeTrabajo()
+    {
+        BaseNueva();
+        IndustriaService.GuardarCentro(null, "Prensa", "MAQUINA", 8, 5, 10000, "#2E86C1");
+        var vm = new MantenimientoViewModel();
+        vm.NuevaOtCommand.Execute(null);
+        Assert.True(vm.OtAbierta);
+        Assert.True(vm.OtEsNueva);
+    }
+
+    [Fact]
+    public void Herramentales_CreaUnMolde()
+    {
+        BaseNueva();
+        var vm = new HerramentalesViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.FCodigo = "M-01";
+        vm.FNombre = "Molde tapa";
+        vm.GuardarCommand.Execute(null);
+        Assert.True(string.IsNullOrEmpty(vm.FError), vm.FError);
+        Assert.Contains(vm.Herramentales, h => h.Codigo == "M-01");
+    }
+
+    [Fact]
+    public void Oee_AnotaUnaParada()
+    {
+        BaseNueva();
+        IndustriaService.GuardarCentro(null, "Inyectora", "MAQUINA", 8, 5, 10000, "#2E86C1");
+        var vm = new OeeViewModel();
+        vm.NuevaCommand.Execute(null);
+        vm.CentroSel = vm.Centros.First();
+        vm.Motivo = IndustriaService.MotivosParada[0];
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.Error);
+        Assert.Single(vm.Paradas);
+    }
+
+    [Fact]
+    public void EnergiaSeguridad_AnotaUnIncidente()
+    {
+        BaseNueva();
+        var vm = new EnergiaSeguridadViewModel();
+        vm.NuevoIncidenteCommand.Execute(null);
+        vm.IDescripcion = "Piso mojado junto a la prensa";
+        vm.GuardarIncidenteCommand.Execute(null);
+        Assert.False(vm.IncAbierto, vm.IError);
+        Assert.Single(vm.Incidentes);
+    }
+
+    [Fact]
+    public void Sensores_ConectaUnSensorSimulado()
+    {
+        BaseNueva();
+        IndustriaService.GuardarCentro(null, "Horno", "MAQUINA", 8, 5, 10000, "#2E86C1");
+        var vm = new SensoresViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.ElegirSenal(vm.Senales.First(s => s.Clave == "ESTADO"));
+        vm.SiguienteCommand.Execute(null);                      // paso 2: simulado ya elegido
+        vm.Centro = vm.Centros.First(c => c.Id > 0);
+        vm.SiguienteCommand.Execute(null);                      // paso 3 → 4
+        vm.SiguienteCommand.Execute(null);
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.Error);
+        Assert.Single(vm.Sensores);
+    }
+
+    [Fact]
+    public void SensoresEnVivo_SinSensoresLoDice()
+    {
+        BaseNueva();
+        var vm = new SensoresEnVivoViewModel();
+        vm.Refrescar();
+        Assert.True(vm.SinSensores);
+        vm.Detener();
+    }
+
+    // ───────────────────────────── Personas ─────────────────────────────
+
+    [Fact]
+    public void Atrasos_NadieTrabajandoSinRelojesAbiertos()
+    {
+        BaseNueva();
+        Operario("Luis Soto");
+        var vm = new AtrasosViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.True(vm.NadieTrabajando);
+        vm.Detener();
+    }
+
+    [Fact]
+    public void Jornada_CargaElDiaDeUnaPersona()
+    {
+        BaseNueva();
+        Operario("Marta Díaz");
+        var vm = new JornadaViewModel();
+        vm.PersonaSel = vm.PersonasCombo.First();
+        vm.CargarCommand.Execute(null);
+        Assert.True(vm.SinHechos);
+    }
+
+    [Fact]
+    public void Habilidades_CreaUnTurno()
+    {
+        BaseNueva();
+        var vm = new HabilidadesViewModel();
+        vm.NuevoTurnoCommand.Execute(null);
+        vm.TurnoNombre = "Mañana";
+        vm.GuardarTurnoCommand.Execute(null);
+        Assert.False(vm.TurnoAbierto, vm.TurnoError);
+        Assert.Contains(vm.Turnos, t => t.Nombre == "Mañana");
+    }
+
+    [Fact]
+    public void Indicadores_CargaLasSemanas()
+    {
+        BaseNueva();
+        var vm = new IndicadoresViewModel();
+        vm.CargarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+    }
+
+    [Fact]
+    public void Tratos_CreaUnaTarifa()
+    {
+        BaseNueva();
+        Etapa("Costura");
+        var vm = new TratosViewModel();
+        vm.NuevaCommand.Execute(null);
+        vm.EtapaElegida = vm.Etapas.First();
+        vm.MontoTxt = "350";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.ErrorModal);
+        Assert.Single(vm.Tarifas);
+    }
+
+    // ───────────────────────────── Mejorar y costos ─────────────────────────────
+
+    [Fact]
+    public void MejoraContinua_GuardaUnaAuditoria5s()
+    {
+        BaseNueva();
+        var vm = new MejoraContinuaViewModel();
+        vm.NuevaAuditoriaCommand.Execute(null);
+        vm.AudArea = "Bodega de insumos";
+        vm.GuardarAuditoriaCommand.Execute(null);
+        Assert.False(vm.AudAbierta, vm.AudError);
+        Assert.Contains(vm.Areas, a => a.Area == "Bodega de insumos");
+    }
+
+    [Fact]
+    public void CostoEstandar_SinOrdenesTerminadasNoHayFilas()
+    {
+        BaseNueva();
+        var vm = new CostoEstandarViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.Empty(vm.Filas);
+    }
+
+    [Fact]
+    public void Indirectos_CreaUnGastoIndirecto()
+    {
+        BaseNueva();
+        var vm = new IndirectosViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.Nombre = "Arriendo de la planta";
+        vm.MontoTxt = "1500000";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.FichaAbierta, vm.FichaError);
+        Assert.Single(vm.Conceptos);
+    }
+
+    [Fact]
+    public void AsientosProduccion_SinMovimientosNoHayLineas()
+    {
+        BaseNueva();
+        var vm = new AsientosProduccionViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.True(vm.SinLineas);
+    }
+
+    [Fact]
+    public void AnalisisFabrica_CalculaElPeriodo()
+    {
+        BaseNueva();
+        var vm = new AnalisisFabricaViewModel();
+        vm.CalcularCommand.Execute(null);
+        Assert.NotNull(vm.KpiHoras);
+    }
+
+    [Fact]
+    public void Aprobaciones_VerificaLaBitacora()
+    {
+        BaseNueva();
+        var vm = new AprobacionesViewModel();
+        vm.VerificarCommand.Execute(null);
+        Assert.True(vm.HayVerificacion);
+    }
+
+    [Fact]
+    public void PlantaPractica_PideConfirmarAntesDeEmpezar()
+    {
+        BaseNueva();
+        var vm = new PlantaPracticaViewModel();
+        vm.PedirEmpezarCommand.Execute(null);
+        Assert.True(vm.Confirmando);
+        vm.CancelarEmpezarCommand.Execute(null);
+        Assert.False(vm.Confirmando);
+    }
+}
