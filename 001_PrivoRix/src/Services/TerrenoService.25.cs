@@ -27,5 +27,6 @@ public static partial class TerrenoService
         /// be null, or reading Length throws.
         /// </summary>
         public string Centro => Obra.Length > 0 ? Obra : Despensa;
+        public string EstadoNombre => NombreEstadoRendicion(Estado);
     }
 }

@@ -51,6 +51,12 @@ public static partial class TerrenoService
         public bool Salio => Estado is "DESPACHADA" or "EN_OBRA" or "ARMADA";
         /// <summary>Está abierta.</summary>
         public bool Abierta => Estado == "ABIERTA";
+        /// <summary>Cómo la nombra el taller: su número, la obra a la que va, lo que hay que hacer, y si
+        /// sigue abierta con la fecha requerida ya encima (hoy o antes).</summary>
+        public string Patente => "N° " + Numero;
+        public string Equipo => Obra ?? "";
+        public string Falla => Descripcion;
+        public bool Urgente => Abierta && Requerida is { } r && r.Date <= DateTime.Today;
         /// <summary>Sigue viva: abierta, terminada, despachada o en obra.</summary>
         public bool Viva => Estado is "ABIERTA" or "TERMINADA" or "DESPACHADA" or "EN_OBRA";
 

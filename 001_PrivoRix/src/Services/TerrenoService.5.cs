@@ -141,7 +141,7 @@ public static partial class TerrenoService
     }
 
     public static (long id, string? error) RegistrarKm(long vehiculoId, DateTime fecha, double km, double litros,
-        double montoCombustible, long? obraId, long? trabajadorId, string nota, double horas = 0)
+        double montoCombustible, long? obraId, long? trabajadorId, string nota = "", double horas = 0)
     {
         if (litros < 0 || montoCombustible < 0) return (0, "Los litros y el monto no pueden ser negativos.");
         using var cn = Db.Open();

@@ -198,7 +198,7 @@ public static partial class TerrenoService
 
     /// <summary>Los centros de costo del período: la oficina (lo vendido sin obra, las compras con boleta, las rendiciones aprobadas sin obra,
     /// las mantenciones de vehículos y la movilización sin obra) y cada obra (su venta neta, con el costo de lo despachado sumado a sus materiales).</summary>
-    public static List<CentroCosto> CentrosDeCosto(SqliteConnection cn, DateTime desde, DateTime hasta, bool todas)
+    public static List<CentroCosto> CentrosDeCosto(SqliteConnection cn, DateTime desde, DateTime hasta, bool todas = false)
     {
         // The upper bound gets an end-of-day time so sales stamped with a time on the last day
         // still count. The rendiciones and mantenciones queries below use the plain date.

@@ -162,7 +162,7 @@ namespace PrivoRix.ViewModels
                 Mantenciones.Clear();
                 foreach (var m in mants)
                     Mantenciones.Add(new MantencionRow { M = m, PuedeEditar = PuedeEditar });
-                var mantTotal = mants.Sum(m => m.Costo);
+                var mantTotal = mants.Sum(m => m.Monto);
                 KMantenciones = TerrenoComun.Pesos(mantTotal);
                 // Fuel plus maintenance is divided by the distance driven in the period. For
                 // example, 100,000 in fuel plus 50,000 in maintenance over 300 km gives 500 per
@@ -585,7 +585,7 @@ namespace PrivoRix.ViewModels
             {
                 // An inactive vehicle is not in the active list. It is appended so the edited
                 // record can still show and keep its vehicle.
-                VehiculosActivos = VehiculosActivos.Append(new ComboItem(m.M.VehiculoId, m.M.Vehiculo)).ToList();
+                VehiculosActivos = VehiculosActivos.Append(new ComboItem(m.M.PatenteId, m.M.Vehiculo)).ToList();
                 OnPropertyChanged(nameof(VehiculosActivos));
                 MVehiculo = VehiculosActivos[^1];
             }
@@ -599,8 +599,8 @@ namespace PrivoRix.ViewModels
             MFecha = m.M.Fecha;
             // A record with hours is treated as machinery; otherwise the km reading is shown.
             MKm = InvComun.N0(m.M.Horas > 0 ? m.M.Horas : m.M.Km);
-            MCosto = m.M.Costo > 0 ? InvComun.N0(m.M.Costo) : "";
-            MDetalle = m.M.Detalle;
+            MCosto = m.M.Monto > 0 ? InvComun.N0(m.M.Monto) : "";
+            MDetalle = m.M.Nota ?? "";
             MTaller = m.M.Taller;
             MError = "";
         }

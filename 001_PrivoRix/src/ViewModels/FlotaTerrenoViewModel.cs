@@ -108,20 +108,20 @@ public class MantencionRow
     public bool PuedeEditar { get; init; }
     public DateTime Fecha => M.Fecha;
     public string FechaTxt => M.Fecha.ToString("dd-MM-yyyy");
-    public string Vehiculo => M.Vehiculo;
+    public string Vehiculo => M.Patente;
     /// <summary>
     /// When there is no plan name, the detail takes its place as the title and Detalle below
     /// returns empty, so the text is not shown twice.
     /// </summary>
-    public string Plan => M.Plan.Length > 0 ? M.Plan : M.Detalle;
-    public string Detalle => M.Plan.Length > 0 ? M.Detalle : "";
+    public string Plan => M.Plan.Length > 0 ? M.Plan : (M.Nota ?? "");
+    public string Detalle => M.Plan.Length > 0 ? (M.Nota ?? "") : "";
     public double Km => M.Km;
     /// <summary>
     /// Hours take precedence over km. A maintenance with neither shows "—" instead of 0.
     /// </summary>
     public string KmTxt => M.Horas > 0 ? InvComun.N0(M.Horas) + " h" : (M.Km > 0 ? InvComun.N0(M.Km) : "—");
-    public double Costo => M.Costo;
-    public string CostoTxt => TerrenoComun.Pesos(M.Costo);
+    public double Costo => M.Monto;
+    public string CostoTxt => TerrenoComun.Pesos(M.Monto);
     public string Taller => M.Taller;
 }
 
