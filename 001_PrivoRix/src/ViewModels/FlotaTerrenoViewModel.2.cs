@@ -585,7 +585,7 @@ namespace PrivoRix.ViewModels
             {
                 // An inactive vehicle is not in the active list. It is appended so the edited
                 // record can still show and keep its vehicle.
-                VehiculosActivos = VehiculosActivos.Append(new ComboItem(m.M.PatenteId, m.M.Vehiculo)).ToList();
+                VehiculosActivos = VehiculosActivos.Append(new ComboItem(m.M.VehiculoId, m.M.Patente)).ToList();
                 OnPropertyChanged(nameof(VehiculosActivos));
                 MVehiculo = VehiculosActivos[^1];
             }

@@ -33,10 +33,10 @@ public partial class GestionTerrenoViewModel : ViewModelBase, IEnVivo, IRefresca
         // A null search box is treated as empty, and repeated spaces yield no empty words to match
         // against.
         var palabras = (AnBuscar ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        // Every search word must appear somewhere in the code, text or competitor, in any order;
+        // Every search word must appear somewhere in the number, description, pieces or site, in any order;
         // an empty or all-blank search yields no words, so All passes and every order stays.
         var filas = _analisisTodos.Where(r => palabras.All(p =>
-            ci.IndexOf($"{r.Orden.Codigo} {r.Orden.Texto} {r.Orden.Competidor}", p, System.Globalization.CompareOptions.IgnoreCase) >= 0)).ToList();
+            ci.IndexOf($"{r.Orden.NumeroTxt} {r.Orden.Descripcion} {r.Orden.Piezas} {r.Orden.Obra}", p, System.Globalization.CompareOptions.IgnoreCase) >= 0)).ToList();
         // The bound collection is cleared and refilled in place rather than replaced, so the view
         // keeps the same collection instance.
         AnalisisPlanos.Clear();

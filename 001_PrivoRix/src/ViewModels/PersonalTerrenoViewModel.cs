@@ -168,7 +168,7 @@ public partial class PersonalTerrenoViewModel : ViewModelBase, IEnVivo, IRefresc
             Math.Max(o.RadioM, 80))).ToList());
         // Zoom 18 is for a single site and 15 for several. The 30% padding keeps the edges of the
         // circles away from the border of the map.
-        if (caja is { } c) Encuadre = new EncuadreMapa(c, foco.Count == 1 ? 18 : 15, padFrac: 0.30);
+        if (caja is { } c) Encuadre = new EncuadreMapa(c, foco.Count == 1 ? 18 : 15, 0.30);
     }
 
     partial void OnSateliteChanged(bool value) => Capa = value ? CapaMapa.Satelite : CapaMapa.OpenStreetMap;
