@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PrivoRix.Data;
+using PrivoRix.Models;
 using PrivoRix.Services;
 using static PrivoRix.Services.TerrenoService;
 
