@@ -249,22 +249,3 @@ public partial class OperacionViewModel : ViewModelBase, IEnVivo, IRefrescable
     /// </summary>
     private static string Pl(long c, string uno, string varios) => c == 1 ? "1 " + uno : $"{c} {varios}";
 }
-
-public partial class PiezaEditRow : ObservableObject
-{
-    [ObservableProperty] private string _etiqueta = "";
-    [ObservableProperty] private string _largoTxt = "";
-    [ObservableProperty] private string _anchoTxt = "";
-    [ObservableProperty] private string _cantidadTxt = "1";
-
-    /// <summary>
-    /// Text that does not parse becomes 0.
-    /// </summary>
-    public double Largo => InvComun.LeerNumero(LargoTxt, out var v) ? v : 0;
-    public double Ancho => InvComun.LeerNumero(AnchoTxt, out var v) ? v : 0;
-    /// <summary>
-    /// A quantity that parses is rounded, so 2.6 becomes 3. Zero, negative or unparsed text gives
-    /// 0.
-    /// </summary>
-    public int Cantidad => InvComun.LeerNumero(CantidadTxt, out var v) && v > 0 ? (int)Math.Round(v) : 0;
-}
