@@ -261,7 +261,7 @@ public static partial class TerrenoService
         var nombresObra = Obras(cn).ToDictionary(o => o.Id, o => o.Codigo.Length > 0 ? o.Codigo + " · " + o.Nombre : o.Nombre);
         var trab = Trabajadores(cn).ToDictionary(t => t.Id);
         // Lo programado: el plan por días, también los SOLICITADOS (se pintan igual que los programados en el parrillero).
-        foreach (var pl in PlanCompleto().Where(x => x.Estado is EstadoPlan.Programado or EstadoPlan.Solicitado && x.Fecha != null
+        foreach (var pl in PlanCompleto().Where(x => EstadoDe(x) is EstadoPlan.Programado or EstadoPlan.Solicitado && x.Fecha != null
                                                      && (obraId == 0 || x.ObraId == obraId)))
         {
             DateTime inicio = pl.Fecha!.Value.Date, fin = (pl.Hasta ?? pl.Fecha!.Value).Date;

@@ -214,16 +214,56 @@ public static partial class TerrenoService
     /// nombrado (programada), con mano de obra pedida pero sin nombres todavía (solicitada) o terminada.</summary>
     public enum EstadoPlan { Programado, Solicitado, Terminado }
 
-    /// <summary>Una tarea del programa de obra (recordatorios) vista como plan de horas-hombre.</summary>
-    public sealed record PlanTarea(long Id, long? ObraId, DateTime? Fecha, DateTime? Hasta, EstadoPlan Estado,
-        IReadOnlyList<long> Personal, int Personas, double HorasExtra);
+    /// <summary>El estado de plan de una actividad: terminada, con mano de obra pedida pero sin nombres
+    /// todavía (solicitada) o programada.</summary>
+    public static EstadoPlan EstadoDe(RecordatoriosService.Recordatorio r) =>
+        r.Terminado ? EstadoPlan.Terminado
+        : r.Personal.Count == 0 && r.ManoObra.Trim().Length > 0 ? EstadoPlan.Solicitado
+        : EstadoPlan.Programado;
 
-    /// <summary>El programa de obra completo: cada tarea de los recordatorios con su estado de plan.</summary>
-    public static List<PlanTarea> PlanCompleto()
-        => RecordatoriosService.Todos().Select(r => new PlanTarea(r.Id, r.ObraId, r.Fecha, r.Hasta,
-                r.Terminado ? EstadoPlan.Terminado
-                : r.Personal.Count == 0 && r.ManoObra.Trim().Length > 0 ? EstadoPlan.Solicitado
-                : EstadoPlan.Programado,
-                r.Personal, r.Personas, r.HorasExtra))
-            .ToList();
+    /// <summary>El plan completo: los recordatorios (tareas y eventos), el programa de las cuadrillas y las
+    /// tareas del personal, estas dos con los ids negativos del plan (ver <see cref="OrigenPlan"/>).</summary>
+    public static List<RecordatoriosService.Recordatorio> PlanCompleto()
+    {
+        var plan = RecordatoriosService.Todos();
+        using var cn = Db.Open();
+        static List<long> Ids(string s) => s.Split(',', StringSplitOptions.RemoveEmptyEntries)
+            .Select(x => long.TryParse(x, out long v) ? v : 0).Where(v => v > 0).ToList();
+        foreach (var r in Db.Query(cn, @"SELECT p.*, IFNULL(c.nombre, '') AS cuadrilla FROM terr_programa p
+                                          LEFT JOIN terr_cuadrillas c ON c.id = p.cuadrilla_id WHERE IFNULL(p.estado,'') <> 'ANULADA'"))
+        {
+            bool hecha = S(r["estado"]) == "HECHA";
+            var personal = Ids(S(r["personal"]));
+            plan.Add(new RecordatoriosService.Recordatorio(-(L(r["id"]) + BasePrograma), null, Ln(r["obra_id"]), null,
+                S(r["actividad"]), S(r["observacion"]), Fecha(r["fecha"]), 2, false, hecha, Momento(r["hecho_en"]), 0)
+            {
+                Tipo = PlanPrograma, Avance = hecha ? 100 : 0, Responsable = S(r["cuadrilla"]),
+                NcEmpresa = L(r["nc_empresa"]) == 1, CausaEmpresa = S(r["nc_empresa_causa"]),
+                NcMandante = L(r["nc_mandante"]) == 1, CausaMandante = S(r["nc_mandante_causa"]),
+                Reprogramaciones = (int)L(r["reprogramada"]), FechaOriginal = Fecha(r["fecha_original"]),
+                InconvenienteId = Ln(r["inconveniente_id"]), CuadrillaId = Ln(r["cuadrilla_id"]), ItemId = Ln(r["item_id"]),
+                Personal = personal, Personas = personal.Count, HorasExtra = D(r["horas_extra"]),
+            });
+        }
+        foreach (var r in Db.Query(cn, @"SELECT t.*, IFNULL(w.nombre, '') AS trabajador FROM terr_tareas t
+                                          LEFT JOIN terr_trabajadores w ON w.id = t.trabajador_id
+                                         WHERE IFNULL(t.borrado,0) = 0 AND IFNULL(t.estado,'') <> 'ANULADA'"))
+        {
+            bool hecha = S(r["estado"]) == "TERMINADA";
+            long? quien = Ln(r["trabajador_id"]);
+            plan.Add(new RecordatoriosService.Recordatorio(-(L(r["id"]) + BaseTarea), null, Ln(r["obra_id"]), null,
+                S(r["titulo"]), S(r["detalle"]), Fecha(r["fecha"]), 2, false, hecha, Momento(r["termino"]), 0)
+            {
+                Tipo = PlanTareaPersonal, Avance = hecha ? 100 : 0,
+                Responsable = S(r["trabajador"]).Length > 0 ? S(r["trabajador"]) : S(r["cargo"]),
+                ManoObra = S(r["cargo"]),
+                NcEmpresa = L(r["nc_empresa"]) == 1, CausaEmpresa = S(r["nc_empresa_causa"]),
+                NcMandante = L(r["nc_mandante"]) == 1, CausaMandante = S(r["nc_mandante_causa"]),
+                Reprogramaciones = (int)L(r["reprogramada"]), FechaOriginal = Fecha(r["fecha_original"]),
+                InconvenienteId = Ln(r["inconveniente_id"]),
+                Personal = quien is > 0 ? new List<long> { quien.Value } : new List<long>(), Personas = quien is > 0 ? 1 : 0,
+            });
+        }
+        return plan;
+    }
 }
