@@ -42,7 +42,7 @@ public partial class TablerosViewModel : ViewModelBase
                 return del
                     .Where(r => (!r.Privada || r.PareceMia(YoTrabajador))
                         && (tipos.Count == 0 || tipos.TryGetValue(TipoDe(r.Tipo), out var ft) && ft.Activo)
-                        && (FiltrosPrioridad.Count == 0 || FiltrosPrioridad.TryGetValue(PrioridadDe(r.Prioridad), out var fp) && fp.Activo)
+                        && (FiltrosPrioridad.Count == 0 || FiltrosPrioridad.FirstOrDefault(f => f.Clave == PrioridadDe(r.Prioridad)) is { } fp && fp.Activo)
                         // Obra: "Todas las obras" es 0.
                         && (obraF == 0 || r.ObraId == obraF))
                     .Select(r => { var t = Resumir(r, listas); t.NcEmpresa = r.NcEmpresa; t.NcMandante = r.NcMandante; t.Prioridad = r.Prioridad; return t; })
@@ -247,7 +247,7 @@ public partial class TablerosViewModel
                 {
                     // Staff loading errors are swallowed, so switching class still works without
                     // the database.
-                    try { using var cn = Db.Open(); ArmarPersonalEv(cn, cu.Id, new() { }); } catch { }
+                    try { using var cn = Db.Open(); ArmarPersonalEv(cn, cu.Id, []); } catch { }
                 }
             }
             OnPropertyChanged(nameof(EvTituloPersonal));   // el rótulo de "Quiénes participan" depende de la clase
@@ -392,7 +392,7 @@ public partial class TablerosViewModel
             EvLista = EvListas.FirstOrDefault();
             // Crew 0 loads an empty staff list for a new activity. A database error leaves the
             // previous list in place.
-            try { using var cn = Db.Open(); ArmarPersonalEv(cn, 0, new()); } catch { }
+            try { using var cn = Db.Open(); ArmarPersonalEv(cn, 0, []); } catch { }
             EvPrioridad = 0; EvAvance = 0;
             EvError = ""; EvNcEmpresa = false; EvCausaEmpresa = ""; EvNcMandante = false; EvCausaMandante = ""; EvReprogramadaTxt = "";
             ObrasCal();

@@ -33,13 +33,13 @@ public partial class TablerosViewModel : ViewModelBase
             case "obras":
                 if (!Session.HasPerm("obr_editar") && !Session.HasPerm("terr_editar"))
                 { Avisar("Cambiar el estado de una obra pide permiso para editar obras.", esError: true); return; }
-                error = ObrasService.CambiarEstado(t.Clave, destino.Clave);
+                error = ObrasService.CambiarEstado((long)t.Clave, destino.Clave);
                 avisoOk = $"«{t.Titulo}» quedó {destino.Nombre.ToLowerInvariant()}.";
                 break;
             case "inconvenientes":
                 if (!Session.HasPerm("terr_editar"))
                 { Avisar("Gestionar inconvenientes pide el permiso «Registrar y corregir (oficina)».", esError: true); return; }
-                long inc = t.Clave;
+                long inc = (long)t.Clave;
                 // Dropping an open issue on «Resuelto» does not move it. It opens the solution
                 // dialog, and GuardarSol does the move once a description is given.
                 if (destino.Clave == "RESUELTO" && t.Columna is "ABIERTO" or "EN_GESTION")
@@ -57,7 +57,7 @@ public partial class TablerosViewModel : ViewModelBase
                 break;
             case "materiales":
             {
-                long req = t.Clave;
+                long req = (long)t.Clave;
                 // Only the two approval steps can be dragged. Any other pair of columns gets a
                 // message pointing to the materials form.
                 switch (t.Columna, destino.Clave)
@@ -81,7 +81,7 @@ public partial class TablerosViewModel : ViewModelBase
             case "ep":
                 // Marcar un Estado de pago «Pagado» desde la columna es un pago real:
                 // antes se pregunta la forma, el comprobante y la fecha.
-                long ep = t.Clave;
+                long ep = (long)t.Clave;
                 // Only EMITIDO to PAGADO opens the payment dialog. The real payment is recorded in
                 // GuardarPago.
                 if (destino.Clave == "PAGADO" && t.Columna == "EMITIDO")

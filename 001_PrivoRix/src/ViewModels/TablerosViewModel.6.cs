@@ -113,7 +113,7 @@ namespace PrivoRix.ViewModels
             // Id 0 is the "(Ninguno)" item, so it gives null as well.
             return a is { Id: > 0 } ? a.Id : null;
         }
-        void InconvenientesDeLaObra(long? obraId, long? elegido)
+        void InconvenientesDeLaObra(long? obraId, long? elegido = null)
         {
             // Lo elegido queda siempre en la lista aunque tenga más de 90 días.
             var antes = _evCargando;

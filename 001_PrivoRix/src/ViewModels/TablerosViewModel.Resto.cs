@@ -35,7 +35,7 @@ public partial class TablerosViewModel
             // Open issues and live workshop orders are counted once for all works, and a work with
             // none gets 0 through TryGetValue below.
             var abiertosPorObra = TerrenoService.Inconvenientes(cn, 0, "ABIERTO").GroupBy(i => i.ObraId).ToDictionary(g => g.Key, g => g.Count());
-            var tallerPorObra = TerrenoService.OrdenesMaestranza(cn, conAnuladas: false).Where(m => m.Viva)
+            var tallerPorObra = TerrenoService.OrdenesMaestranza(cn).Where(m => m.Viva)
                 .GroupBy(m => m.ObraId).ToDictionary(g => g.Key, g => g.Count());
             var obras = TerrenoService.Obras(cn).Where(o => o.Estado != "ANULADA");
 
@@ -395,7 +395,7 @@ public partial class TablerosViewModel
         if (_sincronizandoAvance) return;
         // A percent sign and surrounding spaces are ignored. Text that does not parse leaves the
         // progress value as it was, so a half-typed entry does not reset it.
-        if (!Services.InvComun.LeerNumero((value ?? "").Replace("%", "").Trim(), out var n)) return;
+        if (!InvComun.LeerNumero((value ?? "").Replace("%", "").Trim(), out var n)) return;
         _sincronizandoAvance = true;
         // The progress value is rounded and kept within 0 to 100, so "105%" gives 100 and "42.6"
         // gives 43.

@@ -212,7 +212,7 @@ public partial class TablerosViewModel : ViewModelBase
     /// <summary>Jornada y recargo en el modal.</summary>
     [ObservableProperty] private string _jornadaTxt = "", _recargoTxt = "";
     [ObservableProperty] private bool _sabadoOrdinario;
-    [ObservableProperty] private TerrenoService.LugarPartida _evLugar = new();  // partida en curso (Modal A)
+    [ObservableProperty] private TerrenoService.LugarPartida _evLugar = new("", 0);  // partida en curso (Modal A)
     // Avance de la obra al cierre de cada jornada planillada (modal "Ver registro de HH")
     [ObservableProperty] private bool _evVerAvanceObra;
     [ObservableProperty] private string _evAvanceObraTxt = "";
