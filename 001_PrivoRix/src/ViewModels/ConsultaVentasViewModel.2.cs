@@ -10,7 +10,7 @@ using PrivoRix.Data;
 using PrivoRix.Models;
 using PrivoRix.Services;
 
-using PrivoRix.Services.NotasSii;
+using static PrivoRix.Services.NotasSii;
 
 namespace PrivoRix.ViewModels;
 
@@ -505,7 +505,7 @@ public partial class ConsultaVentasViewModel : ViewModelBase, IEnVivo, IRefresca
         Recargar(id, "Venta actualizada correctamente", false);
     }
 
-    private void Recargar(long id, string mensaje, bool esError)
+    private void Recargar(long id, string mensaje, bool esError = false)
     {
         Cargar();
         var fila = _todas.FirstOrDefault(x => x.Id == id);

@@ -4,15 +4,12 @@ using System.Linq;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PrivoRix.Pages;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    [ObservableProperty] private int _solicitudesWebMensajes;
-
     partial void OnBuscarMenuChanged(string value)
     {
         ResultadosMenu.Clear();
