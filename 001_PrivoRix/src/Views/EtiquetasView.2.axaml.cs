@@ -22,11 +22,6 @@ public partial class EtiquetasView : UserControl
     /// </summary>
     private TextBox CajaLector;
 
-    public EtiquetasView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the view in code; the pallet dialog goes after the main grid so it draws on top, and
     /// CajaLector is registered by name.
@@ -183,7 +178,7 @@ public partial class EtiquetasView : UserControl
                                         new DataGridTextColumn
                                         {
                                             Header = "Precio",
-                                            Binding = new Binding("PrecioTexto"),
+                                            Binding = new Binding("Detalle"),
                                             IsReadOnly = true,
                                             Width = DataGridLength.Auto,
                                             MinWidth = 140
@@ -191,7 +186,7 @@ public partial class EtiquetasView : UserControl
                                         new DataGridTextColumn
                                         {
                                             Header = "Barras",
-                                            Binding = new Binding("Barras"),
+                                            Binding = new Binding("Simbologia"),
                                             IsReadOnly = true,
                                             Width = DataGridLength.Auto,
                                             MinWidth = 85
@@ -201,9 +196,10 @@ public partial class EtiquetasView : UserControl
                                             Header = "Copias",
                                             Width = DataGridLength.Auto,
                                             MinWidth = 90,
-                                            CellTemplate = new FuncDataTemplate<EtqFila>((_, _) => new NumericUpDown
+                                            CellTemplate = new FuncDataTemplate<EtqFila>((_, _) => new TextBox
                                             {
-                                                [!NumericUpDown.ValueProperty] = new Binding("Copias")
+                                                [!TextBox.TextProperty] = new Binding("CopiasTxt"),
+                                                TextAlignment = TextAlignment.Right
                                             })
                                         }
                                     }
@@ -277,9 +273,10 @@ public partial class EtiquetasView : UserControl
                                                     Header = "Copias",
                                                     Width = DataGridLength.Auto,
                                                     MinWidth = 90,
-                                                    CellTemplate = new FuncDataTemplate<EtqFila>((_, _) => new NumericUpDown
+                                                    CellTemplate = new FuncDataTemplate<EtqFila>((_, _) => new TextBox
                                                     {
-                                                        [!NumericUpDown.ValueProperty] = new Binding("Copias")
+                                                        [!TextBox.TextProperty] = new Binding("CopiasTxt"),
+                                                        TextAlignment = TextAlignment.Right
                                                     })
                                                 }
                                             }
@@ -389,14 +386,14 @@ public partial class EtiquetasView : UserControl
                                                 new DataGridTextColumn
                                                 {
                                                     Header = "Armado",
-                                                    Binding = new Binding("Armado"),
+                                                    Binding = new Binding("Fecha"),
                                                     Width = DataGridLength.Auto,
                                                     MinWidth = 120
                                                 },
                                                 new DataGridTextColumn
                                                 {
                                                     Header = "Para",
-                                                    Binding = new Binding("Para"),
+                                                    Binding = new Binding("Destino"),
                                                     Width = DataGridLength.Auto,
                                                     MinWidth = 160
                                                 },

@@ -36,7 +36,7 @@ public partial class EtiquetasView : UserControl
             lector.KeyDown += (_, e) =>
             {
                 if (e.Key != Key.Enter || DataContext is not EtiquetasViewModel vm) return;
-                vm.LeerCommand.Execute(null);
+                vm.BuscarLectorCommand.Execute(null);
                 e.Handled = true;
             };
 
@@ -44,8 +44,8 @@ public partial class EtiquetasView : UserControl
         AddHandler(KeyDownEvent, (_, e) =>
         {
             // While the editor is closed, Escape is left unhandled and keeps bubbling.
-            if (e.Key != Key.Escape || DataContext is not EtiquetasViewModel vm || !vm.ArmarAbierto) return;
-            vm.ArmarAbierto = false;
+            if (e.Key != Key.Escape || DataContext is not EtiquetasViewModel vm || !vm.ArmandoPallet) return;
+            vm.ArmandoPallet = false;
             e.Handled = true;
         }, RoutingStrategies.Bubble);
     }
