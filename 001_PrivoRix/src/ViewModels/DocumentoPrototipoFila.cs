@@ -2,6 +2,7 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrivoRix.Services;
 using static PrivoRix.Services.PrototipoCompras;
+using Documento = PrivoRix.Services.PrototipoCompras.Documento;
 
 namespace PrivoRix.ViewModels;
 

@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using PrivoRix.Services;
 using CommunityToolkit.Mvvm.Input;
 using static PrivoRix.Services.PrototipoCompras;
+using Documento = PrivoRix.Services.PrototipoCompras.Documento;
 
 namespace PrivoRix.ViewModels;
 

@@ -7,7 +7,6 @@ namespace PrivoRix.ViewModels;
 
 public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
 {
-    [ObservableProperty] private string _listaVerTitulo;
 
     [ObservableProperty] private PrivoRix.Services.ListasProveedor.Resumen? _porQuitarLista;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Services.PrototipoCompras;
+using static PrivoRix.Services.PrototipoCompras;
 
 namespace PrivoRix.ViewModels;
 
@@ -19,7 +19,7 @@ public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
     /// position, or one whose next index falls outside the list, gives SinColumna instead of
     /// throwing.
     /// </summary>
-    private string syb(int c) => c < 0 || c + 1 >= ListaColumnas.Count ? SinColumna : ListaColumnas[c + 1];
+    private string Etiqueta(int c) => c < 0 || c + 1 >= ListaColumnas.Count ? SinColumna : ListaColumnas[c + 1];
 }
 
 public class EvaluacionProveedorRow
@@ -83,6 +83,6 @@ public class RecepcionRow
     /// R.Accion code always shows "—".
     /// </summary>
     public string Accion => PrivoRix.Services.ProveedoresCalidadService.Acciones
-        .FirstOrDefault(a => a.Cod == R.Accion).Txt is { } t && R.Accion.Length > 0 ? t : "—";
+        .FirstOrDefault(a => a.Codigo == R.Accion).Nombre is { } t && R.Accion.Length > 0 ? t : "—";
     public string Observacion => R.Observacion;
 }

@@ -33,7 +33,7 @@ public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
         var (doc, lineas) = pend.Value;
         _filaRevision = null;                       // vuelve sola a la bandeja al aplicar
         AbrirRevision(doc, lineas);
-        var (preg, sinInv) = PC.PreguntaProveedor(doc, lineas.Select(l => l.descripcion));
+        var (preg, sinInv) = PC.PreguntaProveedor(doc, lineas.Select(l => l.Descripcion));
         PreguntaProveedor = preg;
         PreguntaProveedorTexto = sinInv
             ? $"{doc.ProveedorNombre} está marcado como proveedor de servicios: ¿vende productos inventariables?"
@@ -122,7 +122,6 @@ public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
     [ObservableProperty] private string _colEanSel;
     [ObservableProperty] private string _colPrecioSel;
     [ObservableProperty] private bool _listaVerAbierta;
-    [ObservableProperty] private ListasProveedor.Resumen _porQuitarLista;
 
     private DocumentoPrototipoFila NuevaFila(PC.Documento d, HashSet<string> hechas,
         HashSet<string> descartadas, PC.Clasificador cl) =>
@@ -138,7 +137,7 @@ public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
             YaIngresada = hechas.Contains(PC.Clave(d.ProveedorRut, d.Tipo, d.Folio)),
             Descartada = descartadas.Contains(PC.ClaveDescarte(d)) && !hechas.Contains(PC.Clave(d.ProveedorRut, d.Tipo, d.Folio)),
             Clase = cl.Clasificar(d.ProveedorRut, d.Giro,
-                        _lineasArchivo.TryGetValue(d.Codigo, out var ls) ? ls.Select(x => x.descripcion) : null),
+                        _lineasArchivo.TryGetValue(d.Codigo, out var ls) ? ls.Select(x => x.Item2) : null),
         };
 
     /// Vuelve a clasificar todas las filas con la regla vigente y rearma la

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using PrivoRix.Helpers;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
 using UglyToad.PdfPig;
