@@ -11,10 +11,6 @@ namespace PrivoRix.ViewModels;
 
 public partial class ComprasViewModel : ViewModelBase, IRefrescable
 {
-    [ObservableProperty] private string _addNeto = "";
-    [ObservableProperty] private bool _addLibre;
-
-    [ObservableProperty] private bool _confirmandoAnulacion;
 
     // ------------------------------------------------------------------
     // Escaneo de facturas (wizard Entrada)
