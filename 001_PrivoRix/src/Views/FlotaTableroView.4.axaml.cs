@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
-using Gescom.Controls;
 using PrivoRix.Models;
 
 namespace PrivoRix.Views;
@@ -13,8 +12,5 @@ public partial class FlotaTableroView : UserControl
     /// </summary>
     private static readonly ITemplate<Panel?> WrapItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    public FlotaTableroView()
-    {
-        InitializeComponent();
-    }
+    // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
 }
