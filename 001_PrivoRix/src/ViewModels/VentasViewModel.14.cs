@@ -3,31 +3,6 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-public partial class VentasViewModel : ViewModelBase, IRefrescable
-{
-    private sealed partial record ProductoVenta
-    {
-        public string Unidad { get; init; }
-        public bool SinInventario { get; init; }
-
-        /// <summary>
-        /// Deconstructs in this fixed order, so positional patterns and tuple deconstruction depend
-        /// on it.
-        /// </summary>
-        public void Deconstruct(out long Id, out string Codigo, out string Nombre, out double Precio,
-            out double Stock, out string Unidad, out bool SinInventario)
-        {
-            Id = this.Id;
-            Codigo = this.Codigo;
-            Nombre = this.Nombre;
-            Precio = this.Precio;
-            Stock = this.Stock;
-            Unidad = this.Unidad;
-            SinInventario = this.SinInventario;
-        }
-    }
-}
-
 /// <summary>Tarjeta de una venta en pausa, para la barra de cierre.</summary>
 public sealed class BorradorFila
 {

@@ -655,6 +655,28 @@ public partial class VentasViewModel
     public static bool FacturaSiiEnEsteEquipo { get; set; } = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();
 
 
+    private sealed partial record ProductoVenta
+    {
+        public string Unidad { get; init; }
+        public bool SinInventario { get; init; }
+
+        /// <summary>
+        /// Deconstructs in this fixed order, so positional patterns and tuple deconstruction depend
+        /// on it.
+        /// </summary>
+        public void Deconstruct(out long Id, out string Codigo, out string Nombre, out double Precio,
+            out double Stock, out string Unidad, out bool SinInventario)
+        {
+            Id = this.Id;
+            Codigo = this.Codigo;
+            Nombre = this.Nombre;
+            Precio = this.Precio;
+            Stock = this.Stock;
+            Unidad = this.Unidad;
+            SinInventario = this.SinInventario;
+        }
+    }
+
     private sealed partial record ProductoVenta(
         long Id, string Codigo, string Nombre, double Precio, double Stock, string Unidad, bool SinInventario);
 
