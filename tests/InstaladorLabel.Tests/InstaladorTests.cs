@@ -77,6 +77,9 @@ public class InstaladorTests
 
             // Finalizar con «Abrir GescomLabel al terminar» abre el programa por explorer.exe y cierra.
             C<Button>(w, "BtnSiguiente").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // explorer.exe se lanza sin esperarlo: su anotación llega poco después.
+            for (int i = 0; i < 50 && !File.ReadAllText(Path.Combine(datos, "instalador.log")).Contains("explorer.exe"); i++)
+                Thread.Sleep(100);
             Assert.Contains("explorer.exe", File.ReadAllText(Path.Combine(datos, "instalador.log")));
 
             // Con el programa ya instalado, el instalador ofrece actualizar.
