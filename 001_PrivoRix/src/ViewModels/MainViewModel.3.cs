@@ -76,8 +76,8 @@ public partial class MainViewModel : ViewModelBase
 
         var ventasItems = new List<(string, string, Func<ViewModelBase>, string, string)>
         {
-            ("Nueva Venta", "crear_venta", () => new VentaClienteViewModel(), null, "IconAgregarCirculo"),
-            ("Consulta Venta", "consv_consultar", () => new VentasViewModel(), null, "IconBuscar"),
+            ("Nueva Venta", "crear_venta", () => new VentasViewModel(), null, "IconAgregarCirculo"),
+            ("Consulta Venta", "consv_consultar", () => new ConsultaVentasViewModel(IrA), null, "IconBuscar"),
             // Los despachos reutilizan el mismo permiso de consulta de ventas.
             ("Despachos", "consv_consultar", () => new DespachosViewModel(), null, "IconCamion"),
         };
