@@ -2,7 +2,6 @@ using System;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PrivoRix.Paneles;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
@@ -266,13 +265,11 @@ public partial class EtiquetadorViewModel : ViewModelBase
     [ObservableProperty] private decimal? _mSepY;
     partial void OnMSepYChanged(decimal? value) => AlCambiarPapel();
 
-    [ObservableProperty] private string? _modeloError;
+    [ObservableProperty] private string _modeloError = "";
 
-    partial void OnModeloErrorChanged(string? value) => OnPropertyChanged(nameof(HayModeloError));
+    partial void OnModeloErrorChanged(string value) => OnPropertyChanged(nameof(HayModeloError));
 
-    public string EsquinasTexto => Esquinas.ToString("0.#");
-
-    [ObservableProperty] private double _esquinas;
+    [ObservableProperty] private double _esquinas = 2;
 
     partial void OnEsquinasChanged(double value)
     {

@@ -262,14 +262,14 @@ public partial class EtiquetadorViewModel : ViewModelBase
                 foreach (var c in EnOrden(_carpetas.Where(c => EtqSrv.PadreDe(c) == ruta), EtqSrv.NombreDe, c => fechas.GetValueOrDefault(c)))
                 {
                     var abierta = !_cerradas.Contains(c);
-                    Arbol.Add(new EtqNodo { Ruta = c, Profundidad = prof, Abierta = abierta, Titulo = EtqSrv.NombreDe(c), Detalle = abierta ? "" : "cerrada" });
+                    Arbol.Add(new EtqNodo { EsCarpeta = true, Ruta = c, Nivel = prof, Abierta = abierta, Detalle = abierta ? "" : "cerrada" });
                     // Subfolders of a closed folder are skipped entirely, so their rows simply are
                     // not in Arbol. Selection code has to cope with a folder that is missing from
                     // the tree.
                     if (abierta) Agregar(c, prof + 1);    // cerrada: no se calcula qué hay adentro
                 }
                 foreach (var f in EnOrden(PlantillasVista.Where(f => f.P.Carpeta == ruta), f => f.Titulo, FechaDe))
-                    Arbol.Add(new EtqNodo { Fila = f, Profundidad = prof, Detalle = f.Detalle });
+                    Arbol.Add(new EtqNodo { Fila = f, Nivel = prof, Detalle = f.Detalle });
             }
             Agregar("", 0);
         }

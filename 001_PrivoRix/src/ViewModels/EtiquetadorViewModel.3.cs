@@ -326,7 +326,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         // Fields that pieces reference but that are neither engine fields nor current file columns
         // are kept in _columnasSueltas, so their option is not lost when another file is loaded. A
         // name is removed from that list once the file supplies it again.
-        var motor = Campos.Select(c => c.Clave).Concat(ArchivoTitulos).ToHashSet();
+        var motor = Campos.Select(c => c.campo).Concat(ArchivoTitulos ?? new List<string>()).ToHashSet();
         foreach (var q in (Actual?.Piezas ?? []).Append(p))
         {
             if (q is { Tipo: "texto" or "barras" or "qr" } )
@@ -352,7 +352,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         ContenidosTexto =
         [
             new("", "Texto que yo escribo"),
-            .. Campos.Select(c => new EtqOpcion(c.Clave, c.Nombre)),
+            .. Campos.Select(c => new EtqOpcion(c.campo, c.nombre)),
             .. extra
         ];
         ContenidosCodigo =

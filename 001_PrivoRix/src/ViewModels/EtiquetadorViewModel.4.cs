@@ -92,7 +92,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         try
         {
             string ruta = guardar(plantilla);
-            Aviso($"{que} guardado en {Carpetas.DescargasNombre}: {Path.GetFileName(ruta)}", false);
+            Aviso($"{que} guardado en {PrivoRix.Services.Carpetas.DescargasNombre}: {Path.GetFileName(ruta)}", false);
         }
         catch (Exception e)
         {
@@ -103,15 +103,15 @@ public partial class EtiquetadorViewModel : ViewModelBase
 
     [RelayCommand]
     private void ExportarImagen() =>
-        Exportar(pl => Etiquetador.ExportarPng(pl, Datos, Carpetas.Descargas), "Imagen PNG");
+        Exportar(pl => Etiquetador.ExportarPng(pl, Datos, PrivoRix.Services.Carpetas.Descargas), "Imagen PNG");
 
     [RelayCommand]
     private void ExportarArchivo() =>
-        Exportar(pl => Etiquetador.ExportarArchivo(pl, Carpetas.Descargas, DatosParaExportar()), "Archivo de etiqueta");
+        Exportar(pl => Etiquetador.ExportarArchivo(pl, PrivoRix.Services.Carpetas.Descargas, DatosParaExportar()), "Archivo de etiqueta");
 
     [RelayCommand]
     private void ExportarZpl() =>
-        Exportar(pl => Etiquetador.ExportarZpl(pl, Datos, Carpetas.Descargas), "Archivo ZPL (Zebra)");
+        Exportar(pl => Etiquetador.ExportarZpl(pl, Datos, PrivoRix.Services.Carpetas.Descargas), "Archivo ZPL (Zebra)");
 
     /// <summary>Los datos conectados que viajan dentro del archivo de etiqueta.</summary>
     public DatosEtiqueta? DatosParaExportar() => Origen switch

@@ -99,7 +99,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
 
     // ----- Archivo -------------------------------------
 
-    public List<string>? ArchivoTitulos { get; private set; }
+    public List<string>? ArchivoTitulos { get; private set; } = new();
 
     public bool HayArchivo => _archivoCrudo.Count > 0;
     public bool SinArchivo => !HayArchivo;
@@ -222,7 +222,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
             var puestos = Actual.Piezas.Where(p => p.Tipo == "texto" && Etiquetador.CampoDe(p) == c.Nombre).ToList();
             // A column is added only when no text piece uses it yet, so checking it twice never
             // makes a duplicate; unchecking removes every piece bound to it.
-            if (c.Marcada && puestos.Count == 0) AgregarDatoEn(c.Nombre);
+            if (c.Marcada && puestos.Count == 0) AgregarDatoEn(c.Nombre, null, null);
             else if (!c.Marcada) foreach (var p in puestos) Quitar(p);
         }
         finally { _sincColumnas = false; }
@@ -303,7 +303,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         string? barras = ColumnaBarras?.Clave is { Length: > 0 } ch ? ch : null;
         return _archivoFilas
             .Where((_, i) => !_filasFuera.Contains(i + 1))
-            .Select(f => Etiquetador.DeFila(titulos, f, barras))
+            .Select(f => (IReadOnlyDictionary<string, string>)Etiquetador.DeFila(titulos, f, barras))
             .ToList();
     }
 
@@ -467,7 +467,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         {
             // Each item's data is repeated once per copy: 3 copies of one item and 2 of another
             // give 5 labels.
-            qué = ImpItems.Where(i => i.Cuantas > 0).SelectMany(i => Enumerable.Repeat(i.I.Datos(), i.Cuantas)).ToList();
+            qué = ImpItems.Where(i => i.Cuantas > 0).SelectMany(i => Enumerable.Repeat((IReadOnlyDictionary<string, string>)i.I.Datos(), i.Cuantas)).ToList();
             if (qué.Count == 0) { Aviso("Marca con su casilla lo que quieres imprimir.", true); return; }
             // More than 2000 labels are refused whole, not cut down, so the user chooses what to
             // leave out.

@@ -40,7 +40,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         p.Modelo = "";
         if (!MEnHoja) return p;
         // With no paper picked, the first paper in the list is the fallback.
-        var papel = EtiquetaModelos.Papeles.FirstOrDefault(x => x.Clave == (MPapel ?? Papeles[0]).Clave);
+        var papel = EtiquetaModelos.Papeles.FirstOrDefault(x => x.Nombre == (MPapel ?? Papeles[0]).Clave);
         if (MColumnas is not { } c || MFilas is not { } f || MMargenIzq is not { } ml
             || MMargenSup is not { } ms || MSepX is not { } sx || MSepY is not { } sy)
         { error = "Completa las medidas de la hoja."; return null; }

@@ -3,8 +3,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
-using PrivoRix.Services.Etiquetador;
-using PrivoRix.Services.Impresion;
+using static PrivoRix.Services.Etiquetador;
 
 namespace PrivoRix.ViewModels;
 

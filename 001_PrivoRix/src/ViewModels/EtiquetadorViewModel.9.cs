@@ -23,12 +23,6 @@ public partial class EtiquetadorViewModel : ViewModelBase
     private string _modeloDonde = "";
 
     [ObservableProperty]
-    private string _modeloError = "";
-
-    [ObservableProperty]
-    private double _esquinas = 2;
-
-    [ObservableProperty]
     private decimal? _impPrimera;
 
     [ObservableProperty]
