@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PrivoRix.Controls;
 using PrivoRix.Services;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 using PrivoRix.ViewModels;
 using Avalonia;
 using Avalonia.Animation;

@@ -10,134 +10,64 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PrivoRix.Controls;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
 public partial class EtiquetadorView : UserControl
 {
+    /// <summary>Imagen, abrir, cuentagotas y soltar archivos sobre el lienzo.</summary>
     private void ArmarImagenes()
     {
-        if (this.FindControl<Button>("BtnImagen") is { } btnImg)
-            btnImg.Click += async (_, _) =>
-                await Vm!.AbrirImagenAsync(TopLevel.GetTopLevel(this) as Window,
-                    "Seleccionar imagen para la etiqueta");
-        if (this.FindControl<Button>("BtnAbrir") is { } btnAb)
-            btnAb.Click += async (_, _) => await Vm!.AbrirArchivoAsync(TopLevel.GetTopLevel(this) as Window);
-        if (this.FindControl<Button>("BtnCuentagotas") is { } cga)
+        if (this.FindControl<Button>("BtnImagen") is { } btnImg) btnImg.Click += ElegirImagen;
+        if (this.FindControl<Button>("BtnAbrir") is { } btnAb) btnAb.Click += AbrirEtiqueta;
+        if (this.FindControl<Cuentagotas>("Gotero") is { } gotero)
         {
-            var gotero = this.FindControl<Cuentagotas>("Gotero");
-            if (gotero != null)
-            {
-                gotero.Elegido += hex => Vm?.LlegaColorPersonalizado(hex);
-                cga.Click += (_, _) => gotero.IniciarAsync("Seleccionar color");
-            }
+            _gotero = gotero;
+            gotero.Elegido += ColorDePantalla;
+            if (this.FindControl<Button>("BtnCuentagotas") is { } cga) cga.Click += CogerColor;
         }
-        DragDrop.SetAllowDrop(this, true);
-        AddHandler(DragDrop.DragOverEvent,
-            (_, e) => e.DragEffects = e.DataTransfer.Contains(DataFormat.File)
-                ? DragDropEffects.Copy : DragDropEffects.None, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        AddHandler(DragDrop.DropEvent, (_, e) => Vm?.SoltarArchivos(e.DataTransfer), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        if (_lienzo is { } lienzo)
+        {
+            DragDrop.SetAllowDrop(lienzo, true);
+            lienzo.AddHandler(DragDrop.DragOverEvent,
+                (_, e) => e.DragEffects = e.DataTransfer.Contains(DataFormat.File)
+                    ? DragDropEffects.Copy : DragDropEffects.None);
+            lienzo.AddHandler(DragDrop.DropEvent, SoltarEnLienzo);
+        }
     }
 
-    /// <summary>El separador de tabla: abrir y navegar.</summary>
+    /// <summary>
+    /// Los datos: la planilla (abrir y sus tablas), los ítems, la caja del registro y los campos
+    /// que se arrastran a la etiqueta.
+    /// </summary>
     private void ArmarArchivo()
     {
-        if (this.FindControl<Button>("BtnArchivo") is { } bA)
-            bA.Click += async (s, _) => await ClicarArchivoAsync(s as Button);
-        if (this.FindControl<Button>("BtnOtroArchivo") is { } bO)
-            bO.Click += async (s, _) => await ClicarArchivoAsync(s as Button);
-        if (this.FindControl<DataGrid>("TablaArchivo") is not { } tabla) return;
-        tabla.SelectionChanged += (_, _) =>
+        if (this.FindControl<Button>("BtnArchivo") is { } bA) bA.Click += ElegirPlanilla;
+        if (this.FindControl<Button>("BtnOtroArchivo") is { } bO) bO.Click += ElegirPlanilla;
+        tabla = this.FindControl<DataGrid>("TablaArchivo");
+        if (tabla != null) tabla.SelectionChanged += AlElegirFilaArchivo;
+        tablaItems = this.FindControl<DataGrid>("TablaItems");
+        if (tablaItems != null) tablaItems.SelectionChanged += AlElegirItem;
+        caja = this.FindControl<TextBox>("CajaRegistro");
+        if (caja != null)
         {
-            if (tabla.SelectedItem is EtqFilaArchivo f) _ = Vm?.AbrirHojaAsync(f.IdHoja);
-        };
-        if (this.FindControl<DataGrid>("TablaItems") is { } items)
-            items.SelectionChanged += (_, _) =>
-            {
-                if (items.SelectedItem is EtqFilaArchivo f) _ = Vm?.NavegarAsync(f, +1);
-            };
-        bool escribiendo = false;
-        if (this.FindControl<TextBox>("CajaRegistro") is { } caja)
-        {
-            caja.TextChanged += (_, _) => FiltrarHojas(caja.Text);
-            caja.LostFocus += (_, _) =>
-            {
-                if (caja.Text is { Length: > 0 } t && escribiendo)
-                {
-                    escribiendo = false;
-                    caja.Text = "";
-                }
-            };
+            caja.TextChanged += CajaCambia;
+            caja.GotFocus += CajaEntra;
+            caja.KeyDown += CajaTeclas;
         }
-        if (this.FindControl<ItemsControl>("Campos") is { } campos &&
-            this.FindControl<Border>("CampoEnVuelo") is { } vuelo &&
-            this.FindControl<TextBlock>("CampoEnVueloTexto") is { } vueloTexto)
+        campos = this.FindControl<ItemsControl>("Campos");
+        vuelo = this.FindControl<Border>("CampoEnVuelo");
+        vueloTexto = this.FindControl<TextBlock>("CampoEnVueloTexto");
+        if (campos != null && vuelo != null && vueloTexto != null)
         {
-            Control? campo = null;
-            Point desde = default;
-            bool volando = false;
-            // This is a tunnel handler, so it sees the press before the TextBox or Button
-            // underneath can handle it and stop it.
-            campos.AddHandler(PointerPressedEvent, (_, e) =>
-            {
-                // A press only counts if it lands inside a TextBox or inside a Button with the "k"
-                // class. Anywhere else, campo is cleared and no drag can start.
-                if (e.Source is not Avalonia.Visual v ||
-                    v.GetSelfAndVisualAncestors().OfType<Control>()
-                     .FirstOrDefault(c => c is TextBox or Button &&
-                         (c is TextBox || ((Button)c).Classes.Contains("k"))) == null)
-                {
-                    campo = null; return;            // clic afuera: ni cuenta
-                }
-                campo = v.GetSelfAndVisualAncestors().OfType<Control>()
-                         .SkipWhile(c => c is not TextBox and not Button)
-                         .OfType<Control>().FirstOrDefault();
-                // The control is kept only if it belongs to a row of ItemsSource, matched on the
-                // row's TB property for a TextBox or on its Key property against the Button's Tag.
-                // Otherwise campo ends up null.
-                campo = campo is TextBox t2            ? campos.ItemsSource!.Cast<object>()
-                          .Select(r => r.GetType().GetProperty("TB")!.GetValue(r)).Contains(t2) ? t2 : null
-                      : campo is Button b2            ? campos.ItemsSource!.Cast<object>()
-                          .Select(r => r.GetType().GetProperty("Key")!.GetValue(r)).Contains(b2.Tag) ? b2 : null
-                      : null;
-                desde = e.GetPosition(campos); volando = false;
-            }, RoutingStrategies.Tunnel);
-            campos.PointerMoved += (_, e) =>
-            {
-                if (!e.GetCurrentPoint(campos).Properties.IsLeftButtonPressed ||
-                    campo is not { } c) return;
-                var p = e.GetPosition(campos);
-                if (!volando)
-                {                                    // hasta arrastrar de verdad
-                    // Movement under 4 px, summed over both axes, still counts as a click. For
-                    // example, 2 px right and 1 px down gives 3, so no drag starts and the release
-                    // focuses the TextBox.
-                    if (Math.Abs(p.X - desde.X) + Math.Abs(p.Y - desde.Y) < 4) return;
-                    volando = true;
-                    vueloTexto.Text = $"Soltar para agregar a \"{Vm!.TituloPresupuesto()}\"";
-                    vuelo.IsVisible = true;
-                    // The badge sits 10 px right of and 7 px below the pointer.
-                    vuelo.SetValue(Canvas.LeftProperty, p.X + 10);
-                    vuelo.SetValue(Canvas.TopProperty, p.Y + 7);
-                    return;
-                }
-                vuelo.SetValue(Canvas.LeftProperty, p.X + 10);
-                vuelo.SetValue(Canvas.TopProperty, p.Y + 7);
-            };
-            campos.PointerReleased += (_, _) =>
-            {
-                if (volando) _ = DejarCampoAsync();
-                else if (campo is TextBox t) t.Focus();       // ganar el foco: sin foco no edita
-                campo = null; volando = false; vuelo.IsVisible = false;
-            };
-            // Losing capture clears the same state as a release, so the badge never stays visible.
-            campos.PointerCaptureLost += (_, _) => { campo = null; volando = false; vuelo.IsVisible = false; };
+            campos.AddHandler(PointerPressedEvent, CampoPulsado, RoutingStrategies.Bubble);
+            campos.PointerMoved += CampoMovido;
+            campos.PointerReleased += CampoSoltado;
+            campos.PointerCaptureLost += CampoPerdido;
         }
-        // Posting at Loaded priority runs ConectarChips after the pending layout, not inside the
-        // DataContext change itself.
-        DataContextChanged += (_, _) => Dispatcher.UIThread.Post(ConectarChips, DispatcherPriority.Loaded);
+        DataContextChanged += AlCambiarVmArchivo;
     }
 
     // ===== Editar el texto sobre la etiqueta =====

@@ -4,7 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 using PrivoRix.ViewModels;
 using System;
 using System.Linq;
@@ -13,10 +13,6 @@ namespace PrivoRix.Views
 {
     public partial class EtiquetadorView : UserControl
     {
-        // ViewModel en ejecución (null durante el InitializeComponent)
-        EtiquetadorViewModel? Vm => DataContext as EtiquetadorViewModel;
-        public EtiquetadorView() { InitializeComponent(); }
-
         protected override void OnDataContextChanged(EventArgs e)
         {
             base.OnDataContextChanged(e);

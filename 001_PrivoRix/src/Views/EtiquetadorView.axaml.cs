@@ -13,7 +13,7 @@ using Avalonia.Styling;
 using Avalonia.VisualTree;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
-using PrivoRix.Services.Etiquetador;
+using static PrivoRix.Services.Etiquetador;
 
 namespace PrivoRix.Views;
 

@@ -384,17 +384,4 @@ public partial class EtiquetadorView : UserControl
         ed.Focus();
         ed.SelectAll();
     }
-
-    // --- La mesa de trabajo ---
-
-    private Border? mesaClic;
-    private LienzoEtiqueta? lienzoMesa;
-
-    // Pulsar con el botón izquierdo en la mesa (fuera de una caja de texto) empieza un marco.
-    private void MedirEn(object? s, PointerPressedEventArgs e)
-    {
-        // Presses inside a text box are left to the box.
-        if (e.Source is not TextBox && e.GetCurrentPoint(mesaClic).Properties.IsLeftButtonPressed)
-            lienzoMesa.EmpezarMarco(e);
-    }
 }
