@@ -21,6 +21,22 @@ public class InventarioRow
     public double CostoPromedio { get; init; }
     public string EstadoStock { get; init; } = ""; // OK | BAJO MÍNIMO | SIN STOCK
 
+    /// <summary>Letra y fondo del estado del stock: verde, ámbar, rojo; cualquier otro, gris.</summary>
+    public Avalonia.Media.IBrush StockFg => EstadoStock switch
+    {
+        "OK" => Paleta.Verde,
+        "BAJO MÍNIMO" => Paleta.Ambar,
+        "SIN STOCK" => Paleta.Rojo,
+        _ => Paleta.Gris,
+    };
+    public Avalonia.Media.IBrush StockBg => EstadoStock switch
+    {
+        "OK" => Paleta.FondoVerde,
+        "BAJO MÍNIMO" => Paleta.FondoAmbar,
+        "SIN STOCK" => Paleta.FondoRojo,
+        _ => Paleta.FondoGris,
+    };
+
     public string StockTexto => Stock.ToString("0.##", CultureInfo.GetCultureInfo("es-CL"));
     /// <summary>
     /// Formatted with the current culture, unlike StockTexto, which always uses es-CL.
