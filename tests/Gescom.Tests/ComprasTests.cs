@@ -1,0 +1,100 @@
+using PrivoRix.Data;
+using PrivoRix.Services;
+using PrivoRix.ViewModels;
+using Xunit;
+
+namespace Gescom.Tests;
+
+/// <summary>
+/// El menú Compras (J019–J026): cada pantalla que está en el build, a través de su view model
+/// real, sobre una base nueva con el admin conectado.
+/// </summary>
+[Collection("Db")]
+public class ComprasTests
+{
+    private static void BaseNueva()
+    {
+        var carpeta = Directory.CreateTempSubdirectory("gescom-com-");
+        Db.UsarRuta(Path.Combine(carpeta.FullName, "gescom.db"));
+        Db.EnsureCreated();
+        Auth.ReiniciarFreno();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+    }
+
+    private static long Producto(string codigo, string nombre)
+    {
+        using var cn = Db.Open();
+        Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta, costo, manejainventario) VALUES ($c, $n, 1, 1190, 500, 1)",
+            ("$c", codigo), ("$n", nombre));
+        return Db.LastInsertId(cn);
+    }
+
+    private static void Proveedor(string razon, string rut)
+    {
+        using var cn = Db.Open();
+        Db.Execute(cn, "INSERT INTO proveedores (razon_social, rut) VALUES ($r, $u)", ("$r", razon), ("$u", rut));
+    }
+
+    [Fact]
+    public void EgresosVarios_GuardaUnaBoletaYLaMuestra()
+    {
+        BaseNueva();
+        var vm = new EgresosVariosViewModel();
+        vm.NuevoEgresoCommand.Execute(null);
+        vm.IngProducto = "Cuenta de luz";
+        vm.IngTotal = "15000";
+        vm.GuardarEgresoCommand.Execute(null);
+        Assert.Equal("", vm.IngError);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Single(vm.Filas);
+    }
+
+    [Fact]
+    public void ComparadorPrecios_ProductoSinComprasNoTraeProveedores()
+    {
+        BaseNueva();
+        Producto("HARINA", "Harina 25 kg");
+        var vm = new ComparadorPreciosViewModel();
+        vm.Q = "Harina";
+        vm.BuscarCommand.Execute(null);
+        Assert.Empty(vm.Proveedores);
+    }
+
+    [Fact]
+    public void EstimadorCompras_ConsultaSinVentas()
+    {
+        BaseNueva();
+        Producto("AZUCAR", "Azúcar");
+        var vm = new EstimadorComprasViewModel();
+        vm.ConsultarCommand.Execute(null);
+        Assert.NotNull(vm.TotalNetoTexto);
+    }
+
+    [Fact]
+    public void OrdenesCompra_CreaUnaOrdenEnBorrador()
+    {
+        BaseNueva();
+        Producto("ACEITE", "Aceite 5 L");
+        Proveedor("Distribuidora Sur", "76.111.111-1");
+        var vm = new OrdenesCompraViewModel();
+        vm.NuevaCommand.Execute(null);
+        Assert.True(vm.NuevaAbierta, vm.Estado);
+        vm.NProveedor = Assert.Single(vm.Proveedores);
+        vm.NLineas[0].Producto = Assert.Single(vm.ProductosOc);
+        vm.NLineas[0].CantidadTxt = "12";
+        vm.NLineas[0].PrecioTxt = "4500";
+        vm.CrearNuevaCommand.Execute(null);
+        Assert.Equal("", vm.NError);
+        Assert.Single(vm.Ordenes);
+    }
+
+    [Fact]
+    public void ConciliacionCompras_SinFacturasNoHayLineas()
+    {
+        BaseNueva();
+        var vm = new ConciliacionComprasViewModel();
+        vm.RecargarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Empty(vm.Filas);
+    }
+}
