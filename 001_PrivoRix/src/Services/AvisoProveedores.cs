@@ -215,6 +215,30 @@ public static class AvisoProveedores
             "Para cualquier consulta o duda, por favor contactar a:\n\n" +
             "Atentamente,\n{empresa}\n{correo_empresa}\nTeléfono: {fono_empresa}");
 
+    /// <summary>
+    /// La plantilla guardada en config_empresa; cada parte vacía (o si no se puede leer) toma la
+    /// de <see cref="PorDefecto"/>.
+    /// </summary>
+    public static Plantilla Leer(TipoPlantilla t)
+    {
+        var def = PorDefecto(t);
+        try
+        {
+            using var cn = Db.Open();
+            var filas = Db.Query(cn, $"SELECT {Col(t, "asunto")} AS asunto, {Col(t, "cuerpo")} AS cuerpo FROM config_empresa WHERE id = 1");
+            if (filas.Count == 0) return def;
+            string asunto = Convert.ToString(filas[0]["asunto"]) ?? "";
+            string cuerpo = Convert.ToString(filas[0]["cuerpo"]) ?? "";
+            return new Plantilla(asunto.Trim().Length > 0 ? asunto : def.Asunto,
+                                 cuerpo.Trim().Length > 0 ? cuerpo : def.Cuerpo);
+        }
+        catch (Exception ex)
+        {
+            Bitacora.Escribir("Aviso a proveedores: leer plantilla", ex);
+            return def;
+        }
+    }
+
     public static void Guardar(TipoPlantilla t, Plantilla p)
     {
         using var cn = Db.Open();

@@ -596,7 +596,7 @@ public partial class BandejaFacturasViewModel : ViewModelBase, IRefrescable
             {
                 0 => "",
                 1 => "1 factura de un proveedor de servicios no se muestra aquí: es un gasto (está en Facturas de Compra)",
-                var n => $"{n.N0()} facturas de proveedores de servicios no se muestran aquí: son gastos (están en Facturas de Compra)",
+                var n => $"{InvComun.N0(n)} facturas de proveedores de servicios no se muestran aquí: son gastos (están en Facturas de Compra)",
             };
             Pintar();
             if (AbrirSiguienteAlVolver)
@@ -652,7 +652,7 @@ public partial class BandejaFacturasViewModel : ViewModelBase, IRefrescable
             {
                 0 => "",
                 1 => "Hay 1 factura más fuera de estas fechas",
-                var n => "Hay " + n.N0() + " facturas más fuera de estas fechas",
+                var n => "Hay " + InvComun.N0(n) + " facturas más fuera de estas fechas",
             };
         var filtradas = texto.Length == 0
             ? fichas
@@ -679,14 +679,14 @@ public partial class BandejaFacturasViewModel : ViewModelBase, IRefrescable
         Poner(Llegaron, ordenadas.Where(f => f.Etapa == PrototipoCompras.EtapaBandeja.Llego));
         Poner(PorRevisar, ordenadas.Where(f => f.Etapa == PrototipoCompras.EtapaBandeja.Revisar));
         Poner(Listas, ordenadas.Where(f => f.Etapa == PrototipoCompras.EtapaBandeja.Lista));
-        LlegaronN = Llegaron.Count.N0();
-        PorRevisarN = PorRevisar.Count.N0();
-        ListasN = Listas.Count.N0();
+        LlegaronN = InvComun.N0(Llegaron.Count);
+        PorRevisarN = InvComun.N0(PorRevisar.Count);
+        ListasN = InvComun.N0(Listas.Count);
         SinLlegaron = Llegaron.Count == 0;
         SinRevisar = PorRevisar.Count == 0;
         SinListas = Listas.Count == 0;
         HayListas = Listas.Count > 0;
-        ListasMonto = HayListas ? "$ " + Listas.Sum(f => f.F.Doc.Monto).N0() : "";
+        ListasMonto = HayListas ? "$ " + InvComun.N0(Listas.Sum(f => f.F.Doc.Monto)) : "";
         // When there are zero ready cards the text would be "Aprobar las 0 listas". HayListas is
         // false in that case.
         BotonAprobar = Listas.Count == 1 ? "Aprobar la factura lista" : $"Aprobar las {Listas.Count} listas";

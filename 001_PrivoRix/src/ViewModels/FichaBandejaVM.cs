@@ -1,6 +1,7 @@
 using Avalonia.Media;
 using PrivoRix.Services;
-using PrivoRix.Services.PrototipoCompras;
+using static PrivoRix.Services.PrototipoCompras;
+using LineaBandeja = PrivoRix.Services.PrototipoCompras.LineaBandeja;
 
 namespace PrivoRix.ViewModels;
 

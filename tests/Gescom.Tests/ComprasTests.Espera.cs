@@ -1,0 +1,53 @@
+using PrivoRix.Data;
+using PrivoRix.Services;
+using PrivoRix.ViewModels;
+using Xunit;
+
+namespace Gescom.Tests;
+
+/// <summary>
+/// Facturas, Subida masiva y Bandeja de facturas (J019–J021): entran al build de pruebas junto con
+/// ComprasViewModel, que espera ResultadoBusqueda (las filas de VentasViewModel.14.cs).
+/// </summary>
+[Collection("Db")]
+public class ComprasEsperaTests
+{
+    private static void BaseNueva()
+    {
+        var carpeta = Directory.CreateTempSubdirectory("gescom-com2-");
+        Db.UsarRuta(Path.Combine(carpeta.FullName, "gescom.db"));
+        Db.EnsureCreated();
+        Auth.ReiniciarFreno();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+    }
+
+    [Fact]
+    public void Facturas_BuscarSinComprasDejaLaListaVacia()
+    {
+        BaseNueva();
+        var vm = new ComprasViewModel();
+        vm.BuscarFacturasCommand.Execute(null);
+        Assert.False(vm.FacEstadoEsError, vm.FacEstado);
+        Assert.Empty(vm.Facturas);
+    }
+
+    [Fact]
+    public void PrototipoCompras_LaFacturaDeEjemploAbreSuRevisionConSusLineas()
+    {
+        BaseNueva();
+        var vm = new PrototipoComprasViewModel();
+        vm.FacturaDeEjemploCommand.Execute(null);
+        Assert.Equal(4, vm.Lineas.Count);
+    }
+
+    [Fact]
+    public void BandejaFacturas_SinFacturasLasColumnasQuedanVacias()
+    {
+        BaseNueva();
+        var vm = new BandejaFacturasViewModel();
+        vm.Refrescar();
+        Assert.Empty(vm.Llegaron);
+        Assert.Empty(vm.Listas);
+        Assert.Equal("0", vm.ListasN);
+    }
+}
