@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Gescom.Tests;
 
+[Collection("Db")]
 public class DbTests
 {
     [Fact]
