@@ -78,4 +78,55 @@ public class ServiciosExternosTests
             Assert.Empty(Directory.GetFiles(Carpetas.Descargas, "Setup-Gescom-99.0.0*.exe"));
         }
     }
+
+    [Fact]
+    public async Task PuenteSii_LasBoletasTomanFoliosSeguidos_YElRegistroDeVentasLasMuestra()
+    {
+        using var puente = new Stub("puente_sii.py", SiiBridge.Puerto);
+        BaseNueva();
+        long producto, v1, v2;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "UPDATE config_empresa SET rut = '76123456-0' WHERE id = 1");
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, precio_venta, activo) VALUES ('B-1', 'Pan', 1190, 1)");
+            producto = Db.LastInsertId(cn);
+            long Venta(double total)
+            {
+                Db.Execute(cn, @"INSERT INTO ventas (fecha, tipo_documento, es_venta, total, neto, iva, estado_pago, sucursal_id, usuario_id)
+                                 VALUES (datetime('now','localtime'), 'BOLETA', 1, $t, $n, $t - $n, 'PAGADO', $s, $u)",
+                    ("$t", total), ("$n", Math.Round(total / 1.19)), ("$s", Session.SucursalId), ("$u", Session.UserId));
+                long id = Db.LastInsertId(cn);
+                Db.Execute(cn, "INSERT INTO ventas_detalles (venta_id, producto_id, cantidad, precio_unitario, subtotal) VALUES ($v, $p, 1, $t, $t)",
+                    ("$v", id), ("$p", producto), ("$t", total));
+                return id;
+            }
+            v1 = Venta(1190);
+            v2 = Venta(2380);
+        }
+
+        // Sin sesión en el SII la boleta no sale y queda para reintentar.
+        var sinSesion = await BoletaSii.EmitirDeVentaAsync(v1);
+        Assert.False(sinSesion.Ok);
+        Assert.True(sinSesion.Reintentable);
+
+        await SiiBridge.GuardarEIniciarSesionAsync("11111111-1", "clave-sii");
+        var b1 = await BoletaSii.EmitirDeVentaAsync(v1);
+        var b2 = await BoletaSii.EmitirDeVentaAsync(v2);
+        Assert.True(b1.Ok, b1.Mensaje);
+        Assert.True(b2.Ok, b2.Mensaje);
+        Assert.Equal(long.Parse(b1.Folio) + 1, long.Parse(b2.Folio));
+        using (var cn = Db.Open())
+            Assert.Equal(b2.Folio, Db.Scalar<string>(cn, "SELECT doc_numero FROM ventas WHERE id = $v", ("$v", v2)));
+        // El PDF de la boleta queda adjunto a la venta: la misma venta no se boletea dos veces.
+        Assert.False((await BoletaSii.EmitirDeVentaAsync(v1)).Ok);
+
+        var rcv = await SiiBridge.ConsultarRegistroAsync(DateTime.Today.ToString("yyyy-MM"), true, "76123456-0");
+        Assert.Equal(new[] { b1.Folio, b2.Folio }, rcv.Documentos.Select(d => d.Folio).OrderBy(f => long.Parse(f)));
+
+        // La impresión: el puente dibuja el comprobante y lp (stubs/bin) lo encola en la impresora predeterminada.
+        Environment.SetEnvironmentVariable("GESCOM_STUBS_DATOS", puente.Datos);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(puente.Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Assert.Null(await ImpresionDirecta.ImprimirAsync($"<p>Boleta N° {b2.Folio}</p>", "", "boleta", conVistaPrevia: false));
+        Assert.Single(Directory.GetFiles(Path.Combine(puente.Datos, "impresiones"), "*boleta_*.pdf"));
+    }
 }

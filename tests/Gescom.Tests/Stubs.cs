@@ -24,24 +24,33 @@ internal sealed class Stub : IDisposable
 
     private readonly Process _proceso;
     public string Datos { get; }
+    public string Stubs { get; }
 
     public Stub(string script, int puerto, params (string, string)[] entorno)
     {
+        if (Escucha(puerto)) throw new InvalidOperationException($"El puerto {puerto} ya lo ocupa otro programa.");
         var dir = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        Stubs = Path.Combine(dir, "stubs");
         Datos = Directory.CreateTempSubdirectory("gescom-stub-").FullName;
-        var psi = new ProcessStartInfo("python3", $"\"{Path.Combine(dir, "stubs", script)}\" --puerto {puerto}")
+        var psi = new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, script)}\" --puerto {puerto}")
         { RedirectStandardError = true, RedirectStandardOutput = true };
         psi.Environment["GESCOM_STUBS_DATOS"] = Datos;
         foreach (var (k, v) in entorno) psi.Environment[k] = v;
         _proceso = Process.Start(psi)!;
         for (int i = 0; i < 100; i++)
         {
-            try { using var c = new TcpClient("127.0.0.1", puerto); return; }
-            catch (SocketException) { Thread.Sleep(100); }
+            if (Escucha(puerto)) return;
+            Thread.Sleep(100);
         }
         Dispose();
         throw new InvalidOperationException($"{script} no arrancó en el puerto {puerto}");
+    }
+
+    private static bool Escucha(int puerto)
+    {
+        try { using var c = new TcpClient("127.0.0.1", puerto); return true; }
+        catch (SocketException) { return false; }
     }
 
     public void Dispose()
