@@ -54,6 +54,23 @@ public class InventarioTests
     }
 
     [Fact]
+    public void ConsolidadoInventario_BuscaYGuardaElStockEditado()
+    {
+        BaseNueva();
+        long id = Producto("TORN", "Tornillo", stock: 10);
+        var vm = new ConsolidadoInventarioViewModel();
+        vm.Codigo = "TORN";
+        vm.BuscarCommand.Execute(null);
+        var fila = Assert.Single(vm.Filas);
+        Assert.Equal(10, fila.Stock, 3);
+        vm.LapizFila(fila);
+        fila.StockEdit = "8";
+        vm.GuardarEdicionCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Equal(8, Stock(id), 3);
+    }
+
+    [Fact]
     public void ConteoInventario_EmpiezaUnConteo()
     {
         BaseNueva();

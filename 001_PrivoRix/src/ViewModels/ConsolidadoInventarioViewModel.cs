@@ -518,6 +518,10 @@ public partial class ConsolidadoInventarioViewModel : ViewModelBase, IEnVivo, IR
             new double[] { 12, 24, 18, 16, 36, 12, 12, 14, 18, 14, 18 }).Item2;
     }
 
+    // Parte de nombre de archivo: letras y dígitos; lo demás, guion bajo.
+    private static string Slug(string texto) =>
+        System.Text.RegularExpressions.Regex.Replace(texto.Trim().ToLowerInvariant(), @"[^\p{L}\p{N}]+", "_").Trim('_');
+
     public List<ComboItem> SucursalesKdx { get; }
     public List<ComboItem> UsuariosKdx { get; }
 

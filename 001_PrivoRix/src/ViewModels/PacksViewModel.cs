@@ -50,19 +50,7 @@ public partial class CompPackRow : ObservableObject
     public new void OnPropertyChanged(string nombre) => base.OnPropertyChanged(nombre);
 }
 
-/// <summary>Resultado de búsqueda para armar el pack.</summary>
-public class ResultadoBusqueda
-{
-    public long Id { get; set; }
-    public string Codigo { get; set; } = "";
-    public string Nombre { get; set; } = "";
-    public double Precio { get; set; }
-    public double Stock { get; set; }
-    /// <summary>
-    /// Rounded to whole pesos with es-CL grouping: 12345.6 is shown as "$12.346".
-    /// </summary>
-    public string PrecioTexto => "$" + Math.Round(Precio).ToString("N0", CultureInfo.GetCultureInfo("es-CL"));
-}
+// Resultado de búsqueda para armar el pack: ResultadoBusqueda de VentasViewModel.14.cs.
 
 /// <summary>
 /// Packs / combos (BR-20 / RN-12). Equivalente a frmpacks.fm: al crear un producto con es_pack=1

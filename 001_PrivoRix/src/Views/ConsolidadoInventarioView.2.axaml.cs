@@ -31,12 +31,12 @@ public partial class ConsolidadoInventarioView : UserControl
         }, RoutingStrategies.Bubble, handledEventsToo: false);
 
         // Enter en las cajas de búsqueda dispara el filtro correspondiente
-        FindControl<TextBox>("CodigoBox")!.KeyDown += (_, e) =>
+        this.FindControl<TextBox>("CodigoBox")!.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && DataContext is ConsolidadoInventarioViewModel vm)
                 vm.BuscarCommand.Execute(null);
         };
-        FindControl<TextBox>("ProductoKdxBox")!.KeyDown += (_, e) =>
+        this.FindControl<TextBox>("ProductoKdxBox")!.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && DataContext is ConsolidadoInventarioViewModel vm)
                 vm.BuscarKardexCommand.Execute(null);
@@ -44,7 +44,7 @@ public partial class ConsolidadoInventarioView : UserControl
 
         // En el modal de edición, Enter en cualquiera de los 3 campos guarda
         foreach (var nombre in new[] { "EdProductoBox", "EdStockBox", "EdPrecioBox" })
-            FindControl<TextBox>(nombre)!.KeyDown += (_, e) =>
+            this.FindControl<TextBox>(nombre)!.KeyDown += (_, e) =>
             {
                 if (e.Key != Key.Enter || DataContext is not ConsolidadoInventarioViewModel vm) return;
                 vm.GuardarEdicionCommand.Execute(null);
@@ -71,7 +71,7 @@ public partial class ConsolidadoInventarioView : UserControl
             {
                 if (e.PropertyName == nameof(ConsolidadoInventarioViewModel.FilaEnfocada) && vm.FilaEnfocada != null)
                 {
-                    var grid = FindControl<DataGrid>("TablaConsolidado")!;
+                    var grid = this.FindControl<DataGrid>("TablaConsolidado")!;
                     // The row is captured now, so the deferred scroll targets the row focused at
                     // change time even if FilaEnfocada changes again.
                     var fila = vm.FilaEnfocada;
@@ -83,7 +83,7 @@ public partial class ConsolidadoInventarioView : UserControl
                     // the stock box can take focus once the edit dialog is shown.
                     Dispatcher.UIThread.Post(() =>
                     {
-                        var box = FindControl<TextBox>("EdStockBox");
+                        var box = this.FindControl<TextBox>("EdStockBox");
                         if (box == null) return;
                         box.Focus();
                         box.SelectAll();
