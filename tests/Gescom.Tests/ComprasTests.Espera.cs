@@ -32,6 +32,23 @@ public class ComprasEsperaTests
     }
 
     [Fact]
+    public void Facturas_IngresarAManoRegistraLaCompraYLaLista()
+    {
+        BaseNueva();
+        var vm = new ComprasViewModel();
+        vm.IngresarFacturaManualCommand.Execute(null);
+        vm.RazonProveedor = "Ferretería Uno";
+        vm.Folio = "771";
+        vm.LibreDescripcion = "Flete";
+        vm.AgregarLibreCommand.Execute(null);
+        vm.Lineas[0].NetoUnitario = 10000;
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        vm.BuscarFacturasCommand.Execute(null);
+        Assert.Contains(vm.Facturas, f => f.Folio == "771");
+    }
+
+    [Fact]
     public void PrototipoCompras_LaFacturaDeEjemploAbreSuRevisionConSusLineas()
     {
         BaseNueva();
