@@ -344,7 +344,7 @@ public partial class ComprasViewModel : ViewModelBase, IRefrescable
     public bool SiiPuedeImportar => SiiMarcadas > 0 && !SiiCargando && !SiiImportando;
 
     /// <summary>Hay adónde navegar y la Subida masiva está disponible.</summary>
-    private bool PuedeOfrecerSubida => _irA != null && PrivoRix.Services.PrototipoCompras.SubidaMasivaDisponible;
+    public bool PuedeOfrecerSubida => _irA != null && PrivoRix.Services.PrototipoCompras.SubidaMasivaDisponible;
 
     /// <summary>Cierra las ventanas de descarga y lleva a la Subida masiva.</summary>
     [RelayCommand]
