@@ -5,7 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using PrivoRix.Services.Adjuntos;
+using static PrivoRix.Services.Adjuntos;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
