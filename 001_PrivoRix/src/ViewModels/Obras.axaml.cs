@@ -535,7 +535,7 @@ public partial class ObrasViewModel
                     // The attachment is only attempted after the sale exists, because it needs
                     // ventaId. A null result from Guardar means the PDF was attached; any other
                     // value is the reason it was not.
-                    var adjunto = em.Pdf is null ? null : FacturaAdjunta.Guardar(ventaId, "Factura_" + folio + ".pdf", em.Pdf, promover: true);
+                    var adjunto = em.Pdf is null ? null : FacturaAdjunta.Guardar(ventaId, "Factura_" + folio + ".pdf", em.Pdf, auditar: true);
                     var pdf = em.Pdf is null
                         ? " El SII aún no entregó el PDF: adjúntalo después desde Consulta Venta."
                         : adjunto is null

@@ -149,7 +149,7 @@ public partial class ObrasViewModel : ViewModelBase, IEnVivo, IRefrescable
     {
         GProtocolos.Clear();
         using var conn = Db.Open();
-        var obra = obraId is { } id ? TerrenoService.Obras(conn, soloActivos: false).FirstOrDefault(x => x.Id == id) : null;
+        var obra = obraId is { } id ? TerrenoService.Obras(conn, soloVigentes: false).FirstOrDefault(x => x.Id == id) : null;
         var suyos = obra == null ? new List<long>() : TerrenoService.ProtocolosDeObra(conn, obra.Id);
         var reps  = obra == null ? new Dictionary<long, int>() : TerrenoService.RepeticionesDeObra(conn, obra.Id);
         // Activos o marcados para esta obra (una obra antigua puede lucir uno que después apagaron).
