@@ -51,4 +51,15 @@ public partial class ObrasTests
         Assert.Equal("Montaje de ductos", vm.ProcTitulo);
         Assert.Equal("Trazar", Assert.Single(vm.ProcPasos).Titulo);
     }
+
+    [Fact]
+    public void EjecutadoObra_SinAvanceMuestraLaObraSinPartidas()
+    {
+        BaseNueva();
+        var (id, err) = ObrasService.GuardarObra(null, "OB-9", "Galpón Norte", null, "", null, null, 0, 0, 0, 0, "");
+        Assert.Null(err);
+        var vm = new EjecutadoObraViewModel(id);
+        Assert.Equal(id, vm.Obra?.Id);
+        Assert.Empty(vm.Partidas);
+    }
 }
