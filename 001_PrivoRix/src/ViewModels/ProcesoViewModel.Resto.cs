@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using PrivoRix.Data;
+using PrivoRix.Models;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
@@ -80,5 +81,55 @@ public partial class ProcesoViewModel
                 ("$o", k + 1), ("$i", hermanas[k]));
         tx.Commit();
         return null;
+    }
+
+    // Copiados de ProcesoViewModel.6.cs (que queda fuera: sus campos repiten los de .cs y .2.cs).
+    /// <summary>
+    /// Every change to the pallet search text reloads the pieces, with no debounce.
+    /// </summary>
+    partial void OnBuscarPaletaChanged(string value) => CargarPiezas();
+    partial void OnBuscarPiezaChanged(string value) => CargarPiezasInsumos();
+
+    // Cambiar de paleta o de producto lo que se VE → redibujar (los datos son los de la paleta,
+    // no cambian al usar estos dos combos).
+    partial void OnPerfilSelChanged(ComboItem? value) { if (!_cargando) Dibujar(); }
+    /// <summary>
+    /// Changing the selected product only redraws: the loaded pallet data stays as it is, so
+    /// nothing is reloaded here.
+    /// </summary>
+    partial void OnProductoSelChanged(ComboItem? value) { if (!_cargando) Dibujar(); }
+    /// <summary>
+    /// While _cargando is set, the date pickers can change without redrawing, so a load does
+    /// not trigger a redraw for each property it fills.
+    /// </summary>
+    partial void OnDesdeChanged(DateTime? value) { if (!_cargando) Dibujar(); }
+    partial void OnHastaChanged(DateTime? value) { if (!_cargando) Dibujar(); }
+
+    /// <summary>
+    /// Viendo, EditorVisible and SinCaminoVisible are raised by name, so a rename of those
+    /// properties needs the strings here changed too.
+    /// </summary>
+    partial void OnEditandoChanged(bool value)
+    {
+        OnPropertyChanged("Viendo");
+        OnPropertyChanged("EditorVisible");
+        OnPropertyChanged("SinCaminoVisible");
+    }
+
+    /// <summary>
+    /// HaySensorControl is read from SensorControlTxt, so the view needs to hear about it
+    /// whenever the sensor message changes.
+    /// </summary>
+    partial void OnSensorControlTxtChanged(string value) => OnPropertyChanged(nameof(HaySensorControl));
+    partial void OnEditandoArbolChanged(bool value) => OnPropertyChanged(nameof(ViendoArbol));
+    /// <summary>
+    /// The unit is only overwritten when the chosen supply has a known unit in _unidades; with
+    /// a null choice or an unknown supply, the unit that was already typed stays.
+    /// </summary>
+    partial void OnIngredienteElegidoChanged(ComboItem? value)
+    {
+        // Sugerir la unidad conocida del insumo elegido.
+        if (value != null && _unidades.TryGetValue(value.Id, out var uSug))
+            IngredienteUnidad = uSug;
     }
 }
