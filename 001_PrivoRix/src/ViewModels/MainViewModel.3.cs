@@ -20,7 +20,7 @@ public partial class MainViewModel : ViewModelBase
         // Home opens the cylinder screen instead of the normal start screen when the app runs as
         // the cylinder app; the choice is made once per build.
         Items.Add(new NavItem("Inicio", "IconInicio",
-            Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel(IrA))));
+            pend("Inicio"))); // pend: vuelve a Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel(IrA)) cuando CilindrosViewModel e InicioViewModel entren
 
         // The contracted module list is read once and kept in _modulosDelMenu, so every check
         // below uses the same set for this build.
@@ -123,12 +123,12 @@ public partial class MainViewModel : ViewModelBase
         // PrototipoCompras decide whether the row gets a key or "\0".
         Grupo("Compras", "IconCompras",
             ("Bandeja de facturas",
-             BandejaFacturasViewModel.Disponible ? "compras_acceso" : "\0",
-             () => new BandejaFacturasViewModel(), null, "IconCajaFlechaArriba"),
-            ("Facturas", "compras_acceso", () => new ComprasViewModel(), null, "IconDocumentoTexto"),
-            (PrototipoComprasViewModel.Titulo,
+             "\0", // pend: vuelve a BandejaFacturasViewModel.Disponible ? "compras_acceso" : "\0", cuando BandejaFacturasViewModel entre
+             pend("Bandeja de facturas"), null, "IconCajaFlechaArriba"), // pend: vuelve a () => new BandejaFacturasViewModel() cuando BandejaFacturasViewModel entre
+            ("Facturas", "compras_acceso", pend("Facturas"), null, "IconDocumentoTexto"), // pend: vuelve a () => new ComprasViewModel() cuando ComprasViewModel entre
+            ("Subida masiva Factura", // pend: vuelve a PrototipoComprasViewModel.Titulo cuando PrototipoComprasViewModel entre
              PrototipoCompras.SubidaMasivaDisponible ? "compras_acceso" : "\0",
-             () => new PrototipoComprasViewModel(), null, "IconBalanza"),
+             pend("Subida masiva Factura"), null, "IconBalanza"), // pend: vuelve a () => new PrototipoComprasViewModel() cuando PrototipoComprasViewModel entre
             ("Conciliación de Compras", PrototipoCompras.ModoDirecto() ? "\0" : "inv_conciliacion",
              () => new ConciliacionComprasViewModel(), null, "IconBalanza"),
             // En industria las órdenes de compra viven bajo fab_costos (Industria > Planificar).
@@ -140,7 +140,7 @@ public partial class MainViewModel : ViewModelBase
 
         // lazyInventario is created but no row here uses it; each inventory row builds its own
         // view.
-        var lazyInventario = new Lazy<ConsolidadoInventarioViewModel>(() => new ConsolidadoInventarioViewModel());
+        // pend: vuelve cuando ConsolidadoInventarioViewModel entre: var lazyInventario = new Lazy<ConsolidadoInventarioViewModel>(() => new ConsolidadoInventarioViewModel());
         Grupo("Inventario", "IconInventario",
             ("Inventario", "inv_consultar", () => new InventarioViewModel(), null, "IconPortapapelesDatos"),
             ("Conteo de Inventario", "inv_cambiar_stock", () => new ConteoInventarioViewModel(), null, "IconEscaner"),
@@ -177,8 +177,8 @@ public partial class MainViewModel : ViewModelBase
             // All cylinder rows share one CilindrosViewModel. The tag "cil:n" tells it which
             // section to show, so "cil:4" coming after "cil:6" is menu order, not tab order. Rows
             // that differ only by tag open the same instance.
-            var lazyCil = new Lazy<CilindrosViewModel>(() => new CilindrosViewModel());
-            ViewModelBase cil() => lazyCil.Value;
+            // pend: vuelve cuando CilindrosViewModel entre: var lazyCil = new Lazy<CilindrosViewModel>(() => new CilindrosViewModel());
+            ViewModelBase cil() => pend("Cilindros")(); // pend: vuelve a lazyCil.Value cuando CilindrosViewModel entre
             Grupo("Cilindros", "IconCilindro",
                 ("Resumen de cilindros", "cil_ver", cil, "cil:0", "IconGraficoMultiple"),
                 ("Lista de cilindros", "cil_ver", cil, "cil:1", "IconListaVinetas"),
@@ -200,7 +200,7 @@ public partial class MainViewModel : ViewModelBase
                 ("Producción", "prod_pedidos", () => new ProduccionViewModel(), null, "IconProduccion"),
                 ("Órdenes", "prod_ordenes", () => new OrdenesProduccionViewModel(), null, "IconPortapapelesTarea"),
                 ("Entregas", "prod_entregas", () => new EntregasProduccionViewModel(), null, "IconCamion"),
-                ("Prefactura", "prod_facturar", () => new PrefacturaProduccionViewModel(), null, "IconReciboDinero"),
+                ("Prefactura", "prod_facturar", pend("Prefactura"), null, "IconReciboDinero"), // pend: vuelve a () => new PrefacturaProduccionViewModel() cuando PrefacturaProduccionViewModel entre
                 ("Precios por cliente", "prod_precios", () => new PreciosClienteViewModel(), null, "IconEtiquetas"),
                 ("Mermas", "prod_mermas", () => new MermasViewModel(), null, "IconFlechaTendenciaBaja"),
                 ("Informe de producción", "prod_informe", () => new InformeProduccionViewModel(), null, "IconGraficoMultiple"),
@@ -240,21 +240,21 @@ public partial class MainViewModel : ViewModelBase
                 ("Centros de trabajo", "fab_config", () => new CentrosTrabajoViewModel(), null, "IconOpciones"),
                 ("Balanceo de línea", "fab_planta", () => new BalanceoViewModel(), null, "IconBarras"),
                 ("Cambios de ingeniería y documentos", "fab_ingenieria", () => new IngenieriaViewModel(), null, "IconListaVinetas"),
-                ("Diagramas del proceso", "fab_ingenieria", () => new ProcesoViewModel(IrA), null, "IconGraficoMultiple"),
+                ("Diagramas del proceso", "fab_ingenieria", pend("Diagramas del proceso"), null, "IconGraficoMultiple"), // pend: vuelve a () => new ProcesoViewModel(IrA) cuando ProcesoViewModel entre
                 ("Productos a medida", "fab_ingenieria", () => new ProductosMedidaViewModel(), null, "IconListaVinetas"),
                 ("Lotes y trazabilidad", "fab_planta", () => new LotesViewModel(), null, "IconEtiquetas"),
                 ("Números de serie y garantías", "fab_planta", () => new SeriesViewModel(), null, "IconEtiquetas"),
                 // ── Calidad ──
                 ("§Calidad", "", null, null, null),
-                ("Calidad", "fab_calidad", () => new CalidadViewModel(), null, "IconEscudoOk"),
+                ("Calidad", "fab_calidad", pend("Calidad"), null, "IconEscudoOk"), // pend: vuelve a () => new CalidadViewModel() cuando CalidadViewModel entre
                 // Abre directo la pestaña de control estadístico (SPC).
                 ("¿Mi proceso va bien?", "fab_calidad",
-                    () => new CalidadViewModel { Pestania = 6, TituloPantalla = "¿Mi proceso va bien?", TecnicoPantalla = "CONTROL ESTADÍSTICO DEL PROCESO · SPC" }, null, "IconTendencia"),
+                    pend("¿Mi proceso va bien?"), null, "IconTendencia"), // pend: vuelve a () => new CalidadViewModel { Pestania = 6, TituloPantalla = "¿Mi proceso va bien?", TecnicoPantalla = "CONTROL ESTADÍSTICO DEL PROCESO · SPC" } cuando CalidadViewModel entre
                 ("Reclamos de clientes (8D)", "fab_calidad", () => new ReclamosViewModel(), null, "IconEscudoOk"),
                 ("Inocuidad (HACCP y BPM)", "fab_calidad", () => new HaccpViewModel(), null, "IconEscudoOk"),
                 ("Rotulado de alimentos", "fab_calidad", () => new RotuladoViewModel(), null, "IconEscudoOk"),
                 ("Auditorías internas", "fab_calidad", () => new AuditoriasViewModel(), null, "IconLibroOk"),
-                ("Calidad de proveedores", "fab_calidad", () => new ProveedoresCalidadViewModel(), null, "IconCamion"),
+                ("Calidad de proveedores", "fab_calidad", pend("Calidad de proveedores"), null, "IconCamion"), // pend: vuelve a () => new ProveedoresCalidadViewModel() cuando ProveedoresCalidadViewModel entre
                 ("Costo de la calidad", "fab_costos", () => new CostoCalidadViewModel(), null, "IconBalanza"),
                 ("Calidad para clientes exigentes", "fab_calidad", () => new CalidadReguladaViewModel(), null, "IconEscudoOk"),
                 // ── Mantener ──
@@ -289,14 +289,14 @@ public partial class MainViewModel : ViewModelBase
         // With both "obras" and "terreno", Obras is shown inside Terreno instead. With only
         // "obras", it stands alone, desktop only.
         if (modulos.Contains("obras") && !Plataforma.EsTelefono && !obrasPlan)
-            Add("Obras", "IconInventario", "obr_ver", () => new ObrasViewModel());
+            Add("Obras", "IconInventario", "obr_ver", pend("Obras")); // pend: vuelve a () => new ObrasViewModel() cuando ObrasViewModel entre
         // The phone and desktop Terreno groups have opposite device conditions, so at most one of
         // them is built.
         if (modulos.Contains("terreno") && Plataforma.EsTelefono)
         {
             // En el teléfono, el trabajador de terreno solo marca su jornada.
             Grupo("Terreno", "IconUbicacion",
-                ("Mi jornada", "terr_marcar", () => new MiJornadaViewModel(), null, "IconPersonaCirculo"));
+                ("Mi jornada", "terr_marcar", pend("Mi jornada"), null, "IconPersonaCirculo")); // pend: vuelve a () => new MiJornadaViewModel() cuando MiJornadaViewModel entre
         }
 
         if (modulos.Contains("terreno") && !Plataforma.EsTelefono)
@@ -304,52 +304,52 @@ public partial class MainViewModel : ViewModelBase
             // Several rows below open the same view type with a different Pestania or Modo. Each
             // click creates a new instance, unlike the shared cylinder view.
             Grupo("Terreno", "IconUbicacion",
-                ("Inicio de operación", "terr_ver", () => new OperacionViewModel(IrA, TieneEntrada), null, "IconInicio"),
-                ("Estados de avance y procedimientos", "terr_ver", () => new DocumentosTerrenoViewModel(), null, "IconPortapapelesTarea"),
+                ("Inicio de operación", "terr_ver", pend("Inicio de operación"), null, "IconInicio"), // pend: vuelve a () => new OperacionViewModel(IrA, TieneEntrada) cuando OperacionViewModel entre
+                ("Estados de avance y procedimientos", "terr_ver", pend("Estados de avance y procedimientos"), null, "IconPortapapelesTarea"), // pend: vuelve a () => new DocumentosTerrenoViewModel() cuando DocumentosTerrenoViewModel entre
                 // Con el plan de obras se muestra su gestión; sin obras, la configuración de terreno.
                 obrasPlan
-                    ? ("Obras", "obr_ver", () => new ObrasViewModel(), null, "IconUbicacion")
+                    ? ("Obras", "obr_ver", pend("Obras"), null, "IconUbicacion") // pend: vuelve a () => new ObrasViewModel() cuando ObrasViewModel entre
                     : ("Obras y geocercas", "terr_editar", () => new ConfigTerrenoViewModel(), null, "IconUbicacion"),
                 ("Cuadrillas", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 4 }, null, "IconPersonasLista"),
-                ("Programa de trabajo", "terr_ver", () => new ProgramaTrabajoViewModel(IrA), null, "IconCalendarioMes"),
-                ("Tableros", "terr_tableros", () => new TablerosViewModel(), null, "IconCuadricula"),
+                ("Programa de trabajo", "terr_ver", pend("Programa de trabajo"), null, "IconCalendarioMes"), // pend: vuelve a () => new ProgramaTrabajoViewModel(IrA) cuando ProgramaTrabajoViewModel entre
+                ("Tableros", "terr_tableros", pend("Tableros"), null, "IconCuadricula"), // pend: vuelve a () => new TablerosViewModel() cuando TablerosViewModel entre
                 ("Hoy en terreno", "terr_ver", () => new TerrenoViewModel(IrA), null, "IconCalendarioDia"),
                 ("Ejecutado de la obra", "terr_ver", () => new EjecutadoObraViewModel(0), null, "IconOk"),
                 ("Inconvenientes", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaInconvenientes }, null, "IconAlerta"),
                 ("Visor de obras", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 1 }, null, "IconMapa"));
             Grupo("Personal en terreno", "IconPersonaCirculo",
-                ("Mi jornada", "terr_marcar", () => new MiJornadaViewModel(), null, "IconPersonaCirculo"),
+                ("Mi jornada", "terr_marcar", pend("Mi jornada"), null, "IconPersonaCirculo"), // pend: vuelve a () => new MiJornadaViewModel() cuando MiJornadaViewModel entre
                 ("Dónde está el personal", "terr_ver", () => new PersonalTerrenoViewModel(), null, "IconUbicacion"),
                 ("Asistencia", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaAsistencia }, null, "IconReloj"),
                 ("Movimientos del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 2 }, null, "IconListaVinetas"),
                 ("Bitácora del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 4 }, null, "IconLibroOk"),
-                ("Tareas del personal", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 1, Modo = "tareas" }, null, "IconPortapapelesTarea"),
+                ("Tareas del personal", "terr_ver", pend("Tareas del personal"), null, "IconPortapapelesTarea"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 1, Modo = "tareas" } cuando GestionTerrenoViewModel entre
                 ("Trabajadores y acuerdo de uso", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 1 }, null, "IconTarjetaContacto"));
             Grupo("Maestranza", "IconPortapapelesAjustes",
-                ("Órdenes de fabricación", "terr_ver", () => new MaestranzaViewModel(), null, "IconPortapapelesAjustes"),
-                ("Consulta por etapa", "terr_ver", () => new MaestranzaViewModel { Pestania = 1 }, null, "IconListaVinetas"),
-                ("Revisiones de taller", "terr_ver", () => new MaestranzaViewModel { Pestania = 2 }, null, "IconEscudoOk"),
-                ("Análisis de planos", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"));
+                ("Órdenes de fabricación", "terr_ver", pend("Órdenes de fabricación"), null, "IconPortapapelesAjustes"), // pend: vuelve a () => new MaestranzaViewModel() cuando MaestranzaViewModel entre
+                ("Consulta por etapa", "terr_ver", pend("Consulta por etapa"), null, "IconListaVinetas"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 1 } cuando MaestranzaViewModel entre
+                ("Revisiones de taller", "terr_ver", pend("Revisiones de taller"), null, "IconEscudoOk"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 2 } cuando MaestranzaViewModel entre
+                ("Análisis de planos", "terr_ver", pend("Análisis de planos"), null, "IconDocumentoTexto")); // pend: vuelve a () => new MaestranzaViewModel { Pestania = 4 } cuando MaestranzaViewModel entre
             Grupo("Despensa", "IconCajaFlechaArriba",
                 ("Entregar material", "terr_ver", () => new MaterialesTerrenoViewModel(IrA), null, "IconCajaFlechaArriba"),
-                ("Petición de materiales", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 5, Modo = "peticiones" }, null, "IconCarrito"),
+                ("Petición de materiales", "terr_ver", pend("Petición de materiales"), null, "IconCarrito"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 5, Modo = "peticiones" } cuando GestionTerrenoViewModel entre
                 ("Stock crítico", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaStock }, null, "IconAlerta"),
-                ("Guías de despacho", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 4, Modo = "guias" }, null, "IconCamion"),
-                ("Rendición de gastos", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 3, Modo = "gastos" }, null, "IconBilletera"));
+                ("Guías de despacho", "terr_ver", pend("Guías de despacho"), null, "IconCamion"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 4, Modo = "guias" } cuando GestionTerrenoViewModel entre
+                ("Rendición de gastos", "terr_ver", pend("Rendición de gastos"), null, "IconBilletera")); // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 3, Modo = "gastos" } cuando GestionTerrenoViewModel entre
             Grupo("Flota", "IconCamion",
-                ("Tablero de flota", "terr_ver", () => new FlotaTableroViewModel(IrA), null, "IconCuadricula"),
+                ("Tablero de flota", "terr_ver", pend("Tablero de flota"), null, "IconCuadricula"), // pend: vuelve a () => new FlotaTableroViewModel(IrA) cuando FlotaTableroViewModel entre
                 ("Vehículos y maquinaria", "terr_ver", () => new FlotaTerrenoViewModel(), null, "IconCamion"),
                 ("Kilometraje y combustible", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 1 }, null, "IconVelocimetro"),
                 ("Mantenciones", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 2 }, null, "IconPortapapelesAjustes"));
             Grupo("Reportes de producción", "IconGraficoMultiple",
                 ("Panel de rendimiento", "terr_ver", () => new RendimientoViewModel(IrA), null, "IconGraficoMultiple"),
-                ("Centros de costo", "terr_costos", () => new GestionTerrenoViewModel { Modo = "costos" }, null, "IconCalculadoraDinero"),
+                ("Centros de costo", "terr_costos", pend("Centros de costo"), null, "IconCalculadoraDinero"), // pend: vuelve a () => new GestionTerrenoViewModel { Modo = "costos" } cuando GestionTerrenoViewModel entre
                 ("Costo por obra", "terr_costos", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaCostos }, null, "IconDinero"),
-                ("Tablero de producción", "terr_ver", () => new MaestranzaViewModel { Pestania = 3 }, null, "IconTendencia"),
-                ("Análisis y planos de fabricación", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"),
-                ("Horas hombre por centro de costo", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 6, Modo = "horas" }, null, "IconReloj"),
+                ("Tablero de producción", "terr_ver", pend("Tablero de producción"), null, "IconTendencia"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 3 } cuando MaestranzaViewModel entre
+                ("Análisis y planos de fabricación", "terr_ver", pend("Análisis y planos de fabricación"), null, "IconDocumentoTexto"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 4 } cuando MaestranzaViewModel entre
+                ("Horas hombre por centro de costo", "terr_ver", pend("Horas hombre por centro de costo"), null, "IconReloj"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 6, Modo = "horas" } cuando GestionTerrenoViewModel entre
                 ("Horas hombre: programado y real", "terr_ver", () => new HorasProgramadoRealViewModel(), null, "IconCalendarioOk"),
-                ("Ranking de eficiencia", "terr_costos", () => new GestionTerrenoViewModel { Pestania = 2, Modo = "ranking" }, null, "IconTrofeo"),
+                ("Ranking de eficiencia", "terr_costos", pend("Ranking de eficiencia"), null, "IconTrofeo"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 2, Modo = "ranking" } cuando GestionTerrenoViewModel entre
                 ("Consumo de materiales por trabajador", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaConsumo }, null, "IconUsoDatos"));
         }
 
@@ -361,14 +361,14 @@ public partial class MainViewModel : ViewModelBase
         if (!Plataforma.EsTelefono || PrivoRix.Services.SiiRemoto.Puentes().Count > 0)
         {
             Grupo("Impuestos", "IconBanco",
-                ("Configuración SII", "sii_consultar", () => new AccesoSiiViewModel(), null, "IconOpciones"),
+                ("Configuración SII", "sii_consultar", pend("Configuración SII"), null, "IconOpciones"), // pend: vuelve a () => new AccesoSiiViewModel() cuando AccesoSiiViewModel entre
                 ("Registro de Compra y Venta", "sii_consultar", () => new RegistroCompraVentaSiiViewModel(), null, "IconBanco"),
                 ("Cuadratura SII e IVA", "sii_consultar", () => new CuadraturaSiiViewModel(), null, "IconBalanza"),
                 ("Reparar puente SII", Plataforma.EsTelefono ? "\0" : "sii_consultar", () => new RepararPuenteViewModel(), null, "IconLlave"));
         }
 
         Grupo("Reportes", "IconInformes",
-            ("Auditoría Interna", "auditoria_ver", () => new ReporteAuditoriaInternaViewModel(), null, "IconEscudoOk"),
+            ("Auditoría Interna", "auditoria_ver", pend("Auditoría Interna"), null, "IconEscudoOk"), // pend: vuelve a () => new ReporteAuditoriaInternaViewModel() cuando ReporteAuditoriaInternaViewModel entre
             ("Alertas del Día", "rep_dashboard_alertas", () => new ReporteAlertasDiaViewModel(IrA), null, "IconRayo"),
             ("Cobranzas", "cobranza_ver", () => new CobranzaViewModel(), null, "IconReciboDinero"),
             ("Resumen General", "rep_resumen", () => new ReporteResumenGeneralViewModel(), null, "IconVelocimetro"),
@@ -405,7 +405,7 @@ public partial class MainViewModel : ViewModelBase
                 Plataforma.EsTelefono || Session.SinPuntoDeVenta()
                     ? "\0" : "rep_clientes_caida",
                 () => PuntosService.Contratado
-                    ? (ViewModelBase)new ReporteTendenciasPuntosViewModel()
+                    ? pend("Compras y tendencias")() // pend: vuelve a (ViewModelBase)new ReporteTendenciasPuntosViewModel() cuando ReporteTendenciasPuntosViewModel entre
                     : new ModuloBloqueadoViewModel("puntos", "Puntos por compra"),
                 null, PuntosService.Contratado ? "IconTendencia" : "IconEscudoCandado"),
             ("Productos sin Rotación", "rep_productos_sin_rotacion", () => new ReporteProductosSinRotacionViewModel(), null, "IconCajaVacia"),
@@ -414,14 +414,14 @@ public partial class MainViewModel : ViewModelBase
             ("Comparativa Anual", "rep_comparativa_anual", () => new ReporteComparativaAnualViewModel(), null, "IconGraficoMultiple"));
 
         // lazyUsuarios is unused; the Usuarios row below creates a new view each time.
-        var lazyUsuarios = new Lazy<UsuariosViewModel>(() => new UsuariosViewModel());
+        // pend: vuelve cuando UsuariosViewModel entre: var lazyUsuarios = new Lazy<UsuariosViewModel>(() => new UsuariosViewModel());
         var config = new List<(string, string, Func<ViewModelBase> vm, string tag, string icon)>();
         // Store rows are only added when the session has an active store.
         if (tiendaActiva)
         {
             config.AddRange(new (string, string, Func<ViewModelBase>, string, string)[]
             {
-                ("Configuración de tienda", "config_store", () => new ConfigTiendaViewModel(), null, "IconTienda"),
+                ("Configuración de tienda", "config_store", pend("Configuración de tienda"), null, "IconTienda"), // pend: vuelve a () => new ConfigTiendaViewModel() cuando ConfigTiendaViewModel entre
                 ("Pedidos online", "config_store", () => new PedidosOnlineViewModel(), null, "IconCarrito"),
             });
         }
@@ -435,15 +435,15 @@ public partial class MainViewModel : ViewModelBase
             ("Puntos", Plataforma.EsTelefono || Session.SinPuntoDeVenta()
                 ? "\0" : "cfg_parametros",
                 () => PuntosService.Contratado
-                    ? (ViewModelBase)new PuntosConfigViewModel()
+                    ? pend("Puntos")() // pend: vuelve a (ViewModelBase)new PuntosConfigViewModel() cuando PuntosConfigViewModel entre
                     : new ModuloBloqueadoViewModel("puntos", "Puntos por compra"),
                 null, PuntosService.Contratado ? "IconEstrella" : "IconEscudoCandado"),
             ("Proveedores", "cfg_proveedores", () => new ProveedoresViewModel(), null, "IconCamion"),
             ("Sucursales", "cfg_sucursales", () => new SucursalesViewModel(), null, "IconEdificio"),
-            ("Recursos Humanos", "cfg_personal", () => new UsuariosViewModel(), null, "IconTarjetaContacto"),
+            ("Recursos Humanos", "cfg_personal", pend("Recursos Humanos"), null, "IconTarjetaContacto"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
             ("Comunas", "cfg_comunas", () => new ComunasViewModel(), null, "IconUbicacion"),
-            ("Usuarios", "cfg_usuarios", () => new UsuariosViewModel(), null, "IconPersonaCirculo"),
-            ("Permisos", SoloAdministrador, () => new UsuariosViewModel(), null, "IconEscudoCandado"),
+            ("Usuarios", "cfg_usuarios", pend("Usuarios"), null, "IconPersonaCirculo"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
+            ("Permisos", SoloAdministrador, pend("Permisos"), null, "IconEscudoCandado"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
             ("Parámetros", "cfg_parametros", () => new ParametrosViewModel(), null, "IconOpciones"),
             ("Orden de Trabajo", "work_order", () => new ConfigOtViewModel(), null, "IconPortapapelesAjustes"),
             ("Impresión", "", () => new ConfigImpresionViewModel(), null, "IconImprimir"),

@@ -280,8 +280,9 @@ namespace PrivoRix.ViewModels
             if (!TieneEntrada("Productos")) return;
             IrA("Productos");
             // The record opens only if navigation actually left Productos as the current page.
-            if (CurrentPage is ProductosViewModel vm)
-                vm.AbrirFichaPorId(productoId);
+            // pend: vuelve cuando ProductosViewModel.3.cs (AbrirFichaPorId) entre:
+            // if (CurrentPage is ProductosViewModel vm)
+            //     vm.AbrirFichaPorId(productoId);
         }
 
         // ===== Planta / Producción =====

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using PrivoRix.Navigation;
 using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels
