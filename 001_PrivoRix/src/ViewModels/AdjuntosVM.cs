@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
 using static PrivoRix.Services.Adjuntos;
-using PrivoRix.Services.Plataforma;
+using static PrivoRix.Services.Plataforma;
 
 namespace PrivoRix.ViewModels;
 

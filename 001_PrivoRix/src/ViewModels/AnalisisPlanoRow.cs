@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Avalonia.Media;
-using PrivoRix.Services.Adjuntos;
-using PrivoRix.Services.TerrenoService;
+using static PrivoRix.Services.Adjuntos;
+using static PrivoRix.Services.TerrenoService;
 
 namespace PrivoRix.ViewModels;
 

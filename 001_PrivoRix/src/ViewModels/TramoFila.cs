@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
 using PrivoRix.Models;
 using PrivoRix.Services;
-using PrivoRix.Services.PrototipoCompras;
+using static PrivoRix.Services.PrototipoCompras;
 namespace PrivoRix.ViewModels;
 public partial class TramoFila : ObservableObject
 {

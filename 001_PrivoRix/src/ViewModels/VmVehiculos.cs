@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
-using static PrivoRix.Services.InvComun;
+using static PrivoRix.ViewModels.InvComun;
 using static PrivoRix.Services.TerrenoService;
 
 namespace PrivoRix.ViewModels;
