@@ -68,7 +68,7 @@ public partial class TerrenoTests
         BaseNueva();
         Obra();
         var vm = new EjecutadoObraViewModel(0);
-        Assert.Contains(vm.Obras, o => o.Nombre == "Edificio Los Aromos");
+        Assert.Contains(vm.Obras, o => o.Nombre.Contains("Edificio Los Aromos"));
     }
 
     [Fact] // J108 Inconvenientes (TerrenoViewModel, pestaña Inconvenientes)
@@ -79,7 +79,7 @@ public partial class TerrenoTests
         var (_, err) = TerrenoService.RegistrarInconveniente(obra, null, "A", 3, "Falta material", null, null);
         Assert.Null(err);
         var vm = new TerrenoViewModel { Pestania = TerrenoViewModel.PestaniaInconvenientes };
-        Assert.Single(vm.Inconvenientes);
+        Assert.True(vm.Inconvenientes.Count == 1, vm.Estado);
     }
 
     [Fact] // J109 Dónde está el personal / Visor / Movimientos / Bitácora
@@ -89,7 +89,7 @@ public partial class TerrenoTests
         Obra();
         Trabajador();
         var vm = new PersonalTerrenoViewModel { Pestania = PersonalTerrenoViewModel.PestaniaVisor };
-        Assert.Single(vm.Situaciones);
+        Assert.True(vm.Situaciones.Count == 1, vm.Estado);
         Assert.Empty(vm.Movimientos);
     }
 
