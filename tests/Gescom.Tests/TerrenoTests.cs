@@ -79,7 +79,7 @@ public partial class TerrenoTests
         var (_, err) = TerrenoService.RegistrarInconveniente(obra, null, "A", 3, "Falta material", null, null);
         Assert.Null(err);
         var vm = new TerrenoViewModel { Pestania = TerrenoViewModel.PestaniaInconvenientes };
-        Assert.True(vm.Inconvenientes.Count == 1, vm.Estado);
+        Assert.Single(vm.Inconvenientes);
     }
 
     [Fact] // J109 Dónde está el personal / Visor / Movimientos / Bitácora
@@ -89,7 +89,7 @@ public partial class TerrenoTests
         Obra();
         Trabajador();
         var vm = new PersonalTerrenoViewModel { Pestania = PersonalTerrenoViewModel.PestaniaVisor };
-        Assert.True(vm.Situaciones.Count == 1, vm.Estado);
+        Assert.Single(vm.Situaciones);
         Assert.Empty(vm.Movimientos);
     }
 

@@ -2826,7 +2826,7 @@ CREATE TABLE IF NOT EXISTS terr_guias (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS terr_inconvenientes (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTO',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
     descripcion TEXT DEFAULT '',
     obra_id INTEGER,
@@ -2944,6 +2944,13 @@ CREATE TABLE IF NOT EXISTS terr_marcaciones (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS terr_novedades (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
+    trabajador_id INTEGER REFERENCES terr_trabajadores(id),
+    tipo TEXT DEFAULT '',
+    desde TEXT,
+    hasta TEXT,
+    nota TEXT DEFAULT '',
+    usuario_id INTEGER,
+    anotada_en TEXT,
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
