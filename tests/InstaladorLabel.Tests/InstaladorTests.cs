@@ -95,4 +95,26 @@ public class InstaladorTests
             Environment.CurrentDirectory = antes;
         }
     }
+
+    [Fact]
+    public void Auto_InstalaSinBotones_YSeCierra()
+    {
+        var tmp = Directory.CreateTempSubdirectory("instalador-auto-").FullName;
+        var psi = new System.Diagnostics.ProcessStartInfo("xvfb-run",
+            $"-a dotnet \"{Path.Combine(AppContext.BaseDirectory, "InstaladorLabel.dll")}\" --auto")
+        { WorkingDirectory = tmp, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.Environment["GESCOM_STUBS_DATOS"] = Path.Combine(tmp, "datos-stubs");
+        psi.Environment["PATH"] = CarpetaStubs() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var termino = p.WaitForExit(120_000);
+        if (!termino) p.Kill(true);
+        Assert.True(termino, "el instalador con --auto no se cerró solo");
+
+        var destino = Path.Combine(tmp, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "GescomLabel");
+        Assert.True(File.Exists(Path.Combine(destino, "GescomLabel.exe")));
+        // Al terminar vuelve a abrir el programa (explorer.exe), sin pasar por el paso final.
+        for (int i = 0; i < 50 && !File.ReadAllText(Path.Combine(tmp, "datos-stubs", "instalador.log")).Contains("explorer.exe"); i++)
+            Thread.Sleep(100);
+        Assert.Contains("explorer.exe", File.ReadAllText(Path.Combine(tmp, "datos-stubs", "instalador.log")));
+    }
 }
