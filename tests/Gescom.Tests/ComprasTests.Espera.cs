@@ -49,12 +49,16 @@ public class ComprasEsperaTests
     }
 
     [Fact]
-    public void PrototipoCompras_LaFacturaDeEjemploAbreSuRevisionConSusLineas()
+    public void PrototipoCompras_LaFacturaDeEjemploSeRevisaYSeIngresa()
     {
         BaseNueva();
         var vm = new PrototipoComprasViewModel();
         vm.FacturaDeEjemploCommand.Execute(null);
         Assert.Equal(4, vm.Lineas.Count);
+        vm.IngresarCommand.Execute(null);
+        Assert.Equal("", vm.RevisionError);
+        Assert.True(vm.ResultadoAbierto);
+        Assert.Contains("4 líneas", vm.ResultadoResumen);
     }
 
     [Fact]
