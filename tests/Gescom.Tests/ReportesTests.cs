@@ -8,7 +8,7 @@ namespace Gescom.Tests;
 /// <summary>Los informes (Reportes e Impuestos): cada familia por su view model, sobre una base
 /// nueva con unas pocas ventas y compras anotadas directo en las tablas que leen.</summary>
 [Collection("Db")]
-public class ReportesTests
+public partial class ReportesTests
 {
     private static readonly DateTime Hoy = DateTime.Today;
     private static readonly int Anio = DateTime.Today.Year;

@@ -1,0 +1,87 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using PrivoRix.Data;
+using PrivoRix.Services;
+using PrivoRix.ViewModels;
+using PrivoRix.Views;
+using Xunit;
+
+namespace Gescom.Tests;
+
+/// <summary>
+/// Las vistas de Cilindros (J038), Prefactura de producción (J043), Impuestos (J123), Cobranzas
+/// (J128) y los reportes J130–J158 cargan su XAML con su view model real y se muestran en una ventana.
+/// </summary>
+[Collection("Db")]
+public class ReportesVistasTests
+{
+    private static void BaseNueva()
+    {
+        var carpeta = Directory.CreateTempSubdirectory("gescom-repv-");
+        Db.UsarRuta(Path.Combine(carpeta.FullName, "gescom.db"));
+        Db.EnsureCreated();
+        Auth.ReiniciarFreno();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+    }
+
+    private static readonly Dictionary<string, Func<(Control Vista, object Vm)>> Pantallas = new()
+    {
+        ["Cilindros"] = () => (new CilindrosView(), new CilindrosViewModel()),
+        ["Prefactura"] = () => (new PrefacturaProduccionView(), new PrefacturaProduccionViewModel()),
+        ["RegistroCompraVenta"] = () => (new RegistroCompraVentaSiiView(), new RegistroCompraVentaSiiViewModel()),
+        ["Cobranzas"] = () => (new CobranzaView(), new CobranzaViewModel()),
+        ["VentasDiarias"] = () => (new ReporteVentasDiariasView(), new ReporteVentasDiariasViewModel()),
+        ["VentasMensuales"] = () => (new ReporteVentasMensualesView(), new ReporteVentasMensualesViewModel()),
+        ["VentasListaPrecio"] = () => (new ReporteVentasListaPrecioView(), new ReporteVentasListaPrecioViewModel()),
+        ["RankingVendedor"] = () => (new ReporteRankingVendedorView(), new ReporteRankingVendedorViewModel()),
+        ["EvolucionVentas"] = () => (new ReporteEvolucionVentasView(), new ReporteEvolucionVentasViewModel()),
+        ["AnalisisCostos"] = () => (new ReporteAnalisisCostosView(), new ReporteAnalisisCostosViewModel()),
+        ["ProveedoresPorPagar"] = () => (new ReporteProveedoresPorPagarView(), new ReporteProveedoresPorPagarViewModel()),
+        ["RankingProductos"] = () => (new ReporteRankingProductosView(), new ReporteRankingProductosViewModel()),
+        ["RankingProveedores"] = () => (new ReporteRankingProveedoresView(), new ReporteRankingProveedoresViewModel()),
+        ["PredictorReposicion"] = () => (new ReportePredictorReposicionView(), new ReportePredictorReposicionViewModel()),
+        ["ClientesCaida"] = () => (new ReporteClientesCaidaView(), new ReporteClientesCaidaViewModel()),
+        ["TendenciasPuntos"] = () => (new ReporteTendenciasPuntosView(), new ReporteTendenciasPuntosViewModel()),
+        ["ResultadosPuntos"] = () => (new ReporteResultadosPuntosView(), new ReporteResultadosPuntosViewModel()),
+        ["ProductosSinRotacion"] = () => (new ReporteProductosSinRotacionView(), new ReporteProductosSinRotacionViewModel()),
+        ["MargenProductos"] = () => (new ReporteMargenProductosView(), new ReporteMargenProductosViewModel()),
+        ["PestanasVenta"] = () => (new PestanasVentaView(), new VentasViewModel()),
+        ["UbicacionesCliente"] = () => (new UbicacionesClienteView(), new UbicacionesClienteEditor()),
+    };
+
+    [AvaloniaTheory]
+    [InlineData("Cilindros")]
+    [InlineData("Prefactura")]
+    [InlineData("RegistroCompraVenta")]
+    [InlineData("Cobranzas")]
+    [InlineData("VentasDiarias")]
+    [InlineData("VentasMensuales")]
+    [InlineData("VentasListaPrecio")]
+    [InlineData("RankingVendedor")]
+    [InlineData("EvolucionVentas")]
+    [InlineData("AnalisisCostos")]
+    [InlineData("ProveedoresPorPagar")]
+    [InlineData("RankingProductos")]
+    [InlineData("RankingProveedores")]
+    [InlineData("PredictorReposicion")]
+    [InlineData("ClientesCaida")]
+    [InlineData("TendenciasPuntos")]
+    [InlineData("ResultadosPuntos")]
+    [InlineData("ProductosSinRotacion")]
+    [InlineData("MargenProductos")]
+    [InlineData("PestanasVenta")]
+    [InlineData("UbicacionesCliente")]
+    public void LaVistaCargaConSuViewModel(string pantalla)
+    {
+        BaseNueva();
+        var (vista, vm) = Pantallas[pantalla]();
+        vista.DataContext = vm;
+        var ventana = new Window { Content = vista, Width = 1280, Height = 800 };
+        ventana.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vista.IsVisible);
+        Assert.True(vista.Bounds.Width > 0, pantalla + " no se dibujó");
+        ventana.Close();
+    }
+}
