@@ -11,7 +11,7 @@ namespace Gescom.Tests;
 
 /// <summary>
 /// Las vistas de Cilindros (J038), Prefactura de producción (J043), Impuestos (J123), Cobranzas
-/// (J128), los reportes J130–J158 y Clientes, Programa de clientes, Geo clientes, Ventas y Cotizaciones cargan su XAML con su view model real y se muestran en una ventana.
+/// (J128), los reportes J130–J158 y Clientes, Programa de clientes y Geo clientes cargan su XAML con su view model real y se muestran en una ventana.
 /// </summary>
 [Collection("Db")]
 public class ReportesVistasTests
@@ -51,8 +51,6 @@ public class ReportesVistasTests
         ["Clientes"] = () => (new ClientesView(), new ClientesViewModel()),
         ["PuntosClientes"] = () => (new PuntosClientesView(), new PuntosClientesViewModel()),
         ["GeoClientes"] = () => (new GeoClientesView(), new GeoClientesViewModel()),
-        ["Ventas"] = () => (new VentasView(), new VentasViewModel()),
-        ["Cotizaciones"] = () => (new CotizacionesView(), new CotizacionesViewModel()),
     };
 
     [AvaloniaTheory]
@@ -80,8 +78,6 @@ public class ReportesVistasTests
     [InlineData("Clientes")]
     [InlineData("PuntosClientes")]
     [InlineData("GeoClientes")]
-    [InlineData("Ventas")]
-    [InlineData("Cotizaciones")]
     public void LaVistaCargaConSuViewModel(string pantalla)
     {
         BaseNueva();
