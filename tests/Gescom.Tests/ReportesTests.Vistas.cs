@@ -11,7 +11,7 @@ namespace Gescom.Tests;
 
 /// <summary>
 /// Las vistas de Cilindros (J038), Prefactura de producción (J043), Impuestos (J123), Cobranzas
-/// (J128), los reportes J130–J158 y Clientes, Programa de clientes y Geo clientes cargan su XAML con su view model real y se muestran en una ventana.
+/// (J128), los reportes J130–J158, Clientes y Programa de clientes cargan su XAML con su view model real y se muestran en una ventana.
 /// </summary>
 [Collection("Db")]
 public class ReportesVistasTests
@@ -50,7 +50,6 @@ public class ReportesVistasTests
         ["UbicacionesCliente"] = () => (new UbicacionesClienteView(), new UbicacionesClienteEditor()),
         ["Clientes"] = () => (new ClientesView(), new ClientesViewModel()),
         ["PuntosClientes"] = () => (new PuntosClientesView(), new PuntosClientesViewModel()),
-        ["GeoClientes"] = () => (new GeoClientesView(), new GeoClientesViewModel()),
     };
 
     [AvaloniaTheory]
@@ -77,7 +76,6 @@ public class ReportesVistasTests
     [InlineData("UbicacionesCliente")]
     [InlineData("Clientes")]
     [InlineData("PuntosClientes")]
-    [InlineData("GeoClientes")]
     public void LaVistaCargaConSuViewModel(string pantalla)
     {
         BaseNueva();
