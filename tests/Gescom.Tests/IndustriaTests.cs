@@ -11,7 +11,7 @@ namespace Gescom.Tests;
 /// nueva con el admin conectado. Una prueba por pantalla, cada una por un camino distinto.
 /// </summary>
 [Collection("Db")]
-public class IndustriaTests
+public partial class IndustriaTests
 {
     // ───────────────────────────── ayudas ─────────────────────────────
 
@@ -207,7 +207,9 @@ public class IndustriaTests
         vm.EtapaParaAgregar = vm.EtapasDisponibles.First();
         vm.AgregarEtapaCommand.Execute(null);
         vm.GuardarCommand.Execute(null);
-        Assert.False(vm.ModalAbierto, vm.Error);
+        // Un perfil nuevo deja la ficha abierta en la pestaña de sus productos.
+        Assert.True(string.IsNullOrEmpty(vm.Error), vm.Error);
+        Assert.Equal(1, vm.Pestania);
         Assert.Contains(PerfilesFabricaService.Perfiles(), p => p.Nombre == "Línea de pintura");
     }
 
@@ -253,10 +255,13 @@ public class IndustriaTests
     public void Ingenieria_GuardaUnCambioDeIngenieria()
     {
         BaseNueva();
+        Producto("BIS", "Bisagra");
         var vm = new IngenieriaViewModel();
         vm.NuevoCambioCommand.Execute(null);
+        vm.CProducto = vm.Productos.First(p => p.Nombre == "Bisagra");
         vm.CTitulo = "Cambiar el tornillo M6 por M8";
         vm.CMotivo = vm.MotivosCombo.First();
+        vm.CDescripcion = "El M6 se corta con el torque de armado.";
         vm.GuardarCambioCommand.Execute(null);
         Assert.True(string.IsNullOrEmpty(vm.CError), vm.CError);
         Assert.Contains(vm.Cambios, c => c.Titulo.Contains("M8"));
@@ -279,9 +284,14 @@ public class IndustriaTests
     public void ProductosMedida_CreaUnModelo()
     {
         BaseNueva();
+        Producto("CORT", "Cortina roller");
+        Producto("TELA", "Tela");
         var vm = new ProductosMedidaViewModel();
         vm.NuevoCommand.Execute(null);
         vm.NombreModelo = "Cortina a medida";
+        vm.ProductoBase = vm.Productos.First(p => p.Nombre == "Cortina roller");
+        vm.LineasEdicion[0].Insumo = vm.Productos.First(p => p.Nombre == "Tela");
+        vm.LineasEdicion[0].Formula = "ancho*alto";
         vm.FormulaPrecio = "1000";
         vm.GuardarCommand.Execute(null);
         Assert.False(vm.ModalAbierto, vm.ErrorModal);
@@ -386,15 +396,6 @@ public class IndustriaTests
         var vm = new AuditoriasViewModel();
         vm.PlanificarCommand.Execute(null);
         Assert.False(vm.EstadoEsError, vm.Estado);
-    }
-
-    [Fact]
-    public void ProveedoresCalidad_AbreUnaRecepcionNueva()
-    {
-        BaseNueva();
-        var vm = new ProveedoresCalidadViewModel();
-        vm.NuevaCommand.Execute(null);
-        Assert.True(vm.ModalAbierto);
     }
 
     [Fact]

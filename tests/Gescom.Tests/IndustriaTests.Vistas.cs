@@ -1,0 +1,137 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using PrivoRix.Data;
+using PrivoRix.Services;
+using PrivoRix.ViewModels;
+using PrivoRix.Views;
+using Xunit;
+
+namespace Gescom.Tests;
+
+/// <summary>
+/// Las vistas de Industria cargan: el view model real, tal como lo arma el menú, se muestra en una
+/// ventana y el ViewLocator de la App halla su vista (un error del XAML salta al mostrarla).
+/// </summary>
+[Collection("Db")]
+public class IndustriaVistasTests
+{
+    private static void BaseNueva()
+    {
+        var carpeta = Directory.CreateTempSubdirectory("gescom-indv-");
+        Db.UsarRuta(Path.Combine(carpeta.FullName, "gescom.db"));
+        Db.EnsureCreated();
+        Auth.ReiniciarFreno();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+    }
+
+    /// <summary>Muestra el view model en una ventana y devuelve su vista, ya cargada.</summary>
+    private static TVista Mostrar<TVista>(object vm) where TVista : Control
+    {
+        var ventana = new Window { Content = vm, Width = 1280, Height = 800 };
+        ventana.Show();
+        try
+        {
+            var vista = ventana.GetVisualDescendants().OfType<TVista>().FirstOrDefault();
+            Assert.NotNull(vista);
+            Assert.Same(vm, vista.DataContext);
+            Assert.NotNull(ventana.CaptureRenderedFrame());
+            return vista;
+        }
+        finally { ventana.Close(); }
+    }
+
+    [AvaloniaFact]
+    public void Andon_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<AndonView>(new AndonViewModel(false));
+    }
+
+    [AvaloniaFact]
+    public void Ingenieria_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<IngenieriaView>(new IngenieriaViewModel());
+    }
+
+    [AvaloniaFact]
+    public void Diagramas_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<ProcesoView>(new ProcesoViewModel(_ => { }));
+    }
+
+    [AvaloniaFact]
+    public void Series_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<SeriesView>(new SeriesViewModel());
+    }
+
+    [AvaloniaFact]
+    public void Calidad_SeMuestra_YElSpcAbreEnSuPestana()
+    {
+        BaseNueva();
+        Mostrar<CalidadView>(new CalidadViewModel());
+        var spc = new CalidadViewModel { Pestania = 6, TituloPantalla = "¿Mi proceso va bien?", TecnicoPantalla = "CONTROL ESTADÍSTICO DEL PROCESO · SPC" };
+        Mostrar<CalidadView>(spc);
+        Assert.Equal(6, spc.Pestania);
+    }
+
+    [AvaloniaFact]
+    public void Rotulado_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<RotuladoView>(new RotuladoViewModel());
+    }
+
+    [AvaloniaFact]
+    public void Auditorias_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<AuditoriasView>(new AuditoriasViewModel());
+    }
+
+    [AvaloniaFact]
+    public void Sensores_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<SensoresView>(new SensoresViewModel());
+    }
+
+    [AvaloniaFact]
+    public void SensoresEnVivo_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<SensoresEnVivoView>(new SensoresEnVivoViewModel());
+    }
+
+    [AvaloniaFact]
+    public void FichaSensor_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<FichaSensorView>(new FichaSensorViewModel());
+    }
+
+    [AvaloniaFact]
+    public void Jornada_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<JornadaView>(new JornadaViewModel());
+    }
+
+    [AvaloniaFact]
+    public void AsientosProduccion_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<AsientosProduccionView>(new AsientosProduccionViewModel());
+    }
+
+    [AvaloniaFact]
+    public void ProductosMedida_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<ProductosMedidaView>(new ProductosMedidaViewModel());
+    }
+}
