@@ -34,8 +34,9 @@ CREATE TABLE IF NOT EXISTS auditoria_eventos (
     referencia TEXT DEFAULT '',
     sucursal_id INTEGER,
     sucursal_nombre TEXT DEFAULT '',
-    severidad INTEGER DEFAULT 0,
+    severidad TEXT DEFAULT 'info',
     datos_json TEXT DEFAULT '',
+    ip TEXT DEFAULT '',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT,
     borrado INTEGER NOT NULL DEFAULT 0);
@@ -1551,7 +1552,7 @@ CREATE TABLE IF NOT EXISTS fabrica_cambio_tareas (
     responsable TEXT DEFAULT '');
 CREATE TABLE IF NOT EXISTS fabrica_cambios (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'PROPUESTO',
     titulo TEXT DEFAULT '',
     numero INTEGER DEFAULT 0,
     updated_at TEXT DEFAULT (datetime('now','localtime')),
