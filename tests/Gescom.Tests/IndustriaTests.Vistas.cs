@@ -135,4 +135,12 @@ public class IndustriaVistasTests
         BaseNueva();
         Mostrar<ProductosMedidaView>(new ProductosMedidaViewModel());
     }
+
+    // Auditoría Interna (J126, Reportes) usa las mismas ayudas.
+    [AvaloniaFact]
+    public void ReporteAuditoriaInterna_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<ReporteAuditoriaInternaView>(new ReporteAuditoriaInternaViewModel());
+    }
 }

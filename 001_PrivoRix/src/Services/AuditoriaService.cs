@@ -54,7 +54,8 @@ public static partial class AuditoriaService
         @"ae.id, ae.created_at, ae.usuario_id, ae.usuario_nombre,
                        ae.sucursal_id, ae.sucursal_nombre,
                        ae.modulo, ae.accion, ae.entidad, ae.entidad_id,
-                       ae.referencia, ae.ip, ae.severidad";
+                       ae.referencia, ae.ip, ae.severidad, ae.datos_json,
+                       IFNULL((SELECT u.usuario FROM usuarios u WHERE u.id = ae.usuario_id), '') AS login";
 
     /// <c>COUNT(*)</c> y la página en DOS consultas separadas: el LIMIT no
     /// afecta al total. El orden es descendente por fecha y id (los más
@@ -101,7 +102,16 @@ public static partial class AuditoriaService
             Modulo = S(x["modulo"]), Accion = S(x["accion"]),
             Entidad = S(x["entidad"]), EntidadId = L(x["entidad_id"]),
             Referencia = S(x["referencia"]), Ip = S(x["ip"]),
-            Severidad = S(x["severidad"])
+            Severidad = S(x["severidad"]),
+            Login = S(x["login"]),
+            Motivo = Dato(S(x["datos_json"]), "motivo"),
+            // Una anulación de venta devuelve el stock y un paso de pagado a debe pide revisar
+            // el pago aunque datos_json no lo diga; lo que diga datos_json manda.
+            ReabreCaja = Dato(S(x["datos_json"]), "reabre_caja") is "true" or "1",
+            ReversaStock = Dato(S(x["datos_json"]), "reversa_stock") is { Length: > 0 } rs
+                ? rs is "true" or "1" : S(x["modulo"]) == "ventas" && S(x["accion"]) is "anular" or "eliminar",
+            ExigeRevisionPago = Dato(S(x["datos_json"]), "exige_revision_pago") is { Length: > 0 } rp
+                ? rp is "true" or "1" : S(x["accion"]) == "pagado_a_debe",
         }).ToList();
 
         // The correlation covers only the rows of this page, not the whole filtered set.
@@ -163,11 +173,19 @@ public static partial class AuditoriaService
                 // A row with no UsuarioId, or whose user has no loaded events, never counts as
                 // recreated, so it always ends up as "danger".
                 bool recreo = f.UsuarioId is long u && creaPorUsuario.TryGetValue(u, out var lista) && RecreadoCerca(lista, t);
-                if (!recreo) f.SeveridadEfectiva = "danger";
+                if (!recreo)
+                {
+                    f.SeveridadEfectiva = "danger";
+                    f.SospechaTexto = f.Accion == "vaciar" ? "Carrito vaciado sin venta en los 30 min de alrededor"
+                                                           : "Línea quitada sin venta en los 30 min de alrededor";
+                }
             }
             // Venta anulada después → también es sospechosa
             if (f.Modulo == "ventas" && f.Accion == "crear" && f.EntidadId is long veId && veId != 0 && anuladasEnRango.Contains(veId))
+            {
                 f.SeveridadEfectiva = "danger";
+                f.SospechaTexto = "Venta creada y luego anulada";
+            }
             // Anulaciones de venta sin contexto → amarillo (warning)
             if (f.Modulo == "ventas" && f.Accion == "anular" && f.SeveridadEfectiva == "info")
                 f.SeveridadEfectiva = "warning";
@@ -270,6 +288,27 @@ public static partial class AuditoriaService
                 ? new DatosVenta(Numero(t)) : new DatosVenta(null);
         }
         catch (System.Text.Json.JsonException) { return new DatosVenta(null); }
+    }
+
+    /// Una clave de datos_json como texto ("" si no viene o no se lee); true/false quedan "true"/"false".
+    private static string Dato(string? json, string clave)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return "";
+        try
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty(clave, out var v)) return "";
+            return v.ValueKind switch
+            {
+                System.Text.Json.JsonValueKind.String => v.GetString() ?? "",
+                System.Text.Json.JsonValueKind.True => "true",
+                System.Text.Json.JsonValueKind.False => "false",
+                System.Text.Json.JsonValueKind.Null => "",
+                _ => v.GetRawText(),
+            };
+        }
+        catch (System.Text.Json.JsonException) { return ""; }
     }
 
     /// Redondear a decimales sin depender de `Math.Round(v, n)`, que por

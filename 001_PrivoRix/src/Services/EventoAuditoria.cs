@@ -26,6 +26,16 @@ public class EventoAuditoria
     /// Severidad.
     /// </summary>
     public string SeveridadEfectiva { get; set; } = "info";
+    /// <summary>El login (usuarios.usuario) de quien hizo la acción; vacío si no tiene usuario.</summary>
+    public string Login { get; init; } = "";
+    /// <summary>El motivo escrito al hacer la acción (clave «motivo» de datos_json).</summary>
+    public string Motivo { get; init; } = "";
+    /// <summary>Impacto de una anulación: reabre la caja, devuelve el stock, obliga a revisar el pago.</summary>
+    public bool ReabreCaja { get; init; }
+    public bool ReversaStock { get; init; }
+    public bool ExigeRevisionPago { get; init; }
+    /// <summary>Por qué la correlación lo marcó sospechoso; vacío si no lo es.</summary>
+    public string SospechaTexto { get; set; } = "";
 }
 
 /// <summary>
