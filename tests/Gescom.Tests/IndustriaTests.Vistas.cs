@@ -95,6 +95,13 @@ public class IndustriaVistasTests
     }
 
     [AvaloniaFact]
+    public void ProveedoresCalidad_SeMuestra()
+    {
+        BaseNueva();
+        Mostrar<ProveedoresCalidadView>(new ProveedoresCalidadViewModel());
+    }
+
+    [AvaloniaFact]
     public void Sensores_SeMuestra()
     {
         BaseNueva();
