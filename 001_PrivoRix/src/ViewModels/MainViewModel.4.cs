@@ -87,7 +87,6 @@ public partial class MainViewModel : ViewModelBase
         if (value?.ClaveInforme is not null && CurrentPage is InformesViewModel inf)
             inf.Seleccionar(value.ClaveInforme);
 
-        /* pend: vuelve cuando CilindrosViewModel entre:
         if (CurrentPage is CilindrosViewModel cil &&
             value?.ClaveInforme is string clave && clave.StartsWith("cil:") &&
             int.TryParse(clave[4..], out int idx))
@@ -95,7 +94,6 @@ public partial class MainViewModel : ViewModelBase
             cil.Pestania = idx;
             cil.CargarDisenos();   // la pestaña puede ser de un cliente del diseñador
         }
-        */
         /* pend: vuelve cuando UsuariosViewModel entre:
         if (CurrentPage is UsuariosViewModel usu && value is not null)
             usu.ElegirPestania(value.Titulo);
