@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Gescom.Tests.AppPruebas))]
+[assembly: Xunit.AssemblyFixture(typeof(Gescom.Tests.PaletaEnElHiloDeLasVistas))]
 
 namespace Gescom.Tests;
 
@@ -12,4 +13,17 @@ public class AppPruebas
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<PrivoRix.App>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>Los pinceles de la Paleta son del hilo que los crea y App les cambia el color al abrir:
+/// se crean en el hilo de las pruebas con vistas antes de que una prueba sin vista los toque desde
+/// otro hilo.</summary>
+public sealed class PaletaEnElHiloDeLasVistas : Xunit.IAsyncLifetime
+{
+    public async ValueTask InitializeAsync() =>
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AppPruebas).Assembly).Dispatch(
+            () => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.Paleta).TypeHandle),
+            CancellationToken.None);
+
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }

@@ -165,10 +165,15 @@ public class InicioTests
         BaseNueva();
         var principal = Entrar(() => { });
 
-        principal.IrA("Usuarios");
+        principal.IrA("Parámetros");
 
-        Assert.IsType<UsuariosViewModel>(principal.CurrentPage);
+        Assert.IsType<ParametrosViewModel>(principal.CurrentPage);
         Assert.Equal("Configuración", principal.SelectedItem?.Padre?.Titulo);
+        // La vista principal muestra esa página con la vista que halla el ViewLocator.
+        var ventana = new Window { Content = new MainView { DataContext = principal } };
+        ventana.Show();
+        Assert.NotNull(ventana.GetVisualDescendants().OfType<ParametrosView>().FirstOrDefault());
+        ventana.Close();
         principal.Detener();
     }
 

@@ -87,7 +87,7 @@ public class LabelTests
         }
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]   // las piezas de texto se miden con la tipografía de Avalonia
     public void Disenador_TextoYBarras_GuardaEtiqueta_YLaVuelveAAbrir()
     {
         var tmp = CarpetaNueva();
@@ -99,6 +99,7 @@ public class LabelTests
         var shell = new LabelShellViewModel(_ => { });
         var d = shell.Disenador;
         d.NuevaCommand.Execute(null);
+        d.NuevaModelo = d.Modelos.First(m => m.Clave == "blanco");   // sin piezas de partida
         d.AceptarModeloCommand.Execute(null);
         var original = d.Sel!.P;
         d.AgregarPiezaCommand.Execute("texto");
