@@ -57,7 +57,7 @@ public static partial class Db
                 // El perfil, si lo hay, añade un sufijo a la carpeta y la base de datos lo
                 // acompaña. Así cada perfil es, de cara a los programas, un "entorno" del
                 // ordenador independiente. Sin perfil la carpeta queda como siempre.
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Perfil.Length == 0 ? carpeta : carpeta + "-" + Perfil);
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Perfil.Length == 0 ? carpeta : carpeta + "-" + Perfil);
                 Directory.CreateDirectory(dir);
                 _dbPath = Path.Combine(dir, "gescom.db");
             }
