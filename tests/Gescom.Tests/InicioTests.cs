@@ -190,4 +190,60 @@ public class InicioTests
         Assert.IsType<LoginViewModel>(vista);
         principal.Detener();
     }
+    [Fact]
+    public void SegundoArranque_ConLaMismaClave_DejaSuArchivoEnElBuzon_YSale()
+    {
+        // La copia que ya corre tiene la clave de su perfil; la segunda deja su .etiqueta y sale sin ventana.
+        string perfil = "prueba" + Guid.NewGuid().ToString("N")[..8];
+        string clave = "PrivoRixLite-Instancia-" + perfil;
+        string archivo = Path.Combine(Directory.CreateTempSubdirectory("gescom-etq-").FullName, "Caja.etiqueta");
+        File.WriteAllText(archivo, "{}");
+        using var primera = new Mutex(true, clave, out bool creada);
+        Assert.True(creada);
+        var inicio = new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Gescom.dll"), "--perfil=" + perfil, archivo },
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        using var segunda = System.Diagnostics.Process.Start(inicio)!;
+        bool salio = segunda.WaitForExit(30000);
+        if (!salio) segunda.Kill(true);
+
+        Assert.True(salio);
+        Assert.Equal(0, segunda.ExitCode);
+        // Lo que la copia abierta recoge del buzón (su reloj llama a RevisarBuzon).
+        ArchivoAbierto.FijarBuzon(clave);
+        ArchivoAbierto.RevisarBuzon();
+        Assert.Equal(archivo, ArchivoAbierto.Tomar());
+    }
+
+    [AvaloniaFact]
+    public void Cilindros_LaVentanaLlevaSuNombre()
+    {
+        BaseNueva();
+        Session.EsAppCilindros = true;
+        try
+        {
+            var ventana = new MainWindow { DataContext = new RootViewModel() };
+            Assert.StartsWith("Gescom Cilindros", ventana.Title);
+        }
+        finally { Session.EsAppCilindros = false; }
+    }
+
+    [AvaloniaFact]
+    public void AltaRapidaDeCliente_GuardaElCliente()
+    {
+        BaseNueva();
+        var ventana = new ClienteWindow();
+        ventana.Show();
+        ventana.FindControl<TextBox>("TxtNombre")!.Text = "Ferretería La Rápida";
+        ventana.FindControl<TextBox>("TxtRut")!.Text = "11.111.111-1";
+
+        ventana.FindControl<Button>("BtnGuardar")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        using var cn = Db.Open();
+        Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM clientes WHERE razon_social = $n AND rut = $r",
+            ("$n", "Ferretería La Rápida"), ("$r", "11.111.111-1")));
+        Assert.False(ventana.IsVisible);
+    }
 }

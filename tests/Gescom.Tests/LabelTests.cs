@@ -121,4 +121,21 @@ public class LabelTests
         Assert.Equal(original.Ancho, abierta.Ancho);
         Assert.Equal(original.Alto, abierta.Alto);
     }
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Ventana_SinLicenciaMuestraLaActivacion_YLaCarcasaMuestraElDisenador()
+    {
+        CarpetaNueva();
+        BoletaSii.ModoPruebas = true;
+        var raiz = new LabelRootViewModel();
+        var ventana = new PrivoRix.Views.LabelWindow { DataContext = raiz };
+        ventana.Show();
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.LabelActivacionView>().FirstOrDefault());
+
+        // Detrás de la licencia, la carcasa con su diseñador (vistas halladas por el ViewLocator).
+        raiz.CurrentView = new LabelShellViewModel(_ => { });
+        ventana.UpdateLayout();
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.LabelShellView>().FirstOrDefault());
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.EtiquetadorView>().FirstOrDefault());
+        ventana.Close();
+    }
 }
