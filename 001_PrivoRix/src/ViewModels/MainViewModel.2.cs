@@ -103,7 +103,8 @@ public partial class MainViewModel : ViewModelBase
         // Un archivo que llega con la ventana ya abierta: el aviso puede venir
         // de cualquier hilo, así que se resuelve en el de la ventana
         ArchivoAbierto.AlLlegar = () => Avalonia.Threading.Dispatcher.UIThread.Post(AbrirArchivoPendiente);
-        if (OperatingSystem.IsWindows())
+        // El buzón de la segunda copia se revisa en Windows y Linux; en macOS el archivo llega por la activación.
+        if (!OperatingSystem.IsMacOS())
         {
             _buzonArchivos = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
             _buzonArchivos.Tick += (_, _) => ArchivoAbierto.RevisarBuzon();

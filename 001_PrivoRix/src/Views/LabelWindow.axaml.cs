@@ -26,10 +26,10 @@ public partial class LabelWindow : Window
             }
         };
 
-        // Recepción de .glbl: en Windows los segundos Launch van a través de un
-        // buzón (IPC) que se revisa por temporizador; al llegar un archivo se
-        // empuja la apertura a la UI.
-        if (OperatingSystem.IsWindows())
+        // Recepción de .etiqueta: en Windows y Linux los segundos Launch van a través de un
+        // buzón (IPC) que se revisa por temporizador (en macOS llegan por la activación); al
+        // llegar un archivo se empuja la apertura a la UI.
+        if (!OperatingSystem.IsMacOS())
         {
             // Polling every 1.5 seconds means a file from a later launch can wait up to that long
             // before opening.
