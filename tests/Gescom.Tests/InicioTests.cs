@@ -246,4 +246,52 @@ public class InicioTests
             ("$n", "Ferretería La Rápida"), ("$r", "11.111.111-1")));
         Assert.False(ventana.IsVisible);
     }
+    [AvaloniaFact]
+    public void PuestaEnMarcha_SeOfreceAlAdmin_YGuardaLaEmpresa()
+    {
+        BaseNueva();
+        var principal = Entrar(() => { });
+        Assert.True(principal.HayPuestaEnMarcha);
+        var pem = principal.PuestaEnMarcha!;
+
+        pem.GuardarCommand.Execute(null);
+        Assert.Equal("Escribe el nombre de tu empresa.", pem.Error);
+        pem.Nombre = "Comercial Los Aromos";
+        pem.GuardarCommand.Execute(null);
+
+        Assert.False(principal.HayPuestaEnMarcha);
+        Assert.False(PuestaEnMarchaViewModel.Pendiente);
+        using var cn = Db.Open();
+        Assert.Equal("Comercial Los Aromos", Db.Scalar<string>(cn, "SELECT nombre FROM config_empresa WHERE borrado = 0 ORDER BY id LIMIT 1"));
+        principal.Detener();
+    }
+
+    [AvaloniaFact]
+    public void BuscarEnElMenu_HallaLaPantalla()
+    {
+        BaseNueva();
+        var principal = Entrar(() => { });
+
+        principal.BuscarMenu = "parametros";
+
+        Assert.Equal("Parámetros", principal.ResultadosMenu[0].Item.Titulo);
+        Assert.True(principal.ResultadosMenu[0].Elegido);
+        principal.Detener();
+    }
+
+    [AvaloniaFact]
+    public void AltaRapidaDeProveedor_GuardaElProveedor()
+    {
+        BaseNueva();
+        var ventana = new ProveedorWindow();
+        ventana.Show();
+        ventana.FindControl<TextBox>("TxtRut")!.Text = "76.086.428-5";
+        ventana.FindControl<TextBox>("TxtRazon")!.Text = "Distribuidora El Roble";
+
+        ventana.FindControl<Button>("BtnGuardar")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        using var cn = Db.Open();
+        Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM proveedores WHERE razon_social = $n", ("$n", "Distribuidora El Roble")));
+        Assert.False(ventana.IsVisible);
+    }
 }
