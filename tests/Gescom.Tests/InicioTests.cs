@@ -9,43 +9,6 @@ using Xunit;
 
 namespace Gescom.Tests;
 
-/// <summary>
-/// El servidor de licencias de las pruebas es el stand-in de stubs/licencia.py (siempre rehúsa).
-/// Si GESCOM_URL_LICENCIA no viene dada, se arranca uno en un puerto libre antes de que nada lea
-/// la dirección; ninguna prueba llega al servidor de verdad.
-/// </summary>
-static class StandInLicencia
-{
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Preparar()
-    {
-        if (Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") is { Length: > 0 }) return;
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "licencia.py"))) dir = dir.Parent;
-        if (dir == null) return;
-        var oyente = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        oyente.Start();
-        int puerto = ((System.Net.IPEndPoint)oyente.LocalEndpoint).Port;
-        oyente.Stop();
-        var inicio = new System.Diagnostics.ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(dir.FullName, "stubs", "licencia.py"), "--puerto", puerto.ToString() },
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        inicio.Environment["GESCOM_STUBS_DATOS"] = Directory.CreateTempSubdirectory("gescom-stubs-").FullName;
-        var proceso = System.Diagnostics.Process.Start(inicio);
-        if (proceso == null) return;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { proceso.Kill(); } catch { } };
-        // Espera a que escuche (a lo más 5 s).
-        for (int i = 0; i < 50; i++)
-        {
-            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", puerto); break; }
-            catch { Thread.Sleep(100); }
-        }
-        Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA", $"http://127.0.0.1:{puerto}/puntodeventas/pdv_win_api.php");
-    }
-}
-
 /// <summary>El arranque: sin licencia se queda en la activación; detrás de ella, el ingreso y la
 /// ventana principal con su menú.</summary>
 [Collection("Db")]
@@ -102,6 +65,8 @@ public class InicioTests
     public async Task UnCodigo_LlegaAlServidorDeLicencias_QueLoRehusa_YLaPantallaLoMuestra()
     {
         BaseNueva();
+        // El stand-in del servidor de licencias (siempre rehúsa), donde Stub apunta el programa.
+        using var licencia = new Stub("licencia.py", 47121);
         var act = Assert.IsType<ActivacionViewModel>(new RootViewModel().CurrentView);
         bool entro = false;
         act.OnSuccess = () => entro = true;

@@ -51,6 +51,7 @@ public class LabelTests
         };
         psi.Environment["GESCOM_STUBS_DATOS"] = Path.Combine(tmp, "stubs");
         using var stub = Process.Start(psi)!;
+        var antes = Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL");
         try
         {
             EsperarA(() => { try { using var c = new TcpClient("127.0.0.1", puerto); return true; } catch { return false; } }, 10);
@@ -82,7 +83,7 @@ public class LabelTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL", null);
+            Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL", antes);
             try { stub.Kill(); stub.WaitForExit(5000); } catch { }
         }
     }

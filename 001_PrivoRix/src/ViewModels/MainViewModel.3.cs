@@ -123,12 +123,12 @@ public partial class MainViewModel : ViewModelBase
         // PrototipoCompras decide whether the row gets a key or "\0".
         Grupo("Compras", "IconCompras",
             ("Bandeja de facturas",
-             "\0", // pend: vuelve a BandejaFacturasViewModel.Disponible ? "compras_acceso" : "\0", cuando BandejaFacturasViewModel entre
-             pend("Bandeja de facturas"), null, "IconCajaFlechaArriba"), // pend: vuelve a () => new BandejaFacturasViewModel() cuando BandejaFacturasViewModel entre
-            ("Facturas", "compras_acceso", pend("Facturas"), null, "IconDocumentoTexto"), // pend: vuelve a () => new ComprasViewModel() cuando ComprasViewModel entre
-            ("Subida masiva Factura", // pend: vuelve a PrototipoComprasViewModel.Titulo cuando PrototipoComprasViewModel entre
+             BandejaFacturasViewModel.Disponible ? "compras_acceso" : "\0",
+             () => new BandejaFacturasViewModel(), null, "IconCajaFlechaArriba"),
+            ("Facturas", "compras_acceso", () => new ComprasViewModel(), null, "IconDocumentoTexto"),
+            (PrototipoComprasViewModel.Titulo,
              PrototipoCompras.SubidaMasivaDisponible ? "compras_acceso" : "\0",
-             pend("Subida masiva Factura"), null, "IconBalanza"), // pend: vuelve a () => new PrototipoComprasViewModel() cuando PrototipoComprasViewModel entre
+             () => new PrototipoComprasViewModel(), null, "IconBalanza"),
             ("Conciliación de Compras", PrototipoCompras.ModoDirecto() ? "\0" : "inv_conciliacion",
              () => new ConciliacionComprasViewModel(), null, "IconBalanza"),
             // En industria las órdenes de compra viven bajo fab_costos (Industria > Planificar).
@@ -140,7 +140,7 @@ public partial class MainViewModel : ViewModelBase
 
         // lazyInventario is created but no row here uses it; each inventory row builds its own
         // view.
-        // pend: vuelve cuando ConsolidadoInventarioViewModel entre: var lazyInventario = new Lazy<ConsolidadoInventarioViewModel>(() => new ConsolidadoInventarioViewModel());
+        var lazyInventario = new Lazy<ConsolidadoInventarioViewModel>(() => new ConsolidadoInventarioViewModel());
         Grupo("Inventario", "IconInventario",
             ("Inventario", "inv_consultar", () => new InventarioViewModel(), null, "IconPortapapelesDatos"),
             ("Conteo de Inventario", "inv_cambiar_stock", () => new ConteoInventarioViewModel(), null, "IconEscaner"),
@@ -240,16 +240,16 @@ public partial class MainViewModel : ViewModelBase
                 ("Centros de trabajo", "fab_config", () => new CentrosTrabajoViewModel(), null, "IconOpciones"),
                 ("Balanceo de línea", "fab_planta", () => new BalanceoViewModel(), null, "IconBarras"),
                 ("Cambios de ingeniería y documentos", "fab_ingenieria", () => new IngenieriaViewModel(), null, "IconListaVinetas"),
-                ("Diagramas del proceso", "fab_ingenieria", pend("Diagramas del proceso"), null, "IconGraficoMultiple"), // pend: vuelve a () => new ProcesoViewModel(IrA) cuando ProcesoViewModel entre
+                ("Diagramas del proceso", "fab_ingenieria", () => new ProcesoViewModel(IrA), null, "IconGraficoMultiple"),
                 ("Productos a medida", "fab_ingenieria", () => new ProductosMedidaViewModel(), null, "IconListaVinetas"),
                 ("Lotes y trazabilidad", "fab_planta", () => new LotesViewModel(), null, "IconEtiquetas"),
                 ("Números de serie y garantías", "fab_planta", () => new SeriesViewModel(), null, "IconEtiquetas"),
                 // ── Calidad ──
                 ("§Calidad", "", null, null, null),
-                ("Calidad", "fab_calidad", pend("Calidad"), null, "IconEscudoOk"), // pend: vuelve a () => new CalidadViewModel() cuando CalidadViewModel entre
+                ("Calidad", "fab_calidad", () => new CalidadViewModel(), null, "IconEscudoOk"),
                 // Abre directo la pestaña de control estadístico (SPC).
                 ("¿Mi proceso va bien?", "fab_calidad",
-                    pend("¿Mi proceso va bien?"), null, "IconTendencia"), // pend: vuelve a () => new CalidadViewModel { Pestania = 6, TituloPantalla = "¿Mi proceso va bien?", TecnicoPantalla = "CONTROL ESTADÍSTICO DEL PROCESO · SPC" } cuando CalidadViewModel entre
+                    () => new CalidadViewModel { Pestania = 6, TituloPantalla = "¿Mi proceso va bien?", TecnicoPantalla = "CONTROL ESTADÍSTICO DEL PROCESO · SPC" }, null, "IconTendencia"),
                 ("Reclamos de clientes (8D)", "fab_calidad", () => new ReclamosViewModel(), null, "IconEscudoOk"),
                 ("Inocuidad (HACCP y BPM)", "fab_calidad", () => new HaccpViewModel(), null, "IconEscudoOk"),
                 ("Rotulado de alimentos", "fab_calidad", () => new RotuladoViewModel(), null, "IconEscudoOk"),
@@ -296,7 +296,7 @@ public partial class MainViewModel : ViewModelBase
         {
             // En el teléfono, el trabajador de terreno solo marca su jornada.
             Grupo("Terreno", "IconUbicacion",
-                ("Mi jornada", "terr_marcar", pend("Mi jornada"), null, "IconPersonaCirculo")); // pend: vuelve a () => new MiJornadaViewModel() cuando MiJornadaViewModel entre
+                ("Mi jornada", "terr_marcar", () => new MiJornadaViewModel(), null, "IconPersonaCirculo"));
         }
 
         if (modulos.Contains("terreno") && !Plataforma.EsTelefono)
@@ -318,38 +318,38 @@ public partial class MainViewModel : ViewModelBase
                 ("Inconvenientes", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaInconvenientes }, null, "IconAlerta"),
                 ("Visor de obras", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 1 }, null, "IconMapa"));
             Grupo("Personal en terreno", "IconPersonaCirculo",
-                ("Mi jornada", "terr_marcar", pend("Mi jornada"), null, "IconPersonaCirculo"), // pend: vuelve a () => new MiJornadaViewModel() cuando MiJornadaViewModel entre
+                ("Mi jornada", "terr_marcar", () => new MiJornadaViewModel(), null, "IconPersonaCirculo"),
                 ("Dónde está el personal", "terr_ver", () => new PersonalTerrenoViewModel(), null, "IconUbicacion"),
                 ("Asistencia", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaAsistencia }, null, "IconReloj"),
                 ("Movimientos del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 2 }, null, "IconListaVinetas"),
                 ("Bitácora del personal", "terr_ver", () => new PersonalTerrenoViewModel { Pestania = 4 }, null, "IconLibroOk"),
-                ("Tareas del personal", "terr_ver", pend("Tareas del personal"), null, "IconPortapapelesTarea"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 1, Modo = "tareas" } cuando GestionTerrenoViewModel entre
+                ("Tareas del personal", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 1, Modo = "tareas" }, null, "IconPortapapelesTarea"),
                 ("Trabajadores y acuerdo de uso", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 1 }, null, "IconTarjetaContacto"));
             Grupo("Maestranza", "IconPortapapelesAjustes",
-                ("Órdenes de fabricación", "terr_ver", pend("Órdenes de fabricación"), null, "IconPortapapelesAjustes"), // pend: vuelve a () => new MaestranzaViewModel() cuando MaestranzaViewModel entre
-                ("Consulta por etapa", "terr_ver", pend("Consulta por etapa"), null, "IconListaVinetas"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 1 } cuando MaestranzaViewModel entre
-                ("Revisiones de taller", "terr_ver", pend("Revisiones de taller"), null, "IconEscudoOk"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 2 } cuando MaestranzaViewModel entre
-                ("Análisis de planos", "terr_ver", pend("Análisis de planos"), null, "IconDocumentoTexto")); // pend: vuelve a () => new MaestranzaViewModel { Pestania = 4 } cuando MaestranzaViewModel entre
+                ("Órdenes de fabricación", "terr_ver", () => new MaestranzaViewModel(), null, "IconPortapapelesAjustes"),
+                ("Consulta por etapa", "terr_ver", () => new MaestranzaViewModel { Pestania = 1 }, null, "IconListaVinetas"),
+                ("Revisiones de taller", "terr_ver", () => new MaestranzaViewModel { Pestania = 2 }, null, "IconEscudoOk"),
+                ("Análisis de planos", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"));
             Grupo("Despensa", "IconCajaFlechaArriba",
                 ("Entregar material", "terr_ver", () => new MaterialesTerrenoViewModel(IrA), null, "IconCajaFlechaArriba"),
-                ("Petición de materiales", "terr_ver", pend("Petición de materiales"), null, "IconCarrito"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 5, Modo = "peticiones" } cuando GestionTerrenoViewModel entre
+                ("Petición de materiales", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 5, Modo = "peticiones" }, null, "IconCarrito"),
                 ("Stock crítico", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaStock }, null, "IconAlerta"),
-                ("Guías de despacho", "terr_ver", pend("Guías de despacho"), null, "IconCamion"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 4, Modo = "guias" } cuando GestionTerrenoViewModel entre
-                ("Rendición de gastos", "terr_ver", pend("Rendición de gastos"), null, "IconBilletera")); // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 3, Modo = "gastos" } cuando GestionTerrenoViewModel entre
+                ("Guías de despacho", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 4, Modo = "guias" }, null, "IconCamion"),
+                ("Rendición de gastos", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 3, Modo = "gastos" }, null, "IconBilletera"));
             Grupo("Flota", "IconCamion",
-                ("Tablero de flota", "terr_ver", pend("Tablero de flota"), null, "IconCuadricula"), // pend: vuelve a () => new FlotaTableroViewModel(IrA) cuando FlotaTableroViewModel entre
+                ("Tablero de flota", "terr_ver", () => new FlotaTableroViewModel(IrA), null, "IconCuadricula"),
                 ("Vehículos y maquinaria", "terr_ver", () => new FlotaTerrenoViewModel(), null, "IconCamion"),
                 ("Kilometraje y combustible", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 1 }, null, "IconVelocimetro"),
                 ("Mantenciones", "terr_ver", () => new FlotaTerrenoViewModel { Pestania = 2 }, null, "IconPortapapelesAjustes"));
             Grupo("Reportes de producción", "IconGraficoMultiple",
                 ("Panel de rendimiento", "terr_ver", () => new RendimientoViewModel(IrA), null, "IconGraficoMultiple"),
-                ("Centros de costo", "terr_costos", pend("Centros de costo"), null, "IconCalculadoraDinero"), // pend: vuelve a () => new GestionTerrenoViewModel { Modo = "costos" } cuando GestionTerrenoViewModel entre
+                ("Centros de costo", "terr_costos", () => new GestionTerrenoViewModel { Modo = "costos" }, null, "IconCalculadoraDinero"),
                 ("Costo por obra", "terr_costos", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaCostos }, null, "IconDinero"),
-                ("Tablero de producción", "terr_ver", pend("Tablero de producción"), null, "IconTendencia"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 3 } cuando MaestranzaViewModel entre
-                ("Análisis y planos de fabricación", "terr_ver", pend("Análisis y planos de fabricación"), null, "IconDocumentoTexto"), // pend: vuelve a () => new MaestranzaViewModel { Pestania = 4 } cuando MaestranzaViewModel entre
-                ("Horas hombre por centro de costo", "terr_ver", pend("Horas hombre por centro de costo"), null, "IconReloj"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 6, Modo = "horas" } cuando GestionTerrenoViewModel entre
+                ("Tablero de producción", "terr_ver", () => new MaestranzaViewModel { Pestania = 3 }, null, "IconTendencia"),
+                ("Análisis y planos de fabricación", "terr_ver", () => new MaestranzaViewModel { Pestania = 4 }, null, "IconDocumentoTexto"),
+                ("Horas hombre por centro de costo", "terr_ver", () => new GestionTerrenoViewModel { Pestania = 6, Modo = "horas" }, null, "IconReloj"),
                 ("Horas hombre: programado y real", "terr_ver", () => new HorasProgramadoRealViewModel(), null, "IconCalendarioOk"),
-                ("Ranking de eficiencia", "terr_costos", pend("Ranking de eficiencia"), null, "IconTrofeo"), // pend: vuelve a () => new GestionTerrenoViewModel { Pestania = 2, Modo = "ranking" } cuando GestionTerrenoViewModel entre
+                ("Ranking de eficiencia", "terr_costos", () => new GestionTerrenoViewModel { Pestania = 2, Modo = "ranking" }, null, "IconTrofeo"),
                 ("Consumo de materiales por trabajador", "terr_ver", () => new MaterialesTerrenoViewModel(IrA) { Pestania = MaterialesTerrenoViewModel.PestaniaConsumo }, null, "IconUsoDatos"));
         }
 
