@@ -9,43 +9,6 @@ using Xunit;
 
 namespace Gescom.Tests;
 
-/// <summary>
-/// El servidor de licencias de las pruebas es el stand-in de stubs/licencia.py (siempre rehúsa).
-/// Si GESCOM_URL_LICENCIA no viene dada, se arranca uno en un puerto libre antes de que nada lea
-/// la dirección; ninguna prueba llega al servidor de verdad.
-/// </summary>
-static class StandInLicencia
-{
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Preparar()
-    {
-        if (Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA") is { Length: > 0 }) return;
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "licencia.py"))) dir = dir.Parent;
-        if (dir == null) return;
-        var oyente = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        oyente.Start();
-        int puerto = ((System.Net.IPEndPoint)oyente.LocalEndpoint).Port;
-        oyente.Stop();
-        var inicio = new System.Diagnostics.ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(dir.FullName, "stubs", "licencia.py"), "--puerto", puerto.ToString() },
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        inicio.Environment["GESCOM_STUBS_DATOS"] = Directory.CreateTempSubdirectory("gescom-stubs-").FullName;
-        var proceso = System.Diagnostics.Process.Start(inicio);
-        if (proceso == null) return;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { proceso.Kill(); } catch { } };
-        // Espera a que escuche (a lo más 5 s).
-        for (int i = 0; i < 50; i++)
-        {
-            try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", puerto); break; }
-            catch { Thread.Sleep(100); }
-        }
-        Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA", $"http://127.0.0.1:{puerto}/puntodeventas/pdv_win_api.php");
-    }
-}
-
 /// <summary>El arranque: sin licencia se queda en la activación; detrás de ella, el ingreso y la
 /// ventana principal con su menú.</summary>
 [Collection("Db")]
@@ -102,6 +65,8 @@ public class InicioTests
     public async Task UnCodigo_LlegaAlServidorDeLicencias_QueLoRehusa_YLaPantallaLoMuestra()
     {
         BaseNueva();
+        // El stand-in del servidor de licencias (siempre rehúsa), donde Stub apunta el programa.
+        using var licencia = new Stub("licencia.py", 47121);
         var act = Assert.IsType<ActivacionViewModel>(new RootViewModel().CurrentView);
         bool entro = false;
         act.OnSuccess = () => entro = true;
@@ -165,10 +130,15 @@ public class InicioTests
         BaseNueva();
         var principal = Entrar(() => { });
 
-        principal.IrA("Usuarios");
+        principal.IrA("Parámetros");
 
-        Assert.IsType<UsuariosViewModel>(principal.CurrentPage);
+        Assert.IsType<ParametrosViewModel>(principal.CurrentPage);
         Assert.Equal("Configuración", principal.SelectedItem?.Padre?.Titulo);
+        // La vista principal muestra esa página con la vista que halla el ViewLocator.
+        var ventana = new Window { Content = new MainView { DataContext = principal } };
+        ventana.Show();
+        Assert.NotNull(ventana.GetVisualDescendants().OfType<ParametrosView>().FirstOrDefault());
+        ventana.Close();
         principal.Detener();
     }
 
@@ -184,5 +154,109 @@ public class InicioTests
 
         Assert.IsType<LoginViewModel>(vista);
         principal.Detener();
+    }
+    [Fact]
+    public void SegundoArranque_ConLaMismaClave_DejaSuArchivoEnElBuzon_YSale()
+    {
+        // La copia que ya corre tiene la clave de su perfil; la segunda deja su .etiqueta y sale sin ventana.
+        string perfil = "prueba" + Guid.NewGuid().ToString("N")[..8];
+        string clave = "PrivoRixLite-Instancia-" + perfil;
+        string archivo = Path.Combine(Directory.CreateTempSubdirectory("gescom-etq-").FullName, "Caja.etiqueta");
+        File.WriteAllText(archivo, "{}");
+        using var primera = new Mutex(true, clave, out bool creada);
+        Assert.True(creada);
+        var inicio = new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Gescom.dll"), "--perfil=" + perfil, archivo },
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        using var segunda = System.Diagnostics.Process.Start(inicio)!;
+        bool salio = segunda.WaitForExit(30000);
+        if (!salio) segunda.Kill(true);
+
+        Assert.True(salio);
+        Assert.Equal(0, segunda.ExitCode);
+        // Lo que la copia abierta recoge del buzón (su reloj llama a RevisarBuzon).
+        ArchivoAbierto.FijarBuzon(clave);
+        ArchivoAbierto.RevisarBuzon();
+        Assert.Equal(archivo, ArchivoAbierto.Tomar());
+    }
+
+    [AvaloniaFact]
+    public void Cilindros_LaVentanaLlevaSuNombre()
+    {
+        BaseNueva();
+        Session.EsAppCilindros = true;
+        try
+        {
+            var ventana = new MainWindow { DataContext = new RootViewModel() };
+            Assert.StartsWith("Gescom Cilindros", ventana.Title);
+        }
+        finally { Session.EsAppCilindros = false; }
+    }
+
+    [AvaloniaFact]
+    public void AltaRapidaDeCliente_GuardaElCliente()
+    {
+        BaseNueva();
+        var ventana = new ClienteWindow();
+        ventana.Show();
+        ventana.FindControl<TextBox>("TxtNombre")!.Text = "Ferretería La Rápida";
+        ventana.FindControl<TextBox>("TxtRut")!.Text = "11.111.111-1";
+
+        ventana.FindControl<Button>("BtnGuardar")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        using var cn = Db.Open();
+        Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM clientes WHERE razon_social = $n AND rut = $r",
+            ("$n", "Ferretería La Rápida"), ("$r", "11.111.111-1")));
+        Assert.False(ventana.IsVisible);
+    }
+    [AvaloniaFact]
+    public void PuestaEnMarcha_SeOfreceAlAdmin_YGuardaLaEmpresa()
+    {
+        BaseNueva();
+        var principal = Entrar(() => { });
+        Assert.True(principal.HayPuestaEnMarcha);
+        var pem = principal.PuestaEnMarcha!;
+
+        pem.GuardarCommand.Execute(null);
+        Assert.Equal("Escribe el nombre de tu empresa.", pem.Error);
+        pem.Nombre = "Comercial Los Aromos";
+        pem.GuardarCommand.Execute(null);
+
+        Assert.False(principal.HayPuestaEnMarcha);
+        Assert.False(PuestaEnMarchaViewModel.Pendiente);
+        using var cn = Db.Open();
+        Assert.Equal("Comercial Los Aromos", Db.Scalar<string>(cn, "SELECT nombre FROM config_empresa WHERE borrado = 0 ORDER BY id LIMIT 1"));
+        principal.Detener();
+    }
+
+    [AvaloniaFact]
+    public void BuscarEnElMenu_HallaLaPantalla()
+    {
+        BaseNueva();
+        var principal = Entrar(() => { });
+
+        principal.BuscarMenu = "parametros";
+
+        Assert.Equal("Parámetros", principal.ResultadosMenu[0].Item.Titulo);
+        Assert.True(principal.ResultadosMenu[0].Elegido);
+        principal.Detener();
+    }
+
+    [AvaloniaFact]
+    public void AltaRapidaDeProveedor_GuardaElProveedor()
+    {
+        BaseNueva();
+        var ventana = new ProveedorWindow();
+        ventana.Show();
+        ventana.FindControl<TextBox>("TxtRut")!.Text = "76.086.428-5";
+        ventana.FindControl<TextBox>("TxtRazon")!.Text = "Distribuidora El Roble";
+
+        ventana.FindControl<Button>("BtnGuardar")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        using var cn = Db.Open();
+        Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM proveedores WHERE razon_social = $n", ("$n", "Distribuidora El Roble")));
+        Assert.False(ventana.IsVisible);
     }
 }
