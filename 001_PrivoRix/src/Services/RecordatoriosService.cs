@@ -409,6 +409,12 @@ public static class RecordatoriosService
         public DateTime? Hasta => FechaFin is { } f && Fecha is { } i && f.Date > i.Date ? f.Date : Fecha?.Date;
         /// <summary>No está cumplida: no terminó y se marcó como no cumplida o su día es anterior a hoy.</summary>
         public bool NoCumplida(DateTime hoy) => !Terminado && (NcEmpresa || NcMandante || Hasta is { } d && d.Date < hoy.Date);
+        /// <summary>Categoría con que la filtra el calendario de los tableros (vacía: sólo su clase y su lista).</summary>
+        public string Categoria { get; init; } = "";
+        /// <summary>¿Es de quien entró? Suya como usuario, o del trabajador ligado a él: en su personal o como responsable.</summary>
+        public bool PareceMia(TerrenoService.Trabajador? yo) =>
+            UsuarioId is { } u && u == Session.UserId
+            || yo is not null && (Personal.Contains(yo.Id) || Responsable.Equals(yo.Nombre, StringComparison.CurrentCultureIgnoreCase));
     }
     /// <summary>
     /// Parámetros de horas-hombre: horas de la jornada ordinaria, si el sábado es día ordinario y el recargo %

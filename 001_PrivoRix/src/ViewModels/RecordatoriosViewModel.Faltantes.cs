@@ -75,4 +75,35 @@ public partial class RecordatoriosViewModel
         catch (Exception ex) { Aviso = "No se pudo cargar: " + ex.Message; AvisoEsError = true; }
         Armar();
     }
+
+    /// <summary>El color de una tarea: el de su lista; las del plan y las que no tienen lista, el de su clase.</summary>
+    private ColorWidget ColorDe(RecordatoriosService.Recordatorio r)
+        => r.Tipo == TerrenoService.PlanPrograma ? ColorWidget.Buscar("turquesa")
+         : r.Tipo == TerrenoService.PlanTareaPersonal ? ColorWidget.Buscar("ambar")
+         : _listas.FirstOrDefault(l => l.Id == r.ListaId) is { } l ? ColorWidget.Buscar(l.Color) ?? ColorWidget.Todos[1]
+         : ColorWidget.Todos[1];
+
+    /// <summary>La fila de una tarea con sus subtareas (las de su padre en <c>_todos</c>), en el color
+    /// dado y con su origen (cuadrilla, responsable) y su obra.</summary>
+    private ItemRecordatorio Item(RecordatoriosService.Recordatorio r, ColorWidget color, string origen)
+    {
+        var it = new ItemRecordatorio
+        {
+            Vm = this, Id = r.Id, Color = color, Origen = origen,
+            Obra = r.ObraId is { } o && _obras.TryGetValue(o, out var nom) ? nom : "",
+            EsEvento = r.EsEvento, Privada = r.Privada,
+            Titulo = r.Titulo, Notas = r.Notas, Fecha = r.Fecha, Prioridad = r.Prioridad,
+            Marcado = r.Marcado, Terminado = r.Terminado, Avance = r.Avance,
+        };
+        foreach (var s in _todos.Where(x => x.PadreId == r.Id).OrderBy(x => x.Orden).ThenBy(x => x.Id))
+            it.Subtareas.Add(new ItemRecordatorio
+            {
+                Vm = this, Id = s.Id, EsSubtarea = true, Color = color,
+                Titulo = s.Titulo, Notas = s.Notas, Fecha = s.Fecha, Prioridad = s.Prioridad,
+                Marcado = s.Marcado, Terminado = s.Terminado, Avance = s.Avance, Armando = false,
+            });
+        // Ya armada: de aquí en adelante lo que se cambie se guarda.
+        it.Armando = false;
+        return it;
+    }
 }

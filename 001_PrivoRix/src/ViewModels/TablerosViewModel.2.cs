@@ -45,13 +45,13 @@ public partial class TablerosViewModel : ViewModelBase
                         && (FiltrosPrioridad.Count == 0 || FiltrosPrioridad.FirstOrDefault(f => f.Clave == PrioridadDe(r.Prioridad)) is { } fp && fp.Activo)
                         // Obra: "Todas las obras" es 0.
                         && (obraF == 0 || r.ObraId == obraF))
-                    .Select(r => { var t = Resumir(r, listas); t.NcEmpresa = r.NcEmpresa; t.NcMandante = r.NcMandante; t.Prioridad = r.Prioridad; return t; })
+                    .Select(r => { var t = Resumir(r, listas); t.NcEmpresa = r.NcEmpresa; t.NcMandante = r.NcMandante; return t; })
                     // El filtro de KPI se aplica DESPUÉS de calcular las etiquetas (por eso lleva esas columnas): si no
                     // las tarjetas filtradas perderían la tica de no cumplida o reprogramada.
                     .Where(t => FiltroKpi switch
                     {
                         null            => true,
-                        "terminadas"    => t.Terminado,
+                        "terminadas"    => t.Terminada,
                         "nocumplidas"   => t.NoCumplida || t.Reprogramada,
                         "reprogramadas" => t.Reprogramada,
                         _               => true,

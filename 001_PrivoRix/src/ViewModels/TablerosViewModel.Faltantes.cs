@@ -12,6 +12,53 @@ namespace PrivoRix.ViewModels;
 // Miembros que sus llamadores usan y no estaban en ninguna pieza.
 public partial class TablerosViewModel
 {
+    /// <summary>Los tableros que el usuario puede ver. Abre el que otra vista dejó pedido en
+    /// <see cref="TableroPedido"/> (con la obra de <see cref="ObraPedida"/>), si no el primero.
+    /// <paramref name="navegar"/> lleva a otra entrada del menú por su nombre.</summary>
+    public TablerosViewModel(Action<string>? navegar)
+    {
+        _navegar = navegar!;
+        GanttFilas = new();
+        Columnas = new();
+        Visor = new VisorFotosViewModel();
+        EvPersonal = new();
+        EvPartidas = new();
+        Tableros = Catalogo.Where(d => d.Permitido()).Select(d => new OpcionTablero { Def = d }).ToList();
+        // El pedido se gasta aquí: la próxima vez se abre el primero.
+        var pedido = TableroPedido; TableroPedido = null;
+        var obra = ObraPedida; ObraPedida = null;
+        Elegido = Tableros.FirstOrDefault(t => t.Def.Clave == pedido)?.Def ?? Tableros.FirstOrDefault()?.Def;
+        if (obra is not null && Obras.FirstOrDefault(o => o.Valor == obra) is { } o) Obra = o;
+    }
+
+    /// <summary>El panel de la actividad abierta: quién la ejecuta, las partidas de su obra con su
+    /// avance (la de esta actividad destacada), el avance de la obra, las horas extra y si está hecha.</summary>
+    private void ArmarDetalle(RecordatoriosService.Recordatorio r)
+    {
+        LimpiarDetalle();
+        EvHecha = r.Terminado;
+        EvHorasExtraTxt = r.HorasExtra > 0 ? r.HorasExtra.ToString("0.#", Clp) : "";
+        try
+        {
+            using var cn = Db.Open();
+            ArmarPersonalEv(cn, r.CuadrillaId ?? 0, r.Personal);
+            if (r.ObraId is { } obra && obra > 0)
+            {
+                foreach (var p in EjecutadoObra(cn, obra))
+                    EvPartidas.Add(new PartidaPanel
+                    {
+                        Nombre = p.Nombre, Grupo = p.Grupo, Detalle = $"{p.Hechos} de {p.Total}",
+                        Pct = p.Pct, EsDeEstaActividad = r.ItemId == p.ItemId,
+                    });
+                var (total, _, _, pct) = AvanceObra(cn, obra);
+                EvVerAvanceObra = total > 0;
+                EvAvanceObraPct = pct;
+                EvAvanceObraTxt = $"Avance de la obra: {pct.ToString("0.#", Clp)} %";
+            }
+        }
+        catch { /* el panel queda vacío si el terreno no responde */ }
+    }
+
     // ---------------- el calendario ----------------
 
     /// <summary>El color de una lista de recordatorios, leído de su clave guardada; sin color, el azul.</summary>
@@ -307,4 +354,11 @@ public partial class TablerosViewModel
         }
         return cols;
     }
+}
+
+public sealed partial class TarjetaTablero
+{
+    /// <summary>No cumplida por causa de la empresa o del mandante (auditoría PPC).</summary>
+    public bool NcEmpresa { get; set; }
+    public bool NcMandante { get; set; }
 }
