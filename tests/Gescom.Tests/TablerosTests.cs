@@ -1,6 +1,7 @@
 using PrivoRix.Data;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace Gescom.Tests;
@@ -9,7 +10,7 @@ namespace Gescom.Tests;
 /// Tableros (J105): el view model real sobre una base nueva con el admin conectado.
 /// </summary>
 [Collection("Db")]
-public class TablerosTests
+public partial class TablerosTests
 {
     private static void BaseNueva()
     {
@@ -20,7 +21,8 @@ public class TablerosTests
         Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
     }
 
-    [Fact] // J105 Tableros
+    // En el hilo de la interfaz, como en el programa: las pinturas de ColorWidget son estáticas y de un solo hilo.
+    [AvaloniaFact] // J105 Tableros
     public void Tableros_LaObraApareceEnSuColumna_YElCalendarioSeArma()
     {
         BaseNueva();
