@@ -151,7 +151,7 @@ public partial class TablerosViewModel : ViewModelBase
     [ObservableProperty] private int _meta;                      // meta mensual; 0 = sin meta
     [ObservableProperty] private string _metaTxt = "";
 
-    [ObservableProperty] private string _filtroKpi = "";
+    [ObservableProperty] private string? _filtroKpi;
     private List<PrivoRix.Services.RecordatoriosService.Recordatorio> _delPeriodo = new();
 
     [ObservableProperty] private bool _kpiAbierto;
