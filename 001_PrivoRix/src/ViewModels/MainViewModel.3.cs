@@ -20,7 +20,7 @@ public partial class MainViewModel : ViewModelBase
         // Home opens the cylinder screen instead of the normal start screen when the app runs as
         // the cylinder app; the choice is made once per build.
         Items.Add(new NavItem("Inicio", "IconInicio",
-            pend("Inicio"))); // pend: vuelve a Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel(IrA)) cuando CilindrosViewModel e InicioViewModel entren
+            Session.EsAppCilindros ? () => new CilindrosViewModel() : (() => new InicioViewModel(IrA))));
 
         // The contracted module list is read once and kept in _modulosDelMenu, so every check
         // below uses the same set for this build.
@@ -312,7 +312,7 @@ public partial class MainViewModel : ViewModelBase
                     : ("Obras y geocercas", "terr_editar", () => new ConfigTerrenoViewModel(), null, "IconUbicacion"),
                 ("Cuadrillas", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 4 }, null, "IconPersonasLista"),
                 ("Programa de trabajo", "terr_ver", pend("Programa de trabajo"), null, "IconCalendarioMes"), // pend: vuelve a () => new ProgramaTrabajoViewModel(IrA) cuando ProgramaTrabajoViewModel entre
-                ("Tableros", "terr_tableros", pend("Tableros"), null, "IconCuadricula"), // pend: vuelve a () => new TablerosViewModel() cuando TablerosViewModel entre
+                ("Tableros", "terr_tableros", () => new TablerosViewModel(), null, "IconCuadricula"),
                 ("Hoy en terreno", "terr_ver", () => new TerrenoViewModel(IrA), null, "IconCalendarioDia"),
                 ("Ejecutado de la obra", "terr_ver", () => new EjecutadoObraViewModel(0), null, "IconOk"),
                 ("Inconvenientes", "terr_ver", () => new TerrenoViewModel(IrA) { Pestania = TerrenoViewModel.PestaniaInconvenientes }, null, "IconAlerta"),
