@@ -6,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PrivoRix.Controls;
-using PrivoRix.Services.EnvioDocumento;
+using static PrivoRix.Services.EnvioDocumento;
 using PrivoRix.ViewModels;
 using System.Linq;
 
