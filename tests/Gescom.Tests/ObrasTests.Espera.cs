@@ -73,5 +73,12 @@ public partial class ObrasTests
         using var cn = Db.Open();
         Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM terr_programa WHERE obra_id = $o AND cuadrilla_id = $c AND actividad = 'Montaje de ductos'",
             ("$o", obra), ("$c", cid)));
+
+        // El panel de la actividad guarda su observación y la gente del día.
+        vm.AbrirPanel(vm.Filas.SelectMany(f => f.Celdas).SelectMany(c => c.Actividades).Single());
+        vm.EObs = "Llevar andamio";
+        vm.GuardarPanelCommand.Execute(null);
+        Assert.Equal("", vm.EError);
+        Assert.Equal("Llevar andamio", Db.Scalar<string>(cn, "SELECT observacion FROM terr_programa WHERE obra_id = $o", ("$o", obra)));
     }
 }
