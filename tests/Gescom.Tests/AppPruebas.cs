@@ -15,14 +15,18 @@ public class AppPruebas
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
-/// <summary>Los pinceles de la Paleta son del hilo que los crea y App les cambia el color al abrir:
+/// <summary>Los pinceles de la Paleta (y los de ColorWidget) son del hilo que los crea y App les cambia el color al abrir:
 /// se crean en el hilo de las pruebas con vistas antes de que una prueba sin vista los toque desde
 /// otro hilo.</summary>
 public sealed class PaletaEnElHiloDeLasVistas : Xunit.IAsyncLifetime
 {
     public async ValueTask InitializeAsync() =>
         await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AppPruebas).Assembly).Dispatch(
-            () => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.Paleta).TypeHandle),
+            () =>
+            {
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.Paleta).TypeHandle);
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.ColorWidget).TypeHandle);
+            },
             CancellationToken.None);
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;

@@ -289,7 +289,7 @@ public partial class MainViewModel : ViewModelBase
         // With both "obras" and "terreno", Obras is shown inside Terreno instead. With only
         // "obras", it stands alone, desktop only.
         if (modulos.Contains("obras") && !Plataforma.EsTelefono && !obrasPlan)
-            Add("Obras", "IconInventario", "obr_ver", pend("Obras")); // pend: vuelve a () => new ObrasViewModel() cuando ObrasViewModel entre
+            Add("Obras", "IconInventario", "obr_ver", () => new ObrasViewModel());
         // The phone and desktop Terreno groups have opposite device conditions, so at most one of
         // them is built.
         if (modulos.Contains("terreno") && Plataforma.EsTelefono)
@@ -304,14 +304,14 @@ public partial class MainViewModel : ViewModelBase
             // Several rows below open the same view type with a different Pestania or Modo. Each
             // click creates a new instance, unlike the shared cylinder view.
             Grupo("Terreno", "IconUbicacion",
-                ("Inicio de operación", "terr_ver", pend("Inicio de operación"), null, "IconInicio"), // pend: vuelve a () => new OperacionViewModel(IrA, TieneEntrada) cuando OperacionViewModel entre
-                ("Estados de avance y procedimientos", "terr_ver", pend("Estados de avance y procedimientos"), null, "IconPortapapelesTarea"), // pend: vuelve a () => new DocumentosTerrenoViewModel() cuando DocumentosTerrenoViewModel entre
+                ("Inicio de operación", "terr_ver", () => new OperacionViewModel(IrA, TieneEntrada), null, "IconInicio"),
+                ("Estados de avance y procedimientos", "terr_ver", () => new DocumentosTerrenoViewModel(), null, "IconPortapapelesTarea"),
                 // Con el plan de obras se muestra su gestión; sin obras, la configuración de terreno.
                 obrasPlan
-                    ? ("Obras", "obr_ver", pend("Obras"), null, "IconUbicacion") // pend: vuelve a () => new ObrasViewModel() cuando ObrasViewModel entre
+                    ? ("Obras", "obr_ver", () => new ObrasViewModel(), null, "IconUbicacion")
                     : ("Obras y geocercas", "terr_editar", () => new ConfigTerrenoViewModel(), null, "IconUbicacion"),
                 ("Cuadrillas", "terr_editar", () => new ConfigTerrenoViewModel { Pestania = 4 }, null, "IconPersonasLista"),
-                ("Programa de trabajo", "terr_ver", pend("Programa de trabajo"), null, "IconCalendarioMes"), // pend: vuelve a () => new ProgramaTrabajoViewModel(IrA) cuando ProgramaTrabajoViewModel entre
+                ("Programa de trabajo", "terr_ver", () => new ProgramaTrabajoViewModel(IrA), null, "IconCalendarioMes"),
                 ("Tableros", "terr_tableros", () => new TablerosViewModel(), null, "IconCuadricula"),
                 ("Hoy en terreno", "terr_ver", () => new TerrenoViewModel(IrA), null, "IconCalendarioDia"),
                 ("Ejecutado de la obra", "terr_ver", () => new EjecutadoObraViewModel(0), null, "IconOk"),
