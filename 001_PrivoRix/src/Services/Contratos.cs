@@ -21,7 +21,7 @@ namespace PrivoRix.Services;
 // personal_contratos.contenido (regla 5 de CLAUDE.md). Borrar una plantilla
 // no rompe ningun contrato porque ya nacio copiado.
 // ============================================================================
-public static class Contratos
+public static partial class Contratos
 {
     // Tope del PDF firmado adjunto (MAX_BYTES). A diferencia de las facturas
     // aqui SE exige un PDF: es el documento legal firmado.
@@ -815,6 +815,8 @@ public static class Contratos
         string UpdatedAt)
     {
         public string Actualizado => FechaHora(UpdatedAt);
+        // contrato_plantillas no guarda título: queda vacío y quien lo usa toma el nombre.
+        public string Titulo { get; init; } = "";
     }
 
     // Contrato del trabajador (tabla personal_contratos) con los JOINs de la

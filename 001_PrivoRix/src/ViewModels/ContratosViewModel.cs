@@ -54,7 +54,7 @@ namespace PrivoRix.ViewModels
             .ToList();
         public List<MarcadorContratoItem> MarcadoresCombo { get; } = Marcadores.Select(Item).ToList();
         public List<BloqueRapido> BloquesRapidos { get; } = Bloques
-            .Select(b => new BloqueRapido(b.Id, b.Nombre, b.Vista)).ToList();
+            .Select(b => new BloqueRapido(b.Codigo, b.Etiqueta, b.Texto)).ToList();
         public List<string> FormatosTexto { get; } = ["Normal", "MAYÚSCULAS", "minúsculas"];
 
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Gescom.Data;
-using Gescom.Data.Repositorios;
 
 namespace PrivoRix.ViewModels;
 

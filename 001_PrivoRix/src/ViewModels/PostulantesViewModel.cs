@@ -657,7 +657,7 @@ public partial class PostulantesViewModel : ViewModelBase
         // The invoice is registered before the PDF is built. If the PDF fails after this point,
         // the number is already used up and will not be handed out again.
         var guardado = Contratos.RegistrarFactura(codigo, Edicion.Id, plantilla.Id,
-            Session.User?.Id ?? 0, Session.User?.Usuario ?? "");
+            Session.UserId, Session.Usuario);
         // If registration fails, nothing is generated, so a contract never carries a number that
         // was not recorded.
         if (guardado.Error is not null)
