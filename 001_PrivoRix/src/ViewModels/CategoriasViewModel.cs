@@ -201,7 +201,7 @@ public partial class CategoriasViewModel : ViewModelBase
         CatNombre = "";
         CatDesc = "";
         // Una categoría nueva nace sin opciones propias: manda lo general.
-        CatTienda.Cargar(false, false, NivelesTienda.DeArriba(NivelesTienda.General()));
+        CatTienda.Cargar(false, false, NivelesTienda.DeArriba(NivelesTienda.General(), null, null));
         EstadoModal = "";
         ModalCatAbierto = true;
     }
@@ -216,7 +216,7 @@ public partial class CategoriasViewModel : ViewModelBase
         var sus = NivelesTienda.Categoria(con, c.Id);
         // If the category has no stored options of its own, the modal opens with the flags shown
         // in the row.
-        CatTienda.Cargar(sus?.VentaOnline ?? c.VentaOnline, sus?.ModoCatalogo ?? c.ModoCatalogo, NivelesTienda.DeArriba(NivelesTienda.General(con)));
+        CatTienda.Cargar(sus?.VentaOnline ?? c.VentaOnline, sus?.ModoCatalogo ?? c.ModoCatalogo, NivelesTienda.DeArriba(NivelesTienda.General(con), null, null));
         EstadoModal = "";
         ModalCatAbierto = true;
     }
@@ -322,7 +322,7 @@ public partial class CategoriasViewModel : ViewModelBase
         using var con = Db.Open();
         var general = NivelesTienda.General(con);
         // With no category selected, the Id passed is null, so only the general level applies.
-        SubTienda.Mando = NivelesTienda.DeArriba(general, NivelesTienda.Categoria(con, SubCategoriaSel?.Id));
+        SubTienda.Mando = NivelesTienda.DeArriba(general, NivelesTienda.Categoria(con, SubCategoriaSel?.Id), null);
     }
 
     public void ToggleSubcategoria(CatRow s)
