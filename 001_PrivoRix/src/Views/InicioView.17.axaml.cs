@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
-using Gescom.Models;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
 

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using PrivoRix.Services;
-using PrivoRix.Services.Perifericos.Impresoras;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
