@@ -50,6 +50,9 @@ public partial class ProductosView : UserControl
     }
 
     /// <summary>Doble clic en el catálogo visual = Editar.</summary>
+    // Doble toque en una fila de la tabla: abre su ficha.
+    private void TablaProductos_DoubleTapped(object? sender, TappedEventArgs e) => EditarFila(TablaProductos.SelectedItem);
+
     private void EditarFila(object? fila)
     {
         // Rows that are not products, or a missing view model, are ignored.
