@@ -9,7 +9,7 @@ namespace Gescom.Tests;
 /// Inicio, Configuración (J159–J174), Ayuda y Módulo no contratado, a través del view model real.
 /// </summary>
 [Collection("Db")]
-public class ConfiguracionTests
+public partial class ConfiguracionTests
 {
     private static void BaseNueva()
     {
