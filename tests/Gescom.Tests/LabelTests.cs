@@ -51,6 +51,7 @@ public class LabelTests
         };
         psi.Environment["GESCOM_STUBS_DATOS"] = Path.Combine(tmp, "stubs");
         using var stub = Process.Start(psi)!;
+        var antes = Environment.GetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL");
         try
         {
             EsperarA(() => { try { using var c = new TcpClient("127.0.0.1", puerto); return true; } catch { return false; } }, 10);
@@ -82,12 +83,12 @@ public class LabelTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL", null);
+            Environment.SetEnvironmentVariable("GESCOM_URL_LICENCIA_LABEL", antes);
             try { stub.Kill(); stub.WaitForExit(5000); } catch { }
         }
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]   // las piezas de texto se miden con la tipografía de Avalonia
     public void Disenador_TextoYBarras_GuardaEtiqueta_YLaVuelveAAbrir()
     {
         var tmp = CarpetaNueva();
@@ -99,6 +100,7 @@ public class LabelTests
         var shell = new LabelShellViewModel(_ => { });
         var d = shell.Disenador;
         d.NuevaCommand.Execute(null);
+        d.NuevaModelo = d.Modelos.First(m => m.Clave == "blanco");   // sin piezas de partida
         d.AceptarModeloCommand.Execute(null);
         var original = d.Sel!.P;
         d.AgregarPiezaCommand.Execute("texto");
@@ -119,5 +121,22 @@ public class LabelTests
         Assert.Equal(original.Piezas.Select(p => p.Texto), abierta.Piezas.Select(p => p.Texto));
         Assert.Equal(original.Ancho, abierta.Ancho);
         Assert.Equal(original.Alto, abierta.Alto);
+    }
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Ventana_SinLicenciaMuestraLaActivacion_YLaCarcasaMuestraElDisenador()
+    {
+        CarpetaNueva();
+        BoletaSii.ModoPruebas = true;
+        var raiz = new LabelRootViewModel();
+        var ventana = new PrivoRix.Views.LabelWindow { DataContext = raiz };
+        ventana.Show();
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.LabelActivacionView>().FirstOrDefault());
+
+        // Detrás de la licencia, la carcasa con su diseñador (vistas halladas por el ViewLocator).
+        raiz.CurrentView = new LabelShellViewModel(_ => { });
+        ventana.UpdateLayout();
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.LabelShellView>().FirstOrDefault());
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<PrivoRix.Views.EtiquetadorView>().FirstOrDefault());
+        ventana.Close();
     }
 }
