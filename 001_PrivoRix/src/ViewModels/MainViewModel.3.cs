@@ -361,7 +361,7 @@ public partial class MainViewModel : ViewModelBase
         if (!Plataforma.EsTelefono || PrivoRix.Services.SiiRemoto.Puentes().Count > 0)
         {
             Grupo("Impuestos", "IconBanco",
-                ("Configuración SII", "sii_consultar", pend("Configuración SII"), null, "IconOpciones"), // pend: vuelve a () => new AccesoSiiViewModel() cuando AccesoSiiViewModel entre
+                ("Configuración SII", "sii_consultar", () => new AccesoSiiViewModel(), null, "IconOpciones"),
                 ("Registro de Compra y Venta", "sii_consultar", () => new RegistroCompraVentaSiiViewModel(), null, "IconBanco"),
                 ("Cuadratura SII e IVA", "sii_consultar", () => new CuadraturaSiiViewModel(), null, "IconBalanza"),
                 ("Reparar puente SII", Plataforma.EsTelefono ? "\0" : "sii_consultar", () => new RepararPuenteViewModel(), null, "IconLlave"));
@@ -414,14 +414,14 @@ public partial class MainViewModel : ViewModelBase
             ("Comparativa Anual", "rep_comparativa_anual", () => new ReporteComparativaAnualViewModel(), null, "IconGraficoMultiple"));
 
         // lazyUsuarios is unused; the Usuarios row below creates a new view each time.
-        // pend: vuelve cuando UsuariosViewModel entre: var lazyUsuarios = new Lazy<UsuariosViewModel>(() => new UsuariosViewModel());
+        var lazyUsuarios = new Lazy<UsuariosViewModel>(() => new UsuariosViewModel());
         var config = new List<(string, string, Func<ViewModelBase> vm, string tag, string icon)>();
         // Store rows are only added when the session has an active store.
         if (tiendaActiva)
         {
             config.AddRange(new (string, string, Func<ViewModelBase>, string, string)[]
             {
-                ("Configuración de tienda", "config_store", pend("Configuración de tienda"), null, "IconTienda"), // pend: vuelve a () => new ConfigTiendaViewModel() cuando ConfigTiendaViewModel entre
+                ("Configuración de tienda", "config_store", () => new ConfigTiendaViewModel(), null, "IconTienda"),
                 ("Pedidos online", "config_store", () => new PedidosOnlineViewModel(), null, "IconCarrito"),
             });
         }
@@ -435,15 +435,15 @@ public partial class MainViewModel : ViewModelBase
             ("Puntos", Plataforma.EsTelefono || Session.SinPuntoDeVenta()
                 ? "\0" : "cfg_parametros",
                 () => PuntosService.Contratado
-                    ? pend("Puntos")() // pend: vuelve a (ViewModelBase)new PuntosConfigViewModel() cuando PuntosConfigViewModel entre
+                    ? (ViewModelBase)new PuntosConfigViewModel()
                     : new ModuloBloqueadoViewModel("puntos", "Puntos por compra"),
                 null, PuntosService.Contratado ? "IconEstrella" : "IconEscudoCandado"),
             ("Proveedores", "cfg_proveedores", () => new ProveedoresViewModel(), null, "IconCamion"),
             ("Sucursales", "cfg_sucursales", () => new SucursalesViewModel(), null, "IconEdificio"),
-            ("Recursos Humanos", "cfg_personal", pend("Recursos Humanos"), null, "IconTarjetaContacto"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
+            ("Recursos Humanos", "cfg_personal", () => new UsuariosViewModel(), null, "IconTarjetaContacto"),
             ("Comunas", "cfg_comunas", () => new ComunasViewModel(), null, "IconUbicacion"),
-            ("Usuarios", "cfg_usuarios", pend("Usuarios"), null, "IconPersonaCirculo"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
-            ("Permisos", SoloAdministrador, pend("Permisos"), null, "IconEscudoCandado"), // pend: vuelve a () => new UsuariosViewModel() cuando UsuariosViewModel entre
+            ("Usuarios", "cfg_usuarios", () => new UsuariosViewModel(), null, "IconPersonaCirculo"),
+            ("Permisos", SoloAdministrador, () => new UsuariosViewModel(), null, "IconEscudoCandado"),
             ("Parámetros", "cfg_parametros", () => new ParametrosViewModel(), null, "IconOpciones"),
             ("Orden de Trabajo", "work_order", () => new ConfigOtViewModel(), null, "IconPortapapelesAjustes"),
             ("Impresión", "", () => new ConfigImpresionViewModel(), null, "IconImprimir"),

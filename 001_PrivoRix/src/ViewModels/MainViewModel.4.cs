@@ -94,10 +94,8 @@ public partial class MainViewModel : ViewModelBase
             cil.Pestania = idx;
             cil.CargarDisenos();   // la pestaña puede ser de un cliente del diseñador
         }
-        /* pend: vuelve cuando UsuariosViewModel entre:
         if (CurrentPage is UsuariosViewModel usu && value is not null)
             usu.ElegirPestania(value.Titulo);
-        */
 
         // Parameters always open locked, even when the page is reused.
         if (CurrentPage is ParametrosViewModel par) par.Bloquear(); // siempre arranca bloqueado

@@ -280,9 +280,8 @@ namespace PrivoRix.ViewModels
             if (!TieneEntrada("Productos")) return;
             IrA("Productos");
             // The record opens only if navigation actually left Productos as the current page.
-            // pend: vuelve cuando ProductosViewModel.3.cs (AbrirFichaPorId) entre:
-            // if (CurrentPage is ProductosViewModel vm)
-            //     vm.AbrirFichaPorId(productoId);
+            if (CurrentPage is ProductosViewModel vm)
+                vm.AbrirFichaPorId(productoId);
         }
 
         // ===== Planta / Producción =====
