@@ -67,14 +67,15 @@ public class ServidoresTests
             using (var personas = JsonDocument.Parse(await http.GetStringAsync("/api/personas")))
                 Assert.Equal("Ana Soto", Assert.Single(personas.RootElement.GetProperty("personas").EnumerateArray()).GetProperty("nombre").GetString());
 
-            var inicio = DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-ddTHH:mm:ss");
+            var desde = DateTime.Now.AddMinutes(-30);
+            var inicio = desde.ToString("yyyy-MM-ddTHH:mm:ss");
             var r = await http.PostAsync("/api/empezar", Json(new { operario, orden, etapa, cuando = inicio }));
             Assert.Contains("\"ok\":true", await r.Content.ReadAsStringAsync());
             r = await http.PostAsync("/api/terminar", Json(new { operario, orden, etapa }));
             Assert.Contains("\"ok\":true", await r.Content.ReadAsStringAsync());
 
             // Lo que muestra «Jornada»: la media hora trabajada en la orden.
-            var j = PersonasPlantaService.JornadaDe(operario, DateTime.Today, DateTime.Today);
+            var j = PersonasPlantaService.JornadaDe(operario, desde.Date, DateTime.Today);
             Assert.InRange(j.Minutos, 29, 31);
         }
         finally { TabletPlanta.Detener(); }

@@ -68,7 +68,7 @@ public partial class OeeViewModel : ViewModelBase
     {
         if (SinCentros) { Aviso("Primero crea tus máquinas o puestos en Industria → Centros de trabajo.", true); return; }
         CentroSel = Centros.FirstOrDefault();
-        InicioFecha = DateTime.Today;
+        InicioFecha = DateTime.Now.AddMinutes(-30).Date;
         // The form suggests a stoppage that began thirty minutes ago and ended now, for the user
         // to adjust.
         InicioHora = DateTime.Now.AddMinutes(-30).ToString("HH:mm");
