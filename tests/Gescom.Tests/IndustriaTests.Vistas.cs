@@ -64,6 +64,22 @@ public class IndustriaVistasTests
     }
 
     [AvaloniaFact]
+    public void Planta_ConIndustria_SeRefrescaEnPantallaConSuFiltroDeProcesos()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+            Db.Execute(cn, "UPDATE config_empresa SET modulos = @m WHERE id = 1", ("@m", (object?)"produccion,fabrica,industria"));
+        var vm = new PlantaViewModel();
+        var ventana = new Window { Content = vm };
+        ventana.Show();
+        // Cada carga arma de nuevo la lista de procesos: el combo en pantalla no vuelve a cargar.
+        vm.Refrescar();
+        Assert.Equal(0, vm.PerfilFiltroSel?.Id);
+        Assert.NotNull(ventana.GetVisualDescendants().OfType<PlantaView>().FirstOrDefault());
+        ventana.Close();
+    }
+
+    [AvaloniaFact]
     public void Series_SeMuestra()
     {
         BaseNueva();

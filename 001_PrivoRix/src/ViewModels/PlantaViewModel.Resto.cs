@@ -107,9 +107,9 @@ public partial class PlantaViewModel : ViewModelBase, IEnVivo, IRefrescable
                 PerfilesFiltro = new List<ComboItem> { new(0, "Todos los procesos") };
                 PerfilesFiltro.AddRange(perfiles.Select(p => new ComboItem(p.Id, p.Nombre)));
                 _cargandoFiltro = true;
+                OnPropertyChanged(nameof(PerfilesFiltro));
                 PerfilFiltroSel = PerfilesFiltro.FirstOrDefault(p => p.Id == sel) ?? PerfilesFiltro[0];
                 _cargandoFiltro = false;
-                OnPropertyChanged(nameof(PerfilesFiltro));
                 OnPropertyChanged(nameof(HayFiltroPerfil));
             }
 
