@@ -1,7 +1,11 @@
 using System.Globalization;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using PrivoRix.Data;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
+using PrivoRix.Views;
 using Xunit;
 
 namespace Gescom.Tests;
@@ -66,6 +70,24 @@ public class VentasTests
         Assert.Equal(2, linea.Cantidad);
         Assert.Equal("$23.800", vm.TotalTexto);
         Assert.Equal("", vm.Buscar);
+    }
+
+    [AvaloniaFact]
+    public void NuevaVenta_SuVistaSeMuestraConElCarro()
+    {
+        BaseNueva();
+        Producto("P-100", "Martillo carpintero", 11900);
+        var vm = new VentasViewModel { Buscar = "P-100" };
+        vm.AgregarPorTexto();
+
+        // El ViewLocator halla la vista del punto de venta; sus plantillas (medios de pago, líneas)
+        // llaman comandos del view model de la página.
+        var ventana = new Window { Content = vm, Width = 1400, Height = 900 };
+        ventana.Show();
+        var vista = ventana.GetVisualDescendants().OfType<VentasView>().Single();
+        Assert.Same(vm, vista.DataContext);
+        Assert.Contains(vista.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Martillo carpintero");
+        ventana.Close();
     }
 
     [Fact]
