@@ -143,6 +143,40 @@ public class InicioTests
     }
 
     [AvaloniaFact]
+    public void LaPlantaEnPantalla_SeRepintaSola_CuandoAlguienEmpiezaUnaEtapa()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "UPDATE config_empresa SET modulos = 'produccion,fabrica' WHERE id = 1");
+            Db.Execute(cn, "INSERT INTO clientes (razon_social, rut, estado) VALUES ('Almacén Don Pepe', '11.111.111-1', 'Activo')");
+            long cliente = Db.LastInsertId(cn);
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta, manejainventario) VALUES ('PAN', 'Pan amasado', 1, 1190, 0)");
+            Assert.Null(ProduccionService.CrearOrden(cliente, DateTime.Today, new[] { (Db.LastInsertId(cn), 1.0) }, "").Error);
+        }
+        FabricaService.AplicarPlantilla(FabricaService.Plantillas[0].Rubro);
+        Assert.Null(FabricaService.GuardarOperario(null, "Ana Soto", 5000, true));
+        var principal = Entrar(() => { });
+        principal.IrA("Planta");
+        var planta = Assert.IsType<PlantaViewModel>(principal.CurrentPage);
+        var tarjeta = Assert.Single(planta.Columnas[0].Tarjetas);
+        Assert.Empty(tarjeta.T.Trabajando);
+
+        // Otra persona (la tablet, la terminal) empieza la etapa: la pantalla abierta se repinta
+        // sola, sin volver a entrar.
+        Assert.Null(FabricaService.Empezar(tarjeta.T.OrdenId, tarjeta.EtapaId, new[] { FabricaService.Operarios()[0].Id }).Error);
+        var hasta = DateTime.Now.AddSeconds(5);
+        while (planta.Columnas[0].Tarjetas.Single().T.Trabajando.Count == 0 && DateTime.Now < hasta)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(50);
+        }
+
+        Assert.Equal("Ana Soto", Assert.Single(planta.Columnas[0].Tarjetas.Single().T.Trabajando).Operario);
+        principal.Detener();
+    }
+
+    [AvaloniaFact]
     public void CerrarSesion_VuelveAlIngreso()
     {
         BaseNueva();
