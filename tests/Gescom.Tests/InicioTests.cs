@@ -177,6 +177,32 @@ public class InicioTests
     }
 
     [AvaloniaFact]
+    public void ConTodosLosModulos_CadaEntradaDelMenu_AbreSuVista()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+            Db.Execute(cn, "UPDATE config_empresa SET modulos = @m WHERE id = 1", ("@m",
+                "produccion,fabrica,industria,cilindros,obras,terreno,ot,crm,despiece,etiquetas,disenador_etiquetas,bodega_ubicaciones,inventario_avanzado,tienda"));
+        var principal = Entrar(() => { });
+        var ventana = new Window { Content = new MainView { DataContext = principal }, Width = 1400, Height = 900 };
+        ventana.Show();
+        var sinVista = new List<string>();
+        foreach (var entrada in principal.Items.ToList()
+                     .SelectMany(i => i.Hijos.Count > 0 ? i.Hijos.Where(h => !h.EsEncabezado) : new[] { i }))
+        {
+            principal.IrA(entrada.Titulo);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            // La vista que halla el ViewLocator para la página (PrivoRix.ViewModels.X → PrivoRix.Views.X).
+            string vista = principal.CurrentPage?.GetType().FullName?.Replace("ViewModel", "View") ?? "(sin página)";
+            if (!ventana.GetVisualDescendants().Any(c => c.GetType().FullName == vista))
+                sinVista.Add(entrada.Titulo + ": " + vista);
+        }
+        ventana.Close();
+        principal.Detener();
+        Assert.Empty(sinVista);
+    }
+
+    [AvaloniaFact]
     public void CerrarSesion_VuelveAlIngreso()
     {
         BaseNueva();
