@@ -1,6 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PrivoRix.Controls;
 using PrivoRix.Data;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
+using PrivoRix.Views;
 using Xunit;
 
 namespace Gescom.Tests;
@@ -68,6 +75,27 @@ public class ClientesTests
         Assert.NotEmpty(vm.Capas);
         Assert.False(vm.HayFiltroEstado);
         Assert.False(vm.VerTarjeta);
+    }
+
+    [AvaloniaFact]
+    public void GeoClientes_SinRedElMapaAbre_YMuestraElPinDelCliente()
+    {
+        BaseNueva();
+        long id = Cliente("Ferretería Sur");
+        using (var cn = Db.Open())
+            Db.Execute(cn, "UPDATE clientes SET ubicacion_mapas = $u WHERE id = $id", ("$u", "-41.4693, -72.9424"), ("$id", id));
+        var ventana = new Window { Width = 1200, Height = 800, Content = new GeoClientesView { DataContext = new GeoClientesViewModel() } };
+        ventana.Show();
+
+        // Sin red las teselas fallan en segundo plano: el mapa se dibuja con su rejilla y los pines.
+        Assert.NotNull(ventana.CaptureRenderedFrame());
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(ventana.CaptureRenderedFrame());
+
+        var mapa = ventana.GetVisualDescendants().OfType<MapaTeselas>().Single();
+        Assert.Equal("Ferretería Sur", Assert.Single(mapa.Pines!).Titulo);
+        Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "1 cliente");
+        ventana.Close();
     }
 
     [Fact]
