@@ -1,6 +1,11 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using PrivoRix.Data;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
+using PrivoRix.Views;
 using Xunit;
 
 namespace Gescom.Tests;
@@ -131,6 +136,28 @@ public partial class ConfiguracionTests
         vm.ElegirPestania("Usuarios");
         vm.ElegirPestania("Recursos Humanos");
         Assert.Equal(0, vm.Pestania);
+    }
+
+    [AvaloniaFact] // J167: el botón «Contrato» de la ficha de personal abre el contrato del trabajador
+    public void RecursosHumanos_ElContratoDelTrabajadorSeVeYSeGuarda()
+    {
+        BaseNueva();
+        var vm = new UsuariosViewModel();
+        vm.PersonalNuevoCommand.Execute(null);
+        vm.PerRut = "12.345.678-5"; vm.PerNombres = "Ana"; vm.PerApellidos = "Rojas";
+        vm.PersonalGuardarCommand.Execute(null);
+        var ventana = new Window { Width = 1280, Height = 800, Content = new UsuariosView { DataContext = vm } };
+        ventana.Show();
+
+        vm.VerContratoCommand.Execute(null);
+        ventana.UpdateLayout();
+        Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Contrato de Ana Rojas" && t.IsEffectivelyVisible);
+        vm.Contratos.ContratoContenido = "Contrato de trabajo de Ana Rojas.";
+        vm.Contratos.GuardarContratoCommand.Execute(null);
+
+        Assert.False(vm.Contratos.ContratoEsError, vm.Contratos.ContratoMsg);
+        Assert.True(vm.Contratos.ContratoId > 0);
+        ventana.Close();
     }
 
     [Fact] // J168

@@ -1156,7 +1156,7 @@ CREATE TABLE IF NOT EXISTS personal_contratos (
     titulo TEXT DEFAULT '',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
     contenido BLOB,
-    manual_values INTEGER NOT NULL DEFAULT 0,
+    manual_values TEXT,
     created_by TEXT DEFAULT '',
     uuid TEXT NOT NULL DEFAULT (lower(hex(randomblob(16)))),
     actualizado_en TEXT);
