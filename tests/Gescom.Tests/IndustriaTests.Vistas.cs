@@ -146,6 +146,42 @@ public class IndustriaVistasTests
     }
 
     [AvaloniaFact]
+    public void Jornada_MuestraLaMediaHoraTrabajada_YAyerNada()
+    {
+        BaseNueva();
+        Assert.Null(FabricaService.GuardarOperario(null, "Ana Soto", 5000, true));
+        Assert.Null(FabricaService.GuardarEtapa(null, "Corte", "#E67E22", true));
+        long operario, etapa, producto;
+        using (var cn = Db.Open())
+        {
+            operario = Db.Scalar<long>(cn, "SELECT id FROM fabrica_operarios WHERE nombre = 'Ana Soto'");
+            etapa = Db.Scalar<long>(cn, "SELECT id FROM fabrica_etapas WHERE nombre = 'Corte'");
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo) VALUES ('M1', 'Mesa', 1)");
+            producto = Db.LastInsertId(cn);
+        }
+        var (orden, _, error) = ProduccionService.CrearOrden(0, DateTime.Today, [(producto, 1)], "");
+        Assert.Null(error);
+        Assert.Null(TerminalPlantaService.Empezar(operario, orden, etapa, DateTime.Today.AddHours(9)).Error);
+        Assert.Null(TerminalPlantaService.Pausar(operario, DateTime.Today.AddHours(9.5)));
+
+        var ventana = new Window { Content = new JornadaViewModel(), Width = 1280, Height = 800 };
+        ventana.Show();
+        try
+        {
+            List<string?> Textos() => ventana.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains("30 min", Textos());
+            Assert.Contains("Empezó Corte", Textos());
+            Assert.Contains(Textos(), t => t?.StartsWith("Ana trabajó 30 min en 1 orden(es)") == true);
+
+            var ayer = ventana.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Ayer");
+            ayer.Command!.Execute(ayer.CommandParameter);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.Contains("Ana no registró nada en ese día.", Textos());
+        }
+        finally { ventana.Close(); }
+    }
+
+    [AvaloniaFact]
     public void AsientosProduccion_SeMuestra()
     {
         BaseNueva();
