@@ -71,13 +71,17 @@ public partial class IndustriaTests
     // ───────────────────────────── Planificar ─────────────────────────────
 
     [Fact]
-    public void TuPlantaHoy_SinOrdenesDiceQueNoHayNadaAtrasado()
+    public void TuPlantaHoy_CuentaUnaOrdenAtrasada()
     {
         BaseNueva();
+        Etapa("Corte");
+        var (_, _, err) = ProduccionService.CrearOrden(Cliente("Ferretería Sur"), DateTime.Today.AddDays(-2),
+            new[] { (Producto("MESA", "Mesa"), 1.0) }, "");
+        Assert.Null(err);
         var vm = new TuPlantaHoyViewModel();
-        vm.CargarCommand.Execute(null);
         Assert.False(vm.EstadoEsError, vm.Estado);
-        Assert.NotEmpty(vm.FraseGeneral);
+        Assert.Equal(("1", "fabricándose"), (vm.Numeros[0].Valor, vm.Numeros[0].Texto));
+        Assert.Equal(("1", "atrasada"), (vm.Numeros[1].Valor, vm.Numeros[1].Texto));
     }
 
     [Fact]
@@ -102,13 +106,21 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void Sop_CargaLasFamiliasSinError()
+    public void Sop_FijaLaDemandaDeUnMesDeLaFamilia()
     {
         BaseNueva();
-        Producto("BANCA", "Banca");
+        long banca = Producto("BANCA", "Banca"), tabla = Producto("TABLA", "Tabla");
+        Assert.Null(ProduccionService.GuardarReceta(null, banca, "", true, new[] { (tabla, 2.0, (string?)null) }).Error);
         var vm = new SopViewModel();
-        vm.CargarCommand.Execute(null);
-        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.NotNull(vm.Familia);
+        var mes = vm.Meses.First(m => m.Editable);
+        vm.EditarMes(mes);
+        vm.MesDemandaTxt = "120";
+        vm.GuardarMesCommand.Execute(null);
+        Assert.False(vm.MesAbierto, vm.MesError);
+        var fila = vm.Meses.First(m => m.M.Mes == mes.M.Mes);
+        Assert.True(fila.M.DemandaFijada);
+        Assert.Equal(120, fila.M.Demanda);
     }
 
     [Fact]
@@ -122,31 +134,52 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void MaterialesMrp_SinOrdenesNoHayFaltantes()
+    public void MaterialesMrp_FaltaElInsumoDeUnaOrden()
     {
         BaseNueva();
+        long mesa = Producto("MESA", "Mesa"), tabla = Producto("TABLA", "Tabla");
+        Assert.Null(ProduccionService.GuardarReceta(null, mesa, "", true, new[] { (tabla, 4.0, (string?)null) }).Error);
+        Orden(Cliente("Ferretería Sur"), mesa, 3);
         var vm = new MaterialesMrpViewModel();
-        vm.CalcularCommand.Execute(null);
-        Assert.False(vm.HayFaltantes);
+        Assert.True(vm.HayFaltantes, vm.Estado);
+        var f = Assert.Single(vm.Faltantes);
+        Assert.Equal(tabla, f.L.InsumoId);
+        Assert.Equal(12, f.L.Necesario);                       // 3 mesas × 4 tablas, sin stock
+        Assert.Equal(12, f.L.Faltante);
     }
 
     [Fact]
-    public void Kanban_SinLazosLoDice()
+    public void Kanban_GuardaUnLazoYVaciaUnaTarjeta()
     {
         BaseNueva();
+        long tapa = Producto("TAPA", "Tapa plástica");
         var vm = new KanbanViewModel();
-        vm.CargarCommand.Execute(null);
-        Assert.True(vm.SinLazos);
-        Assert.Equal("0", vm.KpiLazos);
+        vm.NuevoCommand.Execute(null);
+        vm.ElegirProducto(new SugerenciaMov { Id = tapa, Codigo = "TAPA", Nombre = "Tapa plástica" });
+        vm.CantidadTxt = "50";
+        vm.GuardarFichaCommand.Execute(null);
+        Assert.False(vm.FichaAbierta, vm.FichaError);
+        Assert.Equal("1", vm.KpiLazos);
+        vm.Vaciar(Assert.Single(vm.Lazos));
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Equal("1", vm.KpiVacias);
+        Assert.Equal("2 llenas · 1 vacías · 0 reponiéndose", vm.Lazos[0].Resumen);
     }
 
     [Fact]
-    public void Subcontratos_CargaSinEnvios()
+    public void Subcontratos_ListaUnTrabajoEnviadoAfuera()
     {
         BaseNueva();
+        var etapa = Etapa("Galvanizado");
+        var (centro, errC) = IndustriaService.GuardarCentro(null, "Galvanizados Sur", "EXTERNO", 8, 5, 0, "#2E86C1");
+        Assert.Null(errC);
+        Assert.Null(IndustriaService.AsignarCentro(etapa, centro));
+        var orden = Orden(Cliente("Ferretería Sur"), Producto("REJA", "Reja"));
+        Assert.Null(SubcontratosService.Enviar(orden, etapa, "Galvanizados Sur", 25000, DateTime.Today.AddDays(3)).Error);
         var vm = new SubcontratosViewModel();
-        vm.CargarCommand.Execute(null);
-        Assert.Empty(vm.Filas);
+        var fila = Assert.Single(vm.Filas);
+        Assert.Equal("Galvanizados Sur", fila.Proveedor);
+        Assert.Equal(("1", "0", "$25.000"), (vm.KpiAfuera, vm.KpiAtrasados, vm.KpiCosto));
     }
 
     // ───────────────────────────── Producir ─────────────────────────────
@@ -187,13 +220,21 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void Andon_SinMaquinasLoDice()
+    public void Andon_MuestraTrabajandoLaMaquinaConUnaPersona()
     {
         BaseNueva();
+        var etapa = Etapa("Prensado");
+        var (centro, errC) = IndustriaService.GuardarCentro(null, "Prensa", "MAQUINA", 8, 5, 10000, "#2E86C1");
+        Assert.Null(errC);
+        Assert.Null(IndustriaService.AsignarCentro(etapa, centro));
+        var orden = Orden(Cliente("Ferretería Sur"), Producto("TAPA", "Tapa"));
+        Assert.Null(FabricaService.Empezar(orden, etapa, new[] { Operario("Luis Soto") }).Error);
         var vm = new AndonViewModel();
-        vm.CargarCommand.Execute(null);
-        Assert.True(vm.SinMaquinas);
         vm.Detener();
+        var m = Assert.Single(vm.Maquinas);
+        Assert.Equal("TRABAJANDO", m.EstadoTxt);
+        Assert.Contains("Prensado", m.M.Detalle);
+        Assert.False(vm.SinMaquinas);
     }
 
     [Fact]
@@ -495,26 +536,37 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void SensoresEnVivo_SinSensoresLoDice()
+    public void SensoresEnVivo_MarcaUnaMedidaFueraDeRango()
     {
         BaseNueva();
+        var (_, err) = SensoresService.Guardar(null, "HORNO-T1", "Temperatura del horno", SensoresService.Medida,
+            SensoresService.Simulado, "", "", 5, 1, 0, "°C", null, null, null, 180, 220, 0, false);
+        Assert.Null(err);
+        SensoresService.Procesar(SensoresService.Lista(true).Single(), 250);
         var vm = new SensoresEnVivoViewModel();
-        vm.Refrescar();
-        Assert.True(vm.SinSensores);
         vm.Detener();
+        vm.Refrescar();
+        var f = Assert.Single(vm.Sensores);
+        Assert.True(f.ConProblema);
+        Assert.Equal("Fuera de rango", f.EstadoTxt);
+        Assert.Equal("Con problemas (1)", vm.TextoProblemas);
     }
 
     // ───────────────────────────── Personas ─────────────────────────────
 
     [Fact]
-    public void Atrasos_NadieTrabajandoSinRelojesAbiertos()
+    public void Atrasos_MarcaAtrasadoAQuienPasoElEstandar()
     {
         BaseNueva();
-        Operario("Luis Soto");
+        Assert.Null(FabricaService.GuardarEtapa(null, "Costura", "#2E86C1", true, minEstandar: 10));
+        var etapa = FabricaService.Etapas().First(e => e.Nombre == "Costura").Id;
+        var orden = Orden(Cliente("Ferretería Sur"), Producto("BOLSO", "Bolso"));   // 3 × 10 min = 30 min
+        Assert.Null(FabricaService.Empezar(orden, etapa, new[] { Operario("Luis Soto") }, DateTime.Now.AddMinutes(-60)).Error);
         var vm = new AtrasosViewModel();
-        vm.CargarCommand.Execute(null);
-        Assert.True(vm.NadieTrabajando);
         vm.Detener();
+        Assert.False(vm.NadieTrabajando, vm.Estado);
+        Assert.Equal("Luis Soto", Assert.Single(vm.Personas).Nombre);
+        Assert.Equal("1", vm.KpiAtrasados);
     }
 
     [Fact]
@@ -578,12 +630,21 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void CostoEstandar_SinOrdenesTerminadasNoHayFilas()
+    public void CostoEstandar_CargaLaDemoraALaEficiencia()
     {
         BaseNueva();
+        Assert.Null(FabricaService.GuardarEtapa(null, "Armado", "#2E86C1", true, minEstandar: 10));
+        var etapa = FabricaService.Etapas().First(e => e.Nombre == "Armado").Id;
+        var op = Operario("Ana Pérez");                                             // $5.000 la hora
+        var orden = Orden(Cliente("Ferretería Sur"), Producto("SILLA", "Silla"));   // estándar 3 × 10 = 30 min
+        var inicio = DateTime.Today.AddHours(8);
+        Assert.Null(FabricaService.Empezar(orden, etapa, new[] { op }, inicio).Error);
+        Assert.Null(FabricaService.TerminarEtapa(orden, etapa, ahora: inicio.AddMinutes(60)));
+        Assert.Null(ProduccionService.Terminar(orden, null).Error);
         var vm = new CostoEstandarViewModel();
-        vm.CalcularCommand.Execute(null);
-        Assert.Empty(vm.Filas);
+        var f = Assert.Single(vm.Filas);
+        Assert.Equal(2500, f.O.PorCausa["Eficiencia de mano de obra"]);         // 30 min de más a $5.000/h
+        Assert.Equal(2500, f.O.Diferencia);
     }
 
     [Fact]
@@ -600,12 +661,18 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void AsientosProduccion_SinMovimientosNoHayLineas()
+    public void AsientosProduccion_AsientaElMaterialDeUnaOrdenTerminada()
     {
         BaseNueva();
+        var orden = Orden(Cliente("Ferretería Sur"), Producto("SILLA", "Silla"));   // 3 × costo $500
+        Assert.Null(ProduccionService.Terminar(orden, null).Error);
         var vm = new AsientosProduccionViewModel();
         vm.CalcularCommand.Execute(null);
-        Assert.True(vm.SinLineas);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.False(vm.SinLineas);
+        Assert.Equal(("$1.500", "$1.500"), (vm.KpiMateriales, vm.KpiTerminado));
+        Assert.True(vm.Cuadra, vm.Cuadre);
+        Assert.Contains(vm.Lineas, l => l.L.Glosa.StartsWith("Materiales consumidos") && l.L.Debe == 1500);
     }
 
     [Fact]

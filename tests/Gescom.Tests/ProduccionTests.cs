@@ -188,12 +188,25 @@ public class ProduccionTests
     }
 
     [Fact]
-    public void RendimientoOperarios_SinHorasLoDice()
+    public void RendimientoOperarios_SumaLasHorasDeUnOperario()
     {
         BaseNueva();
+        Assert.Null(FabricaService.GuardarEtapa(null, "Horneado", "#2E86C1", true));
+        Assert.Null(FabricaService.GuardarOperario(null, "Ana Pérez", 6000, true));
+        long etapa = FabricaService.Etapas().First(e => e.Nombre == "Horneado").Id;
+        long op;
+        using (var cn = Db.Open()) op = FabricaService.Operarios(cn).First(o => o.Nombre == "Ana Pérez").Id;
+        var (orden, _, err) = ProduccionService.CrearOrden(Cliente("Almacén Don Pepe"), DateTime.Today, new[] { (Producto("PAN", "Pan amasado"), 3.0) }, "");
+        Assert.Null(err);
+        var inicio = DateTime.Today.AddHours(8);
+        Assert.Null(FabricaService.Empezar(orden, etapa, new[] { op }, inicio).Error);
+        Assert.Null(FabricaService.TerminarEtapa(orden, etapa, ahora: inicio.AddMinutes(90)));
         var vm = new RendimientoOperariosViewModel();
-        Assert.Empty(vm.Filas);
-        Assert.Equal("No hay horas registradas en el período.", vm.Mensaje);
+        var fila = Assert.Single(vm.Filas);
+        Assert.Equal("Ana Pérez", fila.Nombre);
+        Assert.Equal("1 h 30 min", fila.HorasTxt);
+        Assert.Equal("$9.000", fila.CostoTxt);                 // 1,5 h a $6.000 la hora
+        Assert.Equal("", vm.Mensaje);
     }
 
     [Fact]
@@ -209,13 +222,21 @@ public class ProduccionTests
     }
 
     [Fact]
-    public void OptimizadorCorte_SinMaterialNoOptimiza()
+    public void OptimizadorCorte_CortaLasPiezasEnBarrasDelLargoDelMaterial()
     {
         BaseNueva();
+        long perfil = Producto("PERF", "Perfil 20x20");
         var vm = new OptimizadorCorteViewModel();
-        Assert.True(vm.SinMateriales);
+        vm.NuevoMaterialCommand.Execute(null);                 // barra de 6000 mm, corte de 3 mm
+        vm.ElegirProducto(Sug(perfil, "PERF", "Perfil 20x20"));
+        vm.GuardarMaterialCommand.Execute(null);
+        Assert.False(vm.MaterialAbierto, vm.MaterialError);
+        vm.Piezas[0].LargoTxt = "1900";
+        vm.Piezas[0].CantidadTxt = "4";
         vm.OptimizarCommand.Execute(null);
-        Assert.True(vm.EstadoEsError);
-        Assert.False(vm.HayPlan);
+        Assert.True(vm.HayPlan, vm.Estado);
+        Assert.Equal(2, vm.Plan!.BarrasNuevas);                // caben 3 piezas por barra
+        Assert.Equal(4, vm.Plan.TotalPiezas);
+        Assert.StartsWith("2 barra(s) nueva(s) de", vm.ResumenPlan);
     }
 }
