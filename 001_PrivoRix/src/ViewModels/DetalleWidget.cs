@@ -158,6 +158,12 @@ public sealed class DetalleWidget
 
     /// <summary>Hay filas, pero la ficha elegida no deja ver ninguna.</summary>
     public bool SinVisibles => !SinNada && Visibles.Count == 0;
+
+    /// <summary>Se puede cambiar entre tarjetas y tabla: hay tabla y también items que pintar como tarjetas.</summary>
+    public bool PuedeTabla => TieneTabla && TieneItems;
+
+    /// <summary>El texto del botón de destino; sin <see cref="DestinoTexto"/>, el título del apartado.</summary>
+    public string TextoIr => DestinoTexto.Length > 0 ? DestinoTexto : "Abrir " + Destino.Split('|')[0];
 }
 
 /// <summary>Una fila de la lista de detalle. Solo guarda lo que se ve y lo que pasa al
@@ -233,6 +239,10 @@ public sealed partial class ItemDetalle : ObservableObject
 
     /// <summary>El texto del «toca aquí». Vacío cuando la fila no tiene adónde llevarse.</summary>
     public string TextoTocar { get; init; } = "";
+
+    /// <summary>Las imágenes que lleva la fila, en texto («2 fotos»); vacío cuando no lleva.</summary>
+    public string ImagenesTexto { get; init; } = "";
+    public bool TieneImagenes => ImagenesTexto.Length > 0;
 }
 
 /// <summary>Chip con su tono ya resuelto (los datos llegan en texto

@@ -97,10 +97,16 @@ public partial class FlotaTableroViewModel : ViewModelBase, IEnVivo, IRefrescabl
             // Clearing before the query finishes would leave the list empty if a later call
             // throws; here every query above has already returned.
             Vehiculos.Clear();
+            // Los avisos de mantención son los que llevan el nombre de un plan (los demás son papeles).
+            var planes = TerrenoService.Planes(c).Select(p => p.Nombre).ToHashSet();
             var tarjetas = TerrenoService.Vehiculos(c, true)
                 .Select(v => new TarjetaVehiculo
                 {
                     V = v,
+                    PuedeEditar = PuedeEditar,
+                    ProximaMantencion = alertas.Where(a => a.VehiculoId == v.Id && planes.Contains(a.Asunto))
+                        .Select(a => "Próxima mantención: " + a.Asunto + " · " + a.Detalle)
+                        .FirstOrDefault() ?? "Sin mantenciones por vencer",
                     Avisos = alertas.Where(a => a.VehiculoId == v.Id)
                                     .Select(a => new AvisoVehiculo
                                         {

@@ -56,6 +56,8 @@ public class TarjetaVehiculo
     /// <summary>Algún período ya se venció: requiere atención real.</summary>
     public bool Vencido => Avisos.Any(a => a.Vencido);
     public string MesTxt { get; init; } = "";
+    /// <summary>La mantención de su pauta que está más cerca (o ya pasada), en una línea.</summary>
+    public string ProximaMantencion { get; init; } = "";
 
     /// <summary>Un solo color para toda la tarjeta: el estado de sus certificados.</summary>
     public IBrush Borde => Vencido ? Paleta.Rojo : ConAvisos ? Paleta.Ambar : Paleta.Verde;

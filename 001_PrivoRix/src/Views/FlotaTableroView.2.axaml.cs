@@ -71,11 +71,11 @@ namespace PrivoRix.Views
             // gives every card, so the last of the five cards lines up with the edge of the list
             // below.
             var indicadores = new UniformGrid { Columns = 5, Margin = new Thickness(0, 0, -10, 10) };
-            indicadores.Children.Add(Indicador("Vehículos y maquinaria", "TotalVehiculos", "Acento"));
-            indicadores.Children.Add(Indicador("Al día", "TotalAlDia", "TextoExito"));
-            indicadores.Children.Add(Indicador("Algo por vencer", "TotalPorVencer", "TextoAdvertencia", "documento o mantención cerca"));
-            indicadores.Children.Add(Indicador("Requieren atención", "TotalAtencion", "TextoPeligro", "vencido o mantención pasada"));
-            indicadores.Children.Add(Indicador("Combustible del mes", "CombustibleMes", "TextoVioleta"));
+            indicadores.Children.Add(Indicador("Vehículos y maquinaria", "KVehiculos", "Acento"));
+            indicadores.Children.Add(Indicador("Al día", "KAlDia", "TextoExito"));
+            indicadores.Children.Add(Indicador("Algo por vencer", "KPorVencer", "TextoAdvertencia", "documento o mantención cerca"));
+            indicadores.Children.Add(Indicador("Requieren atención", "KVencidos", "TextoPeligro", "vencido o mantención pasada"));
+            indicadores.Children.Add(Indicador("Combustible del mes", "KCombustible", "TextoVioleta"));
             // The KPI grid is wrapped in its own Grid, which is what gets placed in row 1, so the
             // grid itself needs no row setting.
             var filaIndicadores = new Grid();
@@ -91,7 +91,7 @@ namespace PrivoRix.Views
                 ItemsPanel = WrapItemsPanel,
                 ItemTemplate = new FuncDataTemplate<TarjetaVehiculo>((_, _) => CrearTarjetaVehiculo()),
             };
-            tarjetas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tarjetas"));
+            tarjetas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Vehiculos"));
             var lista = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -102,9 +102,9 @@ namespace PrivoRix.Views
 
             var aviso = new AvisoLinea { Margin = new Thickness(2, 6, 0, 0), FontSize = 12 };
             // The binding is two-way so that AvisoLinea can write the text back, for example when
-            // the notice clears itself, and Mensaje stays in step with what is shown.
-            aviso.Bind(AvisoLinea.TextoProperty, new Binding("Mensaje") { Mode = BindingMode.TwoWay });
-            aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("MensajeEsError"));
+            // the notice clears itself, and Estado stays in step with what is shown.
+            aviso.Bind(AvisoLinea.TextoProperty, new Binding("Estado") { Mode = BindingMode.TwoWay });
+            aviso.Bind(AvisoLinea.EsErrorProperty, new Binding("EstadoEsError"));
             Grid.SetRow(aviso, 3);
             tablero.Children.Add(aviso);
             return tablero;
@@ -156,9 +156,9 @@ namespace PrivoRix.Views
                 Margin = new Thickness(12, 0, 0, 0),
             };
             Grid.SetColumn(botones, 2);
-            botones.Children.Add(Boton("VerHistorialKmCommand", new TextBlock { Text = "Historial de kilometraje" }));
-            botones.Children.Add(Boton("VerHistorialMantencionesCommand", new TextBlock { Text = "Historial de mantenciones" }));
-            botones.Children.Add(Boton("AbrirMaestroCommand", contenidoMaestro, "verde"));
+            botones.Children.Add(Boton("IrAKilometrajeCommand", new TextBlock { Text = "Historial de kilometraje" }));
+            botones.Children.Add(Boton("IrAMantencionesCommand", new TextBlock { Text = "Historial de mantenciones" }));
+            botones.Children.Add(Boton("IrAVehiculosCommand", contenidoMaestro, "verde"));
 
             var encabezado = new Grid
             {
@@ -210,17 +210,17 @@ namespace PrivoRix.Views
 
         /// <summary>
         /// Dialog for recording a mileage reading. Every field binds by name to the DataContext,
-        /// and the label above the number comes from KmEtiqueta, not from fixed text.
+        /// and the label above the number comes from KmRotulo, not from fixed text.
         /// </summary>
         private static Panel CrearDialogoKilometraje()
         {
             var resumen = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-            resumen.Bind(TextBlock.TextProperty, new Binding("KmResumen"));
+            resumen.Bind(TextBlock.TextProperty, new Binding("KmSalida"));
 
             var etiquetaKm = new TextBlock { Classes = { "label" } };
-            etiquetaKm.Bind(TextBlock.TextProperty, new Binding("KmEtiqueta"));
+            etiquetaKm.Bind(TextBlock.TextProperty, new Binding("KmRotulo"));
             // Numeric fields pass true so the text is right-aligned.
-            var km = Entrada("KmTexto", true);
+            var km = Entrada("KmValor", true);
             km.FontSize = 16;
 
             var cuerpo = new StackPanel { Spacing = 10, Margin = new Thickness(16, 0, 16, 14) };
@@ -232,8 +232,8 @@ namespace PrivoRix.Views
                 Campo(Etiqueta("Combustible (litros, si cargó)"), Entrada("KmLitros", true)),
                 Campo(Etiqueta("Monto del combustible"), Entrada("KmMonto", true))));
             cuerpo.Children.Add(Fila("*,*",
-                Campo(Etiqueta("Obra a la que fue"), Lista("Obras", "KmObra")),
-                Campo(Etiqueta("Quién lo usó"), Lista("Conductores", "KmConductor"))));
+                Campo(Etiqueta("Obra a la que fue"), Lista("ObrasCombo", "KmObra")),
+                Campo(Etiqueta("Quién lo usó"), Lista("PersonasCombo", "KmQuien"))));
             cuerpo.Children.Add(new TextBlock
             {
                 Classes = { "hint" },
@@ -252,19 +252,19 @@ namespace PrivoRix.Views
         private static Panel CrearDialogoMantencion()
         {
             var resumen = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5 };
-            resumen.Bind(TextBlock.TextProperty, new Binding("MantResumen"));
+            resumen.Bind(TextBlock.TextProperty, new Binding("MToca"));
 
-            var detalle = Entrada("MantDetalle");
+            var detalle = Entrada("MDetalle");
             detalle.PlaceholderText = "Ej.: cambio de aceite y filtros";
 
             var cuerpo = new StackPanel { Spacing = 10, Margin = new Thickness(16, 0, 16, 14) };
             cuerpo.Children.Add(new Border { Classes = { "card" }, Padding = new Thickness(12, 9, 12, 9), Child = resumen });
             cuerpo.Children.Add(Fila("*,170",
-                Campo(Etiqueta("Qué se le hizo"), Lista("TiposMantencion", "MantTipo")),
-                Campo(Etiqueta("Fecha"), Fecha("MantFecha"))));
+                Campo(Etiqueta("Qué se le hizo"), Lista("PlanesCombo", "MPlan")),
+                Campo(Etiqueta("Fecha"), Fecha("MFecha"))));
             cuerpo.Children.Add(Fila("*,*",
-                Campo(Etiqueta("Taller o quién la hizo (opcional)"), Entrada("MantTaller")),
-                Campo(Etiqueta("Costo neto (opcional)"), Entrada("MantCosto", true))));
+                Campo(Etiqueta("Taller o quién la hizo (opcional)"), Entrada("MTaller")),
+                Campo(Etiqueta("Costo neto (opcional)"), Entrada("MCosto", true))));
             cuerpo.Children.Add(Campo(Etiqueta("Detalle (opcional)"), detalle));
             cuerpo.Children.Add(new TextBlock
             {
@@ -272,7 +272,7 @@ namespace PrivoRix.Views
                 TextWrapping = TextWrapping.Wrap,
                 Text = "Queda anotada con lo que marca hoy el vehículo, y la próxima se cuenta desde aquí.",
             });
-            cuerpo.Children.Add(Aviso("MantError"));
+            cuerpo.Children.Add(Aviso("MError"));
             cuerpo.Children.Add(Acciones("CerrarMantCommand", "GuardarMantCommand", "Registrar la mantención"));
             return Dialogo("MantAbierta", "MantTitulo", "CerrarMantCommand", cuerpo);
         }

@@ -29,9 +29,9 @@ public partial class FlotaTableroView : UserControl
             BorderThickness = new Thickness(0, 4, 0, 0)
         };
         tarjeta.Classes.Add("card");
-        // Only the top border is 4 thick, so ColorEstado paints a status stripe across the card's
+        // Only the top border is 4 thick, so Borde paints a status stripe across the card's
         // top edge.
-        tarjeta.Bind(Border.BorderBrushProperty, new Binding("ColorEstado"));
+        tarjeta.Bind(Border.BorderBrushProperty, new Binding("Borde"));
 
         // The star row for alerts takes the spare height, so with MinHeight 250 the action row
         // stays at the bottom however many alerts there are.
@@ -58,7 +58,7 @@ public partial class FlotaTableroView : UserControl
         identificacion.Children.Add(titulo);
 
         var descripcion = new TextBlock { FontSize = 13, Opacity = 0.8, TextWrapping = TextWrapping.Wrap };
-        descripcion.Bind(TextBlock.TextProperty, new Binding("Descripcion"));
+        descripcion.Bind(TextBlock.TextProperty, new Binding("Nombre"));
         identificacion.Children.Add(descripcion);
 
         var estado = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right, Spacing = 2 };
@@ -72,7 +72,7 @@ public partial class FlotaTableroView : UserControl
             Opacity = 0.6,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        categoria.Bind(TextBlock.TextProperty, new Binding("Categoria"));
+        categoria.Bind(TextBlock.TextProperty, new Binding("Tipo"));
         estado.Children.Add(categoria);
 
         var estadoTexto = new TextBlock
@@ -81,8 +81,8 @@ public partial class FlotaTableroView : UserControl
             FontWeight = FontWeight.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        estadoTexto.Bind(TextBlock.TextProperty, new Binding("EstadoTexto"));
-        estadoTexto.Bind(TextBlock.ForegroundProperty, new Binding("ColorEstado"));
+        estadoTexto.Bind(TextBlock.TextProperty, new Binding("EstadoTxt"));
+        estadoTexto.Bind(TextBlock.ForegroundProperty, new Binding("Borde"));
         estado.Children.Add(estadoTexto);
 
         // Kilometraje y datos del vehículo
@@ -99,7 +99,7 @@ public partial class FlotaTableroView : UserControl
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Bottom
         };
-        kilometrajeValor.Bind(TextBlock.TextProperty, new Binding("KilometrajeTexto"));
+        kilometrajeValor.Bind(TextBlock.TextProperty, new Binding("Marca"));
         kilometraje.Children.Add(kilometrajeValor);
 
         // A bottom margin of 5 lifts this smaller text toward the baseline of the larger mileage
@@ -111,7 +111,7 @@ public partial class FlotaTableroView : UserControl
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 5)
         };
-        kilometrajeDetalle.Bind(TextBlock.TextProperty, new Binding("KilometrajeDetalle"));
+        kilometrajeDetalle.Bind(TextBlock.TextProperty, new Binding("MarcaQue"));
         kilometraje.Children.Add(kilometrajeDetalle);
 
         var conductor = new TextBlock { FontSize = 12.5 };
@@ -123,7 +123,7 @@ public partial class FlotaTableroView : UserControl
         datos.Children.Add(proximaMantencion);
 
         var ultimaActualizacion = new TextBlock { FontSize = 11.5, Opacity = 0.7 };
-        ultimaActualizacion.Bind(TextBlock.TextProperty, new Binding("UltimaActualizacion"));
+        ultimaActualizacion.Bind(TextBlock.TextProperty, new Binding("Ultimo"));
         datos.Children.Add(ultimaActualizacion);
 
         // Avisos del vehículo
@@ -151,7 +151,7 @@ public partial class FlotaTableroView : UserControl
         };
         // The alert list and this badge share one panel, and an empty list takes no height, so the
         // badge sits at the top of the row.
-        alDia.Bind(Visual.IsVisibleProperty, new Binding("SinAvisos"));
+        alDia.Bind(Visual.IsVisibleProperty, new Binding("AlDia"));
         avisos.Children.Add(alDia);
 
         var alDiaTexto = new TextBlock
@@ -168,7 +168,7 @@ public partial class FlotaTableroView : UserControl
         // Acciones
         var acciones = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
         Grid.SetRow(acciones, 3);
-        acciones.Bind(Visual.IsVisibleProperty, new Binding("MostrarAcciones"));
+        acciones.Bind(Visual.IsVisibleProperty, new Binding("PuedeEditar"));
         contenido.Children.Add(acciones);
 
         var botonKm = new Button
@@ -193,7 +193,7 @@ public partial class FlotaTableroView : UserControl
         botonKmContenido.Children.Add(iconoKm);
 
         var botonKmTexto = new TextBlock { FontSize = 12.5 };
-        botonKmTexto.Bind(TextBlock.TextProperty, new Binding("TextoBotonKm"));
+        botonKmTexto.Bind(TextBlock.TextProperty, new Binding("BotonMarca"));
         botonKmContenido.Children.Add(botonKmTexto);
 
         var botonMantencion = new Button
