@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using PrivoRix.ViewModels;
 using PrivoRix.Views;
 using Xunit;
@@ -90,6 +91,23 @@ public partial class TerrenoTests
         BaseNueva();
         TerrenoService.GuardarVehiculo(null, "ABCD12", "Camioneta", null, 10_000, null, null, null, true);
         Mostrar(new FlotaTableroView(), new FlotaTableroViewModel());
+    }
+
+    [AvaloniaFact] // J115: el tablero muestra la cuenta y la tarjeta del vehículo con su revisión vencida
+    public void Vista_FlotaTablero_MuestraLaTarjetaYLaCuenta()
+    {
+        BaseNueva();
+        TerrenoService.GuardarVehiculo(null, "ABCD12", "Camioneta", null, 10_000, DateTime.Today.AddDays(-3), null, null, true);
+        var vm = new FlotaTableroViewModel();
+        var ventana = new Window { Width = 1280, Height = 800, Content = new FlotaTableroView { DataContext = vm } };
+        ventana.Show();
+        ventana.UpdateLayout();
+        var textos = ventana.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains("ABCD12", textos);
+        Assert.Contains("Requiere atención", textos);
+        Assert.Contains("1", textos);                       // «Vehículos y maquinaria»
+        Assert.Contains(textos, t => t?.StartsWith("Revisión técnica") == true);
+        ventana.Close();
     }
 
     [AvaloniaFact] // J116
