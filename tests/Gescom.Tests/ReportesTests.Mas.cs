@@ -1,4 +1,5 @@
 using PrivoRix.Data;
+using PrivoRix.Services;
 using PrivoRix.ViewModels;
 using Xunit;
 
@@ -78,5 +79,108 @@ public partial class ReportesTests
         vm.ConsultarCommand.Execute(null);
         Assert.True(vm.EstadoEsError);
         Assert.Contains("RUT", vm.Estado);
+    }
+
+    // ───────────── Impuestos: Cuadratura SII (J124) y Reparar puente (J125); Ventas de productos (J133),
+    //               Ventas por proveedor (J134) y Compras por proveedor y producto (J142) ─────────────
+
+    [Fact]
+    public async Task CuadraturaSii_SinPuenteLoDice_YConElPuenteCuadraElRcvConLoLocal()
+    {
+        BaseNueva();
+        using (var cn = Db.Open()) Db.Execute(cn, "UPDATE config_empresa SET rut = '76123456-0' WHERE id = 1");
+        var periodo = Hoy.ToString("yyyy-MM");
+        Venta(Hoy, 11900);
+        Insertar(@"INSERT INTO compras_factura (fecha, total, monto_neto, iva, razon_social_prov, rut_proveedor, folio, tipo_doc, pago, sucursal_id)
+            VALUES ($f, 11900, 10000, 1900, 'Proveedor Uno', '11111111-1', '77', 'Factura Electrónica', 'PAGADO', 1)", ("$f", F(Hoy)));
+
+        // Sin el puente la pantalla abre y, al cuadrar, dice que no hay puente.
+        var vm = new CuadraturaSiiViewModel { Periodo = periodo };
+        await vm.CompararCommand.ExecuteAsync(null);
+        Assert.True(vm.EstadoEsError);
+        Assert.Contains("puente SII", vm.Estado);
+
+        // Con el puente: la factura del proveedor está en el RCV de compras; la boleta no se envió al SII.
+        using var puente = new Stub("puente_sii.py", SiiBridge.Puerto);
+        await SiiBridge.GuardarEIniciarSesionAsync("11111111-1", "clave-sii");
+        using (var http = new HttpClient())
+            (await http.PostAsync($"http://127.0.0.1:{SiiBridge.Puerto}/stub/recibido", new StringContent(
+                $"{{\"empresa\":\"76123456-0\",\"rutEmisor\":\"11111111-1\",\"razonSocial\":\"Proveedor Uno\",\"tipo\":33,\"folio\":\"77\",\"fecha\":\"{Hoy:yyyy-MM-dd}\",\"neto\":10000}}",
+                System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        await vm.CompararCommand.ExecuteAsync(null);
+        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Equal("$0", vm.DebitoTexto);
+        Assert.Equal("$1.900", vm.CreditoTexto);
+        Assert.Equal("Remanente estimado de crédito", vm.SaldoEtiqueta);
+        Assert.True(vm.SinExcepcionesCompras);
+        Assert.Equal("Solo Torrenex", Assert.Single(vm.ExcepcionesVentas).Estado);
+        Assert.Equal(1900.0, vm.Resumen[0].IvaGescom);
+    }
+
+    [Fact]
+    public async Task RepararPuente_DiceSiElPuenteResponde()
+    {
+        BaseNueva();
+        async Task<RepararPuenteViewModel> Revisado()
+        {
+            var vm = new RepararPuenteViewModel();
+            for (int i = 0; i < 100 && vm.Estado == "Revisando el puente…"; i++) await Task.Delay(100);
+            return vm;
+        }
+        var sin = await Revisado();
+        Assert.False(sin.Responde);
+        Assert.Equal("El puente no responde en este computador.", sin.Estado);
+
+        using var puente = new Stub("puente_sii.py", SiiBridge.Puerto);
+        var con = await Revisado();
+        Assert.True(con.Responde);
+        Assert.Equal("El puente responde (versión 0.9.1).", con.Estado);
+    }
+
+    [Fact]
+    public void VentasDeProductos_VendidoCostoYGananciaNetos()
+    {
+        BaseNueva();
+        long queso = Producto("Queso", 1190, 595);
+        Venta(Hoy, 2380, producto: queso, cantidad: 2, costo: 595);
+        Venta(Hoy.AddHours(1), 1190, producto: queso, cantidad: 1, costo: 595);
+        var vm = new ReporteVentasProductosViewModel();
+        vm.Refrescar();
+        Assert.Equal("$3.000", vm.KVendido);
+        Assert.Equal("$1.500", vm.KCosto);
+        Assert.Equal("$1.500", vm.KGanancia);
+    }
+
+    [Fact]
+    public void VentasPorProveedor_AtribuyeLoVendidoALaCompraQueLoRespalda()
+    {
+        BaseNueva();
+        long queso = Producto("Queso", 1190, 500);
+        Factura(Dia1, 595, producto: queso, cantidad: 10);   // 10 unidades a $500 netos
+        Venta(Hoy, 2380, producto: queso, cantidad: 2);      // $2.000 netos
+        var vm = new ReporteVentasProveedorViewModel();
+        vm.ConsultarCommand.Execute(null);
+        var fila = Assert.Single(vm.Resumen);
+        Assert.Equal("Proveedor Uno", fila.Proveedor);
+        Assert.Equal("2", fila.Unidades);
+        Assert.Equal("$2.000", fila.Venta);
+        Assert.Equal("$1.000", fila.Costo);
+        Assert.Equal("$1.000", fila.Margen);
+    }
+
+    [Fact]
+    public void ComprasPorProveedorYProducto_SumaNetoIvaYTotal()
+    {
+        BaseNueva();
+        long queso = Producto("Queso", 1190, 500);
+        Factura(Dia1, 11900, "Proveedor Uno", "11111111-1", queso, 10);
+        Factura(Hoy, 5950, "Proveedor Dos", "22222222-2", queso, 5);
+        var vm = new ReporteComprasProveedorProductoViewModel();
+        Assert.Equal("$15.000", vm.KNeto);
+        Assert.Equal("$2.850", vm.KIva);
+        Assert.Equal("$17.850", vm.KTotal);
+        Assert.Equal("2", vm.KProveedores);
+        Assert.Equal("Proveedor Uno", vm.Filas[1].Nombre);
+        Assert.Equal(10000.0, vm.Filas[1].Neto);
     }
 }

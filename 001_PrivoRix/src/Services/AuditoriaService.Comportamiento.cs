@@ -8,12 +8,13 @@ public static partial class AuditoriaService
 
     /// Estadísticas de comportamiento del rango, por usuario y en total:
     ///   - ventas creadas, monto, líneas (de ventas_detalles), anulaciones,
-    ///     carritos vaciados, líneas quitadas, pasos de pagado a debe;
+    ///     carritos vaciados, líneas quitadas;
     ///   - ratio de anulación (anulaciones / ventas) y de limpieza
     ///     ((vaciados + líneas quitadas) / ventas), en %;
-    ///   - ticket e ítems promedio contra el promedio del local, con su
-    ///     desviación en % y una bandera si quedan 30 % o más por debajo;
-    ///   - sospechosos como en <see cref="StatsVendedores"/> y un score;
+    ///   - ticket e ítems promedio contra el promedio del local, con una
+    ///     bandera si quedan 30 % o más por debajo;
+    ///   - sospechosos como en <see cref="StatsVendedores"/>; el score de sospecha
+    ///     es ese conteo (los eventos que la bitácora pinta "danger");
     ///   - la actividad por hora del día y por día del rango.
     public static ComportamientoAuditoria StatsComportamiento(DateTime? desde, DateTime? hasta)
     {
@@ -47,7 +48,7 @@ public static partial class AuditoriaService
         DateTime? d1 = hasta?.Date ?? av.Select(e => e.Momento).Where(m => m > DateTime.MinValue).DefaultIfEmpty().Max();
         var dias = new List<string>();
         if (d0 is DateTime a && d1 is DateTime b && a > DateTime.MinValue && b >= a.Date)
-            for (var d = a.Date; d <= b.Date && dias.Count < 366; d = d.AddDays(1)) dias.Add(d.ToString("yyyy-MM-dd"));
+            for (var d = a.Date; d <= b.Date; d = d.AddDays(1)) dias.Add(d.ToString("yyyy-MM-dd"));
         var indiceDia = dias.Select((d, i) => (d, i)).ToDictionary(x => x.d, x => x.i);
         var porDia = new Dictionary<string, List<int>>
         {
@@ -91,7 +92,6 @@ public static partial class AuditoriaService
                     if (ev.EntidadId is long veId && veId != 0 && anuladasIds.Contains(veId)) s.Sospechosos++;
                 }
                 else if (ev.Modulo == "ventas" && ev.Accion == "anular") s.Anular++;
-                else if (ev.Modulo == "ventas" && ev.Accion == "pagado_a_debe") s.PagadoADebe++;
                 else if (ev.Modulo == "carrito" && (ev.Accion == "vaciar" || ev.Accion == "eliminar_linea"))
                 {
                     if (ev.Accion == "vaciar") s.Vaciar++; else s.EliminarLinea++;
@@ -112,28 +112,22 @@ public static partial class AuditoriaService
         double itemsLocal = ventasTotal > 0 ? Redondear((double)usuarios.Sum(u => u.LineasTotal) / ventasTotal, 2) : 0;
         foreach (var u in usuarios)
         {
-            u.DesvTicketPct = u.Ventas > 0 && ticketLocal > 0 ? Redondear((u.TicketPromedio - ticketLocal) * 100 / ticketLocal, 1) : 0;
-            u.DesvItemsPct = u.Ventas > 0 && itemsLocal > 0 ? Redondear((u.ItemsPromedio - itemsLocal) * 100 / itemsLocal, 1) : 0;
-            u.FlagTicketBajo = u.Ventas > 0 && u.DesvTicketPct <= -30;
-            u.FlagItemsBajo = u.Ventas > 0 && u.DesvItemsPct <= -30;
-            // Score: cada sospechoso pesa 3, cada paso de pagado a debe 2, cada anulación 1,
-            // y cada bandera de ticket o ítems bajos 2.
-            u.ScoreSospecha = u.Sospechosos * 3 + u.PagadoADebe * 2 + u.Anular
-                            + (u.FlagTicketBajo ? 2 : 0) + (u.FlagItemsBajo ? 2 : 0);
+            u.FlagTicketBajo = u.Ventas > 0 && ticketLocal > 0 && u.TicketPromedio <= ticketLocal * 0.7;
+            u.FlagItemsBajo = u.Ventas > 0 && itemsLocal > 0 && u.ItemsPromedio <= itemsLocal * 0.7;
+            u.ScoreSospecha = u.Sospechosos;
         }
 
         return new ComportamientoAuditoria
         {
             Usuarios = usuarios.OrderByDescending(u => u.ScoreSospecha).ThenByDescending(u => u.Ventas).ToList(),
             TopAnuladores = usuarios.Where(u => u.Anular > 0)
-                                    .OrderByDescending(u => u.Anular).ThenByDescending(u => u.RatioAnulacion).Take(5).ToList(),
+                                    .OrderByDescending(u => u.Anular).ThenByDescending(u => u.RatioAnulacion).ToList(),
             TicketLocalAvg = ticketLocal,
             ItemsLocalAvg = itemsLocal,
             VentasTotal = ventasTotal,
             PorHora = porHora,
             DiaLabels = dias,
             PorDia = porDia,
-            TotalEventos = av.Count,
         };
     }
 }

@@ -89,7 +89,7 @@ public partial class CuadraturaSiiView : UserControl
         // Parámetros
         var periodo = Enlazar(new TextBox { Width = 112, PlaceholderText = "AAAA-MM" }, TextBox.TextProperty, "Periodo");
         // Read-only because the company comes from configuration and is not chosen on this screen.
-        var empresa = Enlazar(new TextBox { IsReadOnly = true, Width = 160 }, TextBox.TextProperty, "EmpresaConfigurada");
+        var empresa = Enlazar(new TextBox { IsReadOnly = true, Width = 160 }, TextBox.TextProperty, "RutEmpresa");
         var tolerancia = Enlazar(new NumericUpDown
         {
             Minimum = 0m,
@@ -114,7 +114,7 @@ public partial class CuadraturaSiiView : UserControl
         Enlazar(tasaPpm, TextBox.TextProperty, "TasaPpm");
         // The rate box can be edited only when the view model allows it, so a preset regime can
         // lock the simulated rate.
-        Enlazar(tasaPpm, InputElement.IsEnabledProperty, "TasaPpmEditable");
+        Enlazar(tasaPpm, InputElement.IsEnabledProperty, "TasaPpmHabilitada");
 
         var iconoBuscar = new PathIcon { Data = Icono("IconBuscar") };
         iconoBuscar.Classes.Add("btn-icon");
@@ -134,7 +134,7 @@ public partial class CuadraturaSiiView : UserControl
             }
         };
         botonCuadrar.Classes.Add("azul");
-        Enlazar(botonCuadrar, Button.CommandProperty, "CuadrarCommand");
+        Enlazar(botonCuadrar, Button.CommandProperty, "CompararCommand");
         // Binding IsEnabled to the negated flag keeps a second run from starting while a query is
         // in progress; the command's own CanExecute also affects this state.
         Enlazar(botonCuadrar, InputElement.IsEnabledProperty, "!Consultando");
@@ -147,7 +147,7 @@ public partial class CuadraturaSiiView : UserControl
                 TextWrapping = TextWrapping.Wrap
             }
         };
-        Enlazar(ocultarAnuladas, ToggleButton.IsCheckedProperty, "OcultarAnuladasPorNotaCredito");
+        Enlazar(ocultarAnuladas, ToggleButton.IsCheckedProperty, "OcultarAnuladasPorNc");
 
         var avisoLectura = Texto("label", "La lectura del RCV es directa, desde este equipo hacia el puente local; no se guarda información del SII en PrivoRix. La tolerancia se aplica por documento.");
         avisoLectura.TextWrapping = TextWrapping.Wrap;
@@ -193,12 +193,12 @@ public partial class CuadraturaSiiView : UserControl
         }));
 
         // Mensajes
-        var textoError = Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Mensaje");
+        var textoError = Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Estado");
         Recurso(textoError, TextBlock.ForegroundProperty, "TextoPeligro");
-        // This card and the next one share the "Mensaje" text but are shown under opposite
+        // This card and the next one share the "Estado" text but are shown under opposite
         // conditions, so the same message appears either as an error or as a neutral notice, never
         // both.
-        raiz.Children.Add(Enlazar(Tarjeta(new Thickness(14), textoError), Visual.IsVisibleProperty, "HayError"));
+        raiz.Children.Add(Enlazar(Tarjeta(new Thickness(14), textoError), Visual.IsVisibleProperty, "EstadoEsError"));
 
         var iconoBanco = new PathIcon { Data = Icono("IconBanco"), Width = 17, Height = 17 };
         Recurso(iconoBanco, TemplatedControl.ForegroundProperty, "Acento");
@@ -209,23 +209,23 @@ public partial class CuadraturaSiiView : UserControl
             Children =
             {
                 iconoBanco,
-                Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Mensaje")
+                Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Estado")
             }
         }), Visual.IsVisibleProperty, "!HayError"));
 
         var iconoAlerta = new PathIcon { Data = Icono("IconAlerta"), Width = 17, Height = 17 };
         Recurso(iconoAlerta, TemplatedControl.ForegroundProperty, "TextoAdvertencia");
-        var textoAdvertencia = Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Advertencia");
+        var textoAdvertencia = Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "DetalleParcial");
         Recurso(textoAdvertencia, TextBlock.ForegroundProperty, "TextoAdvertencia");
         raiz.Children.Add(Enlazar(Tarjeta(new Thickness(14), new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             Children = { iconoAlerta, textoAdvertencia }
-        }), Visual.IsVisibleProperty, "HayAdvertencia"));
+        }), Visual.IsVisibleProperty, "ResultadoParcial"));
 
         // Resultado
-        var resultado = Enlazar(new StackPanel { Spacing = 10 }, Visual.IsVisibleProperty, "HayResultado");
+        var resultado = Enlazar(new StackPanel { Spacing = 10 }, Visual.IsVisibleProperty, "TieneResultados");
         raiz.Children.Add(resultado);
 
         var basada = Texto("label", "Basada en el RCV del SII; montos en pesos chilenos.");
@@ -245,12 +245,12 @@ public partial class CuadraturaSiiView : UserControl
         {
             Children =
             {
-                Kpi(Texto("kpi-label", "DÉBITO FISCAL · VENTAS RCV"), "DebitoFiscal", TextoEnlazado("kpi-info", "DebitoFiscalDetalle")),
-                Kpi(Texto("kpi-label", "CRÉDITO FISCAL · COMPRAS RCV"), "CreditoFiscal", TextoEnlazado("kpi-info", "CreditoFiscalDetalle")),
-                Kpi(TextoEnlazado("kpi-label", "IvaResultadoEtiqueta"), "IvaResultado", Texto("kpi-info", "Débito menos crédito del RCV")),
-                Kpi(Texto("kpi-label", "PPM SIMULADO"), "PpmSimulado", TextoEnlazado("kpi-info", "PpmDetalle")),
-                Kpi(Texto("kpi-label", "TOTAL F29 PRELIMINAR"), "TotalF29", TextoEnlazado("kpi-info", "TotalF29Detalle")),
-                Kpi(Texto("kpi-label", "CRÉDITO SIN REGISTRAR EN PRIVORIX"), "CreditoSinRegistrar", TextoEnlazado("kpi-info", "CreditoSinRegistrarDetalle"))
+                Kpi(Texto("kpi-label", "DÉBITO FISCAL · VENTAS RCV"), "DebitoTexto", TextoEnlazado("kpi-info", "DebitoDocs")),
+                Kpi(Texto("kpi-label", "CRÉDITO FISCAL · COMPRAS RCV"), "CreditoTexto", TextoEnlazado("kpi-info", "CreditoDocs")),
+                Kpi(TextoEnlazado("kpi-label", "SaldoEtiqueta"), "SaldoTexto", Texto("kpi-info", "Débito menos crédito del RCV")),
+                Kpi(Texto("kpi-label", "PPM SIMULADO"), "PpmTexto", TextoEnlazado("kpi-info", "PpmInfo")),
+                Kpi(Texto("kpi-label", "TOTAL F29 PRELIMINAR"), "F29Texto", TextoEnlazado("kpi-info", "F29Info")),
+                Kpi(Texto("kpi-label", "CRÉDITO SIN REGISTRAR EN PRIVORIX"), "CreditoPendienteTexto", TextoEnlazado("kpi-info", "CreditoPendienteInfo"))
             }
         });
 
@@ -262,7 +262,7 @@ public partial class CuadraturaSiiView : UserControl
         }));
 
         // Resumen de cuadratura
-        var textoResumen = TextoEnlazado("label", "ResumenTexto");
+        var textoResumen = TextoEnlazado("label", "ToleranciaInfo");
         textoResumen.TextWrapping = TextWrapping.Wrap;
 
         var insignia = new Border
@@ -275,7 +275,7 @@ public partial class CuadraturaSiiView : UserControl
                 Foreground = Brushes.White,
                 FontSize = 12,
                 FontWeight = FontWeight.SemiBold
-            }, TextBlock.TextProperty, "EstadoCuadratura")
+            }, TextBlock.TextProperty, "PeriodoTitulo")
         };
         Recurso(insignia, Border.BackgroundProperty, "AcentoRelleno");
         // Column 1 is the Auto column of the header grid, so the badge stays at the right while
@@ -305,15 +305,15 @@ public partial class CuadraturaSiiView : UserControl
         };
         Recurso(cabeceraResumen, Border.BackgroundProperty, "SuperficieSuave");
 
-        var tablaResumen = Tabla("ResumenFilas", null);
+        var tablaResumen = Tabla("Resumen", null);
         // Row 1 places the table under the header; both rows are Auto, so the card grows with the
         // number of summary rows.
         Grid.SetRow(tablaResumen, 1);
         var columnaLado = Columna("Lado", "Lado", new DataGridLength(100));
         columnaLado.FontWeight = FontWeight.SemiBold;
         tablaResumen.Columns.Add(columnaLado);
-        tablaResumen.Columns.Add(Columna("Gescom · IVA", "IvaGescom", new DataGridLength(130)));
-        tablaResumen.Columns.Add(Columna("SII · IVA", "IvaSii", new DataGridLength(130)));
+        tablaResumen.Columns.Add(Columna("Gescom · IVA", "IvaGescomTexto", new DataGridLength(130)));
+        tablaResumen.Columns.Add(Columna("SII · IVA", "IvaSiiTexto", new DataGridLength(130)));
         // Only the difference column uses a template, which right-aligns the signed SII minus
         // Gescom figure; the other columns keep the default text column.
         tablaResumen.Columns.Add(new DataGridTemplateColumn
@@ -326,15 +326,15 @@ public partial class CuadraturaSiiView : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Margin = new Thickness(8, 0, 8, 0)
-                }, TextBlock.TextProperty, "Diferencia"))
+                }, TextBlock.TextProperty, "DiferenciaTexto"))
         });
         tablaResumen.Columns.Add(Columna("Solo Gescom", "SoloGescom", new DataGridLength(110)));
         tablaResumen.Columns.Add(Columna("Otro período", "OtroPeriodo", new DataGridLength(110)));
         tablaResumen.Columns.Add(Columna("Solo SII", "SoloSii", new DataGridLength(95)));
-        tablaResumen.Columns.Add(Columna("Monto distinto", "MontoDistinto", new DataGridLength(125)));
+        tablaResumen.Columns.Add(Columna("Monto distinto", "Distintos", new DataGridLength(125)));
         // The star width lets the last column take the leftover width; MinWidth keeps it readable
         // when the card is narrow and horizontal scrolling takes over.
-        var columnaSinFolio = Columna("Sin folio local", "SinFolioLocal", new DataGridLength(1, DataGridLengthUnitType.Star));
+        var columnaSinFolio = Columna("Sin folio local", "SinFolio", new DataGridLength(1, DataGridLengthUnitType.Star));
         columnaSinFolio.MinWidth = 120;
         tablaResumen.Columns.Add(columnaSinFolio);
 
@@ -348,19 +348,19 @@ public partial class CuadraturaSiiView : UserControl
         resultado.Children.Add(Subtitulo("Excepciones de ventas"));
         // The "no differences" card and the table each have their own visibility flag, so the view
         // model has to keep them mutually exclusive.
-        resultado.Children.Add(SinDiferencias("✓ No hay diferencias documentales en ventas para este período.", "SinDiferenciasVentas"));
+        resultado.Children.Add(SinDiferencias("✓ No hay diferencias documentales en ventas para este período.", "SinExcepcionesVentas"));
         // The 460 cap makes a long list scroll inside the grid rather than lengthen the outer
         // page; the summary table has no cap because it has few rows.
-        var tablaVentas = Tabla("DiferenciasVentas", 460);
+        var tablaVentas = Tabla("ExcepcionesVentas", 460);
         AgregarColumnasExcepciones(tablaVentas, "Cliente", false);
-        resultado.Children.Add(Enlazar(Tarjeta(new Thickness(0), tablaVentas), Visual.IsVisibleProperty, "HayDiferenciasVentas"));
+        resultado.Children.Add(Enlazar(Tarjeta(new Thickness(0), tablaVentas), Visual.IsVisibleProperty, "HayExcepcionesVentas"));
 
         // Excepciones de compras
         resultado.Children.Add(Subtitulo("Excepciones de compras"));
-        resultado.Children.Add(SinDiferencias("✓ No hay diferencias documentales en compras para este período.", "SinDiferenciasCompras"));
-        var tablaCompras = Tabla("DiferenciasCompras", 460);
+        resultado.Children.Add(SinDiferencias("✓ No hay diferencias documentales en compras para este período.", "SinExcepcionesCompras"));
+        var tablaCompras = Tabla("ExcepcionesCompras", 460);
         AgregarColumnasExcepciones(tablaCompras, "Proveedor", true);
-        resultado.Children.Add(Enlazar(Tarjeta(new Thickness(0), tablaCompras), Visual.IsVisibleProperty, "HayDiferenciasCompras"));
+        resultado.Children.Add(Enlazar(Tarjeta(new Thickness(0), tablaCompras), Visual.IsVisibleProperty, "HayExcepcionesCompras"));
     }
 
     /// <summary>
@@ -380,13 +380,13 @@ public partial class CuadraturaSiiView : UserControl
         columnaContraparte.MinWidth = 200;
         tabla.Columns.Add(columnaContraparte);
         if (conRutEmisor)
-            tabla.Columns.Add(Columna("RUT emisor", "RutEmisor", new DataGridLength(115)));
-        tabla.Columns.Add(Columna("Fecha", "Fecha", new DataGridLength(100)));
-        tabla.Columns.Add(Columna("Neto Gescom", "NetoGescom", new DataGridLength(115)));
-        tabla.Columns.Add(Columna("IVA Gescom", "IvaGescom", new DataGridLength(105)));
-        tabla.Columns.Add(Columna("Neto SII", "NetoSii", new DataGridLength(110)));
-        tabla.Columns.Add(Columna("IVA SII", "IvaSii", new DataGridLength(100)));
-        tabla.Columns.Add(Columna("Dif. IVA", "DiferenciaIva", new DataGridLength(100)));
+            tabla.Columns.Add(Columna("RUT emisor", "Rut", new DataGridLength(115)));
+        tabla.Columns.Add(Columna("Fecha", "FechaTexto", new DataGridLength(100)));
+        tabla.Columns.Add(Columna("Neto Gescom", "NetoGescomTexto", new DataGridLength(115)));
+        tabla.Columns.Add(Columna("IVA Gescom", "IvaGescomTexto", new DataGridLength(105)));
+        tabla.Columns.Add(Columna("Neto SII", "NetoSiiTexto", new DataGridLength(110)));
+        tabla.Columns.Add(Columna("IVA SII", "IvaSiiTexto", new DataGridLength(100)));
+        tabla.Columns.Add(Columna("Dif. IVA", "DifIvaTexto", new DataGridLength(100)));
     }
 
     /// <summary>
