@@ -90,7 +90,8 @@ public partial class ReportesTests
         BaseNueva();
         using (var cn = Db.Open()) Db.Execute(cn, "UPDATE config_empresa SET rut = '76123456-0' WHERE id = 1");
         var periodo = Hoy.ToString("yyyy-MM");
-        Venta(Hoy, 11900);
+        long boleta = Venta(Hoy, 11900);
+        Insertar("UPDATE ventas SET doc_numero = '5' WHERE id = $v", ("$v", boleta));
         Insertar(@"INSERT INTO compras_factura (fecha, total, monto_neto, iva, razon_social_prov, rut_proveedor, folio, tipo_doc, pago, sucursal_id)
             VALUES ($f, 11900, 10000, 1900, 'Proveedor Uno', '11111111-1', '77', 'Factura Electrónica', 'PAGADO', 1)", ("$f", F(Hoy)));
 
@@ -161,7 +162,7 @@ public partial class ReportesTests
         var vm = new ReporteVentasProveedorViewModel();
         vm.ConsultarCommand.Execute(null);
         var fila = Assert.Single(vm.Resumen);
-        Assert.Equal("Proveedor Uno", fila.Proveedor);
+        Assert.Equal("Proveedor Uno (11111111-1)", fila.Proveedor);
         Assert.Equal("2", fila.Unidades);
         Assert.Equal("$2.000", fila.Venta);
         Assert.Equal("$1.000", fila.Costo);
