@@ -211,7 +211,7 @@ public partial class CuadraturaSiiView : UserControl
                 iconoBanco,
                 Enlazar(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "Estado")
             }
-        }), Visual.IsVisibleProperty, "!HayError"));
+        }), Visual.IsVisibleProperty, "!EstadoEsError"));
 
         var iconoAlerta = new PathIcon { Data = Icono("IconAlerta"), Width = 17, Height = 17 };
         Recurso(iconoAlerta, TemplatedControl.ForegroundProperty, "TextoAdvertencia");
