@@ -81,7 +81,7 @@ public partial class ReportesTests
         Assert.Contains("RUT", vm.Estado);
     }
 
-    // ───────────── Impuestos: Cuadratura SII (J124) y Reparar puente (J125); Ventas de productos (J133),
+    // ───────────── Impuestos: Configuración SII (J122), Cuadratura SII (J124) y Reparar puente (J125); Ventas de productos (J133),
     //               Ventas por proveedor (J134) y Compras por proveedor y producto (J142) ─────────────
 
     [Fact]
@@ -116,6 +116,31 @@ public partial class ReportesTests
         Assert.True(vm.SinExcepcionesCompras);
         Assert.Equal("Solo Torrenex", Assert.Single(vm.ExcepcionesVentas).Estado);
         Assert.Equal(1900.0, vm.Resumen[0].IvaGescom);
+    }
+
+    [Fact]
+    public async Task ConfiguracionSii_DiceElEstadoDelPuenteYDeLaSesion()
+    {
+        BaseNueva();
+        using (var cn = Db.Open()) Db.Execute(cn, "UPDATE config_empresa SET rut = '76123456-0', ciudad_sii = 'Santiago' WHERE id = 1");
+        async Task<AccesoSiiViewModel> Comprobado()
+        {
+            var vm = new AccesoSiiViewModel();
+            for (int i = 0; i < 150 && (vm.Ocupado || vm.Estado.StartsWith("Comprobando")); i++) await Task.Delay(100);
+            return vm;
+        }
+        var sin = await Comprobado();
+        Assert.False(sin.PuenteDisponible);
+        Assert.True(sin.EstadoEsError);
+
+        using var puente = new Stub("puente_sii.py", SiiBridge.Puerto);
+        using (var http = new HttpClient())
+            (await http.PostAsync($"http://127.0.0.1:{SiiBridge.Puerto}/stub/empresas", new StringContent(
+                "{\"rut\":\"76123456-0\",\"razonSocial\":\"Mi Empresa SpA\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        await SiiBridge.GuardarEIniciarSesionAsync("11111111-1", "clave-sii");
+        var con = await Comprobado();
+        Assert.True(con.SesionActiva);
+        Assert.StartsWith("Todo correcto: la sesión está vigente y la persona autorizada puede facturar por Mi Empresa SpA", con.Estado);
     }
 
     [Fact]
