@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PrivoRix.Data;
 using PrivoRix.Services;
 using PrivoRix.ViewModels;
@@ -86,6 +87,28 @@ public class ReportesVistasTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(vista.IsVisible);
         Assert.True(vista.Bounds.Width > 0, pantalla + " no se dibujó");
+        ventana.Close();
+    }
+
+    /// <summary>Cuadratura SII (J124): la vista hecha en código muestra lo que el view model calculó.</summary>
+    [AvaloniaFact]
+    public void CuadraturaSii_LaVistaMuestraElDebitoYQueNoHayDiferencias()
+    {
+        BaseNueva();
+        var vm = new CuadraturaSiiViewModel();
+        var boleta = new DocCuadratura("39", "5", "", "Cliente", "2026-12-01", 1000, 190, 0, 1190);
+        vm.Pintar(new CuadraturaSiiViewModel.DatosLocales("2026-12", [boleta], [], [], []),
+            new SiiBridge.RegistroRcv("76123456-0", "2026-12", true,
+                [new SiiBridge.DocumentoRcv("39", "5", "", "Cliente", "2026-12-01", 1000, 190, 0, 1190, "", "")], false, []),
+            new SiiBridge.RegistroRcv("76123456-0", "2026-12", false, [], false, []));
+        var vista = new CuadraturaSiiView { DataContext = vm };
+        var ventana = new Window { Content = vista, Width = 1280, Height = 800 };
+        ventana.Show();
+        Dispatcher.UIThread.RunJobs();
+        var textos = vista.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains("$190", textos);
+        Assert.Contains("IVA estimado por pagar", textos);
+        Assert.Contains("✓ No hay diferencias documentales en ventas para este período.", textos);
         ventana.Close();
     }
 }
