@@ -42,6 +42,8 @@ public class ReporteAuditoriaTests
         vm.Pestania = 4;
         var top = Assert.Single(vm.TopAnuladores);
         Assert.Contains("1 anulación(es) · 100% de sus ventas", top.Stat);
+        // El score de sospecha es el conteo de sus eventos sospechosos: la venta creada y luego anulada.
+        Assert.Equal("Score sospecha: 1", top.Score);
         Assert.Equal("$ 11.900", vm.BaselineTicket);
         Assert.Equal(1.0, vm.GraficoPorHora.Series[1].Valores.Sum());
     }
