@@ -187,6 +187,10 @@ public class InicioTests
         var ventana = new Window { Content = new MainView { DataContext = principal }, Width = 1400, Height = 900 };
         ventana.Show();
         var sinVista = new List<string>();
+        // Lo que una vista enlaza y su view model no tiene (Avalonia lo anota y sigue de largo).
+        var anterior = Avalonia.Logging.Logger.Sink;
+        var sinMiembro = new Faltantes();
+        Avalonia.Logging.Logger.Sink = sinMiembro;
         foreach (var entrada in principal.Items.ToList()
                      .SelectMany(i => i.Hijos.Count > 0 ? i.Hijos.Where(h => !h.EsEncabezado) : new[] { i }))
         {
@@ -197,9 +201,22 @@ public class InicioTests
             if (!ventana.GetVisualDescendants().Any(c => c.GetType().FullName == vista))
                 sinVista.Add(entrada.Titulo + ": " + vista);
         }
+        Avalonia.Logging.Logger.Sink = anterior;
         ventana.Close();
         principal.Detener();
         Assert.Empty(sinVista);
+        Assert.Empty(sinMiembro.Mensajes);
+    }
+
+    private sealed class Faltantes : Avalonia.Logging.ILogSink
+    {
+        public readonly HashSet<string> Mensajes = new();
+        public bool IsEnabled(Avalonia.Logging.LogEventLevel level, string area) => area == "Binding";
+        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string messageTemplate) { }
+        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (propertyValues.LastOrDefault() is string m && m.StartsWith("Could not find a matching property accessor")) Mensajes.Add(m);
+        }
     }
 
     [AvaloniaFact]

@@ -84,6 +84,7 @@ public class ServiciosExternosTests
     {
         using var puente = new Stub("puente_sii.py", SiiBridge.Puerto);
         BaseNueva();
+        BoletaSii.ModoPruebas = false;   // las pruebas de la app de etiquetas lo dejan prendido
         long producto, v1, v2;
         using (var cn = Db.Open())
         {
