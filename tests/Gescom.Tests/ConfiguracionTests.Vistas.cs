@@ -58,4 +58,23 @@ public partial class ConfiguracionTests
 
     [AvaloniaFact] // J122
     public void Vista_AccesoSii_Carga() { BaseNueva(); Mostrar(new AccesoSiiView(), new AccesoSiiViewModel()); }
+    [AvaloniaFact]
+    public void Vista_VisorFotos_MuestraLaFoto()
+    {
+        // Una foto PNG de 4×3 escrita en disco y leída como la traen los formularios.
+        var ruta = Path.Combine(Directory.CreateTempSubdirectory("gescom-foto-").FullName, "foto.png");
+        using (var bmp = new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(4, 3), new Vector(96, 96)))
+            bmp.Save(ruta);
+        var vm = new VisorFotosViewModel();
+        vm.Abrir("Fotos de la obra", "", [("foto.png", "", File.ReadAllBytes(ruta))]);
+        var vista = new VisorFotos { DataContext = vm };
+        var ventana = new Window { Width = 1280, Height = 800, Content = vista };
+        ventana.Show();
+        ventana.UpdateLayout();
+        var zoom = vista.FindControl<PrivoRix.Controls.VisorZoom>("Zoom")!;
+        Assert.True(vista.IsVisible);
+        Assert.Same(vm.Elegida!.Grande, zoom.Fuente);
+        Assert.Equal(new PixelSize(4, 3), zoom.Fuente!.PixelSize);
+        ventana.Close();
+    }
 }

@@ -29,6 +29,14 @@ public partial class VisorFotos : UserControl
     private static readonly IBrush Sombra = new ImmutableSolidColorBrush(0x99000000u);
     private static readonly IBrush ContornoPunto = new ImmutableSolidColorBrush(0x55000000u);
 
+    // Partes con nombre que usa VisorFotos.4.axaml.cs (las pone InitializeComponent).
+    private VisorZoom Zoom = null!;
+    private TextBlock CajaTextoTitulo = null!;
+    private TextBox TextoNuevo = null!;
+    private Button TextoCancelar = null!, TextoPoner = null!;
+    private Border CajaTexto = null!;
+    private Canvas CapaTexto = null!;
+
     /// <summary>
     /// The view is built in code. The named parts are registered in one NameScope, which is
     /// attached and then completed at the end so lookups by name work only once every part exists.
@@ -80,7 +88,7 @@ public partial class VisorFotos : UserControl
                         {
                             Classes = { "accent" },
                             [!Button.CommandProperty] = new Binding("GuardarCommand"),
-                            [!IsVisibleProperty] = new Binding("PuedeEditar"),
+                            [!IsVisibleProperty] = new Binding("Editable"),
                             Padding = new Thickness(14, 7),
                             [ToolTip.TipProperty] = "Guardar los dibujos y las observaciones",
                             Content = new StackPanel
@@ -121,7 +129,7 @@ public partial class VisorFotos : UserControl
         // Herramientas de dibujo, colores y grosores.
         var herramientas = new Border
         {
-            [!IsVisibleProperty] = new Binding("PuedeEditar"),
+            [!IsVisibleProperty] = new Binding("Editable"),
             Margin = new Thickness(0, 0, 0, 8),
             Padding = new Thickness(6, 5),
             CornerRadius = new CornerRadius(10),
@@ -132,25 +140,25 @@ public partial class VisorFotos : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 Children =
                 {
-                    BotonHerramienta("EsMover", "", "Elegir y mover marcas (y mover la foto)", Icono("IconMover", 16)),
-                    BotonHerramienta("EsLibre", "libre", "Dibujo libre", Icono("IconEditar", 15)),
-                    BotonHerramienta("EsCirculo", "circulo", "Círculo", Icono("IconCirculoTrazo", 16)),
-                    BotonHerramienta("EsRect", "rect", "Rectángulo", Icono("IconCuadradoTrazo", 15)),
-                    BotonHerramienta("EsFlecha", "flecha", "Flecha", Icono("IconFlechaMarca", 15)),
-                    BotonHerramienta("EsTexto", "texto", "Texto", Icono("IconTextoT", 15)),
-                    BotonHerramienta("EsCuadro", "cuadro", "Cuadro de texto", Icono("IconCuadroTexto", 16), separado: false),
+                    BotonHerramienta("HMover", "", "Elegir y mover marcas (y mover la foto)", Icono("IconMover", 16)),
+                    BotonHerramienta("HLibre", "libre", "Dibujo libre", Icono("IconEditar", 15)),
+                    BotonHerramienta("HCirculo", "circulo", "Círculo", Icono("IconCirculoTrazo", 16)),
+                    BotonHerramienta("HRect", "rect", "Rectángulo", Icono("IconCuadradoTrazo", 15)),
+                    BotonHerramienta("HFlecha", "flecha", "Flecha", Icono("IconFlechaMarca", 15)),
+                    BotonHerramienta("HTexto", "texto", "Texto", Icono("IconTextoT", 15)),
+                    BotonHerramienta("HCuadro", "cuadro", "Cuadro de texto", Icono("IconCuadroTexto", 16), separado: false),
                     new Rectangle { Classes = { "sep" } },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Colores"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("ColoresMarca"),
                         VerticalAlignment = VerticalAlignment.Center,
                         ItemsPanel = new FuncTemplate<Panel?>(PanelColores),
                         ItemTemplate = new FuncDataTemplate<ColorMarcaOpcion>(BotonColor)
                     },
                     new Rectangle { Classes = { "sep" } },
-                    BotonGrosor("EsFino", "1", "Fino", 5),
-                    BotonGrosor("EsMediano", "2", "Mediano", 9),
-                    BotonGrosor("EsGrueso", "3", "Grueso", 14, separado: false),
+                    BotonGrosor("T1", "1", "Fino", 5),
+                    BotonGrosor("T2", "2", "Mediano", 9),
+                    BotonGrosor("T3", "3", "Grueso", 14, separado: false),
                     new Rectangle { Classes = { "sep" } },
                     new Button
                     {
@@ -164,7 +172,7 @@ public partial class VisorFotos : UserControl
                     {
                         Classes = { "herr" },
                         [!Button.CommandProperty] = new Binding("QuitarElegidaCommand"),
-                        [!ToolTip.TipProperty] = new Binding("AyudaQuitar"),
+                        [!ToolTip.TipProperty] = new Binding("TipBorrar"),
                         Content = Icono("IconBasurero", 15)
                     }
                 }
@@ -172,24 +180,24 @@ public partial class VisorFotos : UserControl
         };
 
         // El visor con zoom y la capa del texto sobre la foto.
-        var zoom = new VisorZoom
+        var zoom = Zoom = new VisorZoom
         {
             Name = "Zoom",
-            [!VisorZoom.FuenteProperty] = new Binding("FotoActual.Imagen"),
-            [!VisorZoom.ZoomProperty] = new Binding("Zoom", BindingMode.TwoWay),
-            [!VisorZoom.ZoomAjustadoProperty] = new Binding("ZoomAjustado", BindingMode.OneWayToSource),
+            [!VisorZoom.FuenteProperty] = new Binding("Elegida.Grande"),
+            [!VisorZoom.ZoomProperty] = new Binding("Zoom") { Mode = BindingMode.TwoWay },
+            [!VisorZoom.ZoomAjustadoProperty] = new Binding("ZoomAjustado") { Mode = BindingMode.OneWayToSource },
             [!VisorZoom.PedidoAjustarProperty] = new Binding("PedidoAjustar"),
-            [!VisorZoom.MarcasProperty] = new Binding("FotoActual.Marcas"),
-            [!VisorZoom.HerramientaProperty] = new Binding("Herramienta"),
-            [!VisorZoom.EditableProperty] = new Binding("PuedeEditar"),
-            [!VisorZoom.HayElegidaProperty] = new Binding("HayElegida", BindingMode.OneWayToSource),
+            [!VisorZoom.MarcasProperty] = new Binding("Elegida.Marcas"),
+            [!VisorZoom.HerramientaProperty] = new Binding("HerramientaEnFoto"),
+            [!VisorZoom.EditableProperty] = new Binding("Editable"),
+            [!VisorZoom.HayElegidaProperty] = new Binding("HayMarcaElegida") { Mode = BindingMode.OneWayToSource },
             [!VisorZoom.PedidoQuitarElegidaProperty] = new Binding("PedidoQuitarElegida"),
-            [!VisorZoom.ColorMarcaProperty] = new Binding("ColorMarca", BindingMode.TwoWay),
-            [!VisorZoom.TamanoProperty] = new Binding("Tamano", BindingMode.TwoWay)
+            [!VisorZoom.ColorMarcaProperty] = new Binding("ColorMarca") { Mode = BindingMode.TwoWay },
+            [!VisorZoom.TamanoProperty] = new Binding("Tamano") { Mode = BindingMode.TwoWay }
         };
         nombres.Register("Zoom", zoom);
 
-        var cajaTextoTitulo = new TextBlock
+        var cajaTextoTitulo = CajaTextoTitulo = new TextBlock
         {
             Name = "CajaTextoTitulo",
             Classes = { "label" },
@@ -197,7 +205,7 @@ public partial class VisorFotos : UserControl
         };
         nombres.Register("CajaTextoTitulo", cajaTextoTitulo);
 
-        var textoNuevo = new TextBox
+        var textoNuevo = TextoNuevo = new TextBox
         {
             Name = "TextoNuevo",
             AcceptsReturn = true,
@@ -208,7 +216,7 @@ public partial class VisorFotos : UserControl
         };
         nombres.Register("TextoNuevo", textoNuevo);
 
-        var textoCancelar = new Button
+        var textoCancelar = TextoCancelar = new Button
         {
             Name = "TextoCancelar",
             Padding = new Thickness(12, 6),
@@ -216,7 +224,7 @@ public partial class VisorFotos : UserControl
         };
         nombres.Register("TextoCancelar", textoCancelar);
 
-        var textoPoner = new Button
+        var textoPoner = TextoPoner = new Button
         {
             Name = "TextoPoner",
             Classes = { "accent" },
@@ -225,7 +233,7 @@ public partial class VisorFotos : UserControl
         };
         nombres.Register("TextoPoner", textoPoner);
 
-        var cajaTexto = new Border
+        var cajaTexto = CajaTexto = new Border
         {
             Name = "CajaTexto",
             Classes = { "card", "elevated" },
@@ -250,7 +258,7 @@ public partial class VisorFotos : UserControl
         };
         nombres.Register("CajaTexto", cajaTexto);
 
-        var capaTexto = new Canvas
+        var capaTexto = CapaTexto = new Canvas
         {
             Name = "CapaTexto",
             IsVisible = false,
@@ -282,7 +290,7 @@ public partial class VisorFotos : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     Children =
                     {
-                        BotonZoom("AlejarCommand", "Alejar (−)", "−"),
+                        BotonZoom("ZoomMenosCommand", "Alejar (−)", "−"),
                         new Border
                         {
                             MinWidth = 70,
@@ -292,12 +300,12 @@ public partial class VisorFotos : UserControl
                             Padding = new Thickness(8, 5),
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("ZoomTexto"),
+                                [!TextBlock.TextProperty] = new Binding("ZoomTxt"),
                                 HorizontalAlignment = HorizontalAlignment.Center,
                                 FontWeight = FontWeight.SemiBold
                             }
                         },
-                        BotonZoom("AcercarCommand", "Acercar (+)", "+"),
+                        BotonZoom("ZoomMasCommand", "Acercar (+)", "+"),
                         new Button
                         {
                             [!Button.CommandProperty] = new Binding("AjustarCommand"),
@@ -323,7 +331,7 @@ public partial class VisorFotos : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(14, 0),
                     Text = "Pellizca para acercar (trackpad o pantalla táctil) o usa ⌘/Ctrl + rueda. Arrastra para mover; doble clic acerca.",
-                    [!IsVisibleProperty] = new Binding("SoloLectura")
+                    [!IsVisibleProperty] = new Binding("SoloVer")
                 },
                 new TextBlock
                 {
@@ -334,7 +342,7 @@ public partial class VisorFotos : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(14, 0),
                     [!TextBlock.TextProperty] = new Binding("AyudaHerramienta"),
-                    [!IsVisibleProperty] = new Binding("PuedeEditar")
+                    [!IsVisibleProperty] = new Binding("Editable")
                 },
                 new StackPanel
                 {
@@ -342,7 +350,7 @@ public partial class VisorFotos : UserControl
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     VerticalAlignment = VerticalAlignment.Center,
-                    [!IsVisibleProperty] = new Binding("HayVariasFotos"),
+                    [!IsVisibleProperty] = new Binding("VariasFotos"),
                     Children =
                     {
                         new Button
@@ -354,7 +362,7 @@ public partial class VisorFotos : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("PosicionTexto"),
+                            [!TextBlock.TextProperty] = new Binding("Posicion"),
                             VerticalAlignment = VerticalAlignment.Center,
                             FontWeight = FontWeight.SemiBold,
                             MinWidth = 44,
@@ -378,13 +386,13 @@ public partial class VisorFotos : UserControl
             [Grid.RowProperty] = 3,
             Spacing = 4,
             Margin = new Thickness(0, 10, 0, 0),
-            [!IsVisibleProperty] = new Binding("PuedeEditar"),
+            [!IsVisibleProperty] = new Binding("Editable"),
             Children =
             {
                 new TextBlock { Classes = { "label" }, Text = "Observaciones de esta foto" },
                 new TextBox
                 {
-                    [!TextBox.TextProperty] = new Binding("FotoActual.Observaciones"),
+                    [!TextBox.TextProperty] = new Binding("Elegida.Observacion"),
                     AcceptsReturn = true,
                     TextWrapping = TextWrapping.Wrap,
                     Height = 74,
@@ -400,7 +408,7 @@ public partial class VisorFotos : UserControl
             Padding = new Thickness(12, 8),
             CornerRadius = new CornerRadius(8),
             [!Border.BackgroundProperty] = Recurso("SuperficieSuave"),
-            [!IsVisibleProperty] = new Binding("MostrarObservaciones"),
+            [!IsVisibleProperty] = new Binding("ObservacionSoloLectura"),
             Child = new StackPanel
             {
                 Spacing = 2,
@@ -409,7 +417,7 @@ public partial class VisorFotos : UserControl
                     new TextBlock { Classes = { "label" }, Text = "Observaciones de esta foto" },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("FotoActual.Observaciones"),
+                        [!TextBlock.TextProperty] = new Binding("Elegida.Observacion"),
                         TextWrapping = TextWrapping.Wrap
                     }
                 }
@@ -424,7 +432,7 @@ public partial class VisorFotos : UserControl
             Padding = new Thickness(12, 8),
             CornerRadius = new CornerRadius(8),
             [!Border.BackgroundProperty] = Recurso("SuperficieSuave"),
-            [!IsVisibleProperty] = new Binding("HayCambios"),
+            [!IsVisibleProperty] = new Binding("PreguntaCerrar"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -472,7 +480,7 @@ public partial class VisorFotos : UserControl
         var aviso = new AvisoLinea
         {
             [Grid.RowProperty] = 4,
-            [!AvisoLinea.TextoProperty] = new Binding("Error", BindingMode.TwoWay),
+            [!AvisoLinea.TextoProperty] = new Binding("Error") { Mode = BindingMode.TwoWay },
             EsError = true,
             Margin = new Thickness(0, 8, 0, 0)
         };
@@ -510,7 +518,6 @@ public partial class VisorFotos : UserControl
                 new Border { Background = Sombra },
                 new MarcoModal
                 {
-                    Fraccion = 0.96,
                     Child = new Border
                     {
                         Classes = { "card", "elevated" },
@@ -728,7 +735,7 @@ public partial class VisorFotos : UserControl
         var boton = new Button
         {
             Classes = { "herr" },
-            [!Button.CommandProperty] = new Binding("ElegirGrosorCommand"),
+            [!Button.CommandProperty] = new Binding("ElegirTamanoCommand"),
             CommandParameter = parametro,
             [ToolTip.TipProperty] = ayuda,
             Content = new Ellipse
@@ -764,4 +771,33 @@ public partial class VisorFotos : UserControl
             VerticalAlignment = VerticalAlignment.Center
         }
     };
+    /// <summary>Miniatura de la lista: marco resaltado si es la elegida; el clic lo recoge el constructor (vf-elegir).</summary>
+    private static Control MiniaturaFoto(FotoVisor foto, INameScope _)
+    {
+        var marco = new Border
+        {
+            Classes = { "marco" },
+            Child = new StackPanel
+            {
+                Spacing = 3,
+                Children =
+                {
+                    new Image { [!Image.SourceProperty] = new Binding("Mini"), Stretch = Stretch.UniformToFill, Height = 96 },
+                    new TextBlock { Classes = { "label" }, [!TextBlock.TextProperty] = new Binding("Nombre"), TextTrimming = TextTrimming.CharacterEllipsis }
+                }
+            }
+        };
+        marco.BindClass("elegida", new Binding("Elegida"), null!);
+        return new Button { Classes = { "mini", "vf-elegir" }, Tag = foto, Content = marco };
+    }
+
+    private static Panel PanelColores() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+
+    /// <summary>Punto de color; el clic lo recoge el constructor (vf-color) con el color en Tag.</summary>
+    private static Control BotonColor(ColorMarcaOpcion color, INameScope _)
+    {
+        var punto = new Border { Classes = { "punto" }, Width = 20, Height = 20, CornerRadius = new CornerRadius(10), Background = color.Brocha };
+        punto.BindClass("elegido", new Binding("Elegido"), null!);
+        return new Button { Classes = { "vf-color" }, Tag = color.Hex, [ToolTip.TipProperty] = color.Nombre, Content = punto };
+    }
 }
