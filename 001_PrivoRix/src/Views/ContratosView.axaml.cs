@@ -9,6 +9,8 @@ public partial class ContratosView : UserControl
 {
     private static Action<object>? accionEditar;
 
+    public ContratosView() => InitializeComponent();
+
     private void OnEditarClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Runs only when the button's row, inherited from its cell template, is a

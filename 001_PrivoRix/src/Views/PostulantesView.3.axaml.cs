@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using PrivoRix.Controls;
-using PrivoRix.Services.Postulantes;
+using static PrivoRix.Services.Postulantes;
 using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;

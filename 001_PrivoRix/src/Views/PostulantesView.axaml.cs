@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using PrivoRix.ViewModels;
-using PrivoRix.Services.Postulantes;
+using static PrivoRix.Services.Postulantes;
 
 namespace PrivoRix.Views;
 
