@@ -160,6 +160,46 @@ public partial class ConfiguracionTests
         ventana.Close();
     }
 
+    [AvaloniaFact] // J167: pestaña «Contratos» de Recursos Humanos
+    public void RecursosHumanos_PlantillaDeContratoSeCreaYSeLista()
+    {
+        BaseNueva();
+        var vm = new UsuariosViewModel { PestaniaRrhh = 2 };
+        var ventana = new Window { Width = 1280, Height = 800, Content = new UsuariosView { DataContext = vm } };
+        ventana.Show();
+
+        vm.Contratos.NuevaPlantillaCommand.Execute(null);
+        vm.Contratos.PlantillaNombre = "Plazo fijo";
+        vm.Contratos.PlantillaContenido = "Contrato a plazo fijo de {{NOMBRE}}.";
+        vm.Contratos.GuardarPlantillaCommand.Execute(null);
+        ventana.UpdateLayout();
+
+        Assert.False(vm.Contratos.PlantillasEsError, vm.Contratos.PlantillasMsg);
+        Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Plazo fijo" && t.IsEffectivelyVisible);
+        ventana.Close();
+    }
+
+    [AvaloniaFact] // J167: pestaña «Postulantes» de Recursos Humanos
+    public void RecursosHumanos_PostulanteSeGuardaYSeLista()
+    {
+        BaseNueva();
+        var vm = new UsuariosViewModel { PestaniaRrhh = 1 };
+        var ventana = new Window { Width = 1280, Height = 800, Content = new UsuariosView { DataContext = vm } };
+        ventana.Show();
+
+        vm.Postulantes.NuevoCommand.Execute(null);
+        vm.Postulantes.Edicion.Rut = "11.111.111-1";
+        vm.Postulantes.Edicion.Nombres = "Luis";
+        vm.Postulantes.Edicion.Apellidos = "Soto";
+        vm.Postulantes.GuardarCommand.Execute(null);
+        Assert.False(vm.Postulantes.FichaEsError, vm.Postulantes.FichaMsg);
+        vm.Postulantes.CerrarModalCommand.Execute(null);
+        ventana.UpdateLayout();
+
+        Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Soto Luis" && t.IsEffectivelyVisible);
+        ventana.Close();
+    }
+
     [Fact] // J168
     public void Comunas_CreaYRechazaRepetida()
     {
