@@ -165,6 +165,7 @@ public class InventarioTests
     public void Etiquetador_CreaYRenombraUnaCarpeta()
     {
         BaseNueva();
+        Etiquetador.Archivos = null;   // en Gescom las etiquetas van en la base (las pruebas de GescomLabel dejan su carpeta)
         var vm = new EtiquetadorViewModel();
         vm.NuevaCarpetaCommand.Execute(null);
         var nodo = Assert.Single(vm.Arbol, n => n.EsCarpeta);
