@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Arranca en segundo plano, solo en 127.0.0.1, los stand-ins de los servidores de afuera (ver README-stubs.md):
+# Arranca en segundo plano, solo en 127.0.0.1, los stand-ins de los servidores de afuera (ver README.md, «Stand-ins (stubs/)»):
 #   licencia.py   37121  servidores de licencias (Gescom y GescomLabel): siempre rehúsan
 #   descargas.py  37122  servidor de actualizaciones (version.json + instalador con su SHA-256)
 #   nube.py       37123  nube de la empresa (nube.php, solicitudes.php, prefacturacion.php)
@@ -8,7 +8,7 @@
 # Uso:  bash stubs/iniciar.sh     arranca y muestra los «export» que apuntan el programa a esta máquina
 #       source stubs/iniciar.sh   arranca y además los exporta en esta shell (y pone stubs/bin en el PATH)
 #       bash stubs/detener.sh     los detiene
-# Datos y registros: GESCOM_STUBS_DATOS (por omisión stubs/datos). Otros ajustes: ver README-stubs.md.
+# Datos y registros: GESCOM_STUBS_DATOS (por omisión stubs/datos). Otros ajustes: ver README.md, «Stand-ins (stubs/)».
 
 _stubs_dir="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 export GESCOM_STUBS_DATOS="${GESCOM_STUBS_DATOS:-$_stubs_dir/datos}"

@@ -70,6 +70,8 @@ public class InstaladorTests
                     Assert.Equal(m.ToArray(), File.ReadAllBytes(Path.Combine(tmp, destino, e.FullName)));
                 }
             }
+            // El paquete trae la desinstalación que nombra la entrada de «Agregar o quitar programas».
+            Assert.True(File.Exists(Path.Combine(tmp, destino, "Desinstalar.bat")));
             var log = File.ReadAllText(Path.Combine(datos, "instalador.log"));
             Assert.Contains("powershell", log);
             Assert.Contains("GescomLabel.Etiqueta", log);
