@@ -252,9 +252,9 @@ public partial class LienzoGrafico : Control
         var max = valores.Max();
         var min = System.Math.Min(0, valores.Min());
 
-        // For stacked bars, the top must fit the tallest stack. Only positive parts are summed per
-        // category: 3 and 4 at the same index give 7.
-        if (g.Tipo == TipoGrafico.BarrasApiladas && g.Series.Count > 1)
+        // For stacked bars and columns, the top must fit the tallest stack. Only positive parts are
+        // summed per category: 3 and 4 at the same index give 7.
+        if (g.Tipo is TipoGrafico.BarrasApiladas or TipoGrafico.ColumnasApiladas && g.Series.Count > 1)
         {
             var n = g.Series.Max(s => s.Valores.Count);
             max = Enumerable.Range(0, n)
@@ -382,9 +382,9 @@ public partial class LienzoGrafico : Control
         var puntos = new Point?[n];
         for (var i = 0; i < n; i++)
         {
-            // Series shorter than the longest one are padded with 0. NaN marks a gap and produces
-            // no point.
-            var v = i < nValores ? serie.Valores[i] : 0;
+            // A series shorter than the longest one ends at its last value (like NaN, no point past
+            // it). NaN marks a gap and produces no point.
+            var v = i < nValores ? serie.Valores[i] : double.NaN;
             puntos[i] = double.IsNaN(v) ? null : new Point(X(i), Y(v));
         }
 
