@@ -147,7 +147,7 @@ public class VentasTests
 
         Assert.False(vm.HayFilas);
         Assert.False(vm.PuedeEmitir);
-        Assert.False(vm.EstadoEsError, vm.Estado);
+        Assert.Equal("Este equipo no está conectado a la nube de la empresa.", vm.Estado);
     }
 
     [Fact]

@@ -26,15 +26,15 @@ namespace PrivoRix.Services;
 //    reintentar la cola cuando quedan boletas pendientes.
 public partial class AvanceBoleta : ObservableObject
 {
+    public static readonly string[] NombresPasos =
+        { "Preparando e-Boleta", "Llenando la boleta", "Enviando al SII", "Imprimiendo", "Listo" };
+
     /// <summary>
     /// Single shared instance; the constructor is private, so every caller drives the same strip.
     /// </summary>
     public static AvanceBoleta Instancia { get; } = new();
 
     public ObservableCollection<PasoAvance> Pasos { get; } = new();
-
-    public static readonly string[] NombresPasos =
-        { "Preparando e-Boleta", "Llenando la boleta", "Enviando al SII", "Imprimiendo", "Listo" };
 
     [ObservableProperty] private bool _visible;
     [ObservableProperty] private string _titulo = "";

@@ -143,9 +143,7 @@ public static class CrmTareas
         catch (JsonException) { return ""; }
     }
 
-    /// <summary>
-    /// cliente_nombre from the join is not copied into TareaCrm.
-    /// </summary>
+    /// <summary>Una fila de la consulta, con el cliente_nombre del join.</summary>
     private static TareaCrm Leer(Dictionary<string, object?> r) => new(
         Id: LN(r["id"]) ?? 0, ClienteId: LN(r["cliente_id"]),
         LeadSnapshot: r["lead_snapshot"] as string, Tipo: S(r["tipo"]),
@@ -154,7 +152,7 @@ public static class CrmTareas
         Asignado: S(r["usuario_asignado"]), Creador: S(r["usuario_creador"]),
         Estado: (S(r["estado"]) is { Length: > 0 } e) ? e : "pendiente", Prioridad: S(r["prioridad"]),
         CreatedAt: LeerFecha(r["created_at"]), CompletadaAt: LeerFecha(r["completada_at"]),
-        EliminadaAt: LeerFecha(r["deleted_at"]));
+        EliminadaAt: LeerFecha(r["deleted_at"])) { ClienteNombre = S(r["cliente_nombre"]) };
 
     /// <summary>Todas las tareas (incluidas las eliminadas), opcionalmente de un cliente; orden como
     /// la lista del Mac: vencimiento ascendente (null primero) y creación descendente.</summary>

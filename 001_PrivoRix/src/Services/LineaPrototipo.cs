@@ -146,7 +146,7 @@ public partial class LineaPrototipo : ObservableObject
 
     /// <summary>La ficha como estaba al abrir la revisión, para saber si el
     /// dueño la cambió.</summary>
-    public (string Nombre, string Codigo, string Categoria, string Subcategoria, string Precio) Original { get; private set; }
+    public (string Nombre, string Codigo, string Categoria, string Subcategoria, string Precio) Original { get; set; }
 
     /// <summary>
     /// Only digits count, so "$1.990" reads as 1990 in the shop's format; a text with no digits
@@ -158,8 +158,7 @@ public partial class LineaPrototipo : ObservableObject
     {
         get
         {
-            // Original is set privately; until it is filled its fields are null, and the
-            // comparisons against it are not equal.
+            // Original is filled by Planificar when the revision opens.
             var (n, c, cat, sub, p) = Original;
             // Compared after trimming, so spaces added or removed alone do not count as a change.
             return Nombre.Trim() != n || Codigo.Trim() != c || CategoriaTexto.Trim() != cat

@@ -78,10 +78,10 @@ public static class PrefacturacionServicios
             // parsing.
             try { json = JsonDocument.Parse(cuerpo).RootElement.Clone(); }
             catch (JsonException) { return (null, "El servidor respondió algo que no se entiende."); }
-            // A body with an "error" property counts as a failure even when the HTTP status is a
-            // success; its text is passed on, and otherwise the status code is shown.
-            if (!resp.IsSuccessStatusCode || json.TryGetProperty("error", out _))
-                return (null, json.TryGetProperty("error", out var e) ? e.GetString() : $"El servidor rechazó la operación ({(int)resp.StatusCode}).");
+            // An object body with an "error" property counts as a failure even when the HTTP status is
+            // a success (a list has none); its text is passed on, and otherwise the status code is shown.
+            if (!resp.IsSuccessStatusCode || json.ValueKind == JsonValueKind.Object && json.TryGetProperty("error", out _))
+                return (null, json.ValueKind == JsonValueKind.Object && json.TryGetProperty("error", out var e) ? e.GetString() : $"El servidor rechazó la operación ({(int)resp.StatusCode}).");
             return (json, null);
         }
         catch (TaskCanceledException) { return (null, "El servidor no respondió a tiempo. Vuelve a intentarlo."); }

@@ -431,6 +431,7 @@ public static partial class PrototipoCompras
                       ?? (r.CodigoBarras.Length > 0 ? r.CodigoBarras : enLista?.Ean) ?? "";
             // Only a new product takes the EAN as its own code. A matched product keeps its code.
             if (linea.Producto == null && ean.Length > 0) linea.Codigo = ean;
+            linea.Original = (linea.Nombre, linea.Codigo, linea.CategoriaTexto, linea.SubcategoriaTexto, linea.PrecioVentaTxt);
             return linea;
         }).ToList();
     }

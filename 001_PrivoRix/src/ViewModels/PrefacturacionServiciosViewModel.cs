@@ -207,7 +207,7 @@ public partial class PrefacturacionServiciosViewModel : ViewModelBase, IEnVivo, 
         // leaves Cargando as the newer load set it.
         if (turno != _turnoCarga) return;   // venció un cambio de fecha: solo cuenta el último rango pedido.
         Cargando = false;
-        if (cobros == null) { Avisar(error ?? "No se pudo traer la Cartera.", true); return; }
+        if (error != null) { Avisar(error, true); return; }
 
         var revisiones = PrefacturacionServicios.Revisiones();
         Filas.Clear();

@@ -493,7 +493,7 @@ public partial class TareasViewModel : ViewModelBase, IEnVivo, IRefrescable
         TareaEsNueva = false;
         TareaId = t.Id;
         TareaTituloModal = "Tarea";
-        TareaCliente = null;
+        TareaCliente = Clientes.FirstOrDefault(c => c.Id == t.ClienteId);
         TareaClienteNombre = t.ClienteNombre;
         TareaEsLead = t.EsLead;
         TareaTieneCliente = !t.EsLead && t.ClienteId is > 0;
