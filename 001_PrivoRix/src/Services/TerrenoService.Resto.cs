@@ -229,7 +229,8 @@ public static partial class TerrenoService
         using var cn = Db.Open();
         static List<long> Ids(string s) => s.Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(x => long.TryParse(x, out long v) ? v : 0).Where(v => v > 0).ToList();
-        foreach (var r in Db.Query(cn, @"SELECT p.*, IFNULL(c.nombre, '') AS cuadrilla FROM terr_programa p
+        foreach (var r in Db.Query(cn, @"SELECT p.*, IFNULL(c.nombre, '') AS cuadrilla,
+                                                (SELECT COUNT(*) FROM terr_cuadrilla_miembros m WHERE m.cuadrilla_id = p.cuadrilla_id) AS miembros FROM terr_programa p
                                           LEFT JOIN terr_cuadrillas c ON c.id = p.cuadrilla_id WHERE IFNULL(p.estado,'') <> 'ANULADA'"))
         {
             bool hecha = S(r["estado"]) == "HECHA";
@@ -242,7 +243,7 @@ public static partial class TerrenoService
                 NcMandante = L(r["nc_mandante"]) == 1, CausaMandante = S(r["nc_mandante_causa"]),
                 Reprogramaciones = (int)L(r["reprogramada"]), FechaOriginal = Fecha(r["fecha_original"]),
                 InconvenienteId = Ln(r["inconveniente_id"]), CuadrillaId = Ln(r["cuadrilla_id"]), ItemId = Ln(r["item_id"]),
-                Personal = personal, Personas = personal.Count, HorasExtra = D(r["horas_extra"]),
+                Personal = personal, Personas = personal.Count > 0 ? personal.Count : (int)L(r["miembros"]), HorasExtra = D(r["horas_extra"]),
             });
         }
         foreach (var r in Db.Query(cn, @"SELECT t.*, IFNULL(w.nombre, '') AS trabajador FROM terr_tareas t

@@ -347,7 +347,7 @@ public partial class MainViewModel : ViewModelBase
         // group found by title resolves to its first child, and an empty group yields nothing.
         foreach (var grupo in Items.ToList())
             foreach (var hijo in grupo.Hijos)
-                if (hijo.Titulo == titulo) return hijo;
+                if (hijo.Titulo == titulo && !hijo.EsEncabezado) return hijo;
 
         foreach (var item in Items.ToList())
         {

@@ -72,7 +72,7 @@ public partial class MainViewModel : ViewModelBase
         }
         Grupo("Clientes", "IconClientes", clientesItems.ToArray());
 
-        var lazyCostosOt = new Lazy<CostosOtViewModel>(() => new CostosOtViewModel());
+        var lazyCostosOt = new Lazy<CostosOtViewModel>(() => new CostosOtViewModel(IrA));
 
         var ventasItems = new List<(string, string, Func<ViewModelBase>, string, string)>
         {
@@ -102,16 +102,17 @@ public partial class MainViewModel : ViewModelBase
             ("Predictor de Pedidos", "ventas_predictor", () => new PredictorPedidosViewModel(), null, "IconTendencia"),
             ("Catálogo de Productos", "ventas_catalogos", () => new CatalogoProductosViewModel(), null, "IconCuadricula"),
         });
-        // Both cost rows call lazyCostosOt.Value, so "Costos de OT" and "Rentabilidad Servicio
-        // Técnico" open the same view instance. It is created on first use and reused for the rest
-        // of this build.
+        // "Costos de OT" opens lazyCostosOt.Value, and the profitability page's cost review sets
+        // its dates on that same instance before going there. It is created on first use and
+        // reused for the rest of this build.
         if (panelOt)
         {
             ventasItems.AddRange(new (string, string, Func<ViewModelBase>, string, string)[]
             {
                 ("Órdenes de Trabajo", "ot_trabajo", () => new OrdenesTrabajoViewModel(), null, "IconPortapapelesTarea"),
                 ("Costos de OT", "ot_costos", () => lazyCostosOt.Value, null, "IconDinero"),
-                ("Rentabilidad Servicio Técnico", "ot_costos", () => lazyCostosOt.Value, null, "IconFlechaTendencia"),
+                ("Rentabilidad Servicio Técnico", "ot_costos", () => new RentabilidadOtViewModel(IrA,
+                    (desde, hasta) => { lazyCostosOt.Value.FijarRango(desde, hasta); IrA("Costos de OT"); }), null, "IconFlechaTendencia"),
             });
         }
         // Una venta directa no muestra consulta de precios, catálogo ni predictor.

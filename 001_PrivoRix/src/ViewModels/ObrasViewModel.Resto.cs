@@ -222,8 +222,6 @@ public partial class ObrasViewModel
             FiltrarNotas();
         }
 
-    public ObrasViewModel() => Cargar();
-
     // ── Cargar: escrito desde sus llamadores (filtros, confirmaciones, refresco en vivo) ──
     /// <summary>Lista de obras según el estado y el texto buscados, con su contrato y avance.</summary>
     private void Cargar()
