@@ -15,7 +15,7 @@ public class AppPruebas
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
-/// <summary>Los pinceles de la Paleta (y los de ColorWidget) son del hilo que los crea y App les cambia el color al abrir:
+/// <summary>Los pinceles de la Paleta (y los de ColorWidget y del papel del Etiquetador) son del hilo que los crea y App les cambia el color al abrir:
 /// se crean en el hilo de las pruebas con vistas antes de que una prueba sin vista los toque desde
 /// otro hilo.</summary>
 public sealed class PaletaEnElHiloDeLasVistas : Xunit.IAsyncLifetime
@@ -26,6 +26,7 @@ public sealed class PaletaEnElHiloDeLasVistas : Xunit.IAsyncLifetime
             {
                 System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.Paleta).TypeHandle);
                 System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.ViewModels.ColorWidget).TypeHandle);
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PrivoRix.Services.Etiquetador).TypeHandle);
             },
             CancellationToken.None);
 
