@@ -60,7 +60,7 @@ CREATE TABLE IF NOT EXISTS config (
 CREATE TABLE IF NOT EXISTS config_empresa (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     rut TEXT DEFAULT '',
-    iva REAL DEFAULT 0,
+    iva REAL DEFAULT 0.19,
     logo_base64 TEXT DEFAULT '',
     nombre TEXT DEFAULT '',
     puntos_activo INTEGER DEFAULT 0,
@@ -657,7 +657,7 @@ CREATE TABLE IF NOT EXISTS despachos_detalle (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     despacho_id INTEGER REFERENCES despachos(id) ON DELETE CASCADE,
     venta_id INTEGER,
-    estado_entrega TEXT DEFAULT '',
+    estado_entrega TEXT DEFAULT 'PENDIENTE',
     linea TEXT DEFAULT '',
     venta_detalle_id INTEGER,
     cantidad REAL DEFAULT 0,
@@ -1055,7 +1055,7 @@ CREATE TABLE IF NOT EXISTS proto_importaciones (
     proveedor_rut TEXT DEFAULT '',
     existentes INTEGER DEFAULT 0,
     created_at TEXT DEFAULT (datetime('now','localtime')),
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'INGRESADA',
     proveedor_nombre TEXT DEFAULT '',
     nuevos INTEGER DEFAULT 0,
     tipo TEXT DEFAULT '',
@@ -1276,7 +1276,7 @@ CREATE TABLE IF NOT EXISTS produccion_mermas (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     cantidad REAL DEFAULT 0,
     numero INTEGER DEFAULT 0,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'VIGENTE',
     orden_id INTEGER,
     fecha TEXT DEFAULT (datetime('now','localtime')),
     producto_id INTEGER,
@@ -1397,7 +1397,7 @@ CREATE TABLE IF NOT EXISTS fabrica_amfe (
     efecto TEXT DEFAULT '',
     deteccion2 INTEGER DEFAULT 0,
     causa TEXT DEFAULT '',
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTO',
     control TEXT DEFAULT '',
     severidad INTEGER DEFAULT 0,
     ocurrencia INTEGER DEFAULT 0,
@@ -1821,7 +1821,7 @@ CREATE TABLE IF NOT EXISTS fabrica_incidentes (
     fecha TEXT DEFAULT (datetime('now','localtime')),
     numero INTEGER DEFAULT 0,
     causa TEXT DEFAULT '',
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTO',
     borrado INTEGER NOT NULL DEFAULT 0,
     centro_id INTEGER,
     tipo TEXT DEFAULT '',
@@ -1939,7 +1939,7 @@ CREATE TABLE IF NOT EXISTS fabrica_mant_ot (
     plan_id INTEGER,
     programada INTEGER NOT NULL DEFAULT 0,
     responsable TEXT DEFAULT '',
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'SOLICITADA',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
     registro_id INTEGER,
     borrado INTEGER NOT NULL DEFAULT 0,
@@ -2204,7 +2204,7 @@ CREATE TABLE IF NOT EXISTS fabrica_ppap (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     producto_id INTEGER,
     elementos TEXT DEFAULT '',
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTO',
     borrado INTEGER NOT NULL DEFAULT 0,
     cliente_id INTEGER,
     updated_at TEXT DEFAULT (datetime('now','localtime')),
@@ -2397,10 +2397,11 @@ CREATE TABLE IF NOT EXISTS fabrica_series (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     orden_id INTEGER,
     serie TEXT DEFAULT '',
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'EN_STOCK',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
     producto_id INTEGER,
     cliente TEXT DEFAULT '',
+    observacion TEXT DEFAULT '',
     lote_id INTEGER,
     borrado INTEGER NOT NULL DEFAULT 0,
     vendida INTEGER NOT NULL DEFAULT 0,
@@ -2714,7 +2715,7 @@ CREATE TABLE IF NOT EXISTS obras (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     codigo TEXT DEFAULT '',
     cliente_id INTEGER,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'PRESUPUESTO',
     gg_pct REAL DEFAULT 0,
     updated_at TEXT DEFAULT (datetime('now','localtime')),
     nombre TEXT DEFAULT '',
@@ -2858,7 +2859,7 @@ CREATE TABLE IF NOT EXISTS terr_inconvenientes (
     borrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS terr_maestranza (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'ABIERTA',
     numero INTEGER DEFAULT 0,
     obra_id INTEGER,
     updated_at TEXT DEFAULT (datetime('now','localtime')),
@@ -3047,7 +3048,7 @@ CREATE TABLE IF NOT EXISTS terr_rendiciones (
     documento TEXT DEFAULT '',
     trabajador_id INTEGER,
     foto BLOB,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'POR_REVISAR',
     folio TEXT DEFAULT '',
     neto REAL DEFAULT 0,
     obra_id INTEGER,
@@ -3123,7 +3124,7 @@ CREATE TABLE IF NOT EXISTS terr_retiros (
     actualizado_en TEXT);
 CREATE TABLE IF NOT EXISTS terr_tareas (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
-    estado TEXT DEFAULT '',
+    estado TEXT DEFAULT 'PENDIENTE',
     obra_id INTEGER,
     trabajador_id INTEGER,
     inicio TEXT,
@@ -3529,5 +3530,55 @@ CREATE TABLE IF NOT EXISTS sync_espera (
 
         // Una sola fila pendiente por fila de origen: los disparadores y Seed encolan con ON CONFLICT sobre este índice.
         Execute(cn, "CREATE UNIQUE INDEX IF NOT EXISTS ux_sync_cola_pendiente ON sync_cola (tabla, fila_uuid) WHERE enviado_en IS NULL");
+
+        // Una base creada antes de que fabrica_series tuviera la observación la recibe aquí.
+        EnsureColumn(cn, "fabrica_series", "observacion", "TEXT DEFAULT ''");
+        ValoresDePartida(cn);
+    }
+
+    /// <summary>
+    /// Valor con que nace una fila cuando su INSERT no lo da, tal como lo lee el código: el estado de un registro
+    /// recién creado (merma VIGENTE, PPAP ABIERTO, …) o la tasa de IVA de una empresa que no fijó otra. Cada uno
+    /// va también en su CREATE TABLE; aquí está el valor de antes, para poner al día una base ya creada.
+    /// </summary>
+    private static readonly (string Tabla, string Columna, object Antes, object Ahora)[] Partidas =
+    {
+        ("config_empresa", "iva REAL", 0, 0.19),
+        ("despachos_detalle", "estado_entrega TEXT", "", "PENDIENTE"),
+        ("proto_importaciones", "estado TEXT", "", "INGRESADA"),
+        ("produccion_mermas", "estado TEXT", "", "VIGENTE"),
+        ("fabrica_amfe", "estado TEXT", "", "ABIERTO"),
+        ("fabrica_incidentes", "estado TEXT", "", "ABIERTO"),
+        ("fabrica_mant_ot", "estado TEXT", "", "SOLICITADA"),
+        ("fabrica_ppap", "estado TEXT", "", "ABIERTO"),
+        ("fabrica_series", "estado TEXT", "", "EN_STOCK"),
+        ("obras", "estado TEXT", "", "PRESUPUESTO"),
+        ("terr_maestranza", "estado TEXT", "", "ABIERTA"),
+        ("terr_rendiciones", "estado TEXT", "", "POR_REVISAR"),
+        ("terr_tareas", "estado TEXT", "", "PENDIENTE"),
+    };
+
+    /// <summary>
+    /// SQLite no cambia el DEFAULT de una columna existente: mientras la definición guardada tenga el valor de antes,
+    /// se reescribe en sqlite_master como hace Migrate con el CHECK de cil_cargos, y las filas que nacieron con el
+    /// valor de antes toman el nuevo (el código nunca lo escribe a mano). Luego la definición ya no calza y no se repite.
+    /// </summary>
+    private static void ValoresDePartida(SqliteConnection cn)
+    {
+        static string Literal(object v) => v is string s ? $"'{s}'" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!;
+        foreach (var (tabla, columna, antes, ahora) in Partidas)
+        {
+            string viejo = $"    {columna} DEFAULT {Literal(antes)},";
+            if (!(Scalar<string>(cn, "SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $t", ("$t", tabla)) ?? "").Contains(viejo))
+                continue;
+            var v = Scalar<long>(cn, "PRAGMA schema_version");
+            Execute(cn, "PRAGMA writable_schema = ON");
+            Execute(cn, "UPDATE sqlite_master SET sql = replace(sql, $a, $b) WHERE type = 'table' AND name = $t",
+                ("$a", viejo), ("$b", $"    {columna} DEFAULT {Literal(ahora)},"), ("$t", tabla));
+            Execute(cn, "PRAGMA schema_version = " + (v + 1));
+            Execute(cn, "PRAGMA writable_schema = OFF");
+            string nombre = columna.Split(' ')[0];
+            Execute(cn, $"UPDATE {tabla} SET {nombre} = $ahora WHERE {nombre} = $antes", ("$ahora", ahora), ("$antes", antes));
+        }
     }
 }
