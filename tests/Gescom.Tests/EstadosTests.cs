@@ -102,6 +102,11 @@ public partial class IndustriaTests
         ot.GuardarRegistroCommand.Execute(null);
         Assert.False(ot.RegAbierto, ot.RegError);
         Assert.StartsWith("Terminada", ot.OtEstado);
+        ot.NuevaOtCommand.Execute(null);                // otra, asignada sin fecha
+        ot.OtDescripcion = "Ruido en el motor";
+        ot.OtResponsable = "Juan Pérez";
+        ot.GuardarOtCommand.Execute(null);
+        Assert.StartsWith("Asignada", ot.OtEstado);
 
         var seg = new EnergiaSeguridadViewModel();
         seg.NuevoIncidenteCommand.Execute(null);

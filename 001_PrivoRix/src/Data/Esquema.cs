@@ -1937,7 +1937,7 @@ CREATE TABLE IF NOT EXISTS fabrica_mant_ot (
     parada_id INTEGER,
     numero INTEGER DEFAULT 0,
     plan_id INTEGER,
-    programada INTEGER NOT NULL DEFAULT 0,
+    programada TEXT,
     responsable TEXT DEFAULT '',
     estado TEXT DEFAULT 'SOLICITADA',
     updated_at TEXT DEFAULT (datetime('now','localtime')),
@@ -3533,6 +3533,8 @@ CREATE TABLE IF NOT EXISTS sync_espera (
 
         // Una base creada antes de que fabrica_series tuviera la observación la recibe aquí.
         EnsureColumn(cn, "fabrica_series", "observacion", "TEXT DEFAULT ''");
+        // La fecha programada de una OT de mantención se borra al asignarla sin fecha: deja de ser obligatoria.
+        if (ColumnaObligatoria(cn, "fabrica_mant_ot", "programada")) QuitarObligatoria(cn, "fabrica_mant_ot", "programada");
         ValoresDePartida(cn);
     }
 
