@@ -4,7 +4,7 @@
 #   descargas.py  37122  servidor de actualizaciones (version.json + instalador con su SHA-256)
 #   nube.py       37123  nube de la empresa (nube.php, solicitudes.php, prefacturacion.php)
 #   puente_sii.py 37124  puente SII local (puerto y token fijos en el código)
-# y deja a mano stubs/bin (lp, lpstat, powershell, reg, ie4uinit.exe, explorer.exe).
+# y deja a mano stubs/bin (lp, lpstat, xdg-open, powershell, reg, ie4uinit.exe, explorer.exe).
 # Uso:  bash stubs/iniciar.sh     arranca y muestra los «export» que apuntan el programa a esta máquina
 #       source stubs/iniciar.sh   arranca y además los exporta en esta shell (y pone stubs/bin en el PATH)
 #       bash stubs/detener.sh     los detiene
