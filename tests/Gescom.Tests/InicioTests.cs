@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using PrivoRix.Data;
@@ -108,6 +110,66 @@ public class InicioTests
         Assert.Equal(principal.Items.Count, menu.ItemCount);
         ventana.Close();
         principal.Detener();
+    }
+
+    /// <summary>Inicio (J001, issue 32): tras una venta de hoy, los widgets clásicos muestran sus cifras
+    /// (KPI, caja, últimas ventas, accesos) y pintan sus gráficos; el vendedor ve lo más vendido del mes
+    /// y un acceso lleva a su pantalla.</summary>
+    [AvaloniaFact]
+    public void LosWidgetsClasicos_MuestranSusCifras_YSusGraficosPintan()
+    {
+        BaseNueva();
+        long sucursal = Auth.SucursalesActivas()[0].Id;
+        Assert.Null(Auth.Login("admin", "admin", sucursal));
+        long producto;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, precio_venta, manejainventario, activo) VALUES ('P-1', 'Pan amasado', 11900, 0, 1)");
+            producto = Db.LastInsertId(cn);
+            Db.Execute(cn, "INSERT INTO usuarios (usuario, role_id, password, nombre_completo) SELECT 'vero', 2, password, 'Vero' FROM usuarios WHERE usuario = 'admin'");
+        }
+        Assert.Null(VentaService.Finalizar([new LineaVenta { ProductoId = producto, Nombre = "Pan amasado", Cantidad = 1, PrecioUnitario = 11900 }],
+            "BOLETA", "", 1, "EFECTIVO", 0, "", "", exigirCaja: false).Error);
+
+        var vm = new InicioViewModel(_ => { });
+        var ventana = new Window { Content = vm, Width = 1400, Height = 1800 };
+        ventana.Show();
+        var cuadro = ventana.CaptureRenderedFrame()!;
+        var textos = ventana.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("$11.900", textos);
+        Assert.Contains("Últimos 14 días", textos);
+        Assert.Contains("SIN CAJA", textos);
+        Assert.Contains(vm.UltimasVentas[0].Documento, textos);
+        Assert.Contains("Vender", textos);
+        // El gráfico de la evolución del mes pinta su área verde.
+        var lienzo = ventana.GetVisualDescendants().OfType<PrivoRix.Controls.LienzoGrafico>().Single(l => l.Fuente == vm.VentasDelMes);
+        var o = lienzo.TranslatePoint(default, ventana)!.Value;
+        using (var fb = cuadro.Lock())
+        {
+            var px = new byte[fb.RowBytes * fb.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(fb.Address, px, 0, px.Length);
+            int verdes = 0;
+            for (var y = (int)o.Y; y < (int)(o.Y + lienzo.Bounds.Height); y++)
+                for (var x = (int)o.X; x < (int)(o.X + lienzo.Bounds.Width); x++)
+                {
+                    var i = y * fb.RowBytes + x * 4;
+                    if (px[i + 1] - px[i + 2] > 40 && px[i + 1] - px[i] > 40) verdes++;
+                }
+            Assert.True(verdes > 500, $"{verdes} puntos verdes");
+        }
+        ventana.Close();
+
+        // El vendedor tiene en su inicio los productos más vendidos del mes.
+        Assert.Null(Auth.Login("vero", "admin", sucursal));
+        string? destino = null;
+        ventana = new Window { Content = new InicioViewModel(d => destino = d), Width = 1400, Height = 1000 };
+        ventana.Show();
+        Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Pan amasado" && t.IsEffectivelyVisible);
+        // Y un acceso directo lleva a su pantalla.
+        var vender = ventana.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is AccesoItem { Titulo: "Vender" });
+        vender.Command!.Execute(vender.CommandParameter);
+        Assert.Equal("Nueva Venta", destino);
+        ventana.Close();
     }
 
     [Fact]
