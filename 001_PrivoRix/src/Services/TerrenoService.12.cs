@@ -187,7 +187,7 @@ public static partial class TerrenoService
         var res = Jornadas(cn, desde, hasta, obraId, trabajadorId).Where(j => j.Horas > 0)
             .GroupBy(j => (j.TrabajadorId, j.ObraId))
             .Select(g => new HorasHombre(g.Key.TrabajadorId, g.First().Trabajador, cargos.GetValueOrDefault(g.Key.TrabajadorId) ?? "", g.Key.ObraId, g.First().Obra,
-                "Terreno", Math.Round(g.Sum(j => j.Horas), 2), Math.Round(g.Sum(j => j.Costo)), g.Count())).ToList();
+                "Instalación", Math.Round(g.Sum(j => j.Horas), 2), Math.Round(g.Sum(j => j.Costo)), g.Count())).ToList();
         // Cost is rounded per hour row before it is summed, so it matches the sum of the costs
         // shown per row. Days count distinct start dates, not records.
         res.AddRange(Db.Query(cn, @"SELECT h.trabajador_id, t.nombre, m.obra_id, o.codigo || ' · ' || o.nombre AS obra, SUM(h.horas) AS horas, SUM(ROUND(h.horas * h.valor_hh)) AS costo,
