@@ -398,4 +398,77 @@ public class InicioTests
         Assert.Equal(1L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM proveedores WHERE razon_social = $n", ("$n", "Distribuidora El Roble")));
         Assert.False(ventana.IsVisible);
     }
+
+    [AvaloniaFact]
+    public void LosWidgetsDeObras_MuestranSusFilas_YLasTareasSeTerminanAhiMismo()
+    {
+        BaseNueva();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+        long cliente;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "UPDATE config_empresa SET modulos = 'terreno,obras,crm' WHERE id = 1");
+            Db.Execute(cn, "INSERT INTO clientes (razon_social, rut, estado) VALUES ('Ferretería Sur', '', 'Activo')");
+            cliente = Db.LastInsertId(cn);
+        }
+        long Obra(string nombre)
+        {
+            var (id, err) = TerrenoService.GuardarObra(null, "", nombre, null, "Av. Central 100", -33.45, -70.66, 120, "A", 10, null, 50_000_000);
+            Assert.Null(err);
+            using var cn = Db.Open();
+            Db.Execute(cn, "UPDATE obras SET estado = 'EN_EJECUCION' WHERE id = $i", ("$i", id));
+            return id;
+        }
+        var casa = Obra("Casa Sur");
+        Obra("Bodega Norte");
+        var pedro = TerrenoService.GuardarTrabajador(null, "12.345.678-5", "Pedro Soto", "Maestro", 9000, null, true).Id;
+        Assert.Null(TerrenoService.GuardarTrabajador(null, "11.111.111-1", "Juan Díaz", "Ayudante", 8000, null, true).Error);
+        Assert.Null(TerrenoService.FijarUsaGeo(pedro, true) ?? TerrenoService.FirmarConsentimiento(pedro, "Pedro Soto"));
+        Assert.Null(TerrenoService.Marcar(pedro, casa, -33.45, -70.66, 5, new byte[] { 0xFF, 0xD8, 0xFF }).Error);
+        Assert.Null(TerrenoService.RegistrarInconveniente(casa, null, "", 0, "Falta moldaje en losa", null, null).error);
+        Assert.Null(TerrenoService.GuardarVehiculo(null, "AB-CD-12", "Camioneta", null, 0, DateTime.Today.AddDays(-2), null, null, true).error);
+        var ayer = CrmTareas.Crear(cliente, "Llamada", "Llamar a Ferretería Sur", "", DateTime.Today.AddDays(-1), "admin", "").Id;
+        CrmTareas.Crear(cliente, "Llamada", "Enviar cotización", "", DateTime.Today, "admin", "");
+        RecordatoriosService.Crear(RecordatoriosService.CrearLista("Compras obra", "azul").Id, null, null, "Pedir moldajes", DateTime.Today.AddDays(3));
+
+        var vm = new InicioViewModel(_ => { });
+        vm.AbrirCatalogoCommand.Execute(null);
+        foreach (var clave in new[] { "kanban", "avance_obras", "inconvenientes", "personal_hoy", "costo_obras", "flota", "tareas" })
+            vm.AgregarWidget(vm.Catalogo.SelectMany(g => g.Opciones).Single(o => o.Tipo.Clave == clave));
+        var ventana = new Window { Content = vm, Width = 1400, Height = 2400 };
+        ventana.Show();
+        ventana.CaptureRenderedFrame();
+        List<string?> Textos() => ventana.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        var textos = Textos();
+        Assert.Contains("En revisión", textos);                 // las columnas del kanban
+        Assert.Contains("Bodega Norte", textos);                // una fila del avance de las obras
+        Assert.Contains("Falta moldaje en losa", textos);       // un inconveniente abierto
+        Assert.Contains("1 de 2", textos);                      // el personal hoy
+        Assert.Contains("Sin marcar: Juan Díaz", textos);
+        Assert.Contains(textos, x => x?.EndsWith(" de $50.000.000 · avance 0 %") == true);   // el costo de una obra
+        Assert.Contains(textos, x => x?.EndsWith("Revisión técnica vencida") == true);        // la flota
+
+        // Las tareas: las tres, la vencida primero; «Vencidas» deja solo esa.
+        var tareas = vm.Widgets.OfType<WTareas>().Single();
+        Assert.Equal(new[] { "Llamar a Ferretería Sur", "Enviar cotización", "Pedir moldajes" }, tareas.Filas.Select(f => f.Titulo));
+        Assert.Contains("Ayer", textos);
+        ventana.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().Single(b => b.Content as string == "Vencidas · 1").Command!.Execute("vencidas");
+        ventana.CaptureRenderedFrame();
+        Assert.Equal("Llamar a Ferretería Sur", Assert.Single(tareas.Filas).Titulo);
+        // Terminarla desde el widget la saca de la lista y queda completada.
+        var boton = ventana.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext is WTareas.FilaTarea);
+        boton.Command!.Execute(boton.CommandParameter);
+        ventana.CaptureRenderedFrame();
+        Assert.Contains("No hay tareas vencidas.", Textos());
+        using (var cn = Db.Open()) Assert.Equal("completada", CrmTareas.Buscar(cn, ayer)!.Estado);
+
+        // El color elegido en el selector de una columna del kanban sigue ahí al volver a Inicio.
+        var muestra = ventana.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is ColumnaKanban { Indice: 0 } && b.Flyout != null);
+        muestra.Flyout!.ShowAt(muestra);
+        var rojo = ((Control)((Flyout)muestra.Flyout).Content!).GetVisualDescendants().OfType<Button>().Single(b => b.CommandParameter as string == "rojo");
+        rojo.Command!.Execute(rojo.CommandParameter);
+        ventana.Close();
+        var otra = new InicioViewModel(_ => { });
+        Assert.Equal("rojo", otra.Widgets.OfType<WKanban>().Single().Columnas[0].Color.Clave);
+    }
 }

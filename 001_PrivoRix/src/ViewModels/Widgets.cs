@@ -176,6 +176,35 @@ public partial class WTareas : WidgetInicio
         return o;
     }
 
+    /// <summary>Lo pendiente de las dos fuentes que se ven, según el filtro; la más atrasada primero.</summary>
+    protected override void Cargar(SqliteConnection cn)
+    {
+        var hoy = DateTime.Today;
+        var f = ValorFiltro;
+        var todas = new List<FilaTarea>();
+        if (VeCrm() && (f == "" || f == "crm" || f.StartsWith("t:")))
+            foreach (var t in CrmTareas.Todas(cn).Where(t => !t.Eliminada && t.Estado == "pendiente" && (!f.StartsWith("t:") || t.Tipo == f[2..])))
+                todas.Add(new FilaTarea { Origen = "crm", Id = t.Id, Titulo = t.Titulo, Detalle = t.ClienteNombre,
+                    Grupo = t.Tipo.Length > 0 ? t.Tipo : "Tarea", Fecha = t.Vencimiento, Vencida = t.Vencimiento?.Date < hoy,
+                    Cuando = Cuando(t.Vencimiento, hoy), Dueno = this });
+        if (VeListas() && (f == "" || f.StartsWith("l:")))
+        {
+            var listas = RecordatoriosService.Listas().ToDictionary(l => l.Id, l => l.Nombre);
+            foreach (var r in RecordatoriosService.Todos().Where(r => r.PadreId is null && !r.Terminado
+                         && (!f.StartsWith("l:") || r.ListaId?.ToString(CultureInfo.InvariantCulture) == f[2..])))
+                todas.Add(new FilaTarea { Origen = "terreno", Id = r.Id, Titulo = r.Titulo, Detalle = r.Notas,
+                    Grupo = r.ListaId is { } l && listas.TryGetValue(l, out var n) ? n : RecordatoriosService.ListaGeneral,
+                    Fecha = r.Fecha, Vencida = r.Fecha?.Date < hoy, Cuando = Cuando(r.Fecha, hoy), Dueno = this });
+        }
+        _todas = todas.OrderBy(t => t.Fecha ?? DateTime.MaxValue).ToList();
+        Filas = _todas.Where(EnEstadoActual).ToList();
+        string Txt(string nombre, string e) => $"{nombre} · {_todas.Count(t => EnEstado(t, e))}";
+        PendientesTxt = Txt("Pendientes", "pendientes");
+        VencidasTxt = Txt("Vencidas", "vencidas");
+        HoyTxt = Txt("Hoy", "hoy");
+        SemanaTxt = Txt("Esta semana", "semana");
+    }
+
     /// <summary>Un registro de trabajo por hacer. El origen dice de dónde
     /// vino: el CRM o los tableros de terreno.</summary>
     public sealed class FilaTarea
