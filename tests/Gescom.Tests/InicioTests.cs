@@ -471,4 +471,35 @@ public class InicioTests
         var otra = new InicioViewModel(_ => { });
         Assert.Equal("rojo", otra.Widgets.OfType<WKanban>().Single().Columnas[0].Color.Clave);
     }
+    [AvaloniaFact]
+    public void Personalizar_ElAnchoDeUnWidgetFijaSusColumnas_YSuColorSeGuarda()
+    {
+        BaseNueva();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+        var vm = new InicioViewModel(_ => { });
+        var ventana = new Window { Content = vm, Width = 1500, Height = 1400 };
+        ventana.Show();
+        vm.PersonalizarCommand.Execute(null);
+        ventana.CaptureRenderedFrame();
+        var caja = vm.Widgets.First(w => w.Titulo == "Estado de la caja");
+        Panel Ficha() => ventana.GetVisualDescendants().OfType<Panel>().Single(p => p.Classes.Contains("widget") && p.DataContext == caja);
+        Button Boton(string clase) => ventana.GetVisualDescendants().OfType<Button>().Single(b => b.Tag == caja && b.Classes.Contains(clase));
+        // Completo: todo el tablero (1100 cuando todo es clásico); luego una, dos y tres columnas de 340.
+        Assert.Equal(1100, Ficha().Bounds.Width);
+        foreach (var ancho in new[] { 340, 692, 1044 })
+        {
+            Boton("ancho-widget").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            ventana.CaptureRenderedFrame();
+            Assert.Equal(ancho, Ficha().Bounds.Width);
+        }
+        // El color se elige desde la barra de edición y tiñe la tarjeta.
+        var color = ventana.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext == caja && ToolTip.GetTip(b) as string == "Color del widget");
+        color.Flyout!.ShowAt(color);
+        var azul = ((Control)((Flyout)color.Flyout).Content!).GetVisualDescendants().OfType<Button>().Single(b => b.CommandParameter as string == "azul");
+        azul.Command!.Execute(azul.CommandParameter);
+        Assert.True(caja.TieneColor);
+        ventana.Close();
+        var otra = new InicioViewModel(_ => { }).Widgets.First(w => w.Titulo == "Estado de la caja");
+        Assert.Equal(("azul", 3), (otra.Color, otra.Ancho));
+    }
 }

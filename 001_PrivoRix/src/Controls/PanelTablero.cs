@@ -13,6 +13,8 @@ namespace PrivoRix.Controls;
 /// entre ellas. La vista mueve la ficha tomada con <see cref="Arrastrar"/> (sigue
 /// al puntero sin dejar su lugar en el orden) y la deja con <see cref="Soltar"/>.
 /// Con <see cref="Temblor"/> las fichas tiemblan: el tablero está en edición.
+/// Con <see cref="AnchoColumna"/> cada ficha ocupa las <see cref="ColumnasProperty"/> columnas
+/// que pide, sin pasar del ancho del tablero; sin él, cada ficha lleva su propio ancho.
 /// </summary>
 public class PanelTablero : Panel
 {
@@ -22,6 +24,19 @@ public class PanelTablero : Panel
     public static readonly StyledProperty<bool> TemblorProperty =
         AvaloniaProperty.Register<PanelTablero, bool>(nameof(Temblor));
 
+    public static readonly StyledProperty<double> AnchoColumnaProperty =
+        AvaloniaProperty.Register<PanelTablero, double>(nameof(AnchoColumna));
+
+    /// <summary>Columnas que ocupa una ficha (se pone en el contenedor de cada elemento).</summary>
+    public static readonly AttachedProperty<int> ColumnasProperty =
+        AvaloniaProperty.RegisterAttached<PanelTablero, Control, int>("Columnas", 1);
+
+    public static int GetColumnas(Control c) => c.GetValue(ColumnasProperty);
+    public static void SetColumnas(Control c, int valor) => c.SetValue(ColumnasProperty, valor);
+
+    /// <summary>Ancho de una columna (0: cada ficha con su propio ancho).</summary>
+    public double AnchoColumna { get => GetValue(AnchoColumnaProperty); set => SetValue(AnchoColumnaProperty, value); }
+
     /// <summary>Espacio entre fichas, a lo ancho y a lo alto.</summary>
     public double Separacion { get => GetValue(SeparacionProperty); set => SetValue(SeparacionProperty, value); }
 
@@ -30,7 +45,8 @@ public class PanelTablero : Panel
 
     static PanelTablero()
     {
-        AffectsMeasure<PanelTablero>(SeparacionProperty);
+        AffectsMeasure<PanelTablero>(SeparacionProperty, AnchoColumnaProperty);
+        AffectsParentMeasure<PanelTablero>(ColumnasProperty);
         TemblorProperty.Changed.AddClassHandler<PanelTablero>((p, _) => p.CambioTemblor());
     }
 
@@ -68,7 +84,7 @@ public class PanelTablero : Panel
     {
         var ancho = disponible.Width;
         foreach (var hijo in Children)
-            hijo.Measure(new Size(ancho, double.PositiveInfinity));
+            hijo.Measure(new Size(AnchoDe(hijo, ancho), double.PositiveInfinity));
         return Repartir(ancho, arreglar: false);
     }
 
@@ -86,7 +102,7 @@ public class PanelTablero : Panel
         {
             if (!hijo.IsVisible)
                 continue;
-            var d = hijo.DesiredSize;
+            var d = AnchoColumna > 0 ? hijo.DesiredSize.WithWidth(AnchoDe(hijo, ancho)) : hijo.DesiredSize;
             // No cabe en lo que queda de la fila: pasa a la siguiente (salvo si es la primera).
             if (x > 0 && x + d.Width > ancho)
             {
@@ -101,6 +117,15 @@ public class PanelTablero : Panel
             anchoMax = Math.Max(anchoMax, x - sep);
         }
         return new Size(anchoMax, y + altoFila);
+    }
+
+    /// <summary>Ancho de la ficha: sus columnas y las separaciones entre ellas, sin pasar del tablero.</summary>
+    private double AnchoDe(Control hijo, double ancho)
+    {
+        if (AnchoColumna <= 0)
+            return ancho;
+        var n = Math.Max(1, GetColumnas(hijo));
+        return Math.Min(ancho, n * AnchoColumna + (n - 1) * Separacion);
     }
 
     private void CambioTemblor()
