@@ -193,12 +193,21 @@ public static class EncajeModal
         if (!o.Suscrito)
         {
             o.Suscrito = true;
-            panel.GetObservable(Visual.BoundsProperty)
-                .Subscribe(new Observador(() => Dispatcher.UIThread.Post(Aplicar, DispatcherPriority.Loaded)));
+            IDisposable sub = Suscribir();
+            tarjeta.DetachedFromVisualTree += (_, _) => sub.Dispose();
+            tarjeta.AttachedToVisualTree += (_, _) =>
+            {
+                sub.Dispose();
+                sub = Suscribir();
+            };
         }
         // Loaded priority runs this after the pending layout, once the panel's Bounds hold the new
         // size.
         Dispatcher.UIThread.Post(Aplicar, DispatcherPriority.Loaded);
+
+        IDisposable Suscribir()
+            => panel.GetObservable(Visual.BoundsProperty)
+                .Subscribe(new Observador(() => Dispatcher.UIThread.Post(Aplicar, DispatcherPriority.Loaded)));
 
         void Aplicar()
         {

@@ -160,10 +160,19 @@ namespace PrivoRix.Controls
             if (!o.Suscrito)
             {
                 o.Suscrito = true;
-                panel.GetObservable(Visual.BoundsProperty).Subscribe(
-                    new Observador(() => Post(panel, tarjeta)));
+                IDisposable sub = Suscribir();
+                tarjeta.DetachedFromVisualTree += (_, _) => sub.Dispose();
+                tarjeta.AttachedToVisualTree += (_, _) =>
+                {
+                    sub.Dispose();
+                    sub = Suscribir();
+                };
             }
             Post(panel, tarjeta);
+
+            IDisposable Suscribir()
+                => panel.GetObservable(Visual.BoundsProperty).Subscribe(
+                    new Observador(() => Post(panel, tarjeta)));
         }
 
         private static void Encajar(Panel panel, Control tarjeta)
