@@ -118,10 +118,12 @@ public partial class LienzoGrafico : Control
         var s = g.Series[0];
         var n = s.Valores.Count;
         if (n == 0) return;
-        var max = s.Valores.Max();
+        // NaN values (gaps) are excluded from the scale, as in the main axes.
+        var validos = s.Valores.Where(v => !double.IsNaN(v)).DefaultIfEmpty(0).ToList();
+        var max = validos.Max();
         // The baseline includes zero, so positive data is measured from 0. For example, 5..9
         // scales from 0 to 9.
-        var min = System.Math.Min(0, s.Valores.Min());
+        var min = System.Math.Min(0, validos.Min());
         // A flat range (all values equal) would divide by zero in Yc. Widening it by 1 keeps the
         // mapping finite.
         if (System.Math.Abs(max - min) < 0.0001) max = min + 1;
