@@ -212,7 +212,7 @@ namespace PrivoRix.Controls
                     {
                         var i = (int)Math.Round((double)k * (v.Count - 1) / (max - 1));
                         var txtT = new FormattedText(tiempos[i].ToString(fmt, Cl), Cl, FlowDirection.LeftToRight, Letra, 11, negro);
-                        var xx = Math.Clamp(X(i) - txtT.Width / 2, m.Left, m.Left + w - txtT.Width);
+                        var xx = Math.Clamp(X(i) - txtT.Width / 2, m.Left, Math.Max(m.Left, m.Left + w - txtT.Width));
                         dc.DrawText(txtT, new Point(xx, m.Top + h + 6));
                         dc.DrawLine(reja, new Point(X(i), m.Top + h), new Point(X(i), m.Top + h + 3));
                     }
