@@ -51,11 +51,19 @@ namespace PrivoRix.Controls
             if (pagina == null || pagina.HorizontalScrollBarVisibility != ScrollBarVisibility.Disabled)
                 return; // si la página ya deja mover de lado, no aplica
 
-            pagina.PropertyChanged += (s, e) =>
+            EventHandler<AvaloniaPropertyChangedEventArgs> alCambiar = (s, e) =>
             {
                 if (e.Property == ScrollViewer.ViewportProperty)
                     Tope();
             };
+            pagina.PropertyChanged += alCambiar;
+            EventHandler<Avalonia.Interactivity.RoutedEventArgs> alSalir = null;
+            alSalir = (s, e) =>
+            {
+                pagina.PropertyChanged -= alCambiar;
+                g.Unloaded -= alSalir;
+            };
+            g.Unloaded += alSalir;
             Dispatcher.UIThread.Post(Tope, DispatcherPriority.Background);
 
             void Tope()
