@@ -576,7 +576,7 @@ public class VisorZoom : Control
     {
         // One wheel notch of Delta.Y = 1 doubles the zoom; a negative delta zooms out. ZoomHacia
         // clamps the result.
-        ZoomHacia(Zoom * (1 + e.Delta.Y), e.GetPosition(this));
+        ZoomHacia(Zoom * Math.Pow(2, e.Delta.Y), e.GetPosition(this));
         e.Handled = true;
     }
 }
