@@ -300,16 +300,18 @@ public class VistaHtml : UserControl
         // cuidado y no se pierde.
         var corrida = Corrida(t, fs);
         var destino = t.Enlace;
+        var textoEnlace = new TextBlock();
+        textoEnlace.Inlines!.Add(corrida);
         var boton = new HyperlinkButton
         {
-            Content = corrida,
+            Content = textoEnlace,
             Padding = new Thickness(0),
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,
         };
         // The press is marked handled so the text selection underneath does not react to it; an
         // error opening the link is swallowed so a bad address cannot break the view.
-        boton.PointerPressed += (_, e) => { e.Handled = true; try { AbrirEnSistema.Invoke(destino); } catch { } };
+        boton.Click += (_, e) => { e.Handled = true; try { AbrirEnSistema.Invoke(destino); } catch { } };
         var contenedor = new InlineUIContainer
         {
             Child = boton
