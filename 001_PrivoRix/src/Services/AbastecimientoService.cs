@@ -113,7 +113,8 @@ public static class AbastecimientoService
         var (hasta, desde) = ((hoy ?? DateTime.Today).Date, (hoy ?? DateTime.Today).Date.AddDays(-(dias - 1)));
         // Keys are lowercase so that the supplier name from the invoice matches regardless of
         // case.
-        var plazos = Plazos().ToDictionary(p => p.Proveedor.ToLowerInvariant(), p => p.DiasMediana);
+        var plazos = Plazos().GroupBy(p => p.Proveedor.ToLowerInvariant())
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(p => p.Pedidos).First().DiasMediana);
         using var cn = Db.Open();
         var consumos = Db.Query(cn, @"SELECT m.producto_id, substr(m.fecha,1,10) AS dia, SUM(m.salida) AS c FROM inventario_movimientos m
                                        WHERE substr(m.fecha,1,10) >= $d AND substr(m.fecha,1,10) <= $h AND m.salida > 0 AND NOT " + SqlNoEsConsumo + @"
