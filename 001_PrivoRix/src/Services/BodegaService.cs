@@ -139,9 +139,11 @@ public static class BodegaService
 
     private static void Sumar(SqliteConnection cn, long ubicacionId, long productoId, double delta)
     {
-        // The clave is built from the location code and product uuid, so renaming a location's
-        // code afterwards yields a new clave and a separate row for the same pair.
-        var clave = Clave(cn, ubicacionId, productoId);
+        // An existing row for the pair keeps its clave; a new one is built from the location code
+        // and product uuid, so renaming a location's code doesn't split the pair into two rows.
+        var clave = Db.Scalar<string>(cn, "SELECT clave FROM bodega_stock WHERE ubicacion_id = $u AND producto_id = $p ORDER BY IFNULL(borrado,0) LIMIT 1",
+                        ("$u", ubicacionId), ("$p", productoId))
+                    ?? Clave(cn, ubicacionId, productoId);
         // Upsert: a negative delta lowers the balance, and any delta revives a soft-deleted row
         // with its old quantity plus the delta. Rounding to 4 decimals keeps repeated moves from
         // drifting.
@@ -152,6 +154,10 @@ public static class BodegaService
 
     /// <summary>Los productos con stock o ubicados, y su reparto; se pueden buscar por nombre o código.</summary>
     public static List<ProductoBodega> Productos(long sucursalId, string buscar = "")
+        => Productos(sucursalId, buscar, 0);
+
+    /// <summary>Con productoId mayor a 0, solo ese producto.</summary>
+    private static List<ProductoBodega> Productos(long sucursalId, string buscar, long productoId)
     {
         Dictionary<long, List<EnUbicacion>> ubic;
         using var conn = Db.Open();
@@ -167,17 +173,18 @@ public static class BodegaService
                                 FROM productos p LEFT JOIN unidades un ON un.id = p.unidad_id
                                WHERE IFNULL(p.manejainventario,1) = 1 AND IFNULL(p.borrado,0) = 0
                                  AND ($b = '%%' OR lower(p.nombre) LIKE $b OR lower(p.codigo) LIKE $b)
+                                 AND ($i = 0 OR p.id = $i)
                                  AND (IFNULL((SELECT stock FROM inventarios i WHERE i.producto_id = p.id AND i.sucursal_id = $s), 0) <> 0
                                       OR p.id IN (SELECT s.producto_id FROM bodega_stock s JOIN bodega_ubicaciones u ON u.id = s.ubicacion_id
                                                    WHERE u.sucursal_id = $s AND s.cantidad > 0 AND IFNULL(s.borrado,0) = 0))
-                               ORDER BY p.nombre LIMIT 2000", ("$s", sucursalId), ("$b", q))
+                               ORDER BY p.nombre LIMIT 2000", ("$s", sucursalId), ("$b", q), ("$i", productoId))
             .Select(r => new ProductoBodega(Convert.ToInt64(r["id"]), Convert.ToString(r["codigo"]) ?? "", Convert.ToString(r["nombre"]) ?? "", Convert.ToString(r["unidad"]) ?? "",
                 Convert.ToDouble(r["fisico"]), ubic.GetValueOrDefault(Convert.ToInt64(r["id"])) ?? new List<EnUbicacion>()))
             .ToList();
     }
 
     public static ProductoBodega? Producto(long sucursalId, long productoId)
-        => Productos(sucursalId).FirstOrDefault(p => p.ProductoId == productoId);
+        => Productos(sucursalId, "", productoId).FirstOrDefault(p => p.ProductoId == productoId);
 
     /// <summary>Pone stock en una ubicación. Solo de lo que está SIN ubicar.</summary>
     public static string? Ubicar(long sucursalId, long productoId, long ubicacionId, double cantidad)
