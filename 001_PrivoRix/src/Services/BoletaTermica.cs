@@ -217,7 +217,7 @@ public static class BoletaTermica
             using var cn = Db.Open();
             return Db.Scalar<long>(cn, @"SELECT IFNULL(MAX(id), 0) FROM ventas
                                           WHERE borrado = 0 AND UPPER(TRIM(tipo_documento)) = 'BOLETA'
-                                            AND UPPER(TRIM(estado_documento)) <> 'ANULADO'");
+                                            AND UPPER(TRIM(IFNULL(estado_documento, ''))) <> 'ANULADO'");
         }
         catch { return 0; }
     }
