@@ -228,7 +228,7 @@ public static class CajaService
         // Resumen y cierre en una sola transacción.
         using var tx = cn.BeginTransaction();
         var r = Resumen(cn, cajaId);
-        Db.Execute(cn, @"
+        int n = Db.Execute(cn, @"
             UPDATE cierres_caja SET
                 fecha_cierre = datetime('now','localtime'),
                 total_ventas = $tv, total_efectivo = $ef, total_tarjetas = $ta,
@@ -242,6 +242,7 @@ public static class CajaService
             ("$in", r.Ingresos), ("$eg", r.Egresos),
             ("$cont", efectivoContado), ("$dif", efectivoContado - r.EfectivoEsperado),
             ("$c", cajaId));
+        if (n == 0) return "El turno ya no está abierto; no se registró el cierre.";
         tx.Commit();
         return null;
     }
