@@ -957,7 +957,11 @@ public static class CalidadService
     /// </summary>
     public static (int Total, int Aprobadas) Resumen(DateTime desde, DateTime hasta)
     {
-        var db = Inspecciones(desde, hasta);
-        return (db.Count, db.Count(x => x.Aprobado));
+        using var cn = Db.Open();
+        var r = Db.Query(cn, @"SELECT COUNT(*) AS t, IFNULL(SUM(CASE WHEN i.aprobado = 1 THEN 1 ELSE 0 END),0) AS a
+                                FROM fabrica_inspecciones i JOIN fabrica_calidad_puntos p ON p.id = i.punto_id JOIN produccion_ordenes o ON o.id = i.orden_id
+                               WHERE substr(i.fecha,1,10) >= $d AND substr(i.fecha,1,10) <= $h",
+            ("$d", F(desde)), ("$h", F(hasta))).First();
+        return (Convert.ToInt32(r["t"]), Convert.ToInt32(r["a"]));
     }
 }
