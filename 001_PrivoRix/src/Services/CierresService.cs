@@ -125,10 +125,14 @@ public static class CierresService
         // inside the frozen data.
         Db.Execute(cn,
             @"INSERT INTO fabrica_cierres (tipo, desde, hasta, estado, total, datos, pedido_por, pedido_usuario, pedido_en, sello)
-                         VALUES ($t, $d, $h, 'PENDIENTE', $to, $da, $p, $pu, $en, $s)",
+                         SELECT $t, $d, $h, 'PENDIENTE', $to, $da, $p, $pu, $en, $s
+                         WHERE NOT EXISTS (SELECT 1 FROM fabrica_cierres WHERE IFNULL(borrado,0) = 0 AND tipo = $t
+                                           AND estado <> 'RECHAZADO' AND desde <= $h AND hasta >= $d)",
             ("$t", tipo), ("$d", F(desde)), ("$h", F(hasta)), ("$to", Math.Round(total, 0)), ("$da", datos),
             ("$p", Quien()), ("$pu", Session.Usuario), ("$en", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", Inv)),
             ("$s", SelloDe(tipo, desde, hasta, datos)));
+        if (Db.Scalar<long>(cn, "SELECT changes()") == 0)
+            return (0, "Ya hay un cierre pendiente o aprobado que se solapa con ese período.");
         // Read on the same connection as the INSERT, since the last inserted id is tracked per
         // connection.
         long id = Db.LastInsertId(cn);
@@ -178,13 +182,15 @@ public static class CierresService
         // A rejection also needs a valid seal.
         if (!c.SelloOk) return "Los datos guardados de este cierre fueron alterados: no se puede aprobar. Pide el cierre de nuevo.";
 
-        // The UPDATE does not filter by estado. The pending state relies on the check made when
-        // this call started.
+        // The UPDATE only touches the row while it is still pending.
         using (var cn = Db.Open())
+        {
             Db.Execute(cn,
-                "UPDATE fabrica_cierres SET estado = $e, resuelto_por = $r, resuelto_en = $en, comentario = $c, updated_at = datetime('now','localtime') WHERE id = $i",
+                "UPDATE fabrica_cierres SET estado = $e, resuelto_por = $r, resuelto_en = $en, comentario = $c, updated_at = datetime('now','localtime') WHERE id = $i AND estado = 'PENDIENTE'",
                 ("$e", aprobar ? Aprobado : Rechazado), ("$r", real), ("$en", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", Inv)),
                 ("$c", (comentario ?? "").Trim()), ("$i", id));
+            if (Db.Scalar<long>(cn, "SELECT changes()") == 0) return "Ese cierre ya fue resuelto.";
+        }
         BitacoraPlanta.Anotar(aprobar ? "Aprobó un cierre" : "Rechazó un cierre", c.Tipo == Tratos ? "Pago a trato" : "Contabilidad",
             c.Periodo, (aprobar ? "Firmado con su clave" : "Motivo: " + comentario.Trim()) + " · $" + c.Total.ToString("#,##0", CultureInfo.GetCultureInfo("es-CL")), real);
         return null;
