@@ -165,6 +165,7 @@ public sealed class ClienteOpcUa
             resp.Doble();                            // revisedTimeout
             resp.BytesUa(); resp.BytesUa();
             var policyId = "";
+            var primerAnonimo = "";
             int n = resp.I32();
             for (int i = 0; i < n; i++)
             {
@@ -180,13 +181,14 @@ public sealed class ClienteOpcUa
                     var tipo = resp.U32();
                     resp.Texto(); resp.Texto(); resp.Texto();
                     // Token type 0 is anonymous. A token from an endpoint with mode 1 or the None
-                    // policy is preferred. The next line falls back to the first anonymous token
-                    // of any endpoint if none matched yet.
+                    // policy is preferred. The next line keeps the first anonymous token of any
+                    // endpoint as a fallback, used after the loop if none matched.
                     if (tipo == 0 && policyId.Length == 0 && (mode == 1 || policy == PoliticaNone)) policyId = id ?? "";
-                    if (tipo == 0 && policyId.Length == 0) policyId = id ?? "";
+                    if (tipo == 0 && primerAnonimo.Length == 0) primerAnonimo = id ?? "";
                 }
                 resp.Texto(); resp.Byte();           // transportProfileUri, securityLevel
             }
+            if (policyId.Length == 0) policyId = primerAnonimo;
             // With no endpoints listed (n == 0), activation still goes ahead with the "Anonymous"
             // policy id. The error is raised only when endpoints exist and none offers an
             // anonymous token.
