@@ -154,7 +154,7 @@ public static class CompraService
 
     /// <summary>
     /// Agrega una línea a una compra ya registrada y amplía su impacto: inserta el detalle y, si
-    /// tiene producto, suma el stock, recalcula el WAC y deja el movimiento de kardex.
+    /// tiene producto que maneja inventario, suma el stock, recalcula el WAC y deja el movimiento de kardex.
     /// Las líneas no se editan ni se borran; una corrección es agregar o anular.
     /// </summary>
     public static string? AgregarLinea(long compraId, LineaCompra linea)
@@ -185,11 +185,11 @@ public static class CompraService
                 ("$c", compraId), ("$p", linea.ProductoId), ("$d", linea.Descripcion.Trim()),
                 ("$cant", linea.Cantidad), ("$neto", linea.NetoUnitario), ("$sub", linea.Subtotal));
 
-            if (linea.ProductoId.HasValue)
+            if (linea.ProductoId.HasValue
+                && Db.Query(cn, "SELECT 1 FROM productos WHERE id = $p AND manejainventario = 1", ("$p", linea.ProductoId)).Count > 0)
             {
                 long pid = linea.ProductoId.Value;
-                // Unlike Guardar, this step does not check whether the product manages inventory,
-                // so any product gets stock and cost.
+                // As in Guardar, only products that manage inventory get stock and cost.
                 RecalcularWac(cn, pid, linea.Cantidad, linea.NetoUnitario, ivaRate);
                 Db.Execute(cn, @"
                     INSERT INTO inventarios (producto_id, sucursal_id, stock) VALUES ($p, $s, $c)
