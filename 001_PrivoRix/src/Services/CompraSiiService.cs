@@ -68,10 +68,8 @@ public static class CompraSiiService
     /// <summary>
     /// Para cada documento del SII: ¿ya está en nuestras compras?
     ///
-    /// Dos llaves, cualquiera de las dos:
-    ///   1) (tipo mapeado, folio) contra nuestras compras.
-    ///   2) (RUT proveedor, folio) contra nuestras compras. Como el folio y el proveedor identifican
-    ///      un documento, no hace falta saber el tipo para reconocer que ya lo tenemos.
+    /// La llave es (RUT proveedor, folio) contra nuestras compras. Como el folio y el proveedor
+    /// identifican un documento, no hace falta saber el tipo para reconocer que ya lo tenemos.
     /// </summary>
     public static HashSet<string> Existentes(IEnumerable<(int tipo, string folio, string rut)> docs)
     {
@@ -85,11 +83,11 @@ public static class CompraSiiService
             if (folio.Length == 0 || !NombreTipo.TryGetValue(tipo, out string nom)) continue;
 
             string rut = Rut(rutOriginal);
-            // The RUT branch is skipped when the normalized RUT is empty, so an empty RUT never
-            // matches every purchase with that folio.
+            // An empty normalized RUT matches nothing, so it never matches every purchase with
+            // that folio.
             bool ya = Db.Scalar<long>(con, @"SELECT COUNT(*) FROM compras_factura
                                               WHERE folio = $f AND COALESCE(borrado,0) = 0
-                                                AND (tipo_doc = $t OR ($r <> '' AND REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r))",
+                                                AND $r <> '' AND REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r",
                 ("$f", folio), ("$t", nom), ("$r", rut)) > 0;
 
             // Una nota de crédito del proveedor que se guardó como PENDIENTE también cuenta como
@@ -133,10 +131,10 @@ public static class CompraSiiService
                 || !Regex.IsMatch(d.Fecha, @"^\d{4}-\d{2}-\d{2}$"))
             { resultado.Add(new ResultadoRcv(clave, false, false, 0, "Datos incompletos del documento.")); continue; }
 
-            // ¿Ya está registrada esta compra? (mismo tipo y folio, o el mismo folio del mismo proveedor)
+            // ¿Ya está registrada esta compra? (el mismo folio del mismo proveedor)
             long ya = Db.Scalar<long>(con, @"SELECT id FROM compras_factura
                                              WHERE folio = $f AND COALESCE(borrado,0) = 0
-                                               AND (tipo_doc = $t OR REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r) LIMIT 1",
+                                               AND REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r LIMIT 1",
                 ("$f", folio), ("$t", nombre), ("$r", rut));
             // A duplicate counts as success and reports the existing id, so callers can link it
             // without creating a second row.
