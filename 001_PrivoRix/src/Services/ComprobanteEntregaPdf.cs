@@ -249,6 +249,11 @@ public static class ComprobanteEntregaPdf
             bool cebra = false;
             foreach (var l in o.Lineas)
             {
+                if (y + 17 > 602)
+                {
+                    pdf.NuevaPagina();
+                    y = 50;
+                }
                 // Every other product row gets a light band, starting with the second row. The
                 // band begins 2 points above the text so that it covers the glyphs.
                 if (cebra) pdf.Rect(X0, y - 2, W, 17, Suave, null, 0, 0, 0, 0, 0);
@@ -288,6 +293,11 @@ public static class ComprobanteEntregaPdf
             {
                 foreach (string renglon in pdf.Envolver("Nota: " + o.Observaciones.Trim(), W, 8.5, false))
                 {
+                    if (y + 11 > 602)
+                    {
+                        pdf.NuevaPagina();
+                        y = 50;
+                    }
                     pdf.Texto(X0, y, renglon, 8.5, false, Gris, 0);
                     y += 11;
                 }
@@ -300,6 +310,13 @@ public static class ComprobanteEntregaPdf
             // The box height is 10.5 points per line plus 26 for the heading and padding. For
             // example, 9 lines give 120.5 points.
             double altoDecl = decl.Count * 10.5 + 26;
+            // The declaration, observations and fields move together to a new page when the
+            // fields would otherwise fall below 602.
+            if (y + altoDecl + 10 + 16 + 60 + 24 > 602)
+            {
+                pdf.NuevaPagina();
+                y = 50;
+            }
             pdf.Rect(X0, y, W, altoDecl, Suave, Borde, 0.8, 4, 4, 4, 4);
             pdf.Texto(56, y + 7, "DECLARACIÓN DE RECEPCIÓN CONFORME", 8.5, true, Negro, 0);
             double yd = y + 21;
@@ -318,9 +335,8 @@ public static class ComprobanteEntregaPdf
                 y += 20;
             }
 
-            // The name and RUT fields sit at 602 or lower if the content runs further down. The
-            // signatures are always drawn at the fixed height 656, so long content can overlap
-            // them.
+            // The name and RUT fields sit at 602. The signatures are always drawn at the fixed
+            // height 656; content that would not fit above them moves to a new page.
             y = Math.Max(y + 24, 602);
             Campo(X0, X0 + W * 0.64, y, "Nombre de quien recibe:");
             Campo(X0 + W * 0.67, X1, y, "RUT:");
