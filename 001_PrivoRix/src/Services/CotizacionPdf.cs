@@ -345,13 +345,20 @@ public static class CotizacionPdf
             if (obsDoc.Length > 0)  condiciones.Add(("Observaciones", obsDoc));
             if (condiciones.Count > 0)
             {
+                double altCond = 27 + condiciones.Sum(t =>
+                    Math.Max(1, pdf.Envolver(t.Texto, colIzqW - 24 - 90, 8, false).Count) * 10 + 2);
+                if (yIzq + altCond > YTope) { pdf.NuevaPagina(); yIzq = 42; }
                 yIzq = Caja(pdf, yIzq, xIzq, colIzqW, "CONDICIONES COMERCIALES", CtxClausulas);
                 yIzq += 10;
             }
 
             transferencia = S("datos_transferencia");
             if (transferencia.Length > 0)
+            {
+                double altTransf = 27 + pdf.Envolver(transferencia, colIzqW - 24, 8, false).Count * 10;
+                if (yIzq + altTransf > YTope) { pdf.NuevaPagina(); yIzq = 42; }
                 yIzq = Caja(pdf, yIzq, xIzq, colIzqW, "DATOS PARA TRANSFERENCIA", CtxTransferencia);
+            }
 
             return pdf.Guardar(Carpetas.RutaLibre($"{(esCot ? "Cotización" : "Nota de Venta")} {numero}", ".pdf"));
         }
