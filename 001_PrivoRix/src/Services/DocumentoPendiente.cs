@@ -25,7 +25,7 @@ public static class DocumentoPendiente
     public static void Marcar(SqliteConnection cn, long ventaId) =>
         Db.Execute(cn, @"UPDATE ventas SET estado_documento = $e
                           WHERE id = $id AND es_venta = 1 AND UPPER(TRIM(tipo_documento)) = 'BOLETA'
-                            AND UPPER(TRIM(estado_documento)) <> 'ANULADO'",
+                            AND UPPER(TRIM(IFNULL(estado_documento, ''))) <> 'ANULADO'",
             ("$e", Estado), ("$id", ventaId));
 
     /// <summary>
