@@ -661,7 +661,7 @@ public static class EditorProcesoService
         // abbreviation that was typed.
         var nombreUnidad = unidad switch { "kg" => "Kilo", "g" => "Gramo", "lt" => "Litro",
                                            "ml" => "Mililitro", "m" => "Metro", "m2" => "Metro cuadrado", _ => "Unidad" };
-        var unidadId = Unidad(unidad, nombreUnidad);
+        var unidadId = Unidad(unidad, nombreUnidad != "Unidad" || unidad == "un" ? nombreUnidad : unidad);
         if (unidadId == 0)
         {
             Db.Execute(cn, "INSERT INTO unidades (nombre, abreviatura) VALUES ($n, $a)",
