@@ -71,7 +71,7 @@ public partial class LineaFacturaSii : ObservableObject
         // becomes 1234.5.
         if (t.Contains(','))
             t = t.Replace(".", "").Replace(',', '.');
-        else if (t.Count(c => c == '.') == 1 && t.Length - t.IndexOf('.') == 4)
+        else if (t.Count(c => c == '.') > 1 || (t.Count(c => c == '.') == 1 && t.Length - t.IndexOf('.') == 4))
             t = t.Replace(".", "");
         // Parsing always uses invariant culture, so any comma has already been turned into the
         // decimal point. Unreadable text gives 0 rather than an error, so a bad entry shows a zero
