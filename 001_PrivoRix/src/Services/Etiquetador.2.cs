@@ -90,7 +90,7 @@ namespace PrivoRix.Services
             }
             return p;
 
-            Pieza Barras(double h2) => new Pieza { Tipo = "barras", X = m, Y = m, W = util, H = h2, Texto = "{codigo}", Pt = ptN };
+            Pieza Barras(double h2) => new Pieza { Tipo = "barras", X = m, Y = alto - m - h2, W = util, H = h2, Texto = "{codigo}", Pt = ptN };
             Pieza Texto(string t, double pt, bool neg, int orden, double yMm = -1)
             {
                 double alt = pt * PtAMm * 1.25;
@@ -256,7 +256,7 @@ namespace PrivoRix.Services
                 if (toca.Length == 0) continue;
                 // The chosen code column always writes codigo. Any other matched field is written
                 // only the first time it is seen.
-                if (titulos[c] == columnaCodigo || visto.Add(toca))
+                if (visto.Add(toca) || titulos[c] == columnaCodigo)
                     datos[toca] = v;
             }
             return datos;
