@@ -66,8 +66,8 @@ namespace PrivoRix.Services
         /// <summary>Pieza tal como se guarda en etiqueta.json.</summary>
         private sealed partial record PiezaJson
         {
-            public string Formato { get; init; }
-            public int? Decimales { get; init; }
+            public string Formato { get; init; } = Formato;
+            public int? Decimales { get; init; } = Decimales;
         }
 
         // ---------------- Vista previa ----------------
