@@ -113,7 +113,7 @@ public static partial class Etiquetador
     /// <summary>Todas las plantillas de etiqueta; opcionalmente sólo las de un uso.</summary>
     public static List<Plantilla> Plantillas(string? uso = null)
     {
-        if (Archivos is { } archivos) return archivos.Plantillas();
+        if (Archivos is { } archivos) return archivos.Plantillas().Where(p => uso is null || p.Uso == uso).ToList();
         using var cn = Db.Open();
         // Only the uso filter is a parameter; the rest of the query is fixed text.
         return Db.Query(cn, "SELECT * FROM etq_plantillas WHERE borrado = 0 AND uso <> 'carpeta'" + (uso is { } ? " AND uso = $u" : "")
