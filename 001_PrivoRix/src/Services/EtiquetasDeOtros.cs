@@ -355,7 +355,9 @@ public static partial class EtiquetasDeOtros
                     var fg = datos.Split(',', 5);
                     // Only the ASCII-hex form "A" with a positive bytes-per-row count is decoded.
                     // Anything else is reported as ^GF.
-                    if (fg.Length == 5 && fg[0].Trim().ToUpperInvariant() == "A" && int.TryParse(fg[3].Trim(), out var porFila) && porFila > 0)
+                    if (fg.Length == 5 && fg[0].Trim().ToUpperInvariant() == "A" && int.TryParse(fg[3].Trim(), out var porFila) && porFila > 0
+                        && !fg[4].TrimStart().StartsWith(":Z64:", StringComparison.OrdinalIgnoreCase)
+                        && !fg[4].TrimStart().StartsWith(":B64:", StringComparison.OrdinalIgnoreCase))
                     {
                         var dibu = DescomprimirGf(fg[4], porFila);
                         // Trailing bytes that don't make a full row are dropped by the integer
