@@ -565,6 +565,10 @@ public sealed class EtiquetasEnArchivos
             // The temporary file sits in the destination folder, so the following File.Move stays
             // on the same volume.
             File.WriteAllText(aGuardar, Etiquetador.ArchivoJson(p, aparte));
+            // The temporary file takes the creation date of the file it replaces, so the label
+            // keeps its original creation date.
+            if (actual != null && File.Exists(actual))
+                try { File.SetCreationTime(aGuardar, File.GetCreationTime(actual)); } catch { /* la fecha no impide guardar */ }
             // When the label is saved in place, this overwrites its current file. When it has a
             // new name or folder, the uniqueness check above means nothing else is overwritten.
             File.Move(aGuardar, ruta, overwrite: true);
