@@ -497,6 +497,7 @@ public static class EtiquetasService
         if (clienteId == null && destino.Length < 2)
             return (0, "", "Indica a dónde va: el cliente o el destino (ej.: bodega central).");
 
+        var enEste = new Dictionary<long, double>();
         foreach (var (productoId, loteId, cantidad) in validos)
         {
             if (Db.Scalar<long>(cn, "SELECT COUNT(*) FROM productos WHERE id = $p", ("$p", productoId)) == 0)
@@ -518,8 +519,10 @@ public static class EtiquetasService
                 double quedan = (lote.EsInsumo ? lote.Saldo : lote.Cantidad) - yaAsignado;
                 // The 1e-9 tolerance lets the exact remaining amount pass despite floating-point
                 // error.
-                if (cantidad > quedan + 1e-9)
-                    return (0, "", $"Del lote {lote.Codigo} quedan {Math.Max(0, quedan).ToString("#,##0.###", Cl)} sin poner en pallets.");
+                double previo = enEste.GetValueOrDefault(l);
+                if (previo + cantidad > quedan + 1e-9)
+                    return (0, "", $"Del lote {lote.Codigo} quedan {Math.Max(0, quedan - previo).ToString("#,##0.###", Cl)} sin poner en pallets.");
+                enEste[l] = previo + cantidad;
             }
         }
 
