@@ -299,12 +299,12 @@ namespace PrivoRix.Services
                         // si no, queda pendiente hasta que llegue.
                         var factura = Db.Query(cn, @"
                         SELECT id FROM compras_factura
-                         WHERE folio = $fr AND rut_proveedor = $rut AND tipo_doc <> $nc AND COALESCE(borrado,0) = 0
+                         WHERE folio = $fr AND rut_proveedor = $rut AND tipo_doc NOT IN ($nc, $nd, $gd) AND COALESCE(borrado,0) = 0
                          ORDER BY id LIMIT 1",
-                            ("$fr", folioRef), ("$rut", rut), ("$nc", NC));
+                            ("$fr", folioRef), ("$rut", rut), ("$nc", NC), ("$nd", ND), ("$gd", Guia));
                         // The referenced invoice is matched by folio and by the supplier RUT
-                        // exactly as written. Anything except a credit note qualifies, and the
-                        // lowest id wins when several match.
+                        // exactly as written. Credit notes, debit notes and dispatch guides do not
+                        // qualify, and the lowest id wins when several match.
                         if (factura.Count > 0)
                         {
                             long faId = Convert.ToInt64(factura[0]["id"]);
