@@ -235,7 +235,7 @@ public static class FacturaSiiParser
         for (int i = 0; i < ls.Length; i++)
         {
             var t = ls[i].Trim();
-            if (t.Contains("SEÑOR(ES):") || t.Contains("SEÑORES:"))
+            if (t.Contains("SEÑOR(ES):") || t.Contains("SEÑOR (ES):") || t.Contains("SEÑORES:"))
             {
                 // The value is rejoined with ':', so colons inside a name survive. An empty value
                 // falls back to the next line unless that line is the RUT.
@@ -259,7 +259,7 @@ public static class FacturaSiiParser
         for (int i = 0; i < ls.Length; i++)
         {
             var t = ls[i].Trim();
-            if (t.Contains("SEÑOR(ES):") || t.Contains("SEÑORES:"))
+            if (t.Contains("SEÑOR(ES):") || t.Contains("SEÑOR (ES):") || t.Contains("SEÑORES:"))
             {
                 desdeSr = true;
                 continue;
@@ -350,9 +350,10 @@ public static class FacturaSiiParser
                 u.StartsWith("ADIC", StringComparison.Ordinal) || s == "-") continue;
 
             // The same thousands and decimal rule as NumeroCL applies. The regex on the next line
-            // still requires the whole line to be digits, dots, commas or spaces.
+            // still requires the whole line to be digits, dots or commas, so a line holding
+            // several numbers goes to NumerosDelFinal.
             double n = ParseFloatJs(ReemplazarPrimeraComa(s.Replace(".", "")).Trim());
-            bool soloNumero = !double.IsNaN(n) && n > 0 && Regex.IsMatch(s.Trim(), @"^[\d.,\s]+$");
+            bool soloNumero = !double.IsNaN(n) && n > 0 && Regex.IsMatch(s.Trim(), @"^[\d.,]+$");
             if (soloNumero)
             {
                 numeros.Add(n);
