@@ -84,7 +84,7 @@ public static class GeoServicios
         // both add shop=doityourself. Distinct keeps each tag once. Empty text matches no
         // category.
         return MapaRubros
-            .Where(r => r.Re.IsMatch(q))
+            .Where(r => r.Re.IsMatch(q.ToLowerInvariant()))
             .SelectMany(r => r.Tags)
             .Distinct()
             .ToList();
@@ -160,7 +160,7 @@ public static class GeoServicios
             sb.Append($"way[\"name\"~\"{rx}\",i]({b});");
         }
         // The [timeout:N] value is the server-side limit. The client waits a few seconds longer
-        // than this (45 vs 40 and 15 vs 25 in Overpass) before giving up on an endpoint. "out
+        // than this (45 vs 40 and 30 vs 25 in Overpass) before giving up on an endpoint. "out
         // center 300" caps the answer at 300 elements.
         return $"[out:json][timeout:{(amplia ? 40 : 25)}];({sb});out center 300;";
     }
@@ -171,8 +171,8 @@ public static class GeoServicios
     public static async Task<ResultadoFuente> Overpass(string q, GeoCaja caja)
     {
         var cuerpo = ConsultaOverpass(q, caja);
-        // 45s en cajas amplias, 15s en las demás.
-        var espera = TimeSpan.FromSeconds(caja.Diagonal > 1.2 ? 45 : 15);
+        // 45s en cajas amplias, 30s en las demás.
+        var espera = TimeSpan.FromSeconds(caja.Diagonal > 1.2 ? 45 : 30);
         var errores = new List<string>();
 
         foreach (var ep in new[] {
