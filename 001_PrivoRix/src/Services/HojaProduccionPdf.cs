@@ -560,20 +560,22 @@ public static class HojaProduccionPdf
         }
         y += 8;
 
-        // Ninety points are reserved so that the notes heading and the start of the signature area
-        // begin on the same page.
+        // Ninety points are reserved so that the notes heading is not left alone at the bottom
+        // of a page.
         Saltar(90);
         y += 8;
         pdf.Texto(X0, y, "Observaciones:", 9, true, Negro);
         var yEsc = y + 14;
         foreach (var sl in pdf.Envolver(observaciones.Trim(), W, 9))
         {
+            y = yEsc - 14; Saltar(26); yEsc = y + 14;
             pdf.Texto(X0, yEsc, sl, 9, false, Negro); yEsc += 12;
         }
 
         // The ruled lines start below whichever is lower: the wrapped notes, or one empty line
         // when there are no notes.
         y = Math.Max(yEsc, y + 14);
+        Saltar(78);
         for (var i = 0; i < 2; i++) { pdf.Linea(X0, y + 12, X1, y + 12, Borde, 0.6); y += 18; }
         y += 26;
         pdf.Linea(X0, y, X0 + 220, y, Negro, 0.8);
