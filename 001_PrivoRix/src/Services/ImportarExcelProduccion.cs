@@ -192,7 +192,8 @@ public static class ImportarExcelProduccion
                 b.Hojas.Add($"«{hoja.Nombre}»: productos de cada camino, {datos.Count} fila(s)");
                 foreach (var f in datos)
                 {
-                    var camino = b.Caminos.FirstOrDefault(c => c.Nombre.Equals(V(f, Campo.Grupo), StringComparison.OrdinalIgnoreCase));
+                    var camino = b.Caminos.FirstOrDefault(c => c.Nombre.Equals(V(f, Campo.Grupo), StringComparison.OrdinalIgnoreCase)
+                        || (V(f, Campo.Grupo).Length > 0 && c.Nombre.StartsWith(V(f, Campo.Grupo) + " · ", StringComparison.OrdinalIgnoreCase)));
                     if (camino == null) { b.Avisos.Add($"El camino «{V(f, Campo.Grupo)}» de la hoja «{hoja.Nombre}» no está en ninguna hoja de ruta: se omitió."); continue; }
                     camino.Productos.Add((V(f, Campo.Material), V(f, Campo.MaterialDesc)));
                 }
@@ -363,9 +364,14 @@ public static class ImportarExcelProduccion
                     b.Recetas.Add(actual);
                 }
             }
-            // Component rows before any product row stop the whole sheet, not just the row. The
-            // warning is given only when the Material column is missing entirely.
-            if (actual == null) { if (!conPadre) b.Avisos.Add("La lista de materiales no dice de qué producto es (falta la columna «Producto» o «Material»)."); return; }
+            // Component rows before any product row are skipped one by one with a warning; when the
+            // Material column is missing entirely the whole sheet stops.
+            if (actual == null)
+            {
+                if (!conPadre) { b.Avisos.Add("La lista de materiales no dice de qué producto es (falta la columna «Producto» o «Material»)."); return; }
+                b.Avisos.Add("Una fila de la lista de materiales no dice de qué producto es: se omitió.");
+                continue;
+            }
 
             var codC = V(f, Campo.Componente);
             var descC = V(f, Campo.ComponenteDesc);
