@@ -108,15 +108,19 @@ public static class ImpresionDialogo
 });
 window.addEventListener('afterprint', () => setTimeout(() => window.close(), 200));</script>
 """;
-        // The page width comes from the paper setting and its height is auto, so the page grows
-        // with the receipt; margins follow the CSS order top, right, bottom, left.
+        // The page width comes from the paper setting and its height is computed from the lines,
+        // logo and margins, so the page fits the receipt; margins follow the CSS order top, right, bottom, left.
         int papel = ImpresionAjustes.PapelMm;
         var I = System.Globalization.CultureInfo.InvariantCulture;
+        // alto = líneas × interlineado (1 pt = 25.4/72 mm) + logo + márgenes superior e inferior.
+        var alto = Math.Ceiling(texto.Split('\n').Length * (double)ImpresionAjustes.FuentePt * 1.15 * 25.4 / 72
+            + (logo == null ? 0 : (double)ImpresionAjustes.LogoAltoMm + 2)
+            + (double)ImpresionAjustes.MargenSupMm + (double)ImpresionAjustes.MargenInfMm).ToString("0", I);
         var mIzq = ImpresionAjustes.MargenIzqMm.ToString("0.#", I);
         var mDer = ImpresionAjustes.MargenDerMm.ToString("0.#", I);
         var fuente = ImpresionAjustes.FuentePt.ToString("0.##", I);
         return "<!doctype html><html><head><meta charset='utf-8'><title>Voucher</title><style>" +
-               $"@page {{ size: {papel}mm auto; margin: {ImpresionAjustes.MargenSupMm.ToString("0.#", I)}mm {mDer}mm {ImpresionAjustes.MargenInfMm.ToString("0.#", I)}mm {mIzq}mm; }}" +
+               $"@page {{ size: {papel}mm {alto}mm; margin: {ImpresionAjustes.MargenSupMm.ToString("0.#", I)}mm {mDer}mm {ImpresionAjustes.MargenInfMm.ToString("0.#", I)}mm {mIzq}mm; }}" +
                $"body {{ margin: 0; }}pre {{ font-family: 'Consolas', 'Courier New', monospace; font-size: {fuente}pt;" +
                (ImpresionAjustes.Negrita ? " font-weight: bold;" : "") +
                " line-height: 1.15; white-space: pre; width: max-content; margin: 0 auto; }</style>" +
