@@ -82,6 +82,7 @@ public static class ImpresionFactura
 
     public static string TextoDescarga(long ventaId, string folio)
     {
+        if (BoletaSii.ModoPruebas || !TienePdfSii(ventaId)) return "";
         var error = BajarEmitida(ventaId, folio);
         return error == null
             ? $" Quedó en {Carpetas.DescargasNombre}."
