@@ -231,7 +231,7 @@ public static partial class LectorSensores
             try
             {
                 // credenciales en la propia dirección: usuario:clave@host:puerto
-                var lugar = direccion;
+                var lugar = mios[0].Direccion.Trim();
                 var usuario = "";
                 var clave = "";
                 // The last '@' is used and the text before it is split into at most two parts.
