@@ -142,6 +142,7 @@ public partial class LineaPrototipo : ObservableObject
     [ObservableProperty] private bool _sugerenciasAbiertas;
     [ObservableProperty] private int _sugerenciaIndice = -1;
     private bool _pintandoTexto;
+    private bool _escribiendo;
     [ObservableProperty] private PrototipoCompras.Candidato? _vincular;
 
     /// <summary>La ficha como estaba al abrir la revisión, para saber si el
@@ -455,14 +456,16 @@ public partial class LineaPrototipo : ObservableObject
         // Only a new line takes the typed text as its name; on a matched line the text is used
         // only to search.
         if (EsNuevo) Nombre = value;
-        Buscar(value);
+        _escribiendo = true;
+        try { Buscar(value); }
+        finally { _escribiendo = false; }
     }
 
     partial void OnSugerenciasAbiertasChanged(bool value)
     {
-        // Closing the list on a matched line brings back the product text in place of what was
-        // typed.
-        if (!value && !EsNuevo) PintarTexto();
+        // Closing the list on a matched line, other than by the search while typing, brings back
+        // the product text in place of what was typed.
+        if (!value && !EsNuevo && !_escribiendo) PintarTexto();
     }
 
     /// <summary>
