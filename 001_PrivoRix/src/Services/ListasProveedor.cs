@@ -266,7 +266,7 @@ public static class ListasProveedor
             {
                 var desc = PrototipoCompras.DescripcionNormal(it.Descripcion);
                 // Dos productos con la misma descripción: el código ya no dice cuál es.
-                if (!_porDescripcion.TryAdd(desc, it)) _porDescripcion[desc] = it with { Codigo = "" };
+                if (!_porDescripcion.TryAdd(desc, it)) _porDescripcion[desc] = it with { Codigo = "", Ean = "" };
                 // With a repeated code, the later item wins.
                 if (it.Codigo.Length > 0) _porCodigo[PrototipoCompras.CodigoNormal(it.Codigo)] = it;
             }
