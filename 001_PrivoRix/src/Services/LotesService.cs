@@ -467,7 +467,8 @@ public static class LotesService
         // Creating a folder that already exists does nothing. The PDF is overwritten if a label
         // for the same code was already there.
         Directory.CreateDirectory(carpeta);
-        var ruta = Path.Combine(carpeta, "Etiqueta lote " + lote.Codigo + ".pdf");
+        var ruta = Path.Combine(carpeta, "Etiqueta lote "
+            + string.Concat(lote.Codigo.Select(ch => ch == '\\' || Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)) + ".pdf");
         pdf.Guardar(ruta);
         return ruta;
     }
