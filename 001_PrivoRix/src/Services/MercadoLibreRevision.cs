@@ -118,7 +118,7 @@ public static class MercadoLibreRevision
         var rows = Db.Query(conn, """
             SELECT id, COALESCE(por_completar,0) AS pc FROM compras_factura
                                 WHERE folio = $f AND COALESCE(borrado,0) = 0
-                                  AND (tipo_doc = $t OR REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r)
+                                  AND (tipo_doc = $t AND REPLACE(REPLACE(UPPER(rut_proveedor),'.',''),' ','') = $r)
                                 ORDER BY pc DESC, id LIMIT 1
             """,
             ("$f", d.Folio), ("$t", TipoNombre(d.Tipo)), ("$r", d.Rut));
