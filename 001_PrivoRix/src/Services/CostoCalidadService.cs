@@ -159,7 +159,7 @@ public static class CostoCalidadService
         // ── FALLAS INTERNAS: producto que se pierde antes de llegar al cliente ──
         var mermasConf = new HashSet<(long ordenId, long productoId)>();   // merma ya registrada, para no duplicar con la N/C
         foreach (var r in Db.Query(cn, @"SELECT m.fecha, m.producto_id, p.nombre, m.cantidad, m.costo_unit, m.motivo, m.orden_id FROM produccion_mermas m JOIN productos p ON p.id = m.producto_id
-                                          WHERE m.estado = 'VIGENTE' AND substr(m.fecha,1,10) >= $d AND substr(m.fecha,1,10) <= $h", ("$d", d), ("$h", h)))
+                                          WHERE m.estado = 'VIGENTE' AND IFNULL(m.borrado,0) = 0 AND substr(m.fecha,1,10) >= $d AND substr(m.fecha,1,10) <= $h", ("$d", d), ("$h", h)))
         {
             long pid = Convert.ToInt64(r["producto_id"]);
             // This remembers every registered loss that is tied to an order, keyed by (order,

@@ -105,7 +105,7 @@ public static class CostoEstandarService
         var productos = PerfilesFabricaService.EtapasDeOrden(cn, ordenId, etapas);
 
         double merma = Db.Scalar<double>(cn,
-            "SELECT IFNULL(SUM(cantidad * costo_unit), 0) FROM produccion_mermas WHERE orden_id = $o AND estado = 'VIGENTE'",
+            "SELECT IFNULL(SUM(cantidad * costo_unit), 0) FROM produccion_mermas WHERE orden_id = $o AND estado = 'VIGENTE' AND IFNULL(borrado,0) = 0",
             ("$o", ordenId));
 
         double manoObraEst = 0, manoObraReal = 0, eficiencia = 0, tarifa = 0;

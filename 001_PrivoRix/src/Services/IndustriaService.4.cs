@@ -161,7 +161,7 @@ public static partial class IndustriaService
         using var cache = CacheCalculo.Abrir();
         using var cn = Db.Open();
         // Only waste records marked VIGENTE count; a product with none gets 0 waste.
-        var mermas = Db.Query(cn, "SELECT producto_id, SUM(cantidad) AS q FROM produccion_mermas WHERE estado = 'VIGENTE' AND substr(fecha,1,10) >= $d AND substr(fecha,1,10) <= $h GROUP BY producto_id",
+        var mermas = Db.Query(cn, "SELECT producto_id, SUM(cantidad) AS q FROM produccion_mermas WHERE estado = 'VIGENTE' AND IFNULL(borrado,0) = 0 AND substr(fecha,1,10) >= $d AND substr(fecha,1,10) <= $h GROUP BY producto_id",
             ("$d", F(desde)), ("$h", F(hasta))).ToDictionary(r => Convert.ToInt64(r["producto_id"]), r => Convert.ToDouble(r["q"]));
         return Db.Query(cn, @"SELECT d.producto_id, p.nombre, SUM(d.cantidad_pedida) AS ped, SUM(d.cantidad_producida) AS prod
                                 FROM produccion_ordenes o JOIN produccion_ordenes_detalle d ON d.orden_id = o.id JOIN productos p ON p.id = d.producto_id

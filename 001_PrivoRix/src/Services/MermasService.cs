@@ -309,10 +309,10 @@ public static class MermasService
         // A qué centro pertenece cada etapa: lo configura el negocio, no lo fija el programa.
         var centroDe = IndustriaService.CentroDeEtapas(cn);
         var centros = IndustriaService.Centros(cn, soloActivos: false).ToDictionary(c => c.Id, c => c.Nombre);
-        // Unlike Consultar, this query does not filter out deleted rows.
+        // Like Consultar, this query filters out deleted rows.
         return Query(cn, @"SELECT m.etapa_id, IFNULL(e.nombre,'') AS etapa, IFNULL(e.color,'') AS color, m.motivo, m.cantidad * m.costo_unit AS costo
                                 FROM produccion_mermas m LEFT JOIN fabrica_etapas e ON e.id = m.etapa_id
-                               WHERE m.estado = 'VIGENTE' AND m.fecha >= $d AND m.fecha <= $h",
+                               WHERE IFNULL(m.borrado,0) = 0 AND m.estado = 'VIGENTE' AND m.fecha >= $d AND m.fecha <= $h",
             ("$d", desde.ToString("yyyy-MM-dd", Inv)), ("$h", hasta.ToString("yyyy-MM-dd", Inv)))
             .GroupBy(r => r["etapa_id"] == null ? 0L : Convert.ToInt64(r["etapa_id"]))
             .Select(g =>
