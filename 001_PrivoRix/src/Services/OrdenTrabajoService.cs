@@ -236,7 +236,7 @@ public static class OrdenTrabajoService
         var lineas = items.Select(i => new LineaVenta
         {
             ProductoId = Convert.ToInt64(i["producto_id"]), Codigo = S(i["codigo"]),
-            Nombre = S(i["descripcion"]), Cantidad = D(i["cantidad"]), PrecioUnitario = D(i["precio_unit"]), DescuentoPct = 0
+            Nombre = S(i["descripcion"]), Cantidad = D(i["cantidad"]), PrecioUnitario = D(i["precio_unit"]), DescuentoPct = D(i["descuento"])
         }).ToList();
 
         bool pagarEnActo = D(o["abono_inicial"]) > 0 && D(o["abono_inicial"]) >= D(o["total_final"]);
@@ -425,7 +425,7 @@ public static class OrdenTrabajoService
                 {
                     ProductoId = i["producto_id"] as long?, Codigo = S(i["codigo"]),
                     Descripcion = S(i["descripcion"]), Unidad = S(i["unidad"]),
-                    Cantidad = D(i["cantidad"]), Precio = D(i["precio_unit"]), Descuento = 0,
+                    Cantidad = D(i["cantidad"]), Precio = D(i["precio_unit"]), Descuento = D(i["descuento"]),
                     Subtotal = D(i["subtotal"]), CostoPieza = D(i["costo_pieza"]),
                     CostoFlete = D(i["costo_flete"]), CostoOk = Convert.ToInt64(i["costo_ok"]) == 1
                 }).ToList(),

@@ -45,7 +45,7 @@ public partial class OtItemVm : ObservableObject
     public double Precio => Num(PrecioTxt);
     public double CostoPieza => System.Math.Max(0, Num(CostoPiezaTxt));
     public double CostoFlete => System.Math.Max(0, Num(CostoFleteTxt));
-    public double Subtotal => Cantidad * Precio;
+    public double Subtotal => Cantidad * Precio * (1 - Descuento / 100.0);
     public double Costo => (CostoPieza + CostoFlete) * Cantidad;
     public double Margen => Subtotal - Costo;
     /// <summary>
@@ -115,13 +115,12 @@ public partial class OtItemVm : ObservableObject
     partial void OnCostoOkChanged(bool value) => Avisar();
 
     /// <summary>
-    /// Descuento is always saved as 0, whatever this line's Descuento holds. Cantidad and the costs
-    /// are saved after clamping, not as typed.
+    /// Cantidad and the costs are saved after clamping, not as typed.
     /// </summary>
     public OtLineaDatos ADatos() => new()
     {
         ProductoId = ProductoId, Codigo = Codigo, Descripcion = Descripcion, Unidad = Unidad,
-        Cantidad = Cantidad, Precio = Precio, Descuento = 0,
+        Cantidad = Cantidad, Precio = Precio, Descuento = Descuento,
         CostoPieza = CostoPieza, CostoFlete = CostoFlete, CostoOk = CostoOk,
     };
 }

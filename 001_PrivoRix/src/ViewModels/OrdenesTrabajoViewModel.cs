@@ -481,6 +481,7 @@ namespace PrivoRix.ViewModels
                     Codigo = l.Codigo,
                     Descripcion = l.Descripcion,
                     Unidad = l.Unidad,
+                    Descuento = l.Descuento,
                     CantidadTxt = l.Cantidad.ToString("0.##", CultureInfo.InvariantCulture),
                     PrecioTxt = l.Precio.ToString("0.##", CultureInfo.InvariantCulture),
                     CostoPiezaTxt = l.CostoPieza.ToString("0.##", CultureInfo.InvariantCulture),
