@@ -49,14 +49,17 @@ public static class PersonalPlanta
         // spaces.
         nombre = nombre.Trim();
 
-        // The row already linked to this person wins; only if none exists is a same-name row with
-        // no person adopted, matching names case-insensitively and taking the lowest id.
+        // The row already linked to this person wins; only if none exists, and the person should
+        // have a worker, is a same-name row with no person adopted, matching names
+        // case-insensitively and taking the lowest id.
         var ya = Db.Query(cn,
             "SELECT id FROM fabrica_operarios WHERE personal_id = $p ORDER BY id LIMIT 1",
             ("$p", personalId)).FirstOrDefault()
-            ?? Db.Query(cn,
+            ?? (planta && activa && nombre.Length >= 2
+                ? Db.Query(cn,
                    "SELECT id FROM fabrica_operarios WHERE personal_id IS NULL AND lower(nombre) = lower($n) ORDER BY id LIMIT 1",
-                   ("$n", nombre)).FirstOrDefault();
+                   ("$n", nombre)).FirstOrDefault()
+                : null);
 
         // A worker is created or reactivated only for a plant, active person whose trimmed name
         // has at least two characters; otherwise an existing row is only deactivated.
