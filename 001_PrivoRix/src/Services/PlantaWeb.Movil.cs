@@ -184,7 +184,7 @@ namespace PrivoRix.Services
                 "setInterval(()=>{\n" +
                 "  const t=ahora();$('#reloj').textContent=t.toLocaleTimeString('es-CL',{hour:'2-digit',minute:'2-digit'});\n" +
                 "  document.querySelectorAll('[data-desde]').forEach(el=>{const d=new Date(el.dataset.desde);el.textContent=dur((t-d)/60000);});\n" +
-                "  if(vista==='persona'&&Date.now()-ultimoToque>180000){persona=null;mostrarPersonas();}\n" +
+                "  if(vista==='persona'&&Date.now()-ultimoToque>180000){cerrarModalSinRefresco();persona=null;mostrarPersonas();}\n" +
                 "},1000);\n" +
                 "// Casi en vivo: cada 3 segundos se pregunta la «versión» de la planta (una consulta mínima); solo si cambió se recarga lo\n" +
                 "// que se ve. Con un modal abierto o escribiendo una medida, queda pendiente y entra al terminar.\n" +
