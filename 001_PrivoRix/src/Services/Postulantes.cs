@@ -140,9 +140,13 @@ public static class Postulantes
         if (!double.TryParse(match.Groups[1].Value.Replace(',', '.'), NumberStyles.Float,
                              CultureInfo.InvariantCulture, out var numero))
             return 0;
-        // Any text containing "mes" counts as months, so "18 meses" → 1.5. The check is a plain
-        // substring one, so "semestre" also contains "mes" and "4 semestres" → 0.333.
-        return txt.Contains("mes") ? numero / 12d : numero;
+        // The unit is the text between the first number and the next one; if it contains "mes"
+        // it counts as months, so "18 meses" → 1.5. The check is a plain substring one, so
+        // "semestre" also contains "mes" and "4 semestres" → 0.333.
+        var resto = txt.Substring(match.Index + match.Length);
+        var siguiente = RxNumero.Match(resto);
+        var unidad = siguiente.Success ? resto.Substring(0, siguiente.Index) : resto;
+        return unidad.Contains("mes") ? numero / 12d : numero;
     }
 
     /// <summary>Formato del resumen de experiencia y estudios.</summary>
