@@ -36,7 +36,7 @@ public static partial class PrototipoCompras
             throw new InvalidOperationException("Esa importación ya estaba deshecha.");
         long compraId = imp["compra_id"] is null or DBNull ? 0 : Convert.ToInt64(imp["compra_id"]);
         var lineas = Db.Query(cn,
-            "SELECT producto_id, cantidad, costo, det_id FROM proto_importacion_lineas WHERE importacion_id = $i",
+            "SELECT producto_id, cantidad, costo, det_id, calce FROM proto_importacion_lineas WHERE importacion_id = $i",
             ("$i", importacionId));
 
         if (compraId > 0)
@@ -129,6 +129,9 @@ public static partial class PrototipoCompras
                 double cant = Convert.ToDouble(r["cantidad"]);
                 if (directo)
                 {
+                    // Lines with no product, and lines that never added stock, are not undone.
+                    if (pid <= 0 || Convert.ToString(r["calce"]) is "SERVICIO" or "YA_EN_COMPRAS")
+                        continue;
                     // The branch is taken from the latest COMPRA movement for this product and
                     // import. If there is none, the session branch is used, and failing that the
                     // lowest sucursales id.
