@@ -206,8 +206,10 @@ public static class RecetaIndustriaService
             return Convert.ToInt32(ultima["numero"]);
         }
 
-        // The next number is one above the latest non-deleted version, so 1 when there is none.
-        var nuevo = (ultima == null ? 0 : Convert.ToInt32(ultima["numero"])) + 1;
+        // The next number is one above the highest version ever recorded, deleted or not, so 1
+        // when there is none.
+        var nuevo = (int)Db.Scalar<long>(cn, "SELECT IFNULL(MAX(numero),0) FROM produccion_receta_versiones WHERE receta_id = $r",
+            ("$r", recetaId)) + 1;
         Db.Execute(cn, @"INSERT INTO produccion_receta_versiones (receta_id, numero, fecha, usuario_id, motivo, rinde, detalle, subproductos)
                          VALUES ($r, $n, datetime('now','localtime'), $u, $m, $ri, $d, $s)",
             ("$r", recetaId), ("$n", nuevo), ("$u", Session.UserId > 0 ? Session.UserId : null), ("$m", (motivo ?? "").Trim()), ("$ri", rinde), ("$d", det), ("$s", sub));
