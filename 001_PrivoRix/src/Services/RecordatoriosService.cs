@@ -228,7 +228,7 @@ public static class RecordatoriosService
                 InconvenienteId = Ln(r["inconveniente_id"]),
                 Personal = Ids(r["personal"]),
                 Personas = Ids(r["personal"]).Count,
-                HorasExtra = double.TryParse(Convert.ToString(r["horas_extra"]), NumberStyles.Any, Inv, out var hx) ? hx : 0,
+                HorasExtra = double.TryParse(Convert.ToString(r["horas_extra"], Inv), NumberStyles.Any, Inv, out var hx) ? hx : 0,
                 CuadrillaId = Ln(r["cuadrilla_id"]),
                 ItemId = Ln(r["item_id"]),
             }).ToList();
