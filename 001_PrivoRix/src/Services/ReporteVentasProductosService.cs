@@ -134,7 +134,8 @@ public static class ReporteVentasProductosService
         // Each filter adds its SQL fragment and its parameter together. A value of 0 means "all"
         // and adds nothing.
         if (sucursalId > 0) { where += " AND v.sucursal_id = $suc"; p.Add(("$suc", sucursalId)); }
-        if (medioPagoId > 0) { where += " AND v.medio_pago_id = $mp"; p.Add(("$mp", medioPagoId)); }
+        if (medioPagoId == 6) where += " AND v.estado_pago = 'DEBE'";
+        else if (medioPagoId > 0) { where += " AND v.medio_pago_id = $mp"; p.Add(("$mp", medioPagoId)); }
         // Uses the same COALESCE as the categorias join, so a subcategory's category takes
         // precedence over the product's own.
         if (categoriaId > 0) { where += " AND COALESCE(sc.categoria_id, p.categoria_id) = $cat"; p.Add(("$cat", categoriaId)); }
