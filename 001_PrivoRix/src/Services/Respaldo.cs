@@ -158,11 +158,13 @@ namespace PrivoRix.Services
                                 return "Ese archivo no es una base de Gescom (falta la tabla " + t + ").";
                         }
                     using var cmd = cn.CreateCommand();
-                    cmd.CommandText = @"
+                    var clientes = TieneTabla(cn, "clientes") ? "(SELECT COUNT(*) FROM clientes)" : "0";
+                    var fotos = TieneTabla(cn, "productos_imagenes") ? "(SELECT IFNULL(COUNT(*), 0) FROM productos_imagenes)" : "0";
+                    cmd.CommandText = $@"
                 SELECT (SELECT COUNT(*) FROM productos),
-                       (SELECT COUNT(*) FROM clientes),
+                       {clientes},
                        (SELECT COUNT(*) FROM usuarios),
-                       (SELECT IFNULL(COUNT(*), 0) FROM productos_imagenes),
+                       {fotos},
                        (SELECT COUNT(*) FROM ventas WHERE estado_pago = 'DEBE')";
                     using var rd = cmd.ExecuteReader();
                     rd.Read();
@@ -207,6 +209,14 @@ namespace PrivoRix.Services
             using var rd = cmd.ExecuteReader();
             rd.Read();
             return (rd.GetInt64(0), rd.GetString(1));
+        }
+
+        private static bool TieneTabla(SqliteConnection cn, string t)
+        {
+            using var chk = cn.CreateCommand();
+            chk.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name = $t";
+            chk.Parameters.AddWithValue("$t", t);
+            return (long)chk.ExecuteScalar()! > 0;
         }
 
         private static string NombreRespaldoLibre(string origenAEvitar)
@@ -319,11 +329,14 @@ namespace PrivoRix.Services
                 {
                     Db.Checkpoint();
                     Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-                    // If this safety copy fails, the restore continues anyway.
+                    // If this safety copy fails, the restore does not continue.
                     System.IO.File.Copy(Db.DbPath, NombreRespaldoLibre(origen));
                 }
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                return "No se pudo respaldar la base actual, así que NO se restauró nada: " + ex.Message;
+            }
             // Las claves actuales se leen antes de reemplazar la base.
             var claves = ClavesVigentes();
             try
