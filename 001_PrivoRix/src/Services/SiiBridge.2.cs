@@ -196,7 +196,8 @@ public static partial class SiiBridge
             var lineas = solicitud.Items.Count;
             // A line count confirmed by the bridge replaces the local item count. If it is missing
             // or not an int32, the local count is kept.
-            if (datos.TryGetProperty("lineas", out var cantidadLineas) && cantidadLineas.TryGetInt32(out var lineasConfirmadas))
+            if (datos.TryGetProperty("lineas", out var cantidadLineas) && cantidadLineas.ValueKind == System.Text.Json.JsonValueKind.Number
+                && cantidadLineas.TryGetInt32(out var lineasConfirmadas))
                 lineas = lineasConfirmadas;
 
             var sucursalConfirmada = "";

@@ -100,7 +100,8 @@ public static partial class SiiBridge
     private static double NumeroDirecto(JsonElement elemento, string propiedad)
     {
         // Missing or non-numeric values read as 0, so callers cannot tell absent from zero.
-        if (!elemento.TryGetProperty(propiedad, out JsonElement valor) || !valor.TryGetDouble(out double numero))
+        if (!elemento.TryGetProperty(propiedad, out JsonElement valor) || valor.ValueKind != JsonValueKind.Number
+            || !valor.TryGetDouble(out double numero))
         {
             return 0;
         }
