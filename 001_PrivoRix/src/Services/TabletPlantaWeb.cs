@@ -194,7 +194,7 @@ document.addEventListener('pointerdown',()=>ultimoToque=Date.now(),true);
 setInterval(()=>{
   const t=ahora();$('#reloj').textContent=t.toLocaleTimeString('es-CL',{hour:'2-digit',minute:'2-digit'});
   document.querySelectorAll('[data-desde]').forEach(el=>{const d=new Date(el.dataset.desde);el.textContent=dur((t-d)/60000);});
-  if(vista==='persona'&&Date.now()-ultimoToque>180000){persona=null;mostrarPersonas();}
+  if(vista==='persona'&&!$('#velo').classList.contains('ver')&&Date.now()-ultimoToque>180000){persona=null;mostrarPersonas();}
 },1000);
 // Casi en vivo: cada 3 segundos se pregunta la «versión» de la planta (una consulta mínima); solo si cambió se recarga lo
 // que se ve. Con un modal abierto o escribiendo una medida, queda pendiente y entra al terminar.
