@@ -123,10 +123,10 @@ public static class TerminalPlantaService
     /// que escribió el lector del código en pinza (un «OP-2026-000123» o el que traiga ceros).</summary>
     public static EnCola? Escaneada(string leido, IEnumerable<EnCola> cola)
     {
-        // Keeps every digit and joins them in order, so "000123" becomes 123 because the leading
-        // zeros drop out. Null or digit-free input matches nothing. A number too large for a long
-        // fails to parse and returns null.
-        var digitos = new string((leido ?? "").Where(char.IsDigit).ToArray());
+        // Keeps only the last run of digits, so "OP-2026-000123" and "000123" both become 123
+        // because the leading zeros drop out. Null or digit-free input matches nothing. A number
+        // too large for a long fails to parse and returns null.
+        var digitos = new string((leido ?? "").Reverse().SkipWhile(ch => !char.IsDigit(ch)).TakeWhile(char.IsDigit).Reverse().ToArray());
         // Returns the first queue entry with that number. An order that appears in several stages
         // gives whichever entry comes first in the given list.
         return long.TryParse(digitos, out var n) ? cola.FirstOrDefault(c => c.Numero == n) : null;
