@@ -23,7 +23,8 @@ public static partial class TerrenoService
     {
         // A line counts only if its quantity is positive and it has either a product id or a
         // non-blank description. The rest are dropped without a message.
-        var lineasValidas = lineas.Where(l => l.Qty > 0 && (l.ProductoId.HasValue && l.ProductoId! > 0 || (l.Descripcion ?? "").Trim().Length > 0)).ToList();
+        var lineasValidas = lineas.Select((l, i) => (l.ProductoId, l.Descripcion, l.Qty, l.Proveedor, Idx: i))
+            .Where(l => l.Qty > 0 && (l.ProductoId.HasValue && l.ProductoId! > 0 || (l.Descripcion ?? "").Trim().Length > 0)).ToList();
         if (lineasValidas.Count == 0) return (0, 0, "La requisición no pide nada: agrega al menos un material con su cantidad.");
         // Only the dates are compared, so a required date on the same day as the requisition is
         // accepted.
@@ -42,17 +43,14 @@ public static partial class TerrenoService
             ("$e", estado), ("$n", numero), ("$f", F(fecha)), ("$r", requerida is { } ? F(requerida.Value) : null), ("$o", obraId is > 0 ? obraId : null),
             ("$s", solicitanteId is > 0 ? solicitanteId : null), ("$ob", (observacion ?? "").Trim()), ("$u", Usuario));
         long id = Db.LastInsertId(cn);
-        // Lines are matched back to their position by value equality, so two identical tuples both
-        // take the position of the first one, and therefore the first one's obra from
-        // obraPorLinea. A position that is not in the dictionary gives 0, meaning no obra of its
-        // own.
-        long ObraDeLinea((long? ProductoId, string Descripcion, double Qty, string Proveedor) l) =>
-            obraPorLinea != null && obraPorLinea.TryGetValue(IndiceDe(lineas, l), out var lo) ? lo : 0;
-        // Catalog products group by id alone, so the same product requested for different obras
-        // becomes one detail row with the first line's obra. Free-text lines group by description,
+        // Each line keeps its original position, which is looked up in obraPorLinea. A position
+        // that is not in the dictionary gives 0, meaning no obra of its own.
+        long ObraDeLinea(int i) =>
+            obraPorLinea != null && obraPorLinea.TryGetValue(i, out var lo) ? lo : 0;
+        // Catalog products group by id and obra. Free-text lines group by description,
         // supplier and obra, ignoring case and surrounding spaces.
-        foreach (var grupo in lineasValidas.GroupBy(l => l.ProductoId is > 0 ? $"{l.ProductoId}" :
-            "<txt>" + (l.Descripcion ?? "").Trim().ToLower() + "|" + (l.Proveedor ?? "").Trim().ToLower() + "|" + ObraDeLinea(l)))
+        foreach (var grupo in lineasValidas.GroupBy(l => l.ProductoId is > 0 ? $"{l.ProductoId}|{ObraDeLinea(l.Idx)}" :
+            "<txt>" + (l.Descripcion ?? "").Trim().ToLower() + "|" + (l.Proveedor ?? "").Trim().ToLower() + "|" + ObraDeLinea(l.Idx)))
         {
             var primera = grupo.First();
             var cat = primera.ProductoId is > 0
@@ -66,7 +64,7 @@ public static partial class TerrenoService
             // text with no supplier, prov stays empty.
             if (prov.Length == 0 && primera.ProductoId is > 0) prov = ProveedorHabitual(cn, primera.ProductoId!.Value);
             Db.Execute(cn, @"INSERT INTO terr_requisicion_detalle (requisicion_id, producto_id, descripcion, unidad, cantidad, proveedor, obra_id) VALUES ($q, $p, $d, $u, $c, $pv, $ob)",
-                ("$ob", ObraDeLinea(primera) > 0 ? ObraDeLinea(primera) : (object?)null),
+                ("$ob", ObraDeLinea(primera.Idx) > 0 ? ObraDeLinea(primera.Idx) : (object?)null),
                 ("$q", id), ("$p", primera.ProductoId is > 0 ? primera.ProductoId : null),
                 ("$d", cat != null ? S(cat["nombre"]) : primera.Descripcion.Trim()), ("$u", S(cat?["unidad"])),
                 ("$c", Math.Round(grupo.Sum(x => x.Qty), 4)), ("$pv", prov));
