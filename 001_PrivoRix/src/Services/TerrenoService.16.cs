@@ -38,7 +38,7 @@ public static partial class TerrenoService
 
         // Lines with a shortfall block delivery to a job site before anything is withdrawn, so
         // stock is only partly moved if a single withdrawal fails later.
-        var falta = r.Lineas.Where(l => l.Falta > 0).ToList();
+        var falta = r.Lineas.Where(l => l.Falta > 0 && !l.Rechazado).ToList();
         if (r.ObraId is > 0 && falta.Count > 0)
             return (0, "No alcanza lo que hay en la bodega: "
                        + string.Join("; ", falta.Select(l =>
@@ -56,7 +56,7 @@ public static partial class TerrenoService
                            + "quedan a nombre de un trabajador.");
             // Lines without a product are skipped: only catalog products come out of stock, but
             // they still count toward the delivered requisition.
-            foreach (var l in r.Lineas.Where(l => l.ProductoId is > 0))
+            foreach (var l in r.Lineas.Where(l => l.ProductoId is > 0 && !l.Rechazado))
             {
                 var error = RetirarMaterial(r.ObraId.Value, r.SolicitanteId.Value,
                                             l.ProductoId!.Value, l.Cantidad,
