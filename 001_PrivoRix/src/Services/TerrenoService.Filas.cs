@@ -143,12 +143,13 @@ public static partial class TerrenoService
             if (fotos.Count > 0)
             {
                 // Space for one row of photos of about 118 points is reserved. Photos advance 176
-                // points to the right and never wrap, so only about three fit inside the 532-point
-                // width.
+                // points to the right, and since only about three fit inside the 532-point width,
+                // the next photo starts a new row.
                 Asegura(128);
                 double xf = 46;
                 foreach (var f in fotos)
                 {
+                    if (xf + 168 > 572) { xf = 46; y += 126; Asegura(128); }
                     try
                     {
                         var (fw, fh) = Pdf.MedirImagen(f);
