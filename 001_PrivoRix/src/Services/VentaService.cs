@@ -473,22 +473,25 @@ public static class VentaService
                         Reponer(cn, prodId, cant, sucursalId, ventaId);
                 }
 
-                // Cash is only reversed if the shift that recorded the sale is still open. If it
-                // has closed, no reversal is made here.
-                if (venta["caja_id"] is long cajaId && Db.Scalar<long>(cn,
-                    "SELECT COUNT(*) FROM cierres_caja WHERE id = $c AND status = 'ABIERTA'", ("$c", cajaId)) > 0)
+                // Cash is only reversed in shifts that are still open. If a shift has closed, no
+                // reversal is made there.
                 {
-                    // Se revierte lo MISMO que se sumó a esa caja, con su medio y tipo
-                    // de movimiento: cada cobro de VENTA o ABONO con signo positivo.
+                    // Se revierte el neto de lo que se sumó a cada caja abierta, por medio y
+                    // tipo de movimiento: cobros de VENTA o ABONO menos lo ya revertido.
                     foreach (var d in Db.Query(cn, @"
-                        SELECT monto, medio, tipo_movto FROM cierres_caja_detalle
-                         WHERE venta_id = $v AND caja_id = $c AND tipo_movto IN ('VENTA','ABONO') AND signo = 1",
-                        ("$v", ventaId), ("$c", cajaId)))
+                        SELECT d.caja_id, d.medio, d.tipo_movto,
+                               SUM(d.monto * CASE WHEN d.signo = 0 THEN 1 ELSE d.signo END) AS neto
+                          FROM cierres_caja_detalle d
+                          JOIN cierres_caja c ON c.id = d.caja_id AND c.status = 'ABIERTA'
+                         WHERE d.venta_id = $v AND d.tipo_movto IN ('VENTA','ABONO')
+                         GROUP BY d.caja_id, d.medio, d.tipo_movto
+                        HAVING neto > 0",
+                        ("$v", ventaId)))
                         Db.Execute(cn, @"
                             INSERT INTO cierres_caja_detalle (caja_id, venta_id, sucursal_id, monto, medio, usuario_id, tipo_movto, signo)
                             VALUES ($c, $v, $s, $m, $medio, $u, $t, -1)",
-                            ("$c", cajaId), ("$v", ventaId), ("$s", sucursalId),
-                            ("$m", Convert.ToDouble(d["monto"])), ("$medio", (string)d["medio"]!),
+                            ("$c", (long)d["caja_id"]!), ("$v", ventaId), ("$s", sucursalId),
+                            ("$m", Convert.ToDouble(d["neto"])), ("$medio", (string)d["medio"]!),
                             ("$u", Session.UserId), ("$t", (string)d["tipo_movto"]!));
                 }
             }
