@@ -15,6 +15,7 @@ public static class Voucher
     /// Hay un ancho forzado para las vistas previas: generan a 32 y a 48 columnas por
     /// API, sin cambiar nada de la empresa, y para eso el número no se pasa por cada
     /// llamada (son decenas) sino que se fija una vez.</summary>
+    [ThreadStatic]
     private static int? _anchoForzado;
     /// <summary>
     /// A forced width from a preview wins; with no preview running, the width comes from the print
@@ -673,6 +674,7 @@ public static class Voucher
     /// «Nota de venta 15». Si no lo encuentra, usa un nombre por fecha.</summary>
     public static string NombreArchivo(string textoVoucher)
     {
+        string? primero = null;
         foreach (var ln in (textoVoucher ?? "").Split('\n'))
         {
             var l = ln.Trim();
@@ -689,11 +691,15 @@ public static class Voucher
             if (tipo.Length > 0 && numero.Length > 0 && char.IsDigit(numero[0]))
             {
                 char t = char.ToUpperInvariant(tipo[0]);
-                return Carpetas.Limpiar(t + tipo[1..].ToLowerInvariant() + " " + numero);
+                string nombre = Carpetas.Limpiar(t + tipo[1..].ToLowerInvariant() + " " + numero);
+                // A known document title wins over any earlier line (such as an address).
+                if (new[] { "COTIZACIÓN", "NOTA DE VENTA", "COMPROBANTE DE VENTA", "ORDEN DE PRODUCCIÓN" }.Contains(tipo))
+                    return nombre;
+                primero ??= nombre;
             }
         }
         // Fallback with no seconds: two fallback names in the same minute are identical.
-        return $"Comprobante {DateTime.Now:dd-MM-yyyy HHmm}";
+        return primero ?? $"Comprobante {DateTime.Now:dd-MM-yyyy HHmm}";
     }
 
     /// <summary>
