@@ -178,11 +178,13 @@ public static class XlsxLector
         // Spaces are removed so "1 234" parses as 1234.
         s = (s ?? "").Trim().Replace(" ", "");
         if (s.Length == 0) return null;
-        // Any comma sends the text to the European branch, so "1,234.56" becomes "1.23456" there,
-        // while "1.234,56" gives 1234.56.
+        // Any comma sends the text to the branch below, where "1,234.56" and "1.234,56" both
+        // give 1234.56.
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && !s.Contains(',')) return d;
         // "1.234,56" o "1,234.56"
-        string n = s.Contains(',') ? s.Replace(".", "").Replace(',', '.') : s;
+        string n = s.Contains(',')
+            ? (s.LastIndexOf('.') > s.LastIndexOf(',') ? s.Replace(",", "") : s.Replace(".", "").Replace(',', '.'))
+            : s;
         return double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 
