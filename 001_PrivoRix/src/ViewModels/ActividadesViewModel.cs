@@ -249,15 +249,21 @@ namespace PrivoRix.ViewModels
 
                 // The follow-up task goes to the same client and to the current session user. Its
                 // due date comes from VencimientoSeguimiento.
+                string? errorTarea = null;
                 if (ActSeguimiento)
                 {
-                    CrmTareas.Crear(ActCliente.Id, "Seguimiento", "Seguimiento · " + tipo,
+                    errorTarea = CrmTareas.Crear(ActCliente.Id, "Seguimiento", "Seguimiento · " + tipo,
                                     ActDescripcion, CrmActividades.VencimientoSeguimiento(),
-                                    Session.Usuario, "media");
+                                    Session.Usuario, "media").Error;
                 }
 
                 ModalAbierto = false;
                 Cargar();
+                if (errorTarea != null)
+                {
+                    Avisar("Actividad guardada, pero no se pudo crear la tarea de seguimiento: " + errorTarea, true);
+                    return;
+                }
                 // ActSeguimiento is still the value the user chose, because closing the modal does
                 // not reset it.
                 Avisar(ActSeguimiento ? "Actividad guardada y tarea de seguimiento creada" : "Actividad guardada");
