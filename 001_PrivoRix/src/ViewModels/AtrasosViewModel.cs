@@ -139,15 +139,17 @@ public partial class AtrasosViewModel : ViewModelBase, IEnVivo, IRefrescable
             || !TimeSpan.TryParse(
                 CerrarHora.Trim().Replace('.', ':'),
                 CultureInfo.InvariantCulture,
-                out var hora))
+                out var hora)
+            || hora < TimeSpan.Zero
+            || hora >= TimeSpan.FromDays(1))
         {
             CerrarError =
                 "Escribe la hora como 17:30.";
             return;
         }
 
-        // The hour is added to the start of the chosen day. If the text parses as a span of a day
-        // or more, the close time falls on a later day.
+        // The hour is added to the start of the chosen day. Text that parses as a span of a day
+        // or more is refused above, so the close time stays on the chosen day.
         var cuando = CerrarFecha.Value.Date + hora;
         var err = PersonasPlantaService.CerrarOlvidado(
             p.E, cuando);
