@@ -165,11 +165,11 @@ public partial class AuditoriasViewModel : ViewModelBase
     }
 
     /// <summary>Guarda las respuestas marcadas en pantalla.</summary>
-    private bool GuardarRespuestas()
+    private bool GuardarRespuestas(ChequeoRow? salvo = null)
     {
         // Only rows edited on screen are sent. The first error stops the loop, but rows sent
         // before it stay saved.
-        foreach (var c in Chequeo.Where(c => c.Cambiado))
+        foreach (var c in Chequeo.Where(c => c.Cambiado && c != salvo))
         {
             string? err = AuditoriasService.Responder(c.I.Id, c.Resultado, c.Evidencia,
                 c.EsNoCumple ? (c.Mayor ? "MAYOR" : "MENOR") : "");
@@ -206,6 +206,7 @@ public partial class AuditoriasViewModel : ViewModelBase
     public void QuitarPregunta(ChequeoRow r)
     {
         if (_a == null) return;
+        if (!GuardarRespuestas(r)) return;
         var err = AuditoriasService.QuitarPregunta(r.I.Id);
         if (err != null) { FError = err; return; }
         AbrirId(_a.Id, 1);
