@@ -919,10 +919,25 @@ public partial class CajaViewModel : ViewModelBase, IEnVivo, IRefrescable
         _cargandoFiltros = true;
         FiltroFecha = row.FechaApertura.Date;
         // If the shift's user is missing from the combo (for example, an inactive user), the
-        // current user is kept and the detail may show another person's shift.
+        // current user is kept; the chosen shift itself is then loaded by its N°.
         FiltroUsuario = Usuarios.FirstOrDefault(u => u.Id == row.UsuarioId) ?? FiltroUsuario;
         _cargandoFiltros = false;
         Refrescar();
+        if (CajaId != row.Id)
+        {
+            using var cn = Db.Open();
+            var lista = Db.Query(cn, @"
+                SELECT cc.*, IFNULL(u.usuario, 'Usuario #' || cc.usuario_id) AS usuario
+                  FROM cierres_caja cc LEFT JOIN usuarios u ON u.id = cc.usuario_id
+                 WHERE cc.id = $id", ("$id", row.Id));
+            if (lista.Count > 0)
+            {
+                AvisoCaja = "";
+                EsDiaCompleto = false;
+                Movimientos.Clear();
+                MostrarCaja(cn, lista[0], esPropia: row.UsuarioId == Session.UserId, esHoy: false);
+            }
+        }
         TituloDetalleCierre = $"Cierre de caja N° {row.Id} · {row.Usuario}";
         DetalleCierreAbierto = true;
     }
