@@ -155,6 +155,7 @@ public partial class CalidadReguladaViewModel : ViewModelBase
         ResultadoMsa = "";
         DetalleMsa = "";
         EditandoMsa = true;
+        Matriz.Clear();
         ArmarMatriz();
     }
 
