@@ -238,6 +238,10 @@ public partial class CalidadViewModel : ViewModelBase
         var avisos = new List<string>();
         var descontroles = new List<string>();
         var criticos = new List<string>();
+        // Todas las medidas se revisan antes de guardar ningún punto.
+        foreach (var fila in anotados)
+            if (fila.EsMedida && !InvComun.LeerNumero(fila.ValorTxt, out _)) { Aviso($"La medida de «{fila.Nombre}» debe ser un número.", true); return; }
+        var guardados = new List<PuntoInspeccionRow>();
         foreach (var fila in anotados)
         {
             // avisar si el instrumento está vencido (el dato se guarda igual, con el aviso).
@@ -249,9 +253,7 @@ public partial class CalidadViewModel : ViewModelBase
             double? valor = null;
             if (fila.EsMedida)
             {
-                // A bad number stops the whole loop, but points handled earlier in it have already
-                // been saved by InspeccionarYRevisar, so the inspection can end up partly
-                // recorded.
+                // Every measure was already checked above, so nothing is saved when one is bad.
                 if (!InvComun.LeerNumero(fila.ValorTxt, out var v)) { Aviso($"La medida de «{fila.Nombre}» debe ser un número.", true); return; }
                 valor = v;
             }
@@ -259,9 +261,10 @@ public partial class CalidadViewModel : ViewModelBase
             // points; operator id 0 (the "none" entry) is sent as null.
             var (ok, error, revision) = CalidadService.InspeccionarYRevisar(o.Id, fila.P.Id, valor, fila.EsSiNo ? fila.Bien : null,
                 Observacion, OperarioSel is { Id: > 0 } op ? op.Id : null);
-            // A service error also stops at this point, leaving earlier points saved and the lists
-            // below not reloaded.
-            if (error is not null) { Aviso(error, true); return; }
+            // A service error stops at this point; the points already saved are taken off the list
+            // so a retry does not record them again.
+            if (error is not null) { foreach (var g in guardados) PuntosOrden.Remove(g); Aviso(error, true); return; }
+            guardados.Add(fila);
             // Los puntos críticos van aparte del aviso de control del proceso.
             descontroles.AddRange(revision.Where(r => !r.StartsWith("Qué hacer:") && !r.StartsWith("PUNTO CRÍTICO")));
             criticos.AddRange(revision.Where(r => r.StartsWith("PUNTO CRÍTICO")));
