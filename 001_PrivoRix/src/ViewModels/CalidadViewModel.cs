@@ -226,9 +226,10 @@ public partial class CalidadViewModel : ViewModelBase
     {
         if (_amfeId is not { } id) return;
         // GuardarAmfe runs first so edits to the original S/O/D and the action are stored before
-        // re-evaluating; if it fails it only sets AmfeError, and Reevaluar still runs with the
-        // second scores.
+        // re-evaluating; if it fails it sets AmfeError and the re-evaluation does not run.
+        AmfeError = "";
         GuardarAmfe();
+        if (!string.IsNullOrEmpty(AmfeError)) return;
         var err = AmfeService.Reevaluar(id, AmfeS2, AmfeO2, AmfeD2, cerrar == "1");
         if (err != null) { Aviso(err, true); return; }
         CargarAmfe();
