@@ -50,7 +50,7 @@ namespace PrivoRix.ViewModels
 
     void Recargar()
     {
-        _todos = GC.Cilindros(soloRama: true);
+        _todos = GC.Cilindros(soloRama: _soloRama);
         CargarResumen();
         FiltrarCilindros();
         CargarReglas();
