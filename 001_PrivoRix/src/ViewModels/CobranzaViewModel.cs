@@ -651,9 +651,10 @@ public partial class CobranzaViewModel : ViewModelBase, IEnVivo, IRefrescable
             ("EFECTIVO", AbonoEfectivo), ("TRANSFERENCIA", AbonoTransferencia),
             ("TARJETA", AbonoTarjeta), ("CHEQUE", AbonoCheque),
         };
-        // Methods are processed in order, and each one is recorded immediately. If a later method
-        // fails to parse or save, the earlier methods stay saved.
+        // All amounts are parsed first, so nothing is saved if any of them can't be read. Methods
+        // are then recorded in order; if a later method fails to save, the earlier ones stay saved.
         int registrados = 0; double monto_total = 0;
+        var montos = new List<(string medio, double monto)>();
         foreach (var (medio, texto) in mediosUI)
         {
             if (string.IsNullOrWhiteSpace(texto)) continue;
@@ -662,6 +663,10 @@ public partial class CobranzaViewModel : ViewModelBase, IEnVivo, IRefrescable
             if (!double.TryParse(texto.Replace(".", "").Replace("$", "").Trim().Replace(',', '.'),
                     NumberStyles.Any, CultureInfo.InvariantCulture, out var monto) || monto <= 0)
             { Aviso($"El monto de {medio} no se entiende. Escribe solo el número.", true); return; }
+            montos.Add((medio, monto));
+        }
+        foreach (var (medio, monto) in montos)
+        {
             var medioPago = MediosPago.FirstOrDefault(m => m.Nombre == medio);
             // A method that isn't active in medios_de_pago is skipped silently and not counted.
             if (medioPago is null) continue;
