@@ -159,6 +159,7 @@ public partial class ComprasViewModel : ViewModelBase, IRefrescable
         if (EscCola is not null) { EscCola = ""; EscEstado = ""; EscEstadoEsError = false; }
         if (r.leida is null)
         {
+            EscCargando = false;
             // A missing AI key closes the scan panel and leaves a quiet notice instead of showing
             // an error.
             if (IaClient.FaltaClave(r.error)) { EscAbierto = false; Avisos.Aviso += "Con IA configurada, esta compra vendría ya hecha."; return; }
