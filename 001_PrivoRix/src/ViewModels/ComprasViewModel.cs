@@ -176,6 +176,13 @@ public partial class ComprasViewModel : ViewModelBase, IRefrescable
     /// botón «Escanear factura…»: lo que entra por acá se revisa igual.</summary>
     public Task EscanearArchivos(IReadOnlyList<string> rutas) {
         foreach (var r in rutas) _escPendientes.Enqueue(r);
+        if (EscAbierto || EscCargando) {
+            EscCola = _escPendientes.Count > 0
+                ? $"Después de esta quedan {_escPendientes.Count} archivo(s)"
+                : "";
+            OnPropertyChanged(nameof(EscSiguienteTexto));
+            return Task.CompletedTask;
+        }
         return EscProcesarSiguiente();
     }
 
