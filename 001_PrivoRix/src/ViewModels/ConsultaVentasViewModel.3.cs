@@ -28,9 +28,10 @@ public partial class ConsultaVentasViewModel : ViewModelBase, IEnVivo, IRefresca
         // A sale with no payment method leaves the selector empty instead of showing a default.
         long? medioId = r["medio_pago_id"] as long?;
         EditMedioSel = medioId == null ? null : MediosPago.FirstOrDefault(m => m.Id == medioId);
-        // Only active customers are listed. A sale tied to an inactive customer opens with no
-        // selection, and EditClienteSel stays null.
-        ClientesLista = Db.Query(con, "SELECT id, rut, razon_social FROM clientes WHERE estado = 'Activo' ORDER BY razon_social")
+        // Active customers are listed, plus the sale's own customer even if it is inactive, so it
+        // opens preselected.
+        ClientesLista = Db.Query(con, "SELECT id, rut, razon_social FROM clientes WHERE estado = 'Activo' OR id = $cid ORDER BY razon_social",
+                ("$cid", (long)r["id_cliente"]))
             .Select(r => new ClienteItem { Id = (long)r["id"], Rut = (string)r["rut"], RazonSocial = (string)r["razon_social"] }).ToList();
         OnPropertyChanged(nameof(ClientesLista));
         var idCliente = (long)r["id_cliente"];
