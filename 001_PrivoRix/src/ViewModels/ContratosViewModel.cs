@@ -459,6 +459,7 @@ namespace PrivoRix.ViewModels
         public void AdjuntarPdfDesde(string ruta)
         {
             ContratoEsError = true;
+            if (!PuedeEditar) { ContratoMsg = SinPermiso; return; }
             // The id is checked again here because this entry point is also reached by dropping a
             // file, which bypasses the command above.
             if (ContratoId <= 0)
