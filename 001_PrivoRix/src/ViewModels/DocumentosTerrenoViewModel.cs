@@ -318,6 +318,7 @@ public partial class DocumentosTerrenoViewModel : ViewModelBase
             // The header is saved in two steps; the document data is written only when the first
             // step returns no error, using the id it returned, so a new protocol gets its document
             // data on its own new id.
+            if (e == null) _fichaId = id;
             if (e == null) e = TerrenoService.GuardarDocumentoProtocolo(id, FCodigo, FRevision, FTituloDoc,
                 FElaborado, FElaboradoCargo, FRevisado, FRevisadoCargo, FControlado, FControladoCargo, FRepite, FProcedimiento?.Id);
         }
