@@ -31,7 +31,7 @@ public sealed partial class FilaPrefacturacion : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(EstadoTexto), nameof(ColorEstado), nameof(Pendiente), nameof(SePuedeAprobar), nameof(PuedeElegir))] private bool _omitida;
     /// <summary>Venta (de la tienda) en que se liquidó un cobro pagado en consola. Si el cobro no aparece ahí,
     /// se marca sin factura y su pago vuelve a salir como pendiente (no queda invisible ni clavado).</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(PagoTexto), nameof(ColorPago), nameof(PuedePagar), nameof(Enlazada), nameof(PuedeRegistrarVenta))] private VentaEnlazada? _venta;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(PagoTexto), nameof(ColorPago), nameof(PuedePagar), nameof(Enlazada), nameof(PuedeRegistrarVenta), nameof(PagadaSinFactura), nameof(Pendiente), nameof(EstadoTexto), nameof(ColorEstado), nameof(PuedeElegir), nameof(SePuedeAprobar))] private VentaEnlazada? _venta;
     /// <summary>
     /// PagoConsola feeds Pendiente and EstadoTexto. A console payment with no linked sale makes the
     /// row count as paid without an invoice, which takes it out of the pending set.
