@@ -409,6 +409,7 @@ namespace PrivoRix.ViewModels
                 VEsMaquinaria ? 0 : km, VRevTecnica, VPermiso, VSeguro, VActivo,
                 VEsMaquinaria, VEsMaquinaria ? horas : 0);
             if (err != null) { VError = err; return; }
+            _vehId = id;
 
             double costoKm = 0;
             if (VCostoKm.Trim().Length > 0 && !InvComun.LeerNumero(VCostoKm, out costoKm))
