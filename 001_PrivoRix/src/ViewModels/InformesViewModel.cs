@@ -329,7 +329,7 @@ namespace PrivoRix.ViewModels
         // (venta - compra), sumadas tambien en tarjetas KPI.
         private void CargarResultados(Microsoft.Data.Sqlite.SqliteConnection cn)
         {
-            SetHeaders("Mes", "Ventas", "Compras", "Resultado");
+            SetHeaders("Mes", "Ventas", "Compras", "Resultado", columnas: 4);
             double totV = 0, totC = 0;
             var filas = new List<(string mes, double vta, double cpa)>();
             for (int m = 1; m <= 12; m++)
@@ -367,7 +367,7 @@ namespace PrivoRix.ViewModels
         private void CargarComparativa(Microsoft.Data.Sqlite.SqliteConnection cn)
         {
             var anio1 = FiltroAnio - 1;
-            SetHeaders("Mes", FiltroAnio.ToString(), anio1.ToString(), "Variación $", "Variación %");
+            SetHeaders("Mes", FiltroAnio.ToString(), anio1.ToString(), "Variación $", "Variación %", columnas: 5);
             var v2 = new double[12];
             var v1 = new double[12];
             // Each year is paired with the array it fills. The arrays are references, so writing
