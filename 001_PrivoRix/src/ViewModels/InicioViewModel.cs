@@ -416,7 +416,7 @@ public partial class InicioViewModel : ViewModelBase, IEnVivo, IRefrescable
         FondoCajaTxt = "";
         // After opening, everything is reloaded so the till status and the button reflect the new
         // till.
-        Cargar();
+        Refrescar();
     }
 
     [RelayCommand]
@@ -491,11 +491,11 @@ public partial class InicioViewModel : ViewModelBase, IEnVivo, IRefrescable
         var hoy = ahora.ToString("yyyy-MM-dd");
         // Sales are counted only when es_venta = 1 and the status, after trimming and
         // upper-casing, is not ANULADO; the same rule is used for documents, receivables, recent
-        // sales and charts.
-        VentasHoy = Plata(Db.Scalar<double>(cn, "SELECT IFNULL(SUM(total),0) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND date(fecha) = $h", ("$h", hoy)));
-        DocsHoy = Db.Scalar<long>(cn, "SELECT COUNT(*) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND date(fecha) = $h", ("$h", hoy)).ToString();
+        // sales and charts. Deleted sales are skipped everywhere too.
+        VentasHoy = Plata(Db.Scalar<double>(cn, "SELECT IFNULL(SUM(total),0) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND borrado = 0 AND date(fecha) = $h", ("$h", hoy)));
+        DocsHoy = Db.Scalar<long>(cn, "SELECT COUNT(*) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND borrado = 0 AND date(fecha) = $h", ("$h", hoy)).ToString();
         // Receivables are not limited by date, so they include every unpaid sale.
-        PorCobrar = Plata(Db.Scalar<double>(cn, "SELECT IFNULL(SUM(adeudado),0) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND estado_pago = 'DEBE'"));
+        PorCobrar = Plata(Db.Scalar<double>(cn, "SELECT IFNULL(SUM(adeudado),0) FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND borrado = 0 AND estado_pago = 'DEBE'"));
         /* Solo lo que se maneja y solo en esta sucursal, con el mismo criterio
            de "bajo mínimo" que Stock Bajo Mínimo. Antes contaba todo, de todas
            las sucursales, incluso lo que el reporte excluye por pedido propio. */
@@ -541,7 +541,7 @@ public partial class InicioViewModel : ViewModelBase, IEnVivo, IRefrescable
         // first.
         var ultimas = Db.Query(cn, @"
             SELECT fecha, tipo_documento, doc_numero, razon_social, total
-              FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND date(fecha) = $h
+              FROM ventas WHERE es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND borrado = 0 AND date(fecha) = $h
              ORDER BY id DESC LIMIT 6", ("$h", hoy));
         foreach (var r in ultimas)
         {
@@ -556,7 +556,7 @@ public partial class InicioViewModel : ViewModelBase, IEnVivo, IRefrescable
         }
 
         /* Gráficos: los de acá arriba cuentan ventas reales (sin anuladas). */
-        CargarGraficos(cn, ahora, "es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO'");
+        CargarGraficos(cn, ahora, "es_venta = 1 AND UPPER(TRIM(estado_documento)) <> 'ANULADO' AND borrado = 0");
     }
 
     /// <summary>Gráficos del margen de tendencias. Las chispas llevan los
