@@ -79,7 +79,7 @@ public static class InvComun
         {
             n = n.Replace(".", "").Replace(",", ".");
         }
-        else if (n.Count(c => c == '.') > 1 || Regex.IsMatch(n, @"^\d{1,3}(\.\d{3})+$"))
+        else if (n.Count(c => c == '.') > 1 || Regex.IsMatch(n, @"^[+\-]?\d{1,3}(\.\d{3})+$"))
         {                                                       // 18.000 = miles es-CL
             n = n.Replace(".", "");
         }
