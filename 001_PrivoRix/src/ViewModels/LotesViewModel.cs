@@ -197,9 +197,19 @@ public partial class LotesViewModel : ViewModelBase
         // Inactive products are not in Productos, so such a lot opens with no product selected and
         // cannot be saved until one is chosen.
         ProductoSel = Productos.FirstOrDefault(p => p.Id == r.L.ProductoId);
-        // A lot with no order, or whose order is not among the 300 loaded (for example cancelled
-        // or deleted ones), shows "—". Saving then sends no order.
-        OrdenSel = Ordenes.FirstOrDefault(o => o.Id == (r.L.OrdenId ?? 0)) ?? Ninguna;
+        // A lot with no order shows "—". An order not among the 300 loaded (for example cancelled
+        // or deleted ones) is added to the list, so saving keeps it.
+        long oid = r.L.OrdenId ?? 0;
+        var orden = Ordenes.FirstOrDefault(o => o.Id == oid);
+        if (orden == null && oid > 0)
+        {
+            using var c = Db.Open();
+            var num = Db.Query(c, "SELECT numero FROM produccion_ordenes WHERE id = $o", ("$o", oid)).FirstOrDefault()?["numero"];
+            orden = new ComboItem(oid, $"N° {num ?? oid}");
+            Ordenes = new List<ComboItem>(Ordenes) { orden };
+            OnPropertyChanged(nameof(Ordenes));
+        }
+        OrdenSel = orden ?? Ninguna;
         Fecha = r.L.Fecha; Vencimiento = r.L.Vencimiento;
         CantidadTxt = r.L.Cantidad.ToString("0.###", InvComun.Cl);
         Proveedor = r.L.Proveedor; Observacion = r.L.Observacion;
