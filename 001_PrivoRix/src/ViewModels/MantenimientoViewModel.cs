@@ -198,6 +198,7 @@ public partial class MantenimientoViewModel : ViewModelBase
             planId = _planId ?? Db.Scalar<long>(cn,
                 "SELECT MAX(id) FROM fabrica_mant_planes WHERE centro_id = $c AND tarea = $t",
                 ("$c", PlanCentro.Id), ("$t", PlanTarea.Trim()));
+        _planId = planId; OnPropertyChanged(nameof(PlanTitulo)); OnPropertyChanged(nameof(PlanExiste));
         // The parts are saved only after the plan has an id. If this step fails, the plan is
         // already stored and the dialog stays open with the message.
         var errR = GuardarRepuestosPlan(planId);
