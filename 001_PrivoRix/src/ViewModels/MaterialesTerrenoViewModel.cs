@@ -320,9 +320,22 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
         }
         var (salieron, err) = TerrenoService.RetirarVarios(RObra.Id, RTrabajador.Id, lineas, RFecha,
             RTorre, piso, null);
-        // A failure can come after some lines already left the bodega. When salieron > 0 the lists
-        // are reloaded so those lines show up. The form stays open with the error.
-        if (err != null) { RError = err; if (salieron > 0) Cargar(); return; }
+        // A failure can come after some lines already left the bodega. When salieron > 0 those
+        // lines leave the form and the lists are reloaded so they show up. The form stays open
+        // with the error.
+        if (err != null)
+        {
+            RError = err;
+            if (salieron > 0)
+            {
+                // RetirarVarios joins lines of the same material and counts materials in order of
+                // first appearance, so the rows of the first «salieron» materials leave the form.
+                var hechos = lineas.Select(x => x.itemId).Distinct().Take(salieron).ToHashSet();
+                foreach (var x in RLineas.Where(x => _productosRetiro.TryGetValue(x.Producto.Trim(), out var id) && hechos.Contains(id)).ToList()) RLineas.Remove(x);
+                Cargar();
+            }
+            return;
+        }
         RetiroAbierto = false;
         Cargar();
         Aviso(salieron == 1
