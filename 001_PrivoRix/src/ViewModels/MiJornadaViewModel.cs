@@ -1155,9 +1155,9 @@ public partial class MiJornadaViewModel : ViewModelBase, IEnVivo, IRefrescable
         // "Otro" is the default type when it exists; otherwise the first type is used.
         var otro = TiposGasto.FirstOrDefault(t => t.Clave == "Otro") ?? TiposGasto[0];
         ElegirTipoGasto(otro);
-        // Each visit starts without a receipt photo. A reading from an earlier visit stays in
-        // `_gastoLeido` until a new photo is read.
+        // Each visit starts without a receipt photo and without a reading from an earlier visit.
         _gastoFoto = null;
+        _gastoLeido = null;
         GastoFotoTexto = "Fotografiar la boleta o factura";
         GastoTexto = "Toma la foto: la leemos sola y tú revisas antes de guardar. Lo que llegue aquí, lo contesta la oficina (Administración → Rendiciones de gasto o Gastos en campo).";
         // Preselects the current site only when it has a positive Id. Otherwise the only site is
@@ -1307,8 +1307,11 @@ public partial class MiJornadaViewModel : ViewModelBase, IEnVivo, IRefrescable
         var (_, numero, error) = TerrenoService.CrearRequisicion(DateTime.Today, null, _obraMaterial,
             _trabajador.Id, "", _pedido.Select(l => ((long?)l.Id, "", l.Cantidad, "")).ToList());
         if (error != null) { Decir(error, true); return; }
-        // Reloads the open orders so the new one appears. The request list itself is kept as it is
-        // here.
+        // Reloads the open orders so the new one appears. The request list is emptied once sent.
+        _pedido.Clear();
+        Pedido.Clear();
+        PedidoBoton = "Enviar el pedido a Despensa";
+        OnPropertyChanged(nameof(HayPedido));
         CargarPedidos();
         Decir($"Pedido N° {numero} enviado a Despensa. Te lo entregan de la bodega o lo mandan a compra.");
     }
