@@ -148,10 +148,11 @@ PuenteDisponible=puente?.Parametrizado==true;
     /// empty rather than showing every document.
     /// </summary>
     partial void OnBuscarChanged(string? value) {
-        DocumentosFiltro.Clear();
-        if((value??"").Length==0)return;
+        var filtro=new List<string>();
+        if((value??"").Length==0){DocumentosFiltro=filtro;return;}
         // The match is a case-insensitive substring test, so "fac" finds "Factura 12".
-        foreach(var item in DocumentosDisponibles.Where(d=>d.ToLower().Contains(value!.ToLower())))DocumentosFiltro.Add(item);
+        foreach(var item in DocumentosDisponibles.Where(d=>d.ToLower().Contains(value!.ToLower())))filtro.Add(item);
+        DocumentosFiltro=filtro;
     }
     [ObservableProperty]
     public partial List<string> DocumentosDisponibles { get;set; }=[];
