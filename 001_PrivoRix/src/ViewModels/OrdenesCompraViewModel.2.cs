@@ -433,13 +433,30 @@ namespace PrivoRix.ViewModels {
         [RelayCommand]
         private void ConfirmarRecepcion() {
             if (Actual == null) return;
-            // Reception only sends saved lines; new rows that have not been saved are not read
-            // here, so the order must be saved before receiving them.
-            var items = LeerLineas();
+            // Reception only sends saved lines; new rows are saved to the order first and the
+            // grid is reread so they are received with their saved ids.
+            var items = LeerLineas(out var nuevas);
             if (items == null) return;
             DateTime fd;
             if (FechaDoc is DateTime f) fd = f;
             else { Error = "Indica la fecha del documento."; return; }
+            if (nuevas.Count > 0) {
+                var errorG = OrdenesCompraService.Guardar(Actual.Id, Proveedor, ParaFecha, Observacion, items, nuevas);
+                if (errorG != null) { Error = errorG; return; }
+                var o = OrdenesCompraService.De(Actual.Id);
+                if (o == null) { Error = "La orden ya no existe."; return; }
+                Actual = o;
+                _quitadas.Clear();
+                Lineas.Clear();
+                foreach (var l in o.Lineas) {
+                    var row = new LineaOcRow { L = l, CantidadTxt = l.Cantidad.ToString("0.###", InvComun.Cl), PrecioTxt = l.NetoUnitario.ToString("0.##", InvComun.Cl) };
+                    row.PropertyChanged += (_, _) => OnPropertyChanged(nameof(TotalModal));
+                    Lineas.Add(row);
+                }
+                OnPropertyChanged(nameof(TotalModal));
+                items = LeerLineas();
+                if (items == null) return;
+            }
             var (_, error) = OrdenesCompraService.Recibir(
                 Actual.Id, TipoDoc, Folio.Trim(), fd, Pago, Medio, items);
             if (error != null) { Error = error; return; }
