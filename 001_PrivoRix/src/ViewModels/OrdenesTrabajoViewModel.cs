@@ -158,6 +158,7 @@ namespace PrivoRix.ViewModels
         partial void OnProductoBusquedaChanged(string value)
         {
             if (_suprimir) return;
+            _productoElegido = null;
             ProductoSugerencias.Clear();
             // Fewer than two characters shows no product suggestions, matching the client search.
             if ((value ?? "").Trim().Length < 2) return;
@@ -203,7 +204,9 @@ namespace PrivoRix.ViewModels
                 {
                     // Sets _productoElegido. The line below then carries the product's id, code
                     // and unit, and the price field has been overwritten with the catalogue price.
+                    string cantTecleada = ItemCantidadTxt;
                     ElegirProducto(exacto);   // rellena nombre+precio; el pipeline sigue igual
+                    ItemCantidadTxt = cantTecleada;
                 }
                 else if (filas.Count > 1)
                 {
