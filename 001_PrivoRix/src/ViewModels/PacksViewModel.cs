@@ -37,7 +37,12 @@ public partial class CompPackRow : ObservableObject
     public double SubtotalPrecio => Math.Round(Cantidad * Precio, 2);
 
     public Action? AlCambiar;
-    partial void OnCantidadChanged(double value) => AlCambiar?.Invoke();
+    partial void OnCantidadChanged(double value)
+    {
+        AlCambiar?.Invoke();
+        OnPropertyChanged(nameof(Subtotal));
+        OnPropertyChanged(nameof(SubtotalPrecio));
+    }
     /// <summary>
     /// The price subtotal is raised by hand here because only Precio itself is generated as
     /// observable.
@@ -145,7 +150,7 @@ public partial class PacksViewModel : ViewModelBase
         else Componentes.Add(new CompPackRow
         {
             ComponenteId = r.Id, Codigo = r.Codigo, Nombre = r.Nombre,
-            CostoUnit = r.Precio, PrecioUnit = r.Stock
+            CostoUnit = r.Precio, PrecioUnit = r.Stock, Precio = r.Stock
         });
         Buscar = "";
         Estado = "";
@@ -315,6 +320,7 @@ public partial class PacksViewModel : ViewModelBase
                 Nombre = (string)d["nombre"],
                 CostoUnit = Convert.ToDouble(d["costo_promedio"]),
                 PrecioUnit = Convert.ToDouble(d["precio_venta"]),
+                Precio = Convert.ToDouble(d["precio_venta"]),
                 Cantidad = Convert.ToDouble(d["cantidad"])
             });
 
