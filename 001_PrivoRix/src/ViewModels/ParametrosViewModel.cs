@@ -712,7 +712,10 @@ public partial class ParametrosViewModel : ViewModelBase
         FichaPersona = "";
         PersonaSel = null;
         // The search is repeated so the anonymised person drops out of the list.
+        var estadoFinal = EstadoLey;
         BuscarPersona();
+        EstadoLey = estadoFinal;
+        EstadoLeyEsError = errDoc != null;
         RefrescarDiagnostico();
     }
 
