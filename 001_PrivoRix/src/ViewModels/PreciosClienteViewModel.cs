@@ -89,7 +89,21 @@ public partial class PreciosClienteViewModel : ViewModelBase
         Cargar();
     }
     partial void OnBuscarChanged(string value) => Filtrar();
-    partial void OnVerTodosChanged(bool value) => Cargar();
+    partial void OnVerTodosChanged(bool value)
+    {
+        // Al ocultar los que no son de producción, no botar precios escritos sin guardar en ellos.
+        if (!value && HayCambios && ClienteSel is { Id: > 0 } c)
+        {
+            var prod = ProduccionService.PreciosCliente(c.Id, false).Select(p => p.ProductoId).ToHashSet();
+            if (_todas.Any(f => f.Cambiado && !prod.Contains(f.ProductoId)))
+            {
+                VerTodos = true;                   // vuelve a mostrar todos (recarga sin perder lo escrito)
+                Aviso("Hay precios sin guardar en productos que no son de producción. Guárdalos o quítalos antes de ocultarlos.", true);
+                return;
+            }
+        }
+        Cargar();
+    }
 
     // "Tiene cambios sin guardar, ¿qué hago?"
     private ComboItem? _clientePendiente;
