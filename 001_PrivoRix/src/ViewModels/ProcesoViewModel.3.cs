@@ -457,10 +457,13 @@ public partial class ProcesoViewModel : ViewModelBase
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     private void AgregarRango()
     {
-        // A blank or unreadable bound becomes null, meaning that side of the range is open.
+        // A blank bound becomes null, meaning that side of the range is open. Unreadable text is
+        // rejected with a message.
         double? N(string s) => s.Trim().Length == 0 ? null : (InvComun.LeerNumero(s, out var v) ? v : null);
         if (_controlId is not { } id) return;
         if (RangoProducto is not { } pr) { ErrorModal = "Elige el producto."; return; }
+        if ((RangoMin.Trim().Length > 0 && N(RangoMin) == null) || (RangoMax.Trim().Length > 0 && N(RangoMax) == null))
+        { ErrorModal = "El mínimo y el máximo deben ser números (o quedar vacíos)."; return; }
         var err = CalidadService.GuardarRangoProducto(id, pr.Id, N(RangoMin), N(RangoMax));
         if (err is not null) { ErrorModal = err; return; }
         ErrorModal = "";

@@ -57,10 +57,11 @@ public partial class ProcesoViewModel : ViewModelBase
     private void GuardarControl()
     {
         // A blank field is null, meaning no limit on that side. Text that cannot be read as a
-        // number also becomes null instead of raising an error, so a typo silently drops that
-        // limit.
+        // number is rejected with a message, and nothing is saved.
         static double? N(string s) => s.Trim().Length == 0 ? null : InvComun.LeerNumero(s, out var v) ? v : null;
         if (_pasoControl == null) return;
+        if ((ControlMin.Trim().Length > 0 && N(ControlMin) == null) || (ControlMax.Trim().Length > 0 && N(ControlMax) == null))
+        { ErrorModal = "El mínimo y el máximo deben ser números (o quedar vacíos)."; return; }
         // A remembered control id means edit; without one, a new control is added to the stage of
         // the row that opened the dialog.
         var err = _controlId is long id
