@@ -129,17 +129,25 @@ public partial class ProductosViewModel : ViewModelBase
         AvisarTramos();
     }
 
+    // The saved tiers of the loaded product could not be read, so an empty grid must not replace them.
+    private bool _tramosSinLeer;
+
     private void CargarTramos(long productoId)
     {
         try
         {
             using var cn = Db.Open();
             ArmarTramos(PreciosCantidadService.DeProducto(cn, productoId));
+            _tramosSinLeer = false;
         }
-        catch
+        catch (Exception ex)
         {
             // sin tramos que leer: las listas salen igual
+            Bitacora.Escribir("Productos.Tramos", ex);
             ArmarTramos(Array.Empty<PreciosCantidadService.Tramo>());
+            _tramosSinLeer = true;
+            Estado = "No se pudieron leer los precios por cantidad: " + ex.Message;
+            EstadoEsError = true;
         }
     }
 
@@ -217,7 +225,12 @@ public partial class ProductosViewModel : ViewModelBase
     }
 
     private void GuardarTramos(SqliteConnection cn, long productoId)
-        => PreciosCantidadService.Guardar(cn, productoId, TramosParaGuardar());
+    {
+        var tramos = TramosParaGuardar();
+        // If the stored tiers could not be read, an empty grid leaves them as they are.
+        if (_tramosSinLeer && tramos.Count == 0) return;
+        PreciosCantidadService.Guardar(cn, productoId, tramos);
+    }
 
     // ── Proveedores del producto ─────────────────────────────────────
     // Proveedores ya usados para este producto (entrada manual + facturas asentadas), con

@@ -72,7 +72,7 @@ public partial class ProductosViewModel : ViewModelBase
         _cargandoFicha = false;
         RevisarMandoProd();
         MargenDesdePrecio();
-        Estado = "";
+        if (!_tramosSinLeer) Estado = "";   // keeps the message when the quantity prices could not be read
         CargarImagenes(p.Id);
         OnPropertyChanged(nameof(TituloFormulario));
     }
