@@ -318,7 +318,9 @@ public partial class PrototipoComprasViewModel : ViewModelBase, IRefrescable
                           // Las notas de crédito/débito llevan el mismo folio
                           // que su factura: no entran como documentos.
                           && !d.Tipo.Contains("CREDITO", StringComparison.OrdinalIgnoreCase)
-                          && !d.Tipo.Contains("CRÉDITO", StringComparison.OrdinalIgnoreCase))
+                          && !d.Tipo.Contains("CRÉDITO", StringComparison.OrdinalIgnoreCase)
+                          && !_todos.Any(x => PrototipoCompras.Clave(x.D.ProveedorRut, x.D.Tipo, x.D.Folio)
+                                              == PrototipoCompras.Clave(d.EmisorRut, d.Tipo, d.Folio)))
                 .GroupBy(d => d.Codigo)
                 .Select(g => g.First()))
                 _todos.Add(new DocumentoPrototipoFila
