@@ -226,7 +226,7 @@ public partial class RendimientoViewModel : ViewModelBase, IEnVivo, IRefrescable
                 Grafico = new Grafico
                 {
                     Tipo = TipoGrafico.BarrasApiladas, EsMoneda = false, Sufijo = " h", Leyenda = true,
-                    Etiquetas = porPersona.Select(p => p.nombre.Split(' ')[0] + " " + (p.nombre.Split(' ').ElementAtOrDefault(1)?[..1]) + ".").ToList(),
+                    Etiquetas = porPersona.Select(p => p.nombre.Split(' ')[0] + " " + (p.nombre.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)?[..1]) + ".").ToList(),
                     Series = new()
                     {
                         new SerieGrafico { Nombre = "Instalación en obra", Color = "#0078D4", Valores = porPersona.Select(p => Math.Round(p.obra, 1)).ToList() },
