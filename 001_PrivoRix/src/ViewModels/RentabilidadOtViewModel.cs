@@ -354,7 +354,7 @@ public partial class RentabilidadOtViewModel : ViewModelBase, IEnVivo, IRefresca
         // The file name carries the effective range, e.g. rentabilidad_ot_2024-03-01_2024-03-15.
         string baseNombre = $"rentabilidad_ot_{DesdeEf:yyyy-MM-dd}_{HastaEf:yyyy-MM-dd}";
 
-        // The TOTAL row is built once from every loaded line, so both views export the same grand
+        // The TOTAL row is built from every loaded line, so both views export the same grand
         // total no matter which rows they list. Counts are cast to double to match the numeric
         // cells next to them.
         var total = new List<object> { "TOTAL", _lineas.Sum(l => l.Cantidad), (double)_lineas.Count,
@@ -373,7 +373,9 @@ public partial class RentabilidadOtViewModel : ViewModelBase, IEnVivo, IRefresca
             }).ToList();
             // The TOTAL row is only added when there are rows, so an empty range exports just the
             // headers.
-            if (filas.Count > 0) filas.Add(total);
+            if (filas.Count > 0) filas.Add(new List<object> { "TOTAL", "", "", "", "", _lineas.Sum(l => l.Cantidad),
+                                                              Math.Round(venta), Math.Round(costo), Math.Round(margen),
+                                                              OrdenTrabajoService.Pct(margen, venta), "" });
 
             r = InvComun.Exportar(baseNombre, "Rentabilidad OT",
                 new[] { "Fecha", "OT", "Cliente", "Servicio", "Código", "Cantidad",
