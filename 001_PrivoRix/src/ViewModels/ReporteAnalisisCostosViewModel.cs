@@ -296,6 +296,7 @@ public partial class ReporteAnalisisCostosViewModel : ViewModelBase, IEnVivo, IR
         {
             var fila = _evol.FirstOrDefault(r => r.Clave == _claveSeleccionada);
             if (fila is not null) DibujarSerie(fila);
+            else { Grafico = null; LeyendaSerie = ""; ResumenVisible = false; }
         }
         if (_evol.Count == 0) { Grafico = null; LeyendaSerie = ""; }
         // The search works on indexes into _evol; after _evol is replaced those indexes point at
