@@ -115,13 +115,13 @@ public partial class ReporteComprasProveedorProductoViewModel : ViewModelBase, I
     private void PeriodoMes()
     {
         var hoy = DateTime.Today;
-        // _cargando holds back the reload for Desde only, so changing both ends triggers a single
-        // Cargar, the one from Hasta. If the flag were cleared after Hasta instead, no reload
-        // would happen at all.
+        // _cargando holds back the reloads for both ends, so changing them triggers a single
+        // Cargar, the explicit one at the end, even when an end keeps its value.
         _cargando = true;
         Desde = new DateTime(hoy.Year, hoy.Month, 1);
-        _cargando = false;
         Hasta = hoy;
+        _cargando = false;
+        Cargar();
     }
 
     [RelayCommand]
@@ -131,10 +131,11 @@ public partial class ReporteComprasProveedorProductoViewModel : ViewModelBase, I
         var ini = new DateTime(hoy.Year, hoy.Month, 1).AddMonths(-1);
         _cargando = true;
         Desde = ini;
-        _cargando = false;
         // Hasta is the last day of the previous month: in March, ini is 1 February, plus one month
         // is 1 March, minus one day is 28 or 29 February.
         Hasta = ini.AddMonths(1).AddDays(-1);
+        _cargando = false;
+        Cargar();
     }
 
     [RelayCommand]
@@ -143,8 +144,9 @@ public partial class ReporteComprasProveedorProductoViewModel : ViewModelBase, I
         var hoy = DateTime.Today;
         _cargando = true;
         Desde = new DateTime(hoy.Year, 1, 1);
-        _cargando = false;
         Hasta = hoy;
+        _cargando = false;
+        Cargar();
     }
 
     /// <summary>
