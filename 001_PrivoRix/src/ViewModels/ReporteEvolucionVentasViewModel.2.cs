@@ -156,15 +156,13 @@ namespace PrivoRix.ViewModels
             var anual = EsAnual;
 
             // N is clamped to 0..10000 and blank counts as 0; with 0 no periods are generated and
-            // the query starts from today.
+            // the query starts after the current period.
             var nVal = (int)Math.Max(0, Math.Min(N ?? 0, 10000));
 
             var hoy = DateTime.Today;
-            // The lower date bound goes back N whole months or years from today, not from the
-            // first of the period, so the oldest period's rows only count from today's day of the
-            // month. Example: today 2024-05-20 with N=4 gives desde 2024-01-20, so January 2024
-            // sums sales from the 20th onward.
-            var desde = anual ? hoy.AddYears(-nVal) : hoy.AddMonths(-nVal);
+            // The lower date bound is the first day of the oldest of the N periods shown, the
+            // current one included. Example: today 2024-05-20 with N=4 gives desde 2024-02-01.
+            var desde = anual ? new DateTime(hoy.Year, 1, 1).AddYears(1 - nVal) : new DateTime(hoy.Year, hoy.Month, 1).AddMonths(1 - nVal);
             var desdeTxt = desde.ToString("yyyy-MM-dd");
 
             // ---- consulta SQL ----
