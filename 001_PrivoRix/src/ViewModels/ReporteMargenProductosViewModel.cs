@@ -406,8 +406,12 @@ public partial class ReporteMargenProductosViewModel : ViewModelBase, IEnVivo, I
         // The displayed text is compared before parsing, so leaving a cell without typing causes
         // no UPDATE.
         if (texto == (esCosto ? fila.CostoMostrado : fila.PrecioMostrado)) return;   // sin cambios = no-op, sin UPDATE
-        double nuevo = double.TryParse(
-            texto.Trim().Replace(".", "").Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
+        if (!double.TryParse(
+            texto.Trim().Replace(".", "").Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var nuevo))
+        {
+            if (esCosto) fila.CostoEdit = fila.CostoMostrado; else fila.PrecioEdit = fila.PrecioMostrado;
+            return;
+        }
         double actual = esCosto ? fila.Costo : fila.PrecioVenta;
         // The displayed text is updated even when the value doesn't change, so the next compare on
         // line 385 matches what the user last typed.
