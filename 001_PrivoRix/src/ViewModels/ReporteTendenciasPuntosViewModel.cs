@@ -50,6 +50,8 @@ public partial class ReporteTendenciasPuntosViewModel : ViewModelBase
     [ObservableProperty] private bool estadoEsError;
     public bool HayFilas => Filas.Count > 0;
     private TendenciasPuntos? _datos;
+    private DateTime _datosDesde, _datosHasta;
+    private string _datosCliente = "";
     // Mientras se rellena el combo de socios no se calcula.
     private bool _cargando;
 
@@ -84,6 +86,9 @@ public partial class ReporteTendenciasPuntosViewModel : ViewModelBase
         var t = PuntosInformes.Calcular(Desde.Value, Hasta.Value, Cliente?.Id ?? 0);
         // This is kept for the exports, so they save what is on screen rather than recalculating.
         _datos = t;
+        _datosDesde = Desde.Value;
+        _datosHasta = Hasta.Value;
+        _datosCliente = Cliente?.Nombre ?? "";
         WCompras = N(t.Compras);
         WMonto = "$" + N(t.Monto);
         WPromedio = "$" + N(t.Promedio);
@@ -125,7 +130,7 @@ public partial class ReporteTendenciasPuntosViewModel : ViewModelBase
         {
             // RutaLibre receives the period as the base name plus the extension, for example
             // "Compras y tendencias 01-01-2024 a 31-03-2024".
-            var ruta = Carpetas.RutaLibre($"Compras y tendencias {Desde:dd-MM-yyyy} a {Hasta:dd-MM-yyyy}", extension);
+            var ruta = Carpetas.RutaLibre($"Compras y tendencias {_datosDesde:dd-MM-yyyy} a {_datosHasta:dd-MM-yyyy}", extension);
             guardar(ruta);
             EstadoEsError = false;
             Estado = "Guardado en " + Carpetas.ParaMostrar(ruta);
@@ -135,9 +140,9 @@ public partial class ReporteTendenciasPuntosViewModel : ViewModelBase
 
     [RelayCommand]
     private void Excel() =>
-        Exportar(".xlsx", r => PuntosInformes.Excel(_datos!, r, Desde!.Value, Hasta!.Value));
+        Exportar(".xlsx", r => PuntosInformes.Excel(_datos!, r, _datosDesde, _datosHasta));
 
     [RelayCommand]
     private void Pdf() =>
-        Exportar(".pdf", r => PuntosInformes.PdfInforme(_datos!, r, Desde!.Value, Hasta!.Value, Cliente?.Nombre ?? ""));
+        Exportar(".pdf", r => PuntosInformes.PdfInforme(_datos!, r, _datosDesde, _datosHasta, _datosCliente));
 }
