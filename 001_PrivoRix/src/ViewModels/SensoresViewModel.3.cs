@@ -298,7 +298,7 @@ namespace PrivoRix.ViewModels
         /// <summary>La dirección que hay que poner en el sensor para que avise
         ///  solo.</summary>
         public string DireccionEntrada
-            => $"http://{IpLocal()}:8765/sensor/{(Codigo.Length > 0 ? Codigo.ToUpperInvariant() : "CÓDIGO")}?valor=12,5";
+            => $"http://{IpLocal()}:{(LectorSensores.PuertoEntrada > 0 ? LectorSensores.PuertoEntrada : int.TryParse(Prefs.GetTexto("sensores_puerto"), out var p) && p > 0 ? p : 8765)}/sensor/{(Codigo.Length > 0 ? Codigo.ToUpperInvariant() : "CÓDIGO")}?valor=12,5";
 
         public bool EsMedida => Senal?.Clave == "MEDIDA";
         public bool EsMaquina => Senal?.Clave is "ESTADO" or "CONTADOR";
