@@ -19,6 +19,7 @@ namespace PrivoRix.ViewModels
         /// </summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(EvEsTarea))]
+        [NotifyPropertyChangedFor(nameof(EvVerClases))]
         [NotifyPropertyChangedFor(nameof(EvEsCuadrilla))]
         [NotifyPropertyChangedFor(nameof(EvEsPersonal))]
         [NotifyPropertyChangedFor(nameof(EvEsPrivada))]
