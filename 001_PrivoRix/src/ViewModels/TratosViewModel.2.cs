@@ -215,9 +215,15 @@ namespace PrivoRix.ViewModels
             TituloModal = "Tarifa de «" + r.Etapa + "»";
             ErrorModal = "";
             EtapaElegida = Etapas.FirstOrDefault(e => e.Id == r.T.EtapaId);
-            // A rate whose product is inactive or beyond the cap is not in the list and falls back
-            // to the general rate, so saving it would change its scope.
-            ProductoElegido = Productos.FirstOrDefault(p => p.Id == (r.T.ProductoId ?? 0)) ?? TodosLosProductos;
+            // A rate whose product is inactive or beyond the cap is not in the list, so its product
+            // is added for this opening and saving keeps its scope.
+            var pid = r.T.ProductoId ?? 0;
+            if (pid > 0 && Productos.All(p => p.Id != pid))
+            {
+                Productos = Productos.Append(new ComboItem(pid, "Producto de esta tarifa (inactivo o fuera de la lista)")).ToList();
+                OnPropertyChanged(nameof(Productos));
+            }
+            ProductoElegido = Productos.FirstOrDefault(p => p.Id == pid) ?? TodosLosProductos;
             MontoTxt = r.T.Monto.ToString("0.##", InvComun.Cl);
             Activa = r.T.Activo;
             ModalAbierto = true;
