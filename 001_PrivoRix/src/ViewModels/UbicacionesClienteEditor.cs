@@ -107,6 +107,7 @@ public partial class UbicacionesClienteEditor : ObservableObject
     {
         _ctsEscribir?.Cancel();
         var cts = _ctsEscribir = new CancellationTokenSource();
+        Buscando = false;                                                             // la búsqueda anterior ya no cuenta
 
         var (dir, alias, _) = DatosDireccion();
         dir = (dir ?? "").Trim();
