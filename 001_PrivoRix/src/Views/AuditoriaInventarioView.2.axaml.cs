@@ -12,7 +12,7 @@ namespace PrivoRix.Views
         {
             InitializeComponent();
 #if DEBUG
-            this.AttachDevTools();
+            this.AttachedToVisualTree += (s, e) => (e.Root as TopLevel)?.AttachDevTools();
 #endif
         }
 
