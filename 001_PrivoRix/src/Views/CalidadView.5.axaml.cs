@@ -54,10 +54,12 @@ public partial class CalidadView : UserControl
     {
         // Each collection is cleared and refilled rather than replaced, so the ListBoxes stay
         // bound to the same instances and show the service order unchanged.
+        var amfe         = await CalidadService.GetAmfeListAsync();
+        var instrumentos = await CalidadService.GetInstrumentosAsync();
         _amfe.Clear();
-        foreach (var a in await CalidadService.GetAmfeListAsync()) _amfe.Add(a);
+        foreach (var a in amfe) _amfe.Add(a);
         _instrumentos.Clear();
-        foreach (var i in await CalidadService.GetInstrumentosAsync()) _instrumentos.Add(i);
+        foreach (var i in instrumentos) _instrumentos.Add(i);
 
         LbAmfe.ItemsSource        = _amfe;
         LbInstrumentos.ItemsSource = _instrumentos;
@@ -310,8 +312,7 @@ public partial class CalidadView : UserControl
             PackingCriticoSolucion.Text = "Solución: poned más zunchos (piezas más pequeñas), mirá la mesa de cargas, o subí a contenedor mayor.";
         }
 
-        PackingSolucion.Text =
-            "Solución: poné más zunchos (piezas más pequeñas), mirá la mesa de cargas, o subí de contenedor.";
+        PackingSolucion.Text = sol;
     }
 
     // ─── Catálogo instrumentación ─────────────────────────────────────────
