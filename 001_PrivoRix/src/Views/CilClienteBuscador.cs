@@ -5,7 +5,7 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
 {
-    public class CilClienteBuscador : UserControl
+    public partial class CilClienteBuscador : UserControl
     {
 #nullable disable
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
