@@ -375,8 +375,17 @@ public partial class CilindrosView : UserControl
         var ids = string.Join(",", _seleccion);
         // Counts sale lines pointing at the selected cylinders. A non-zero count only changes the
         // confirmation text; the user can still confirm.
-        var legados = Db.Scalar<long>(
-            "SELECT COUNT(*) FROM documento_item WHERE cilindro_id IN (" + ids + ");");
+        long legados;
+        try
+        {
+            legados = Db.Scalar<long>(
+                "SELECT COUNT(*) FROM documento_item WHERE cilindro_id IN (" + ids + ");");
+        }
+        catch (Exception ex)
+        {
+            Hint($"No se pudo comprobar las referencias del cilindro: {ex.Message}");
+            return;
+        }
         var ok = await Dialog.ConfirmAsync(VentanaPadre(),
             "¿Eliminar el cilindro seleccionado?",
             legados > 0
