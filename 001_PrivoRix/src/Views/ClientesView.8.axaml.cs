@@ -326,7 +326,7 @@ namespace PrivoRix.Views
         {
             // Columns and stat cells are cleared so that reopening a fiche does not stack a second
             // set of six columns.
-            if (HistoStatGrid != null) { HistoStatGrid.Children.Clear(); HistoStatGrid.ColumnDefinitions.Clear(); }
+            if (HistoStatGrid != null) { HistoStatGrid.Children.Clear(); HistoStatGrid.ColumnDefinitions.Clear(); HistoStatGrid.RowDefinitions.Clear(); }
             if (HistoDerList != null) HistoDerList.Children.Clear();
             // Compteurs "En chiffres" visibles des l'ouverture de la fiche. Efface d'abord
             // (sinon l'ancien client reste affiche tant que le chargement detaille n'a pas fini).
