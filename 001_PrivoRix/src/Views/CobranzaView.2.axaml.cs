@@ -84,14 +84,20 @@ public partial class CobranzaView : UserControl
             && this.FindControl<ScrollViewer>("ScrollBloques") is ScrollViewer scroll)
         {
             // Al abrir el modal, el foco pasa a su detalle.
-            if (DataContext is CobranzaViewModel vmm)
-                vmm.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName != nameof(CobranzaViewModel.ModalAbierto) || !vmm.ModalAbierto) return;
-                    // Posting lets the open-state change finish before focus moves. Only a change
-                    // to open moves focus; closing leaves it alone.
-                    Dispatcher.UIThread.Post(() => ModalDetalle.Focus());
-                };
+            CobranzaViewModel? vmm = null;
+            void AlCambiarVm(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName != nameof(CobranzaViewModel.ModalAbierto) || sender is not CobranzaViewModel { ModalAbierto: true }) return;
+                // Posting lets the open-state change finish before focus moves. Only a change
+                // to open moves focus; closing leaves it alone.
+                Dispatcher.UIThread.Post(() => ModalDetalle.Focus());
+            }
+            DataContextChanged += (_, _) =>
+            {
+                if (vmm != null) vmm.PropertyChanged -= AlCambiarVm;
+                vmm = DataContext as CobranzaViewModel;
+                if (vmm != null) vmm.PropertyChanged += AlCambiarVm;
+            };
             // One handler on the view catches clicks bubbling up from buttons built inside
             // templates, and the style class on each button picks the action.
             AddHandler(Button.ClickEvent, (_, e) =>
