@@ -302,7 +302,7 @@ namespace PrivoRix.Views
                         int endCol = Math.Min(colCount - 1, realCol + colSpan - 1);
                         // The start is clamped at 0 and the end at colCount - 1, so the header is
                         // never indexed past the column count used here.
-                        for (int c = Math.Max(0, realCol); c <= endCol; c++)
+                        for (int c = Math.Max(0, realCol); c <= endCol && c < autoGrid.ColumnDefinitions.Count && c < rowHeader.ColumnDefinitions.Count; c++)
                         {
                             rowHeader.ColumnDefinitions[c].Width = autoGrid.ColumnDefinitions[c].Width;
                         }
@@ -334,7 +334,7 @@ namespace PrivoRix.Views
                         // Same column arithmetic as on focus, so focus in and focus out copy the
                         // same range of widths into the header.
                         int endCol = Math.Min(colCount - 1, realCol + colSpan - 1);
-                        for (int c = Math.Max(0, realCol); c <= endCol; c++)
+                        for (int c = Math.Max(0, realCol); c <= endCol && c < autoGrid.ColumnDefinitions.Count && c < rowHeader.ColumnDefinitions.Count; c++)
                         {
                             rowHeader.ColumnDefinitions[c].Width = autoGrid.ColumnDefinitions[c].Width;
                         }
@@ -719,9 +719,9 @@ namespace PrivoRix.Views
                                     }
                                 }
                             }
-                            return;
                         }
-
+                        else
+                        {
                         // Verificar si se digitó a mano dentro del modo edición
                         bool next = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () => await _vm.ComprasEditor._actionService.AskYesNoAsync("Clase No Validada", $"La mercancía '{(desc.Length > 30 ? desc.Substring(0, 30) : desc)}...' tiene clase no validada ('{sel.Clase}').\n¿Deseas guardar el producto y actualizar el Bloque de Maestros ahora?"));
                         
@@ -747,8 +747,9 @@ namespace PrivoRix.Views
                                         .FirstOrDefault(a => a.Name == "BoxClaseLista" || a.Name == "TxtClase");
                                     if (boxClase != null) boxClase.Focus();
                                 }
-                                return;
                             }
+                            return;
+                        }
                         }
                     }
                 }
