@@ -217,7 +217,7 @@ namespace PrivoRix.Views
 
         private void AlPerderFoco(object? s, FocusChangedEventArgs e)
         {
-            if (s is Control c && c.DataContext is FilaConciliacion fila)
+            if (e.Source is Control c && c.DataContext is FilaConciliacion fila)
                 fila.Aplicar(Equals(c.Tag, "cant"));
         }
 
