@@ -111,7 +111,7 @@ namespace PrivoRix.Views {
 
                 // Estado de la conciliación
                 var estado = new WrapPanel();
-                estado.Bind(Visual.IsVisibleProperty, DeRaiz("Resultados.Count == 0"));
+                estado.Bind(Visual.IsVisibleProperty, DeRaiz("!Resultados.Count"));
 
                 var chip = new Border {
                     Classes = { "chip" },
