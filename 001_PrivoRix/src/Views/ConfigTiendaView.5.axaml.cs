@@ -17,9 +17,9 @@ public partial class ConfigTiendaView : UserControl
             Spacing = 4,
             Margin = new Thickness(0, 0, 14, 12)
         };
-        // Source = this makes the panel follow this view's Width rather than the field's data
-        // context, so every field panel resizes with the view.
-        panel.Bind(WidthProperty, new Binding(nameof(Width)) { Source = this });
+        // Bound to the Width of the field's data context, so every field panel takes its own
+        // per-field width.
+        panel.Bind(WidthProperty, new Binding(nameof(Width)));
 
         var etiqueta = new TextBlock();
         etiqueta.Classes.Add("label");
