@@ -112,7 +112,7 @@ namespace PrivoRix.Views
             if (!decimal.TryParse(txt.Trim().Replace(",", "."), NumberStyles.AllowDecimalPoint,
                                   CultureInfo.InvariantCulture, out var cant) || cant <= 0)
             { await VPopupHelper.ShowMessage(this, "Error", "Cantidad inválida."); return; }
-            ((ConteoInventarioViewModel)DataContext!).ActualizarLectura(l, Math.Ceiling(cant));
+            ((ConteoInventarioViewModel)DataContext!).ActualizarLectura(l, cant);
         }
 
         // --- ICONOS Y FILA DE RESULTADO -----------------------------------
