@@ -105,8 +105,15 @@ namespace PrivoRix.Views
             foreach (var obj in visibles)
             {
                 if (obj is not LineaDenormDespacho l) continue;
-                // Only l.Sku is compared, against whichever candidate string won.
-                if (!string.Equals(l.Sku, skuDetectado, System.StringComparison.OrdinalIgnoreCase)) continue;
+                // The winning candidate is compared with the line's Sku, its SkuInterno and its
+                // composite GS1 forms.
+                var cmp = System.StringComparison.OrdinalIgnoreCase;
+                var coincide = string.Equals(l.Sku, skuDetectado, cmp)
+                    || string.Equals(l.SkuInterno, skuDetectado, cmp)
+                    || (l.ManejaLote && l.SkuInterno != null
+                        && (string.Equals($"01{l.Barras}{l.Sku}", skuDetectado, cmp)
+                            || string.Equals($"(01){l.Barras}{l.Sku}", skuDetectado, cmp)));
+                if (!coincide) continue;
                 // Lines already fully dispatched are skipped, so repeated scans move on to the
                 // next pending line with that Sku.
                 if (l.CantidadDespachada >= l.Cantidad) continue;
