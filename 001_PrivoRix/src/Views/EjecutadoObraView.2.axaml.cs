@@ -14,7 +14,7 @@ public partial class EjecutadoObraView : UserControl {
         InitializeComponent();
 
         // Los clics sobre los botones de fila van por un único handler de
-        // tunelado: el botón (el propio origen o un ancestro) lleva en su Tag
+        // burbujeo: el botón (el propio origen o un ancestro) lleva en su Tag
         // la fila y sus clases nombran la acción.
         AddHandler(Button.ClickEvent, (_, e) => {
             if (e.Source is not Visual v || DataContext is not EjecutadoObraViewModel vm) {
@@ -54,7 +54,7 @@ public partial class EjecutadoObraView : UserControl {
             }
 
             e.Handled = true;
-        }, RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Bubble);
 
         // Doble pulsación sobre la fila: abre los lugares de la partida seleccionada.
         TablaPartidas.DoubleTapped += (_, _) => {
