@@ -144,9 +144,10 @@ public partial class EtiquetadorView : UserControl
         var vm = Vm;
         if (vm is null) return;
         // Each wheel step scales the zoom multiplicatively. For example, a delta of 0.1 takes 2 to
-        // 2.2. The result is clamped to the range 0.25 to 8. A delta of -1 or less would give zero
-        // or a negative value, which the clamp raises to 0.25.
-        vm.Zoom = Math.Clamp(vm.Zoom * (1 + e.Delta.Y), 0.25, 8);
+        // 2.2. The result is clamped to the range 0.25 to 8. A negative delta divides by the factor
+        // of the matching positive delta, so a delta of -1 halves the zoom that +1 doubles.
+        double paso = e.Delta.Y >= 0 ? 1 + e.Delta.Y : 1 / (1 - e.Delta.Y);
+        vm.Zoom = Math.Clamp(vm.Zoom * paso, 0.25, 8);
         e.Handled = true;
     }
 
