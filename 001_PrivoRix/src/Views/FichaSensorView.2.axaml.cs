@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace PrivoRix.Views
 {
-    public class FichaSensorView : UserControl
+    public partial class FichaSensorView : UserControl
     {
         /// <summary>
         /// Loads the paired markup; without it the card renders empty.
