@@ -32,7 +32,7 @@ public partial class InicioView : UserControl
 
         var icon = new PathIcon();
         grid.Children.Add(icon);
-        icon.Bind(PathIcon.DataProperty, new Binding("DataContext.IconData"));
+        icon.Bind(PathIcon.DataProperty, new Binding("IconData"));
         icon.Width = 18;
         icon.Height = 18;
         icon.Margin = new Thickness(0d, 0d, 12d, 0d);
@@ -45,13 +45,13 @@ public partial class InicioView : UserControl
 
         var title = new TextBlock();
         texts.Children.Add(title);
-        title.Bind(TextBlock.TextProperty, new Binding("DataContext.Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         title.FontWeight = FontWeight.SemiBold;
         title.FontSize = 13;
 
         var subtitle = new TextBlock();
         texts.Children.Add(subtitle);
-        subtitle.Bind(TextBlock.TextProperty, new Binding("DataContext.Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         subtitle.Classes.Add("label");
         subtitle.FontSize = 11.5;
         subtitle.TextWrapping = TextWrapping.Wrap;
