@@ -199,9 +199,13 @@ public partial class LoginView : UserControl
         {
             Avalonia.Media.Imaging.Bitmap leido;
             // A missing or unreadable frame throws here, inside the tick or the first call, not
-            // earlier.
-            using (var archivo = File.OpenRead(v.Cuadros[i]))
-                leido = Avalonia.Media.Imaging.Bitmap.DecodeToWidth(archivo, 960);
+            // earlier; that frame is skipped and the previous one stays on screen.
+            try
+            {
+                using (var archivo = File.OpenRead(v.Cuadros[i]))
+                    leido = Avalonia.Media.Imaging.Bitmap.DecodeToWidth(archivo, 960);
+            }
+            catch { return; }
             foto.Source = leido;
             // The old bitmap is disposed only after the new one is on screen, so only one decoded
             // frame is kept alive.
