@@ -15,7 +15,7 @@ namespace PrivoRix.Views;
 
 // Vista del plan de mantenimiento preventivo: lista de planes
 
-public class MantenimientoView : UserControl
+public partial class MantenimientoView : UserControl
 
 {
 
