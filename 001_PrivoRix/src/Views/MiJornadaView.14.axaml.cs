@@ -38,7 +38,6 @@ public partial class MiJornadaView : UserControl
                 Height = 46,
                 Margin = new Thickness(0, 0, 12, 0),
             };
-            avatar.Bind(Visual.IsVisibleProperty, new Binding("SinFoto"));
             rejilla.Children.Add(avatar);
 
             // A radius of 23 is half the 46-pixel side, so the badge is a full circle.
@@ -55,6 +54,7 @@ public partial class MiJornadaView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
             };
             iniciales.Bind(TextBlock.TextProperty, new Binding("Iniciales"));
+            circulo.Bind(Visual.IsVisibleProperty, new Binding("SinFoto"));
             circulo.Child = iniciales;
             avatar.Children.Add(circulo);
 
