@@ -53,7 +53,7 @@ namespace PrivoRix.Views
             int hoy = (int)DateTime.Now.DayOfWeek;
 
             // desde el sábado SIGUIENTE: los 7 días a partir de ese sábado
-            int desde = hoy == 0 ? 6 : 6 - hoy + 7;
+            int desde = hoy == 6 ? 13 : 6;
 
             for (int i = desde; i <= desde + 6; i++)
             {
@@ -61,9 +61,10 @@ namespace PrivoRix.Views
                 // the next Saturday (today+6) through the following Friday (today+12).
                 var dt = DateTime.Now.Date.AddDays(i - hoy);
                 // A day with no option still gets a placeholder card showing "—".
-                var op = opciones.FirstOrDefault(o => o.Dow == i)
-                         ?? new Opcion { Dow = i, Fecha = dt, Nombre = dt.ToString("dddd d", esAr), Pisos = "—" };
-                bool finde = i == 0 || i == 6; // dom o sáb = más grande
+                int dow = i % 7;
+                var op = opciones.FirstOrDefault(o => o.Dow == dow)
+                         ?? new Opcion { Dow = dow, Fecha = dt, Nombre = dt.ToString("dddd d", esAr), Pisos = "—" };
+                bool finde = dow == 0 || dow == 6; // dom o sáb = más grande
 
                 var border = new Border
                 {
@@ -169,7 +170,7 @@ namespace PrivoRix.Views
                     Nav.Ir(new HomeView());
                 },
                 onCancelar: () => Nav.Ir(new HomeView()),
-                fechaPlanificacion: hoy
+                fechaPlanificacion: fechaDesde
             ));
         }
 
