@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using System;
 using System.Linq;
 
@@ -14,13 +15,14 @@ namespace PrivoRix.Views
         {
             InitializeComponent();
 
-            // Handlers go only to StackPanel containers already realized when the constructor
-            // runs.
-            foreach (var child in ItemsControlItems.GetRealizedContainers()
-                                                    .OfType<StackPanel>())
+            // One handler on the list serves every row, realized now or later; the containers
+            // wrap each row's StackPanel, so the row is found from the tapped element.
+            ItemsControlItems.AddHandler(TappedEvent, (_, e) =>
             {
-                child.Tapped += OnMovTapped;
-            }
+                if (e.Source is Visual v && v.GetSelfAndVisualAncestors().OfType<StackPanel>()
+                        .FirstOrDefault(p => p.DataContext is ViewModels.MovimientosInventarioViewModel.MovimientoInventarioRow) is { } fila)
+                    OnMovTapped(fila, e);
+            });
         }
 
         private async void OnMovTapped(object? sender, Avalonia.Input.TappedEventArgs e)
