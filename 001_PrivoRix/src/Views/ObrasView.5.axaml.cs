@@ -17,6 +17,8 @@ public partial class ObrasView : UserControl
     /// <summary>Expone el ViewModel asignado como DataContext.</summary>
     public ObrasViewModel? Estado => DataContext as ObrasViewModel;
 
+    private ObrasViewModel? estadoSuscrito;
+
     public ObrasView()
     {
         InitializeXaml();
@@ -25,6 +27,10 @@ public partial class ObrasView : UserControl
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
+
+        if (estadoSuscrito is not null)
+            estadoSuscrito.PropertyChanged -= EstadoPropertyChanged;
+        estadoSuscrito = Estado;
 
         if (Estado is not null)
         {
