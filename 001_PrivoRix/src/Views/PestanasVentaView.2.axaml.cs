@@ -10,7 +10,7 @@ namespace PrivoRix.Views;
 // Barra horizontal de pestañas de ventas. Bindea al VentasViewModel: Ventas (cada venta abierta),
 // CambiarVentaCommand / NuevaVentaCommand / CerrarVentaCommand, más los comandos de borradores.
 // No usa Grid, así que se puede referenciar desde cualquier tarjeta sin problemas de escopiado.
-public class PestanasVentaView : UserControl
+public partial class PestanasVentaView : UserControl
 {
     public PestanasVentaView() { InitializeComponent(); }
 
