@@ -38,11 +38,11 @@ namespace PrivoRix.Views {
                 contenido.Children.Add(plegada);
                 Grid.SetRow(plegada, 0);
                 // Spans both rows so this stack can use the whole column height. It never overlaps
-                // the header or list because its visibility is bound to Expandida and theirs to
-                // !Expandida, so exactly one layout shows at a time.
+                // the header or list because its visibility is bound to !Expandida and theirs to
+                // Expandida, so exactly one layout shows at a time.
                 Grid.SetRowSpan(plegada, 2);
                 plegada.Spacing = Separacion;
-                plegada.Bind(Visual.IsVisibleProperty, new Binding("Expandida"));
+                plegada.Bind(Visual.IsVisibleProperty, new Binding("!Expandida"));
                 plegada.HorizontalAlignment = HorizontalAlignment.Center;
 
                 var cintaPlegada = new Border();
@@ -96,7 +96,7 @@ namespace PrivoRix.Views {
                 Grid.SetRow(cabecera, 0);
                 cabecera.Spacing = 7.0;
                 cabecera.Margin = new Thickness(2.0, 0.0, 2.0, Separacion);
-                cabecera.Bind(Visual.IsVisibleProperty, new Binding("!Expandida"));
+                cabecera.Bind(Visual.IsVisibleProperty, new Binding("Expandida"));
 
                 var cinta = new Border();
                 cabecera.Children.Add(cinta);
@@ -154,7 +154,7 @@ namespace PrivoRix.Views {
                 contenido.Children.Add(desplazamiento);
                 Grid.SetRow(desplazamiento, 1);
                 desplazamiento.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-                desplazamiento.Bind(Visual.IsVisibleProperty, new Binding("!Expandida"));
+                desplazamiento.Bind(Visual.IsVisibleProperty, new Binding("Expandida"));
 
                 var lista = new StackPanel();
                 desplazamiento.Content = lista;
