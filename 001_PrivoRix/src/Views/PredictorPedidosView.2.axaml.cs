@@ -99,7 +99,7 @@ public partial class PredictorPedidosView : UserControl
             var (nombreRes, lineas) = AppService.ResumenPautasAlimentoAnyoActual(idRes);
             if (string.IsNullOrEmpty(nombreRes)) nombreRes = "(Todas)";
             PedidosAlimento.Views.PautasAlimentoView.RellenarResumenPanelMirador(
-                _resumenAlimentoItems);
+                _resumenAlimentoItems, lineas);
             _resumenAlimentoVacia.Text = ""; // ya tenemos datos
             System.Console.Error.WriteLine($"[Predictor res-select] résumen '{nombreRes}' → {lineas.Count} lin");
         }
