@@ -22,10 +22,10 @@ public partial class PredictorPedidosView : UserControl
     /// </summary>
     private void OnTablaSizeChanged(object? sender, SizeChangedEventArgs e)
     {
-        // Setting Width fires this handler again with the new size, which Math.Max leaves
-        // unchanged. Example: with a 450-wide grid and a minimum of 600, the width becomes 600.
+        // MinWidth keeps the grid free to stretch to wider views. Example: with a 450-wide
+        // grid and a minimum of 600, the width becomes 600.
         if (sender is Grid tabla)
-            tabla.Width = Math.Max(TablaMinima, e.NewSize.Width);
+            tabla.MinWidth = TablaMinima;
     }
 
     protected override void OnDataContextChanged(EventArgs e)
