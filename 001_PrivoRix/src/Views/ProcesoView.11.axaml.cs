@@ -94,7 +94,7 @@ public partial class ProcesoView : UserControl
                                     [!Visual.IsVisibleProperty] = new Binding("TieneNumero"),
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("OrdenTexto"),
+                                        [!TextBlock.TextProperty] = new Binding("NumeroTexto"),
                                         FontSize = 10.5, [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Acento"),
                                         FontWeight = FontWeight.SemiBold
                                     }
