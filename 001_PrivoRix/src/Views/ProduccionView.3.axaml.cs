@@ -66,6 +66,7 @@ namespace PrivoRix.Views
                     CornerRadius = new global::Avalonia.CornerRadius(16,16,16,16),
                     HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
                     [ToolTip.TipProperty] = "Quitar",
+                    [!global::Avalonia.Controls.Button.TagProperty] = new global::Avalonia.Data.Binding("."),
                     Content = __2,
                 };
                 return __1;
