@@ -13,8 +13,8 @@ namespace PrivoRix.Views
             var shiftMasterToggle = new ToggleButton();
             // IsChecked binds two-way by default, so clicking the toggle also writes the mode back
             // to the screen's data.
-            shiftMasterToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.IsShiftMasterMode"));
-            shiftMasterToggle.Bind(ContentControl.ContentProperty, new Binding("DataContext.ShiftMasterPauseButtonLabel"));
+            shiftMasterToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsShiftMasterMode"));
+            shiftMasterToggle.Bind(ContentControl.ContentProperty, new Binding("ShiftMasterPauseButtonLabel"));
             // Leaves a 6-pixel gap on the right side only.
             shiftMasterToggle.Margin = new Thickness(0, 0, 6, 0);
             shiftMasterToggle.HorizontalAlignment = HorizontalAlignment.Stretch;
