@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PrivoRix.Controls;
@@ -47,7 +48,7 @@ public partial class PrototipoComprasView : UserControl
             // Right-docked children stack inward in the order they are added. Pack ends up
             // outermost, then IA, then the button.
             DockPanel.SetDock(bordePack, Dock.Right);
-            bordePack.Bind(Visual.IsVisibleProperty, new Binding("Venta"));
+            bordePack.Bind(Visual.IsVisibleProperty, new Binding("TextoPack") { Converter = StringConverters.IsNotNullOrEmpty });
             // Resource observables keep the brushes following theme resource changes instead of
             // taking a one-time value.
             bordePack.Bind(Border.BackgroundProperty, bordePack.GetResourceObservable("ImpVerdeFondo"));
