@@ -79,7 +79,7 @@ public partial class RecetasView : UserControl
             else if (button.Classes.Contains("quitar-sub") && button.Tag is SubproductoRow su) vm.QuitarSubproducto(su);
             else if (button.Classes.Contains("elegir-sub") && button.Tag is SugerenciaMov mov) vm.ElegirSubproducto(mov);
             else if (button.Classes.Contains("volver-version") && button.Tag is VersionRecetaRow ver) vm.VolverAVersion(ver);
-        }, RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Bubble);
         tabla.DoubleTapped += (_, e) =>
         {
             if (DataContext is not RecetasViewModel vm || e.Source is not Avalonia.Visual v) return;
