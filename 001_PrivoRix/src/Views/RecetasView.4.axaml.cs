@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace PrivoRix.Views;
 
-public class RecetasView : UserControl
+public partial class RecetasView : UserControl
 {
     /// <summary>
     /// Loads the paired markup, whose x:Class must name this class.
