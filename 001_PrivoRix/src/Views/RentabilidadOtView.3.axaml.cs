@@ -12,10 +12,10 @@ namespace PrivoRix.Views
             // The resource exists only after InitializeComponent loads the XAML; the cast throws
             // if "Virt" is missing or is not a VirtualizingStackPanel.
             var virt = (Avalonia.Controls.VirtualizingStackPanel)Resources["Virt"]!;
-            ResultsPanelV.ItemsPanel    = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => virt);
-            ResultsPanelGV.ItemsPanel   = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => virt);
-            ResultsPanelFab.ItemsPanel  = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => virt);
-            ResultsPanelFabV.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => virt);
+            ResultsPanelV.ItemsPanel    = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new Avalonia.Controls.VirtualizingStackPanel { Orientation = virt.Orientation });
+            ResultsPanelGV.ItemsPanel   = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new Avalonia.Controls.VirtualizingStackPanel { Orientation = virt.Orientation });
+            ResultsPanelFab.ItemsPanel  = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new Avalonia.Controls.VirtualizingStackPanel { Orientation = virt.Orientation });
+            ResultsPanelFabV.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new Avalonia.Controls.VirtualizingStackPanel { Orientation = virt.Orientation });
 
             DataContextChanged += (_, _) =>
             {
