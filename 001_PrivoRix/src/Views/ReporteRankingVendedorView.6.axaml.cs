@@ -56,6 +56,7 @@ public partial class ReporteRankingVendedorView : UserControl
                 FontSize = 11,
                 Content = e.Expandido ? "^" : "v",
             };
+            btnToggle.Click += (_, _) => { e.Expandido = !e.Expandido; GenerarFilas(); };
             Grid.SetColumn(btnToggle, 1);
             gridEmp.Children.Add(btnToggle);
             AgregarCelda(gridEmp, 2, e.DisplayCantPedidos, colOscuro, der: true);
