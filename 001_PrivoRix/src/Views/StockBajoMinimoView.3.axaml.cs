@@ -45,14 +45,26 @@ namespace PrivoRix.Views
                 // Headers are captured once, keyed by column instance, so matching uses the
                 // headers present right after InitializeComponent.
                 Dictionary<DataGridColumn, string> baseInforme = informe.Columns.ToDictionary(c => c, c => c.Header?.ToString() ?? "");
-                // Runs on every layout pass, so the order is applied again after any relayout.
-                informe.LayoutUpdated += (_, _) => ReordenarColumnas(informe, baseInforme);
+                // Runs once, on the first layout pass, and then detaches.
+                EventHandler ordenarInforme = null;
+                ordenarInforme = (_, _) =>
+                {
+                    informe.LayoutUpdated -= ordenarInforme;
+                    ReordenarColumnas(informe, baseInforme);
+                };
+                informe.LayoutUpdated += ordenarInforme;
             }
             DataGrid config = this.FindControl<DataGrid>("Config");
             if (config != null)
             {
                 Dictionary<DataGridColumn, string> baseConfig = config.Columns.ToDictionary(c => c, c => c.Header?.ToString() ?? "");
-                config.LayoutUpdated += (_, _) => ReordenarColumnas(config, baseConfig);
+                EventHandler ordenarConfig = null;
+                ordenarConfig = (_, _) =>
+                {
+                    config.LayoutUpdated -= ordenarConfig;
+                    ReordenarColumnas(config, baseConfig);
+                };
+                config.LayoutUpdated += ordenarConfig;
             }
 
             // FilaEnfocada vive en el ViewModel y se lleva al ítem real con ScrollIntoView.
