@@ -9,7 +9,7 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views
 {
-    public class TablerosView : UserControl
+    public partial class TablerosView : UserControl
     {
         public TablerosView()
         {
