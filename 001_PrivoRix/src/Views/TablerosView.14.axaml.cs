@@ -261,15 +261,17 @@ public partial class TablerosView : UserControl
                     return;
                 }
             }
-            // A null lookup ends here with nothing shown. The fallbacks further down run only when
+            // A null lookup continues to the fallbacks further down, which also run when
             // something above throws.
-            if (pedida == null) return;
-            await PrivoRix.Ventanas.MensajeVentana.Mostrar(
-                VentanaRaiz.Principal!,
-                "El trabajador pidió la obra " + info.NumeroObra + " ("
-                    + info.Cliente + "), pero no consta la que tiene abierta en el Torlanor o esa obra ya no está registrada.",
-                "Obra pedida");
-            return;
+            if (pedida != null)
+            {
+                await PrivoRix.Ventanas.MensajeVentana.Mostrar(
+                    VentanaRaiz.Principal!,
+                    "El trabajador pidió la obra " + info.NumeroObra + " ("
+                        + info.Cliente + "), pero no consta la que tiene abierta en el Torlanor o esa obra ya no está registrada.",
+                    "Obra pedida");
+                return;
+            }
         }
         catch { /* sin Torlanor o sin ficha asociada: se abre la pedida al estilo antiguo */ }
         // The lookup is retried only when the request carries a type and a positive id. A second
