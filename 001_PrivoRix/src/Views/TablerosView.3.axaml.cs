@@ -143,7 +143,7 @@ namespace PrivoRix.Views
 
             // When capture is lost, the drag is abandoned: the state resets and Mover is never
             // called.
-            AddHandler(PointerCaptureLostEvent, (_, _) => Terminar(), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            AddHandler(PointerCaptureLostEvent, (_, _) => { Terminar(); TerminarCal(); }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
             // Escape: lo de más arriba de la pila se cierra primero.
             AddHandler(KeyDownEvent, (_, e) =>
