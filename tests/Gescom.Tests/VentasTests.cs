@@ -257,4 +257,25 @@ public class VentasTests
         using var cn = Db.Open();
         Assert.NotNull(CajaService.Abierta(cn));
     }
+
+    [Fact]
+    public void Caja_CerrarUnTurnoYaCerradoAvisa()
+    {
+        BaseNueva();
+        Assert.Null(CajaService.Abrir(20000));
+        long caja;
+        using (var cn = Db.Open()) caja = CajaService.Abierta(cn)!.Id;
+
+        Assert.Null(CajaService.Cerrar(caja, 20000));
+        // El segundo arqueo no queda anotado: no puede darse por cerrado.
+        Assert.NotNull(CajaService.Cerrar(caja, 15000));
+    }
+
+    [Fact]
+    public void EmisionFactura_PrecioDeUnMillonConPuntosDeMiles()
+    {
+        var linea = new LineaFacturaSii { PrecioNetoTxt = "1.250.000", CantidadTxt = "2" };
+        Assert.Equal(1250000, linea.PrecioNeto);
+        Assert.Equal(2500000, linea.SubtotalNeto);
+    }
 }
