@@ -97,4 +97,25 @@ public class ComprasTests
         Assert.False(vm.EstadoEsError, vm.Estado);
         Assert.Empty(vm.Filas);
     }
+
+    [Fact]
+    public void AgregarLinea_UnServicioNoSumaStockNiKardex()
+    {
+        BaseNueva();
+        long flete;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta, costo, manejainventario) VALUES ('FLETE', 'Flete', 1, 0, 0, 0)");
+            flete = Db.LastInsertId(cn);
+        }
+        var (compra, error) = CompraService.Guardar(DateTime.Today.ToString("yyyy-MM-dd"), "11111111-1", "Proveedor Uno", "Factura Electrónica",
+            "20", "PAGADO", "EFECTIVO", "", [new LineaCompra { Descripcion = "Harina", Cantidad = 1, NetoUnitario = 8000 }]);
+        Assert.Null(error);
+
+        Assert.Null(CompraService.AgregarLinea(compra, new LineaCompra { ProductoId = flete, Descripcion = "Flete", Cantidad = 2, NetoUnitario = 5000 }));
+
+        using var c2 = Db.Open();
+        Assert.Equal(0, Db.Scalar<long>(c2, "SELECT COUNT(*) FROM inventarios WHERE producto_id = $p", ("$p", flete)));
+        Assert.Equal(0, Db.Scalar<long>(c2, "SELECT COUNT(*) FROM inventario_movimientos WHERE producto_id = $p", ("$p", flete)));
+    }
 }
