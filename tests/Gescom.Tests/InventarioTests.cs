@@ -175,4 +175,16 @@ public class InventarioTests
         Assert.Contains(vm.Arbol, n => n.EsCarpeta && n.Titulo == "Precios");
         Assert.Contains("Precios", Etiquetador.Carpetas());
     }
+
+    [Fact]
+    public void Reponer_ProveedorEscritoConOtrasMayusculas()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+            foreach (var proveedor in new[] { "Molino Sur", "MOLINO SUR" })
+                Db.Execute(cn, "INSERT INTO fabrica_oc (proveedor, estado, enviada_en, recibida_en) VALUES ($p, 'RECIBIDA', '2026-01-02', '2026-01-05')",
+                    ("$p", proveedor));
+
+        Assert.NotNull(AbastecimientoService.Sugerencias(Session.SucursalId));
+    }
 }
