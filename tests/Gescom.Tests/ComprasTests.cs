@@ -118,4 +118,23 @@ public class ComprasTests
         Assert.Equal(0, Db.Scalar<long>(c2, "SELECT COUNT(*) FROM inventarios WHERE producto_id = $p", ("$p", flete)));
         Assert.Equal(0, Db.Scalar<long>(c2, "SELECT COUNT(*) FROM inventario_movimientos WHERE producto_id = $p", ("$p", flete)));
     }
+
+    [Fact]
+    public void FacturaSii_LeeCantidadYPrecioDeUnaFilaConVariosNumeros()
+    {
+        var items = FacturaSiiParser.Detalle("CODIGO DESCRIPCION\nTornillo hexagonal\n2 1.500 3.000\nMONTO NETO 3.000", new());
+        var item = Assert.Single(items);
+        Assert.Equal(2, item.Cantidad);
+        Assert.Equal(1500, item.Precio);
+    }
+
+    [Fact]
+    public void MercadoLibre_LaFacturaDeOtroProveedorConElMismoFolioNoLaDaPorRegistrada()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+            Db.Execute(cn, "INSERT INTO compras_factura (rut_proveedor, tipo_doc, folio, total) VALUES ('11111111-1', 'Factura Electrónica', '500', 1190)");
+        var dte = new MercadoLibreRevision.Dte("33", "500", "2026-01-10", "22222222-2", "Otro proveedor", "", "", 1000, 0, 190, 1190, new(), new());
+        Assert.Equal("nueva", MercadoLibreRevision.Estado(dte, "").Accion);
+    }
 }

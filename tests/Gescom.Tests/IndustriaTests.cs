@@ -703,4 +703,17 @@ public partial class IndustriaTests
         vm.CancelarEmpezarCommand.Execute(null);
         Assert.False(vm.Confirmando);
     }
+
+    [Fact]
+    public void Pallet_NoLlevaEntreDosLineasMasDeLoQueQuedaDelLote()
+    {
+        BaseNueva();
+        long harina = Producto("HAR", "Harina");
+        var (lote, error) = LotesService.GuardarLote(null, LotesService.Producto, harina, null, "", DateTime.Today, null, 10, "", "");
+        Assert.Null(error);
+        var (id, _, aviso) = EtiquetasService.ArmarPallet(null, "Bodega central",
+            new (long, long?, double)[] { (harina, lote, 6), (harina, lote, 6) }, "");
+        Assert.Equal(0, id);
+        Assert.Contains("quedan 4", aviso);
+    }
 }

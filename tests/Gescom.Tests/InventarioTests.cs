@@ -187,4 +187,15 @@ public class InventarioTests
 
         Assert.NotNull(AbastecimientoService.Sugerencias(Session.SucursalId));
     }
+
+    [Fact]
+    public void Etiquetador_GuardaElFormatoYLosDecimalesDeUnaPieza()
+    {
+        var p = new Etiquetador.Plantilla { Nombre = "Precio", Ancho = 50, Alto = 30 };
+        p.Piezas.Add(new Etiquetador.Pieza { Tipo = "texto", Texto = "{precio}", Formato = "moneda", Decimales = 2 });
+        var leida = Etiquetador.DeArchivoJson(Etiquetador.ArchivoJson(p, null));
+        var pieza = Assert.Single(leida!.Piezas);
+        Assert.Equal("moneda", pieza.Formato);
+        Assert.Equal(2, pieza.Decimales);
+    }
 }
