@@ -278,4 +278,27 @@ public class VentasTests
         Assert.Equal(1250000, linea.PrecioNeto);
         Assert.Equal(2500000, linea.SubtotalNeto);
     }
+
+    [Fact]
+    public void Anular_VentaVueltaADebeEnCajaAbierta_NoDescuentaDosVecesLaCaja()
+    {
+        BaseNueva();
+        long p = Producto("P-700", "Taladro", 10000);
+        long id = Venta("BOLETA", p, 10000);
+        Assert.Null(CajaService.Abrir(0));
+        using (var cn = Db.Open())
+        {
+            long caja = CajaService.Abierta(cn)!.Id;
+            Db.Execute(cn, "UPDATE ventas SET caja_id = $c WHERE id = $v", ("$c", caja), ("$v", id));
+            CajaService.RegistrarCobro(cn, caja, id, 10000, "EFECTIVO");
+        }
+
+        Assert.Null(VentaService.MarcarDebe(id));
+        Assert.Null(VentaService.Anular(id));
+
+        using var c2 = Db.Open();
+        // El cobro ya se revirtió al volver a DEBE: anular no vuelve a restarlo.
+        Assert.Equal(0, Db.Scalar<double>(c2,
+            "SELECT IFNULL(SUM(monto * signo), 0) FROM cierres_caja_detalle WHERE venta_id = $v", ("$v", id)));
+    }
 }
