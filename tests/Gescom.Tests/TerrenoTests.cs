@@ -205,4 +205,26 @@ public partial class TerrenoTests
         var vm = new MaterialesTerrenoViewModel { Pestania = MaterialesTerrenoViewModel.PestaniaConsumo };
         Assert.Empty(vm.Consumo);
     }
+
+    [Fact] // Requisición: el mismo material pedido para dos obras queda en dos líneas
+    public void Requisicion_MismoMaterialParaDosObras_QuedaUnaLineaPorObra()
+    {
+        BaseNueva();
+        long a = Obra(), b = Obra("Casa Las Lilas");
+        long pid;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo) VALUES ('CEM-25', 'Cemento 25 kg', 1)");
+            pid = Db.LastInsertId(cn);
+        }
+        var (id, _, err) = TerrenoService.CrearRequisicion(DateTime.Today, null, a, null, "",
+            new List<(long?, string, double, string)> { (pid, "", 2, ""), (pid, "", 3, "") },
+            false, new Dictionary<int, long> { [1] = b });
+        Assert.Null(err);
+
+        using var c2 = Db.Open();
+        var filas = Db.Query(c2, "SELECT obra_id, cantidad FROM terr_requisicion_detalle WHERE requisicion_id = $r ORDER BY id", ("$r", id));
+        Assert.Equal(2, filas.Count);
+        Assert.Equal(3d, Convert.ToDouble(Assert.Single(filas, f => f["obra_id"] is long o && o == b)["cantidad"]));
+    }
 }
