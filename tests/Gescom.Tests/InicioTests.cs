@@ -112,6 +112,22 @@ public class InicioTests
         principal.Detener();
     }
 
+    /// <summary>Inicio (J001): una venta de hoy marcada como borrada no suma en las cifras del día
+    /// ni en lo por cobrar.</summary>
+    [AvaloniaFact]
+    public void LasCifras_NoCuentanLaVentaBorrada()
+    {
+        BaseNueva();
+        Assert.Null(Auth.Login("admin", "admin", Auth.SucursalesActivas()[0].Id));
+        using (var cn = Db.Open())
+            Db.Execute(cn, @"INSERT INTO ventas (fecha, total, adeudado, estado_pago, tipo_documento, es_venta, borrado, sucursal_id, usuario_id)
+                VALUES ($f, 5000, 5000, 'DEBE', 'BOLETA', 1, 1, 1, 1)", ("$f", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+
+        var vm = new InicioViewModel(_ => { });
+        Assert.Equal(("$0", "0", "$0"), (vm.VentasHoy, vm.DocsHoy, vm.PorCobrar));
+        Assert.Empty(vm.UltimasVentas);
+    }
+
     /// <summary>Inicio (J001, issue 32): tras una venta de hoy, los widgets clásicos muestran sus cifras
     /// (KPI, caja, últimas ventas, accesos) y pintan sus gráficos; el vendedor ve lo más vendido del mes
     /// y un acceso lleva a su pantalla.</summary>

@@ -33,6 +33,24 @@ public partial class ReportesTests
     }
 
     [Fact]
+    public void Cobranzas_UnMontoIlegible_NoDejaAbonadoElOtroMedio()
+    {
+        BaseNueva();
+        long cli = Cliente("Debe Harto", "7-7");
+        long venta = Venta(Dia1.AddHours(9), 2000, cliente: cli, razon: "Debe Harto", adeudado: 2000);
+
+        var vm = new CobranzaViewModel();
+        vm.DocumentoSel = Assert.Single(vm.Documentos);
+        vm.AbonoEfectivo = "500";
+        vm.AbonoTransferencia = "quinientos";
+        vm.AbonarCommand.Execute(null);
+        Assert.True(vm.EstadoEsError);
+        using var cn = Db.Open();
+        Assert.Equal(2000d, Db.Scalar<double>(cn, "SELECT adeudado FROM ventas WHERE id = $v", ("$v", venta)));
+        Assert.Equal(0L, Db.Scalar<long>(cn, "SELECT COUNT(*) FROM ventas_abonos WHERE venta_id = $v", ("$v", venta)));
+    }
+
+    [Fact]
     public void RankingPorVendedor_SumaLoVendidoDelMes()
     {
         BaseNueva();

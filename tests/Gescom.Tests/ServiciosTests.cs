@@ -60,6 +60,14 @@ public class ServiciosTests
     }
 
     [Fact]
+    public void Xlsx_NumeroConComaDeMilesYPuntoDecimal()
+    {
+        Assert.Equal(1234.56, XlsxLector.Numero("1,234.56"));
+        Assert.Equal(1234.56, XlsxLector.Numero("1.234,56"));
+        Assert.Equal(1.5, XlsxLector.Numero("1,5"));
+    }
+
+    [Fact]
     public void Code128_VerificadorYAnchos()
     {
         // Inicio B (104) + O·1 + P·2 + -·3 + 1·4 + 2·5 = 444; 444 mod 103 = 32.

@@ -53,4 +53,21 @@ public partial class TerrenoTests
         Assert.False(vm.VehAbierto, vm.VError);
         Assert.Contains(vm.Vehiculos, v => v.Patente == "KLMN34");
     }
+
+    [Fact] // J116: un costo por km mal escrito se corrige y el vehículo nuevo se guarda una sola vez
+    public void FlotaTerreno_CostoMalEscrito_AlCorregirloSeGuardaElMismoVehiculo()
+    {
+        BaseNueva();
+        var vm = new FlotaTerrenoViewModel();
+        vm.NuevoVehiculoCommand.Execute(null);
+        vm.VPatente = "KLMN34";
+        vm.VKmInicial = "120000";
+        vm.VCostoKm = "ciento veinte";
+        vm.GuardarVehCommand.Execute(null);
+        Assert.True(vm.VehAbierto);
+        vm.VCostoKm = "120";
+        vm.GuardarVehCommand.Execute(null);
+        Assert.False(vm.VehAbierto, vm.VError);
+        Assert.Single(vm.Vehiculos, v => v.Patente == "KLMN34");
+    }
 }
