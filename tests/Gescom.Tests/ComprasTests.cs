@@ -89,6 +89,38 @@ public class ComprasTests
     }
 
     [Fact]
+    public void OrdenesCompra_RecibirConUnaLineaNuevaSinGuardar_EntraAlStock()
+    {
+        BaseNueva();
+        Producto("ACEITE", "Aceite 5 L");
+        long arroz = Producto("ARROZ", "Arroz 1 kg");
+        Proveedor("Distribuidora Sur", "76.111.111-1");
+        var vm = new OrdenesCompraViewModel();
+        vm.NuevaCommand.Execute(null);
+        vm.NProveedor = Assert.Single(vm.Proveedores);
+        vm.NLineas[0].Producto = vm.ProductosOc.First(p => p.StartsWith("ACEITE"));
+        vm.NLineas[0].CantidadTxt = "12";
+        vm.NLineas[0].PrecioTxt = "4500";
+        vm.CrearNuevaCommand.Execute(null);
+        Assert.Equal("", vm.NError);
+
+        // Se abre el borrador, se le agrega el arroz y se recibe sin pasar por «Guardar».
+        vm.Abrir(Assert.Single(vm.Ordenes));
+        vm.AgregarLineaOcCommand.Execute(null);
+        var nueva = vm.Lineas.Last();
+        nueva.Producto = vm.ProductosOc.First(p => p.StartsWith("ARROZ"));
+        nueva.CantidadTxt = "5";
+        nueva.PrecioTxt = "900";
+        vm.EmpezarRecepcionCommand.Execute(null);
+        vm.Folio = "321";
+        vm.ConfirmarRecepcionCommand.Execute(null);
+        Assert.Equal("", vm.Error);
+
+        using var cn = Db.Open();
+        Assert.Equal(5, InvComun.StockEn(cn, arroz, Session.SucursalId));
+    }
+
+    [Fact]
     public void ConciliacionCompras_SinFacturasNoHayLineas()
     {
         BaseNueva();
