@@ -353,6 +353,22 @@ public partial class ReportesTests
     }
 
     [Fact]
+    public void MargenPorProducto_BorrarLaCeldaDelCostoNoLoDejaEnCero()
+    {
+        BaseNueva();
+        long pan = Producto("Pan", 100, 60);
+        Venta(Hoy, 1000, producto: pan, cantidad: 10, costo: 60);
+
+        var vm = new ReporteMargenProductosViewModel();
+        var fila = Assert.Single(vm.Visibles);
+        fila.CostoEdit = "";
+        vm.GuardarCampo(fila, "costo");
+
+        using var cn = Db.Open();
+        Assert.Equal(60, Db.Scalar<double>(cn, "SELECT costo FROM productos WHERE id = $p", ("$p", pan)));
+    }
+
+    [Fact]
     public void ProductosSinRotacion_ConStockYSinVentasRecientes()
     {
         BaseNueva();
