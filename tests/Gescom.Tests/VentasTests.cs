@@ -232,6 +232,22 @@ public class VentasTests
     }
 
     [Fact]
+    public void OrdenesTrabajo_ProductoEscritoExactoConservaLaCantidad()
+    {
+        BaseNueva();
+        using (var cn = Db.Open())
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, precio_venta) VALUES ('FILTRO', 'Filtro de aceite', 1, 8000)");
+        var vm = new OrdenesTrabajoViewModel();
+
+        vm.NuevaOtCommand.Execute(null);
+        vm.ProductoBusqueda = "Filtro de aceite";
+        vm.ItemCantidadTxt = "3";
+        vm.AgregarItemCommand.Execute(null);
+
+        Assert.Equal("3", Assert.Single(vm.Items).CantidadTxt);
+    }
+
+    [Fact]
     public void CostosYRentabilidadOt_AbrenSinOrdenes()
     {
         BaseNueva();
