@@ -615,6 +615,25 @@ public partial class IndustriaTests
         Assert.Single(vm.Tarifas);
     }
 
+    [Fact]
+    public void Tratos_EditarLaTarifaDeUnProductoInactivoLaDejaEnEseProducto()
+    {
+        BaseNueva();
+        var etapa = Etapa("Costura");
+        var prod = Producto("COJIN", "Cojín");
+        Assert.Null(TratosService.Guardar(null, etapa, prod, 350));
+        using (var cn = Db.Open())
+            Db.Execute(cn, "UPDATE productos SET activo = 0 WHERE id = $id", ("$id", prod));
+        var vm = new TratosViewModel();
+        vm.Abrir(Assert.Single(vm.Tarifas));
+        vm.MontoTxt = "400";
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.ErrorModal);
+        var t = Assert.Single(TratosService.Tarifas());
+        Assert.Equal(prod, t.ProductoId);
+        Assert.Equal(400, t.Monto);
+    }
+
     // ───────────────────────────── Mejorar y costos ─────────────────────────────
 
     [Fact]
