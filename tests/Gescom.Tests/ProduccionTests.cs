@@ -62,6 +62,29 @@ public class ProduccionTests
         Assert.Contains(vm.Filas, f => f.ProductoId == pan && f.NumInsumos == 1);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact] // RecetasView: el botón Editar de una fila abre esa receta
+    public void Recetas_ElBotonEditarDeLaFilaAbreLaReceta()
+    {
+        BaseNueva();
+        long pan = Producto("PAN", "Pan amasado"), harina = Producto("HAR", "Harina", 900, 800);
+        var vm = new RecetasViewModel();
+        vm.NuevaCommand.Execute(null);
+        vm.ElegirElaborado(Sug(pan, "PAN", "Pan amasado"));
+        vm.ElegirInsumo(Sug(harina, "HAR", "Harina"));
+        vm.GuardarCommand.Execute(null);
+        Assert.False(vm.ModalAbierto, vm.EstadoModal);
+        var ventana = new Avalonia.Controls.Window { Content = new PrivoRix.Views.RecetasView { DataContext = vm }, Width = 1280, Height = 800 };
+        ventana.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        ventana.UpdateLayout();
+        var editar = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(ventana).OfType<Avalonia.Controls.Button>()
+            .First(b => b.Classes.Contains("accion-editar"));
+        editar.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        Assert.True(vm.ModalAbierto);
+        Assert.Equal("Receta de Pan amasado", vm.ModalTitulo);
+        ventana.Close();
+    }
+
     [Fact]
     public void Produccion_CreaUnaOrdenPendiente()
     {
