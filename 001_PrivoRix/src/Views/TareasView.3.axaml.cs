@@ -199,7 +199,7 @@ public partial class TareasView : UserControl
         if (_fantasma is not null) { Canvas.SetLeft(_fantasma, p.X + 12); Canvas.SetTop(_fantasma, p.Y + 8); }
 
         var carpeta = this.GetVisualDescendants().OfType<Button>()
-            .FirstOrDefault(b => b.Tag is CarpetaTarea c && p.Y >= b.Bounds.Top && p.Y <= b.Bounds.Bottom);
+            .FirstOrDefault(b => b.Tag is CarpetaTarea c && new Rect(b.Bounds.Size).Contains(e.GetPosition(b)));
         // Move the highlight only when the folder under the pointer changes.
         if (!ReferenceEquals(carpeta, _carpetaDestino))
         {
