@@ -24,7 +24,7 @@ public partial class VentasView : UserControl
             boton.Classes.Add("plano");
             // The item's DataContext is the product, so the command is looked up on the
             // DataContext of the nearest ItemsControl ancestor.
-            boton.Bind(Button.CommandProperty, new Binding("DataContext.SeleccionarProductoCommand.Command")
+            boton.Bind(Button.CommandProperty, new Binding("DataContext.SeleccionarProductoCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
