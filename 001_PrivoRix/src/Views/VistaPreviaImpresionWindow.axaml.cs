@@ -49,8 +49,9 @@ public partial class VistaPreviaImpresionWindow : Window
             var opciones = PrivoRix.Controls.CompartirVenta.Opciones(ventaId, (texto, esError) =>
             {
                 MsgImpresion.Text = texto;
-                // Null clears the local colour so the label style applies again.
-                MsgImpresion.Foreground = esError ? Brushes.OrangeRed : null;
+                // Clearing the local colour lets the label style apply again.
+                if (esError) MsgImpresion.Foreground = Brushes.OrangeRed;
+                else MsgImpresion.ClearValue(TextBlock.ForegroundProperty);
             });
             if (opciones.Email.Trim().Length > 0)
                 ToolTip.SetTip(BtnCorreo, $"Enviar por correo a {opciones.Email.Trim()} (eliges el servicio)");
