@@ -6,7 +6,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Lo que el programa entrega al escritorio fuera de Windows (issue 31): el voucher de una venta se imprime
+/// Lo que el programa entrega al escritorio fuera de Windows: el voucher de una venta se imprime
 /// abriendo su HTML con la aplicación predeterminada (stubs/bin/xdg-open en esta máquina), y lo que el escritorio
 /// abre queda en la carpeta del stand-in.
 /// </summary>

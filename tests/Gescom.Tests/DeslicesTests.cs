@@ -11,9 +11,9 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Los cinco trabajos que rompían deslices del código (issue 26): la boleta electrónica de la venta
+/// Los cinco trabajos que rompían deslices del código: la boleta electrónica de la venta
 /// (J008), las facturas de compra (J020), el cliente de la tarea (J005), la prefacturación (J012) y
-/// la aprobación de la bandeja de facturas (J019), cada uno con la misma entrada del issue.
+/// la aprobación de la bandeja de facturas (J019), cada uno con la misma entrada.
 /// </summary>
 [Collection("Db")]
 public class DeslicesTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Pantallas y enlaces que abrían otra cosa o nada (issue 25): las entradas del menú y los saltos
+/// Pantallas y enlaces que abrían otra cosa o nada: las entradas del menú y los saltos
 /// entre pantallas llegan a la suya, y sus botones hacen lo que dicen.
 /// </summary>
 [Collection("Db")]

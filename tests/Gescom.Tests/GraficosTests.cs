@@ -13,7 +13,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Los gráficos (LienzoGrafico, issue 23): con datos anotados por los servicios del programa, la
+/// Los gráficos (LienzoGrafico): con datos anotados por los servicios del programa, la
 /// pantalla abierta por su view model pinta cada gráfico (columnas, agrupadas y apiladas, líneas,
 /// barras horizontales, torta, línea de referencia, leyenda) y la punta dice el dato bajo el mouse.
 /// </summary>

@@ -128,7 +128,7 @@ public class InicioTests
         Assert.Empty(vm.UltimasVentas);
     }
 
-    /// <summary>Inicio (J001, issue 32): tras una venta de hoy, los widgets clásicos muestran sus cifras
+    /// <summary>Inicio (J001): tras una venta de hoy, los widgets clásicos muestran sus cifras
     /// (KPI, caja, últimas ventas, accesos) y pintan sus gráficos; el vendedor ve lo más vendido del mes
     /// y un acceso lleva a su pantalla.</summary>
     [AvaloniaFact]

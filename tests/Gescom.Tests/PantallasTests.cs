@@ -14,7 +14,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Pantallas que calculaban bien y no lo mostraban (issue 32, partes 3 a 5): con datos entrados por
+/// Pantallas que calculaban bien y no lo mostraban: con datos entrados por
 /// los servicios del programa, lo que la pantalla dibuja.
 /// </summary>
 [Collection("Db")]

@@ -14,7 +14,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// El Pareto (ParetoVista, issue 30) en Industria › Paradas y OEE y en Calidad › Análisis: con paradas
+/// El Pareto (ParetoVista) en Industria › Paradas y OEE y en Calidad › Análisis: con paradas
 /// y no conformidades anotadas por los servicios, pinta las barras (azul) y la línea acumulada (naranja);
 /// sin datos, solo el aviso en gris.
 /// </summary>

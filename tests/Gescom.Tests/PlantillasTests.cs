@@ -11,7 +11,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Las plantillas de fila que venían vacías (issue 32, parte 1): el catálogo, la columna «Acciones»
+/// Las plantillas de fila que venían vacías: el catálogo, la columna «Acciones»
 /// de las tablas de configuración, el mes del S&amp;OP, las fichas del detalle y los avisos de los
 /// asientos se ven, y los botones de cada fila hacen lo que hace su comando.
 /// </summary>

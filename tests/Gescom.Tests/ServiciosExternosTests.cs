@@ -5,7 +5,7 @@ using Xunit;
 namespace Gescom.Tests;
 
 /// <summary>
-/// Los trabajos que pasan por un servidor de afuera, contra su stand-in de stubs/ (issue de los stand-ins).
+/// Los trabajos que pasan por un servidor de afuera, contra su stand-in de stubs/.
 /// </summary>
 [Collection("Db")]
 public class ServiciosExternosTests
