@@ -7,7 +7,7 @@ namespace Gescom.Tests;
 
 /// <summary>
 /// Facturas, Subida masiva y Bandeja de facturas (J019–J021): entran al build de pruebas junto con
-/// ComprasViewModel, que espera ResultadoBusqueda (las filas de VentasViewModel.14.cs).
+/// ComprasViewModel, que espera ResultadoBusqueda (las filas de VentasViewModel.Filas.cs).
 /// </summary>
 [Collection("Db")]
 public class ComprasEsperaTests

@@ -5,7 +5,7 @@ namespace Gescom.Tests;
 
 /// <summary>
 /// Calidad de proveedores (J078): entra al build de pruebas junto con ProveedoresCalidadViewModel,
-/// que espera sus filas EvaluacionProveedorRow y RecepcionRow (ViewModels/PrototipoComprasViewModel.8.cs, de compras).
+/// que espera sus filas EvaluacionProveedorRow y RecepcionRow (ViewModels/PrototipoComprasViewModel.FilasProveedor.cs, de compras).
 /// </summary>
 public partial class IndustriaTests
 {

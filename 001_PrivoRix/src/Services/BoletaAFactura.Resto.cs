@@ -2,7 +2,7 @@ using PrivoRix.Data;
 
 namespace PrivoRix.Services;
 
-// Lo de BoletaAFactura.2.cs que no está en BoletaAFactura.cs: la NC 61 sola, que pide el asistente
+// Lo de BoletaAFactura.Emision.cs que no está en BoletaAFactura.cs: la NC 61 sola, que pide el asistente
 // de «A Factura» (ConsultaVentasViewModel) antes de emitir las facturas.
 public static partial class BoletaAFactura
 {

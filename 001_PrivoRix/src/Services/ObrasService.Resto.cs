@@ -1,7 +1,7 @@
 namespace PrivoRix.Services;
 
-// Lo propio de ObrasService.7.cs (que queda fuera del build: su Avance y su EventoEp repiten los
-// de ObrasService.6.cs y ObrasService.8.cs).
+// Lo propio de ObrasService.ModelosEp.cs (que queda fuera del build: su Avance y su EventoEp repiten los
+// de ObrasService.ModelosPartida.cs y ObrasService.ModelosGasto.cs).
 public static partial class ObrasService
 {
     public sealed record LineaEp(long PartidaId, string Item, string Descripcion,

@@ -1,6 +1,6 @@
 namespace PrivoRix.Services;
 
-/// <summary>Tipo de un bloque de Documento (los informes armados en Bitacora.2.cs).</summary>
+/// <summary>Tipo de un bloque de Documento (los informes armados en Bitacora.Documento.cs).</summary>
 public enum TipoBloque
 {
     Titulo,

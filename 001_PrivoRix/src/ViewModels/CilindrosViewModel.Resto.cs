@@ -6,7 +6,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>Lo que de CilindrosViewModel.6.cs no está en las otras piezas (esa pieza repite los campos).</summary>
+/// <summary>Lo que de CilindrosViewModel.CamposTraza.cs no está en las otras piezas (esa pieza repite los campos).</summary>
 public partial class CilindrosViewModel : ViewModelBase
 {
     /// <summary>

@@ -10,8 +10,8 @@ using PrivoRix.Services;
 namespace PrivoRix.ViewModels;
 
 // Lo propio de las piezas de ComprasViewModel que quedan fuera por repetir campos y métodos de las
-// demás: Guardar (registrar la compra) de ComprasViewModel.6.cs, las colecciones de
-// ComprasViewModel.9.cs, la cultura y el encargo pendiente de ComprasViewModel.11.cs, y BuscarSii, que ninguna pieza trae entero (.11 la llama con
+// demás: Guardar (registrar la compra) de ComprasViewModel.EscaneoIa.cs, las colecciones de
+// ComprasViewModel.CamposRegistro.cs, la cultura y el encargo pendiente de ComprasViewModel.Comandos.cs, y BuscarSii, que ninguna pieza trae entero (.11 la llama con
 // EjecutarAsync y BuscarSiiAsync, que no existen).
 public partial class ComprasViewModel : ViewModelBase, IRefrescable
 {

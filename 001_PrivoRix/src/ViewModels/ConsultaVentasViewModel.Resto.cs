@@ -19,7 +19,7 @@ using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de ConsultaVentasViewModel.5.cs (seguimiento de la nota SII) y .8.cs (los manejadores
+// Lo propio de ConsultaVentasViewModel.SeguimientoSii.cs (seguimiento de la nota SII) y .8.cs (los manejadores
 // de cambio de los filtros); los campos de esas piezas repiten los de .2 y de ConsultaVentasViewModel.cs.
 public partial class ConsultaVentasViewModel
 {

@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using PrivoRix.Services;
 namespace PrivoRix.ViewModels;
 
-// Lo propio de DespachosViewModel.5.cs (los manejadores de cambio); sus campos repiten los de DespachosViewModel.cs.
+// Lo propio de DespachosViewModel.Perfiles.cs (los manejadores de cambio); sus campos repiten los de DespachosViewModel.cs.
 
 public partial class DespachosViewModel : ViewModelBase, IEnVivo, IRefrescable
 {

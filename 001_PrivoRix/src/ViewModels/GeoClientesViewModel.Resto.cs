@@ -4,7 +4,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de GeoClientesViewModel.7.cs: los manejadores de cambio. El resto de esa pieza es otra
+// Lo propio de GeoClientesViewModel.ComandosMapa.cs: los manejadores de cambio. El resto de esa pieza es otra
 // variante de la pantalla (StatusText, MapView, NivelService…) y repite comandos de las piezas .2/.3/.4.
 public partial class GeoClientesViewModel
 {

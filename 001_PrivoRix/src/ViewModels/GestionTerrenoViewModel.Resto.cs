@@ -16,7 +16,7 @@ namespace PrivoRix.ViewModels;
 // Miembros propios de piezas que quedan fuera del build por repetir otros (ver Gescom.csproj).
 public partial class GestionTerrenoViewModel
 {
-    // ── de GestionTerrenoViewModel.14.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.5.cs) ──
+    // ── de GestionTerrenoViewModel.Maestranza.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.Requisiciones.cs) ──
     // ── Reportes ────────────────────────────────────────────────────────
     /// <summary>La producción del período: grilla por operario, tarjetas y gráficos
     /// (comparativo en barras y una curva por operario), bajo el filtro de obra y operario.</summary>
@@ -162,10 +162,10 @@ public partial class GestionTerrenoViewModel
         };
     }
 
-    // ── de GestionTerrenoViewModel.10.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.2.cs, GestionTerrenoViewModel.cs) ──
-    // OnPiezaFiltroChanged: el de GestionTerrenoViewModel.12.cs.
+    // ── de GestionTerrenoViewModel.CamposProduccion.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.Pantalla.cs, GestionTerrenoViewModel.cs) ──
+    // OnPiezaFiltroChanged: el de GestionTerrenoViewModel.Cambios.cs.
 
-    // ── de GestionTerrenoViewModel.11.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.2.cs, GestionTerrenoViewModel.cs) ──
+    // ── de GestionTerrenoViewModel.CamposRevision.cs (pieza fuera del build: repite miembros de GestionTerrenoViewModel.Pantalla.cs, GestionTerrenoViewModel.cs) ──
     /// <summary>
     /// The toolkit calls this hook only when AnComplejidad is set to a different value, so every
     /// new complexity choice re-filters the analysis. The "Todas" initializer writes the field

@@ -10,7 +10,7 @@ namespace PrivoRix.ViewModels;
 // Miembros propios de piezas que quedan fuera del build por repetir otros (ver Gescom.csproj).
 public partial class ObrasViewModel
 {
-    // ── de ObrasViewModel.11.cs (pieza fuera del build: repite miembros de ObrasViewModel.3.cs, ObrasViewModel.cs) ──
+    // ── de ObrasViewModel.CambiosAvance.cs (pieza fuera del build: repite miembros de ObrasViewModel.Campos.cs, ObrasViewModel.cs) ──
         partial void OnEdAvCantidadTxtChanged(string value)
         {
             if (_edAvSinc) return;

@@ -55,7 +55,7 @@ public partial class CompPackRow : ObservableObject
     public new void OnPropertyChanged(string nombre) => base.OnPropertyChanged(nombre);
 }
 
-// Resultado de búsqueda para armar el pack: ResultadoBusqueda de VentasViewModel.14.cs.
+// Resultado de búsqueda para armar el pack: ResultadoBusqueda de VentasViewModel.Filas.cs.
 
 /// <summary>
 /// Packs / combos (BR-20 / RN-12). Equivalente a frmpacks.fm: al crear un producto con es_pack=1

@@ -1,4 +1,4 @@
-// Lo propio de PrototipoComprasViewModel.5.cs, que queda fuera porque repite los campos de
+// Lo propio de PrototipoComprasViewModel.ListasPrecios.cs, que queda fuera porque repite los campos de
 // PrototipoComprasViewModel.cs y .3.cs (desde _pestania hasta _filtroCategoria).
 using System;
 using System.Linq;

@@ -21,7 +21,7 @@ namespace PrivoRix.ViewModels;
 // Miembros propios de piezas que quedan fuera del build por repetir otros (ver Gescom.csproj).
 public partial class TablerosViewModel
 {
-    // ── de TablerosViewModel.15.cs (pieza fuera del build: repite miembros de TablerosViewModel.3.cs, TablerosViewModel.4.cs) ──
+    // ── de TablerosViewModel.Ejecucion.cs (pieza fuera del build: repite miembros de TablerosViewModel.Eventos.cs, TablerosViewModel.Columnas.cs) ──
         // --- columna "obras" ----------------------------------
 
         private List<ColumnaTablero> Obras_(SqliteConnection cn)
@@ -167,7 +167,7 @@ public partial class TablerosViewModel
             return cols;
         }
 
-    // ── de TablerosViewModel.14.cs (pieza fuera del build: repite miembros de TablerosViewModel.3.cs) ──
+    // ── de TablerosViewModel.Gantt.cs (pieza fuera del build: repite miembros de TablerosViewModel.Eventos.cs) ──
     /// <summary>Ordena por responsable · fecha y arma el Gantt de la semana.</summary>
     private void ArmarGantt(List<DateTime> dias)
     {
@@ -304,7 +304,7 @@ public partial class TablerosViewModel
             Etiquetas = causas.Select(g => g.Key).ToList(), Series = new() { new SerieGrafico { Nombre = "Veces", Color = "#D13438", Valores = causas.Select(g => (double)g.Count()).ToList() } } };
     }
 
-    // ── de TablerosViewModel.10.cs (pieza fuera del build: repite miembros de TablerosViewModel.2.cs, TablerosViewModel.cs) ──
+    // ── de TablerosViewModel.Cambios.cs (pieza fuera del build: repite miembros de TablerosViewModel.Indicadores.cs, TablerosViewModel.cs) ──
     partial void OnModoChanged(int value)
     {
         // The view flags depend on the mode, so each of them is notified again.
@@ -538,6 +538,6 @@ public partial class TablerosViewModel
 
     [RelayCommand] private void AbrirKpi(string k) => VerPlazoPlaneado(k);
 
-    // ── de TablerosViewModel.8.cs (pieza fuera del build: repite miembros de TablerosViewModel.2.cs, TablerosViewModel.3.cs, TablerosViewModel.6.cs, TablerosViewModel.cs) ──
-        // OnEvObraChanged y OnCalObraChanged de TablerosViewModel.8.cs: otra forma de los de TablerosViewModel.10.cs (arriba).
+    // ── de TablerosViewModel.CamposEvento.cs (pieza fuera del build: repite miembros de TablerosViewModel.Indicadores.cs, TablerosViewModel.Eventos.cs, TablerosViewModel.PlanCuadrilla.cs, TablerosViewModel.cs) ──
+        // OnEvObraChanged y OnCalObraChanged de TablerosViewModel.CamposEvento.cs: otra forma de los de TablerosViewModel.Cambios.cs (arriba).
 }

@@ -15,11 +15,11 @@ using System.Collections.Generic;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de las piezas VentasViewModel.6.cs, .11.cs y .13.cs, que quedan fuera del build porque
+// Lo propio de las piezas VentasViewModel.PuntosCaja.cs, .11.cs y .13.cs, que quedan fuera del build porque
 // repiten campos de VentasViewModel.cs/.3.cs (y, en .13, VerSuper/Refrescar de otra variante).
 public partial class VentasViewModel
 {
-    // ---- de VentasViewModel.6.cs ----
+    // ---- de VentasViewModel.PuntosCaja.cs ----
     private void BuscarCoincidencias(string texto)
     {
         PmCoincidencias.Clear();
@@ -300,7 +300,7 @@ public partial class VentasViewModel
         }
     }
 
-    // ---- de VentasViewModel.11.cs ----
+    // ---- de VentasViewModel.InscripcionPuntos.cs ----
     partial void OnEstadoBoletaSiiChanged(string value) => OnPropertyChanged(nameof(HayEstadoBoletaSii));
 
     partial void OnBorradoresNChanged(int value) => OnPropertyChanged(nameof(BorradoresTexto));
@@ -607,7 +607,7 @@ public partial class VentasViewModel
         if (VistaMiniaturas) CargarMiniaturas();
     }
 
-    // ---- de VentasViewModel.13.cs ----
+    // ---- de VentasViewModel.FotosArticulo.cs ----
     public static bool ConsultarSiiPorRut { get; set; } = true;
 
     /// <summary>

@@ -2,7 +2,7 @@ using Avalonia.Interactivity;
 
 namespace PrivoRix.Views;
 
-// Lo que ArranqueWindow.cs agrega a ArranqueWindow.2.cs (el resto de esa pieza lo repite).
+// Lo que ArranqueWindow.cs agrega a ArranqueWindow.Pasos.cs (el resto de esa pieza lo repite).
 public sealed partial class ArranqueWindow
 {
     private void BotonActualizar_Click(object? sender, RoutedEventArgs e)

@@ -8,7 +8,7 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
-// El constructor y el foco de ConciliacionComprasView.2.axaml.cs, que queda fuera (es otra forma
+// El constructor y el foco de ConciliacionComprasView.Manejadores.axaml.cs, que queda fuera (es otra forma
 // de la vista: Raiz, FiladoraCoords, Editor, IniciarEdicion, PausarDeriva, QuitarBanderaDe no
 // existen).
 public partial class ConciliacionComprasView : UserControl

@@ -4,7 +4,7 @@ using Avalonia.Input;
 namespace PrivoRix.Views;
 
 /// <summary>
-/// Lo de ConfigFabricaView.axaml.cs que no está en ConfigFabricaView.3.axaml.cs (esa pieza repite
+/// Lo de ConfigFabricaView.axaml.cs que no está en ConfigFabricaView.Arrastre.axaml.cs (esa pieza repite
 /// los campos del arrastre, AlMover, Empezar, MarcarCaida y AlSoltar).
 /// </summary>
 public partial class ConfigFabricaView : UserControl

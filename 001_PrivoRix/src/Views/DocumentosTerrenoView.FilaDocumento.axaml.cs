@@ -12,7 +12,7 @@ namespace PrivoRix.Views
 {
     public partial class DocumentosTerrenoView : UserControl
     {
-        // constructor: el de DocumentosTerrenoView.2.axaml.cs (con los manejadores de clic y Enter)
+        // constructor: el de DocumentosTerrenoView.Constructor.axaml.cs (con los manejadores de clic y Enter)
 
         /// <summary>
         /// Builds one document row in code; every call creates new controls, bound to the item's

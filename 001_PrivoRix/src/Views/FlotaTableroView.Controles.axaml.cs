@@ -16,7 +16,7 @@ namespace PrivoRix.Views
     /// <summary>La pestaña Flota: dos acciones de todos los días sobre la flota.</summary>
     public partial class FlotaTableroView : UserControl
     {
-        // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
+        // constructor: el de FlotaTableroView.Eventos.axaml.cs (con los manejadores de clic y teclado)
 
         private void InitializeComponent()
         {

@@ -12,5 +12,5 @@ public partial class FlotaTableroView : UserControl
     /// </summary>
     private static readonly ITemplate<Panel?> WrapItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
+    // constructor: el de FlotaTableroView.Eventos.axaml.cs (con los manejadores de clic y teclado)
 }

@@ -13,7 +13,7 @@ namespace PrivoRix.Views;
 /// <summary>Tablero de Flota.</summary>
 public partial class FlotaTableroView : UserControl
 {
-    // constructor: el de FlotaTableroView.3.axaml.cs (con los manejadores de clic y teclado)
+    // constructor: el de FlotaTableroView.Eventos.axaml.cs (con los manejadores de clic y teclado)
 
     /// <summary>Tarjeta de un vehículo del tablero.</summary>
     private Control CrearTarjetaVehiculo()

@@ -5,7 +5,7 @@ namespace PrivoRix.Views
     public partial class InformeProduccionView : UserControl
     {
         /// <summary>
-        /// Builds the layout (InformeProduccionView.2.axaml.cs) before the panel is used.
+        /// Builds the layout (InformeProduccionView.Pantalla.axaml.cs) before the panel is used.
         /// </summary>
         public InformeProduccionView() => InitializeComponent();
     }

@@ -17,7 +17,7 @@ namespace PrivoRix.Views;
 
 public partial class MaestranzaView : UserControl
 {
-    // constructor: el de MaestranzaView.2.axaml.cs
+    // constructor: el de MaestranzaView.Eventos.axaml.cs
 
     private Control CrearBotonFotos()
     {

@@ -11,7 +11,7 @@ namespace PrivoRix.Views
 {
     public partial class MaestranzaView : UserControl
     {
-        // constructor: el de MaestranzaView.2.axaml.cs
+        // constructor: el de MaestranzaView.Eventos.axaml.cs
 
         // Fila de un ítem de la orden: quitar, descripción, producto, cantidad y precio.
         internal static readonly FuncDataTemplate<object> PlantillaItemOrden = new FuncDataTemplate<object>((_, _) =>

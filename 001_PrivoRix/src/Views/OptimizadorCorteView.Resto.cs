@@ -5,7 +5,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views;
 
 /// <summary>
-/// Lo de OptimizadorCorteView.axaml.cs que no está en OptimizadorCorteView.2.axaml.cs (esa pieza
+/// Lo de OptimizadorCorteView.axaml.cs que no está en OptimizadorCorteView.ClicsFila.axaml.cs (esa pieza
 /// repite el constructor).
 /// </summary>
 public partial class OptimizadorCorteView : UserControl

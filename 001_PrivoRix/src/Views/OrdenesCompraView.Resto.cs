@@ -4,7 +4,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views;
 
 // Lo propio de OrdenesCompraView.axaml.cs, que queda fuera por repetir el constructor de
-// OrdenesCompraView.3.axaml.cs.
+// OrdenesCompraView.Constructor.axaml.cs.
 public partial class OrdenesCompraView : UserControl
 {
     private void AbrirFila(object o)

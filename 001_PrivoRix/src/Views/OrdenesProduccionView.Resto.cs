@@ -10,7 +10,7 @@ namespace PrivoRix.Views
 {
     /// <summary>
     /// Manejadores de OrdenesProduccionView.cs (esa pieza repite RefrescarPildoras de
-    /// OrdenesProduccionView.2.cs).
+    /// OrdenesProduccionView.Eventos.cs).
     /// </summary>
     public partial class OrdenesProduccionView : UserControl
     {

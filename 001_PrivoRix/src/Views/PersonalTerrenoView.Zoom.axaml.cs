@@ -11,7 +11,7 @@ namespace PrivoRix.Views;
 
 public partial class PersonalTerrenoView : UserControl
 {
-    // constructor: el de PersonalTerrenoView.2.axaml.cs (con los botones de cada fila)
+    // constructor: el de PersonalTerrenoView.Eventos.axaml.cs (con los botones de cada fila)
 
     // Los botones +/- del zoom se reconocen por sus classes.
     private void zoom_ClickTemporal(object sender, RoutedEventArgs e)

@@ -9,7 +9,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views;
 
 /// <summary>
-/// Lo de PlantaView.axaml.cs que no está en PlantaView.3.axaml.cs (esa pieza repite los campos del
+/// Lo de PlantaView.axaml.cs que no está en PlantaView.Tablero.axaml.cs (esa pieza repite los campos del
 /// arrastre, Conectar, el reparto de anchos, AlMover, Empezar, ColumnaEn y MarcarDestino): soltar
 /// la tarjeta, limpiar el arrastre y los manejadores de reloj, tamaño, escaneo y teclado.
 /// </summary>

@@ -6,7 +6,7 @@ namespace PrivoRix.Views;
 
 /// <summary>
 /// Manejadores de PrefacturaProduccionView.axaml.cs (esa pieza repite Entregar_Click de
-/// PrefacturaProduccionView.3.axaml.cs).
+/// PrefacturaProduccionView.Eventos.axaml.cs).
 /// </summary>
 public partial class PrefacturaProduccionView : UserControl
 {

@@ -20,7 +20,7 @@ namespace PrivoRix.Views;
 public partial class ProcesoView : UserControl
 {
     // The drag state, the constructor and the press/move/release handlers live in
-    // ProcesoView.3.axaml.cs; this piece keeps what they call (target search, auto-scroll,
+    // ProcesoView.Arrastre.axaml.cs; this piece keeps what they call (target search, auto-scroll,
     // cancel, Enter to confirm, the picture).
 
     /// <summary>

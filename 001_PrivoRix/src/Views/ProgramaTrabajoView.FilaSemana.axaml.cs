@@ -17,7 +17,7 @@ namespace PrivoRix.Views
     // permite programar una actividad ese día.
     public partial class ProgramaTrabajoView : UserControl
     {
-        // constructor: el de ProgramaTrabajoView.2.axaml.cs (con los manejadores de clic y toque)
+        // constructor: el de ProgramaTrabajoView.Clics.axaml.cs (con los manejadores de clic y toque)
 
         // Fila del programa: cabecera de grupo opcional, título con detalle y las celdas de la semana.
         private static Control ConstruirFila()

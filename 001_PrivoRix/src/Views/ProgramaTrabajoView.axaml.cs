@@ -6,7 +6,7 @@ namespace PrivoRix.Views;
 
 public partial class ProgramaTrabajoView : UserControl
 {
-    // constructor: el de ProgramaTrabajoView.2.axaml.cs (con los manejadores de clic y toque)
+    // constructor: el de ProgramaTrabajoView.Clics.axaml.cs (con los manejadores de clic y toque)
 
     /// <summary>
     /// Escape marks the event handled only when the view model reports it closed something, so

@@ -7,7 +7,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views
 {
     /// <summary>
-    /// Manejadores de RecetasView.axaml.cs (esa pieza repite el constructor de RecetasView.2.axaml.cs).
+    /// Manejadores de RecetasView.axaml.cs (esa pieza repite el constructor de RecetasView.Constructor.axaml.cs).
     /// </summary>
     public partial class RecetasView : UserControl
     {

@@ -8,7 +8,7 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
-// Lo propio de ReporteVentasProductosView.4.axaml.cs (su constructor repite el de .axaml.cs) y las
+// Lo propio de ReporteVentasProductosView.GrupoTablas.axaml.cs (su constructor repite el de .axaml.cs) y las
 // filas de las dos presentaciones, que las vistas de .3 nombran.
 public partial class ReporteVentasProductosView : UserControl
 {

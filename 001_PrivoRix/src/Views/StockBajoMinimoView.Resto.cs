@@ -5,7 +5,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views;
 
 // Lo propio de StockBajoMinimoView.axaml.cs, que queda fuera porque repite Encabezados y
-// PintarEncabezados de StockBajoMinimoView.4.axaml.cs.
+// PintarEncabezados de StockBajoMinimoView.Eventos.axaml.cs.
 public partial class StockBajoMinimoView : UserControl
 {
     private void OnPreviewKeyDown(object? sender, KeyEventArgs e)

@@ -29,7 +29,7 @@ public partial class VisorFotos : UserControl
     private static readonly IBrush Sombra = new ImmutableSolidColorBrush(0x99000000u);
     private static readonly IBrush ContornoPunto = new ImmutableSolidColorBrush(0x55000000u);
 
-    // Partes con nombre que usa VisorFotos.4.axaml.cs (las pone InitializeComponent).
+    // Partes con nombre que usa VisorFotos.Atajos.axaml.cs (las pone InitializeComponent).
     private VisorZoom Zoom = null!;
     private TextBlock CajaTextoTitulo = null!;
     private TextBox TextoNuevo = null!;

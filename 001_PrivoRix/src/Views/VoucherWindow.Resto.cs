@@ -3,7 +3,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.Views
 {
-    // Lo que VoucherWindow.axaml.cs agrega a VoucherWindow.2.axaml.cs (el resto de esa pieza lo repite).
+    // Lo que VoucherWindow.axaml.cs agrega a VoucherWindow.Mostrar.axaml.cs (el resto de esa pieza lo repite).
     public partial class VoucherWindow
     {
         private void Cerrar(object? s, RoutedEventArgs e) => Close();
