@@ -1,6 +1,0 @@
-namespace PrivoRix.Services
-{
-    public static partial class TerrenoService
-    {
-    }
-}

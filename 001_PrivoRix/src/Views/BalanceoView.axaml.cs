@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace PrivoRix.Views;
-
-public partial class BalanceoView : UserControl
-{
-}

@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace PrivoRix.Views
-{
-    public partial class ComparadorPreciosView : UserControl
-    {
-    }
-}
