@@ -11,7 +11,7 @@ namespace PrivoRix.ViewModels;
 
 // Lo propio de las piezas de ComprasViewModel que quedan fuera por repetir campos y métodos de las
 // demás: Guardar (registrar la compra) de ComprasViewModel.EscaneoIa.cs, las colecciones de
-// ComprasViewModel.CamposRegistro.cs, la cultura y el encargo pendiente de ComprasViewModel.Comandos.cs, y BuscarSii, que ninguna pieza trae entero (.11 la llama con
+// ComprasViewModel.CamposRegistro.cs, la cultura y el encargo pendiente de ComprasViewModel.Comandos.cs, y BuscarSii, que ninguna pieza trae entero (.Comandos la llama con
 // EjecutarAsync y BuscarSiiAsync, que no existen).
 public partial class ComprasViewModel : ViewModelBase, IRefrescable
 {

@@ -8,10 +8,10 @@ using System.Linq;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de ConfigTiendaViewModel.CamposModales.cs (campos) y .7.cs (avisos de cambio), que quedan fuera.
+// Lo propio de ConfigTiendaViewModel.CamposModales.cs (campos) y .CatalogoPersonalizar.cs (avisos de cambio), que quedan fuera.
 public partial class ConfigTiendaViewModel
 {
-    // Campos de ConfigTiendaViewModel.CamposModales.cs que ninguna otra pieza declara (.5 queda fuera: los
+    // Campos de ConfigTiendaViewModel.CamposModales.cs que ninguna otra pieza declara (.CamposModales queda fuera: los
     // demás los repite).
     [ObservableProperty] private CategoriaWeb? categoriaEnEdicion;
     [ObservableProperty] private long colId;

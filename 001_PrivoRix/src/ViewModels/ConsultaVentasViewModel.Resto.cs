@@ -19,8 +19,8 @@ using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de ConsultaVentasViewModel.SeguimientoSii.cs (seguimiento de la nota SII) y .8.cs (los manejadores
-// de cambio de los filtros); los campos de esas piezas repiten los de .2 y de ConsultaVentasViewModel.cs.
+// Lo propio de ConsultaVentasViewModel.SeguimientoSii.cs (seguimiento de la nota SII) y .CambiosFiltro.cs (los manejadores
+// de cambio de los filtros); los campos de esas piezas repiten los de .Rejilla y de ConsultaVentasViewModel.cs.
 public partial class ConsultaVentasViewModel
 {
     /// <summary>Consulta al proceso del SII el estado de la emisión de la nota pendiente

@@ -5,7 +5,7 @@ using PrivoRix.Services;
 namespace PrivoRix.ViewModels;
 
 // Lo propio de GeoClientesViewModel.ComandosMapa.cs: los manejadores de cambio. El resto de esa pieza es otra
-// variante de la pantalla (StatusText, MapView, NivelService…) y repite comandos de las piezas .2/.3/.4.
+// variante de la pantalla (StatusText, MapView, NivelService…) y repite comandos de las piezas .CargaFiltros/.Tarjeta/.RutaTerritorios.
 public partial class GeoClientesViewModel
 {
     // ============================ 1ra ola de geo: capa + sombreado de ventas ============================

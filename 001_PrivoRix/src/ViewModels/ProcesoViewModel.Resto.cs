@@ -83,7 +83,7 @@ public partial class ProcesoViewModel
         return null;
     }
 
-    // Copiados de ProcesoViewModel.CamposPaletas.cs (que queda fuera: sus campos repiten los de .cs y .2.cs).
+    // Copiados de ProcesoViewModel.CamposPaletas.cs (que queda fuera: sus campos repiten los de .cs y .Dibujo.cs).
     /// <summary>
     /// Every change to the pallet search text reloads the pieces, with no debounce.
     /// </summary>

@@ -1,5 +1,5 @@
 // Lo propio de PrototipoComprasViewModel.ListasPrecios.cs, que queda fuera porque repite los campos de
-// PrototipoComprasViewModel.cs y .3.cs (desde _pestania hasta _filtroCategoria).
+// PrototipoComprasViewModel.cs y .Documentos.cs (desde _pestania hasta _filtroCategoria).
 using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;

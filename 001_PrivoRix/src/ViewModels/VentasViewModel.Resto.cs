@@ -15,8 +15,8 @@ using System.Collections.Generic;
 
 namespace PrivoRix.ViewModels;
 
-// Lo propio de las piezas VentasViewModel.PuntosCaja.cs, .11.cs y .13.cs, que quedan fuera del build porque
-// repiten campos de VentasViewModel.cs/.3.cs (y, en .13, VerSuper/Refrescar de otra variante).
+// Lo propio de las piezas VentasViewModel.PuntosCaja.cs, .InscripcionPuntos.cs y .FotosArticulo.cs, que quedan fuera del build porque
+// repiten campos de VentasViewModel.cs/.Filtros.cs (y, en .FotosArticulo, VerSuper/Refrescar de otra variante).
 public partial class VentasViewModel
 {
     // ---- de VentasViewModel.PuntosCaja.cs ----
@@ -1081,7 +1081,7 @@ public partial class VentasViewModel
             : $"Factura N° {f.Folio} importada: revisa los productos ({f.Items.Count}).";
     }
 
-    // ==== Gestos de la vista (VentasView.4/.5.axaml.cs, VentasSuperView) ====
+    // ==== Gestos de la vista (VentasView.4/.Teclado.axaml.cs, VentasSuperView) ====
 
     /// <summary>Cierra la lista de sugerencias del buscador.</summary>
     public void CerrarSugerencias()

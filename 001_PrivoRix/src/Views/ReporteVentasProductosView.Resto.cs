@@ -9,7 +9,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Views;
 
 // Lo propio de ReporteVentasProductosView.GrupoTablas.axaml.cs (su constructor repite el de .axaml.cs) y las
-// filas de las dos presentaciones, que las vistas de .3 nombran.
+// filas de las dos presentaciones, que las vistas de .Tabla nombran.
 public partial class ReporteVentasProductosView : UserControl
 {
     /// <summary>
