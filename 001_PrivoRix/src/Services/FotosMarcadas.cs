@@ -4,7 +4,7 @@ using PrivoRix.Data;
 namespace PrivoRix.Services;
 
 /// <summary>
-/// Fotos con marcas (v1.64.65): las columnas *_original guardan la foto SIN marcar y *_marcas
+/// Fotos con marcas: las columnas *_original guardan la foto SIN marcar y *_marcas
 /// el JSON de las anotaciones, para poder reeditarlas después del guardado sin perder el
 /// original. Cuando una foto no tiene marcas, el *_original queda NULL y la foto final es la
 /// original.

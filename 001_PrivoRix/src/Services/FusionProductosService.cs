@@ -5,7 +5,7 @@ using PrivoRix.ViewModels;
 namespace PrivoRix.Services;
 
 /// <summary>
-/// Fusión MANUAL de productos duplicados (v1.64.77). Se elige el producto a MANTENER y los
+/// Fusión MANUAL de productos duplicados. Se elige el producto a MANTENER y los
 /// duplicados; todas sus referencias se reasignan al que queda, el stock de cada sucursal se
 /// suma al del que queda y los duplicados se eliminan del catálogo (borrado lógico).
 ///

@@ -5,7 +5,7 @@ using PrivoRix.Data;
 namespace PrivoRix.Services;
 
 /// <summary>
-/// Pronostico de demanda (spec: docs/PRONOSTICO_SPEC.md). Toma la demanda (pedidos de venta +
+/// Pronostico de demanda. Toma la demanda (pedidos de venta +
 /// produccion programada), la agrupa por semana, y para cada producto prueba varios metodos
 /// sobre su historia —las ultimas semanas se ocultan y desde ahi se ve cual se habria
 /// equivocado menos— y se queda con el mejor.

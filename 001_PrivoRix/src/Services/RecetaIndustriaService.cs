@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 namespace PrivoRix.Services;
 
-/// <summary>Subproductos y versiones de la receta industrial (acta 2026-07-31).</summary>
+/// <summary>Subproductos y versiones de la receta industrial.</summary>
 public static class RecetaIndustriaService
 {
     // ==================================================================

@@ -10,7 +10,7 @@ using System.Linq;
 namespace PrivoRix.Services;
 
 /// <summary>
-/// Servicio de la Fase 3A (ObraTerreno): bodega, retiros y control de consumo en terreno.
+/// Servicio de ObraTerreno: bodega, retiros y control de consumo en terreno.
 /// Lo que esté escrito aquí accede a la base compartida del escritorio, así que respeta las
 /// convenciones habituales: dinero y cantidades con ROUND, consultas parametrizadas, transacción
 /// en todo lo que escribe varias filas.

@@ -2,7 +2,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>v1.9.69: una fila de la Alerta de stock — nombre/código/detalle, y
+/// <summary>Una fila de la Alerta de stock — nombre/código/detalle, y
 /// si es clickable para abrir su ficha completa.</summary>
 public class AlertaStockFila
 {

@@ -4,7 +4,7 @@ using PrivoRix.Services;
 
 namespace PrivoRix.ViewModels;
 
-/// <summary>v2.0.7: una fila del panel de avisos de la pantalla Planta — punto de
+/// <summary>Una fila del panel de avisos de la pantalla Planta — punto de
 /// urgencia (ámbar/rojo) e ícono de la etapa.</summary>
 public class AvisoPlantaFila
 {

@@ -11,7 +11,7 @@ namespace PrivoRix.ViewModels;
 
 /// <summary>
 /// El color en lo que ve el vendedor, en un solo sitio: dentro de la ficha el pastilla y el punto llevan el
-/// que el usuario puso. Ver docs/SISTEMA-ANALISIS §31.
+/// que el usuario puso.
 /// </summary>
 public static class EstadoCliente
 {
@@ -105,7 +105,7 @@ public static class EstadoCliente
     private static DateTime _ultimaRevision = DateTime.MinValue;
 
     /// <summary>Lo de arriba como mucho cada 10 minutos — no en cada refresco de la lista y la foto.
-    /// Que no se haga a mano y nadie se quede sin estado (cliente-estado.md §16.8).</summary>
+    /// Que no se haga a mano y nadie se quede sin estado.</summary>
     public static void RevisarSinEstado()
     {
         // Only runs if ten minutes have passed since the last attempt; the time is stored before

@@ -321,12 +321,12 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
     }
 
     /// <summary>Alterna la capa de calor sobre el mapa. Requiere pines con el mapa
-    /// abierto (si no, dejaría el calor encendido sin nada pintado). Issue 12.</summary>
+    /// abierto (si no, dejaría el calor encendido sin nada pintado).</summary>
     [RelayCommand]
     void AlternarCalor() => MapaCalor = !MapaCalor && _pinesClientes.Count > 0;
 
     /// <summary>Alterna el mapa entre la vista normal y pantalla completa (esconde
-    /// los paneles laterales para usarlo de tablero). Issue 12.</summary>
+    /// los paneles laterales para usarlo de tablero).</summary>
     [RelayCommand]
     void AlternarPantallaCompleta() => PantallaCompleta = !PantallaCompleta;
 
@@ -455,7 +455,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
         }
         PublicarPines();
         OnPropertyChanged(nameof(HayLeads));
-        // Centrar en los leads dentro de ~15–20 km alrededor (issue 38)
+        // Centrar en los leads dentro de ~15–20 km alrededor
         Encuadre = new EncuadreMapa(GeoCaja.De(_pinesLeads.Select(p => p.Punto))!.Value, 16, 0.15);
         MostrarAviso($"{leads.Count} leads ({op.Items.Count} OSM + {nom.Items.Count} Nominatim)",
                      error: false, positivo: true);

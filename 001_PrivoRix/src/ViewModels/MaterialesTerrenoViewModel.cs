@@ -8,7 +8,7 @@ using PrivoRix.Services;
 namespace PrivoRix.ViewModels;
 
 /// <summary>
-/// La pestaña de materiales en terreno (§terreno): lo que sale de la bodega hacia las obras.
+/// La pestaña de materiales en terreno: lo que sale de la bodega hacia las obras.
 ///
 /// En vivo: mira las tablas de <see cref="TablasQueMira"/>. No refresca mientras hay un
 /// formulario abierto ni un aviso pendiente.
@@ -46,7 +46,7 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
     public System.Collections.Generic.IReadOnlyCollection<string> TablasQueMira { get; } =
         new[] { "terr_retiros", "obra_gastos", "inventarios", "terr_marcaciones", "terr_guias" };
 
-    /// <summary>§inventario: la bodega de terreno vive en la sucursal activa. El &quot;hay&quot; del
+    /// <summary>La bodega de terreno vive en la sucursal activa. El &quot;hay&quot; del
     /// retiro es de esa bodega.</summary>
     public string BodegaNombre =>
         Services.Session.SucursalNombre.Length > 0 ? Services.Session.SucursalNombre : "la bodega";
@@ -216,7 +216,7 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
     }
 
     // =================================================================
-    // Retiro a una obra (§F2.1b)
+    // Retiro a una obra
     // =================================================================
 
     [ObservableProperty] private bool _retiroAbierto;
@@ -341,7 +341,7 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
         Aviso(salieron == 1
                 ? "Retiro anotado: salió de la bodega y quedó cargado a la obra."
                 : $"Retiro anotado: {salieron} materiales salieron de la bodega y quedaron cargados a la obra.", false);
-        // §retiro-guía: ahí mismo se ofrece la guía por todo lo retirado ese día para esa obra,
+        // Ahí mismo se ofrece la guía por todo lo retirado ese día para esa obra,
         // y si se emite se abre su PDF.
         long obra = RObra.Id, trab = RTrabajador.Id;
         var dia = RFecha ?? System.DateTime.Today;
@@ -369,7 +369,7 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
         });
     }
 
-    /// <summary>Anular un retiro — el material vuelve a la bodega (§F2.1c).</summary>
+    /// <summary>Anular un retiro — el material vuelve a la bodega.</summary>
     public void PedirAnular(RetiroTerrenoRow r)
     {
         if (!r.PuedeAnular) return;
@@ -383,7 +383,7 @@ public partial class MaterialesTerrenoViewModel : ViewModelBase, IEnVivo, IRefre
     }
 
     // =================================================================
-    // Gasto en una obra (§F2.3b) + aviso de confirmación
+    // Gasto en una obra + aviso de confirmación
     // =================================================================
 
     [ObservableProperty] private bool _gastoAbierto;

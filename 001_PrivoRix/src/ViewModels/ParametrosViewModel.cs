@@ -761,7 +761,7 @@ public partial class ParametrosViewModel : ViewModelBase
         foreach (var p in DatosPersonales.Diagnostico()) DiagnosticoLey.Add(p);
     }
 
-    // Actualización manual (punto 155): comprueba si hay una versión nueva y la instala a pedido.
+    // Actualización manual: comprueba si hay una versión nueva y la instala a pedido.
     public string VersionInstalada => $"Tienes instalada la versión {Licencia.VersionApp()}.";
 
     [ObservableProperty] private string _estadoUpd = "";

@@ -38,7 +38,7 @@ public partial class PedidosDiaViewModel : ObservableObject
     public bool PuedeRefrescarSolo => !HayCambios && !ConfirmFechaAbierto;
     /// <summary>Recarga el día sin tocar el árbol: solo si no hay nada sin guardar.</summary>
     public void Refrescar() { if (PuedeRefrescarSolo) Cargar(); }
-    /// <summary>§3.9 recarga silenciosa al entrar: si el día ya está abierto con cambios a medio armar, NO se recarga
+    /// <summary>Recarga silenciosa al entrar: si el día ya está abierto con cambios a medio armar, NO se recarga
     /// sola (se perderían); el botón Recargar ofrece guardar o descartar.</summary>
     public void AlEntrar() { if (!Cargado || PuedeRefrescarSolo) Cargar(); }
 
@@ -137,7 +137,7 @@ public partial class PedidosDiaViewModel : ObservableObject
     /// <summary>Las filas reales (las que representan despachos a un cliente), sin contar el TOTAL.</summary>
     public IEnumerable<FilaPedidoDiaRow> Despachos => Filas.Where(f => !f.EsTotal);
 
-    /// <summary>La tabla avisa a la vista cuando hay columnas nuevas o quitadas (para prearmar la grilla a una buena altura, §11.4).</summary>
+    /// <summary>La tabla avisa a la vista cuando hay columnas nuevas o quitadas (para prearmar la grilla a una buena altura).</summary>
     public event Action? ColumnasCambiaron;
     /// <summary>Pide a la vista que ponga el cursor en una celda de una fila (cantidad de una fila nueva o columna recién agregada).</summary>
     public event Action<FilaPedidoDiaRow, int>? PedirFoco;
@@ -353,7 +353,7 @@ public partial class PedidosDiaViewModel : ObservableObject
     private void Guardar() => GuardarCambios();
 
     /// <summary>
-    /// Guarda los despachos editables. Devuelve false si NO se pudo guardar (§14.3), para no seguir con una orden
+    /// Guarda los despachos editables. Devuelve false si NO se pudo guardar, para no seguir con una orden
     /// que no quedó guardada.
     /// </summary>
     public bool GuardarCambios()

@@ -10,7 +10,7 @@ namespace PrivoRix.ViewModels;
 /// <summary>
 /// Proceso: es FABRICAR un producto — pasos, máquinas, tiempos, calidad, tareas y qué se
 /// necesita para hacerlo (el despiece a fondo es de Producción). Dos vistas del mismo dato
-/// (workflow del spec 2026-05-17): el DIBUJO para ver de un vistazo cómo anda la planta
+/// (workflow): el DIBUJO para ver de un vistazo cómo anda la planta
 /// (se lee arriba a abajo: editar, tocar paso por paso con +/−) y la PLANILLA para
 /// completarlo rápido con el teclado. Cada cambio se aplica al tiro.
 /// </summary>
@@ -46,7 +46,7 @@ public partial class ProcesoViewModel : ViewModelBase
         }).ToList();
         // An empty route name leaves the plain "Proceso" title.
         var proceso = perfil.Length > 0 ? "Proceso: " + perfil : "Proceso";
-        // lo que se compra o fabrica para hacerlo: solo si ya se conoce qué lleva (2026-05-28)
+        // lo que se compra o fabrica para hacerlo: solo si ya se conoce qué lleva
         return new FlujoDatos(proceso, "Orden de producción", "Producto terminado → stock o entrega", pasos,
             perfilId is long id ? MaterialesDe(cn, id) : "");
     }
@@ -58,17 +58,14 @@ public partial class ProcesoViewModel : ViewModelBase
     /// arranque (MateriasPrimasConVenta). Las compras de la subcontratación NO hacen falta para
     /// fabricar: no cuentan ni aquí ni en el aviso — el producto está disponible porque el
     /// control externo se le aplica al final y una entrega lo deja RECIBIDO.
-    /// Centralizado en EditorProcesoService 2026-05-29 (dos copias
-    /// divergentes del mismo criterio — revisión 2026-05-30).</summary>
+    /// Centralizado en EditorProcesoService (dos copias
+    /// divergentes del mismo criterio).</summary>
     internal static string MaterialesDe(SqliteConnection cn, long perfilId)
         => EditorProcesoService.Materiales(cn, perfilId);
 
     /// <summary>Árbol de qué lleva un producto, anidado a fondo — la pestaña «Árbol» del módulo
-    /// Receta, ESTE MISMO SE USA AQUÍ (dueño 2026-05-29 «cuando apreté ajustar ya tenía unos
-    /// días iguales, incluso pensé que no estaba funcionando»: la primera pestaña del Proceso
-    /// leía «Lo que necesita» PLANO — un YOGUR decía «Leche descrema 2 L», como si ese fuera
-    /// el árbol de recetas de antes del fix del 5 de julio; el código a fondo ya existía en
-    /// RecetaViewModel pero solo lo veía quien abría el módulo Receta). Una receta se abre
+    /// Receta, ESTE MISMO SE USA AQUÍ (el código a fondo está en
+    /// RecetaViewModel). Una receta se abre
     /// mientras el hijo también tenga su receta (a 5 niveles, anillos protegidos). Léido al
     /// ARMAR la pestaña: nada se guarda.</summary>
     private static NodoArbolReceta ArmarArbol(SqliteConnection cn, long productoId, double cantidad,
@@ -111,7 +108,7 @@ public partial class ProcesoViewModel : ViewModelBase
                              rid is not null, hijos);
     }
 
-    // todo se aplica al toque (dueño 2026-05-11: «ajustes en vivo, sin guardar al final») —
+    // todo se aplica al toque (ajustes en vivo, sin guardar al final) —
     // el dibujo se rehace con cada cambio al ratito, sin perder el scroll ni el zoom
     private void Hecho(string? err, string ok)
     {
@@ -195,7 +192,7 @@ public partial class ProcesoViewModel : ViewModelBase
     public void QuitarControl(ControlEditRow c)
         => Hecho(EditorProcesoService.QuitarControl(c.C.Id), $"Control «{c.C.Nombre}» quitado.");
 
-    // ── productos que se fabrican por este camino (dueño 2026-05-18) ──
+    // ── productos que se fabrican por este camino ──
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     private void AgregarProducto()
@@ -237,7 +234,7 @@ public partial class ProcesoViewModel : ViewModelBase
     // ── paso atascado: el AVISO trae un botón que lleva a su remedio (cuello + control ajusta la estructura) ──
 
     /// <summary>Lleva al remedio del aviso de Proceso: abre el modal correcto o la pestaña que
-    /// corresponde. Sólo LEE lo cargado (dueño 2026-05-11: ajusta la estructura).</summary>
+    /// corresponde. Sólo LEE lo cargado (ajusta la estructura).</summary>
     public void Arreglar(HallazgoProcesoRow h)
     {
         var x = h.H;
@@ -381,8 +378,7 @@ public partial class ProcesoViewModel : ViewModelBase
         MaquinaNueva = r.SinMaquina ? r.Nombre : "";
         MaquinaExterna = false;
         ErrorModal = "";
-        // el aviso aparece SÓLO cuando hay productos con tiempo propio (dueño 2026-05-05 «yo
-        // aquí no hablo de ningún otro tipo de producto, ¿quién es tiempo general?»): el
+        // el aviso aparece SÓLO cuando hay productos con tiempo propio: el
         // tiempo del paso vale para todos los productos que no tienen uno especial
         PasoAyudaTiempo = r.ConTiempoPropio > 0
             ? $"Ojo: {r.ConTiempoPropio} {(r.ConTiempoPropio == 1 ? "producto tiene" : "productos tienen")} su propio tiempo en esta etapa (se usa ese); este es el tiempo general para los demás."
@@ -410,7 +406,7 @@ public partial class ProcesoViewModel : ViewModelBase
             var err = EditorProcesoService.Renombrar(r.EtapaId, PasoNombre);
             if (err is not null) { ErrorModal = err; return; }
         }
-        // 2) los tiempos del paso (dueño 2026-05-11: agrupar/preparación irían acá)
+        // 2) los tiempos del paso (agrupar/preparación irían acá)
         var min = Dec(PasoTiempo); var prep = Dec(PasoPreparacion);
         // Both times use the same rule: blank means 0 and unreadable means −1. Either negative
         // stops the save before anything about times or the machine is written.
@@ -441,7 +437,7 @@ public partial class ProcesoViewModel : ViewModelBase
         Hecho(null, $"«{PasoNombre.Trim()}» guardada.");
     }
 
-    // ── control: lecturas del sensor (v45, dueño 2026-05-11) ──
+    // ── control: lecturas del sensor ──
 
     /// <summary>El equipo entrega un número → los rangos de aquí decidirán por él.</summary>
     public bool HaySensorControl => SensorControlTxt.Length > 0;

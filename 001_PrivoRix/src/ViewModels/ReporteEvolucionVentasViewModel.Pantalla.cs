@@ -11,7 +11,7 @@ using PrivoRix.Models;
 namespace PrivoRix.ViewModels
 {
     /// <summary>
-    /// Evolución de Ventas por Producto/Servicio. v1.64.41 (§65).
+    /// Evolución de Ventas por Producto/Servicio.
     /// Cantidades por periodo (mensual o anual) para los N periodos pasados hasta hoy,
     /// con variación %, tendencia y gráfico de tendencia.
     /// </summary>
@@ -30,7 +30,7 @@ namespace PrivoRix.ViewModels
         ];
 
         [ObservableProperty] private ComboItem _periodoSel;
-        /// <summary>Número de periodos a mostrar. v1.64.61 (R0078): null = en blanco.</summary>
+        /// <summary>Número de periodos a mostrar: null = en blanco.</summary>
         [ObservableProperty] private decimal? _n;
         [ObservableProperty] private ComboItem _categoriaSel;
         [ObservableProperty] private ComboItem _subcategoriaSel;
@@ -239,7 +239,7 @@ namespace PrivoRix.ViewModels
                 }
             }
 
-            // ---- v1.64.42 (§41): en modo mensual se descartan los meses anteriores
+            // ---- En modo mensual se descartan los meses anteriores
             //      al primero con ventas ----
             if (!anual)
             {
@@ -330,7 +330,7 @@ namespace PrivoRix.ViewModels
                 // percentage, so Variacion stays null, which the export writes as "∞".
                 if (valInicial == 0 && valFinal > 0)
                 {
-                    // v1.64.42: producto nuevo — sin base para comparar, no es estable ni bajón.
+                    // Producto nuevo — sin base para comparar, no es estable ni bajón.
                     filas.Add(new EvolucionRow
                     {
                         Producto = prod, Valores = vals, Periodos = Periodos,
@@ -361,7 +361,7 @@ namespace PrivoRix.ViewModels
             _filasBase = filas;
             PintarResultados();
 
-            // ---- Recomendaciones: cantidad promedio por producto (§3) ----
+            // ---- Recomendaciones: cantidad promedio por producto ----
             var etiqueta = EsAnual ? "ANUALMENTE" : "MENSUALMENTE";
             var cmp = StringComparer.Create(InvComun.Cl, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace);
             _recBase = _datos.OrderBy(p => p.Nombre, cmp)

@@ -18,7 +18,7 @@ namespace PrivoRix.ViewModels;
 public partial class TablerosViewModel : ViewModelBase
 {
     /// <summary>
-    /// Mover una tarjeta entre columnas = cambiarle la etapa a la entidad (ADN §3.7).
+    /// Mover una tarjeta entre columnas = cambiarle la etapa a la entidad.
     /// Pasa por la misma regla de transiciones que el dropdown del detalle: el tablero
     /// no puede llevar una obra a un estado al que el backoffice no la llevaría.
     /// </summary>

@@ -254,7 +254,7 @@ public class CasilleroRow
     public required TerrenoService.Casillero C { get; init; }
     /// <summary>184 · Se pasa decidido, para que la fila no adivine el rol.</summary>
     public bool PuedeEditar { get; init; }
-    /// <summary>187 · "Dar visado" = Revisar_Casillero (Compras§61): el mismo que
+    /// <summary>"Dar visado" = Revisar_Casillero: el mismo que
     /// ya ve la pestaña, para que el botón no se le apague mientras mira.</summary>
     public bool PuedeVisar { get; init; }
 

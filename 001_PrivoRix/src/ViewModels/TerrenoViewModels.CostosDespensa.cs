@@ -23,10 +23,10 @@ using System.Net.Sockets;
 
 namespace PrivoRix.ViewModels;
 
-// Filas de las pestañas Costos por obra y Despensa de la app terreno
-// (Fase 4.10, 15/sep/2026). Mismo criterio que el resto de las filas de la
+// Filas de las pestañas Costos por obra y Despensa de la app terreno.
+// Mismo criterio que el resto de las filas de la
 // casa: clases planas con texto ya formateado para que no se calcule en
-// cada celda; colores sólo para el estado y el margen (Fase 2.10).
+// cada celda; colores sólo para el estado y el margen.
 
 /// <summary>Una fila del consolidado de costos por obra, con el texto de cada
 /// columna ya formateado (pesos, porcentaje).</summary>
@@ -104,8 +104,8 @@ public class GuiaDespensaRow
     /// Must be set at construction; every property dereferences it.
     /// </summary>
     public TerrenoService.Guia G { get; init; } = null!;
-    /// <summary>Si el cajero puede ver costos, montos y márgenes (Fase 4.10,
-    /// 24/sep/2026): sin VER_COSTOS la celda del Neto queda en blanco.</summary>
+    /// <summary>Si el cajero puede ver costos, montos y márgenes:
+    /// sin VER_COSTOS la celda del Neto queda en blanco.</summary>
     public bool VerCostos { get; init; }
     /// <summary>Cuántos retiros piden esta guía.</summary>
     public int RetirosEnlazados { get; init; }

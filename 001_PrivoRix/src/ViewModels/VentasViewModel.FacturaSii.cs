@@ -480,7 +480,7 @@ namespace PrivoRix.ViewModels
         }
 
         /// <summary>El aviso de validación SMART NO cambia de página ni abre el diff: en este programa
-        /// los avisos de validación viven en el resultado central (KLAUDE §5.3), no como modal.</summary>
+        /// los avisos de validación viven en el resultado central, no como modal.</summary>
         private string AvisoSii(string mensaje)
         {
             MostrarResultado(true, "Importar Factura SII", mensaje);
@@ -592,7 +592,7 @@ namespace PrivoRix.ViewModels
             if (medio == "carta")   { FacturaCarta(ventaId, folio); return; }
             var num = folio.Trim().Length > 0 ? " N° " + folio.Trim() : "";
             // No imprimir: la factura queda SOLO guardada en Consulta de Ventas (imprímela después,
-            // como cualquier documento del SII). Descargar PDF la baja a su carpeta FIJA (KLAUDE §15.10).
+            // como cualquier documento del SII). Descargar PDF la baja a su carpeta FIJA.
             Confirmar("Imprimir factura", "La factura" + num + " quedó guardada. ¿Cómo quieres imprimirla?",
                       $"Térmica {PrivoRix.Services.ImpresionAjustes.PapelMm} mm", "Carta",
                       () => FacturaTermicaAsync(ventaId),
@@ -628,7 +628,7 @@ namespace PrivoRix.ViewModels
             if (errC != null) { EstadoEsError = true; Estado = errC; return; }
         }
 
-        /// <summary>True si hay más de una lista de precio: solo entonces se muestra el selector (KLAUDE §5.9).</summary>
+        /// <summary>True si hay más de una lista de precio: solo entonces se muestra el selector.</summary>
         public bool HayListasPrecio => ListasPrecio.Count > 1;
     }
 }

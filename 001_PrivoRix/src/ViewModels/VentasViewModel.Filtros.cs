@@ -376,13 +376,13 @@ public partial class VentasViewModel : ViewModelBase, IRefrescable
     [ObservableProperty] private string _vrFactManualError = "";
     [ObservableProperty] private string _vrFactMedioTitulo = "¿Cómo paga el cliente?";   // factura con sherpa → precobro (B10 2026-06-23)
     [ObservableProperty] private string _vrFactMedioNota = "";
-    /// <summary>Fase 5.16 (feedback 2026-06-24): referencia de la última factura emitida, para «comprobar sin claves».</summary>
+    /// <summary>Referencia de la última factura emitida, para «comprobar sin claves».</summary>
     private string _referenciaFacturaSii = "";
     [ObservableProperty][NotifyPropertyChangedFor(nameof(MostrarEstadoFacturaSii), nameof(PuedeComprobarFacturaSii))] private string _emisionSiiId = "";
     [ObservableProperty] private string _estadoFacturaSii = "";
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ChipSiiTexto))]
-    private string _siiArchivo = "";  // feedback 2026-06-24: ruta del RCOF emitido
+    private string _siiArchivo = "";  // ruta del RCOF emitido
     [ObservableProperty] private string _ncDireccion = "";
     [ObservableProperty] private string _ncGiro = "";
     public ObservableCollection<SiiBridge.DireccionSii> NcDireccionesSii { get; } = new();
@@ -393,7 +393,7 @@ public partial class VentasViewModel : ViewModelBase, IRefrescable
     [ObservableProperty] private string _ncBotonGuardar = "Guardar cliente y usar";
     [ObservableProperty] private string _ncAviso = "";
     [ObservableProperty] private string _vrDocClienteTexto = "";
-    // Listas de precio (Fase 5.15): el cliente decide su precio. Por defecto [0] «Detallista».
+    // Listas de precio: el cliente decide su precio. Por defecto [0] «Detallista».
     [ObservableProperty] private List<ListaPrecioItem> _listasPrecio = new() { new ListaPrecioItem(0, "Detallista") };
     [ObservableProperty] private string _lineaCantidadTxt = "";   // precomputado: B5 no indexa en enlaces Axaml
     [ObservableProperty] private string _lineaPrecioTxt = "";
@@ -402,7 +402,7 @@ public partial class VentasViewModel : ViewModelBase, IRefrescable
     [ObservableProperty] private string _descuentoTodasTxt = "";   // B8: «aplicar a todas» del editor de línea
 
     /// <summary>
-    /// Ventas abiertas a la vez (feedback 2026-06-23: hasta 5). Cada item es una VentaAbierta con su carro
+    /// Ventas abiertas a la vez (hasta 5). Cada item es una VentaAbierta con su carro
     /// y editores; el carro ACTIVO vive en la propiedad Carro de este ViewModel. VentaService se mantiene
     /// sin cambios: solo se rebindea el carro activo al cambiar de pestaña.
     /// </summary>

@@ -14,7 +14,7 @@ using PrivoRix.Services.Calidad;
 namespace PrivoRix.Views;
 
 /// <summary>
-/// Calidad AMFE · v1.21.0-f28.
+/// Calidad AMFE.
 ///
 /// Vista de Calidad / Instrumentacion. Dos pestanas, cada una con su lista
 /// (izquierda) y su detalle (derecha):

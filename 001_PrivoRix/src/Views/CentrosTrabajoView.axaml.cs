@@ -12,7 +12,7 @@ namespace PrivoRix.Views
         public CentrosTrabajoView()
         {
             InitializeComponent();
-            // Trampolín de botón por tagueo (STRATEGY §11): acciones de fila
+            // Trampolín de botón por tagueo: acciones de fila
             AddHandler(Button.ClickEvent, (_, e) =>
             {
                 if (e.Source is not Avalonia.Visual v ||

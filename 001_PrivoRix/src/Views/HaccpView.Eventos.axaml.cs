@@ -8,7 +8,7 @@ using PrivoRix.ViewModels;
 
 namespace PrivoRix.Views;
 
-/// <summary>Fase 9 - Lista de verificación: capa H.A.C.C.P.
+/// <summary>Lista de verificación: capa H.A.C.C.P.
 /// El click en el botón de icono o el doble click en la fila de la tabla de peligros abre su ficha;
 /// Escape cierra la ficha abierta.</summary>
 public partial class HaccpView : UserControl

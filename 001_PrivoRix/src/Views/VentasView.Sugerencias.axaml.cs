@@ -31,7 +31,7 @@ namespace PrivoRix.Views
                 // (persona, detalle): solo seleccionan/listan estando vacío.
                 // Antes el Enter sacaba del texto incierto aunque el autocomplete
                 // hubiera elegido un valor válido — así se olvidaban persona y
-                // detalle en cada venta (2026-06-06).
+                // detalle en cada venta.
                 if (DataContext is VentasViewModel { PuedeConsumirEnterVacio: true })
                 {
                     // While the view model reports true, Enter is swallowed here and the sale is
