@@ -97,8 +97,8 @@ public partial class App : Application
         Services.Plataforma.MostrarVoucherTexto = Views.VoucherWindow.MostrarTexto;
         Services.Plataforma.MostrarVoucherVenta = Views.VoucherWindow.Mostrar;
         Services.Plataforma.MostrarVistaPreviaImpresion = Views.VistaPreviaImpresionWindow.Mostrar;
-        Services.Plataforma.CrearCliente = async () => (object?)await Views.ClienteWindow.Mostrar();
-        Services.Plataforma.CrearProveedor = async () => (object?)await Views.ProveedorWindow.Mostrar();
+        Services.Plataforma.CrearCliente = async () => await Views.ClienteWindow.Mostrar();
+        Services.Plataforma.CrearProveedor = async () => await Views.ProveedorWindow.Mostrar();
         Services.Plataforma.CerrarAplicacion = () => (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
         // Abrir un archivo con la app del sistema.
         Services.Plataforma.AbrirEnSistema = ruta =>

@@ -351,7 +351,7 @@ public partial class EditorRico : UserControl
         foreach (var (rotulo, clave, puntos) in new[]
         {
             ("Pequeño", (string?)"small", 10.5),
-            ("Normal", (string?)null, 12.5),
+            ("Normal", null, 12.5),
             ("Grande", (string?)"large", 15.5),
             ("Enorme", (string?)"huge", 19.0),
         })

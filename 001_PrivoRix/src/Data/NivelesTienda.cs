@@ -83,7 +83,7 @@ public static class NivelesTienda
     /// <summary>El general de hoy. <paramref name="cn"/> es el que ya anda por la base del sitio.</summary>
     public static bool General(SqliteConnection cn)
         => Db.Scalar<string>(cn, "SELECT valor FROM tienda_web_contenido WHERE clave = $c AND borrado = 0",
-               ("$c", (object)ClaveGeneral)) == "1";
+               ("$c", ClaveGeneral)) == "1";
 
     /// <summary>
     /// El general de hoy por su cuenta, con su propia conexión. Si no se puede leer, no manda.
@@ -115,7 +115,7 @@ public static class NivelesTienda
         // A null, zero or negative id never queries the database and reads as "no level", so it
         // never forces anything.
         if (id is null or <= 0) return null;
-        var r = Db.Query(cn, $"SELECT nombre, venta_online, modo_catalogo FROM {tabla} WHERE id = $id", ("$id", (object)id));
+        var r = Db.Query(cn, $"SELECT nombre, venta_online, modo_catalogo FROM {tabla} WHERE id = $id", ("$id", id));
         // A missing row is treated like an unknown parent.
         if (r.Count == 0) return null;
         // Only the stored value 1 counts as on. Any other number reads as off, and a null name
@@ -139,7 +139,7 @@ public static class NivelesTienda
     {
         // Any stored value counts as done, even one that is not "1". The check reads only that the
         // key exists.
-        if (Db.Scalar<string>(cn, "SELECT valor FROM ui_prefs WHERE clave = $c", ("$c", (object)MarcaMigracion)) is not null)
+        if (Db.Scalar<string>(cn, "SELECT valor FROM ui_prefs WHERE clave = $c", ("$c", MarcaMigracion)) is not null)
             return -1;
 
         int n = 0;
@@ -162,7 +162,7 @@ public static class NivelesTienda
         // The mark is written inside the same transaction as the updates, so a crash before Commit
         // leaves neither the mark nor the updates, and the next run redoes everything. The upsert
         // keeps a rerun from failing on an existing mark.
-        Db.Execute(cn, "INSERT INTO ui_prefs (clave, valor) VALUES ($c, '1') ON CONFLICT (clave) DO UPDATE SET valor = '1'", ("$c", (object)MarcaMigracion));
+        Db.Execute(cn, "INSERT INTO ui_prefs (clave, valor) VALUES ($c, '1') ON CONFLICT (clave) DO UPDATE SET valor = '1'", ("$c", MarcaMigracion));
         tx.Commit();
         return n;
     }

@@ -413,7 +413,7 @@ public static class CajaService
         var r = new TotalesRango();
         // The same parameter set is reused by every query below. Each query must therefore use
         // exactly $d, $h, $s and $u.
-        var p = new[] { ("$d", (object)d), ("$h", h), ("$s", (object)sucursalId), ("$u", (object)usuarioId) };
+        var p = new[] { ("$d", d), ("$h", h), ("$s", sucursalId), ("$u", (object)usuarioId) };
         var porMedioMap = new Dictionary<string, double>();
         // Se normaliza y colapsa por medio en C#: variantes como 'TRANSFER' o
         // 'TARJETAS (DEB. CRED.)' se suman a su medio canónico.

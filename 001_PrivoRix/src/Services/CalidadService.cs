@@ -770,7 +770,7 @@ public static class CalidadService
         // Counts rejected inspections per control, inside the same 2000-row cap as Inspecciones.
         var porConteo = Inspecciones(desde, hasta).Where(i => !i.Aprobado)
             .GroupBy(i => "Rechazo: " + i.Punto).Select(g => (g.Key, (double)g.Count()));
-        var porMotivo = nc.GroupBy(n => n.Motivo).Select(g => (g.Key, porCantidad ? g.Sum(x => x.Cantidad) : (double)g.Count()));
+        var porMotivo = nc.GroupBy(n => n.Motivo).Select(g => (g.Key, porCantidad ? g.Sum(x => x.Cantidad) : g.Count()));
         // Rejected inspections have no quantity, so they only take part in the count view.
         var rechazos = porCantidad ? Enumerable.Empty<(string, double)>() : porConteo;
         // Items with zero are left out, so an empty period gives an empty list.

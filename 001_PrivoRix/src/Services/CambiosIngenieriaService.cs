@@ -161,7 +161,7 @@ public static partial class CambiosIngenieriaService {
         long num = Db.Scalar<long>(cn, "SELECT IFNULL(MAX(numero),0) + 1 FROM fabrica_cambios");
         p.Add(("$n", num)); p.Add(("$f", F(DateTime.Today)));
         // A session with no logged-in user stores NULL as the creator instead of zero.
-        p.Add(("$u", Session.UserId > 0 ? Session.UserId : (object?)null));
+        p.Add(("$u", Session.UserId > 0 ? Session.UserId : null));
         Db.Execute(cn, """
                          INSERT INTO fabrica_cambios (numero, fecha, titulo, motivo, descripcion, producto_id, documento_id, reclamo_id, disposicion, vigencia, observacion, usuario_id)
                          VALUES ($n, $f, $t, $m, $d, $p, $doc, $r, $di, $v, $o, $u)

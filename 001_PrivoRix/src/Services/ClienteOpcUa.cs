@@ -407,7 +407,7 @@ public sealed class ClienteOpcUa
         6 => (l.I32(), null),                          // Int32
         7 => (l.U32(), null),                          // UInt32
         8 => (l.I64(), null),                          // Int64
-        9 => ((double)(ulong)l.I64(), null),           // UInt64
+        9 => ((ulong)l.I64(), null),           // UInt64
         10 => (l.Flotante(), null),                    // Float
         11 => (l.Doble(), null),                       // Double
         12 => NumeroDeTexto(l.Texto()),                // String (texto con número)

@@ -36,8 +36,8 @@ namespace PrivoRix.Services
                 INSERT INTO auditoria_eventos (usuario_id, usuario_nombre, sucursal_id, sucursal_nombre,
                     modulo, accion, entidad, entidad_id, referencia, datos_json, severidad)
                 VALUES ($u, $un, $s, $sn, $m, $a, $e, $eid, $r, $d, $sev)",
-                    ("$u", Session.UserId > 0 ? Session.UserId : (object?)null),
-                    ("$un", Session.Usuario), ("$s", Session.SucursalId > 0 ? Session.SucursalId : (object?)null),
+                    ("$u", Session.UserId > 0 ? Session.UserId : null),
+                    ("$un", Session.Usuario), ("$s", Session.SucursalId > 0 ? Session.SucursalId : null),
                     ("$sn", sucursal),
                     ("$m", modulo), ("$a", accion), ("$e", entidad),
                     ("$eid", entidadId), ("$r", referencia),
@@ -272,7 +272,7 @@ namespace PrivoRix.Services
                             salida, precio_unit, subtotal, usuario_id)
                         VALUES ($p, $s, 'VENTA', 'FACTURA', $doc, $c, $pu, $st, $u)",
                             ("$p", pip), ("$s", newSucursalId),
-                            ("$doc", long.TryParse(docNumero, out var dn) ? dn : (object?)null),
+                            ("$doc", long.TryParse(docNumero, out var dn) ? dn : null),
                             ("$c", lineQty), ("$pu", pu),
                             ("$st", Math.Round(lineQty * pu, 2)), ("$u", Session.UserId));
                     }

@@ -572,7 +572,7 @@ public static partial class Contratos
                 ("$es", estado), ("$ar", archivo.Length > 0 ? archivo : null),
                 ("$cb", Session.UserId > 0
                         && Db.Scalar<long>(cn, "SELECT COUNT(*) FROM usuarios WHERE id = $u", ("$u", Session.UserId)) > 0
-                    ? (object)Session.UserId : null));
+                    ? Session.UserId : null));
             return (Db.LastInsertId(cn), null);
         }
         catch (Exception ex)

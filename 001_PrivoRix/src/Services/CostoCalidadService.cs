@@ -296,7 +296,7 @@ public static class CostoCalidadService
                 ("$f", F(fecha)), ("$c", categoria), ("$n", concepto), ("$m", Math.Round(monto)), ("$d", (detalle ?? "").Trim()), ("$i", id));
         else
             Db.Execute(cn, "INSERT INTO fabrica_costos_calidad (fecha, categoria, concepto, monto, detalle, usuario_id) VALUES ($f, $c, $n, $m, $d, $u)",
-                ("$f", F(fecha)), ("$c", categoria), ("$n", concepto), ("$m", Math.Round(monto)), ("$d", (detalle ?? "").Trim()), ("$u", Session.UserId > 0 ? (object)Session.UserId : null));
+                ("$f", F(fecha)), ("$c", categoria), ("$n", concepto), ("$m", Math.Round(monto)), ("$d", (detalle ?? "").Trim()), ("$u", Session.UserId > 0 ? Session.UserId : null));
         return null;
     }
 

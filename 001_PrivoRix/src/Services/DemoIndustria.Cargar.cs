@@ -216,7 +216,7 @@ public static partial class DemoIndustria
                     foreach (var i in r.Insumos.Take(3))
                     {
                         var l = LotesService.GuardarLote(null, "INSUMO", ids[i.Cod], null, "", hoy.AddDays(-40),
-                                  i.Unidad is "kg" or "lt" ? hoy.AddDays(rnd.Next(4, 120)) : (DateTime?)null, 2000, i.Proveedor, "").Item1;
+                                  i.Unidad is "kg" or "lt" ? hoy.AddDays(rnd.Next(4, 120)) : null, 2000, i.Proveedor, "").Item1;
                         // The "is" pattern binds before "&&", so only the first input of these
                         // four rubros is held.
                         if (i == r.Insumos[0] && r.Nombre is "Quesería" or "Conservas" or "Cecinas" or "Chocolatería")

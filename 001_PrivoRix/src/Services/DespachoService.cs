@@ -237,7 +237,7 @@ public static class DespachoService
             var cant = Num(r["cantidad"]); var sub = Num(r["subtotal"]);
             // A LEFT JOIN miss comes back as null, and that null marks the line as pending (see
             // `Pendiente`).
-            long? despId = r["despacho_id"] == null ? (long?)null : Convert.ToInt64(r["despacho_id"]);
+            long? despId = r["despacho_id"] == null ? null : Convert.ToInt64(r["despacho_id"]);
             return new Linea(detId, ventaId, linea, fecha, tipo, doc, total, adeu, estPago, raz, rut, ciu, cod, prodNom,
                              cant, sub, despId, r["despacho_numero"] == null ? 0L : Convert.ToInt64(r["despacho_numero"]),
                              Texto(r["despacho_estado"]), Convert.ToInt64(r["tiene_pdf"] ?? 0L) == 1,
@@ -307,7 +307,7 @@ public static class DespachoService
                                  VALUES ($n, $f, 'PREPARADO', $r, $v, $o, $u, $s)",
                     ("$n", numero), ("$f", fecha.ToString("yyyy-MM-dd")), ("$r", Corta(responsable, 120)),
                     ("$v", Corta(vehiculo, 60)), ("$o", (observaciones ?? "").Trim()),
-                    ("$u", u > 0 ? u : (object?)null), ("$s", s > 0 ? s : (object?)null));
+                    ("$u", u > 0 ? u : null), ("$s", s > 0 ? s : null));
                 id = Db.LastInsertId(cn);
             }
             int ok = 0;

@@ -21,7 +21,7 @@ public static class DocumentoVenta
         // A missing sale gives null so the caller can report it instead of failing.
         if (r is null) return null;
         return new Venta(ventaId, r["tipo"] as string ?? "", ((string)(r["folio"] ?? "")).Trim(),
-            r["cliente"] as string ?? "", Convert.ToDouble(r["total"] ?? 0.0), Convert.ToInt64(r["id_cliente"] ?? (object)0L));
+            r["cliente"] as string ?? "", Convert.ToDouble(r["total"] ?? 0.0), Convert.ToInt64(r["id_cliente"] ?? 0L));
     }
 
     public static bool EsBoleta(string tipo) => string.Equals(tipo.Trim(), "BOLETA", StringComparison.OrdinalIgnoreCase);

@@ -72,8 +72,8 @@ public static class DocumentosService
         if (Db.Scalar<long>(cn, "SELECT COUNT(*) FROM fabrica_documentos WHERE upper(codigo) = $c AND IFNULL(borrado,0) = 0 AND id <> $i",
                 ("$c", codigo), ("$i", id ?? 0)) > 0)
             return (0, $"Ya hay un documento con el código {codigo}.");
-        var pars = new[] { ("$c", (object)codigo), ("$t", titulo), ("$ti", tipo), ("$p", (object?)productoId),
-            ("$e", (object?)etapaId), ("$a", (object)(activo ? 1 : 0)), ("$i", id ?? 0) };
+        var pars = new[] { ("$c", codigo), ("$t", titulo), ("$ti", tipo), ("$p", productoId),
+            ("$e", etapaId), ("$a", (object)(activo ? 1 : 0)), ("$i", id ?? 0) };
         if (id is > 0)
         {
             Db.Execute(cn, @"UPDATE fabrica_documentos SET codigo = $c, titulo = $t, tipo = $ti, producto_id = $p, etapa_id = $e, activo = $a,

@@ -675,7 +675,7 @@ public static partial class EscanerFacturas
                                  VALUES ($fe, $fo, $d, $t, $p, $a, $g, $v, $vp, $ve, $o)",
                     ("$fe", fechaIso), ("$fo", f.Folio), ("$d", descripcion.Trim()),
                     ("$t", f.Total), ("$p", pago), ("$a", pago == "DEBE" ? f.Total : 0),
-                    ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : (object)DBNull.Value), ("$o", OrigenEscaner));
+                    ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : DBNull.Value), ("$o", OrigenEscaner));
                 // last_insert_rowid is per connection, so it must run on this same connection
                 // right after the insert and before any other insert.
                 long boletaId = Db.Scalar<long>(cn, "SELECT last_insert_rowid()");
@@ -713,7 +713,7 @@ public static partial class EscanerFacturas
                 Db.Execute(cn,
                     @"UPDATE compras_factura SET tipo_gasto = CASE WHEN TRIM(IFNULL(tipo_gasto,'')) = '' THEN $g ELSE tipo_gasto END,
                                          visado = $v, visado_por = $vp, visado_en = $ve, origen_doc = $o WHERE id = $c",
-                    ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : (object)DBNull.Value), ("$o", OrigenEscaner), ("$c", esperaId));
+                    ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : DBNull.Value), ("$o", OrigenEscaner), ("$c", esperaId));
 
                 GuardarDocumento(cn, esperaId, null, doc);
                 tx.Commit();
@@ -742,7 +742,7 @@ public static partial class EscanerFacturas
                 ("$i", f.Iva), ("$to", f.Total), ("$p", pagoCompra),
                 ("$a", pagoCompra == "DEBE" ? f.Total : 0), ("$no", f.Notas.Trim()),
                 ("$s", Session.SucursalId > 0 ? Session.SucursalId : Db.Scalar<long>(cn, "SELECT MIN(id) FROM sucursales")),
-                ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : (object)DBNull.Value), ("$o", OrigenEscaner));
+                ("$g", f.TipoGasto), ("$v", visar ? Visada : Pendiente), ("$vp", visar ? usuario : ""), ("$ve", visar ? ahora : DBNull.Value), ("$o", OrigenEscaner));
             long compraId = Db.Scalar<long>(cn, "SELECT last_insert_rowid()");
 
             // Lines without a description are dropped, matching the filter in the completion path.

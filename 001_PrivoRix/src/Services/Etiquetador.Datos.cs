@@ -416,7 +416,7 @@ namespace PrivoRix.Services
                     // salen solo las etiquetas de los cilindros que calzan
                     var mis = palabra.Length > 0 && códigos.Any(c => c.Contains(palabra, StringComparison.OrdinalIgnoreCase))
                               && !nombre.Contains(palabra, StringComparison.OrdinalIgnoreCase)
-                              ? códigos.Where(c => c.Contains(palabra, StringComparison.OrdinalIgnoreCase)) : (IEnumerable<string>)códigos;
+                              ? códigos.Where(c => c.Contains(palabra, StringComparison.OrdinalIgnoreCase)) : códigos;
                     lista.AddRange(mis.Select(c => new Item(c, nombre, 0, 0, unidad)));
                 }
                 else lista.Add(new Item(Convert.ToString(r["codigo"]) ?? "", nombre, precio, oferta, unidad));

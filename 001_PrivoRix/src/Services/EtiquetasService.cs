@@ -416,7 +416,7 @@ public static class EtiquetasService
                                  FROM productos p LEFT JOIN unidades u ON u.id = p.unidad_id
                                 WHERE p.activo = 1 AND ($t = '%%' OR lower(p.nombre) LIKE $t OR lower(p.codigo) LIKE $t)
                                 ORDER BY p.nombre LIMIT " + max,
-            ("$t", (object)t)).Select(r => new ProductoEtq(
+            ("$t", t)).Select(r => new ProductoEtq(
                 Convert.ToInt64(r["id"]), Convert.ToString(r["codigo"]) ?? "", Convert.ToString(r["nombre"]) ?? "",
                 Convert.ToDouble(r["precio_venta"], Inv), Convert.ToDouble(r["oferta"], Inv),
                 Convert.ToString(r["unidad"]) ?? "")).ToList();
@@ -533,7 +533,7 @@ public static class EtiquetasService
                          VALUES ($c, $f, $cl, $d, $e, $o, $u)",
             ("$c", codigo), ("$f", cuando.ToString("yyyy-MM-dd HH:mm:ss", Inv)),
             ("$cl", clienteId), ("$d", destino), ("$e", Armado), ("$o", (observacion ?? "").Trim()),
-            ("$u", Session.UserId > 0 ? Session.UserId : (object)null));
+            ("$u", Session.UserId > 0 ? Session.UserId : null));
         // The new id must be read right after the pallet INSERT, before the item INSERTs change
         // the last insert id.
         long id = Db.LastInsertId(cn);

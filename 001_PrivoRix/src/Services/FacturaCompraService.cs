@@ -618,7 +618,7 @@ namespace PrivoRix.Services
                     // The state is written on every payment, so a payment on an ANULADO row sets
                     // it to DEBE or PAGADO.
                     Db.Execute(cn, "UPDATE compras_factura SET pago = $p, adeudado = $a WHERE id = $id",
-                        ("$p", nuevo == 0 ? (object)"PAGADO" : "DEBE"), ("$a", nuevo), ("$id", id));
+                        ("$p", nuevo == 0 ? "PAGADO" : "DEBE"), ("$a", nuevo), ("$id", id));
                 }
                 tx.Commit();
                 return null;

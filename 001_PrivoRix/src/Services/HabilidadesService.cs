@@ -124,8 +124,8 @@ public static class HabilidadesService
         // unused.
         var p = new[]
         {
-            ("$n", (object)nombre), ("$a", ini.ToString(@"hh\:mm", Inv)), ("$b", hfin.ToString(@"hh\:mm", Inv)),
-            ("$d", (object)dias), ("$c", (object)(string.IsNullOrWhiteSpace(color) ? "#0F6CBD" : color)),
+            ("$n", nombre), ("$a", ini.ToString(@"hh\:mm", Inv)), ("$b", hfin.ToString(@"hh\:mm", Inv)),
+            ("$d", dias), ("$c", string.IsNullOrWhiteSpace(color) ? "#0F6CBD" : color),
             ("$x", activo ? 1 : 0), ("$i", (object)(id ?? 0L)),
         };
         if (id is > 0)
@@ -153,7 +153,7 @@ public static class HabilidadesService
     {
         using var cn = Db.Open();
         Db.Execute(cn, "UPDATE fabrica_operarios SET turno_id = $t, updated_at = datetime('now','localtime') WHERE id = $o",
-            ("$t", (object?)turnoId), ("$o", operarioId));
+            ("$t", turnoId), ("$o", operarioId));
     }
 
     // ---- quién está hoy ------------------------------------------------------------------

@@ -77,7 +77,7 @@ public static partial class IndustriaService
                                            FROM fabrica_mant_planes p JOIN fabrica_centros c ON c.id = p.centro_id ORDER BY c.nombre, p.tarea"))
         {
             long id = Convert.ToInt64(r["id"]), centroId = Convert.ToInt64(r["centro_id"]);
-            var desde = (DateTime?)LeerTs(r["desde"]) ?? t0;
+            var desde = LeerTs(r["desde"]) ?? t0;
             var ultimaRegistrada = LeerTs(Db.Scalar<string>(cn,
                 "SELECT MAX(fecha) FROM fabrica_mant_registros WHERE plan_id = $p", ("$p", id)));
             // The count starts from the latest recorded maintenance for this plan; with none, it
@@ -89,7 +89,7 @@ public static partial class IndustriaService
 
             // Only the date part is used, and a value of 0 turns off the by-days rule, leaving
             // porFecha null.
-            DateTime? porFecha = cadaDias > 0 ? ultima.Date.AddDays(cadaDias) : (DateTime?)null;
+            DateTime? porFecha = cadaDias > 0 ? ultima.Date.AddDays(cadaDias) : null;
             double horasDesdeUltima = cadaHoras > 0 ? HorasDeUso(cn, centroId, ultima) : 0;
 
             // The plan is overdue if either limit is reached: the date is on or before today, or
@@ -166,9 +166,9 @@ public static partial class IndustriaService
                                ORDER BY r.fecha DESC, r.id DESC",
                 ("$d", F(desde)), ("$h", F(hasta)), ("$c", centroId))
             .Select(r => new RegistroMant(Convert.ToInt64(r["id"]), Convert.ToInt64(r["centro_id"]), Convert.ToString(r["centro"]) ?? "",
-                r["plan_id"] == null ? null : (long?)Convert.ToInt64(r["plan_id"]),
+                r["plan_id"] == null ? null : Convert.ToInt64(r["plan_id"]),
                 Convert.ToString(r["tipo"]) ?? "",
-                (DateTime?)LeerTs(r["fecha"]) ?? DateTime.Today,
+                LeerTs(r["fecha"]) ?? DateTime.Today,
                 Convert.ToString(r["descripcion"]) ?? "", Convert.ToDouble(r["minutos"]), Convert.ToDouble(r["costo"]),
                 Convert.ToString(r["usuario"]) ?? ""))
             .ToList();

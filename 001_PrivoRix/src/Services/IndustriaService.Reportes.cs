@@ -147,7 +147,7 @@ public static partial class IndustriaService
                                 FROM fabrica_paradas p JOIN fabrica_centros c ON c.id = p.centro_id
                                WHERE substr(p.inicio,1,10) <= $h AND (p.fin IS NULL OR substr(p.fin,1,10) >= $d) AND ($c IS NULL OR p.centro_id = $c)
                                ORDER BY p.inicio DESC",
-                ("$d", F(desde)), ("$h", F(hasta)), ("$c", (object)centroId))
+                ("$d", F(desde)), ("$h", F(hasta)), ("$c", centroId))
             .Select(r =>
             {
                 // A start that cannot be read is treated as now, so an open stoppage of that kind

@@ -135,7 +135,7 @@ public static class InstrumentosService
         "INSERT INTO fabrica_calibraciones (instrumento_id, fecha, resultado, certificado, costo, observacion, usuario_id) VALUES ($i, $f, $r, $c, $co, $o, $u)",
         ("$i", instrumentoId), ("$f", fecha.ToString("yyyy-MM-dd", Inv)), ("$r", resultado),
         ("$c", (certificado ?? "").Trim()), ("$co", Math.Round(costo)), ("$o", (observacion ?? "").Trim()),
-        ("$u", Session.UserId > 0 ? (object)Session.UserId : null));
+        ("$u", Session.UserId > 0 ? Session.UserId : null));
     return null;
   }
 

@@ -206,7 +206,7 @@ public static class ListasPrecioService
 
     public static void AsignarACliente(SqliteConnection cn, long clienteId, long? listaId)
         => Db.Execute(cn, @"UPDATE clientes SET lista_precio_id = $l WHERE id = $c",
-            ("$l", (object?)( listaId is > 0 ? listaId : null)), ("$c", clienteId));
+            ("$l", listaId is > 0 ? listaId : null), ("$c", clienteId));
 
     /// <summary>El precio que toca cobrar de un producto: el de su lista si la tiene (> 0), si
     /// no el detallista.</summary>

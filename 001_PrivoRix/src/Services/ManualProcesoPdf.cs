@@ -315,7 +315,7 @@ public static class ManualProcesoPdf
                 Alto(22);
                 int dx = es ? 22 : 0;
                 // Children sit 22 further right with a pale badge; parents get the stage colour.
-                pdf.Rect(X + dx, y - 1, 22, 15, es ? Suave : color, es ? Linea : (string?)null, 0.6, 7, 7, 7, 7);
+                pdf.Rect(X + dx, y - 1, 22, 15, es ? Suave : color, es ? Linea : null, 0.6, 7, 7, 7, 7);
                 pdf.Texto(X + dx + 11, y + 2, num, 8, true, es ? Oscuro : "#FFFFFF", 1);
                 pdf.Texto(X + dx + 30, y + 1, t.Nombre + (t.MinEstimado > 0 ? "  (" + Min(t.MinEstimado) + ")" : ""), es ? 10 : 11, !es, Oscuro);
                 y += 18;

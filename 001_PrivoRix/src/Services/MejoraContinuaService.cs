@@ -175,7 +175,7 @@ public static class MejoraContinuaService
                 @"UPDATE fabrica_smed_pasos SET descripcion = $d, minutos = $m, tipo = $t, minutos_meta = $mm, mejora = $me,
                                     updated_at = datetime('now','localtime') WHERE id = $i",
                 ("$d", descripcion), ("$m", System.Math.Round(minutos, 1)), ("$t", tipo),
-                ("$mm", minutosMeta is { } q ? System.Math.Round(q, 1) : (object?)null), ("$me", (mejora ?? "").Trim()),
+                ("$mm", minutosMeta is { } q ? System.Math.Round(q, 1) : null), ("$me", (mejora ?? "").Trim()),
                 ("$i", id.Value));
             return (id.Value, null);
         }
@@ -188,7 +188,7 @@ public static class MejoraContinuaService
         Db.Execute(cn,
             @"INSERT INTO fabrica_smed_pasos (etapa_id, orden, descripcion, minutos, tipo, minutos_meta, mejora) VALUES ($e, $o, $d, $m, $t, $mm, $me)",
             ("$e", etapaId), ("$o", orden), ("$d", descripcion), ("$m", System.Math.Round(minutos, 1)),
-            ("$t", tipo), ("$mm", minutosMeta is { } m2 ? System.Math.Round(m2, 1) : (object?)null), ("$me", (mejora ?? "").Trim()));
+            ("$t", tipo), ("$mm", minutosMeta is { } m2 ? System.Math.Round(m2, 1) : null), ("$me", (mejora ?? "").Trim()));
         return (Db.LastInsertId(cn), null);
     }
 

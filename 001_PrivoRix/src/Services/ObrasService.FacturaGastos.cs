@@ -117,11 +117,11 @@ namespace PrivoRix.Services
                     Cantidad = 1, PrecioUnitario = total, Descripcion = desc } };
                 // Finalizar runs on its own connection path. The certificate is linked only after
                 // it succeeds, so a failed sale leaves the certificate uninvoiced.
-                var r = VentaService.Finalizar(lineas, "FACTURA", folio, (long?)null,
+                var r = VentaService.Finalizar(lineas, "FACTURA", folio, null,
                     "DEBE", clienteId, Convert.ToString(cli["razon_social"]) ?? "", Convert.ToString(cli["rut"]) ?? "",
                     "", "", "",
                     $"Obra {o.Codigo}: estado de pago N° {ep["numero"]}", null, true, null,
-                    (long?)null, 0L, 0L, true);
+                    null, 0L, 0L, true);
                 if (r.Error != null) return (0, r.Error);
                 // This update is not in one transaction with the sale. If it fails, the catch
                 // returns the error while the sale already exists.
@@ -184,7 +184,7 @@ namespace PrivoRix.Services
             // never treated as material.
             Db.Execute(cn, @"INSERT INTO obra_gastos (obra_id, partida_id, fecha, tipo, descripcion, proveedor, documento, monto, usuario_id)
                          VALUES ($o, $p, $f, $t, $d, $pr, $do, $m, $u)",
-                ("$o", obraId), ("$p", partidaId is > 0 ? partidaId : (long?)null), ("$f", F(fecha)), ("$t", tipo),
+                ("$o", obraId), ("$p", partidaId is > 0 ? partidaId : null), ("$f", F(fecha)), ("$t", tipo),
                 ("$d", descripcion.Trim()), ("$pr", (proveedor ?? "").Trim()), ("$do", (documento ?? "").Trim()),
                 ("$m", Math.Round(monto, 2)), ("$u", Usuario));
             return null;
@@ -221,7 +221,7 @@ namespace PrivoRix.Services
             // and MaterialesObra add up.
             Db.Execute(cn, @"INSERT INTO obra_gastos (obra_id, partida_id, fecha, tipo, descripcion, proveedor, documento, monto, producto_id, cantidad, sucursal_id, usuario_id)
                          VALUES ($o, $pa, $f, 'MATERIAL', $d, 'Bodega', '', $m, $pr, $c, $s, $u)",
-                ("$o", obraId), ("$pa", partidaId is > 0 ? partidaId : (long?)null), ("$f", F(fecha)), ("$d", Convert.ToString(p["nombre"])),
+                ("$o", obraId), ("$pa", partidaId is > 0 ? partidaId : null), ("$f", F(fecha)), ("$d", Convert.ToString(p["nombre"])),
                 ("$m", Math.Round(cantidad * pu, 2)), ("$pr", productoId), ("$c", Math.Round(cantidad, 4)), ("$s", suc), ("$u", Usuario));
             t.Commit();
             return null;

@@ -59,12 +59,12 @@ namespace PrivoRix.Services
             // commit together. The breakdown is always replaced as a whole, never merged.
             using var tx = cn.BeginTransaction();
             var p = new[] {
-                ("$o", (object)obraId), ("$it", (object)(item ?? "").Trim()), ("$d", (object)descripcion),
-                ("$u", (object)(unidad ?? "").Trim()), ("$c", (object)Math.Round(cantidad, 4)),
-                ("$pm", (object?)(precioManual.HasValue ? Math.Round(precioManual.Value, 2) : null)),
-                ("$a", (object)(adicional ? 1 : 0)),
-                ("$fi", (object?)(inicio == null ? null : F(inicio.Value))),
-                ("$ff", (object?)(fin == null ? null : F(fin.Value))),
+                ("$o", obraId), ("$it", (item ?? "").Trim()), ("$d", descripcion),
+                ("$u", (unidad ?? "").Trim()), ("$c", Math.Round(cantidad, 4)),
+                ("$pm", precioManual.HasValue ? Math.Round(precioManual.Value, 2) : null),
+                ("$a", adicional ? 1 : 0),
+                ("$fi", inicio == null ? null : F(inicio.Value)),
+                ("$ff", fin == null ? null : F(fin.Value)),
                 ("$i", (object)(id ?? 0))
             };
             if (id.HasValue && id.Value > 0)

@@ -245,7 +245,7 @@ public static class OrdenTrabajoService
         if (pagarEnActo)
         {
             medioSigno = formaPago.Length > 0 ? formaPago : "EFECTIVO";
-            medioId = medioSigno switch { "EFECTIVO" => 1, "TRANSFERENCIA" => 2, "TARJETA" => 3, _ => (long?)null };
+            medioId = medioSigno switch { "EFECTIVO" => 1, "TRANSFERENCIA" => 2, "TARJETA" => 3, _ => null };
         }
 
         string clienteNombre = S(o["cli"]);
@@ -295,7 +295,7 @@ public static class OrdenTrabajoService
         if (pagoEstado == "PAGADO")
         {
             string fp = (formaPago ?? "").ToUpperInvariant();
-            long? medioNuevo = fp switch { "EFECTIVO" => 1, "TRANSFERENCIA" => 2, "TARJETA" => 3, _ => (long?)null };
+            long? medioNuevo = fp switch { "EFECTIVO" => 1, "TRANSFERENCIA" => 2, "TARJETA" => 3, _ => null };
             if (medioNuevo is null) return "Medio de pago no válido";
             if (actual == "DEBE") return VentaService.MarcarPagada(ventaId, medioNuevo.Value, fp);
             if (actual == "PAGADO" && !(v["medio_pago_id"] is long ml && ml == medioNuevo.Value))

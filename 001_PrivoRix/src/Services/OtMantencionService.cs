@@ -118,7 +118,7 @@ public static partial class OtMantencionService
             """, ("$n", num), ("$f", Ts(cuando)), ("$c", centroId), ("$t", tipo), ("$p", planId),
             ("$pr", Prioridades.Contains(prioridad) ? prioridad : "MEDIA"), ("$d", descripcion.Trim()),
             ("$s", (solicitante ?? "").Trim()), ("$pa", paradaId),
-            ("$u", Session.UserId > 0 ? Session.UserId : (object?)null));
+            ("$u", Session.UserId > 0 ? Session.UserId : null));
         var id = Db.LastInsertId(cn);
         foreach (var q in chequeos.Where(x => x.Trim().Length > 0))
             Db.Execute(cn, "INSERT INTO fabrica_mant_ot_chequeo (ot_id, que) VALUES ($o, $q)", ("$o", id), ("$q", q.Trim()));
@@ -335,7 +335,7 @@ public static partial class OtMantencionService
     private static DateTime? Fecha(object? v)
     {
         var s = Convert.ToString(v, Inv);
-        return DateTime.TryParse(s, Inv, DateTimeStyles.None, out var d) ? d : (DateTime?)null;
+        return DateTime.TryParse(s, Inv, DateTimeStyles.None, out var d) ? d : null;
     }
 
     /// <summary>Una OT leída de <see cref="Sql"/>, con su lista de chequeo en el orden en que se anotó.</summary>

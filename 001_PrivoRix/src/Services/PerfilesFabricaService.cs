@@ -320,7 +320,7 @@ public static class PerfilesFabricaService
             if (antes == null) return (0, "Esa tarea ya no existe.");
             // Si cambia de lugar (otra etapa u otra tarea de arriba), va al final de su nuevo grupo.
             bool mueve = Convert.ToInt64(antes["etapa_id"]) != etapaId
-                         || (antes["padre_id"] is null ? null : (long?)Convert.ToInt64(antes["padre_id"])) != padreId;
+                         || (antes["padre_id"] is null ? null : Convert.ToInt64(antes["padre_id"])) != padreId;
             Db.Execute(cn, @"UPDATE fabrica_tareas SET etapa_id = $e, padre_id = $p, nombre = $n, min_estimado = $m, activo = $a,
                                     orden = CASE WHEN $mueve = 1 THEN $sig ELSE orden END, actualizado_en = datetime('now','localtime') WHERE id = $i",
                 ("$e", etapaId), ("$p", padreId), ("$n", n), ("$m", minutos), ("$a", activa ? 1 : 0),

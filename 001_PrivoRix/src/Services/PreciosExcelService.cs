@@ -44,7 +44,7 @@ public static class PreciosExcelService
             long pid = Convert.ToInt64(r["id"]);
             var f = new List<object?> { Convert.ToString(r["codigo"]), Convert.ToString(r["nombre"]), Convert.ToDouble(r["precio_venta"]) };
             foreach (var l in listas)
-                f.Add(precios[l.Id].TryGetValue(pid, out var v) ? (object)v : null);
+                f.Add(precios[l.Id].TryGetValue(pid, out var v) ? v : null);
             return (IReadOnlyList<object?>)f;
         });
         var anchos = new List<double> { 16, 46, 18 };
@@ -185,7 +185,7 @@ public static class PreciosExcelService
                 // A stored price of zero or less is treated as "no price", the same as a blank
                 // cell, so 0 → empty never shows up as a change.
                 double? antes = actuales[lid].TryGetValue(pid, out var a) && a > 0 ? a : null;
-                double? despues = nuevo.HasValue && nuevo.Value > 0 ? nuevo : (double?)null;
+                double? despues = nuevo.HasValue && nuevo.Value > 0 ? nuevo : null;
                 // Within 0.004 the two prices count as equal, since both are rounded to cents. A
                 // move from a price to blank, or from blank to a price, is still recorded as a
                 // change.

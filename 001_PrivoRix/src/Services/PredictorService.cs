@@ -392,13 +392,13 @@ public static partial class PredictorService
         int n = Db.Execute(cn, @"UPDATE predictor_cliente_estado SET estado = $e, motivo = $m, usuario_id = $u
                                   WHERE cliente_id = $c AND IFNULL(borrado,0) = 0",
             ("$e", estado), ("$m", motivo),
-            ("$u", (object?)(Session.UserId > 0 ? Session.UserId : null)), ("$c", cid));
+            ("$u", Session.UserId > 0 ? Session.UserId : null), ("$c", cid));
         // An insert happens only when no live row exists, so the first mark creates the row.
         if (n == 0)
             Db.Execute(cn, @"INSERT INTO predictor_cliente_estado" +
                 " (cliente_id, estado, motivo, usuario_id)\n                              VALUES ($c, $e, $m, $u)",
                 ("$c", cid), ("$e", estado), ("$m", motivo),
-                ("$u", (object?)(Session.UserId > 0 ? Session.UserId : null)));
+                ("$u", Session.UserId > 0 ? Session.UserId : null));
     }
 
     /// <summary>Bitácora comercial: registra el contacto y, si el resultado fue "recuperado",
@@ -421,7 +421,7 @@ public static partial class PredictorService
         using var tr = cn.BeginTransaction();
         Db.Execute(cn, @"INSERT INTO predictor_gestiones" +
             " (cliente_id, fecha, usuario_id, usuario, canal, resultado, nota)\n                          VALUES ($c, datetime('now','localtime'), $uid, $un, $ca, $re, $no)",
-            ("$c", cid), ("$uid", (object?)(Session.UserId > 0 ? Session.UserId : null)),
+            ("$c", cid), ("$uid", Session.UserId > 0 ? Session.UserId : null),
             ("$un", usuario), ("$ca", canal), ("$re", resultado), ("$no", nota));
         bool recup = resultado == "recuperado";
         if (recup) FijarEstado(cn, cid, "activo", "Recuperado");

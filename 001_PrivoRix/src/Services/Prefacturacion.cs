@@ -200,7 +200,7 @@ namespace PrivoRix.Services
                             (prefactura_id, monto, medio_pago_id, usuario_id, nota)
                          VALUES ($p, $m, $mp, $u, $n)",
                 ("$p", prefacturaId), ("$m", monto), ("$mp", medioPagoId),
-                ("$u", Session.UserId > 0 ? Session.UserId : (object?)null),
+                ("$u", Session.UserId > 0 ? Session.UserId : null),
                 ("$n", nota));
             // Recalcular desde los abonos: fuente única de verdad.
             Db.Execute(cn, @"

@@ -378,7 +378,7 @@ public static partial class PrototipoCompras
                              folio, fecha_documento, descripcion, codigo_proveedor, producto_nombre, calce, cantidad, costo, stock_antes, stock_despues,
                              costo_antes, costo_despues, promedio_antes, promedio_despues, updated_at)
                          VALUES ($lo, $co, $pr, $ac, $us, $ar, $ru, $pn, $td, $fo, $fe, $de, $cp, $no, $ca, $q, $k, $sa, $sd, $ka, $kd, $pa, $pd, datetime('now','localtime'))",
-            ("$lo", lote), ("$co", compraId > 0 ? compraId : (object)DBNull.Value), ("$pr", productoId ?? (object)DBNull.Value),
+            ("$lo", lote), ("$co", compraId > 0 ? compraId : DBNull.Value), ("$pr", productoId ?? (object)DBNull.Value),
             ("$ac", accion), ("$us", usuario), ("$ar", archivo), ("$ru", rut), ("$pn", proveedor), ("$td", tipoDoc),
             ("$fo", folio), ("$fe", fecha), ("$de", descripcion), ("$cp", codigo), ("$no", producto), ("$ca", calce),
             ("$q", cantidad), ("$k", costo), ("$sa", antes.Stock), ("$sd", despues.Stock), ("$ka", antes.Costo), ("$kd", despues.Costo),

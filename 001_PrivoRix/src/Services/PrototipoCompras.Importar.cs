@@ -259,7 +259,7 @@ public static partial class PrototipoCompras
         }
 
         using var tx = cn.BeginTransaction();
-        var args = new[] { ("$co", (object)codigo.Trim()), ("$n", nombre.Trim()), ("$ca", (object?)categoriaId ?? DBNull.Value),
+        var args = new[] { ("$co", codigo.Trim()), ("$n", nombre.Trim()), ("$ca", (object?)categoriaId ?? DBNull.Value),
             ("$su", (object?)subcategoriaId ?? DBNull.Value),
             ("$u", unidad.Trim().Length > 0 ? unidad.Trim().ToUpperInvariant() : "UN"),
             ("$pv", precioVenta), ("$id", id) };

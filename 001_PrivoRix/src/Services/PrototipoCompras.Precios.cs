@@ -270,12 +270,12 @@ namespace PrivoRix.Services
         public static int OcultasPorServicios { get; private set; }
 
         public static ResultadoAutomatico IngresarAutomatico(string usuario)
-            => IngresarAutomatico(usuario, (long?)null);
+            => IngresarAutomatico(usuario, null);
 
         public static ResultadoAutomatico IngresarAutomatico(string usuario, long? soloCompraId)
             => soloCompraId is long id
                 ? IngresarAutomatico(usuario, new HashSet<long> { id }, false)
-                : IngresarAutomatico(usuario, (IReadOnlySet<long>?)null, true);
+                : IngresarAutomatico(usuario, null, true);
 
         /// <summary>Ingresa sin intervención las compras pendientes cuyas líneas quedan todas
         /// resueltas; las demás se cuentan como pendientes con su motivo.</summary>

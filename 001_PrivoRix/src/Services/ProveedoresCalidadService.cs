@@ -81,7 +81,7 @@ public static class ProveedoresCalidadService
             ("$r", Math.Round(recibida, 3)), ("$x", Math.Round(rechazada, 3)),
             ("$c", certificado ? 1 : 0), ("$e", embalaje ? 1 : 0), ("$q", cantidad ? 1 : 0), ("$s", especificacion ? 1 : 0),
             ("$res", resultado), ("$a", accion), ("$o", (observacion ?? "").Trim()),
-            ("$u", Session.UserId > 0 ? Session.UserId : (object?)null));
+            ("$u", Session.UserId > 0 ? Session.UserId : null));
         // Read on the same connection straight after the INSERT so the id belongs to this row.
         long id = PrivoRix.Data.Db.LastInsertId(cn);
 

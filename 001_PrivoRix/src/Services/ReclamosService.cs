@@ -197,9 +197,9 @@ public static partial class ReclamosService
         }
         var ps = new[]
         {
-            ("$f", (object)F(fecha)), ("$c", (object?)clienteId), ("$cn", (object)(clienteNombre ?? "").Trim()), ("$p", (object?)productoId), ("$l", (object?)loteId),
-            ("$o", (object?)ordenId), ("$q", (object)Math.Round(cantidad, 3)), ("$g", (object)gravedad), ("$d", (object)descripcion), ("$pr", (object?)(procede is { } pr ? (pr ? 1 : 0) : null)),
-            ("$i", (object)(id ?? 0)), ("$u", (object?)(Session.UserId > 0 ? Session.UserId : null))
+            ("$f", F(fecha)), ("$c", clienteId), ("$cn", (clienteNombre ?? "").Trim()), ("$p", productoId), ("$l", loteId),
+            ("$o", ordenId), ("$q", Math.Round(cantidad, 3)), ("$g", gravedad), ("$d", descripcion), ("$pr", procede is { } pr ? (pr ? 1 : 0) : null),
+            ("$i", id ?? 0), ("$u", (object?)(Session.UserId > 0 ? Session.UserId : null))
         };
 
         // A null id, or an id of zero or less, inserts a new claim. In that case $i is bound to 0
@@ -215,7 +215,7 @@ public static partial class ReclamosService
         // insert are separate statements.
         var num = Db.Scalar<long>(cn, "SELECT IFNULL(MAX(numero),0) + 1 FROM fabrica_reclamos");
         Db.Execute(cn, @"INSERT INTO fabrica_reclamos (numero, fecha, cliente_id, cliente_nombre, producto_id, lote_id, orden_id, cantidad, gravedad, descripcion, procede, usuario_id)
-                         VALUES ($n, $f, $c, $cn, $p, $l, $o, $q, $g, $d, $pr, $u)", ps.Append(("$n", (object)num)).ToArray());
+                         VALUES ($n, $f, $c, $cn, $p, $l, $o, $q, $g, $d, $pr, $u)", ps.Append(("$n", num)).ToArray());
         return (Db.LastInsertId(cn), null);
     }
 

@@ -259,7 +259,7 @@ public static class ReporteVentasProveedorService
         if (!acc.TryGetValue(pid, out var porProv)) acc[pid] = porProv = new Dictionary<string, (double, double, double?)>();
         // A new row for an empty RUT starts with null cost, and it stays null even if later
         // amounts are added.
-        if (!porProv.TryGetValue(rut, out var c)) c = (0, 0, rut.Length == 0 ? (double?)null : 0);
+        if (!porProv.TryGetValue(rut, out var c)) c = (0, 0, rut.Length == 0 ? null : 0);
         porProv[rut] = (c.Un + un, c.Venta + venta, c.Costo == null ? null : c.Costo + (costo ?? 0));
     }
 

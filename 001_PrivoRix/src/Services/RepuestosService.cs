@@ -121,7 +121,7 @@ public static class RepuestosService
         foreach (var plan in planes)
         {
             // El atraso manda sobre la fecha que quedó en el plan: es cuando se pide.
-            var cuando = plan.Estado == "Vencido" ? (DateTime?)limite : plan.Proxima;
+            var cuando = plan.Estado == "Vencido" ? limite : plan.Proxima;
             foreach (var rep in RepuestosService.DelPlan(cn, plan.Id))
                 pedido[rep.ProductoId] = pedido.TryGetValue(rep.ProductoId, out var x)
                     ? (x.Rep, x.Cant + rep.Cantidad, x.Para.Append($"{plan.Tarea} ({plan.Centro})").ToList(), Min(x.Cuando, cuando))

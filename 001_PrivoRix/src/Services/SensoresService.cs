@@ -189,9 +189,9 @@ public static partial class SensoresService
         // Deleted sensors do not block their code; id 0 on new sensors excludes nobody.
         if (Db.Scalar<long>(cn, "SELECT COUNT(*) FROM fabrica_sensores WHERE UPPER(codigo) = $c AND IFNULL(borrado,0) = 0 AND id <> $i",
             ("$c", codigo), ("$i", id ?? 0)) > 0) return (0, $"Ya hay un sensor con el código {codigo}.");
-        var p = new[] { ("$co", (object)codigo), ("$n", (object)nombre), ("$s", senal), ("$p", protocolo), ("$d", (object)direccion), ("$de", (object)detalle),
+        var p = new[] { ("$co", codigo), ("$n", nombre), ("$s", senal), ("$p", protocolo), ("$d", direccion), ("$de", detalle),
             ("$cs", cadaSeg), ("$f", factor), ("$o", desplazamiento), ("$u", (unidad ?? "").Trim()),
-            ("$c", centroId as object), ("$pu", puntoId as object), ("$m", medidorId as object), ("$mi", minimo as object), ("$ma", maximo as object),
+            ("$c", centroId), ("$pu", puntoId), ("$m", medidorId), ("$mi", minimo), ("$ma", maximo as object),
             ("$pm", Math.Max(0.5, paradaMin)), ("$pq", paradaSiQuieto ? 1 : 0), ("$ic", Math.Clamp(inspeccionCadaMin, 1, 1440)),
             ("$a", activo ? 1 : 0), ("$id", id ?? 0) };
         if (id is > 0)
@@ -227,7 +227,7 @@ public static partial class SensoresService
     public static EstadoSensor? EstadoDe(SqliteConnection cn, long sensorId) =>
         Db.Query(cn, "SELECT * FROM fabrica_sensor_estado WHERE sensor_id = $s", ("$s", sensorId)).Select(r => new EstadoSensor(sensorId,
             Num(r["ultimo_valor"]), LeerTs(r["ultimo_en"]), Convert.ToString(r["conexion"]) ?? "", Convert.ToString(r["error"]) ?? "",
-            LeerTs(r["quieto_desde"]), r["parada_id"] is null or DBNull ? null : (long?)Convert.ToInt64(r["parada_id"]), LeerTs(r["fuera_desde"]))).FirstOrDefault();
+            LeerTs(r["quieto_desde"]), r["parada_id"] is null or DBNull ? null : Convert.ToInt64(r["parada_id"]), LeerTs(r["fuera_desde"]))).FirstOrDefault();
 
     public static EstadoSensor? EstadoDe(long sensorId) { using var cn = Db.Open(); return EstadoDe(cn, sensorId); }
 
@@ -381,7 +381,7 @@ public static partial class SensoresService
             // The order no longer exists.
             if (o is null) continue;   // la orden ya no existe
             var perfil = PerfilesFabricaService.DeOrden(cn, id);
-            lista.Add(new OrdenDelSensor(id, Convert.ToInt64(o["numero"]), o["producto_id"] is null ? null : (long?)Convert.ToInt64(o["producto_id"]),
+            lista.Add(new OrdenDelSensor(id, Convert.ToInt64(o["numero"]), o["producto_id"] is null ? null : Convert.ToInt64(o["producto_id"]),
                 Convert.ToString(o["producto"]) ?? "", perfil.PerfilId, perfil.Nombre));
         }
         return lista.OrderByDescending(x => x.Numero).ToList();
@@ -480,7 +480,7 @@ public static partial class SensoresService
                     var mi = r["minimo"] is null or DBNull ? s.Minimo : Convert.ToDouble(r["minimo"]);
                     var ma = r["maximo"] is null or DBNull ? s.Maximo : Convert.ToDouble(r["maximo"]);
                     var fuera = s.Senal == Medida && (mi is { } a && v < a || ma is { } b && v > b) ? 1 : 0;
-                    return new PuntoHistoria(LeerTs(r["ts"]) ?? desde, v, mi, ma, r["orden_id"] is null or DBNull ? null : (long?)Convert.ToInt64(r["orden_id"]), 1, fuera,
+                    return new PuntoHistoria(LeerTs(r["ts"]) ?? desde, v, mi, ma, r["orden_id"] is null or DBNull ? null : Convert.ToInt64(r["orden_id"]), 1, fuera,
                         double.NaN, double.NaN);
                 }).ToList();
         }
@@ -495,7 +495,7 @@ public static partial class SensoresService
                 {
                     var n = Convert.ToInt32(r["n"]);
                     var media = n > 0 ? Convert.ToDouble(r["suma"]) / n : 0;
-                    return new PuntoHistoria(LeerTs(r["hora"]) ?? desde, media, s.Minimo, s.Maximo, r["orden_id"] is null or DBNull ? null : (long?)Convert.ToInt64(r["orden_id"]), n, Convert.ToInt32(r["fuera"]),
+                    return new PuntoHistoria(LeerTs(r["hora"]) ?? desde, media, s.Minimo, s.Maximo, r["orden_id"] is null or DBNull ? null : Convert.ToInt64(r["orden_id"]), n, Convert.ToInt32(r["fuera"]),
                         r["minimo"] is null or DBNull ? double.NaN : Convert.ToDouble(r["minimo"]), r["maximo"] is null or DBNull ? double.NaN : Convert.ToDouble(r["maximo"]));
                 }).ToList();
         }
@@ -532,8 +532,8 @@ public static partial class SensoresService
                                        WHERE e.sensor_id = $s AND e.ts >= $d AND e.ts <= $h
             """ + FiltroOrdenes("e.ts", "e.orden_id") + " ORDER BY e.ts DESC LIMIT 500", ("$s", s.Id), ("$d", Ts(desde)), ("$h", Ts(hasta)))
             .Select(r => new EventoSensor(LeerTs(r["ts"]) ?? desde, Convert.ToString(r["tipo"]) ?? "", Convert.ToString(r["detalle"]) ?? "",
-                r["orden_id"] is null or DBNull ? null : (long?)Convert.ToInt64(r["orden_id"]),
-                r["numero"] is null or DBNull ? null : (long?)Convert.ToInt64(r["numero"]))).ToList();
+                r["orden_id"] is null or DBNull ? null : Convert.ToInt64(r["orden_id"]),
+                r["numero"] is null or DBNull ? null : Convert.ToInt64(r["numero"]))).ToList();
         return new Historia(puntos, porHora, total, min, max, prom, pct, eventos);
     }
 

@@ -184,7 +184,7 @@ public static class SeriesService
     /// </summary>
     static Serie Leer(System.Collections.Generic.Dictionary<string, object?> r) => new(
         Convert.ToInt64(r["id"]), Convert.ToString(r["serie"]) ?? "", Convert.ToInt64(r["producto_id"]), Convert.ToString(r["producto"]) ?? "",
-        r["orden_id"] is null ? (long?)null : Convert.ToInt64(r["orden_id"]), r["orden_numero"] is null ? (long?)null : Convert.ToInt64(r["orden_numero"]),
+        r["orden_id"] is null ? null : Convert.ToInt64(r["orden_id"]), r["orden_numero"] is null ? null : Convert.ToInt64(r["orden_numero"]),
         Convert.ToString(r["lote"]) ?? "", LeerF(r["fabricada"]) ?? DateTime.Today, Convert.ToInt32(r["garantia_meses"]),
         Convert.ToString(r["estado"]) ?? EnStock, Convert.ToString(r["cliente"]) ?? "", LeerF(r["vendida"]), Convert.ToString(r["observacion"]) ?? "");
 

@@ -478,7 +478,7 @@ public sealed class SiiEjecutor
                 SELECT id, role_id FROM usuarios
                 WHERE uuid = $u AND borrado = 0 AND estado = 'Activo'
                 LIMIT 1",
-                ("$u", (object)e.PedidoUsuarioUuid))
+                ("$u", e.PedidoUsuarioUuid))
             : [];
         // Sin uuid, se busca por el nombre de usuario.
         if (filas.Count == 0 && e.PedidoUsuario.Length > 0)
@@ -1148,7 +1148,7 @@ public sealed class SiiEjecutor
         }
 
         public bool? Veredicto(string uuid)
-            => _veredictos.TryGetValue(uuid, out var v) ? (bool?)v : null;
+            => _veredictos.TryGetValue(uuid, out var v) ? v : null;
 
         public void Olvidar(string uuid) => _veredictos.TryRemove(uuid, out _);
     }

@@ -117,8 +117,8 @@ public static partial class SopService
         var antes = Db.Query(cn, "SELECT demanda, produccion FROM fabrica_sop WHERE clave = $c AND IFNULL(borrado,0) = 0", ("$c", clave)).FirstOrDefault();
         // A value not being changed is reread so the upsert below does not erase it. With no
         // previous row it stays null.
-        var dem = cambiarDemanda ? demanda : (antes?["demanda"] != null ? Convert.ToDouble(antes["demanda"]) : (double?)null);
-        var pro = cambiarProduccion ? produccion : (antes?["produccion"] != null ? Convert.ToDouble(antes["produccion"]) : (double?)null);
+        var dem = cambiarDemanda ? demanda : (antes?["demanda"] != null ? Convert.ToDouble(antes["demanda"]) : null);
+        var pro = cambiarProduccion ? produccion : (antes?["produccion"] != null ? Convert.ToDouble(antes["produccion"]) : null);
         // A row that ends up empty is soft-deleted, and the same key is revived by the upsert on
         // the next write.
         if (dem is null && pro is null) { Db.Execute(cn, "UPDATE fabrica_sop SET borrado = 1, updated_at = datetime('now','localtime') WHERE clave = $c", ("$c", clave)); return null; }

@@ -63,7 +63,7 @@ public static class SubcontratosService
             Convert.ToInt64(r["id"]), Convert.ToInt64(r["orden_id"]), Convert.ToInt64(r["numero"]),
             cliente is { Length: > 0 } ? cliente : "Local (stock propio)",
             Convert.ToInt64(r["etapa_id"]), Convert.ToString(r["etapa"]) ?? "", Convert.ToString(r["color"]) ?? "#7F8C8D",
-            r["proveedor_id"] is null ? (long?)null : Convert.ToInt64(r["proveedor_id"]),
+            r["proveedor_id"] is null ? null : Convert.ToInt64(r["proveedor_id"]),
             Convert.ToString(r["proveedor"]) ?? "", Convert.ToDouble(r["costo"]),
             LeerTs(r["enviado_en"]) ?? DateTime.Today, LeerTs(r["comprometido_para"]) ?? DateTime.Today, LeerTs(r["recibido_en"]),
             Convert.ToString(r["documento"]) ?? "", Convert.ToString(r["estado"]) ?? Enviado,

@@ -164,7 +164,7 @@ public static partial class TerrenoService
                 ("$o", obraId), ("$p", p), ("$n", reps.TryGetValue(p, out var r) ? r : 0));
         // La columna de siempre queda apuntando al primero.
         Db.Execute(cn, "UPDATE obras SET protocolo_id = $p WHERE id = $o AND IFNULL(protocolo_id, 0) <> IFNULL($p, 0)",
-            ("$p", lista.Count > 0 ? lista[0] : (object)DBNull.Value), ("$o", obraId));
+            ("$p", lista.Count > 0 ? lista[0] : DBNull.Value), ("$o", obraId));
     }
 
     /// <summary>

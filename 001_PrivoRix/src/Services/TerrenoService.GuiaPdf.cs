@@ -237,7 +237,7 @@ public static partial class TerrenoService
             // Queda como gasto MATERIAL de su centro de costo (obra_gastos guarda producto_id y cantidad): así el resultado por obra y la estructura de costos lo incluyen como material.
             Db.Execute(cn, @"INSERT INTO obra_gastos (obra_id, fecha, tipo, descripcion, proveedor, documento, monto, producto_id, cantidad, sucursal_id, usuario_id)
                              VALUES ($o, $f, 'MATERIAL', $d, 'Compra directa', $doc, $m, $pr, $c, $s, $u)", ("$o", obraId), ("$f", F(fecha ?? DateTime.Today)), ("$d", S(p["nombre"])),
-                       ("$doc", documento), ("$m", Math.Round(cant * neto, 2)), ("$pr", pid), ("$c", Math.Round(cant, 4)), ("$s", suc), ("$u", (object?)Usuario));
+                       ("$doc", documento), ("$m", Math.Round(cant * neto, 2)), ("$pr", pid), ("$c", Math.Round(cant, 4)), ("$s", suc), ("$u", Usuario));
         }
         // All lines are committed together, after the loop.
         tr.Commit();

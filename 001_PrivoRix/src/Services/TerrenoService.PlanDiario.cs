@@ -153,7 +153,7 @@ public static partial class TerrenoService
         using var cn = Db.Open();
         Db.Execute(cn, $"UPDATE {tabla} SET inconveniente_id = $v, updated_at = datetime('now','localtime') WHERE id = $i " +
                        "AND IFNULL(inconveniente_id, 0) <> IFNULL($v, 0)",
-            ("$v", (object?)(inconvenienteId is > 0 ? inconvenienteId : null)), ("$i", id));
+            ("$v", inconvenienteId is > 0 ? inconvenienteId : null), ("$i", id));
     }
 
     /// <summary>Texto legible de cada inconveniente del catálogo, para el plan.</summary>

@@ -64,7 +64,7 @@ public static partial class TerrenoService
             // text with no supplier, prov stays empty.
             if (prov.Length == 0 && primera.ProductoId is > 0) prov = ProveedorHabitual(cn, primera.ProductoId!.Value);
             Db.Execute(cn, @"INSERT INTO terr_requisicion_detalle (requisicion_id, producto_id, descripcion, unidad, cantidad, proveedor, obra_id) VALUES ($q, $p, $d, $u, $c, $pv, $ob)",
-                ("$ob", ObraDeLinea(primera.Idx) > 0 ? ObraDeLinea(primera.Idx) : (object?)null),
+                ("$ob", ObraDeLinea(primera.Idx) > 0 ? ObraDeLinea(primera.Idx) : null),
                 ("$q", id), ("$p", primera.ProductoId is > 0 ? primera.ProductoId : null),
                 ("$d", cat != null ? S(cat["nombre"]) : primera.Descripcion.Trim()), ("$u", S(cat?["unidad"])),
                 ("$c", Math.Round(grupo.Sum(x => x.Qty), 4)), ("$pv", prov));

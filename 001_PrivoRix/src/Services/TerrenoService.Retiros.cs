@@ -97,7 +97,7 @@ public static partial class TerrenoService
         Db.Execute(cn, @"INSERT INTO terr_retiros (obra_id, trabajador_id, producto_id, cantidad, costo_unit, fecha, item_id, torre, piso, sucursal_id, gasto_id, usuario_id)
                          VALUES ($o, $t, $p, $c, $cu, $f, $i, $to, $pi, $s, $g, $u)",
             ("$o", obraId), ("$t", trabajadorId), ("$p", productoId), ("$c", Math.Round(cantidad, 4)), ("$cu", costo), ("$f", F(d)),
-            ("$i", itemId is > 0 ? itemId : (long?)null), ("$to", (torre ?? "").Trim()), ("$pi", piso), ("$s", s), ("$g", gastoId), ("$u", Usuario));
+            ("$i", itemId is > 0 ? itemId : null), ("$to", (torre ?? "").Trim()), ("$pi", piso), ("$s", s), ("$g", gastoId), ("$u", Usuario));
         long id = Db.LastInsertId(cn);
         tx.Commit();
         return (id, null);

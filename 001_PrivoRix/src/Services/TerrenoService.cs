@@ -183,7 +183,7 @@ public static partial class TerrenoService
         var p = new (string, object?)[]
         {
             ("$r", (rut ?? "").Trim()), ("$n", nombre), ("$c", (cargo ?? "").Trim()),
-            ("$v", Math.Round(valorHh, 2)), ("$u", usuarioId > 0 ? usuarioId : (long?)null),
+            ("$v", Math.Round(valorHh, 2)), ("$u", usuarioId > 0 ? usuarioId : null),
             ("$a", activo ? 1 : 0), ("$i", id ?? 0L),
         };
 
@@ -313,10 +313,10 @@ public static partial class TerrenoService
 
         var p = new (string, object?)[]
         {
-            ("$c", codigo), ("$n", nombre), ("$cl", clienteId > 0 ? clienteId : (long?)null),
+            ("$c", codigo), ("$n", nombre), ("$cl", clienteId > 0 ? clienteId : null),
             ("$d", (direccion ?? "").Trim()), ("$la", latitud), ("$lo", longitud),
             ("$ra", Math.Round(radioM)), ("$to", torres),
-            ("$pi", pisos), ("$pr", protocoloId > 0 ? protocoloId : (long?)null),
+            ("$pi", pisos), ("$pr", protocoloId > 0 ? protocoloId : null),
             ("$mo", Math.Round(montoContrato)), ("$i", id ?? 0L),
             ("$co", (contacto ?? "").Trim()), ("$cf", (contactoFono ?? "").Trim()),
         };

@@ -661,7 +661,7 @@ public static class TiendaService
             "INSERT INTO tienda_pedido_historial (pedido_id, usuario_id, estado, comentario)\n" +
             "                         VALUES ($p, $u, $e, $c)",
             ("$p", pedidoId),
-            ("$u", Session.UserId > 0 ? Session.UserId : (object)DBNull.Value),
+            ("$u", Session.UserId > 0 ? Session.UserId : DBNull.Value),
             ("$e", estado), ("$c", comentario ?? ""));
     }
 
@@ -982,7 +982,7 @@ public static class TiendaService
                 "                                (pedido_id, usuario_id, nombre_original, tipo, tamano, contenido)\n" +
                 "                             VALUES ($p, $u, $n, $t, $s, $c)",
                 ("$p", pedidoId),
-                ("$u", Session.UserId > 0 ? Session.UserId : (object)DBNull.Value),
+                ("$u", Session.UserId > 0 ? Session.UserId : DBNull.Value),
                 ("$n", limpio), ("$t", TipoPorExtension(limpio)), ("$s", (long)datos.Length), ("$c", datos));
             return null;
         }

@@ -52,7 +52,7 @@ public static class TiendaWeb
             {
                 var v = valor ?? "";
                 var actual = Db.Query(cn, "SELECT id, valor, borrado FROM tienda_web_contenido WHERE clave = $c",
-                    ("$c", (object)clave)).FirstOrDefault();
+                    ("$c", clave)).FirstOrDefault();
 
                 // Vacío = se vuelve al valor por defecto del sitio (marcado borrado).
                 if (v.Length == 0)
@@ -63,10 +63,10 @@ public static class TiendaWeb
                 }
                 if (actual == null)
                     Db.Execute(cn, "INSERT INTO tienda_web_contenido (clave, valor) VALUES ($c, $v)",
-                        ("$c", (object)clave), ("$v", (object)v));
+                        ("$c", clave), ("$v", v));
                 else if (Convert.ToInt64(actual["borrado"]) == 1 || (actual["valor"] as string ?? "") != v)
                     Db.Execute(cn, "UPDATE tienda_web_contenido SET valor = $v, borrado = 0 WHERE id = $id",
-                        ("$v", (object)v), ("$id", (object)actual["id"]));
+                        ("$v", v), ("$id", actual["id"]));
             }
             tx.Commit();
             return null;
@@ -98,7 +98,7 @@ public static class TiendaWeb
             // The catalog-mode key is excluded so that a reset never changes the catalog mode.
             Db.Execute(cn,
                 "UPDATE tienda_web_contenido SET borrado = 1, valor = '' WHERE borrado = 0 AND clave LIKE $p AND clave <> $g",
-                ("$p", (object)(prefijo + "%")), ("$g", (object)"catalogo.modo_catalogo"));
+                ("$p", prefijo + "%"), ("$g", "catalogo.modo_catalogo"));
             return null;
         }
         catch (Exception ex)
@@ -197,16 +197,16 @@ public static class TiendaWeb
             // Earlier live images for the same role are marked deleted and their blob is dropped,
             // so each role keeps one live image.
             Db.Execute(cn, "UPDATE tienda_web_media SET borrado = 1, contenido = NULL WHERE uso = $u AND borrado = 0",
-                ("$u", (object)uso));
+                ("$u", uso));
             Db.Execute(cn, @"INSERT INTO tienda_web_media (nombre, uso, contenido, mime_type, ancho, alto)
                              VALUES ($n, $u, $c, $m, $w, $h)",
-                ("$n", (object)Path.GetFileName(ruta)), ("$u", (object)uso),
-                ("$c", (object)imagen.Value.bytes), ("$m", (object)imagen.Value.mime),
-                ("$w", (object)imagen.Value.w), ("$h", (object)imagen.Value.h));
+                ("$n", Path.GetFileName(ruta)), ("$u", uso),
+                ("$c", imagen.Value.bytes), ("$m", imagen.Value.mime),
+                ("$w", imagen.Value.w), ("$h", imagen.Value.h));
             var id = Db.LastInsertId(cn);
             // The uuid is read back from the inserted row. If it comes back null, the marker is
             // just "media:".
-            var uuid = Db.Scalar<string>(cn, "SELECT uuid FROM tienda_web_media WHERE id = $id", ("$id", (object)id)) ?? "";
+            var uuid = Db.Scalar<string>(cn, "SELECT uuid FROM tienda_web_media WHERE id = $id", ("$id", id)) ?? "";
             return (MarcaMedia + uuid, null);
         }
         catch (Exception ex)
@@ -226,7 +226,7 @@ public static class TiendaWeb
         {
             using var cn = Db.Open();
             var b = Db.Query(cn, "SELECT CAST(contenido AS BLOB) AS c FROM tienda_web_media WHERE uuid = $u AND borrado = 0",
-                ("$u", (object)referencia[MarcaMedia.Length..])).FirstOrDefault()?["c"] as byte[];
+                ("$u", referencia[MarcaMedia.Length..])).FirstOrDefault()?["c"] as byte[];
             // An empty or missing blob gives null. The bytes are passed to Decodificar as Base64.
             return b == null || b.Length == 0 ? null : Imagenes.Decodificar(Convert.ToBase64String(b), ancho);
         }
@@ -265,7 +265,7 @@ public static class TiendaWeb
         if (!referencia.StartsWith(MarcaMedia, StringComparison.Ordinal)) return;
         using var cn = Db.Open();
         Db.Execute(cn, "UPDATE tienda_web_media SET borrado = 1, contenido = NULL WHERE uuid = $u",
-            ("$u", (object)referencia[MarcaMedia.Length..]));
+            ("$u", referencia[MarcaMedia.Length..]));
     }
 
     // ============================================================= productos web
@@ -321,11 +321,11 @@ public static class TiendaWeb
             // revived rather than a second row. The UPDATE filters on producto_id, so it rewrites
             // every row of that product.
             var idActual = Db.Scalar<long>(cn, "SELECT IFNULL(MIN(id),0) FROM tienda_productos_web WHERE producto_id = $p",
-                ("$p", (object)p.ProductoId));
+                ("$p", p.ProductoId));
             var datos = new[]
             {
-                ("$p", (object)p.ProductoId), ("$n", (object)p.NombreWeb.Trim()), ("$d", (object)p.DescripcionCorta.Trim()),
-                ("$f", (object)(p.Destacado ? 1 : 0)), ("$o", (object)p.Orden), ("$e", (object)p.Etiquetas.Trim()),
+                ("$p", p.ProductoId), ("$n", p.NombreWeb.Trim()), ("$d", p.DescripcionCorta.Trim()),
+                ("$f", p.Destacado ? 1 : 0), ("$o", p.Orden), ("$e", p.Etiquetas.Trim()),
                 ("$u", (object)(p.Publicado ? 1 : 0))
             };
             if (idActual == 0)
@@ -381,11 +381,11 @@ public static class TiendaWeb
                 {
                     if (nuevo == 0) continue;
                     Db.Execute(cn, "INSERT INTO tienda_productos_web (producto_id, ventas_90d) VALUES ($p, $n)",
-                        ("$p", (object)id), ("$n", (object)nuevo));
+                        ("$p", id), ("$n", nuevo));
                 }
                 else
                     Db.Execute(cn, "UPDATE tienda_productos_web SET ventas_90d = $n WHERE id = $id",
-                        ("$n", (object)nuevo), ("$id", f["ficha"]!));
+                        ("$n", nuevo), ("$id", f["ficha"]!));
                 // Only rows that were actually inserted or updated are counted, so the returned
                 // number is the count of changed fichas, not of products.
                 cambios++;
@@ -430,7 +430,7 @@ public static class TiendaWeb
         {
             var catId = (long)cat["id"];
             lista.Add(Armar(catId, 0, cat["nombre"] as string ?? "", "", Convert.ToInt64(cat["venta_online"] ?? 0L) == 1));
-            foreach (var sub in Db.Query(cn, "SELECT id, nombre, venta_online FROM subcategorias WHERE borrado = 0 AND activo = 1 AND categoria_id = $c ORDER BY nombre", ("$c", (object)catId)))
+            foreach (var sub in Db.Query(cn, "SELECT id, nombre, venta_online FROM subcategorias WHERE borrado = 0 AND activo = 1 AND categoria_id = $c ORDER BY nombre", ("$c", catId)))
                 lista.Add(Armar(catId, (long)sub["id"], sub["nombre"] as string ?? "", cat["nombre"] as string ?? "", Convert.ToInt64(sub["venta_online"] ?? 0L) == 1));
         }
         return lista;
@@ -455,16 +455,16 @@ public static class TiendaWeb
             using var cn = Db.Open();
             var datos = new[]
             {
-                ("$c", (object)c.CategoriaId), ("$s", c.SubcategoriaId > 0 ? (object)c.SubcategoriaId : DBNull.Value),
-                ("$o", (object)c.Orden), ("$d", (object)c.DescripcionWeb.Trim()),
-                ("$i", imagen != null ? (object)imagen : DBNull.Value), ("$m", (object)mime)
+                ("$c", c.CategoriaId), ("$s", c.SubcategoriaId > 0 ? c.SubcategoriaId : DBNull.Value),
+                ("$o", c.Orden), ("$d", c.DescripcionWeb.Trim()),
+                ("$i", imagen != null ? imagen : DBNull.Value), ("$m", (object)mime)
             };
             if (c.FichaId == 0)
                 Db.Execute(cn, @"INSERT INTO tienda_categorias_web (categoria_id, subcategoria_id, orden, descripcion_web, imagen, mime_type)
                                  VALUES ($c, $s, $o, $d, $i, $m)", datos);
             else
                 Db.Execute(cn, @"UPDATE tienda_categorias_web SET categoria_id = $c, subcategoria_id = $s, orden = $o, descripcion_web = $d,
-                                        imagen = $i, mime_type = $m, borrado = 0 WHERE id = $id", datos.Append(("$id", (object)c.FichaId)).ToArray());
+                                        imagen = $i, mime_type = $m, borrado = 0 WHERE id = $id", datos.Append(("$id", c.FichaId)).ToArray());
             return null;
         }
         catch (Exception ex)
@@ -489,7 +489,7 @@ public static class TiendaWeb
         // row no longer exists.
         foreach (var c in lista)
             c.Productos = Db.Query(cn, @"SELECT i.producto_id, p.nombre FROM tienda_coleccion_items i JOIN productos p ON p.id = i.producto_id
-                                          WHERE i.coleccion_id = $c ORDER BY i.orden, i.id", ("$c", (object)c.Id))
+                                          WHERE i.coleccion_id = $c ORDER BY i.orden, i.id", ("$c", c.Id))
                 .Select(f => (Convert.ToInt64(f["producto_id"]), f["nombre"] as string ?? "")).ToList();
         return lista;
     }
@@ -506,21 +506,21 @@ public static class TiendaWeb
             if (id == 0)
             {
                 Db.Execute(cn, "INSERT INTO tienda_colecciones (nombre, activo, orden) VALUES ($n, $a, $o)",
-                    ("$n", (object)c.Nombre.Trim()), ("$a", (object)(c.Activo ? 1 : 0)), ("$o", (object)c.Orden));
+                    ("$n", c.Nombre.Trim()), ("$a", c.Activo ? 1 : 0), ("$o", c.Orden));
                 id = Db.LastInsertId(cn);
             }
             else
                 Db.Execute(cn, "UPDATE tienda_colecciones SET nombre = $n, activo = $a, orden = $o, borrado = 0 WHERE id = $id",
-                    ("$n", (object)c.Nombre.Trim()), ("$a", (object)(c.Activo ? 1 : 0)), ("$o", (object)c.Orden), ("$id", (object)id));
+                    ("$n", c.Nombre.Trim()), ("$a", c.Activo ? 1 : 0), ("$o", c.Orden), ("$id", id));
             // Items are replaced wholesale. Duplicate product ids keep their first position, and
             // orden is renumbered 1, 2, 3… in list order.
-            Db.Execute(cn, "DELETE FROM tienda_coleccion_items WHERE coleccion_id = $c", ("$c", (object)id));
+            Db.Execute(cn, "DELETE FROM tienda_coleccion_items WHERE coleccion_id = $c", ("$c", id));
             var orden = 0;
             foreach (var (productoId, _) in c.Productos.DistinctBy(x => x.Item1))
                 Db.Execute(cn, "INSERT INTO tienda_coleccion_items (coleccion_id, producto_id, orden) VALUES ($c, $p, $o)",
-                    ("$c", (object)id), ("$p", (object)productoId), ("$o", (object)++orden));
+                    ("$c", id), ("$p", productoId), ("$o", ++orden));
             // actualizado_en is set to NULL on every save of the collection.
-            Db.Execute(cn, "UPDATE tienda_colecciones SET actualizado_en = NULL WHERE id = $id", ("$id", (object)id));
+            Db.Execute(cn, "UPDATE tienda_colecciones SET actualizado_en = NULL WHERE id = $id", ("$id", id));
             tx.Commit();
             return null;
         }
@@ -537,7 +537,7 @@ public static class TiendaWeb
         {
             using var cn = Db.Open();
             // The collection is hidden and deactivated, but its item rows are left untouched.
-            Db.Execute(cn, "UPDATE tienda_colecciones SET borrado = 1, activo = 0 WHERE id = $id", ("$id", (object)id));
+            Db.Execute(cn, "UPDATE tienda_colecciones SET borrado = 1, activo = 0 WHERE id = $id", ("$id", id));
             return null;
         }
         catch (Exception ex)
@@ -555,7 +555,7 @@ public static class TiendaWeb
         // ordered by name.
         return Db.Query(cn, @"SELECT id, nombre FROM productos WHERE borrado = 0 AND activo = 1 AND venta_online = 1
                               AND (nombre LIKE '%' || $q || '%' OR codigo LIKE '%' || $q || '%') ORDER BY nombre LIMIT $n",
-            ("$q", (object)(texto ?? "").Trim()), ("$n", (object)tope))
+            ("$q", (texto ?? "").Trim()), ("$n", tope))
             .Select(f => ((long)f["id"], f["nombre"] as string ?? "")).ToList();
     }
 }

@@ -53,7 +53,7 @@ public static class TratosService
                 + "                               WHERE IFNULL(t.borrado,0) = 0 " + (soloActivas ? "AND t.activo = 1" : "")
                 + " ORDER BY e.orden, e.nombre, t.producto_id IS NOT NULL, p.nombre")
             .Select(r => new Tarifa(Convert.ToInt64(r["id"]), Convert.ToInt64(r["etapa_id"]), Convert.ToString(r["etapa"]) ?? "",
-                r["producto_id"] != null ? Convert.ToInt64(r["producto_id"]) : (long?)null, Convert.ToString(r["producto"]) ?? "",
+                r["producto_id"] != null ? Convert.ToInt64(r["producto_id"]) : null, Convert.ToString(r["producto"]) ?? "",
                 Convert.ToDouble(r["monto"]), Convert.ToInt64(r["activo"]) == 1)).ToList();
     }
 
@@ -69,9 +69,9 @@ public static class TratosService
         if (dup > 0) return productoId == null ? "Esa etapa ya tiene su tarifa general: cámbiala en vez de agregar otra." : "Ese producto ya tiene tarifa en esa etapa.";
         // Only an id above zero updates. A null or zero id inserts a new row.
         if (id is > 0) Db.Execute(cn, "UPDATE fabrica_tratos SET etapa_id = $e, producto_id = $p, monto = $m, activo = $a, updated_at = datetime('now','localtime') WHERE id = $i",
-            ("$e", etapaId), ("$p", (object?)productoId), ("$m", Math.Round(monto, 2)), ("$a", activo ? 1 : 0), ("$i", id.Value));
+            ("$e", etapaId), ("$p", productoId), ("$m", Math.Round(monto, 2)), ("$a", activo ? 1 : 0), ("$i", id.Value));
         else Db.Execute(cn, "INSERT INTO fabrica_tratos (etapa_id, producto_id, monto, activo) VALUES ($e, $p, $m, $a)",
-            ("$e", etapaId), ("$p", (object?)productoId), ("$m", Math.Round(monto, 2)), ("$a", activo ? 1 : 0));
+            ("$e", etapaId), ("$p", productoId), ("$m", Math.Round(monto, 2)), ("$a", activo ? 1 : 0));
         var etapa = Db.Scalar<string>(cn, "SELECT nombre FROM fabrica_etapas WHERE id = $e", ("$e", etapaId)) ?? "";
         var prod = !productoId.HasValue ? "todos los productos" : (Db.Scalar<string>(cn, "SELECT nombre FROM productos WHERE id = $p", ("$p", productoId.Value)) ?? "");
         BitacoraPlanta.Anotar(id is > 0 ? "Cambió una tarifa de trato" : "Agregó una tarifa de trato", "Pago a trato", etapa, $"{prod}: ${monto.ToString("#,##0.##", CultureInfo.GetCultureInfo("es-CL"))} por unidad{(activo ? "" : " (no vigente)")}");
@@ -117,7 +117,7 @@ public static class TratosService
                     "SELECT d.orden_id, d.producto_id, IFNULL(p.nombre,'') AS producto, d.cantidad_pedida, d.cantidad_producida, o.estado\n"
                     + "                                               FROM produccion_ordenes_detalle d JOIN produccion_ordenes o ON o.id = d.orden_id LEFT JOIN productos p ON p.id = d.producto_id\n"
                     + "                                              WHERE d.orden_id IN (" + n + ") ORDER BY d.id").GroupBy(r => Convert.ToInt64(r["orden_id"])))
-                detalle[g.Key] = g.Select(r => ((long)Convert.ToInt64(r["producto_id"]), Convert.ToString(r["producto"]) ?? "",
+                detalle[g.Key] = g.Select(r => (Convert.ToInt64(r["producto_id"]), Convert.ToString(r["producto"]) ?? "",
                     Convert.ToString(r["estado"]) == "TERMINADO" && Convert.ToDouble(r["cantidad_producida"]) > 0 ? Convert.ToDouble(r["cantidad_producida"]) : Convert.ToDouble(r["cantidad_pedida"]))).ToList();
             // Only closed timing intervals (fin set) count. A timer still running adds nothing to
             // the split.

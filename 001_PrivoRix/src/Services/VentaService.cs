@@ -177,13 +177,13 @@ public static class VentaService
                 ("$rs", razonSocial.Trim()), ("$rut", rutCliente.Trim()),
                 ("$tot", total), ("$net", Math.Round(neto, 2)), ("$iva", Math.Round(iva_f, 2)),
                 ("$abo", abonado), ("$ade", adeudado), ("$ep", estadoPago),
-                ("$mp", conAbonos ? 5L : (esVenta && !fiado ? medioPagoId : (long?)null)),
+                ("$mp", conAbonos ? 5L : (esVenta && !fiado ? medioPagoId : null)),
                 ("$ev", esVenta ? 1 : 0), ("$ed", tipoDocumento == "COTIZACIÓN" ? "PENDIENTE" : (esVenta ? tipoDocumento : "PENDIENTE")),
                 ("$caja", caja?.Id),
                 ("$at", atencion.Trim()), ("$cond", condiciones.Trim()),
                 ("$val", validez.Trim()), ("$det", detalle.Trim()),
-                ("$lista", listaPrecioId is > 0 ? listaPrecioId : (long?)null),
-                ("$obra", CentroCostoObraId is > 0 ? CentroCostoObraId : (long?)null));
+                ("$lista", listaPrecioId is > 0 ? listaPrecioId : null),
+                ("$obra", CentroCostoObraId is > 0 ? CentroCostoObraId : null));
 
             long ventaId = Db.LastInsertId(cn);
 

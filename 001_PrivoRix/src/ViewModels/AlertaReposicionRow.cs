@@ -85,5 +85,5 @@ public class AlertaReposicionRow
     /// UnsetValue instead of a brush leaves the row background to the DataGrid's own style, so only
     /// overdue rows (more than 0 days late) get a tint.
     /// </summary>
-    public object FondoFila => DiasAtraso > 30 ? FilaUrgente : DiasAtraso > 0 ? FilaModerada : (object)AvaloniaProperty.UnsetValue;
+    public object FondoFila => DiasAtraso > 30 ? FilaUrgente : DiasAtraso > 0 ? FilaModerada : AvaloniaProperty.UnsetValue;
 }

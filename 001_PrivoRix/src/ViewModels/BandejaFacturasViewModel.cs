@@ -893,7 +893,7 @@ public partial class BandejaFacturasViewModel : ViewModelBase, IRefrescable
         {
             var usuario = Session.Usuario;
             var id = f.F.CompraId;
-            var r = await Task.Run(() => PrototipoCompras.IngresarAutomatico(usuario, (long?)id));
+            var r = await Task.Run(() => PrototipoCompras.IngresarAutomatico(usuario, id));
             Aviso(r.Ingresadas == 0
                 ? "La factura ya no quedó lista para entrar sola" + (r.Motivos.Count > 0 ? ": " + r.Motivos[0] : ".")
                 : $"{f.Documento} de {f.Proveedor} entró al inventario: {r.Lineas} línea(s)"

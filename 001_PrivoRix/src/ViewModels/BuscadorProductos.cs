@@ -173,7 +173,7 @@ public partial class BuscadorProductosViewModel : ObservableObject
             // The first word drives ordering: an exact code match comes first, then names starting
             // with it, then alphabetical. Its LIKE pattern has no leading %, so it matches
             // prefixes only.
-            prms.Add(("$exacto", (object)palabras[0]));
+            prms.Add(("$exacto", palabras[0]));
             foreach (var f in Db.Query(c,
                 $@"SELECT p.id, p.codigo, p.nombre, IFNULL(u.abreviatura,'') AS unidad,
                                                        (SELECT IFNULL(SUM(stock),0) FROM inventarios i WHERE i.producto_id = p.id) AS stock

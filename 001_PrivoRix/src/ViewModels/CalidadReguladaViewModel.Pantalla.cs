@@ -242,7 +242,7 @@ public partial class CalidadReguladaViewModel : ViewModelBase
             ? CalidadService.Puntos(null, false).FirstOrDefault(p => p.Id == CaracteristicaSel.Id) is CalidadService.Punto pt
               && pt.Minimo != null && pt.Maximo != null
                 ? pt.Maximo.Value - pt.Minimo.Value
-                : (double?)null
+                : null
             : null;
         (CalidadReguladaService.ResultadoMsa r, string? calcError) = CalidadReguladaService.CalcularMsa(m, tol);
         if (calcError != null)
@@ -277,8 +277,8 @@ public partial class CalidadReguladaViewModel : ViewModelBase
             return;
         }
         (long _, CalidadReguladaService.ResultadoMsa r, string? err) = CalidadReguladaService.GuardarMsa(
-            InstrumentoSel != null && InstrumentoSel.Id > 0 ? InstrumentoSel.Id : (long?)null,
-            CaracteristicaSel != null && CaracteristicaSel.Id > 0 ? CaracteristicaSel.Id : (long?)null,
+            InstrumentoSel != null && InstrumentoSel.Id > 0 ? InstrumentoSel.Id : null,
+            CaracteristicaSel != null && CaracteristicaSel.Id > 0 ? CaracteristicaSel.Id : null,
             Operadores(), m);
         if (err != null)
         {

@@ -1517,13 +1517,13 @@ namespace PrivoRix.ViewModels
             // Without a chosen status, the «Cliente Activo» status is saved; if that also has no
             // id, the status is stored as NULL.
             long idEstado = EditCategoria != null && EditCategoria.Id > 0 ? EditCategoria.Id : _idActivo;
-            object catId = idEstado > 0 ? (object)idEstado : (object)DBNull.Value;
+            object catId = idEstado > 0 ? idEstado : DBNull.Value;
 
             var estadoElegido = EstadosCombo.FirstOrDefault(x => x.Id > 0 && x.Id == idEstado);
             // The pipeline is always derived from the saved status and replaces the one loaded
             // with the record.
             _editPipeline = EstadoCliente.PipelineDe(estadoElegido?.Nombre) ?? "";
-            object pipe = _editPipeline.Length > 0 ? (object)_editPipeline : DBNull.Value;
+            object pipe = _editPipeline.Length > 0 ? _editPipeline : DBNull.Value;
 
             var p = new System.ValueTuple<string, object>[]
             {

@@ -22,7 +22,7 @@ namespace PrivoRix.ViewModels
             EscFolio = f.Folio;
             // Only the exact yyyy-MM-dd form is accepted; anything else leaves the date empty for
             // the user to fill in, instead of guessing a day/month order.
-            EscFecha = DateTime.TryParseExact(f.Fecha, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fe) ? fe : (DateTime?)null;
+            EscFecha = DateTime.TryParseExact(f.Fecha, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fe) ? fe : null;
             EscRut = f.RutEmisor;
             EscRazon = f.RazonSocial;
             EscGiro = f.Giro;
@@ -577,7 +577,7 @@ namespace PrivoRix.ViewModels
                 Facturas.Select(f => (IReadOnlyList<object>)new object[]
                 {
                     f.Fecha, f.Rut, f.RazonSocial, f.TipoDoc,
-                    double.TryParse(f.Folio, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var nNum) ? (object)nNum : f.Folio,
+                    double.TryParse(f.Folio, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var nNum) ? nNum : f.Folio,
                     f.Neto, f.Iva, f.Extras, f.Total, f.Pago, f.Adeudado,
                 }),
                 new[] { 10.0, 12, 30, 18, 10, 12, 10, 14, 12, 10, 12 });

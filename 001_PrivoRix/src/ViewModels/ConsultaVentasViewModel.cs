@@ -14,7 +14,7 @@ namespace PrivoRix.ViewModels
 
         private readonly System.Action<string>? _irA;
 
-        public ConsultaVentasViewModel() : this((System.Action<string>?)null) { }
+        public ConsultaVentasViewModel() : this(null) { }
 
         /// <summary>El refresco automático solo ocurre si no hay nada abierto ni a medio editar.</summary>
         public bool PuedeRefrescarSolo => !MotivoAbierto && !ServicioAbierto && !AbonosAbierto

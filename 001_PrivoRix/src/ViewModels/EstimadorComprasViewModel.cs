@@ -207,7 +207,7 @@ public partial class EstimadorComprasViewModel : ViewModelBase, IEnVivo, IRefres
             + $" · cubre {cubrir} días";
 
         // Proveedores presentes en el resultado, deduplicados por RUT.
-        var elegido = ProveedorSel is { Id: not 0 } sel && _rutPorId.TryGetValue(sel.Id, out var r) ? r : (string?)null;
+        var elegido = ProveedorSel is { Id: not 0 } sel && _rutPorId.TryGetValue(sel.Id, out var r) ? r : null;
         // Ids are reassigned on every load, so the previous selection is saved above by its key,
         // not its Id.
         _rutPorId.Clear();

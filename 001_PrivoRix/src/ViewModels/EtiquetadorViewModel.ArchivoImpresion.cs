@@ -481,7 +481,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
             if (qué.Count > 2000) { Aviso($"Son {qué.Count:N0} etiquetas: imprime de a 2.000 como máximo (marca menos filas o divide el archivo).", true); return; }
         }
         else
-            qué = Enumerable.Repeat((IReadOnlyDictionary<string, string>)ImpDatosEscritos, Math.Clamp(Copias, 1, 500)).ToList();
+            qué = Enumerable.Repeat(ImpDatosEscritos, Math.Clamp(Copias, 1, 500)).ToList();
         ImprimirAbierto = false;
         // A template with no name is printed under the title "Etiquetas".
         var (msg, ok) = Etiquetador.Imprimir(p, qué, string.IsNullOrEmpty(p.Nombre) ? "Etiquetas" : p.Nombre, ImpSaltar);

@@ -133,7 +133,7 @@ public partial class EtiquetadorViewModel : ViewModelBase
         if (origen != "hex") CHex = hex;
         if (origen != "rgb")
         {
-            CR = (decimal)rgb.R; CG = (decimal)rgb.G; CB = (decimal)rgb.B;
+            CR = rgb.R; CG = rgb.G; CB = rgb.B;
         }
         if (origen != "cmyk")
         {

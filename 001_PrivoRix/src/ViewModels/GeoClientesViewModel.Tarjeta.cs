@@ -191,7 +191,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
     {
         if (TarjetaCliente is not { } u || !PuedeEditar) return;
         // A category with Id 0 or less means "no category" and is stored as NULL.
-        long? catId = EdCategoria is { Id: > 0 } c ? c.Id : (long?)null;
+        long? catId = EdCategoria is { Id: > 0 } c ? c.Id : null;
         using (var cn = Db.Open())
         using (var tx = cn.BeginTransaction())
         {
@@ -505,7 +505,7 @@ public partial class GeoClientesViewModel : ViewModelBase, IEnVivo, IRefrescable
         // on the equator or the prime meridian cannot be saved.
         if (razon.Length == 0 || _leadPunto.Lat == 0 || _leadPunto.Lng == 0)
         { LeadError = "Razón social, lat y lng son obligatorios"; return; }
-        long? catId = LeadCategoria is { Id: > 0 } c ? c.Id : (long?)null;
+        long? catId = LeadCategoria is { Id: > 0 } c ? c.Id : null;
         long clienteId;
         using (var cn = Db.Open())
         using (var tx = cn.BeginTransaction())

@@ -207,9 +207,9 @@ public partial class HaccpViewModel : ViewModelBase
         if (PelEtapa == null) { PelError = "Elige la etapa."; return; }
         // Id 0 in the product and point lists means "all products" or "no point", and it is sent
         // as null rather than 0.
-        var err = HaccpService.GuardarPeligro(_pelId, PelEtapa.Id, PelProducto?.Id > 0 ? PelProducto.Id : (long?)null,
+        var err = HaccpService.GuardarPeligro(_pelId, PelEtapa.Id, PelProducto?.Id > 0 ? PelProducto.Id : null,
             PelTipo?.Valor ?? "BIOLOGICO", PelTexto, PelCausa, PelSeveridad, PelProbabilidad, PelMedida,
-            Respuestas, PelPunto?.Id > 0 ? PelPunto.Id : (long?)null).Error;
+            Respuestas, PelPunto?.Id > 0 ? PelPunto.Id : null).Error;
         if (err != null) { PelError = err; return; }
         PelAbierto = false;
         CargarPeligros();

@@ -172,7 +172,7 @@ public partial class HerramentalesViewModel : ViewModelBase
         // A centre with Id 0 is the "—" placeholder and is saved as no centre (null). The warning
         // percentage is rounded, so 89.6 is stored as 90.
         var (id, err) = HerramentalesService.Guardar(_fId, FCodigo, FNombre, FTipo?.Valor ?? "MOLDE",
-            cav, vida, ini, mant, (int)Math.Round(aviso), FUbicacion, FCentro is { Id: > 0 } c ? c.Id : (long?)null, FObs);
+            cav, vida, ini, mant, (int)Math.Round(aviso), FUbicacion, FCentro is { Id: > 0 } c ? c.Id : null, FObs);
         if (err != null) { FError = err; return; }
         bool eraNuevo = _fId == null;
         _fId = id;

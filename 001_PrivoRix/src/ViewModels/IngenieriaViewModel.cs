@@ -242,8 +242,8 @@ public partial class IngenieriaViewModel : ViewModelBase
         var (id, err) = CambiosIngenieriaService.Guardar(
             _cambioId, CTitulo, CMotivo?.Valor ?? "OTRO", CDescripcion,
             CProducto?.Id,
-            CDocumento is { Id: > 0 } d ? d.Id : (long?)null,
-            CReclamo is { Id: > 0 } r ? r.Id : (long?)null,
+            CDocumento is { Id: > 0 } d ? d.Id : null,
+            CReclamo is { Id: > 0 } r ? r.Id : null,
             CDisposicion?.Valor ?? "", CVigencia, CObservacion);
         if (err != null) { CError = err; CambioPestania = 0; return false; }
         _cambioId = id;
@@ -456,7 +456,7 @@ public partial class IngenieriaViewModel : ViewModelBase
     private bool GuardarD()
     {
         var (id, err) = DocumentosService.Guardar(_docId, DCodigo, DTitulo, DTipo?.Valor ?? "OTRO",
-            DProducto?.Id, DEtapa is { Id: > 0 } e ? e.Id : (long?)null, DActivo);
+            DProducto?.Id, DEtapa is { Id: > 0 } e ? e.Id : null, DActivo);
         if (err != null) { DError = err; return false; }
         _docId = id;
         DError = "";

@@ -693,7 +693,7 @@ public partial class InicioViewModel : ViewModelBase, IEnVivo, IRefrescable
              WHERE " + ReemplazarPrefijo(filtro) + @" AND strftime('%Y-%m', v.fecha) = $m
              GROUP BY medio HAVING t > 0 ORDER BY t DESC", ("$m", primerDia.ToString("yyyy-MM")));
         MediosDePago = Grafico.Composicion(TipoGrafico.Dona, "Ingresos por medio de pago",
-            porMedio.Select(r => (string)(r["medio"] as string ?? "—")),
+            porMedio.Select(r => r["medio"] as string ?? "—"),
             porMedio.Select(r => Convert.ToDouble(r["t"] ?? 0)), true, "Mes en curso");
     }
 

@@ -106,7 +106,7 @@ public partial class ObrasViewModel : ViewModelBase, IEnVivo, IRefrescable
         GSatelite = false;
         // With no job id the radius starts at 150 m and both coordinates are null, so the map
         // opens without a geofence.
-        var (lat, lng, radio) = obraId is { } id ? TerrenoService.GeocercaDe(id) : ((double?)null, (double?)null, 150d);
+        var (lat, lng, radio) = obraId is { } id ? TerrenoService.GeocercaDe(id) : (null, null, 150d);
         GRadioM = radio;
         GRadio  = InvComun.N0(radio);
         GLat    = lat ?? double.NaN;
@@ -136,7 +136,7 @@ public partial class ObrasViewModel : ViewModelBase, IEnVivo, IRefrescable
         // The site data is saved first, and its error wins; the geofence is only written when that
         // returns null.
         return GGuardarTerreno(obraId)
-            ?? TerrenoService.FijarGeocerca(obraId, GHayGeocerca ? GLat : (double?)null, GHayGeocerca ? GLng : (double?)null, radio);
+            ?? TerrenoService.FijarGeocerca(obraId, GHayGeocerca ? GLat : null, GHayGeocerca ? GLng : null, radio);
     }
 
     #endregion

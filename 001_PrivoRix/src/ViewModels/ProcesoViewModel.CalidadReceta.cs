@@ -84,7 +84,7 @@ public partial class ProcesoViewModel : ViewModelBase
 
         void Agregar(long productoId, long? padre, double cantidad, string unidadReceta, int nivel, HashSet<long> camino)
         {
-            var nombre = Db.Scalar<string>(cn, "SELECT nombre FROM productos WHERE id = $p", ("$p", (object)productoId)) ?? "";
+            var nombre = Db.Scalar<string>(cn, "SELECT nombre FROM productos WHERE id = $p", ("$p", productoId)) ?? "";
             var receta = ProduccionService.RecetaActiva(cn, productoId);
             var costo = receta is long recetaId
                 ? ProduccionService.CostoUnidad(cn, recetaId)

@@ -32,7 +32,7 @@ namespace PrivoRix.ViewModels
         /// <summary>
         /// UnsetValue lets the grid's default background apply when the row is not highlighted.
         /// </summary>
-        public object FondoFila => (ResaltaMarcada && Marcado) ? (object)FondoMarcada : Avalonia.AvaloniaProperty.UnsetValue;
+        public object FondoFila => (ResaltaMarcada && Marcado) ? FondoMarcada : Avalonia.AvaloniaProperty.UnsetValue;
 
         partial void OnMarcadoChanged(bool value) => AlMarcar?.Invoke(this);
     }

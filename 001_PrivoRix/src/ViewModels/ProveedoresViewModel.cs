@@ -218,7 +218,7 @@ public partial class ProveedoresViewModel : ViewModelBase, IEnVivo, IRefrescable
         // their order in OpcionesInventario changes what gets saved, and any unmatched text saves
         // as null.
         bool? inv = EditInventario == OpcionesInventario[1] ? true
-            : EditInventario == OpcionesInventario[2] ? (bool?)false : null;
+            : EditInventario == OpcionesInventario[2] ? false : null;
         try
         {
             // This takes the RUT as typed and saved, not normalized. Any exception is swallowed,

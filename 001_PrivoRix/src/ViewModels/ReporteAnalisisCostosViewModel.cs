@@ -725,7 +725,7 @@ public partial class ReporteAnalisisCostosViewModel : ViewModelBase, IEnVivo, IR
             {
                 // A NULL unit means the month had purchases but zero total quantity; the subtotal
                 // is still kept so subtotal mode shows it.
-                row.Mensual[mes - 1] = r["unit"] is DBNull or null ? (double?)null : D(r["unit"]);
+                row.Mensual[mes - 1] = r["unit"] is DBNull or null ? null : D(r["unit"]);
                 row.MensualTotal[mes - 1] = D(r["total"]);
             }
         }

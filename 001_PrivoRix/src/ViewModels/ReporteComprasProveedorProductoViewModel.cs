@@ -279,7 +279,7 @@ public partial class ReporteComprasProveedorProductoViewModel : ViewModelBase, I
                                         f.EsProveedor ? f.Rut : "",
                                         f.EsProducto ? f.Nombre : "",
                                         f.EsProducto ? f.Codigo : "",
-                                        f.EsProducto && !f.SinCantidad ? f.Cantidad : (double?)null,
+                                        f.EsProducto && !f.SinCantidad ? f.Cantidad : null,
                                         f.EsProducto ? f.Unidad : "",
                                         f.EsProducto && !f.SinCantidad && Math.Abs(f.Cantidad ?? 0) > 0.000001
                                             ? Math.Round(f.Neto / (double)f.Cantidad!, 2) : (double?)null,

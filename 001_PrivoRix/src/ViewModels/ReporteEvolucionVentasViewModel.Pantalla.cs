@@ -492,7 +492,7 @@ namespace PrivoRix.ViewModels
                 var fila = new List<object> { f.Nombre };
                 // The export writes all periods, checked or not, just as the table shows them.
                 fila.AddRange(f.Valores.Select(v => (object)Trunc2(v)));
-                fila.Add(f.Variacion is double v ? v : (object)"∞");
+                fila.Add(f.Variacion is double v ? v : "∞");
                 fila.Add(f.TendenciaNombre);
                 return (IReadOnlyList<object>)fila;
             });

@@ -402,7 +402,7 @@ namespace PrivoRix.ViewModels
             // sheet shows blank cells instead of placeholder values.
             var filas = view.Select(d => (IReadOnlyList<object?>)new object?[] { d.D.Nombre, d.D.Codigo, d.D.Categoria, d.D.Activo ? "sí" : "no",
                 d.D.Uds, Math.Round(d.UdsMes, 2), FxFmt.Redondear(d.IngNeto), FxFmt.Redondear(d.PrecioPromNeto), FxFmt.Redondear(d.D.Costo),
-                d.MPct is null ? (object?)null : Math.Round(d.MPct.Value, 1), d.MOrigen ?? "", FxFmt.Redondear(d.Contrib),
+                d.MPct is null ? null : Math.Round(d.MPct.Value, 1), d.MOrigen ?? "", FxFmt.Redondear(d.Contrib),
                 FxFmt.Redondear(d.PctCost), d.D.Stock, FxFmt.Redondear(d.ValorStockNeto), FxFmt.Fecha(d.D.Ult),
                 d.Dias >= 9999 ? null : (object?)(double)d.Dias, (double)d.D.Ncli, (double)d.D.Ndoc, d.Tend, d.VerdTxt });
             var r = InvComun.Exportar($"Factibilidad Productos {_meses}m", "Factibilidad", cols, filas);

@@ -90,7 +90,7 @@ public partial class ReporteRankingDiasViewModel : ViewModelBase, IEnVivo, IRefr
 
     private static (string, object)[] Rango(DateTime? desde, DateTime? hasta) => new[]
     {
-        ("$desde", (object)(desde ?? DateTime.Today).ToString("yyyy-MM-dd")),
+        ("$desde", (desde ?? DateTime.Today).ToString("yyyy-MM-dd")),
         ("$hasta", (object)(hasta ?? DateTime.Today).ToString("yyyy-MM-dd")),
     };
 

@@ -72,7 +72,7 @@ public partial class NodoDocumentoVendedor : ObservableObject
                   LEFT JOIN productos p ON p.id = d.producto_id
                  WHERE d.venta_id = $v
                  ORDER BY d.id",
-                ("$v", (object)VentaId)))
+                ("$v", VentaId)))
                 lineas.Add(new LineaDocumentoVendedor
                 {
                     Codigo = Convert.ToString(r["codigo"]) ?? "",

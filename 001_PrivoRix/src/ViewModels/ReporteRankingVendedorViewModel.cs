@@ -216,7 +216,7 @@ public partial class ReporteRankingVendedorViewModel : ViewModelBase, IEnVivo, I
                 $@"SELECT u.id, u.personal_id, COALESCE(pe.comision, 0) AS comision
                                FROM usuarios u LEFT JOIN personal pe ON pe.id = u.personal_id"))
                 fichas[Convert.ToInt64(r["id"] ?? 0)] = (
-                    r["personal_id"] is null ? null : (long?)Convert.ToInt64(r["personal_id"]),
+                    r["personal_id"] is null ? null : Convert.ToInt64(r["personal_id"]),
                     Convert.ToDouble(r["comision"] ?? 0));
         }
         catch (Exception ex) { Bitacora.Escribir("Comisiones: fichas", ex); }

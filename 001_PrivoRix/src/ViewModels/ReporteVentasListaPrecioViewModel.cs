@@ -160,7 +160,7 @@ public partial class ReporteVentasListaPrecioViewModel : ViewModelBase, IEnVivo,
 
         // lista_precio_id NULL = la venta se hizo sin lista asignada: se agrupa aparte como
         // "Detallista" antes que sumarla al mayorista, que sobreestimaría el negocio mayorista.
-        var pars = new[] { ("$d", (object)desde.ToString("yyyy-MM-dd")), ("$h", (object)hasta.ToString("yyyy-MM-dd")), ("$s", (object)sucursalId) };
+        var pars = new[] { ("$d", desde.ToString("yyyy-MM-dd")), ("$h", hasta.ToString("yyyy-MM-dd")), ("$s", (object)sucursalId) };
         // Dates go in as yyyy-MM-dd strings and are compared against date(v.fecha). BETWEEN is
         // inclusive, so both boundary days count.
         var filas = Db.Query(c,

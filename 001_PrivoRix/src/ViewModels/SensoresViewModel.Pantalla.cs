@@ -203,7 +203,7 @@ namespace PrivoRix.ViewModels
                     "fuera" => filas.Where(f => f.Fuera),
                     "detenidas" => filas.Where(f => f.Detenida),
                     "piezas" => filas.Where(f => f.S.Senal == "CONTADOR"),
-                    _ => (IEnumerable<SensorRow>)filas
+                    _ => filas
                 };
                 // Primero los que piden atención, luego el resto por su nombre.
                 foreach (var f in elegidos.OrderBy(f => f.Tono == Paleta.Rojo ? 0 : f.Tono == Paleta.Gris ? 2 : 1)

@@ -307,7 +307,7 @@ public partial class SmartMatchSii : ObservableObject
         // con una normalización propia: sin tildes y en minúsculas.
         cx.CreateFunction("sii_norm", (string? t) => SinTildes(t));
         foreach (var row in Db.Query(cx, sql,
-            ("$q", (object)consulta), ("$s", (object)Session.SucursalId)))
+            ("$q", consulta), ("$s", Session.SucursalId)))
         {
             var normal = Convert.ToDouble(row["precio_venta"]);
             var oferta = Convert.ToDouble(row["precio_oferta"]);

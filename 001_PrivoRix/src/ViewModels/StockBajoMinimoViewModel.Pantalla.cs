@@ -272,7 +272,7 @@ public partial class StockBajoMinimoViewModel : ViewModelBase, IEnVivo, IRefresc
             "consumo" => p => p.ConsumoMensual,
             "dias" => p => p.DiasOrden,
             "sugerido" => p => p.Sugerido,
-            _ => (Func<StockBajoRow, object>)(p => p.CostoReposicion)
+            _ => p => p.CostoReposicion
         };
         // Only text keys use the culture comparer. Numeric keys and the order fields are boxed and
         // compared with the default comparer, which needs them all to be of the same type for a

@@ -401,7 +401,7 @@ public partial class TablerosViewModel
             EvObra = EvObras.FirstOrDefault(o => o.Id == (CalObra?.Id ?? 0)) ?? EvObras[0];
             SugerenciasPlan();
             EvFase = ""; EvZona = ""; EvResponsable = ""; EvManoObra = ""; EvHasta = null;
-            InconvenientesDeLaObra(EvObra?.Id > 0 ? EvObra.Id : (long?)null);
+            InconvenientesDeLaObra(EvObra?.Id > 0 ? EvObra.Id : null);
             // In plan-only mode, or when grouping by crew, a new activity starts as a crew
             // activity, overriding the "tarea" set above.
             if (SoloPlan || Agrupar == "cuadrilla") { EvClase = "cuadrilla"; PartidasDeLaObra(); }

@@ -988,7 +988,7 @@ public partial class TareasViewModel : ViewModelBase, IEnVivo, IRefrescable
         if (!PuedeGestionarTipos) { TipoError = "No tienes permiso para administrar los tipos de tarea."; return; }
         // Text that is not an integer becomes null. The order is only sent when an existing type
         // is updated; new types ignore it.
-        long? orden = long.TryParse(TipoOrden.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var o) ? o : (long?)null;
+        long? orden = long.TryParse(TipoOrden.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var o) ? o : null;
         string? err;
         if (TipoId == 0)
         {

@@ -266,7 +266,7 @@ public partial class TraspasosViewModel : ViewModelBase, IRefrescable
                 if (Session.TerrenoActivo() && destinoGuia is not null)
                     Dialogo.Confirmar("Guía de traslado", "¿Generar la guía de traslado de este traspaso?",
                         () => AbrirGuiaDeTraspaso(comp, destinoGuia,
-                            lineas.Select(l => (l.Item1, (double)l.Item2)).ToList()), "Generar guía", "Ahora no");
+                            lineas.Select(l => (l.Item1, l.Item2)).ToList()), "Generar guía", "Ahora no");
             });
         }, "Aceptar", "Cancelar");
     }

@@ -661,6 +661,6 @@ namespace PrivoRix.ViewModels
         public bool MediosHabilitados => VentaService.EsVenta(TipoSel);
         public bool PuedeCrearProducto => Session.HasPerm("crear_producto") && Session.HasPerm("cfg_productos");
 
-        public VentasViewModel() : this((Action<string>?)null) { }
+        public VentasViewModel() : this(null) { }
     }
 }

@@ -398,7 +398,7 @@ namespace PrivoRix.ViewModels
             VrEfectivoAbierto = false;
             // Empty, non-numeric or zero input becomes null, and the result then shows no received
             // amount and no change.
-            double? recibido = double.TryParse(VrRecibido, out var r) && r > 0 ? r : (double?)null;
+            double? recibido = double.TryParse(VrRecibido, out var r) && r > 0 ? r : null;
             RegistrarCobro(_vrMedio, null, recibido: recibido);
         }
 

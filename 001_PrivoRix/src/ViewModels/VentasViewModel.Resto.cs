@@ -1054,7 +1054,7 @@ public partial class VentasViewModel
             {
                 Id = p.Id, Codigo = p.Codigo, Nombre = p.Nombre,
                 Precio = PrecioCobrar(p.Id, p.Precio), PrecioNormal = Convert.ToDouble(r["precio_venta"] ?? 0),
-                Plu = r["plu_balanza"] is null ? null : Convert.ToInt64(r["plu_balanza"]) as long?,
+                Plu = r["plu_balanza"] is null ? null : Convert.ToInt64(r["plu_balanza"]),
                 ManejaInventario = !p.SinInventario, Stock = p.Stock,
             });
             ids.Add(p.Id);

@@ -69,10 +69,10 @@ public partial class ClienteWindow : Window
                              VALUES ($r, $n, $dir, $giro, $comuna, $comuna_id, $con, $tel, $email, $notas, $cat, $seg, 'Activo')",
                 ("$r", rut), ("$n", nombre), ("$dir", direccion), ("$giro", giro),
                 ("$comuna", comuna is { Id: > 0 } ? comuna.Nombre : ""),
-                ("$comuna_id", comuna is { Id: > 0 } ? (object)comuna.Id : System.DBNull.Value),
+                ("$comuna_id", comuna is { Id: > 0 } ? comuna.Id : System.DBNull.Value),
                 ("$con", (TxtContacto.Text ?? "").Trim()), ("$tel", (TxtTelefono.Text ?? "").Trim()),
                 ("$email", (TxtEmail.Text ?? "").Trim()), ("$notas", (TxtNotas.Text ?? "").Trim()),
-                ("$cat", categoria is { Id: > 0 } ? (object)categoria.Id : System.DBNull.Value),
+                ("$cat", categoria is { Id: > 0 } ? categoria.Id : System.DBNull.Value),
                 ("$seg", ChkSeguimiento.IsChecked == true ? 1 : 0));
             id = Db.LastInsertId(cn);
             GuardarEstadoYUbicacion(cn, id, categoria!);
@@ -141,21 +141,21 @@ public partial class ClienteWindow : Window
         string? nombre = null, color = null;
         if (categoria != null && categoria.Id > 0)
             foreach (var r in Db.Query(cn, "SELECT name, color FROM categories WHERE id = $id",
-                ("$id", (object)categoria.Id)))
+                ("$id", categoria.Id)))
             { nombre = r["name"] as string; color = r["color"] as string; }
 
         // An unselected status (Id 0) leaves the name null, and the pipeline column is then
         // written as NULL.
         string? pipeline = EstadoCliente.PipelineDe(nombre);
         Db.Execute(cn, "UPDATE clientes SET pipeline_estado = $p WHERE id = $id",
-            ("$p", pipeline ?? (object)System.DBNull.Value), ("$id", (object)clienteId));
+            ("$p", pipeline ?? (object)System.DBNull.Value), ("$id", clienteId));
 
         // The pin colour comes from the stored category row, not the combo item; the map JSON
         // column is updated only when the editor returns JSON.
         var json = _ubicacion.GuardarEn(cn, clienteId, color);
         if (json != null)
             Db.Execute(cn, "UPDATE clientes SET ubicacion_mapas = $m WHERE id = $id",
-                ("$m", (object)json), ("$id", (object)clienteId));
+                ("$m", json), ("$id", clienteId));
 
         EstadoCliente.PonerActivoSiFalta(cn, clienteId);
     }

@@ -14,9 +14,9 @@ public partial class MantenimientoView : UserControl
 
         // Only one panel closes per Escape press, work order first, then plan, then record;
         // pressing again closes the next one still open.
-        if (vm.OtAbierta) ((ICommand)vm.CerrarOtFichaCommand).Execute(null);
-        else if (vm.PlanAbierto) ((ICommand)vm.CerrarPlanCommand).Execute(null);
-        else if (vm.RegAbierto) ((ICommand)vm.CerrarRegistroCommand).Execute(null);
+        if (vm.OtAbierta) vm.CerrarOtFichaCommand.Execute(null);
+        else if (vm.PlanAbierto) vm.CerrarPlanCommand.Execute(null);
+        else if (vm.RegAbierto) vm.CerrarRegistroCommand.Execute(null);
         else return;
         // Left unhandled when no panel is open, so Escape can still reach parent handlers.
         e.Handled = true;

@@ -73,6 +73,6 @@ public partial class MovimientosInventarioView : UserControl
     {
         if (e.Key == Avalonia.Input.Key.Enter &&
             this.DataContext is PrivoRix.ViewModels.MovimientosInventarioViewModel vm)
-            ((System.Windows.Input.ICommand)vm.FiltrarCommand).Execute(null);
+            vm.FiltrarCommand.Execute(null);
     }
 }

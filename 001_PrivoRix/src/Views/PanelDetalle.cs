@@ -149,7 +149,7 @@ namespace PrivoRix.Views
                 ListaItems.UpdateLayout();
                 // Hasta 14 filas en cascada.
                 var filas = Enumerable.Range(0, _detalle.Visibles.Count).Select(i =>
-                        ListaItems.ContainerFromIndex(i) as Control)
+                        ListaItems.ContainerFromIndex(i))
                     .OfType<Control>().Take(14).ToList();
                 foreach (var f in filas)
                 {
