@@ -331,10 +331,10 @@ public class VisorZoom : Control
         return new Rect(_origen, new Size(f.Width * Zoom, f.Height * Zoom));
     }
 
-    /// <summary>El tirador de la marca elegida sobre el que está el puntero, o -2 si no toca ninguno. El toque al dedo va un poco más holgado que con el ratón.</summary>
+    /// <summary>El tirador de la marca elegida sobre el que está el puntero, o SinArrastre si no toca ninguno. El toque al dedo va un poco más holgado que con el ratón.</summary>
     private int TiradorEn(Point p, bool tactil)
     {
-        if (_sel == null) return -2;
+        if (_sel == null) return SinArrastre;
         var tiradores = Tiradores(_sel, Destino());
         // Both the hit distance and the tolerance are measured separately on each axis, giving a
         // square hit area.
@@ -342,7 +342,7 @@ public class VisorZoom : Control
         for (int i = 0; i < tiradores.Count; i++)
             if (Math.Abs(tiradores[i].X - p.X) <= alcance && Math.Abs(tiradores[i].Y - p.Y) <= alcance)
                 return i;
-        return -2;
+        return SinArrastre;
     }
     /// <summary>La marca que hay bajo el puntero, empezando por la última hecha. Tolerancia más holgada al dedo que al ratón.</summary>
     private Marca? MarcaEn(Point p, bool tactil)

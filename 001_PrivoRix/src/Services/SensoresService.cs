@@ -442,9 +442,9 @@ public static partial class SensoresService
         var intervalos = ordenes != null && ordenes.Count > 0
             ? IntervalosDeOrdenes(cn, s, ordenes) : new List<(DateTime, DateTime)>();
         var ahora = DateTime.Now;
-        // Past 2 days of range, or starting more than 7 days back, raw readings are no longer
-        // used: 7 days is DiasLecturas, after which Revisar deletes them.
-        var porHora = (hasta - desde).TotalDays > 2.01 || desde < ahora.AddDays(-7);
+        // Past 2 days of range, or starting more than DiasLecturas days back, raw readings are no
+        // longer used: Revisar deletes them after DiasLecturas days.
+        var porHora = (hasta - desde).TotalDays > 2.01 || desde < ahora.AddDays(-DiasLecturas);
         // Si las órdenes pasaron en pocos días recientes, también van en bruto.
         if (porHora && intervalos.Count > 0)
         {
@@ -452,7 +452,7 @@ public static partial class SensoresService
             var h2 = intervalos.Max(x => x.Item2);
             // If the orders' time spans fall within the last week and cover 2 days or less, the
             // raw readings still exist and are shown instead of the hourly average.
-            if (d1 >= ahora.AddDays(-7) && (h2 - d1).TotalDays <= 2.01) porHora = false;
+            if (d1 >= ahora.AddDays(-DiasLecturas) && (h2 - d1).TotalDays <= 2.01) porHora = false;
         }
 
         // The order filter keeps rows tagged with the orders or falling inside their time spans.

@@ -59,13 +59,13 @@ public partial class ProduccionViewModel : ViewModelBase, IRefrescable
         // tab 1.
         if (value == 2)
             CalcularNecesidad();                       // al entrar al plan, calcula solo
-        if (value == 3)
+        if (value == PestaniaPedidosDia)
             PedidosDia.AlEntrar();                     // al entrar a Pedidos del día, consolida
     }
     public void Refrescar()
     {
         // Only the Pedidos del día tab reacts to an outside refresh.
-        if (Pestania == 3) PedidosDia.Refrescar();
+        if (Pestania == PestaniaPedidosDia) PedidosDia.Refrescar();
     }
     [ObservableProperty] private DateTime? _fecha = DateTime.Today;
 
