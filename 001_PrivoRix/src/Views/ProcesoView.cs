@@ -318,7 +318,7 @@ public partial class ProcesoView : UserControl
             DataContext is ProcesoViewModel vm0) { vm0.IrAlArbolCommand.Execute(null); e.Handled = true; }
     }
 
-    private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e) => (DataContext as ProcesoViewModel)?.AlSalir();
+    private void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => (DataContext as ProcesoViewModel)?.AlSalir();
 
     private void OnLostFocus(object? sender, RoutedEventArgs e)
     {
