@@ -67,9 +67,8 @@ public partial class MovimientosInventarioView : UserControl
                             buscador.Text = "";                    // borra cualquier búsqueda escrita
                         vm.CancelarEdicionCommand.Execute(null);   // modo visualizar
                     }
-                    // This stops bubbling handlers, but the earlier tunnel handlers on this
-                    // control have already run.
-                    e.Handled = true;
+                    // Not marked handled: the focused control's own Escape (closing the
+                    // suggestions, cancelling a confirmation) still runs after this.
                 }
 
                 // 2) Cantidad de una fila de origen ⇒ normalizar
