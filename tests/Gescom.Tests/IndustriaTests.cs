@@ -431,6 +431,16 @@ public partial class IndustriaTests
     }
 
     [Fact]
+    public void Rotulado_LiquidoSinRecetaDeclaraLoCapturadoPor100Ml()
+    {
+        BaseNueva();
+        var id = Producto("JUGO", "Jugo de naranja");
+        Assert.Null(RotuladoService.Guardar(new RotuladoService.Nutricion(id, 100, null, null, null, null, null, null, null,
+            true, 1.5, null, null, null, false, false, false, "")));
+        Assert.Equal(100, RotuladoService.Calcular(id).Por100.Energia, 6);
+    }
+
+    [Fact]
     public void Auditorias_PlanificaElAnio()
     {
         BaseNueva();

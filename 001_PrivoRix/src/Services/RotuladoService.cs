@@ -124,12 +124,12 @@ public static class RotuladoService
         if (n is not null && n.TieneValores && receta == null)
         {
             // Weight of one unit: from its own unit if that is a measure, else the noted net
-            // weight, else 100 g. With 100 g the captured per-100 values pass through unchanged.
+            // weight, else 100 g. With 100 g of a solid the captured per-100 values pass through unchanged.
             var p = Gramos(1, RendimientoService.UnidadDe(cn, productoId), n) ?? n.PesoUnidadG ?? 100;
             var v = new Valores(n.Energia ?? 0, n.Proteinas ?? 0, n.Grasas ?? 0, n.Saturadas ?? 0, n.Trans ?? 0, n.Hc ?? 0, n.Azucares ?? 0, n.Sodio ?? 0);
-            // Captured values are per 100 g, so they are scaled to one unit, e.g. 250 kcal/100 g
-            // at 40 g per unit gives 100 kcal.
-            return (v.Por(p / 100.0), p, n.AzucarAnadida, n.SodioAnadido, n.GrasaAnadida);
+            // Captured values are per 100 g (per 100 ml, that is 100 × density g, for a liquid), so they
+            // are scaled to one unit, e.g. 250 kcal/100 g at 40 g per unit gives 100 kcal.
+            return (v.Por(p / (n.Liquido ? 100.0 * n.Densidad : 100.0)), p, n.AzucarAnadida, n.SodioAnadido, n.GrasaAnadida);
         }
 
         // Missing recipe, depth beyond 6 levels, or a product already on the current path (a
