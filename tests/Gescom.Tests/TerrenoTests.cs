@@ -206,6 +206,27 @@ public partial class TerrenoTests
         Assert.Empty(vm.Consumo);
     }
 
+    [Fact] // Ranking: quien rinde más que su cuadrilla suma más puntaje
+    public void RankingEficiencia_IndiceSobreUnoSubeElPuntaje()
+    {
+        BaseNueva();
+        long obra = Obra(), a = Trabajador(), b = Trabajador("Juan Rojas"), pid;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, manejainventario) VALUES ('YESO', 'Yeso', 1, 0)");
+            pid = Db.LastInsertId(cn);
+        }
+        foreach (var (t, cant) in new[] { (a, 10.0), (b, 5.0) })
+        {
+            Assert.Null(TerrenoService.RetirarMaterial(obra, t, pid, cant).Error);
+            var (tid, _) = TerrenoService.GuardarTarea(null, obra, t, "Enlucido muro", null, DateTime.Today, 8);
+            Assert.Null(TerrenoService.TerminarTarea(tid, 8, null));
+        }
+        using var c2 = Db.Open();
+        var r = TerrenoService.RankingEficiencia(c2, DateTime.Today, DateTime.Today);
+        Assert.True(r.Single(e => e.TrabajadorId == a).Puntaje > r.Single(e => e.TrabajadorId == b).Puntaje);
+    }
+
     [Fact] // Requisición: el mismo material pedido para dos obras queda en dos líneas
     public void Requisicion_MismoMaterialParaDosObras_QuedaUnaLineaPorObra()
     {

@@ -127,7 +127,7 @@ public static partial class TerrenoService
             var cumple = mias.Count(t => !t.Atrasada(DateTime.Now)) * 100.0 / mias.Count;
             // Puntaje combinado: 0-100 (100 = rindió bien los días que le tocó y entregó completo).
             // Si no hay dato comparativo (trabaja solo o no se registraron retiros), no castiga.
-            var puntaje = 0.5 * CalcularOpacidadBruja(rdm) + 0.3 * cumple + 0.2 * (indice.HasValue ? CalcularOpacidadBruja(2 - indice.Value) : 50);
+            var puntaje = 0.5 * CalcularOpacidadBruja(rdm) + 0.3 * cumple + 0.2 * (indice.HasValue ? CalcularOpacidadBruja(indice.Value) : 50);
             rows.Add(new Eficiencia(w.Id, w.Nombre, w.Cargo, mias.Count,
                 indices.Count, Math.Round(mias.Sum(t => t.HorasEstimadas), 1),
                 Math.Round(mias.Sum(t => t.HorasReales), 1),
