@@ -227,6 +227,18 @@ public partial class TerrenoTests
         Assert.True(r.Single(e => e.TrabajadorId == a).Puntaje > r.Single(e => e.TrabajadorId == b).Puntaje);
     }
 
+    [Fact] // Guía con precios: las líneas dejan lugar a los totales y las firmas quedan sobre el pie
+    public void GuiaPdf_ConPreciosLasFirmasNoPasanDelPie()
+    {
+        BaseNueva();
+        var lineas = Enumerable.Range(1, 20).Select(i => new TerrenoService.LineaGuia(null, "", "Material " + i, "un", 1, 1000)).ToList();
+        var g = new TerrenoService.Guia(1, 1, DateTime.Today, "Venta", null, "", "Cliente", "", "", "", "", "", "EMITIDA", lineas)
+            { Tipo = TerrenoService.TipoVenta };
+        using var doc = UglyToad.PdfPig.PdfDocument.Open(TerrenoService.GuiaPdf(g).Generar());
+        var palabras = doc.GetPage(1).GetWords().ToList();
+        Assert.True(palabras.Where(w => w.Text == "Fecha:").Min(w => w.BoundingBox.Bottom) > palabras.First(w => w.Text == "Documento").BoundingBox.Top);
+    }
+
     [Fact] // Requisición: el mismo material pedido para dos obras queda en dos líneas
     public void Requisicion_MismoMaterialParaDosObras_QuedaUnaLineaPorObra()
     {

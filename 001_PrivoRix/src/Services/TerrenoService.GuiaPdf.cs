@@ -130,9 +130,10 @@ public static partial class TerrenoService
             // Each row is at least 18 points tall, plus 10.5 points per wrapped line. For example,
             // three lines give 7 + 31.5 = 38.5.
             var altura = Math.Max(18, 7 + 10.5 * descL.Count);
-            // 560 leaves room below for totals, remarks, delivery condition and signatures on one
-            // letter page. Rows past it are replaced by a single notice, and the loop stops there.
-            if (y + altura > 560)
+            // 560 leaves room below for remarks, delivery condition and signatures on one letter
+            // page; the three 17-point total rows, when drawn, take their room from it. Rows past
+            // it are replaced by a single notice, and the loop stops there.
+            if (y + altura > (conPrecios && g.Neto > 0 ? 560 - 3 * 17 : 560))
             {
                 // El detalle no cabe en la hoja: no se recorta en silencio.
                 p.Texto(xDesc + 6, y + 5, "… (continúa: la guía tiene más líneas de las que caben en la hoja)", 8.5, color: "#777777");
