@@ -206,6 +206,39 @@ public partial class TerrenoTests
         Assert.Empty(vm.Consumo);
     }
 
+    [Fact] // Ranking: quien rinde más que su cuadrilla suma más puntaje
+    public void RankingEficiencia_IndiceSobreUnoSubeElPuntaje()
+    {
+        BaseNueva();
+        long obra = Obra(), a = Trabajador(), b = Trabajador("Juan Rojas"), pid;
+        using (var cn = Db.Open())
+        {
+            Db.Execute(cn, "INSERT INTO productos (codigo, nombre, activo, manejainventario) VALUES ('YESO', 'Yeso', 1, 0)");
+            pid = Db.LastInsertId(cn);
+        }
+        foreach (var (t, cant) in new[] { (a, 10.0), (b, 5.0) })
+        {
+            Assert.Null(TerrenoService.RetirarMaterial(obra, t, pid, cant).Error);
+            var (tid, _) = TerrenoService.GuardarTarea(null, obra, t, "Enlucido muro", null, DateTime.Today, 8);
+            Assert.Null(TerrenoService.TerminarTarea(tid, 8, null));
+        }
+        using var c2 = Db.Open();
+        var r = TerrenoService.RankingEficiencia(c2, DateTime.Today, DateTime.Today);
+        Assert.True(r.Single(e => e.TrabajadorId == a).Puntaje > r.Single(e => e.TrabajadorId == b).Puntaje);
+    }
+
+    [Fact] // Guía con precios: las líneas dejan lugar a los totales y las firmas quedan sobre el pie
+    public void GuiaPdf_ConPreciosLasFirmasNoPasanDelPie()
+    {
+        BaseNueva();
+        var lineas = Enumerable.Range(1, 20).Select(i => new TerrenoService.LineaGuia(null, "", "Material " + i, "un", 1, 1000)).ToList();
+        var g = new TerrenoService.Guia(1, 1, DateTime.Today, "Venta", null, "", "Cliente", "", "", "", "", "", "EMITIDA", lineas)
+            { Tipo = TerrenoService.TipoVenta };
+        using var doc = UglyToad.PdfPig.PdfDocument.Open(TerrenoService.GuiaPdf(g).Generar());
+        var palabras = doc.GetPage(1).GetWords().ToList();
+        Assert.True(palabras.Where(w => w.Text == "Fecha:").Min(w => w.BoundingBox.Bottom) > palabras.First(w => w.Text == "Documento").BoundingBox.Top);
+    }
+
     [Fact] // Requisición: el mismo material pedido para dos obras queda en dos líneas
     public void Requisicion_MismoMaterialParaDosObras_QuedaUnaLineaPorObra()
     {
