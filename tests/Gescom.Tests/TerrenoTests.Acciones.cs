@@ -70,4 +70,16 @@ public partial class TerrenoTests
         Assert.False(vm.VehAbierto, vm.VError);
         Assert.Single(vm.Vehiculos, v => v.Patente == "KLMN34");
     }
+
+    [Fact] // J116 Maestro de mantenciones: el intervalo editado es el que se guarda
+    public void FlotaTerreno_PlanEditadoGuardaElNuevoIntervalo()
+    {
+        BaseNueva();
+        Assert.Null(TerrenoService.GuardarPlan(null, "Cambio de aceite", 10_000, 0, true).error);
+        var vm = new FlotaTerrenoViewModel();
+        vm.EditarPlan(vm.Planes.Single());
+        vm.PCadaKm = "5000";
+        vm.GuardarPlanCommand.Execute(null);
+        Assert.Equal(5000, vm.Planes.Single().P.CadaKm);
+    }
 }

@@ -675,8 +675,6 @@ namespace PrivoRix.ViewModels
         [ObservableProperty] private string _pCadaKm = "";
         [ObservableProperty] private string _pCadaDias = "";
         [ObservableProperty] private string _pCadaHoras = "";
-        // Los intervalos del plan se guardan tal como estaban al abrirlo.
-        private (double km, int dias, double horas) _planValores;
         [ObservableProperty] private bool _pActivo = true;
         [ObservableProperty] private string _pError = "";
 
@@ -685,7 +683,6 @@ namespace PrivoRix.ViewModels
         {
             if (!PuedeEditar) { Aviso("El maestro de mantenciones pide el permiso «Registrar y corregir (oficina)».", true); return; }
             _planId = null;
-            _planValores = (0, 0, 0);
             PlanTitulo = "Nueva mantención del maestro";
             PNombre = ""; PCadaKm = ""; PCadaHoras = ""; PCadaDias = ""; PActivo = true; PError = "";
             PlanAbierto = true;
@@ -695,7 +692,6 @@ namespace PrivoRix.ViewModels
         {
             if (!PuedeEditar) return;
             _planId = p.P.Id;
-            _planValores = (p.P.CadaKm, p.P.CadaDias, p.P.CadaHoras);
             PlanTitulo = p.P.Nombre;
             PNombre = p.P.Nombre;
             PCadaKm = p.P.CadaKm > 0 ? InvComun.N0(p.P.CadaKm) : "";
@@ -710,8 +706,8 @@ namespace PrivoRix.ViewModels
         [RelayCommand]
         private void GuardarPlan()
         {
-            // The plan is saved with the interval values captured when it was opened.
-            var (km, dias, horas) = _planValores;
+            // Unreadable text reads as -1, which the service rejects as negative.
+            double km = Num(PCadaKm), horas = Num(PCadaHoras); int dias = (int)Num(PCadaDias);
             var (_, err) = TerrenoService.GuardarPlan(_planId, PNombre, km, dias, PActivo, horas);
             if (err != null) { PError = err; return; }
             PlanAbierto = false;
