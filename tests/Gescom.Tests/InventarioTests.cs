@@ -54,6 +54,21 @@ public class InventarioTests
     }
 
     [Fact]
+    public void Inventario_AjusteTrasCambioEnOtraSesion_ElKardexCuadraConElStock()
+    {
+        BaseNueva();
+        long id = Producto("TORN", "Tornillo", stock: 10);
+        var vm = new InventarioViewModel();
+        vm.Seleccionado = Assert.Single(vm.Items, i => i.ProductoId == id);
+        using (var cn = Db.Open()) InvComun.SumarStock(cn, id, Session.SucursalId, 2);
+        vm.NuevoStockTxt = "7";
+        vm.MotivoAjuste = "Conteo";
+        vm.AjustarCommand.Execute(null);
+        using var c = Db.Open();
+        Assert.Equal(5, Db.Scalar<double>(c, "SELECT salida FROM inventario_movimientos WHERE producto_id = $p ORDER BY id DESC LIMIT 1", ("$p", id)));
+    }
+
+    [Fact]
     public void ConsolidadoInventario_BuscaYGuardaElStockEditado()
     {
         BaseNueva();

@@ -161,9 +161,10 @@ public partial class InventarioViewModel : ViewModelBase, IEnVivo, IRefrescable
         { Estado = "Indica el motivo del ajuste (queda en el kardex)."; return; }
 
         long id = Seleccionado.ProductoId;
-        // The difference is taken against the stock loaded in the row, not a fresh read, and
-        // rounded to three decimals. Example: 10 to 7.5 gives -2.5, logged as salida 2.5.
-        double diferencia = Math.Round(nuevo - Seleccionado.Stock, 3);
+        // The difference is taken against a fresh read of the stock, not the one loaded in the
+        // row, and rounded to three decimals. Example: 10 to 7.5 gives -2.5, logged as salida 2.5.
+        double diferencia;
+        using (var cn = Db.Open()) diferencia = Math.Round(nuevo - InvComun.StockEn(cn, id, Session.SucursalId), 3);
         // Skips no-op adjustments, which would otherwise log a movement with zero entrada and
         // salida.
         if (Math.Abs(diferencia) < 0.0001)
