@@ -409,6 +409,21 @@ public partial class IndustriaTests
     }
 
     [Fact]
+    public void Reclamos_CostoMalEscrito_AlCorregirloNoDuplicaElReclamo()
+    {
+        BaseNueva();
+        Cliente("Supermercado Norte");
+        var vm = new ReclamosViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
+        vm.FCostoTxt = "mucho";
+        vm.GuardarCommand.Execute(null);
+        vm.FCostoTxt = "5000";
+        vm.GuardarCommand.Execute(null);
+        Assert.Single(ReclamosService.Lista(false));
+    }
+
+    [Fact]
     public void Haccp_CargaLaListaTipicaDeBuenasPracticas()
     {
         BaseNueva();

@@ -268,16 +268,17 @@ public partial class ReclamosViewModel : ViewModelBase
             cli == null ? FCliente : "", null, FLote?.Id, cantidad, FGravedad, FDescripcion,
             FProcede switch { 1 => true, 2 => false, _ => null });
         if (res.Error != null) { FichaError = res.Error; FichaPestania = 0; return false; }
+        _id = res.Id;
+        OnPropertyChanged(nameof(Existe));
         double costo = 0;
         // The cost is read only after the main data has been saved. A bad cost therefore fails
-        // after Guardar has already given the complaint an id, and it sends the user to tab 1.
+        // after Guardar has already given the complaint an id (kept above, so the next save does
+        // not insert it again), and it sends the user to tab 1.
         if (FCostoTxt.Trim().Length > 0 && !InvComun.LeerNumero(FCostoTxt, out costo))
         { FichaError = "El costo debe ser un número."; FichaPestania = 1; return false; }
         var err = ReclamosService.GuardarDisciplinas(res.Id, FEquipo, FContencion, FPorques, FCausa, FCategoria, FPrevencion, FCierre, FRespuesta, costo);
         if (err != null) { FichaError = err; FichaPestania = 1; return false; }
-        _id = res.Id;
         FichaError = "";
-        OnPropertyChanged(nameof(Existe));
         return true;
     }
 
