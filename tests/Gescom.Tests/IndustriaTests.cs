@@ -424,6 +424,22 @@ public partial class IndustriaTests
     }
 
     [Fact]
+    public void Reclamos_RetenerConCantidadMalEscrita_ConservaLoEscrito()
+    {
+        BaseNueva();
+        Cliente("Supermercado Norte");
+        Assert.Null(LotesService.GuardarLote(null, LotesService.Producto, Producto("GALL", "Galletas"), null, "", DateTime.Today, null, 10, "", "").error);
+        var vm = new ReclamosViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
+        vm.GuardarCommand.Execute(null);
+        vm.FLote = vm.Lotes.Single(); vm.FCantidadTxt = "diez";
+        vm.RetenerLoteCommand.Execute(null);
+        Assert.Equal("diez", vm.FCantidadTxt);
+        Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
+    }
+
+    [Fact]
     public void Haccp_CargaLaListaTipicaDeBuenasPracticas()
     {
         BaseNueva();

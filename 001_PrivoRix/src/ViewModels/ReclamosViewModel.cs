@@ -371,10 +371,9 @@ public partial class ReclamosViewModel : ViewModelBase
             FContencion = $"Lote {FLote.Nombre.Split(" · ")[0]} retenido el {DateTime.Today:dd-MM-yyyy}.";
         if (err == null)
         {
-            // The hold has already been applied at this point. If the save fails on a complaint
-            // that was never stored, there is no id to reopen, so the method stops and leaves the
-            // error on screen.
-            if (!GuardarDatos() && _id == null) return;
+            // The hold has already been applied at this point. If the save fails, the method stops
+            // and leaves the edits and the error on screen.
+            if (!GuardarDatos()) return;
             Abrir(_id!.Value);
             FichaPestania = 3;
             Aviso("Lote retenido: queda fuera de lo disponible hasta liberarlo en Lotes y trazabilidad.", false);
