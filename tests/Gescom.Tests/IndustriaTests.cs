@@ -440,6 +440,20 @@ public partial class IndustriaTests
     }
 
     [Fact]
+    public void Reclamos_AccionConCantidadMalEscrita_MuestraElError()
+    {
+        BaseNueva();
+        Cliente("Supermercado Norte");
+        var vm = new ReclamosViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
+        vm.GuardarCommand.Execute(null);
+        vm.FCantidadTxt = "diez"; vm.AccQue = "Revisar la selladora";
+        vm.AgregarAccionCommand.Execute(null);
+        Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
+    }
+
+    [Fact]
     public void Haccp_CargaLaListaTipicaDeBuenasPracticas()
     {
         BaseNueva();

@@ -304,7 +304,7 @@ public partial class ReclamosViewModel : ViewModelBase
         if (err != null) { FichaError = err; return; }
         // Adding an action can change which disciplines are done, so the form is saved again and
         // the steps are recalculated before the reload.
-        GuardarDatos();
+        if (!GuardarDatos()) return;
         Abrir(_id.Value);
         FichaPestania = 2; // se queda en Acciones: para registrar la siguiente
     }
@@ -314,7 +314,7 @@ public partial class ReclamosViewModel : ViewModelBase
         ReclamosService.MarcarAccion(a.A.Id, hecha);
         // Same as when an action is added: a done/pending change can finish or reopen a
         // discipline, so the form is saved before Abrir shows the new state.
-        GuardarDatos();
+        if (!GuardarDatos()) return;
         Abrir(_id!.Value);
         FichaPestania = 2;
     }
