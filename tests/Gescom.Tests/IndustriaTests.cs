@@ -409,10 +409,11 @@ public partial class IndustriaTests
     }
 
     [Fact]
-    public void Reclamos_CostoMalEscrito_AlCorregirloNoDuplicaElReclamo()
+    public void Reclamos_DatoMalEscrito_NoDuplicaElReclamoNiPierdeLoEscrito()
     {
         BaseNueva();
         Cliente("Supermercado Norte");
+        Assert.Null(LotesService.GuardarLote(null, LotesService.Producto, Producto("GALL", "Galletas"), null, "", DateTime.Today, null, 10, "", "").error);
         var vm = new ReclamosViewModel();
         vm.NuevoCommand.Execute(null);
         vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
@@ -421,35 +422,14 @@ public partial class IndustriaTests
         vm.FCostoTxt = "5000";
         vm.GuardarCommand.Execute(null);
         Assert.Single(ReclamosService.Lista(false));
-    }
-
-    [Fact]
-    public void Reclamos_RetenerConCantidadMalEscrita_ConservaLoEscrito()
-    {
-        BaseNueva();
-        Cliente("Supermercado Norte");
-        Assert.Null(LotesService.GuardarLote(null, LotesService.Producto, Producto("GALL", "Galletas"), null, "", DateTime.Today, null, 10, "", "").error);
-        var vm = new ReclamosViewModel();
-        vm.NuevoCommand.Execute(null);
-        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
-        vm.GuardarCommand.Execute(null);
+        // Retener el lote o agregar una acción con la cantidad mal escrita deja lo escrito y el error.
         vm.FLote = vm.Lotes.Single(); vm.FCantidadTxt = "diez";
         vm.RetenerLoteCommand.Execute(null);
         Assert.Equal("diez", vm.FCantidadTxt);
         Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
-    }
-
-    [Fact]
-    public void Reclamos_AccionConCantidadMalEscrita_MuestraElError()
-    {
-        BaseNueva();
-        Cliente("Supermercado Norte");
-        var vm = new ReclamosViewModel();
-        vm.NuevoCommand.Execute(null);
-        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
-        vm.GuardarCommand.Execute(null);
-        vm.FCantidadTxt = "diez"; vm.AccQue = "Revisar la selladora";
+        vm.AccQue = "Revisar la selladora";
         vm.AgregarAccionCommand.Execute(null);
+        Assert.Equal("diez", vm.FCantidadTxt);
         Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
     }
 

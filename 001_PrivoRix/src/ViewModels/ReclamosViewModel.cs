@@ -298,13 +298,14 @@ public partial class ReclamosViewModel : ViewModelBase
     [RelayCommand]
     private void AgregarAccion()
     {
-        // Una acción necesita el reclamo guardado: con un apunte a medias, lo guarda antes.
-        if (_id == null && !GuardarDatos()) return;
+        // Una acción necesita el reclamo guardado: lo guarda antes, y si no se puede, se queda
+        // con lo escrito y el error.
+        if (!GuardarDatos()) return;
         var err = ReclamosService.AgregarAccion(_id!.Value, AccTipo?.Valor ?? "CORRECTIVA", AccQue, AccResp, AccFecha);
         if (err != null) { FichaError = err; return; }
         // Adding an action can change which disciplines are done, so the form is saved again and
         // the steps are recalculated before the reload.
-        if (!GuardarDatos()) return;
+        GuardarDatos();
         Abrir(_id.Value);
         FichaPestania = 2; // se queda en Acciones: para registrar la siguiente
     }
