@@ -409,6 +409,31 @@ public partial class IndustriaTests
     }
 
     [Fact]
+    public void Reclamos_DatoMalEscrito_NoDuplicaElReclamoNiPierdeLoEscrito()
+    {
+        BaseNueva();
+        Cliente("Supermercado Norte");
+        Assert.Null(LotesService.GuardarLote(null, LotesService.Producto, Producto("GALL", "Galletas"), null, "", DateTime.Today, null, 10, "", "").error);
+        var vm = new ReclamosViewModel();
+        vm.NuevoCommand.Execute(null);
+        vm.FCliente = "Supermercado Norte"; vm.FDescripcion = "Envases rotos en la entrega";
+        vm.FCostoTxt = "mucho";
+        vm.GuardarCommand.Execute(null);
+        vm.FCostoTxt = "5000";
+        vm.GuardarCommand.Execute(null);
+        Assert.Single(ReclamosService.Lista(false));
+        // Retener el lote o agregar una acción con la cantidad mal escrita deja lo escrito y el error.
+        vm.FLote = vm.Lotes.Single(); vm.FCantidadTxt = "diez";
+        vm.RetenerLoteCommand.Execute(null);
+        Assert.Equal("diez", vm.FCantidadTxt);
+        Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
+        vm.AccQue = "Revisar la selladora";
+        vm.AgregarAccionCommand.Execute(null);
+        Assert.Equal("diez", vm.FCantidadTxt);
+        Assert.Equal("La cantidad debe ser un número.", vm.FichaError);
+    }
+
+    [Fact]
     public void Haccp_CargaLaListaTipicaDeBuenasPracticas()
     {
         BaseNueva();

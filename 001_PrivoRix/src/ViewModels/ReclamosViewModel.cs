@@ -268,16 +268,17 @@ public partial class ReclamosViewModel : ViewModelBase
             cli == null ? FCliente : "", null, FLote?.Id, cantidad, FGravedad, FDescripcion,
             FProcede switch { 1 => true, 2 => false, _ => null });
         if (res.Error != null) { FichaError = res.Error; FichaPestania = 0; return false; }
+        _id = res.Id;
+        OnPropertyChanged(nameof(Existe));
         double costo = 0;
         // The cost is read only after the main data has been saved. A bad cost therefore fails
-        // after Guardar has already given the complaint an id, and it sends the user to tab 1.
+        // after Guardar has already given the complaint an id (kept above, so the next save does
+        // not insert it again), and it sends the user to tab 1.
         if (FCostoTxt.Trim().Length > 0 && !InvComun.LeerNumero(FCostoTxt, out costo))
         { FichaError = "El costo debe ser un número."; FichaPestania = 1; return false; }
         var err = ReclamosService.GuardarDisciplinas(res.Id, FEquipo, FContencion, FPorques, FCausa, FCategoria, FPrevencion, FCierre, FRespuesta, costo);
         if (err != null) { FichaError = err; FichaPestania = 1; return false; }
-        _id = res.Id;
         FichaError = "";
-        OnPropertyChanged(nameof(Existe));
         return true;
     }
 
@@ -297,8 +298,9 @@ public partial class ReclamosViewModel : ViewModelBase
     [RelayCommand]
     private void AgregarAccion()
     {
-        // Una acción necesita el reclamo guardado: con un apunte a medias, lo guarda antes.
-        if (_id == null && !GuardarDatos()) return;
+        // Una acción necesita el reclamo guardado: lo guarda antes, y si no se puede, se queda
+        // con lo escrito y el error.
+        if (!GuardarDatos()) return;
         var err = ReclamosService.AgregarAccion(_id!.Value, AccTipo?.Valor ?? "CORRECTIVA", AccQue, AccResp, AccFecha);
         if (err != null) { FichaError = err; return; }
         // Adding an action can change which disciplines are done, so the form is saved again and
@@ -313,7 +315,7 @@ public partial class ReclamosViewModel : ViewModelBase
         ReclamosService.MarcarAccion(a.A.Id, hecha);
         // Same as when an action is added: a done/pending change can finish or reopen a
         // discipline, so the form is saved before Abrir shows the new state.
-        GuardarDatos();
+        if (!GuardarDatos()) return;
         Abrir(_id!.Value);
         FichaPestania = 2;
     }
@@ -370,10 +372,9 @@ public partial class ReclamosViewModel : ViewModelBase
             FContencion = $"Lote {FLote.Nombre.Split(" · ")[0]} retenido el {DateTime.Today:dd-MM-yyyy}.";
         if (err == null)
         {
-            // The hold has already been applied at this point. If the save fails on a complaint
-            // that was never stored, there is no id to reopen, so the method stops and leaves the
-            // error on screen.
-            if (!GuardarDatos() && _id == null) return;
+            // The hold has already been applied at this point. If the save fails, the method stops
+            // and leaves the edits and the error on screen.
+            if (!GuardarDatos()) return;
             Abrir(_id!.Value);
             FichaPestania = 3;
             Aviso("Lote retenido: queda fuera de lo disponible hasta liberarlo en Lotes y trazabilidad.", false);
