@@ -233,7 +233,10 @@ public partial class TablerosView : UserControl
                 AbrirListadoObras(ventana.Seleccionada!, "", 0);
                 break;
             case PrivoRix.Ventanas.OpcionesObraVentana.Opcion.Permiso:
-                AbrirInfoObra(new CalendarioMes.ObraInfo { Tipo = "", Id = 0 });
+                var o = ventana.Seleccionada!;
+                AbrirInfoObra(new CalendarioMes.ObraInfo { Tipo = "", Id = 0, NumeroObra = o.NumeroObra, Cliente = o.NombreCliente,
+                    Original = string.Join(",", o.NumeroObra, o.NombreCliente, o.NombreObra, o.Capataz,
+                        o.ObservacionGrua(), o.Telefono, o.Horas, o.Observaciones) });
                 break;
             case PrivoRix.Ventanas.OpcionesObraVentana.Opcion.Cancelar:
                 break;
