@@ -146,7 +146,7 @@ namespace PrivoRix.Views {
                     BorderThickness = new Thickness(1),
                     Margin = new Thickness(0, 0, 6, 0)
                 };
-                conciliado.Bind(Visual.IsVisibleProperty, DeRaiz("Filtro.Trim"));
+                conciliado.Bind(Visual.IsVisibleProperty, DeRaiz("MuestraConciliado"));
                 var textoConciliado = new TextBlock {
                     Text = "Conciliado"
                 };
