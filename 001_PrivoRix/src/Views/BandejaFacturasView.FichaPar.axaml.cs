@@ -199,8 +199,7 @@ public partial class BandejaFacturasView : UserControl
                                 new TextBlock
                                 {
                                     Margin = new Thickness(0, 2, 0, 0),
-                                    [!TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Texto"),
-                    [!IsVisibleProperty] = new global::Avalonia.Data.Binding("TieneReferencia")
+                                    [!TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Texto")
                                 },
                                 new TextBlock
                                 {
