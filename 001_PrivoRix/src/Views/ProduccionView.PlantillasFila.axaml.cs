@@ -76,7 +76,7 @@ namespace PrivoRix.Views
             {
                 var __3 = new global::Avalonia.Controls.TextBlock
                 {
-                    [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Descripcion"),
+                    [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("AvisoReceta"),
                     FontSize = 11,
                     VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
                 };
