@@ -33,15 +33,17 @@ namespace PrivoRix.Views
         private void AbrirOperar(object? sender, RoutedEventArgs e) => IrA<OperarClienteViewModel>();
         private void AbrirVentas(object? sender, RoutedEventArgs e) => IrA<VentaViewModel>();
 
-        /// <summary>Navega a la sección, cargándola antes cuando implementa
+        /// <summary>Navega a la sección y la carga cuando implementa
         /// <see cref="ICargable"/>, con indicador discreto mientras carga.</summary>
         private async void IrA<T>()
         {
             // Without a ShellViewModel as DataContext there is nothing to navigate with, so the
             // click does nothing.
             if (DataContext is not ShellViewModel shell) return;
-            // This loads the view model that is current now, not the target T. Loading is skipped
-            // at stage "Fin" and for view models that don't implement ICargable.
+            shell.Navegar<T>();
+            // Navegar<T> makes the target T the current view model, so this loads the section
+            // just opened. Loading is skipped at stage "Fin" and for view models that don't
+            // implement ICargable.
             if (shell.Etapa != "Fin" && shell.ViewModelActual is ICargable cargable)
             {
                 // 250 ms de gracia: así una carga que termina deprisa no
@@ -64,7 +66,6 @@ namespace PrivoRix.Views
                 // Cancelling alone doesn't hide it.
                 IndicadorCarga.IsVisible = false;
             }
-            shell.Navegar<T>();
         }
 
         private async Task MostrarCargandoAsync(System.Threading.CancellationToken ct)
