@@ -31,16 +31,16 @@ public static partial class TerrenoService
         /// With the default of 1, extra hours cost the same as ordinary ones, so Costo equals Horas
         /// × ValorHh.
         /// </summary>
-        public double FactorExtra { get; init; } = 1;   // 1 = 100%, 0.5 = 50%
+        public double FactorExtra { get; init; } = 1;   // 1 = 100%, 1.5 = recargo del 50%
 
         /// <summary>
         /// Goes negative if HorasExtra exceeds Horas; nothing here keeps HorasExtra within Horas.
         /// </summary>
         public double HorasOrdinarias => Math.Round(Horas - HorasExtra, 2);   // al 100%
         /// <summary>
-        /// Extra hours are already counted inside Horas, so only their surcharge is added: billed
-        /// hours = Horas − HorasExtra + HorasExtra × FactorExtra. Example: 10 h with 2 extra at 0.5
-        /// and ValorHh 5000 gives (8 + 1) × 5000 = 45000, rounded to a whole amount.
+        /// Extra hours are already counted inside Horas, so they are billed at FactorExtra in place
+        /// of 1: billed hours = Horas − HorasExtra + HorasExtra × FactorExtra. Example: 10 h with 2
+        /// extra at 1.5 and ValorHh 5000 gives (8 + 3) × 5000 = 55000, rounded to a whole amount.
         /// </summary>
         public double Costo => Math.Round(
             (Horas - HorasExtra + HorasExtra * FactorExtra) * ValorHh);
